@@ -1,0 +1,135 @@
+/*
+ * Lets a user pick images from disk to attach to the next message, and builds provider marks for
+ * the model list. AttachFromDisk opens a multi-select picker, parents it to the main window, and
+ * hands the chosen files to AddFilesAsync. AddFilesAsync checks the cap before each file, skips
+ * non-images by extension, and feeds each image's stream to AddAsync one at a time.
+ */
+using Microsoft.UI;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.Windows.ApplicationModel.Resources;
+using Dalrenor.App.Controls.Shared;
+using Dalrenor.App.Services;
+using Dalrenor.Core.Agent;
+using Dalrenor.Core.Setup;
+using Dalrenor.Core.Shared.Platform;
+using Dalrenor.Core.Shared.Setup;
+using Windows.System;
+
+namespace Dalrenor.App.Controls
+{
+    public sealed partial class AgentPanelControl : UserControl
+    {
+        /// <summary>
+        /// Picks images from disk and attaches them. The extensions are only the picker's
+        /// filter list.
+        /// </summary>
+        private async Task AttachFromDisk()
+        {
+            var picker = new Windows.Storage.Pickers.FileOpenPicker
+            {
+                ViewMode = Windows.Storage.Pickers.PickerViewMode.Thumbnail,
+                SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.PicturesLibrary,
+            };
+
+            // AddFilesAsync checks the same list again, so a file of another type that comes back
+            // from the picker is still skipped.
+            foreach (var extension in ImageExtensions) picker.FileTypeFilter.Add(extension);
+
+            // A FileOpenPicker is a window-bound surface: unparented it either fails to show or
+            // opens with no owning window.
+            if (App.MainAppWindow is { } shell)
+                WinRT.Interop.InitializeWithWindow.Initialize(
+                    picker, WinRT.Interop.WindowNative.GetWindowHandle(shell));
+
+            var files = await picker.PickMultipleFilesAsync();
+            // Cancelling the picker ends here, with nothing attached and no note shown.
+            if (files is null || files.Count == 0) return;
+
+            await AddFilesAsync(files);
+        }
+
+        /// <summary>
+        /// Attaches the image-typed files, one stream each, until the per-message cap is reached;
+        /// past the cap the note says why, once. Files that are not images are counted for one
+        /// inline note.
+        /// </summary>
+        private async Task AddFilesAsync(IReadOnlyList<Windows.Storage.StorageFile> files)
+        {
+            int skipped = 0;
+
+            foreach (var file in files)
+            {
+                // The cap counts pending intakes as well as attachments, and it is checked before
+                // each file, so it sees whatever AddAsync left from the previous file. Once the
+                // cap is reached the loop stops, and later files are neither attached nor counted
+                // as skipped.
+                if (_attachments.Count + _pendingIntakes >= MaxPendingImages)
+                {
+                    ShowAttachmentError($"Only the first {MaxPendingImages} images were attached; a message can carry {MaxPendingImages}.");
+                    break;
+                }
+
+                // Lowercasing makes the match case-insensitive, as long as ImageExtensions holds
+                // lowercase entries.
+                if (!ImageExtensions.Contains(file.FileType.ToLowerInvariant()))
+                {
+                    skipped++;
+                    continue;
+                }
+
+                // The stream is disposed at the end of this iteration, after AddAsync has been
+                // awaited, so only one file's stream is open at a time.
+                using var stream = await file.OpenReadAsync();
+                await AddAsync(stream, file.Name);
+            }
+
+            // This runs after the loop, so when the cap note was also shown, this note comes
+            // second.
+            if (skipped > 0)
+                ShowAttachmentError(skipped == 1
+                    ? "That file is not an image, so it was not attached."
+                    : $"{skipped} files are not images, so they were not attached.");
+        }
+
+        /// <summary>
+        /// One provider's mark in the model list: its logo, or the sparkle where it has none,
+        /// beside its name.
+        /// </summary>
+        private static Grid BuildProviderMark(ProviderMarkOption option)
+        {
+            var mark = new Grid
+            {
+                ColumnDefinitions =
+                {
+                    new() { Width = GridLength.Auto },
+                    new() { Width = new GridLength(1, GridUnitType.Star) },
+                },
+            };
+
+            mark.Children.Add(new Microsoft.UI.Xaml.Controls.Image
+            {
+                Source = option.IconSource,
+                Visibility = option.ImageVisibility,
+            });
+
+            // The image and the sparkle share column 0 and overlap, and the option's two
+            // visibilities decide which one shows.
+            mark.Children.Add(new FluentIcon
+            {
+                Icon = Icons.Sparkle,
+                Visibility = option.FallbackVisibility,
+            });
+
+            // Column 1 is star-sized, so the name takes the width left after the auto-sized mark.
+            var label = new TextBlock { Text = option.Label };
+            Grid.SetColumn(label, 1);
+            mark.Children.Add(label);
+
+            return mark;
+        }
+    }
+}

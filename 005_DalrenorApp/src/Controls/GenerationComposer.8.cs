@@ -1,0 +1,243 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.UI.Text;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Imaging;
+using Dalrenor.App.Controls.Shared;
+using Dalrenor.Core.Formatting;
+using Dalrenor.Core.Models;
+using Dalrenor.Core.Media;
+using Dalrenor.Core.Ui;
+using Dalrenor.Core.Validation;
+using Dalrenor.Generation;
+using Windows.Storage.Pickers;
+using WinRT.Interop;
+using Project = Dalrenor.Core.Models.DscProject;
+
+namespace Dalrenor.App.Controls;
+
+/// <summary>
+/// Compact generation panel: resolution, image/video models, and inline references as thumbnails.
+/// </summary>
+public sealed partial class GenerationComposer : UserControl
+{
+    private sealed partial class iu
+    {
+        internal JsonNode? bxy()
+        {
+            return resolution.Read(bxx(), null, null) is { } result ? JsonValue.Create(result) : null;
+        }
+
+        internal void bxz(object? _, SelectionChangedEventArgs _1)
+        {
+            bxv.UpdateSettingsSummary();
+            bxv.InvalidateQuote();
+        }
+
+        internal UnitNumberField bya(string label, double value)
+        {
+            // Bounds fall back to 1 to 16384 px when there are no limits. UnitsPerPixel is step /
+            // 4, so a step of 8 gives 2.
+            var spec = new UnitFieldSpec { Unit = "px", Minimum = limits?.MinSide ?? 1, Maximum = limits?.MaxSide ?? 16384, Step = step, UnitsPerPixel = step / 4d, Default = value };
+            var field = new UnitNumberField { Spec = spec, Value = value };
+            AutomationProperties.SetName(field, label);
+            ToolTipService.SetToolTip(field, $"{label}. {resolution.Hint}");
+            return field;
+        }
+
+        internal void byb(object? _, SelectionChangedEventArgs _1)
+        {
+            var value = bxx();
+            // Choosing the custom entry seeds the width and height fields from the previously
+            // selected size, when that size parses.
+            if (value == "\0custom" && ResolutionChoices.ParseSize(previous) is (var oldWidth, var oldHeight))
+            {
+                width.Value = oldWidth;
+                height.Value = oldHeight;
+            }
+            previous = value;
+            custom.Visibility = value == "\0custom" ? Visibility.Visible : Visibility.Collapsed;
+            bxv.UpdateSettingsSummary();
+            bxv.InvalidateQuote();
+        }
+
+        internal void byc(object? _, double _1)
+        {
+            bxv.UpdateSettingsSummary();
+            bxv.InvalidateQuote();
+        }
+
+        internal void byd(object? _, double _1)
+        {
+            bxv.UpdateSettingsSummary();
+            bxv.InvalidateQuote();
+        }
+
+        internal JsonNode? bye()
+        {
+            return resolution.Read(bxx(), width.Value, height.Value) is { } result ? JsonValue.Create(result) : null;
+        }
+    }
+
+    private sealed class iw
+    {
+        public GenerationComposer byg;
+        public int limit;
+
+        internal bool byh(MediaManifestEntry e)
+        {
+            // Audio entries always qualify, and images qualify only for the Image or Transform
+            // kinds. Entries with any generation status are excluded.
+            return string.IsNullOrEmpty(e.GenerationStatus) && (e.Type == ClipType.Audio || ((byg._kind == GenerationKind.Image || byg._kind == GenerationKind.Transform) && e.Type == ClipType.Image));
+        }
+
+        internal bool byi(ComboBoxItem i)
+        {
+            return (string)i.Tag == byg._mask;
+        }
+    }
+
+    private sealed class ix
+    {
+        public MediaManifestEntry asset;
+        public iw byj;
+
+        internal void byk(object? _, RoutedEventArgs _1)
+        {
+            byj.byg._references.Remove(asset.Id);
+
+            byj.byg.RefreshSources();
+
+            byj.byg.InvalidateQuote();
+        }
+    }
+
+    private sealed class iy
+    {
+        public CheckBox check;
+        public ix byl;
+        internal void bym(object? _, RoutedEventArgs _1)
+        {
+            // An id that is already selected returns early so that checking it again does not
+            // count twice against the limit.
+            if (byl.byj.byg._references.Contains(byl.asset.Id))
+            {
+                return;
+            }
+
+            // At the limit the box is unchecked again and a message is shown. With a limit of 4
+            // and 4 references, the fifth is refused.
+            if (byl.byj.byg._references.Count >= byl.byj.limit)
+            {
+                check.IsChecked = false;
+                byl.byj.byg.Message($"This model accepts at most {byl.byj.limit} source images.", true);
+                return;
+            }
+
+            byl.byj.byg._references.Add(byl.asset.Id);
+
+            byl.byj.byg.RefreshSources();
+
+            byl.byj.byg.InvalidateQuote();
+        }
+    }
+
+    private sealed class iz
+
+    {
+        public ComboBox box;
+        public iw byn;
+        internal void byo(object? _, SelectionChangedEventArgs _1)
+        {
+            // A null tag, or an item that is not a ComboBoxItem, clears the mask.
+            byn.byg._mask = (box.SelectedItem as ComboBoxItem)?.Tag as string;
+            byn.byg.RefreshSources();
+            byn.byg.InvalidateQuote();
+        }
+    }
+
+    private sealed class ja
+    {
+        public string id;
+        public GenerationComposer byp;
+
+        internal bool byq(MediaManifestEntry e)
+        {
+            return e.Id == id;
+        }
+
+        internal void byr(object _, RoutedEventArgs _1)
+        {
+            byp._references.Remove(id);
+            byp.RefreshSources();
+            byp.InvalidateQuote();
+        }
+    }
+
+    /// <summary>
+    /// Each call bumps a version counter so that a newer load, or a change of signed-in user, makes
+    /// this one's results be thrown away after every await.
+    /// </summary>
+    private async Task LoadCatalogAsync()
+    {
+        CancelInFlightQuote();
+        // Incrementing _loadVersion first makes any earlier load still in flight stale, so its
+        // result, error and finally paths leave the panel alone.
+        var version = ++_loadVersion; _ready = false; _loading = true; _owner = Services.AccountSessionService.Current.UserId;
+        _quote.SetContext(_project, _owner);
+        SetBusy(true); SetButtonText(_models, "Loading models…"); Message("Loading available models…"); _retry.Visibility = Visibility.Collapsed;
+        try
+        {
+            await Services.AccountSessionService.Current.RefreshBalanceAsync();
+            // The hosted catalogs are queried only when configured. A null task leaves that
+            // catalog null instead of failing the load.
+            var imageCatalogQuery = Dalrenor.Mcp.ToolExecutor.IsHostedImagesConfigured() ? Dalrenor.Mcp.ToolExecutor.GetImageCatalogAsync() : null;
+            var mediaCatalogQuery = Dalrenor.Mcp.ToolExecutor.IsHostedMediaConfigured() ? Dalrenor.Mcp.ToolExecutor.GetMediaCatalogAsync() : null;
+            // All three queries are started before any is awaited, so they run at the same time
+            // even though they are awaited in turn.
+            var modelsQuery = Task.Run(() => Dalrenor.Mcp.ToolExecutor.Execute("list_models", new JsonObject()));
+            var imageCatalog = imageCatalogQuery is null ? null : await imageCatalogQuery;
+            var mediaCatalog = mediaCatalogQuery is null ? null : await mediaCatalogQuery;
+            var result = await modelsQuery;
+            // Results are dropped if a newer load began or the account changed while awaiting, so
+            // they never land on the wrong user's panel.
+            if (version != _loadVersion || _owner != Services.AccountSessionService.Current.UserId) return;
+            _imageCatalog = imageCatalog;
+            _mediaCatalog = mediaCatalog;
+            // An error result or a missing "models" key yields an empty list, and empty Content
+            // parses as "{}".
+            var payload = result.IsError ? null : JsonNode.Parse(result.Content.FirstOrDefault()?.Text ?? "{}");
+            _catalog = payload?["models"] is { } models ? JsonSerializer.Deserialize<List<CatalogEntry>>(models, Json) ?? [] : [];
+            // The load fails only when there are no listed models and no image catalog. A media
+            // catalog alone does not count.
+            if (_catalog.Count == 0 && _imageCatalog is null)
+                throw new InvalidOperationException(Dalrenor.Mcp.ToolExecutor.IsGenerationEndpointMissing()
+                    ? "A generation API key is set, but no endpoint URL. Add the endpoint in Settings → Generation or DALRENOR_API_BASE_URL, or clear the key."
+                    : Services.AccountSessionService.Current.IsSignedIn
+                        ? "No models are available on this connection. Check Settings → Generation."
+                        : "Sign in to use hosted generation, or configure a provider in Settings → Generation.");
+            _ready = true; Message(null); SelectKind(_kind, false);
+        }
+        catch (Exception exception)
+        {
+            // A stale load must not overwrite the message or retry state of the current one.
+            if (version != _loadVersion) return;
+            Message(exception.Message, true); SetButtonText(_models, "Models unavailable"); _retry.Visibility = Visibility.Visible;
+        }
+        finally
+        {
+            if (version == _loadVersion)
+            {
+                _loading = false; SetBusy(false);
+                // If the user changed during the load and the panel is visible, it reloads for the
+                // new owner. Otherwise the quote is refreshed only after a successful load.
+                if (_owner != Services.AccountSessionService.Current.UserId && Visibility == Visibility.Visible) _ = LoadCatalogAsync();
+                else if (_ready) InvalidateQuote();
+            }
+        }
+    }
+}

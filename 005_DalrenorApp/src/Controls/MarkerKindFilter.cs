@@ -1,0 +1,15 @@
+/*
+ * Marker kinds that a marker list can be filtered to, with All to show every kind.
+ */
+using Dalrenor.Media.Markers;
+
+namespace Dalrenor.App.Controls;
+
+internal enum MarkerKindFilter
+{
+    All,
+    Manual,
+    ShotCut,
+    AudioMoment,
+    VisualMatch
+}
