@@ -151,7 +151,7 @@ namespace Dalrenor.Generation
             // Only the first reference is used. It is sent as a start frame when that reference is
             // an image, and otherwise, including when the type is null, as a source video.
             if (kind == GenerationKind.Video && references.Count > 0)
-                body[firstReferenceType == ClipType.Image ? "startFrameMediaRef" : "sourceVideoMediaRef"] = references[0];
+                body[firstReferenceType == ClipType.image ? "startFrameMediaRef" : "sourceVideoMediaRef"] = references[0];
             if (kind == GenerationKind.Upscale)
             {
                 // Upscale needs exactly one source; zero or several references are rejected.
@@ -346,9 +346,9 @@ namespace Dalrenor.Generation
     public sealed class GenerationException(
         string message,
         int? statusCode = null,
-        string? code = null) : InvalidOperationException(message)
+        string? errorCode = null) : InvalidOperationException(message)
     {
         public int? StatusCode { get; } = statusCode;
-        public string? Code { get; } = code;
+        public string? Code { get; } = errorCode;
     }
 }

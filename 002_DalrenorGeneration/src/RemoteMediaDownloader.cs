@@ -79,7 +79,7 @@ public static class RemoteMediaDownloader
                 var fileLength = File.Exists(destinationPath) ? new FileInfo(destinationPath).Length : 0L;
                 // A file already at or above the limit is returned as it stands, with no request
                 // and no checksum check.
-                if (fileLength >= maxBytes) return new RemoteDownloadResult(destinationPath, fileLength, sourceUri, null);
+                if (fileLength >= maxBytes) return new RemoteDownloadResult(sourceUri, checkpoint?.ContentType, fileLength);
                 // Changing maxBytes changes the identity, so a partial file saved under another
                 // limit is discarded and not resumed.
                 var identity = SourceIdentity(sourceUri) + ":" + maxBytes;
@@ -95,7 +95,7 @@ public static class RemoteMediaDownloader
                 // which the range check further down rejects.
                 if (ranges && fileLength > 0) { request.Headers.Range = new RangeHeaderValue(fileLength, null); if (!string.IsNullOrEmpty(checkpoint?.ETag)) request.Headers.TryAddWithoutValidation("If-Range", checkpoint.ETag); }
                 else checkpoint = null;
-                if (localSource) { File.Copy(sourceUri.LocalPath, destinationPath, true); checkpoint = null; TryDelete(statePath); return new RemoteDownloadResult(destinationPath, new FileInfo(destinationPath).Length, sourceUri, null); }
+                if (localSource) { File.Copy(sourceUri.LocalPath, destinationPath, true); checkpoint = null; TryDelete(statePath); return new RemoteDownloadResult(sourceUri, null, new FileInfo(destinationPath).Length); }
                 var response = await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
                 using var _ = response;
                 if (IsRedirect(response.StatusCode))
@@ -175,7 +175,7 @@ public static class RemoteMediaDownloader
                 // The state file is removed only after the length and checksum checks pass, so a
                 // failed download can still resume.
                 if (File.Exists(statePath)) File.Delete(statePath);
-                return new RemoteDownloadResult(destinationPath, fileLength, sourceUri, response.RequestMessage?.RequestUri);
+                return new RemoteDownloadResult(response.RequestMessage?.RequestUri ?? sourceUri, response.Content.Headers.ContentType?.MediaType, fileLength);
             }
         }
         catch (Exception ex) when (attempt + 1 < MaxAttempts &&

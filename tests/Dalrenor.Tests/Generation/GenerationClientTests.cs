@@ -1,0 +1,136 @@
+using System.Net;
+using System.Net.Sockets;
+using Dalrenor.Generation;
+using GenerationServer;
+using Xunit;
+
+namespace Dalrenor.Tests.Generation;
+
+public sealed class GenerationClientTests : IDisposable
+{
+    private readonly StandInServer _server;
+    private readonly HttpGenerationClient _client;
+    private readonly string _work = Directory.CreateTempSubdirectory("dalrenor-gen-test").FullName;
+
+    public GenerationClientTests()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _server = new StandInServer(port, Path.Combine(_work, "server"));
+        _server.Start();
+        _client = new HttpGenerationClient(_server.BaseUrl, "");
+    }
+
+    public void Dispose()
+    {
+        _server.Dispose();
+        Directory.Delete(_work, true);
+    }
+
+    private static async Task<BackendGenerationJob> PollAsync(IGenerationClient client, string jobId)
+    {
+        for (var i = 0; i < 600; i++)
+        {
+            var job = await client.GetJobStatusAsync(jobId);
+            if (job.Status is BackendGenerationStatus.Succeeded or BackendGenerationStatus.Failed) return job;
+            await Task.Delay(50);
+        }
+        throw new TimeoutException(jobId);
+    }
+
+    private async Task<string> FetchAsync(string url, string name)
+    {
+        // RemoteMediaDownloader takes public HTTPS only, so the loopback result is read directly.
+        using var http = new HttpClient();
+        var path = Path.Combine(_work, name);
+        await File.WriteAllBytesAsync(path, await http.GetByteArrayAsync(url));
+        return path;
+    }
+
+    [Fact]
+    public async Task HttpClientListsSubmitsPollsAndGetsAResultOfTheRequestedSize()
+    {
+        var models = await _client.ListModelsAsync();
+        var image = Assert.Single(models, m => m.Kind == GenerationKind.Image);
+
+        var jobId = await _client.SubmitGenerationAsync(image.Id,
+            new ImageGenerationParams { Prompt = "a lighthouse", AspectRatio = "16:9", Resolution = "360p" });
+        var job = await PollAsync(_client, jobId);
+
+        Assert.Equal(BackendGenerationStatus.Succeeded, job.Status);
+        var url = Assert.Single(job.ResultUrls!);
+        Assert.True(ImageDimensions.TryRead(await FetchAsync(url, "still.png"), out var width, out var height));
+        Assert.Equal((640, 360), (width, height));
+    }
+
+    [Fact]
+    public async Task UploadedReferenceFeedsAnUpscaleJob()
+    {
+        var firstId = await _client.SubmitGenerationAsync("standin-image",
+            new ImageGenerationParams { Prompt = "seed", AspectRatio = "1:1", Resolution = "64x64" });
+        var still = await FetchAsync((await PollAsync(_client, firstId)).ResultUrls![0], "seed.png");
+
+        var reference = await _client.UploadReferenceAsync(still, "image/png");
+        var jobId = await _client.SubmitGenerationAsync("standin-upscale",
+            new UpscaleGenerationParams { SourceUrl = reference, DurationSeconds = 0 });
+        var job = await PollAsync(_client, jobId);
+
+        Assert.Equal(BackendGenerationStatus.Succeeded, job.Status);
+        Assert.True(ImageDimensions.TryRead(await FetchAsync(job.ResultUrls![0], "up.png"), out var width, out var height));
+        Assert.Equal((128, 128), (width, height));
+    }
+
+    [Fact]
+    public async Task ServerRefusalsSurfaceAsGenerationErrorsAndUnknownJobsAsNull()
+    {
+        var refused = await Assert.ThrowsAsync<GenerationException>(() => _client.SubmitGenerationAsync("standin-image",
+            new VideoGenerationParams { Prompt = "wrong kind", Duration = 1, AspectRatio = "16:9" }));
+        Assert.Equal(400, refused.StatusCode);
+        Assert.Equal("invalid_params", refused.Code);
+
+        Assert.Null(await _client.GetJobStatusAsync("job-missing"));
+    }
+
+    [Fact]
+    public async Task FakeClientRunsAJobToItsResultUrl()
+    {
+        IGenerationClient fake = new FakeGenerationClient();
+        var model = (await fake.ListModelsAsync()).First(m => m.Kind == GenerationKind.Video);
+        var jobId = await fake.SubmitGenerationAsync(model.Id, new VideoGenerationParams { Prompt = "waves", Duration = 5 });
+
+        var job = await PollAsync(fake, jobId);
+
+        Assert.Equal(BackendGenerationStatus.Succeeded, job.Status);
+        Assert.StartsWith("https://fake-cdn.example/", Assert.Single(job.ResultUrls!));
+        Assert.Null(await fake.GetJobStatusAsync("job-unknown"));
+    }
+
+    [Fact]
+    public async Task DownloaderReportsFinalAddressTypeAndLength()
+    {
+        // The program's fake mode joins the downloader this way: its own handler and a public resolver.
+        using var http = new HttpClient(new BytesHandler());
+        var target = Path.Combine(_work, "out.mp4");
+
+        var result = await RemoteMediaDownloader.DownloadAsync(http, new Uri("https://cdn.example/a.mp4"), target, 1 << 20,
+            hostResolver: (_, _) => Task.FromResult(new[] { IPAddress.Parse("93.184.216.34") }));
+
+        Assert.Equal(new Uri("https://cdn.example/a.mp4"), result.FinalUri);
+        Assert.Equal("video/mp4", result.ContentType);
+        Assert.Equal(5, result.BytesWritten);
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            RemoteMediaDownloader.DownloadAsync(http, new Uri("https://127.0.0.1/a.mp4"), target, 1 << 20));
+    }
+
+    private sealed class BytesHandler : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var content = new ByteArrayContent([1, 2, 3, 4, 5]);
+            content.Headers.ContentType = new("video/mp4");
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = content, RequestMessage = request });
+        }
+    }
+}
