@@ -21,6 +21,8 @@ public sealed class CatalogEntry
     public List<CatalogSetting>? Settings { get; set; }
     /// <summary>Input slots per operation.</summary>
     public Dictionary<string, List<CatalogInput>>? Inputs { get; set; }
+    /// <summary>Set on rows that come from the hosted image catalog.</summary>
+    public HostedImageProfile? ImageProfile { get; set; }
 }
 
 /// <summary>A model setting as the catalog describes it to callers.</summary>

@@ -52,7 +52,7 @@ public sealed class HostedMediaCatalog
         if (op is null) return $"This model has no {operation} operation.";
         if (!op.Available)
             return string.IsNullOrWhiteSpace(op.UnavailableReason)
-                ? $"This operation is not available for {profile.Label}."
+                ? $"This operation is not available for {profile.DisplayName}."
                 : op.UnavailableReason;
         // This is also the text returned when the gateway is unconfigured, is not accepting jobs,
         // or the profile itself carries a reason.

@@ -94,17 +94,33 @@ public sealed class GenerationClientTests : IDisposable
     }
 
     [Fact]
-    public async Task FakeClientRunsAJobToItsResultUrl()
+    public async Task FakeModeRunsAJobAndLandsItsResultInThePackage()
     {
-        IGenerationClient fake = new FakeGenerationClient();
-        var model = (await fake.ListModelsAsync()).First(m => m.Kind == GenerationKind.Video);
-        var jobId = await fake.SubmitGenerationAsync(model.Id, new VideoGenerationParams { Prompt = "waves", Duration = 5 });
+        // Fake mode as the program joins it: FakeGenerationClient, its own handler and a public resolver.
+        var service = new GenerationService(new FakeGenerationClient(), new HttpClient(new BytesHandler()), 1 << 20,
+            (_, _) => Task.FromResult(new[] { IPAddress.Parse("93.184.216.34") }));
+        var model = (await service.Client.ListModelsAsync()).First(m => m.Kind == GenerationKind.Video);
+        var jobId = await service.Client.SubmitGenerationAsync(model.Id, new VideoGenerationParams { Prompt = "waves", Duration = 5 });
 
-        var job = await PollAsync(fake, jobId);
+        var job = await service.PollJobAsync(jobId, TimeSpan.FromMilliseconds(1), TimeSpan.FromSeconds(5));
+        var landed = await service.DownloadAndLandAssetAsync(job.ResultUrls![0], _work, "ABCDEF12-3456");
 
-        Assert.Equal(BackendGenerationStatus.Succeeded, job.Status);
-        Assert.StartsWith("https://fake-cdn.example/", Assert.Single(job.ResultUrls!));
-        Assert.Null(await fake.GetJobStatusAsync("job-unknown"));
+        Assert.StartsWith("https://fake-cdn.example/", job.ResultUrls[0]);
+        Assert.Equal(Path.Combine(_work, "media", "gen-ABCDEF12.mp4"), landed);
+        Assert.Equal(5, new FileInfo(landed).Length);
+        Assert.Null(await service.Client.GetJobStatusAsync("job-unknown"));
+    }
+
+    [Fact]
+    public async Task FailedJobThrowsTheServersReason()
+    {
+        var service = new GenerationService(_client);
+        var jobId = await _client.SubmitGenerationAsync("standin-upscale",
+            new UpscaleGenerationParams { SourceUrl = _server.BaseUrl + "/files/missing.png" });
+
+        var failed = await Assert.ThrowsAsync<GenerationException>(() =>
+            service.PollJobAsync(jobId, TimeSpan.FromMilliseconds(20), TimeSpan.FromSeconds(30)));
+        Assert.Equal("sourceURL is not an upload of this server.", failed.Message);
     }
 
     [Fact]
