@@ -41,6 +41,13 @@ public sealed record VideoGenerationParams : BackendGenerationParams
     [JsonPropertyName("endFrameURL")]
     public string EndFrameUrl { get; init; } = "";
 
+    /// <summary>Start and end frames as resolved image references (GenerationBridge); the first is sent.</summary>
+    [JsonIgnore]
+    public List<string>? StartImageUrls { init => StartFrameUrl = value?.FirstOrDefault() ?? ""; }
+
+    [JsonIgnore]
+    public List<string>? EndImageUrls { init => EndFrameUrl = value?.FirstOrDefault() ?? ""; }
+
     /// <summary>
     /// Reference lists start empty, so they serialize as [] and callers can add to them without a
     /// null check.
@@ -110,6 +117,16 @@ public sealed record AudioGenerationParams : BackendGenerationParams
 
     [JsonPropertyName("videoURL")]
     public string? VideoUrl { get; init; }
+
+    /// <summary>The names the generate_audio tool sets; the model itself travels beside the parameters.</summary>
+    [JsonIgnore]
+    public string? Model { get; init; }
+
+    [JsonIgnore]
+    public int Duration { init => DurationSeconds = value; }
+
+    [JsonIgnore]
+    public string? VideoSourceUrl { init => VideoUrl = value; }
 }
 
 public sealed record UpscaleGenerationParams : BackendGenerationParams
