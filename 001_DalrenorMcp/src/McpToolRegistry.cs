@@ -110,7 +110,7 @@ public static partial class McpToolRegistry
     /// <summary>
     /// Adds an enum list to the two-argument form, which limits the value to the given strings.
     /// </summary>
-    private static JsonObject Prop(string type, string description, string[] enums) =>
+    private static JsonObject Prop(string type, string description, params string[] enums) =>
         Obj(
             ("type", type),
             ("description", description),
