@@ -1,13 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Dalrenor.Core.AI;
-using Dalrenor.Core.Commands;
-using Dalrenor.Core.History;
-using Dalrenor.Core.Media;
 using Dalrenor.Core.Models;
-using Dalrenor.Core.Orchestrator;
 using Dalrenor.Core.Session;
-using Dalrenor.Core.Timecode;
 using Dalrenor.Generation;
 using Dalrenor.Media;
 

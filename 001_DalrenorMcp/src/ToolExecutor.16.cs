@@ -1,13 +1,9 @@
 using System.Buffers.Text;
 using System.Text.Json.Nodes;
 using System.Net.Http;
-using Dalrenor.Core.Agents;
-using Dalrenor.Core.Audit;
-using Dalrenor.Core.Commands;
 using Dalrenor.Core.IO;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
-using Dalrenor.Core.Sync;
 using Media = Dalrenor.Media;
 using Core = Dalrenor.Core;
 using Dalrenor.Core.Generation;

@@ -9,7 +9,6 @@ using Dalrenor.Core.Editing;
 using Dalrenor.Core.Generation;
 using Dalrenor.Core.IO;
 using Dalrenor.Core.Models;
-using Dalrenor.Core.Rendering;
 using Dalrenor.Core.Session;
 using Dalrenor.Media;
 using Dalrenor.Generation;

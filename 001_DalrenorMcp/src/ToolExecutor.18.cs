@@ -11,7 +11,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dalrenor.Core.Account;
 using Dalrenor.Core.Generation;
-using Dalrenor.Core.Media;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Project;
 using Dalrenor.Core.Session;

@@ -4,10 +4,8 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dalrenor.Core.Models;
-using Dalrenor.Core.Serialization;
 using Dalrenor.Core.Session;
 using Dalrenor.Generation;
-using Dalrenor.Generation.Providers;
 using Dalrenor.Media;
 
 namespace Dalrenor.Mcp;

@@ -3,16 +3,11 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dalrenor.Core.Editing;
 using Dalrenor.Core.IO;
-using Dalrenor.Core.Mcp;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Project;
 using Dalrenor.Core.Session;
 using Dalrenor.Core.Ui;
 using Dalrenor.Generation;
-using Dalrenor.Generation.Backend;
-using Dalrenor.Generation.Models;
-using Dalrenor.Generation.Persistence;
-using Dalrenor.Generation.Transport;
 using Dalrenor.Media;
 using Dalrenor.Media.Audio;
 
@@ -485,6 +480,13 @@ public static partial class ToolExecutor
         public int Index { get; init; }
         public int Start { get; init; }
         public int Duration { get; init; }
+
+        /// <summary>
+        /// Index is deliberately left out of the comparison. Two placements count as the same when
+        /// track, start and duration match, even if the clip's position in the list differs.
+        /// </summary>
+        public bool SamePlace(ClipPlacement other) =>
+            TrackId == other.TrackId && Start == other.Start && Duration == other.Duration;
     }
 
     private sealed record TimelineSnapshot

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Dalrenor.Core.Analysis;
 using Dalrenor.Core.Audio;
-using Dalrenor.Core.Interop;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Project;
 

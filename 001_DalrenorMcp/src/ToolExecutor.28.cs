@@ -257,21 +257,3 @@ public static class ExportMediaRanges
         return merged;
     }
 }
-
-/// <summary>
-/// Resolves skill ids against the skill roots.
-/// </summary>
-public static class SkillPathResolver
-{
-    /// <summary>The skill roots in lookup order — the current library's roots, or else the user root
-    /// followed by the built-in root.</summary>
-    public static IReadOnlyList<string> DefaultRoots() => SkillLibrary.Current?.Roots ?? new[] { SkillStore.DefaultUserRoot, SkillStore.DefaultBuiltInRoot };
-
-    /// <summary>
-    /// Resolves a skill id against the given roots.
-    /// </summary>
-    public static string Require(string id, IReadOnlyList<string> roots)
-    {
-        return SkillPaths.Require(id, roots);
-    }
-}

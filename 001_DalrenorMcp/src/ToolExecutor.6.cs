@@ -6,12 +6,10 @@ using Dalrenor.Core.IO;
 using Dalrenor.Core.Lottie;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
-using Dalrenor.Core.Timeline;
 using Dalrenor.Core.Transcription;
 using Dalrenor.Media;
 using Dalrenor.Media.Effects;
 using Dalrenor.Media.Search;
-using Dalrenor.Media.Transitions;
 
 namespace Dalrenor.Mcp;
 

@@ -1,11 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dalrenor.Core.Editing;
-using Dalrenor.Core.Ingest;
-using Dalrenor.Core.Jobs;
-using Dalrenor.Core.Media;
 using Dalrenor.Core.Models;
-using Dalrenor.Core.Models.Ids;
 using Dalrenor.Core.Session;
 using Dalrenor.Core.Transcription;
 using Dalrenor.Core.Ui;

@@ -6,18 +6,15 @@ using System.Text.Json.Nodes;
 using Dalrenor.Core.Account;
 using Dalrenor.Core.Generation;
 using Dalrenor.Core.IO;
-using Dalrenor.Core.Merge;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.Core.Transcription;
 using Dalrenor.Generation;
-using Dalrenor.Generation.Media;
 using Dalrenor.Media;
 using Dalrenor.Media.Audio;
 using Dalrenor.Media.Export;
 using Dalrenor.Media.Search;
 using Dalrenor.Media.Transcription;
-using Dalrenor.Media.Tts;
 namespace Dalrenor.Mcp;
 
 /// <summary>Environment-backed generation configuration for MCP-driven edits (real HTTP or demo fake).</summary>
