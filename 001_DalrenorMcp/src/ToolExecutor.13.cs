@@ -287,9 +287,9 @@ public static partial class ToolExecutor
         // spaces.
         return s.Trim().ToLowerInvariant() switch
         {
-            "linear" => Interpolation.Linear,
-            "smooth" => Interpolation.EaseInOut,
-            "hold" => Interpolation.Hold,
+            "linear" => Interpolation.linear,
+            "smooth" => Interpolation.smooth,
+            "hold" => Interpolation.hold,
             _ => throw new InvalidOperationException(
                 $"{path}: unknown curve '{s}'. Use one of: linear, smooth, hold"),
         };

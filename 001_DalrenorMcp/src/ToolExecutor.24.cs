@@ -4,7 +4,10 @@ namespace Dalrenor.Mcp;
 
 public static partial class ToolExecutor
 {
-    public sealed partial record DirectoryImportOutcome
+    /// <summary>What a folder import brought in: the assets, the folders it made, their media refs
+    /// and the files that failed, one line each.</summary>
+    public sealed partial record DirectoryImportOutcome(
+        int AssetCount, int FolderCount, IReadOnlyList<string> MediaRefs, IReadOnlyList<string> Errors)
     {
     }
 

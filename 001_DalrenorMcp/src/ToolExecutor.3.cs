@@ -50,9 +50,9 @@ public static partial class ToolExecutor
             o["fadeInFrames"] = partner.FadeInFrames;
         if (partner.FadeOutFrames != 0)
             o["fadeOutFrames"] = partner.FadeOutFrames;
-        if (partner.FadeInInterpolation != Interpolation.Linear)
+        if (partner.FadeInInterpolation != Interpolation.linear)
             o["fadeInInterpolation"] = partner.FadeInInterpolation.ToString();
-        if (partner.FadeOutInterpolation != Interpolation.Linear)
+        if (partner.FadeOutInterpolation != Interpolation.linear)
             o["fadeOutInterpolation"] = partner.FadeOutInterpolation.ToString();
         var audioKf = GetCompactKeyframes(partner);
         if (audioKf is not null && audioKf.Count > 0)
@@ -80,6 +80,21 @@ public static partial class ToolExecutor
             { kf.Value.Top, kf.Value.Right, kf.Value.Bottom, kf.Value.Left });
         // Null when no track contributed, so callers can skip the "keyframes" key.
         return keyframes.Count > 0 ? keyframes : null;
+
+        // One row per keyframe, as set_keyframes takes it: [frame, ...values, interpolation?], the
+        // interpolation only when it isn't the default smooth. A track left wholly at its default is skipped.
+        void Collect<T>(KeyframeTrack<T>? track, string key, double? defaultValue, Func<Keyframe<T>, List<double>> values)
+        {
+            if (track is null || !track.IsActive) return;
+            if (defaultValue is { } d && track.Keyframes.All(kf => values(kf).All(v => Math.Abs(v - d) < 0.0001))) return;
+            keyframes[key] = track.Keyframes.Select(kf =>
+            {
+                var row = new List<object> { kf.Frame };
+                row.AddRange(values(kf).Select(v => (object)Math.Round(v, 4)));
+                if (kf.InterpolationOut != Interpolation.smooth) row.Add(kf.InterpolationOut.ToString());
+                return (object)row;
+            }).ToList();
+        }
     }
 
     // Non-color effects: params without a value omitted, animated params as
@@ -268,6 +283,13 @@ public static partial class ToolExecutor
             };
         // Null when every field was omitted, for example a grade left entirely at defaults.
         return k.Count > 0 ? k : null;
+
+        // A null default keeps every value that is present; otherwise a value at its default is omitted.
+        void SetIfPresent(string key, double? value, double? defaultValue)
+        {
+            if (value is { } v && (defaultValue is not { } d || Math.Abs(v - d) > 0.0001))
+                k[key] = Math.Round(v, 3);
+        }
     }
 
     // Reads a curve's points, given as {x, y} objects or [x, y] arrays, as
@@ -325,8 +347,8 @@ public static partial class ToolExecutor
         if (!c.Enabled) o["enabled"] = false;
         if (c.FadeInFrames != 0) o["fadeInFrames"] = c.FadeInFrames;
         if (c.FadeOutFrames != 0) o["fadeOutFrames"] = c.FadeOutFrames;
-        if (c.FadeInInterpolation != Interpolation.Linear) o["fadeInInterpolation"] = c.FadeInInterpolation.ToString();
-        if (c.FadeOutInterpolation != Interpolation.Linear) o["fadeOutInterpolation"] = c.FadeOutInterpolation.ToString();
+        if (c.FadeInInterpolation != Interpolation.linear) o["fadeInInterpolation"] = c.FadeInInterpolation.ToString();
+        if (c.FadeOutInterpolation != Interpolation.linear) o["fadeOutInterpolation"] = c.FadeOutInterpolation.ToString();
         if (c.TextContent is not null) o["textContent"] = c.TextContent;
         if (c.CaptionGroupId is not null) o["captionGroupId"] = c.CaptionGroupId;
         // Clips already folded under a visual clip's "audio" are written without linkGroupId.
