@@ -1,28 +1,5 @@
 namespace Dalrenor.Core.Editing;
 
-/// <summary>
-/// Shared command set that lets key handling route undo and redo.
-/// </summary>
-public enum EditorHistoryCommand
-{
-    None,
-    Undo,
-    Redo,
-}
-
-/// <summary>
-/// Says which kind of focused surface gets a key press, so undo can go to text editing or to the
-/// timeline.
-/// </summary>
-public enum EditorKeySurface
-{
-    None,
-    NoTextUndo,
-    CommittedField,
-    PendingField,
-    FreeText,
-}
-
 public enum FadeEdge
 {
     In,
@@ -52,16 +29,3 @@ public enum LayoutKind
     ThreeUp,
 }
 
-public enum TimelineWheelAction
-{
-    VerticalScroll,
-    Zoom,
-    HorizontalPan,
-}
-
-public enum TransitionBlockKind
-{
-    FadeIn,
-    FadeOut,
-    Cut,
-}

@@ -5,7 +5,13 @@ public enum EditorKeySurface
 {
     Main,
     Timeline,
-    TrackStrip
+    TrackStrip,
+    Shell,
+    Workspace,
+    ChromeControl,
+    OverlayWithTextEntry,
+    UnitFieldIdle,
+    UnitFieldTyping,
 }
 
 public enum EditorHistoryCommand
@@ -57,11 +63,12 @@ public static class EditorUndoRouting
             return EditorHistoryCommand.None;
         }
 
-        // Every current surface passes the command through; a surface value outside these three
-        // yields None.
+        // Surfaces without text entry pass the command through; text entry keeps its own undo.
         return surface switch
         {
-            EditorKeySurface.Timeline or EditorKeySurface.TrackStrip or EditorKeySurface.Main => command,
+            EditorKeySurface.Timeline or EditorKeySurface.TrackStrip or EditorKeySurface.Main
+                or EditorKeySurface.Shell or EditorKeySurface.Workspace or EditorKeySurface.ChromeControl
+                or EditorKeySurface.UnitFieldIdle => command,
             _ => EditorHistoryCommand.None
         };
     }

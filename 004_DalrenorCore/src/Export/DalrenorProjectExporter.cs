@@ -120,7 +120,7 @@ namespace Dalrenor.Core.Export
                         // Without a resolver no external entry can be confirmed, so every external
                         // entry lands in NotAllowed and keeps its original source in the new
                         // manifest.
-                        if (resolver is null || resolver.ExternalState(entry) != FileStatus.Available)
+                        if (resolver is null || resolver.ExternalState(entry) != ExternalMediaState.Allowed)
                         {
                             collected.NotAllowed.Add(new MissingEntry { Id = entry.Id, Name = entry.Name });
                             // Skipped entries are still cloned into the new manifest unchanged, so

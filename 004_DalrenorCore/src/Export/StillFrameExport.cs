@@ -5,13 +5,6 @@ using Dalrenor.Core.Models;
 
 namespace Dalrenor.Core.Export;
 
-/// <summary>Encoded-still formats accepted by the export API and CLI.</summary>
-public enum StillImageFormat
-{
-    Png,
-    Jpeg,
-}
-
 /// <summary>
 /// Pure helpers for the shared still-frame export contract so GUI gestures and the CLI
 /// resolve the same output bounds, extensions, and file naming.
@@ -161,7 +154,7 @@ public static class StillFrameExport
                 height,
                 timeline.Width,
                 timeline.Height,
-                fitInside: true,
+                allowUpscale: true,
                 false,
                 out error))
             return false;
@@ -217,8 +210,8 @@ public static class StillFrameExport
         // A folder destination is refused as a folder, and a destination that is itself
         // a symbolic link is refused too — the still writer would otherwise follow the link.
         var kind = ExportDestination.Inspect(full);
-        if (kind is ExportDestinationKind.Directory
-            or ExportDestinationKind.DirectoryAndFile
+        if (kind is ExportDestinationKind.Folder
+            or ExportDestinationKind.Package
             or ExportDestinationKind.FolderLink)
             return $"Destination is a folder, not a file: {full}";
         if (kind == ExportDestinationKind.FileLink)

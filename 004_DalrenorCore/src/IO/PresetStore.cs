@@ -113,8 +113,8 @@ public class PresetStore
     {
         audio?.Validate();
         ExportPreset.ValidateBitrateMbps(bitrateMbps);
-        // An explicit quality wins; otherwise maxRenderQuality picks High over Normal.
-        var effectiveQuality = quality ?? (maxRenderQuality ? ExportQuality.High : ExportQuality.Normal);
+        // An explicit quality wins; otherwise maxRenderQuality picks High over Standard.
+        var effectiveQuality = quality ?? (maxRenderQuality ? ExportQuality.High : ExportQuality.Standard);
         // ProRes presets store no bitrate, whatever value is passed in.
         var effectiveBitrate = codec == VideoCodec.ProRes ? (double?)null : bitrateMbps;
         var existing = ExportPresets.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));

@@ -4,21 +4,6 @@ using System.Text.Json.Serialization;
 namespace Dalrenor.Core.Models;
 
 /// <summary>
-/// Codec options for export.
-/// </summary>
-public enum VideoCodec
-{
-    H264,
-    H265,
-
-    /// <summary>Apple ProRes.</summary>
-    ProRes,
-
-    /// <summary>10-bit HEVC HDR.</summary>
-    HevcHdr,
-}
-
-/// <summary>
 /// Settings record describing every aspect of the render.
 /// </summary>
 public record ExportSettings
@@ -32,7 +17,7 @@ public record ExportSettings
     public ExportResolution Resolution { get; init; } = ExportResolution.R1080p;
 
     /// <summary>Output frame rate as a typed exact timebase.</summary>
-    public FrameRate FrameRate { get; init; } = FrameRate.Fps24;
+    public FrameRate FrameRate { get; init; } = 24;
 
     /// <summary>Audio mode selection.</summary>
     public AudioMode AudioMode { get; init; } = AudioMode.PassThrough;

@@ -48,6 +48,12 @@ public sealed class Track
 	public List<Clip> Clips { get; set; } = new();
 
 	[JsonIgnore]
+	public bool IsAudio => Type == ClipType.audio;
+
+	[JsonIgnore]
+	public bool IsVisual => !IsAudio;
+
+	[JsonIgnore]
 	public int EndFrame
 	{
 		get

@@ -24,6 +24,6 @@ public sealed record MediaSourceBadge(bool IsSourceMonitor, string Label)
     /// <summary>
     /// A null asset means the timeline is being shown, so the badge switches to the Timeline state.
     /// </summary>
-    public static MediaSourceBadge For(MediaAsset? asset) =>
+    public static MediaSourceBadge For(MediaManifestEntry? asset) =>
         asset is null ? ForTimeline() : ForSource(asset.Name);
 }

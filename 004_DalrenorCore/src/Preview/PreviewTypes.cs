@@ -17,29 +17,3 @@ public enum PreviewTransformCursor
     Rotate,
 }
 
-/// <summary>
-/// The eight handles run clockwise from the top left corner.
-/// </summary>
-public enum PreviewTransformHandle
-{
-    None,
-    TopLeft,
-    Top,
-    TopRight,
-    Right,
-    BottomRight,
-    Bottom,
-    BottomLeft,
-    Left,
-}
-
-/// <summary>
-/// The hit kind picks the drag behaviour and maps to a cursor.
-/// </summary>
-public enum PreviewTransformHitKind
-{
-    None,
-    Move,
-    Resize,
-    Rotate,
-}

@@ -611,17 +611,17 @@ public static partial class EditCommands
                 // changes nothing leaves its curve untouched.
                 if (t.HueShift.HasValue
                     && Math.Abs(t.HueShift.Value) > 1e-6)
-                    UpsertHue(
+                    AddGradeKey(
                         hh,
                         c,
                         0.5 + Math.Max(-30, Math.Min(30, t.HueShift.Value)) / 60);
                 if (t.SatScale.HasValue && Math.Abs(t.SatScale.Value - 1) > 1e-6)
-                    UpsertHue(
+                    AddGradeKey(
                         hs,
                         c,
                         0.5 + (Math.Max(0, Math.Min(2, t.SatScale.Value)) - 1) / 2);
                 if (t.LumShift.HasValue && Math.Abs(t.LumShift.Value) > 1e-6)
-                    UpsertHue(
+                    AddGradeKey(
                         hl,
                         c,
                         0.5 + Math.Max(-0.5, Math.Min(0.5, t.LumShift.Value)));
@@ -629,9 +629,9 @@ public static partial class EditCommands
 
             return new HueCurves
             {
-                HueVsHue = Simplify(hh),
-                HueVsSat = Simplify(hs),
-                HueVsLum = Simplify(hl)
+                HueVsHue = PinGradeEndpoints(hh),
+                HueVsSat = PinGradeEndpoints(hs),
+                HueVsLum = PinGradeEndpoints(hl)
             };
         }
 

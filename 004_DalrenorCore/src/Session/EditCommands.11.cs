@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
-using Dalrenor.Core.Analysis;
 using Dalrenor.Core.Editing;
 using Dalrenor.Core.Export;
 using Dalrenor.Core.Models;
@@ -22,6 +21,8 @@ public static partial class EditCommands
 
     private sealed partial class GradeState
     {
+        private static double Clamp01(double value) => Math.Clamp(value, 0.0, 1.0);
+
         internal static void AddGradeKey(List<CurvePoint> pts, double center, double y)
         {
             // Besides the key, two 0.5 points go 0.06 either side; for example, center 0.3 gives

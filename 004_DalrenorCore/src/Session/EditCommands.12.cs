@@ -1,6 +1,6 @@
 using System.Linq;
 using Dalrenor.Core.Editing;
-using Dalrenor.Core.Editing.OverwriteEngine;
+using static Dalrenor.Core.Editing.OverwriteEngine;
 using Dalrenor.Core.Models;
 
 namespace Dalrenor.Core.Session;

@@ -271,9 +271,9 @@ public static partial class EditCommands
             double exactTrimStart = exactSourceEnd -
                 Math.Round((end - start) * clip.Speed);
             int sourceLength = SourceLengthFrames(session, clip);
-            // Title and generator clips keep their current trims, and no source-length check is
+            // Text and image clips keep their current trims, and no source-length check is
             // made for them.
-            if (clip.MediaType is ClipType.title or ClipType.generator)
+            if (clip.MediaType is ClipType.text or ClipType.image)
             {
                 // These generated sources are effectively unbounded, while
                 // their media rows have no authoritative length.

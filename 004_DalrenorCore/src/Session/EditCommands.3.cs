@@ -84,7 +84,7 @@ public static partial class EditCommands
             if (linkedAudio.Count > 0)
             {
                 // Same shift on the designated audio track, then drop the linked copies in
-                var audioTrack = timeline.Tracks[ResolveLinkedAudioTrackIndex(timeline, trackIndex, atFrame: atFrame)];
+                var audioTrack = timeline.Tracks[ResolveLinkedAudioTrackIndex(timeline, trackIndex, null, noClipAcross: atFrame)];
                 foreach (var clip in audioTrack.Clips)
                     if (clip.StartFrame >= atFrame) clip.StartFrame += totalDuration;
                 audioTrack.Clips.AddRange(linkedAudio);

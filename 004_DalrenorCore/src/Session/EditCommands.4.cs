@@ -324,6 +324,23 @@ public static partial class EditCommands
             result,
             named.Select(n => n.Clip.Id).Concat(partners.Select(p => p.Clip.Id)).ToList(),
             notes);
+
+        // Named clips take the whole edit; link partners follow only its timing.
+        EditResult ApplyClipPropertyEdit(ProjectSession session, Timeline timeline, ClipPropertyEdit edit)
+        {
+            foreach (var (clip, _) in named)
+                notes.AddRange(ApplyAgentClipEdit(timeline, clip, edit));
+            var timing = new ClipPropertyEdit
+            {
+                DurationFrames = edit.DurationFrames,
+                TrimStartFrame = edit.TrimStartFrame,
+                TrimEndFrame = edit.TrimEndFrame,
+            };
+            foreach (var (clip, _) in partners)
+                notes.AddRange(ApplyAgentClipEdit(timeline, clip, timing));
+            session.MarkDirty();
+            return EditResult.Success();
+        }
     }
 
     public static bool TryParseClipAttributeDomain(string? name, out ClipAttributeDomain domain)

@@ -680,4 +680,11 @@ public static partial class EditCommands
     }
 
     private static Clip CloneClipShallow(Clip c) => CloneClip(c);
+
+    /// <summary>Ripple insert: a clip across the start is split there, and the clip pushes the rest right.</summary>
+    private static void InsertSplitPlacement(Track track, Clip clip)
+    {
+        SplitClipAtFrame(track, clip.StartFrame);
+        PlaceClip(track, clip, overwrite: false, ripple: true);
+    }
 }

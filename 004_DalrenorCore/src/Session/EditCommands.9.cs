@@ -305,7 +305,7 @@ public static partial class EditCommands
 
 			// The partner's frame range was fixed when it was created, so the target track is
 			// chosen for that exact span.
-			PlaceClip(timeline.Tracks[targetTrackIndex], audioClip);
+			PlaceClip(timeline.Tracks[targetTrackIndex], audioClip, false, false);
 			restored.Add(new RestoredLinkedAudio(found.clip.Id, audioClip.Id, targetTrackIndex));
 		}
 

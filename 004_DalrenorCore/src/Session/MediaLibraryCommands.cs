@@ -1296,7 +1296,7 @@ public static class MediaLibraryCommands
 
         // Canvas mattes are labelled by pixel size, e.g. "Matte · 1920×1080"; others by their
         // aspect wire name.
-        var label = aspect == MatteAspect.Canvas
+        var label = aspect == MatteAspect.Project
             ? $"Matte · {width}×{height}"
             : $"Matte · {MatteAspectExtensions.ToWire(aspect)}";
         var result = AddPackageOwnedFile(

@@ -14,7 +14,7 @@ public static class MediaLibraryScope
 		=> mode == MediaLibraryViewMode.Folders;
 
 	public static bool IgnoresFolders(MediaLibraryViewMode mode)
-		=> mode is MediaLibraryViewMode.Type or MediaLibraryViewMode.AiGenerated;
+		=> mode is MediaLibraryViewMode.Grouped or MediaLibraryViewMode.Flat;
 
 	public static bool IncludesDescendants(MediaLibraryViewMode mode)
 		=> mode == MediaLibraryViewMode.List;

@@ -1,0 +1,28 @@
+namespace Dalrenor.Core.IO;
+
+/// <summary>Where Dalrenor keeps per-user data.</summary>
+public static class UserDataRoots
+{
+    private const string AppFolder = "Dalrenor";
+
+    /// <summary>Hand-edited user data (templates, presets, skills): <c>~/.dalrenor</c>.</summary>
+    public static string HomeRoot =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dalrenor");
+
+    /// <summary>The home root of the editor's earlier name, read when the current one lacks a file.</summary>
+    public static string LegacyHomeRoot =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+            "." + EnvCompat.ToLegacyName("DALRENOR_")!.TrimEnd('_').ToLowerInvariant());
+
+    /// <summary>User-visible documents: projects and the project registry.</summary>
+    public static string DocumentsRoot =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), AppFolder);
+
+    /// <summary>Machine-local per-user state: preferences, caches, logs.</summary>
+    public static string LocalAppDataRoot =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppFolder);
+
+    /// <summary>Local state shared by every user of the machine.</summary>
+    public static string SharedLocalAppDataRoot =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), AppFolder);
+}
