@@ -365,7 +365,7 @@ public sealed class AccountEventsClient : IAsyncDisposable
         {
             Volatile.Write(ref _epoch, snapshot.Epoch);
             Interlocked.Exchange(ref _seq, snapshot.Seq);
-            Raise(new AccountEventsTickle(new HashSet<string>(), Resync: true));
+            Raise(new AccountEventsTickle(new HashSet<string>(), Reset: true));
             return;
         }
 
@@ -390,9 +390,9 @@ public sealed class AccountEventsClient : IAsyncDisposable
         Interlocked.Exchange(ref _seq, Math.Max(at, snapshot.Seq));
 
         if (resync)
-            Raise(new AccountEventsTickle(new HashSet<string>(), Resync: true));
+            Raise(new AccountEventsTickle(new HashSet<string>(), Reset: true));
         else if (kinds.Count > 0)
-            Raise(new AccountEventsTickle(kinds, Resync: false));
+            Raise(new AccountEventsTickle(kinds, Reset: false));
     }
 
     private void ApplyEvent(long seq, string kind)
@@ -406,8 +406,8 @@ public sealed class AccountEventsClient : IAsyncDisposable
         // Only the very next seq is reported as its own kind; a jump means something was missed,
         // so a resync is raised instead.
         Raise(seq == at + 1
-            ? new AccountEventsTickle(new HashSet<string>(StringComparer.Ordinal) { kind }, Resync: false)
-            : new AccountEventsTickle(new HashSet<string>(), Resync: true));
+            ? new AccountEventsTickle(new HashSet<string>(StringComparer.Ordinal) { kind }, Reset: false)
+            : new AccountEventsTickle(new HashSet<string>(), Reset: true));
     }
 
     private void Raise(AccountEventsTickle tickle)

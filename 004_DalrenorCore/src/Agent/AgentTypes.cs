@@ -37,6 +37,7 @@ public enum AnthropicClientErrorKind
     MissingApiKey,
     HttpError,
     InvalidResponse,
+    InvalidRequest,
 }
 
 public enum HostedChoiceState

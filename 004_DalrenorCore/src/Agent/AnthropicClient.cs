@@ -7,7 +7,7 @@ namespace Dalrenor.Core.Agent
 {
     // Non-streaming HTTP client for the agent loop. Each call makes a single
     // messages POST.
-    public sealed class AnthropicClient
+    public sealed class AnthropicClient : IAgentChatClient
     {
         public const string ApiVersion = "2023-06-01";
         public const string DefaultModel = "claude-sonnet-5";
@@ -100,6 +100,15 @@ namespace Dalrenor.Core.Agent
 
             return ParseTurn(body);
         }
+
+        // One call of the agent loop on this non-streaming client: tools are left out when the
+        // request turns them off, and a final instruction goes last as a user message.
+        Task<AnthropicTurn> IAgentChatClient.CompleteAsync(AgentChatRequest request, CancellationToken cancellationToken) =>
+            CompleteAsync(request.System, request.ToolsOff ? [] : request.Tools,
+                string.IsNullOrEmpty(request.FinalInstruction)
+                    ? request.Messages
+                    : [.. request.Messages, AgentMessage.UserText(request.FinalInstruction)],
+                cancellationToken);
 
         internal string BuildRequestBody(string system, IReadOnlyList<AnthropicToolSchema> tools, IReadOnlyList<AgentMessage> messages)
         {

@@ -341,15 +341,3 @@ public sealed class HostedChatMetadata
     [JsonExtensionData]
     public Dictionary<string, System.Text.Json.JsonElement>? Extra { get; set; }
 }
-
-/// <summary>Render-safe recent chat row for the resizable Recent pane. It never exposes
-/// hosted recovery material.</summary>
-public sealed record ChatHistoryEntry(
-    Guid Id,
-    string Title,
-    DateTimeOffset UpdatedAt,
-    bool IsCurrent,
-    bool CanDelete);
-
-/// <summary>Preview-only result for switching away from a blank current chat. Rejection is a normal boolean.</summary>
-public readonly record struct ChatSwitch(ChatSession Left, bool DiscardLeft);

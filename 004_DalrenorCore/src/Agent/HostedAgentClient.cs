@@ -38,6 +38,24 @@ namespace Dalrenor.Core.Agent;
 
         public string? AccountId { get; }
 
+        /// <summary>The sign-in session the current access token belongs to: its
+        /// <c>session_id</c> claim, or null when there is no readable token.</summary>
+        public string? SessionId()
+        {
+            var parts = _accessToken()?.Split('.');
+            if (parts is not { Length: 3 }) return null;
+            try
+            {
+                var payload = parts[1].Replace('-', '+').Replace('_', '/');
+                payload += new string('=', (4 - payload.Length % 4) % 4);
+                using var claims = JsonDocument.Parse(Convert.FromBase64String(payload));
+                return claims.RootElement.ValueKind == JsonValueKind.Object
+                    && claims.RootElement.TryGetProperty("session_id", out var id)
+                    && id.ValueKind == JsonValueKind.String ? id.GetString() : null;
+            }
+            catch (Exception ex) when (ex is FormatException or JsonException) { return null; }
+        }
+
         public async Task<HostedAgentCatalog> GetCatalogAsync(CancellationToken cancellationToken = default)
         {
             using var response = await SendAsync(HttpMethod.Get, "/v1/agent/catalog", null, null, cancellationToken).ConfigureAwait(false);

@@ -778,7 +778,7 @@ public sealed partial class HostedAgentConversation
                     hosted.StopReason = evt.Data?["reason"]?.GetValue<string>() ?? hosted.StopReason;
                     hosted.AssistantMessageId = null;
                     var reportEffort = evt.Data?["effort"]?.GetValue<string>();
-                    stage = "Stopping early: " + HostedApiErrors.Describe(null, hosted.StopReason) + " Writing a short report with tools off"
+                    stage = "Stopping early: " + HostedApiErrors.Describe(null, hosted.StopReason, null) + " Writing a short report with tools off"
                         + (reportEffort is { Length: > 0 } ? " (" + reportEffort + " effort)." : ".");
                 }
                 if (evt.Kind == "delta")
@@ -1133,7 +1133,7 @@ public sealed partial class HostedAgentConversation
         var policy = catalog?.BillingPolicy;
         if (policy?.EstimatedHolds != true)
         {
-            throw new HostedApiException(HostedApiErrors.Describe(null, "hold_unsupported"),
+            throw new HostedApiException(HostedApiErrors.Describe(null, "hold_unsupported", null),
                 code: "hold_unsupported");
         }
     }
@@ -1163,11 +1163,11 @@ public sealed partial class HostedAgentConversation
         var report = hosted.ReportMessageId is not null ? " Dalrenor's report of the verified steps is above." : "";
         if (status == "succeeded" && hosted.StopReason is { Length: > 0 })
         {
-            return "Stopped early: " + HostedApiErrors.Describe(null, hosted.StopReason) + " The model's report is above; tool results are the record." + settled;
+            return "Stopped early: " + HostedApiErrors.Describe(null, hosted.StopReason, null) + " The model's report is above; tool results are the record." + settled;
         }
         if (!string.IsNullOrWhiteSpace(hosted.LastError) && hosted.LastError != "user_cancel")
         {
-            return HostedApiErrors.Describe(null, hosted.LastError) + report + settled;
+            return HostedApiErrors.Describe(null, hosted.LastError, null) + report + settled;
         }
         return (status is "canceled" or "cancelled" ? "Cancelled. Credits already used can still be charged." : "Turn settled.") + settled;
     }

@@ -41,7 +41,7 @@ public static class HostedTurnReport
         if (start < 0)
         {
             start = transcript.FindLastIndex(
-                m => m.Role == AgentRole.User && m.Blocks.Any(b => b.Kind == "text"));
+                m => m.Role == AgentMessageRole.user && m.Blocks.Any(b => b.Kind == "text"));
         }
 
         // Results are gathered from every message after the start, whatever its origin. If an id
@@ -125,7 +125,7 @@ public static class HostedTurnReport
         }
         else if (stopped is { Length: > 0 } && stopped != "user_cancel")
         {
-            lines.Add("Why: " + HostedApiErrors.Describe(null, stopped));
+            lines.Add("Why: " + HostedApiErrors.Describe(null, stopped, null));
         }
 
         var edits = steps.Where(s => !s.ReadOnly).ToArray();

@@ -125,7 +125,7 @@ public static class TimelineTranscriptBuilder
             {
                 // Clips that are neither video nor audio are dropped silently and never appear in
                 // the skipped list.
-                if (clip.MediaType is not (ClipType.Video or ClipType.Audio))
+                if (clip.MediaType is not (ClipType.video or ClipType.audio))
                 {
                     continue;
                 }

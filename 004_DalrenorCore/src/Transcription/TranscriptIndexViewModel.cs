@@ -257,7 +257,7 @@ public sealed class TranscriptIndexViewModel
         {
             foreach (var clip in track.Clips)
             {
-                if (clip.MediaType is not (ClipType.Video or ClipType.Audio))
+                if (clip.MediaType is not (ClipType.video or ClipType.audio))
                     continue;
                 // Only an explicit false skips an entry; an unknown HasAudio is still treated as
                 // possible speech.

@@ -19,7 +19,7 @@ public static class UpdateOffer
     public static string Status(UpdateCheckResult result, UpdateDelivery delivery)
     {
         ArgumentNullException.ThrowIfNull(result);
-        if (result.Kind is UpdateCheckKind.NoChannel)
+        if (result.Kind is UpdateCheckKind.Unconfigured)
         {
             return "No hosted update channel configured.";
         }

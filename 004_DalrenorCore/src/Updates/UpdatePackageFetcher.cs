@@ -59,7 +59,7 @@ public sealed class UpdatePackageFetcher
             return plan.LocalPath;
         }
 
-        if (plan.Source.Scheme is not Uri.UriSchemeHttps)
+        if (plan.Source.Scheme != Uri.UriSchemeHttps)
         {
             throw new InvalidOperationException("Dalrenor only downloads updates over a secure https connection.");
         }

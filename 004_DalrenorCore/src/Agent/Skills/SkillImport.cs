@@ -43,5 +43,5 @@ public sealed class SkillImport
     /// <summary>
     /// The import has the same name as a built-in skill and will take its place.
     /// </summary>
-    public bool OverridesBuiltIn { get; init; }
+    public bool OverridesBuiltIn { get; set; }
 }
