@@ -21,5 +21,5 @@ public interface IAccountSessionSource
     string? AccessToken { get; }
     CreditBalance? Balance { get; }
     string? BalanceError { get; }
-    Task RefreshBalanceAsync();
+    Task RefreshBalanceAsync(CancellationToken cancellationToken = default);
 }
