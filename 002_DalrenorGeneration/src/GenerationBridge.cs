@@ -26,7 +26,7 @@ public sealed class GenerationBridge(ProjectSession session, GenerationService s
                 throw new InvalidOperationException("Media " + mediaRef + " is outside the folders this project may read.");
             return (session.Resolver.ResolvePath(entry), entry.Type);
         });
-        if (!File.Exists(path))
+        if (path is null || !File.Exists(path))
             throw new FileNotFoundException($"Reference media file not found for {mediaRef}: {path}");
         var contentType = type switch
         {
