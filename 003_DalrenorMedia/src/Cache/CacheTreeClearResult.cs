@@ -1,5 +1,3 @@
-using System.Globalization;
-
 namespace Dalrenor.Media.Cache;
 
 /// <summary>What <see cref="DiskCache.ClearTree"/> removed from a cache tree and what it left.</summary>
@@ -20,18 +18,9 @@ public sealed record CacheTreeClearResult(long BytesRemoved, int FilesDeleted, i
     {
         string text = FilesDeleted == 0
             ? "The cache is already empty."
-            : $"Cleared {FormatBytes(BytesRemoved)} ({FilesDeleted} {(FilesDeleted == 1 ? "file" : "files")}).";
+            : $"Cleared {Search.VisualSearchCache.FormatSize(BytesRemoved)} ({FilesDeleted} {(FilesDeleted == 1 ? "file" : "files")}).";
         if (FilesSkipped > 0)
             text += $" {FilesSkipped} {(FilesSkipped == 1 ? "file is" : "files are")} in use and could not be removed.";
         return text;
-    }
-
-    private static string FormatBytes(long bytes)
-    {
-        var c = CultureInfo.InvariantCulture;
-        if (bytes < 1024) return bytes.ToString(c) + " bytes";
-        if (bytes < 1024 * 1024) return (bytes / 1024.0).ToString("0.#", c) + " KB";
-        if (bytes < 1024L * 1024 * 1024) return (bytes / (1024.0 * 1024)).ToString("0.#", c) + " MB";
-        return (bytes / (1024.0 * 1024 * 1024)).ToString("0.##", c) + " GB";
     }
 }

@@ -3,7 +3,6 @@ using System.Text;
 using SharpGen.Runtime;
 using Dalrenor.Core.Models;
 using Dalrenor.Media.Export;
-using Vortice.Direct2D1;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;

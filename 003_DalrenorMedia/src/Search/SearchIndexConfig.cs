@@ -7,7 +7,6 @@
  * than cancellation never escape.
  */
 using Dalrenor.Core;
-using Dalrenor.Core.Contracts;
 using Dalrenor.Core.IO;
 
 namespace Dalrenor.Media.Search;
@@ -98,7 +97,7 @@ public static class SearchIndexConfig
         // An OnnxSiglipEmbedder that loaded and encodes images but not text is disposed and
         // replaced, so free-text search stays on the concept embedder. Embedders of other types
         // skip this test.
-        if (embedder is OnnxSiglipEmbedder onnx && onnx.Status == ModelStatus.Available
+        if (embedder is OnnxSiglipEmbedder onnx && onnx.Status == SemanticEmbedderStatus.Ready
             && onnx.EncodesPixels && !onnx.SupportsTextEncoding)
         {
             onnx.Dispose();
@@ -107,7 +106,7 @@ public static class SearchIndexConfig
                 + "Free-text Moments search is using concept-space-v1.");
         }
 
-        if (embedder.Status == ModelStatus.Available && embedder.EncodesPixels)
+        if (embedder.Status == SemanticEmbedderStatus.Ready && embedder.EncodesPixels)
         {
             return embedder;
         }

@@ -161,7 +161,7 @@ public sealed class VisualSearchService : IVisualSearchService
 
             try
             {
-                var frames = await SampleAsync(asset, request.SampleFrameCount, cancellationToken).ConfigureAwait(false);
+                var frames = await SampleAsync(asset, request.FramesPerAsset, cancellationToken).ConfigureAwait(false);
                 // A sample with no frames is not cached, so the asset is retried next time.
                 if (frames.Count == 0)
                 {
@@ -341,7 +341,7 @@ public sealed class VisualSearchService : IVisualSearchService
     {
         // Not-ready embedders return early with the index counters still filled in, so the caller
         // sees indexing ran even though the query could not.
-        if (_embedder.Status != SearchIndexStatus.Ready)
+        if (_embedder.Status != SemanticEmbedderStatus.Ready)
         {
             return new VisualSearchResponse
             {

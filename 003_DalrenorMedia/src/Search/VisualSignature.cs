@@ -8,7 +8,6 @@
  * VisualColor.ToDistributionBin defines the bin index that both types share.
  */
 using System.Text.Json.Serialization;
-using Dalrenor.Core.Composition;
 
 namespace Dalrenor.Media.Search;
 

@@ -7,8 +7,6 @@
  * embedding score defaults to null and whose sample count defaults to one, so a single unembedded
  * sample needs only the first six values.
  */
-using Dalrenor.Core.Assets.Imports.Validation;
-using Dalrenor.Core.Composition;
 
 namespace Dalrenor.Media.Search;
 

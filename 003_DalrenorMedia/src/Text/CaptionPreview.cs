@@ -309,7 +309,7 @@ public static class CaptionPreview
         using var renderer = new TimelineFrameRenderer(
             TextOnlyFrameSource.Instance,
             null,
-            CompositorFactory.CreateTransparent());
+            new CpuCompositor(transparent: true));
         return await renderer.RenderAsync(timeline, frame, pixelWidth, pixelHeight, cancellationToken)
             .ConfigureAwait(false);
     }
