@@ -460,8 +460,7 @@ public static partial class ToolExecutor
 
         // The relink runs in a second serialized section so manifest changes stay under the
         // project lock.
-        return ProjectHub.RunSerialized(() => ExecuteRelinkMedia(
-            () => BatchMediaRelinker.RelinkMediaCoreAsync(snap.session, mediaRef!, normalized, probed), snap.session));
+        return ProjectHub.RunSerialized(() => ExecuteRelinkMedia(snap.session, mediaRef!, normalized, probed));
     }
 
     /// <summary>

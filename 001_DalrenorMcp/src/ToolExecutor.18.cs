@@ -169,7 +169,7 @@ public static partial class ToolExecutor
                         var existing = session.Manifest.Folders.FirstOrDefault(f =>
                             (string.Equals(f.Name, segment, StringComparison.Ordinal)
                              || string.Equals(f.Name, segment, StringComparison.OrdinalIgnoreCase))
-                            && f.ParentId == chainParent);
+                            && f.ParentFolderId == chainParent);
                         chainParent = existing != null ? existing.Id : AddFolderWithParent(session, chainParent, segment).Id;
                     }
                 }
@@ -189,7 +189,7 @@ public static partial class ToolExecutor
                     // files leave no empty folders behind.
                     foldersCreated += EnsureFolderPath(
                         session, parentFolderId, prepared.FolderPath, preferExistingInTargetParent: true,
-                        assignedFolderId: result.Entry.FolderId ?? parentFolderId);
+                        assignedFolderId: result.Entry.FolderId ?? parentFolderId, entry: result.Entry);
                     mediaRefs.Add(result.Entry.ExportFileName);
                 }
 

@@ -464,9 +464,9 @@ public static partial class ToolExecutor
             .Select(seg => new object?[]
             {
                 seg.Text,
-                Round3((ProjectHub.FramesFromSeconds(seg.Start, fps) - clip?.TrimStartFrame ?? 0) /
+                Round3((CaptionImporter.FrameFromSeconds(seg.Start, fps) - clip?.TrimStartFrame ?? 0) /
                        speed + (clip?.StartFrame ?? 0) / fps),
-                Round3((ProjectHub.FramesFromSeconds(seg.End, fps) - clip?.TrimStartFrame ?? 0) /
+                Round3((CaptionImporter.FrameFromSeconds(seg.End, fps) - clip?.TrimStartFrame ?? 0) /
                        speed + (clip?.StartFrame ?? 0) / fps)
             })
             .ToList();
@@ -488,9 +488,9 @@ public static partial class ToolExecutor
             AudioSpan span = transcribedSpan;
             transcription["transcribedSpan"] = new object?[]
             {
-                Round3((ProjectHub.FramesFromSeconds(span.StartSeconds, fps) - clip?.TrimStartFrame ?? 0) / speed +
+                Round3((CaptionImporter.FrameFromSeconds(span.StartSeconds, fps) - clip?.TrimStartFrame ?? 0) / speed +
                        (clip?.StartFrame ?? 0) / fps),
-                Round3((ProjectHub.FramesFromSeconds(span.StartSeconds + span.DurationSeconds, fps) -
+                Round3((CaptionImporter.FrameFromSeconds(span.StartSeconds + span.DurationSeconds, fps) -
                         clip?.TrimStartFrame ?? 0) / speed + (clip?.StartFrame ?? 0) / fps)
             };
         }
@@ -505,9 +505,9 @@ public static partial class ToolExecutor
                 .Select(w => new object?[]
                 {
                     w.Text,
-                    Round3((ProjectHub.FramesFromSeconds(w.Start, fps) - clip?.TrimStartFrame ?? 0) / speed +
+                    Round3((CaptionImporter.FrameFromSeconds(w.Start, fps) - clip?.TrimStartFrame ?? 0) / speed +
                            (clip?.StartFrame ?? 0) / fps),
-                    Round3((ProjectHub.FramesFromSeconds(w.End, fps) - clip?.TrimStartFrame ?? 0) / speed +
+                    Round3((CaptionImporter.FrameFromSeconds(w.End, fps) - clip?.TrimStartFrame ?? 0) / speed +
                            (clip?.StartFrame ?? 0) / fps)
                 })
                 .ToList();
@@ -574,19 +574,17 @@ public static partial class ToolExecutor
                 // Byte and matte imports change the session, so they run on the serialized context
                 // and return from there.
                 return ReadyImportResponse(ProjectHub.RunSerialized(
-                    () => ImportMediaFileBytes(session, base64, targetName, resolvedFolderId)));
+                    () => ImportMediaFileBytes(session, base64, source["mimeType"]?.GetValue<string>(), targetName, resolvedFolderId)));
             }
 
             if (path is null && source["matte"] is JsonObject matte)
             {
                 string resolvedFolderId = FolderBlobFolderId(folderId, folderPath);
                 return ReadyImportResponse(ProjectHub.RunSerialized(
-                    () => ImportTransparencyMatteAsset(
+                    () => ImportMatteAsset(
                         session,
-                        matte["descriptor"] is JsonObject descriptor
-                            ? GeneratedProviderResponse.Capture(descriptor)
-                            : null,
-                        matte["path"]?.GetValue<string>(),
+                        matte["hex"]?.GetValue<string>() ?? throw new InvalidOperationException("source.matte.hex is required"),
+                        matte["aspectRatio"]?.GetValue<string>() ?? "Project",
                         targetName,
                         resolvedFolderId)));
             }
