@@ -641,7 +641,7 @@ public static partial class ToolExecutor
         {
             return true;
         }
-        var (_, _, hasKey, _, _) = ReadGenerationConfig();
+        bool hasKey = ReadGenerationConfig().useHosted;
         return hasKey;
     }
 
@@ -651,7 +651,7 @@ public static partial class ToolExecutor
         {
             return ImageClientOverride;
         }
-        if (!ReadGenerationConfig().isConfigured)
+        if (!ReadGenerationConfig().useHosted)
         {
             return null;
         }
@@ -690,7 +690,7 @@ public static partial class ToolExecutor
     {
         // The cache key combines the account with the override URL, so a test client and the real
         // gateway never share a cached catalog.
-        var identity = ReadGenerationConfig().account + "|" + ImageClientOverride?.BaseUrl;
+        var identity = ReadGenerationConfig().fingerprint + "|" + ImageClientOverride?.BaseUrl;
         lock (_imageCatalogLock)
         {
             // A cached catalog is reused for at most five minutes and only for the same identity.
@@ -701,7 +701,7 @@ public static partial class ToolExecutor
             }
         }
         var catalog = await GetImageClient().GetCatalogAsync(cancellationToken).ConfigureAwait(false);
-        var current = ReadGenerationConfig().account + "|" + ImageClientOverride?.BaseUrl;
+        var current = ReadGenerationConfig().fingerprint + "|" + ImageClientOverride?.BaseUrl;
         // If the identity changed during the fetch, the fetched catalog may belong to another
         // account, so it is thrown away instead of cached.
         if (identity != current)

@@ -218,7 +218,7 @@ public static partial class ToolExecutor
     public static bool IsHostedMediaConfigured()
     {
         if (MediaClientOverride is not null) return true;
-        return ReadGenerationConfig().Configured;
+        return ReadGenerationConfig().useHosted;
     }
 
     public static HostedMediaClient? TryGetMediaClient()
@@ -226,7 +226,7 @@ public static partial class ToolExecutor
         // The override client takes precedence over configuration even when no account is signed
         // in.
         if (MediaClientOverride is not null) return MediaClientOverride;
-        if (!ReadGenerationConfig().Configured) return null;
+        if (!ReadGenerationConfig().useHosted) return null;
 
         var gatewayUrl = Dalrenor.Core.Account.HostedEndpoints.ResolveGatewayUrl();
         // A configured account without a resolvable gateway URL still yields no client.
@@ -266,7 +266,7 @@ public static partial class ToolExecutor
         // The cache key combines the gateway hash with the override client's base URL, so signing
         // into another account or swapping the override client misses the cache even inside the
         // five-minute window.
-        var identity = ReadGenerationConfig().GatewayHash + "|" + MediaClientOverride?.BaseUrl;
+        var identity = ReadGenerationConfig().fingerprint + "|" + MediaClientOverride?.BaseUrl;
         lock (_mediaCatalogLock)
             if (_mediaCatalog is not null && _mediaCatalogIdentity == identity
                 && DateTimeOffset.UtcNow - _mediaCatalogAt < TimeSpan.FromMinutes(5))
@@ -274,7 +274,7 @@ public static partial class ToolExecutor
         var catalog = await GetMediaClient().GetCatalogAsync(cancellationToken).ConfigureAwait(false);
         // The identity is read again after the await; if the account changed during the fetch, the
         // catalog belongs to the old account and is dropped rather than cached under the new key.
-        if (identity != ReadGenerationConfig().GatewayHash + "|" + MediaClientOverride?.BaseUrl)
+        if (identity != ReadGenerationConfig().fingerprint + "|" + MediaClientOverride?.BaseUrl)
             throw new InvalidOperationException("The account changed while loading models. Please try again.");
         lock (_mediaCatalogLock)
         {
@@ -416,7 +416,7 @@ public static partial class ToolExecutor
         if (prompt.Length > 0 && prompt.Length < op.PromptMinLength)
             throw new InvalidOperationException($"This operation needs at least {op.PromptMinLength} prompt characters.");
         var validatedInputs = ValidateMediaInputs(currentSession, inputs, op, profile);
-        var uploads = UploadMediaAssetsAsync(currentSession, client, validatedInputs, config.GatewayHash, cancellationToken).GetAwaiter().GetResult();
+        var uploads = UploadMediaAssetsAsync(currentSession, client, validatedInputs, config.fingerprint, cancellationToken).GetAwaiter().GetResult();
         var hostedRequest = new HostedMediaQuoteRequest
         {
             Model = profile.Id,
@@ -428,8 +428,8 @@ public static partial class ToolExecutor
         var quote = client.QuoteAsync(hostedRequest, cancellationToken).GetAwaiter().GetResult();
         // The quote is bound to the gateway hash seen before upload; if the account changed during
         // upload or quoting, the quote is rejected instead of being stored for the wrong account.
-        var boundGateway = ReadGenerationConfig().GatewayHash;
-        if (boundGateway != config.GatewayHash)
+        var boundGateway = ReadGenerationConfig().fingerprint;
+        if (boundGateway != config.fingerprint)
             throw new InvalidOperationException("The account or connection changed while checking the price. Please try again.");
         // Stale quotes are evicted only here, when a new quote is stored, so the cache shrinks
         // only as quoting continues.

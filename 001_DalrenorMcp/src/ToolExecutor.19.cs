@@ -216,7 +216,7 @@ public static partial class ToolExecutor
             // this upload started with. An upload made under settings that changed meanwhile is
             // returned but not cached.
             if (DateTimeOffset.TryParse(result.ExpiresAt, out var asExpires) &&
-                identity == ReadGenerationConfig().requestIdentity + "|" + client.BaseUrl)
+                identity == ReadGenerationConfig().fingerprint + "|" + client.BaseUrl)
                 lock (_mediaQuoteLock)
                 {
                     // Prune expired entries first, so the size cap below counts only live ones.
