@@ -33,7 +33,7 @@ public static partial class ToolExecutor
             {
                 foreach (var c in t.Tracks[ti].Clips)
                 {
-                    if (!c.Enabled || c.MediaType is not (ClipType.Video or ClipType.Audio)) continue;
+                    if (!c.Enabled || c.MediaType is not (ClipType.video or ClipType.audio)) continue;
                     // HasAudio is compared with false so entries whose audio status is unknown are
                     // still scanned.
                     if (!entriesById.TryGetValue(c.MediaRef, out var ent) || ent.HasAudio == false) continue;

@@ -72,7 +72,7 @@ public static partial class ToolExecutor
 
         var entry = session.Manifest.Entries.FirstOrDefault(e => e.Id == mediaRef)
             ?? throw new InvalidOperationException("Media asset not found: " + mediaRef);
-        if (entry.Type == ClipType.Audio)
+        if (entry.Type == ClipType.audio)
             throw new InvalidOperationException("Media " + mediaRef + " is audio; upscale_media needs a video or image asset.");
 
         var sourceUri = TransferPath(session, entry, mediaRef);
@@ -85,7 +85,7 @@ public static partial class ToolExecutor
         var modelId = args["model"]?.GetValue<string>() ?? GetDefaultModel(GenerationKind.Upscale, "upscale-v1");
 
         var placeholderId = Guid.NewGuid().ToString().ToUpperInvariant();
-        var ext = entry.Type == ClipType.Image ? "png" : "mp4";
+        var ext = entry.Type == ClipType.image ? "png" : "mp4";
         // The file name uses the first 8 characters of the upper-case GUID, e.g.
         // "gen-3F2A9C1B.mp4"; images get .png and everything else gets .mp4.
         var outFilename = "gen-" + placeholderId[..8] + "." + ext;
@@ -148,7 +148,7 @@ public static partial class ToolExecutor
             // Duration is re-probed only when the upscale output reports no positive duration, the
             // asset is not an image and the source had a known length. A probe that also finds
             // nothing leaves the source duration in place.
-            if (output.Duration.Seconds <= 0 && sourceType != ClipType.Image && sourceDuration > 0)
+            if (output.Duration.Seconds <= 0 && sourceType != ClipType.image && sourceDuration > 0)
             {
                 var probed = await Dalrenor.Media.Media.Probing.ProbeAsync(sourceUri, ct);
                 if (probed.Duration is { Seconds: > 0 } pd)
@@ -169,9 +169,9 @@ public static partial class ToolExecutor
                 var target = session.Manifest.Entries.FirstOrDefault(e => e.Id == placeholderId)
                     ?? throw new Exception("Placeholder entry vanished");
                 target.GenerationStatus = null;
-                if (target.Type != ClipType.Image && timelineDuration > 0)
+                if (target.Type != ClipType.image && timelineDuration > 0)
                     target.Duration = timelineDuration;
-                if (target.Type == ClipType.Video)
+                if (target.Type == ClipType.video)
                     target.HasAudio = ProbeFileWithStreams(Path.Combine(mediaDir, outFilename)).isVideo
                         ? ProbeFileWithStreams(Path.Combine(mediaDir, outFilename)).hasAudio
                         : target.HasAudio;
@@ -211,12 +211,12 @@ public static partial class ToolExecutor
                     // A queued job is reported as "removed" with mutated=true whatever Cancel
                     // returns. For an exporting job, the reported state depends on whether Cancel
                     // succeeded.
-                    case ExportJobState.Queued:
+                    case ExportJobState.Waiting:
                         _exportQueue.Cancel(cancelRequestedJobId);
                         stateReported = "removed";
                         mutated = true;
                         break;
-                    case ExportJobState.Exporting:
+                    case ExportJobState.Rendering:
                         mutated = _exportQueue.Cancel(cancelRequestedJobId);
                         stateReported = mutated ? "canceling" : target.State.ReportName();
                         break;
@@ -242,7 +242,7 @@ public static partial class ToolExecutor
         // QueueCountsAsWaiting holds for a job that is not Queued, IndexOf gives -1 and the
         // position is 0.
         var queuedIds = _exportQueue.Jobs
-            .Where(j => j.State == ExportJobState.Queued)
+            .Where(j => j.State == ExportJobState.Waiting)
             .Select(j => j.Id)
             .ToList();
 
@@ -268,19 +268,19 @@ public static partial class ToolExecutor
 
     static VideoCodec ParseCodec(string? s) => s switch
     {
-        "H.265" or "h265" or "HEVC" => VideoCodec.HEVC,
+        "H.265" or "h265" or "HEVC" => VideoCodec.H265,
         "ProRes" or "prores" => VideoCodec.ProRes,
-        "HEVC 10-bit HDR" or "HEVC HDR" or "HDR" or "hdr" => VideoCodec.HEVC_HDR,
+        "HEVC 10-bit HDR" or "HEVC HDR" or "HDR" or "hdr" => VideoCodec.HevcHdr,
         _ => VideoCodec.H264
     };
 
     static ExportResolution ParseResolution(string? s) => s switch
     {
-        "720p" => ExportResolution.SevenTwentyP,
-        "1080p" => ExportResolution.OneEightyP,
-        "2K" => ExportResolution.TwoK,
-        "4K" => ExportResolution.FourK,
-        _ => ExportResolution.Project
+        "720p" => ExportResolution.R720p,
+        "1080p" => ExportResolution.R1080p,
+        "2K" => ExportResolution.R1440p,
+        "4K" => ExportResolution.R4k,
+        _ => ExportResolution.MatchTimeline
     };
 
     static int? ReadOptionalInt(JsonNode? node, string label)
@@ -341,7 +341,7 @@ public static partial class ToolExecutor
         // uses the clamped value.
         fps = Math.Max(1.0, fps);
 
-        bool isImage = entryType == ClipType.Image;
+        bool isImage = entryType == ClipType.image;
         double assetSeconds = entry?.Duration ?? 0;
 
         if (sourceWindow != null)
@@ -444,7 +444,7 @@ public static partial class ToolExecutor
         var existing = ExportDestination.Inspect(path);
         // Any existing destination is refused unless overwrite is set. Even with overwrite, the
         // kind checks below still apply.
-        if (existing != ExportDestinationKind.Nothing && !overwrite)
+        if (existing != ExportDestinationKind.Absent && !overwrite)
             throw new InvalidOperationException("outputPath already exists and overwrite=false: " + path);
 
         if (mode == "welnoren")
@@ -454,12 +454,12 @@ public static partial class ToolExecutor
         }
         else
         {
-            if (existing is ExportDestinationKind.ProjectPackage
-                or ExportDestinationKind.ProjectBundle
-                or ExportDestinationKind.Directory)
+            if (existing is ExportDestinationKind.Package
+                or ExportDestinationKind.FolderLink
+                or ExportDestinationKind.Folder)
                 throw new InvalidOperationException(
                     $"outputPath is a folder: {path}. {mode} mode writes a file, so name the file.");
-            if (existing == ExportDestinationKind.SymbolicLink)
+            if (existing == ExportDestinationKind.FileLink)
                 throw new InvalidOperationException(
                     "outputPath is a symbolic link, which export_project never writes through: " + path + ". Name the file itself.");
         }

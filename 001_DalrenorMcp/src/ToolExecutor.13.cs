@@ -506,7 +506,7 @@ public static partial class ToolExecutor
     public static (int? W, int? H) TryProbeCandidateDimensions(string? sourcePath, ClipType type)
     {
         if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath) ||
-            (type != ClipType.Image && type != ClipType.MediaVideo))
+            (type != ClipType.image && type != ClipType.video))
             return (null, null);
         try
         {

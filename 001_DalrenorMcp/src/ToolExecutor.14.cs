@@ -423,8 +423,8 @@ public static partial class ToolExecutor
                     // MIME is chosen by entry type only, not by the file's actual format.
                     var mime = entry.Type switch
                     {
-                        ClipType.Audio => "audio/mpeg",
-                        ClipType.Image => "image/png",
+                        ClipType.audio => "audio/mpeg",
+                        ClipType.image => "image/png",
                         _ => "video/mp4"
                     };
                     return (path, mime, entry, mediaRef);
@@ -663,7 +663,7 @@ public static partial class ToolExecutor
                 // Probed dimensions apply only to video or image entries, and only when neither
                 // the existing entry nor applyMetadata supplied a size.
                 if (pictureSize is (int width, int height)
-                    && (entry.Type == ClipType.Video || entry.Type == ClipType.Image)
+                    && (entry.Type == ClipType.video || entry.Type == ClipType.image)
                     && !HasSourceSize(entry))
                 {
                     entry.SourceWidth = width;

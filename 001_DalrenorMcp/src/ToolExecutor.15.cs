@@ -408,8 +408,8 @@ public static partial class ToolExecutor
             var preflight = allowOffline ? RunExportPreflight(session, timeline, range) : null;
             var offlineMedia = preflight == null ? null : OfflineMediaJson(session, timeline, preflight, range);
             var acceleration = UserPreferences.Load(null).ResolvePreferHardwareEncode()
-                ? HardwareAccelerationMode.Auto
-                : HardwareAccelerationMode.None;
+                ? HardwareAccelerationMode.PreferHardware
+                : HardwareAccelerationMode.Software;
 
             using var exporter = new TimelineExporter(
                 CompositorFactory.Create(),

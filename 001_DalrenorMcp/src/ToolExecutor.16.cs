@@ -544,7 +544,7 @@ public static partial class ToolExecutor
     /// </summary>
     private static ClipType ParseOutputType(string outputType) => outputType switch
     {
-        "audio" => ClipType.Audio, "image" => ClipType.Image, _ => ClipType.Video
+        "audio" => ClipType.audio, "image" => ClipType.image, _ => ClipType.video
     };
 
     /// <summary>Uses the store-owned submit key.</summary>

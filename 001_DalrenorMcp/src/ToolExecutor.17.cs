@@ -82,7 +82,7 @@ public static partial class ToolExecutor
                         {
                             Id = siblingId,
                             Name = entry.Name + " " + (n + 1),
-                            Type = ClipType.Image,
+                            Type = ClipType.image,
                             Source = MediaSource.Project("media/" + Path.GetFileName(landed[n])),
                             Duration = 0,
                             FolderId = entry.FolderId,
@@ -219,7 +219,7 @@ public static partial class ToolExecutor
             return false;
         }
         string id = entry.Id;
-        RememberHostedJob(session, id, "image", ClipType.Image.ToString(), false);
+        RememberHostedJob(session, id, "image", ClipType.image.ToString(), false);
         // A cancel requested before the restart is carried into the pending job so the watcher
         // honours it.
         if (input.CancelRequested == true)
@@ -436,7 +436,7 @@ public static partial class ToolExecutor
         });
         // Only placeholders whose external media is reported available are considered; the rest
         // keep their downloading status for a later sweep.
-        pending = pending.Where(c => session.Resolver.ExternalState(c.Entry) == ExternalMediaState.Available).ToList();
+        pending = pending.Where(c => session.Resolver.ExternalState(c.Entry) == ExternalMediaState.Allowed).ToList();
         if (pending.Count == 0) return;
 
         // Capture an earlier settle's outcome when one exists and apply it, or

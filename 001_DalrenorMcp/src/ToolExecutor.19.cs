@@ -133,9 +133,9 @@ public static partial class ToolExecutor
             HostedMediaInputSlot slot = slots.First(s => string.Equals(s.Role, item.Role, StringComparison.Ordinal));
             string? kind = item.Type switch
             {
-                ClipType.Image => "image",
-                ClipType.Video => "video",
-                ClipType.Audio => "audio",
+                ClipType.image => "image",
+                ClipType.video => "video",
+                ClipType.audio => "audio",
                 _ => null,
             };
             // Clip types other than image, video or audio, or a slot with no Kinds, reject the

@@ -540,8 +540,8 @@ public static partial class ToolExecutor
         foreach (var members in clipsByGroup.Values)
         {
             if (members.Count != 2) continue; // only the strict 1v1 shape folds
-            var audio = members.FindIndex(m => m.Clip.MediaType == ClipType.Audio);
-            var visual = members.FindIndex(m => m.Clip.MediaType != ClipType.Audio);
+            var audio = members.FindIndex(m => m.Clip.MediaType == ClipType.audio);
+            var visual = members.FindIndex(m => m.Clip.MediaType != ClipType.audio);
             if (audio < 0 || visual < 0) continue; // same shape, but both one kind (e.g. a caption stack)
             var (audioClip, trackIndex) = members[audio];
             var (visualClip, _) = members[visual];

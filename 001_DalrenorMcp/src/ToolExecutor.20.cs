@@ -145,16 +145,16 @@ public static partial class ToolExecutor
         // which the check below then rejects.
         var inputType = entry.Operation == "dubbing"
             ? sources.Single().Type
-            : (entry.Category == "audio" ? ClipType.Audio : entry.Category == "video" ? ClipType.Video : sources.FirstOrDefault().Type);
+            : (entry.Category == "audio" ? ClipType.audio : entry.Category == "video" ? ClipType.video : sources.FirstOrDefault().Type);
         var outputType = inputType;
         var resultKind = quote.ResultKind;
         if (!string.IsNullOrEmpty(resultKind))
         {
             var quotedType = resultKind switch
             {
-                "image" => ClipType.Image,
-                "audio" => ClipType.Audio,
-                "video" => ClipType.Video,
+                "image" => ClipType.image,
+                "audio" => ClipType.audio,
+                "video" => ClipType.video,
                 _ => throw new InvalidOperationException("The gateway returned an unsupported output kind."),
             };
             // Only the gateway's reported result kind is checked against the locally derived type;
@@ -162,7 +162,7 @@ public static partial class ToolExecutor
             if (quotedType != outputType)
                 throw new InvalidOperationException("The quoted output type does not match this operation. Check the price again.");
         }
-        if (outputType is not (ClipType.Image or ClipType.Audio or ClipType.Video))
+        if (outputType is not (ClipType.image or ClipType.audio or ClipType.video))
             throw new InvalidOperationException($"Quote {quoteId} has an unsupported output kind.");
         {
             // A quote that already has an open submission returns that result instead of starting
@@ -171,8 +171,8 @@ public static partial class ToolExecutor
                 return existing;
             var outputExtension = outputType switch
             {
-                ClipType.Audio => "mp3",
-                ClipType.Image => "png",
+                ClipType.audio => "mp3",
+                ClipType.image => "png",
                 _ => "mp4",
             };
             var mediaEntry = new MediaManifestEntry
@@ -322,7 +322,7 @@ public static partial class ToolExecutor
                                                                  CancellationToken token)
     {
         // Still images never need ffprobe.
-        if (outputType == ClipType.Image)
+        if (outputType == ClipType.image)
             return new ProbedMedia(null, null, null, null, false);
         try
         {
@@ -332,7 +332,7 @@ public static partial class ToolExecutor
             return new ProbedMedia(probed.DurationSeconds > 0 ? probed.DurationSeconds : null,
                                    probed.Width, probed.Height, probed.Fps, probed.HasAudio);
         }
-        catch { return new ProbedMedia(null, null, null, null, outputType == ClipType.Audio ? true : null); }
+        catch { return new ProbedMedia(null, null, null, null, outputType == ClipType.audio ? true : null); }
     }
 
     /// <summary>
@@ -344,7 +344,7 @@ public static partial class ToolExecutor
     {
         // Images always get a duration of zero and take their size from the file itself, ignoring
         // the probe.
-        if (outputType == ClipType.Image)
+        if (outputType == ClipType.image)
         {
             entry.Duration = 0d;
             ApplyImageDimensions(entry, landedPath);

@@ -54,22 +54,22 @@ public static partial class ToolExecutor
             var asset = session.Manifest.Entries.FirstOrDefault(e => e.Id == mediaRef) ?? throw new InvalidOperationException($"create.members[{i}]: media not found: {mediaRef}");
             switch (kind)
             {
-                case MulticamMemberKind.Angle:
-                    if (asset.Type != ClipType.Video)
+                case MulticamMemberKind.angle:
+                    if (asset.Type != ClipType.video)
                     {
                         throw new InvalidOperationException($"create.members[{i}]: angle members must be video.");
                     }
                     break;
-                case MulticamMemberKind.Mic:
+                case MulticamMemberKind.mic:
                     // A Mic member can be an audio asset or a video whose HasAudio is true. An
                     // unknown HasAudio (null) counts as no audio.
-                    if (asset.Type != ClipType.Audio && !(asset.HasAudio ?? false))
+                    if (asset.Type != ClipType.audio && !(asset.HasAudio ?? false))
                     {
                         throw new InvalidOperationException($"create.members[{i}]: mic members need audio.");
                     }
                     break;
-                case MulticamMemberKind.Both:
-                    if (asset.Type != ClipType.Video || !(asset.HasAudio ?? false))
+                case MulticamMemberKind.both:
+                    if (asset.Type != ClipType.video || !(asset.HasAudio ?? false))
                     {
                         throw new InvalidOperationException($"create.members[{i}]: 'both' members must be video with audio.");
                     }
@@ -89,7 +89,7 @@ public static partial class ToolExecutor
         // then the first member. specs always holds at least two entries by this point, so
         // specs[0] always exists.
         var master = args["master"]?.GetValue<string>()
-                     ?? specs.FirstOrDefault(s => s.Kind == MulticamMemberKind.Angle || s.Kind == MulticamMemberKind.Both)?.MediaRef
+                     ?? specs.FirstOrDefault(s => s.Kind == MulticamMemberKind.angle || s.Kind == MulticamMemberKind.both)?.MediaRef
                      ?? specs[0].MediaRef;
         var searchWindowSeconds = Num(args["searchWindowSeconds"]) ?? 240.0;
         var pinned = specs
@@ -206,7 +206,7 @@ public static partial class ToolExecutor
             }
 
             List<string>? extras = null;
-            LayoutKind kind = LayoutKind.None;
+            LayoutKind kind = LayoutKind.Full;
             string angle;
             var layoutName = obj["layout"]?.GetValue<string>();
             // A non-empty layout selects split-screen mode and cannot be combined with angle. An
@@ -229,9 +229,9 @@ public static partial class ToolExecutor
 
                 // A layout name that parses to None is rejected, because full frame is requested
                 // with angle instead.
-                if (kind == LayoutKind.None)
+                if (kind == LayoutKind.Full)
                 {
-                    var valid = string.Join(", ", LayoutEngine.AllKinds.Where(k => k != LayoutKind.None).Select(LayoutEngine.RawValue));
+                    var valid = string.Join(", ", LayoutEngine.AllKinds.Where(k => k != LayoutKind.Full).Select(LayoutEngine.RawValue));
                     throw new InvalidOperationException($"entries[{i}]: unknown layout '{layoutName}'. Valid: {valid}. For full frame, pass angle instead.");
                 }
 
@@ -459,7 +459,7 @@ public static partial class ToolExecutor
 
                 // Text clips have no media, so they are skipped after the content check and never
                 // get the mediaRef or offline checks.
-                if (clip.MediaType == ClipType.Text)
+                if (clip.MediaType == ClipType.text)
                 {
                     if (string.IsNullOrWhiteSpace(clip.TextContent))
                     {
@@ -476,7 +476,7 @@ public static partial class ToolExecutor
 
                 // Nested clips refer to another timeline's id instead of a manifest asset, so they
                 // are looked up in the project's timelines.
-                if (clip.MediaType == ClipType.Nested || clip.SourceClipType == ClipType.Nested)
+                if (clip.MediaType == ClipType.sequence || clip.SourceClipType == ClipType.sequence)
                 {
                     var nested = session.ProjectFile.Timelines.FirstOrDefault(t => t.Id == clip.MediaRef);
                     if (nested == null)

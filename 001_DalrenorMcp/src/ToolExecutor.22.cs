@@ -115,7 +115,7 @@ public static partial class ToolExecutor
             {
                 var clip = FindClip(session, clipId)
                     ?? throw new InvalidOperationException($"Clip not found: {clipId}");
-                if (clip.MediaType != ClipType.Audio)
+                if (clip.MediaType != ClipType.audio)
                     throw new InvalidOperationException(
                         $"Clip {clipId} is a {clip.MediaType} clip; denoise_audio needs an audio clip.");
 

@@ -249,7 +249,7 @@ public static partial class ToolExecutor
         // the fallback, and it is also the result when neither input is given.
         var quality = !string.IsNullOrWhiteSpace(qualityRaw)
             ? ExportQualityParsing.Parse(qualityRaw!, ExportQuality.Standard)
-            : (maxRenderAlias ? ExportQuality.MaxRender : ExportQuality.Standard);
+            : (maxRenderAlias ? ExportQuality.Maximum : ExportQuality.Standard);
 
         var proresProfileRaw = args["proresProfile"]?.GetValue<string>();
         // The raw proresProfile is rejected for non-ProRes codecs before it is parsed. Only a
@@ -278,7 +278,7 @@ public static partial class ToolExecutor
 
         // maxBitDepth is still read but never changes the codec. The warning is produced only when
         // the caller did not already pick 10-bit HDR, so passing both stays silent.
-        var deprecationNote = maxBitDepthDeprecated && codec != VideoCodec.Hevc10BitHdr
+        var deprecationNote = maxBitDepthDeprecated && codec != VideoCodec.HevcHdr
             ? "maxBitDepth is deprecated and no longer switches the codec; pass codec 'HEVC 10-bit HDR' explicitly for 10-bit HDR."
             : null;
 
@@ -512,9 +512,9 @@ public static partial class ToolExecutor
     private static VideoCodec ParseVideoCodec(string? raw) => raw switch
     {
         null or "H.264" or "h264" or "H264" or "" => VideoCodec.H264,
-        "H.265" or "h265" or "H265" or "HEVC" => VideoCodec.Hevc,
+        "H.265" or "h265" or "H265" or "HEVC" => VideoCodec.H265,
         "ProRes" or "prores" => VideoCodec.ProRes,
-        "HEVC 10-bit HDR" or "HEVC HDR" or "HDR" or "hdr" => VideoCodec.Hevc10BitHdr,
+        "HEVC 10-bit HDR" or "HEVC HDR" or "HDR" or "hdr" => VideoCodec.HevcHdr,
         _ => throw new InvalidOperationException($"Unknown codec: {raw}"),
     };
 
@@ -527,7 +527,7 @@ public static partial class ToolExecutor
         "720p" => ExportResolution.R720p,
         "1080p" => ExportResolution.R1080p,
         "1440p" or "2K" => ExportResolution.R1440p,
-        "2160p" or "4K" => ExportResolution.R2160p,
+        "2160p" or "4K" => ExportResolution.R4k,
         _ => throw new InvalidOperationException($"Unknown resolution: {raw}"),
     };
 

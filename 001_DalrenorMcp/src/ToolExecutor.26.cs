@@ -31,7 +31,7 @@ public static partial class ToolExecutor
     {
         // A null index means no track restriction, so there is nothing to validate.
         if (index is not int track) return;
-        if (track < 0 || track >= timeline.Tracks.Count || timeline.Tracks[track].Type != ClipType.Audio)
+        if (track < 0 || track >= timeline.Tracks.Count || timeline.Tracks[track].Type != ClipType.audio)
             throw new InvalidOperationException($"Track {track} must be an audio track on the active timeline.");
     }
 
@@ -173,7 +173,7 @@ public static partial class ToolExecutor
         var entry = session.Manifest.Entries.FirstOrDefault(e => e.Id == mediaRef)
             ?? throw new InvalidOperationException("Media asset not found: " + mediaRef);
 
-        if (entry.Type == ClipType.Image)
+        if (entry.Type == ClipType.image)
             throw new InvalidOperationException("Media " + mediaRef + " is an image; detect_beats needs audio or video.");
 
         var path = ResolveAssetPath(session, entry);

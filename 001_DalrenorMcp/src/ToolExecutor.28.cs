@@ -71,7 +71,7 @@ public static partial class ToolExecutor
         if (ImageDimensions.TryRead(landedPath, out int w, out int h) && w > 0 && h > 0) return (w, h);
         ClipType type = default;
         // Only files whose extension maps to video are probed; anything else yields null.
-        if (!MediaLibraryCommands.TryGetTypeFromExtension(Path.GetExtension(landedPath), ref type) || type != ClipType.Video) return null;
+        if (!MediaLibraryCommands.TryGetTypeFromExtension(Path.GetExtension(landedPath), ref type) || type != ClipType.video) return null;
         try
         {
             MediaProbeResult probe = await new FfmpegMediaProbe().ProbeAsync(landedPath, token).ConfigureAwait(false);
@@ -128,14 +128,14 @@ public static class ExportMediaRanges
             {
                 if (!clip.Enabled || clip.DurationFrames <= 0 || string.IsNullOrEmpty(clip.MediaRef)) continue;
 
-                bool isDalrenorCarrier = clip.MediaType == ClipType.Timeline || clip.SourceClipType == ClipType.Timeline;
+                bool isDalrenorCarrier = clip.MediaType == ClipType.sequence || clip.SourceClipType == ClipType.sequence;
                 // A clip fills the picture only outside audio-only descent, off audio tracks and
                 // when it is not audio or subtitle media.
-                bool fillsHere = !audioOnly && track.Type is not ClipType.Audio && clip.MediaType is not (ClipType.Audio or ClipType.Subtitle);
+                bool fillsHere = !audioOnly && track.Type is not ClipType.audio && clip.MediaType is not (ClipType.audio or ClipType.subtitle);
                 // Because the non-short-circuit | binds tighter than &&, a timeline carrier counts
                 // as providing audio only on an unmuted video or audio track.
-                bool providesAudio = track.Type is (ClipType.Video or ClipType.Audio)
-                    && !track.Muted && (!audioOnly || track.Type is ClipType.Audio) | isDalrenorCarrier;
+                bool providesAudio = track.Type is (ClipType.video or ClipType.audio)
+                    && !track.Muted && (!audioOnly || track.Type is ClipType.audio) | isDalrenorCarrier;
                 if (!fillsHere && !providesAudio) continue;
 
                 ExportFrameRange extent = new(
@@ -156,7 +156,7 @@ public static class ExportMediaRanges
 
                 // The memo key holds depth and audio-only state because both change what a nested
                 // walk accepts.
-                var key = (nested.Id, depth + 1, audioOnly || track.Type is ClipType.Audio);
+                var key = (nested.Id, depth + 1, audioOnly || track.Type is ClipType.audio);
                 if (!memo.TryGetValue(key, out List<ExportFrameRange>? innerRanges))
                 {
                     // Nested ranges are merged unclipped so they are sorted and disjoint for the

@@ -331,12 +331,12 @@ public static partial class ToolExecutor
             ["frames"] = new[] { c.StartFrame, c.StartFrame + c.DurationFrames }
         };
         // Video is the implied media type, so only other types are written.
-        if (c.MediaType != ClipType.Video) o["mediaType"] = c.MediaType.ToString();
+        if (c.MediaType != ClipType.video) o["mediaType"] = c.MediaType.ToString();
         // sourceClipType is written only when it differs from mediaType, since equal values carry
         // no extra information.
         if (c.SourceClipType != c.MediaType) o["sourceClipType"] = c.SourceClipType.ToString();
         // Image clips have no source timing, so trims are never written for them.
-        if (c.MediaType != ClipType.Image)
+        if (c.MediaType != ClipType.image)
         {
             if (c.TrimStartFrame != 0) o["trimStartFrame"] = c.TrimStartFrame;
             if (c.TrimEndFrame != 0) o["trimEndFrame"] = c.TrimEndFrame;

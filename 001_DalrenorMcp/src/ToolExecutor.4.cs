@@ -374,10 +374,10 @@ public static partial class ToolExecutor
                 SettingsConfigured = active.SettingsConfigured,
                 Tracks =
                 [
-                    new Track { Type = ClipType.Video },
-                    new Track { Type = ClipType.Video },
-                    new Track { Type = ClipType.Audio },
-                    new Track { Type = ClipType.Audio },
+                    new Track { Type = ClipType.video },
+                    new Track { Type = ClipType.video },
+                    new Track { Type = ClipType.audio },
+                    new Track { Type = ClipType.audio },
                 ],
             };
             id = timeline.Id;

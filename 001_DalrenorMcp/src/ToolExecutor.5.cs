@@ -90,7 +90,7 @@ public static partial class ToolExecutor
 
         // An external file swapped for a different one since the import answers like an offline
         // asset, rather than overview detail from the wrong media — same refusal an edit makes.
-        if (resolved.Length > 0 && probe.resolver.ExternalState(probe.entry) != ExternalMediaState.Valid)
+        if (resolved.Length > 0 && probe.resolver.ExternalState(probe.entry) != ExternalMediaState.Allowed)
         {
             // Clearing the path here sends a swapped external file down the offline branch. It
             // skips the byte count, the overview, the transcription and the frame sampling.
@@ -118,7 +118,7 @@ public static partial class ToolExecutor
         Task<Storyboard?>? overviewTask = null;
         // For a non-video asset the overview request only adds a note, and the usual frames or
         // transcript still come back. An offline video gets neither a note nor an overview.
-        if (wantOverview && assetType is not ClipType.Video)
+        if (wantOverview && assetType is not ClipType.video)
             meta["overviewNote"] = "overview applies to video only; this asset returns its usual result.";
         else if (wantOverview && isOnline)
             overviewTask = StoryboardRenderer.RenderAsync(
@@ -132,7 +132,7 @@ public static partial class ToolExecutor
 
         (double transcriptStart, double transcriptEnd) =
             InspectTranscriptWindow(clip, probe.fps, requestedStart, requestedEnd);
-        if (isOnline && assetType is ClipType.Audio or ClipType.Video && assetHasAudio != false)
+        if (isOnline && assetType is ClipType.audio or ClipType.video && assetHasAudio != false)
         {
             try
             {
@@ -233,7 +233,7 @@ public static partial class ToolExecutor
         }
 
         // Lottie: sample frames composited over solid gray instead of FFmpeg frame extraction.
-        if (overviewTask is null && isOnline && assetType == ClipType.Lottie)
+        if (overviewTask is null && isOnline && assetType == ClipType.lottie)
         {
             var frameContent = new List<TextContent>();
             try
@@ -312,13 +312,13 @@ public static partial class ToolExecutor
 
         // A successful overview replaces per-frame sampling. Frames are taken only when no
         // overview was produced.
-        if (overviewTask is null && isOnline && assetType is ClipType.Video or ClipType.Image)
+        if (overviewTask is null && isOnline && assetType is ClipType.video or ClipType.image)
         {
             double windowStart = Math.Max(0, requestedStart ?? 0);
             double windowEnd = requestedEnd ?? assetDuration;
             List<double> timestamps;
             // Images, and media with no known duration, get a single frame at 0 s.
-            if (assetType == ClipType.Image || assetDuration <= 0)
+            if (assetType == ClipType.image || assetDuration <= 0)
             {
                 timestamps = [0];
             }
@@ -401,7 +401,7 @@ public static partial class ToolExecutor
             return;
 
         string transcriptSource2;
-        if (type == ClipType.Caption)
+        if (type == ClipType.subtitle)
         {
             try
             {
@@ -431,7 +431,7 @@ public static partial class ToolExecutor
 
         // Only audio and video carry a speech transcript. Other types return without a
         // transcription block.
-        if (type is not (ClipType.Audio or ClipType.Video))
+        if (type is not (ClipType.audio or ClipType.video))
             return;
         if (hasAudio == false)
         {

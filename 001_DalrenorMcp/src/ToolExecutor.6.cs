@@ -56,7 +56,7 @@ public static partial class ToolExecutor
 
     private static void ValidateAndProbeImportedMediaMetadata(MediaManifestEntry entry, string sourcePath)
     {
-        if (entry.Type == ClipType.Lottie)
+        if (entry.Type == ClipType.lottie)
         {
             ValidateAndApplyLottieMetadata(entry, sourcePath);
             return;
@@ -65,7 +65,7 @@ public static partial class ToolExecutor
         MediaProbeResult probe;
         // Subtitles get their duration from their last cue rather than from ffmpeg, and they carry
         // no frame size, fps or audio.
-        if (entry.Type == ClipType.Subtitle)
+        if (entry.Type == ClipType.subtitle)
         {
             CaptionParseResult subtitle = SubtitleFile.Read(sourcePath);
             entry.Duration = SubtitleFile.DurationSeconds(subtitle.Entries);
@@ -89,26 +89,26 @@ public static partial class ToolExecutor
 
         // A video must have a video stream, and an audio file must have an audio stream. Both also
         // need a duration above zero. An image only needs decodable width and height above zero.
-        if (entry.Type == ClipType.Video &&
+        if (entry.Type == ClipType.video &&
             (!probe.HasVideo || probe.DurationSeconds <= 0))
             throw new InvalidDataException("media validation failed: video stream or positive duration is missing");
 
-        if (entry.Type == ClipType.Audio &&
+        if (entry.Type == ClipType.audio &&
             (!probe.HasAudio || probe.DurationSeconds <= 0))
             throw new InvalidDataException("media validation failed: audio stream or positive duration is missing");
 
-        if (entry.Type == ClipType.Image &&
+        if (entry.Type == ClipType.image &&
             (!probe.HasVideo || probe.Width is not > 0 || probe.Height is not > 0))
             throw new InvalidDataException("media validation failed: decodable image dimensions are missing");
 
         // Images get a duration of 0. Audio has no frame size, and only video keeps the probed
         // fps.
-        entry.Duration = entry.Type is ClipType.Image or ClipType.Lottie
+        entry.Duration = entry.Type is ClipType.image or ClipType.lottie
             ? 0
             : probe.DurationSeconds;
-        entry.SourceWidth = entry.Type == ClipType.Audio ? null : probe.Width;
-        entry.SourceHeight = entry.Type == ClipType.Audio ? null : probe.Height;
-        entry.SourceFps = entry.Type == ClipType.Video ? probe.Fps : null;
+        entry.SourceWidth = entry.Type == ClipType.audio ? null : probe.Width;
+        entry.SourceHeight = entry.Type == ClipType.audio ? null : probe.Height;
+        entry.SourceFps = entry.Type == ClipType.video ? probe.Fps : null;
         // HasAudio comes from the probe for every probed type, so a video with sound reports true.
         entry.HasAudio = probe.HasAudio;
     }
@@ -253,7 +253,7 @@ public static partial class ToolExecutor
                 .ToList();
             string cs = GetVisualSearchCacheScope(session);
             List<(string MediaRef, string Name, string? Path)> c = session.Manifest.Entries
-                .Where(e => e.Type is ClipType.Video or ClipType.Audio)
+                .Where(e => e.Type is ClipType.video or ClipType.audio)
                 .Where(e => mediaRef == null || e.Id == mediaRef)
                 .Select(e => (e.Id, string.IsNullOrWhiteSpace(e.Name) ? e.Id : e.Name, session.Resolver.ResolvePath(e)))
                 .ToList();

@@ -207,7 +207,7 @@ public static partial class ToolExecutor
         if (indicesJson is not null && matchesJson is not null)
             throw new InvalidOperationException("remove_words: pass either words or matches, not both.");
 
-        var aggressiveness = CutAggressiveness.Standard;
+        var aggressiveness = CutAggressiveness.balanced;
         // Enum.TryParse is case-sensitive here and also accepts numeric strings; a failed parse
         // resets aggressiveness, but the throw follows anyway.
         if (args["cutAggressiveness"]?.GetValue<string>() is { } root

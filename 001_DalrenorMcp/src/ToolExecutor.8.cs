@@ -274,7 +274,7 @@ public static partial class ToolExecutor
             {
                 var media = session.Manifest.Entries.FirstOrDefault(m => m.Id == e.MediaRef)
                     ?? throw new InvalidOperationException($"slot '{e.Slot.Name}': media not found: {e.MediaRef}");
-                if (media.Type is not (ClipType.Video or ClipType.Image))
+                if (media.Type is not (ClipType.video or ClipType.image))
                     throw new InvalidOperationException($"slot '{e.Slot.Name}': asset {e.MediaRef} is {media.Type}; layout slots take video or image.");
                 mediaById[e.Slot.Name] = media;
             }
@@ -309,7 +309,7 @@ public static partial class ToolExecutor
                 // and the Z 0 track below it.
                 foreach (var slot in LayoutEngine.Slots(layout).OrderBy(s => s.Z))
                 {
-                    var track = new Track { Type = ClipType.Video };
+                    var track = new Track { Type = ClipType.video };
                     timeline.Tracks.Insert(0, track);
                     slotTrack[slot.Name] = track;
                 }
@@ -417,7 +417,7 @@ public static partial class ToolExecutor
                 var (clip, track) = FindClipWithTrack(timeline, cid);
                 if (clip is null)
                     throw new InvalidOperationException($"slot '{e.Slot.Name}': clip not found: {cid}");
-                if (clip.MediaType is not (ClipType.Video or ClipType.Image))
+                if (clip.MediaType is not (ClipType.video or ClipType.image))
                     throw new InvalidOperationException($"slot '{e.Slot.Name}': clip {cid} is {clip.MediaType}; layout applies to video/image clips.");
                 int start = clip.StartFrame, end = clip.EndFrame;
                 // The track index is the key, so only clips found on the same track are compared.

@@ -33,7 +33,7 @@ public static partial class ToolExecutor
             clip = timeline.Tracks.SelectMany(t => t.Clips).FirstOrDefault(c => c.Id == clipId)
                 ?? throw new InvalidOperationException("Clip not found: " + clipId);
             // Image clips carry a graded frame too.
-            if (clip.MediaType != ClipType.Video && clip.MediaType != ClipType.Image)
+            if (clip.MediaType != ClipType.video && clip.MediaType != ClipType.image)
             {
                 throw new InvalidOperationException(
                     $"inspect_color needs a video/image clip; {clipId} is {clip.MediaType}.");
@@ -63,7 +63,7 @@ public static partial class ToolExecutor
                 ?? throw new InvalidOperationException("Media not found: " + mediaRef);
             // Images have a single frame, so any requested time reads at zero; other media convert
             // atFrame at the timeline rate and never go below zero.
-            sourceSeconds = media.Type == ClipType.Image
+            sourceSeconds = media.Type == ClipType.image
                 ? 0
                 : Math.Max(0, (atFrame ?? 0) / (double)timeline.Rate.FramesPerSecond);
             label = $"media {mediaRef} (ungraded) at {sourceSeconds:F2}s";

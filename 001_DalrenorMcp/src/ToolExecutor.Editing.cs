@@ -236,7 +236,7 @@ public static partial class ToolExecutor
         var codec = mode == "video" ? ParseCodec(args["codec"]?.GetValue<string>()) : VideoCodec.H264;
         var (quality, proresProfile, bitrateMbps, deprecationWarning) = mode == "video"
             ? ParseExportQualityOptions(args, codec, "export_project")
-            : (ExportQuality.Medium, Dalrenor.Core.Models.ProResProfile.Hq, (double?)null, (string?)null);
+            : (ExportQuality.High, Dalrenor.Core.Models.ProResProfile.Hq, (double?)null, (string?)null);
 
         var outputPath = args["outputPath"]?.GetValue<string>();
         var omittedPath = string.IsNullOrWhiteSpace(outputPath);
@@ -389,8 +389,8 @@ public static partial class ToolExecutor
                     ?? UserPreferences.Load().ResolvePreferHardwareEncode();
 
                 var hwMode = preferHardware
-                    ? Dalrenor.Media.Hardware.HardwareAccelerationMode.GpuWhenAvailable
-                    : Dalrenor.Media.Hardware.HardwareAccelerationMode.SoftwareOnly;
+                    ? Dalrenor.Media.Hardware.HardwareAccelerationMode.PreferHardware
+                    : Dalrenor.Media.Hardware.HardwareAccelerationMode.Software;
 
                 // This repeats the queue check right before enqueueing, since ExportProject's
                 // check against pending jobs applied only to non-video modes.
@@ -438,8 +438,8 @@ public static partial class ToolExecutor
                         queued["range"] = new { startFrame = qr.StartFrame, endFrame = qr.EndFrame };
                     // A ProRes export reports its profile. Every other codec reports its quality
                     // level.
-                    if (codec == VideoCodec.ProRes) queued["proresProfile"] = proresProfile.ToWireValue();
-                    else queued["quality"] = quality.ToWireValue();
+                    if (codec == VideoCodec.ProRes) queued["proresProfile"] = ProResProfileParsing.ToWireValue(proresProfile);
+                    else queued["quality"] = ExportQualityParsing.ToWireValue(quality);
                     if (bitrateMbps is { } qb) queued["bitrateMbps"] = qb;
                     // The custom size is reported only when both dimensions are present, matching
                     // the pair rule in ParseCustomExportDimensions.
@@ -481,8 +481,8 @@ public static partial class ToolExecutor
                 };
                 if (queueExportRange is { } qr0)
                     resultData["range"] = new { startFrame = qr0.StartFrame, endFrame = qr0.EndFrame };
-                if (codec == VideoCodec.ProRes) resultData["proresProfile"] = proresProfile.ToWireValue();
-                else resultData["quality"] = quality.ToWireValue();
+                if (codec == VideoCodec.ProRes) resultData["proresProfile"] = ProResProfileParsing.ToWireValue(proresProfile);
+                else resultData["quality"] = ExportQualityParsing.ToWireValue(quality);
                 if (bitrateMbps is { } resultBitrateMbps) resultData["bitrateMbps"] = resultBitrateMbps;
                 if (fgJob.AudioMeasurement is { } audioMeasurement) resultData["audioMeasurement"] = audioMeasurement;
                 if (customWidth is { } cw && customHeight is { } ch) { resultData["customWidth"] = cw; resultData["customHeight"] = ch; }

@@ -528,7 +528,7 @@ public static partial class ToolExecutor
         {
             Id = placeholderId,
             Name = name,
-            Type = ClipType.Video,
+            Type = ClipType.video,
             Source = MediaSource.Project($"media/{placeh}"),
             Duration = duration,
             GenerationStatus = "preparing",
@@ -654,7 +654,7 @@ public static partial class ToolExecutor
         {
             Id = placeholderId,
             Name = name,
-            Type = ClipType.Image,
+            Type = ClipType.image,
             Source = MediaSource.Project($"media/{fname}"),
             Duration = 0,
             FolderId = folderId,
@@ -756,7 +756,7 @@ public static partial class ToolExecutor
         {
             Id = placeholderId,
             Name = name,
-            Type = ClipType.Audio,
+            Type = ClipType.audio,
             Source = MediaSource.Project($"media/{fname}"),
             Duration = duration,
             FolderId = folderId,

@@ -391,7 +391,7 @@ public static partial class ToolExecutor
     {
         var entry = session.Manifest.Entries.FirstOrDefault(e => e.Id == subtitleRef)
             ?? throw new InvalidOperationException("Media asset not found: " + subtitleRef);
-        if (entry.Type != ClipType.Subtitle)
+        if (entry.Type != ClipType.subtitle)
             throw new InvalidOperationException($"add_captions: subtitleMediaRef must reference an SRT or WebVTT asset (got {entry.Type}).");
         // The asset must resolve to an existing local file. A missing path or file is reported as
         // offline, using the asset's display name.

@@ -65,17 +65,17 @@ public static partial class ToolExecutor
     {
         Dalrenor.Core.Models.Clip clip = timeline.Tracks.SelectMany(t => t.Clips).FirstOrDefault(c => c.Id == clipId)
             ?? throw new InvalidOperationException("Unknown clipId: " + clipId);
-        if (clip.MediaType == global::Dalrenor.Core.Models.ClipType.Audio)
+        if (clip.MediaType == global::Dalrenor.Core.Models.ClipType.audio)
         {
             return clip;
         }
 
-        if (clip.MediaType is global::Dalrenor.Core.Models.ClipType.Video or global::Dalrenor.Core.Models.ClipType.Image)
+        if (clip.MediaType is global::Dalrenor.Core.Models.ClipType.video or global::Dalrenor.Core.Models.ClipType.image)
         {
             Dalrenor.Core.Models.Clip[] carried = string.IsNullOrEmpty(clip.LinkGroupId)
                 ? []
                 : timeline.Tracks.SelectMany(t => t.Clips)
-                              .Where(c => c.MediaType == global::Dalrenor.Core.Models.ClipType.Audio && c.LinkGroupId == clip.LinkGroupId).Take(2).ToArray();
+                              .Where(c => c.MediaType == global::Dalrenor.Core.Models.ClipType.audio && c.LinkGroupId == clip.LinkGroupId).Take(2).ToArray();
             if (carried.Length == 1)
             {
                 return carried[0];
@@ -84,7 +84,7 @@ public static partial class ToolExecutor
             {
                 throw new InvalidOperationException("Select an audio clipId from the linked group.");
             }
-            if (clip.MediaType == global::Dalrenor.Core.Models.ClipType.Image)
+            if (clip.MediaType == global::Dalrenor.Core.Models.ClipType.image)
             {
                 return clip; // Image is silence-native input — presence is false, no error.
             }
