@@ -90,7 +90,7 @@ public static partial class ToolExecutor
 
         // An external file swapped for a different one since the import answers like an offline
         // asset, rather than overview detail from the wrong media — same refusal an edit makes.
-        if (resolved.Length > 0 && probe.resolver.ExternalState(probe.entry) != ExternalMediaState.Valid)
+        if (resolved.Length > 0 && probe.resolver.ExternalState(probe.entry) != ExternalMediaState.Allowed)
         {
             // Clearing the path here sends a swapped external file down the offline branch. It
             // skips the byte count, the overview, the transcription and the frame sampling.
@@ -118,7 +118,7 @@ public static partial class ToolExecutor
         Task<Storyboard?>? overviewTask = null;
         // For a non-video asset the overview request only adds a note, and the usual frames or
         // transcript still come back. An offline video gets neither a note nor an overview.
-        if (wantOverview && assetType is not ClipType.Video)
+        if (wantOverview && assetType is not ClipType.video)
             meta["overviewNote"] = "overview applies to video only; this asset returns its usual result.";
         else if (wantOverview && isOnline)
             overviewTask = StoryboardRenderer.RenderAsync(
@@ -132,7 +132,7 @@ public static partial class ToolExecutor
 
         (double transcriptStart, double transcriptEnd) =
             InspectTranscriptWindow(clip, probe.fps, requestedStart, requestedEnd);
-        if (isOnline && assetType is ClipType.Audio or ClipType.Video && assetHasAudio != false)
+        if (isOnline && assetType is ClipType.audio or ClipType.video && assetHasAudio != false)
         {
             try
             {
@@ -233,7 +233,7 @@ public static partial class ToolExecutor
         }
 
         // Lottie: sample frames composited over solid gray instead of FFmpeg frame extraction.
-        if (overviewTask is null && isOnline && assetType == ClipType.Lottie)
+        if (overviewTask is null && isOnline && assetType == ClipType.lottie)
         {
             var frameContent = new List<TextContent>();
             try
@@ -312,13 +312,13 @@ public static partial class ToolExecutor
 
         // A successful overview replaces per-frame sampling. Frames are taken only when no
         // overview was produced.
-        if (overviewTask is null && isOnline && assetType is ClipType.Video or ClipType.Image)
+        if (overviewTask is null && isOnline && assetType is ClipType.video or ClipType.image)
         {
             double windowStart = Math.Max(0, requestedStart ?? 0);
             double windowEnd = requestedEnd ?? assetDuration;
             List<double> timestamps;
             // Images, and media with no known duration, get a single frame at 0 s.
-            if (assetType == ClipType.Image || assetDuration <= 0)
+            if (assetType == ClipType.image || assetDuration <= 0)
             {
                 timestamps = [0];
             }
@@ -401,7 +401,7 @@ public static partial class ToolExecutor
             return;
 
         string transcriptSource2;
-        if (type == ClipType.Caption)
+        if (type == ClipType.subtitle)
         {
             try
             {
@@ -431,7 +431,7 @@ public static partial class ToolExecutor
 
         // Only audio and video carry a speech transcript. Other types return without a
         // transcription block.
-        if (type is not (ClipType.Audio or ClipType.Video))
+        if (type is not (ClipType.audio or ClipType.video))
             return;
         if (hasAudio == false)
         {
@@ -464,9 +464,9 @@ public static partial class ToolExecutor
             .Select(seg => new object?[]
             {
                 seg.Text,
-                Round3((ProjectHub.FramesFromSeconds(seg.Start, fps) - clip?.TrimStartFrame ?? 0) /
+                Round3((CaptionImporter.FrameFromSeconds(seg.Start, fps) - clip?.TrimStartFrame ?? 0) /
                        speed + (clip?.StartFrame ?? 0) / fps),
-                Round3((ProjectHub.FramesFromSeconds(seg.End, fps) - clip?.TrimStartFrame ?? 0) /
+                Round3((CaptionImporter.FrameFromSeconds(seg.End, fps) - clip?.TrimStartFrame ?? 0) /
                        speed + (clip?.StartFrame ?? 0) / fps)
             })
             .ToList();
@@ -488,9 +488,9 @@ public static partial class ToolExecutor
             AudioSpan span = transcribedSpan;
             transcription["transcribedSpan"] = new object?[]
             {
-                Round3((ProjectHub.FramesFromSeconds(span.StartSeconds, fps) - clip?.TrimStartFrame ?? 0) / speed +
+                Round3((CaptionImporter.FrameFromSeconds(span.StartSeconds, fps) - clip?.TrimStartFrame ?? 0) / speed +
                        (clip?.StartFrame ?? 0) / fps),
-                Round3((ProjectHub.FramesFromSeconds(span.StartSeconds + span.DurationSeconds, fps) -
+                Round3((CaptionImporter.FrameFromSeconds(span.StartSeconds + span.DurationSeconds, fps) -
                         clip?.TrimStartFrame ?? 0) / speed + (clip?.StartFrame ?? 0) / fps)
             };
         }
@@ -505,9 +505,9 @@ public static partial class ToolExecutor
                 .Select(w => new object?[]
                 {
                     w.Text,
-                    Round3((ProjectHub.FramesFromSeconds(w.Start, fps) - clip?.TrimStartFrame ?? 0) / speed +
+                    Round3((CaptionImporter.FrameFromSeconds(w.Start, fps) - clip?.TrimStartFrame ?? 0) / speed +
                            (clip?.StartFrame ?? 0) / fps),
-                    Round3((ProjectHub.FramesFromSeconds(w.End, fps) - clip?.TrimStartFrame ?? 0) / speed +
+                    Round3((CaptionImporter.FrameFromSeconds(w.End, fps) - clip?.TrimStartFrame ?? 0) / speed +
                            (clip?.StartFrame ?? 0) / fps)
                 })
                 .ToList();
@@ -574,19 +574,17 @@ public static partial class ToolExecutor
                 // Byte and matte imports change the session, so they run on the serialized context
                 // and return from there.
                 return ReadyImportResponse(ProjectHub.RunSerialized(
-                    () => ImportMediaFileBytes(session, base64, targetName, resolvedFolderId)));
+                    () => ImportMediaFileBytes(session, base64, source["mimeType"]?.GetValue<string>(), targetName, resolvedFolderId)));
             }
 
             if (path is null && source["matte"] is JsonObject matte)
             {
                 string resolvedFolderId = FolderBlobFolderId(folderId, folderPath);
                 return ReadyImportResponse(ProjectHub.RunSerialized(
-                    () => ImportTransparencyMatteAsset(
+                    () => ImportMatteAsset(
                         session,
-                        matte["descriptor"] is JsonObject descriptor
-                            ? GeneratedProviderResponse.Capture(descriptor)
-                            : null,
-                        matte["path"]?.GetValue<string>(),
+                        matte["hex"]?.GetValue<string>() ?? throw new InvalidOperationException("source.matte.hex is required"),
+                        matte["aspectRatio"]?.GetValue<string>() ?? "Project",
                         targetName,
                         resolvedFolderId)));
             }
