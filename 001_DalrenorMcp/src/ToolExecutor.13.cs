@@ -287,9 +287,9 @@ public static partial class ToolExecutor
         // spaces.
         return s.Trim().ToLowerInvariant() switch
         {
-            "linear" => Interpolation.Linear,
-            "smooth" => Interpolation.EaseInOut,
-            "hold" => Interpolation.Hold,
+            "linear" => Interpolation.linear,
+            "smooth" => Interpolation.smooth,
+            "hold" => Interpolation.hold,
             _ => throw new InvalidOperationException(
                 $"{path}: unknown curve '{s}'. Use one of: linear, smooth, hold"),
         };
@@ -460,8 +460,7 @@ public static partial class ToolExecutor
 
         // The relink runs in a second serialized section so manifest changes stay under the
         // project lock.
-        return ProjectHub.RunSerialized(() => ExecuteRelinkMedia(
-            () => BatchMediaRelinker.RelinkMediaCoreAsync(snap.session, mediaRef!, normalized, probed), snap.session));
+        return ProjectHub.RunSerialized(() => ExecuteRelinkMedia(snap.session, mediaRef!, normalized, probed));
     }
 
     /// <summary>

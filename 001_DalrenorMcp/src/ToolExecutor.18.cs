@@ -11,7 +11,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dalrenor.Core.Account;
 using Dalrenor.Core.Generation;
-using Dalrenor.Core.Media;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Project;
 using Dalrenor.Core.Session;
@@ -170,7 +169,7 @@ public static partial class ToolExecutor
                         var existing = session.Manifest.Folders.FirstOrDefault(f =>
                             (string.Equals(f.Name, segment, StringComparison.Ordinal)
                              || string.Equals(f.Name, segment, StringComparison.OrdinalIgnoreCase))
-                            && f.ParentId == chainParent);
+                            && f.ParentFolderId == chainParent);
                         chainParent = existing != null ? existing.Id : AddFolderWithParent(session, chainParent, segment).Id;
                     }
                 }
@@ -190,7 +189,7 @@ public static partial class ToolExecutor
                     // files leave no empty folders behind.
                     foldersCreated += EnsureFolderPath(
                         session, parentFolderId, prepared.FolderPath, preferExistingInTargetParent: true,
-                        assignedFolderId: result.Entry.FolderId ?? parentFolderId);
+                        assignedFolderId: result.Entry.FolderId ?? parentFolderId, entry: result.Entry);
                     mediaRefs.Add(result.Entry.ExportFileName);
                 }
 
