@@ -334,7 +334,7 @@ public sealed class ShotCutDetector
             var track = timeline.Tracks[trackIndex];
             // Only visible video tracks contribute. Clips are taken in start order within each
             // track, so tokens and analysis order are deterministic for a given timeline.
-            if (track.Type != ClipType.Video || track.Hidden)
+            if (track.Type != ClipType.video || track.Hidden)
             {
                 continue;
             }
@@ -356,7 +356,7 @@ public sealed class ShotCutDetector
 
                 // Clips on video tracks whose media is audio, a still image, text or a solid color
                 // have no motion content, so they are skipped without counting as offline.
-                if (clip.MediaType is ClipType.Audio or ClipType.Image or ClipType.Text or ClipType.Color)
+                if (clip.MediaType is ClipType.audio or ClipType.image or ClipType.text)
                 {
                     continue;
                 }

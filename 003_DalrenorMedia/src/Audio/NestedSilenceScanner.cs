@@ -32,7 +32,7 @@ public sealed class NestedSilenceScanner
         for (int trackIndex = 0; trackIndex < parent.Tracks.Count; trackIndex++)
         {
             var track = parent.Tracks[trackIndex];
-            if (track.Muted || track.Hidden || track.Type is not (ClipType.Video or ClipType.Audio))
+            if (track.Muted || track.Hidden || track.Type is not (ClipType.video or ClipType.audio))
             {
                 continue;
             }
@@ -322,7 +322,7 @@ public sealed class NestedSilenceScanner
         double fps = timeline.Rate.FramesPerSecond;
         foreach (var track in timeline.Tracks)
         {
-            if (track.Muted || track.Hidden || track.Type is not (ClipType.Video or ClipType.Audio))
+            if (track.Muted || track.Hidden || track.Type is not (ClipType.video or ClipType.audio))
             {
                 continue;
             }
@@ -353,8 +353,8 @@ public sealed class NestedSilenceScanner
                         }
                     }
                 }
-                else if (track.Type == ClipType.Audio && AudibleProjectionSpeed(clip.Speed) &&
-                    clip.MediaType is (ClipType.Video or ClipType.Audio) && !string.IsNullOrEmpty(clip.MediaRef))
+                else if (track.Type == ClipType.audio && AudibleProjectionSpeed(clip.Speed) &&
+                    clip.MediaType is (ClipType.video or ClipType.audio) && !string.IsNullOrEmpty(clip.MediaRef))
                 {
                     var path = resolveAudioPath(clip.MediaRef!);
                     if (path is not null)
@@ -369,7 +369,7 @@ public sealed class NestedSilenceScanner
     }
 
     private static bool IsSequenceClip(Clip clip) =>
-        clip.SourceClipType == ClipType.Sequence || clip.MediaType == ClipType.Sequence;
+        clip.SourceClipType == ClipType.sequence || clip.MediaType == ClipType.sequence;
 
     private static bool AudibleProjectionSpeed(double speed) => double.IsFinite(speed) && speed > 0;
 

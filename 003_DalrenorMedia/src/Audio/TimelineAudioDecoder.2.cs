@@ -259,7 +259,7 @@ public sealed class TimelineAudioLevelSampler
     {
         foreach (var track in timeline.Tracks)
         {
-            if (track.Muted || track.Hidden || track.Type != ClipType.Audio)
+            if (track.Muted || track.Hidden || track.Type != ClipType.audio)
             {
                 continue;
             }
@@ -285,7 +285,7 @@ public sealed class TimelineAudioLevelSampler
                     continue;
                 }
 
-                if (clip.MediaType is not (ClipType.Video or ClipType.Audio)
+                if (clip.MediaType is not (ClipType.video or ClipType.audio)
                     || string.IsNullOrEmpty(clip.MediaRef))
                 {
                     continue;
@@ -328,7 +328,7 @@ public sealed class TimelineAudioLevelSampler
         var outerFps = outerFrameRate.FramesPerSecond;
         foreach (var track in timeline.Tracks)
         {
-            if (track.Muted || track.Hidden || track.Type is not (ClipType.Video or ClipType.Audio))
+            if (track.Muted || track.Hidden || track.Type is not (ClipType.video or ClipType.audio))
             {
                 continue;
             }
@@ -390,7 +390,7 @@ public sealed class TimelineAudioLevelSampler
     }
 
     private static bool IsSequenceClip(Clip clip) =>
-        clip.SourceClipType == ClipType.Sequence || clip.MediaType == ClipType.Sequence;
+        clip.SourceClipType == ClipType.sequence || clip.MediaType == ClipType.sequence;
 
     private async Task<(float Left, float Right)> SampleNestedAsync(
         (string Path, double MediaSeconds, double Volume, int InnerFrame, double InnerFps) nested,

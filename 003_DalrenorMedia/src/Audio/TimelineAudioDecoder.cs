@@ -46,7 +46,7 @@ public sealed class TimelineAudioDecoder(IAudioSource? source = null)
                 incoming.TryAdd(transition.ClipB.Id, transition); outgoing.TryAdd(transition.ClipA.Id, transition);
             }
         foreach (var track in timeline.Tracks)
-            if (!track.Muted && !track.Hidden && track.Type is ClipType.Audio or ClipType.Video)
+            if (!track.Muted && !track.Hidden && track.Type is ClipType.audio or ClipType.video)
             {
                 var previousEndFrame = int.MinValue;
                 foreach (var clip in track.Clips.OrderBy(clip => clip.StartFrame))
@@ -57,13 +57,13 @@ public sealed class TimelineAudioDecoder(IAudioSource? source = null)
                     // Guard geometry before overlap: invalid geometry sorts and rejects the same way regardless of its position.
                     if (clip.DurationFrames <= 0)
                     {
-                        if (track.Type == ClipType.Audio || IsSequenceClip(clip))
+                        if (track.Type == ClipType.audio || IsSequenceClip(clip))
                             diagnostics.Add(new TimelineAudioDiagnostic(clip.Id, "Skipped zero-duration clip."));
                         continue;
                     }
                     if (clip.StartFrame < previousEndFrame)
                     {
-                        if (track.Type == ClipType.Audio)
+                        if (track.Type == ClipType.audio)
                             diagnostics.Add(new TimelineAudioDiagnostic(clip.Id, "Skipped overlapping clip on the same audio track."));
                         continue;
                     }
@@ -81,7 +81,7 @@ public sealed class TimelineAudioDecoder(IAudioSource? source = null)
                             cancellationToken, timelineLookup, nestingDepth, segments, diagnostics, effects, nestedPrograms).ConfigureAwait(false);
                         continue;
                     }
-                    if (track.Type != ClipType.Audio)
+                    if (track.Type != ClipType.audio)
                         continue;
 
                     string? path;
@@ -184,9 +184,9 @@ public sealed class TimelineAudioDecoder(IAudioSource? source = null)
         var owners = new Dictionary<(string, string), (string ClipId, bool IsAudio)>();
         foreach (var track in timeline.Tracks)
             // Sequence carriers live on video and audio tracks.
-            if (track.Type is ClipType.Video or ClipType.Audio)
+            if (track.Type is ClipType.video or ClipType.audio)
             {
-                var isAudio = track.Type == ClipType.Audio;
+                var isAudio = track.Type == ClipType.audio;
                 foreach (var clip in track.Clips)
                     if (clip.DurationFrames > 0 && IsSequenceClip(clip) && !string.IsNullOrEmpty(clip.LinkGroupId))
                     {
@@ -212,7 +212,7 @@ public sealed class TimelineAudioDecoder(IAudioSource? source = null)
     }
 
     private static bool IsSequenceClip(Clip clip) =>
-        clip.SourceClipType == ClipType.Sequence || clip.MediaType == ClipType.Sequence;
+        clip.SourceClipType == ClipType.sequence || clip.MediaType == ClipType.sequence;
 
     private static Clip CopyForNestedPlacement(Clip clip) => new()
     {

@@ -767,7 +767,7 @@ public sealed class TimelineExporter : IDisposable
         // Only visible, unmuted audio tracks with enabled, non-empty clips inside the range count
         // as direct audio.
         bool hasDirectAudioClip = timeline.Tracks.Any(track =>
-            track.Type == ClipType.Audio && !track.Muted && !track.Hidden
+            track.Type == ClipType.audio && !track.Muted && !track.Hidden
             && track.Clips.Any(clip => clip.Enabled && clip.DurationFrames > 0 && range.Overlaps(clip.StartFrame, clip.EndFrame) && !IsNestedSequence(clip)));
         // Nested sequences can carry audio on any track type, so track type is not checked.
         bool hasNestedSequence = timeline.Tracks.Any(track =>
@@ -828,5 +828,5 @@ public sealed class TimelineExporter : IDisposable
     /// <summary>
     /// Whether the clip is a nested sequence, by its source or media type.
     /// </summary>
-    internal static bool IsNestedSequence(Clip clip) => clip.SourceClipType == ClipType.Sequence || clip.MediaType == ClipType.Sequence;
+    internal static bool IsNestedSequence(Clip clip) => clip.SourceClipType == ClipType.sequence || clip.MediaType == ClipType.sequence;
 }

@@ -72,13 +72,13 @@ public static class HardwareBenchmark
             {
                 new()
                 {
-                    Type = ClipType.Video,
+                    Type = ClipType.video,
                     Clips = new List<Clip>
                     {
                         new()
                         {
                             MediaRef = "bench",
-                            MediaType = ClipType.Video,
+                            MediaType = ClipType.video,
                             DurationFrames = frames,
                             Effects = new List<Effect>
                             {

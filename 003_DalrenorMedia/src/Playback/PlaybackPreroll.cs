@@ -43,7 +43,7 @@ public static class PlaybackPreroll
         var targets = new List<PrerollTarget>();
         foreach (var track in timeline.Tracks)
         {
-            if (track.Type != ClipType.Video || track.Hidden)
+            if (track.Type != ClipType.video || track.Hidden)
                 continue;
 
             Clip? previous = null;
@@ -56,7 +56,7 @@ public static class PlaybackPreroll
                 var before = previous;
                 previous = clip;
 
-                if (clip.MediaType != ClipType.Video || clip.DurationFrames <= 0)
+                if (clip.MediaType != ClipType.video || clip.DurationFrames <= 0)
                     continue;
 
                 var shift = transitionLeads is not null && transitionLeads.TryGetValue(clip.Id, out var lead) ? lead : 0;
@@ -91,7 +91,7 @@ public static class PlaybackPreroll
     {
         if (before is not null &&
             before.EndFrame == clip.StartFrame &&
-            before.MediaType == ClipType.Video &&
+            before.MediaType == ClipType.video &&
             string.Equals(before.MediaRef, clip.MediaRef, StringComparison.Ordinal) &&
             before.Speed.Equals(clip.Speed))
         {

@@ -377,7 +377,7 @@ public sealed class PreviewFrameProvider : IPreviewFrameProvider, IDisposable
     /// </summary>
     private static bool IsDecodable(in ResolvedFrameClip layer) =>
         layer.MediaPath is not null
-        && layer.MediaType is ClipType.Video or ClipType.Image;
+        && layer.MediaType is ClipType.video or ClipType.image;
 
     /// <summary>
     /// The composite's output raster size for <paramref name="timeline"/>:

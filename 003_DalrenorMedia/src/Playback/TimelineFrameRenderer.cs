@@ -221,13 +221,13 @@ public sealed class TimelineFrameRenderer : IDisposable
                     continue;
                 }
 
-                if (layer.MediaType == ClipType.Sequence)
+                if (layer.MediaType == ClipType.sequence)
                 {
                     orderedLayers[index] = await RenderSequenceLayerAsync(layer, frame, timeline, depth, cancellationToken).ConfigureAwait(false);
                     continue;
                 }
 
-                if (layer.MediaType == ClipType.LottieAnimation)
+                if (layer.MediaType == ClipType.lottie)
                 {
                     orderedLayers[index] = await RenderLottieLayerAsync(layer, outputWidth, outputHeight, cancellationToken).ConfigureAwait(false);
                     continue;
@@ -449,7 +449,7 @@ public sealed class TimelineFrameRenderer : IDisposable
                 }
 
                 // Title clips, and any clip carrying text content, are drawn as text layers.
-                if (clip.MediaType != ClipType.Title && string.IsNullOrEmpty(clip.TextContent))
+                if (clip.MediaType != ClipType.text && string.IsNullOrEmpty(clip.TextContent))
                 {
                     continue;
                 }
@@ -984,7 +984,7 @@ public sealed class TimelineFrameRenderer : IDisposable
             return null;
         }
 
-        if (clip.MediaType is ClipType.Title or ClipType.Audio)
+        if (clip.MediaType is ClipType.text or ClipType.audio)
         {
             return null;
         }
@@ -1005,7 +1005,7 @@ public sealed class TimelineFrameRenderer : IDisposable
         }
         opacity = clip.OpacityAt(opacityFrame);
 
-        if (clip.MediaType == ClipType.Sequence)
+        if (clip.MediaType == ClipType.sequence)
         {
             Timeline? nested = ResolveNestedTimeline(clip.MediaRef);
             if (nested is null)
@@ -1038,18 +1038,18 @@ public sealed class TimelineFrameRenderer : IDisposable
         string? path = _mediaResolver?.ResolvePath(clip.MediaRef);
         // Lottie clips go on without a resolved path, so path! may pass null to the Lottie
         // renderer.
-        if (string.IsNullOrEmpty(path) && clip.MediaType != ClipType.LottieAnimation)
+        if (string.IsNullOrEmpty(path) && clip.MediaType != ClipType.lottie)
         {
             return null;
         }
 
-        double sourceSeconds = clip.MediaType == ClipType.Picture
+        double sourceSeconds = clip.MediaType == ClipType.image
             ? 0.0
             : TimelineFrameResolver.SourceSecondsAt(clip, opacityFrame, timeline.Rate);
         try
         {
             VideoFrame decoded;
-            if (clip.MediaType == ClipType.LottieAnimation)
+            if (clip.MediaType == ClipType.lottie)
             {
                 VideoFrame? lottie = await TryDecodeLottieOrPlaceholderAsync(
                     new ResolvedFrameClip(
@@ -1285,21 +1285,21 @@ public sealed class TimelineFrameRenderer : IDisposable
 
     private static bool IsPictureClip(Clip clip)
     {
-        if (clip.MediaType == ClipType.Audio)
+        if (clip.MediaType == ClipType.audio)
         {
             return false;
         }
 
-        if (clip.MediaType == ClipType.Title)
+        if (clip.MediaType == ClipType.text)
         {
             return !string.IsNullOrEmpty(clip.TextContent);
         }
 
         return clip.MediaType
-            is ClipType.Video
-            or ClipType.Picture
-            or ClipType.LottieAnimation
-            or ClipType.Sequence;
+            is ClipType.video
+            or ClipType.image
+            or ClipType.lottie
+            or ClipType.sequence;
     }
 
     private static byte[] OpaqueBlack(int width, int height)

@@ -18,7 +18,7 @@ public static class TimelineFrameResolver
         for (var trackIndex = timeline.Tracks.Count - 1; trackIndex >= 0; trackIndex--)
         {
             var track = timeline.Tracks[trackIndex];
-            if (track.Type == ClipType.Audio || track.Hidden)
+            if (track.Type == ClipType.audio || track.Hidden)
             {
                 continue;
             }
@@ -26,7 +26,7 @@ public static class TimelineFrameResolver
             // At most one clip per track is taken; audio and adjustment clips are dropped after
             // selection rather than skipped past.
             var clip = VisibleClipAt(track, frame);
-            if (clip is null || clip.MediaType is ClipType.Audio or ClipType.Adjustment)
+            if (clip is null || clip.MediaType is ClipType.audio)
             {
                 continue;
             }
@@ -39,7 +39,7 @@ public static class TimelineFrameResolver
             }
 
             // Images have no timeline of their own, so their source time is always zero.
-            var sourceSeconds = clip.MediaType == ClipType.Image ? 0.0 : SourceSecondsAt(clip, frame, timeline.Rate);
+            var sourceSeconds = clip.MediaType == ClipType.image ? 0.0 : SourceSecondsAt(clip, frame, timeline.Rate);
             resolved.Add(new ResolvedFrameClip(
                 clip.Id,
                 clip.MediaRef,

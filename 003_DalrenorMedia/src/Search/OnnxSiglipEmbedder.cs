@@ -103,7 +103,7 @@ public sealed class OnnxSiglipEmbedder : ISemanticVisualEmbedder, IDisposable
         // Pixel encoding needs both a Ready status and a live session. Every encode method checks
         // this flag before it does any work.
         EncodesPixels = status == SemanticEmbedderStatus.Ready && session is not null;
-        Mode = EncodesPixels ? SemanticSearchMode.SemanticInstalled : SemanticSearchMode.OcrOnly;
+        Mode = EncodesPixels ? SemanticSearchMode.Model : SemanticSearchMode.Unavailable;
     }
 
     public string ModelId => "siglip2-base-patch16-256";

@@ -14,7 +14,7 @@ public sealed record VisualSearchRequest(
 /// <summary>A media item offered for indexing; a null SourcePath means it is offline.</summary>
 public sealed record VisualSearchAsset(string MediaRef, string Name, ClipType Type, string? SourcePath, double DurationSeconds)
 {
-    public bool IsVisual => Type is ClipType.Video or ClipType.Image;
+    public bool IsVisual => Type is ClipType.video or ClipType.image;
 }
 
 /// <summary>A parsed visual query (see <see cref="VisualSearchQueryParser"/>).</summary>

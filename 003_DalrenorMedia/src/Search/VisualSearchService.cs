@@ -288,7 +288,7 @@ public sealed class VisualSearchService : IVisualSearchService
     {
         // Images and clips with unknown or zero duration get a single frame at 0 seconds, whatever
         // count was requested.
-        if (asset.Type == ClipType.Image || asset.DurationSeconds <= 0)
+        if (asset.Type == ClipType.image || asset.DurationSeconds <= 0)
         {
             return [0];
         }

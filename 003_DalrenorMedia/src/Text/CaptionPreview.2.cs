@@ -62,8 +62,8 @@ public static class CaptionPreview
         var clip = new Clip
         {
             MediaRef = "",
-            MediaType = ClipType.Text,
-            SourceClipType = ClipType.Text,
+            MediaType = ClipType.text,
+            SourceClipType = ClipType.text,
             StartFrame = 0,
             DurationFrames = durationFrames,
             Opacity = 1,
@@ -111,7 +111,7 @@ public static class CaptionPreview
             Fps = Math.Max(1, fps),
             Width = pixelWidth,
             Height = pixelHeight,
-            Tracks = [new Track { Type = ClipType.Video, Clips = [clip] }],
+            Tracks = [new Track { Type = ClipType.video, Clips = [clip] }],
         };
 
         return RenderOnceAsync(timeline, frame, pixelWidth, pixelHeight, cancellationToken);

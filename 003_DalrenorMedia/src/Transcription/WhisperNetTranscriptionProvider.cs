@@ -61,7 +61,7 @@ public sealed class WhisperNetTranscriptionProvider : ITranscriptionProvider
         _ensureModel = ensureModel ?? WhisperModelStore.EnsureDefaultAsync;
     }
 
-    public TranscriptionProvider Provider => TranscriptionProvider.WhisperNet;
+    public TranscriptionProvider Provider => TranscriptionProvider.local;
 
     public async Task<TranscriptionResult> TranscribeAsync(
         string mediaPath, string? language = null, CancellationToken cancellationToken = default)
@@ -278,12 +278,12 @@ public sealed class WhisperNetTranscriptionProvider : ITranscriptionProvider
 /// <param name="Text">Token text.</param>
 /// <param name="Start">Start seconds on the mixdown sample axis.</param>
 /// <param name="End">End seconds on the mixdown sample axis.</param>
-public readonly record struct WhisperMappedToken(string Text, double Start, double End)
+public record struct WhisperMappedToken(string Text, double Start, double End)
 {
     /// <summary>
     /// Null when the model gave no DTW time for this token.
     /// </summary>
-    public double? DtwTime { get; init; }
+    public double? DtwTime { get; set; }
 }
 
 /// <summary>Segment text and its timed tokens (seconds), mono mixdown axis.</summary>
