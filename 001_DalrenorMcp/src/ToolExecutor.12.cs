@@ -304,7 +304,7 @@ public static partial class ToolExecutor
             throw new InvalidOperationException("clipIds must be an array");
         }
 
-        var result = EditCommands.RemoveClips(session, clipIds);
+        var result = EditCommands.RemoveClips(session, clipIds, ripple: false);
         if (!result.Ok) throw new InvalidOperationException(result.Error ?? "Failed to remove clips");
         return GetMutationResult(session, before);
     }

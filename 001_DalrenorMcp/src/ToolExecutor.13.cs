@@ -115,8 +115,9 @@ public static partial class ToolExecutor
                 {
                     // Seconds are source-media time, so the mapping depends on the clip's trim and
                     // speed; clips that are not media-backed fail here rather than being skipped.
-                    if (!session.TryMapSourceTimeToTimelineFrame(timeline, trackIndex, clip, secondOrFrame, out mapped))
+                    if (clip.MediaType is not (ClipType.video or ClipType.audio))
                         throw new InvalidOperationException($"Couldn't map source time {secondOrFrame} on clip {clipId} (media clips only).");
+                    mapped = clip.StartFrame + (timeline.Rate.FramesForSeconds(secondOrFrame) - clip.TrimStartFrame) / (clip.Speed == 0 ? 1 : clip.Speed);
                 }
                 else
                     mapped = secondOrFrame; // frames are already timeline project frames.

@@ -148,7 +148,7 @@ public static partial class ToolExecutor
                         clipsOnTrack.Add(GetCompactClip(clip, linkFoldCg, foldedColorCg));
                     }
                 }
-                ProcessCaptionGroups(clipsOnTrack, full: false, fromFrame: null, toFrame: null,
+                ProcessCaptionGroups(clipsOnTrack, captionDetail: false, startFrame: null, endFrame: null,
                     out _, out var groupsForResponse);
                 foreach (var groupWithTrack in groupsForResponse)
                 {
@@ -204,8 +204,8 @@ public static partial class ToolExecutor
 
                 // With full: true, grouped clips come back as tuples; they are unpacked below into
                 // per-clip entries so each id can be looked up.
-                ProcessCaptionGroups(itemsForTrack, full: true,
-                    fromFrame: null, toFrame: null,
+                ProcessCaptionGroups(itemsForTrack, captionDetail: true,
+                    startFrame: null, endFrame: null,
                     out var compactItems, out var groupedResponses);
 
                 foreach (var item in compactItems)

@@ -133,7 +133,7 @@ public static partial class ToolExecutor
                 // Preparation copies or probes each file without touching the manifest; one bad
                 // file is recorded as a failure and does not stop the rest.
                 var prepared = MediaLibraryCommands.PrepareImportedFile(
-                    context.PackagePath!, context.ManifestUnreadable, createNewMediaEntry: true, item.Path, null, null,
+                    context.PackagePath!, context.ManifestUnreadable, folderExists: true, item.Path, null, null,
                     ValidateAndProbeImportedMediaMetadata, out var preparedImport, referenceInPlace, cancellationToken);
                 if (!prepared.Ok || !preparedImport.HasValue)
                 {
@@ -175,7 +175,11 @@ public static partial class ToolExecutor
                 }
 
                 var imported = preparedItems
-                    .Select(item => MediaLibraryCommands.ImportPreparedEntry(session, item.Prepared))
+                    .Select(item =>
+                    {
+                        var committed = MediaLibraryCommands.CommitImportedFile(session, item.Prepared);
+                        return (committed.Ok, Entry: committed.Ok ? item.Prepared.Entry : null, committed.Error);
+                    })
                     .ToList();
                 foreach (var (prepared, result) in preparedItems.Zip(imported))
                 {
@@ -196,7 +200,7 @@ public static partial class ToolExecutor
                 // Folders are canonicalized before the single save, so the manifest is written
                 // once per import.
                 session.Manifest!.Folders = MediaLibraryService.CanonicalizeFolders(session.Manifest!.Folders);
-                session.SaveMediaManifest();
+                session.Save();
             });
             return new DirectoryImportOutcome(mediaRefs.Count, foldersCreated, mediaRefs, failures);
         }

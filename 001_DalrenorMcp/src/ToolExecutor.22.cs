@@ -66,7 +66,7 @@ public static partial class ToolExecutor
             // timeline against its state before the edit.
             var snap = TakeTimelineSnapshot(session.ActiveTimeline);
             var result = Dalrenor.Core.Session.EditCommands.SetClipProperties(
-                session, new[] { clipId },
+                session, new[] { clipId }, null, null, null, null, null, null, null, null,
                 crop: crop);
             if (!result.Ok)
                 throw new InvalidOperationException(result.Error ?? "suggest_crop apply failed");

@@ -31,7 +31,7 @@ public static partial class ToolExecutor
         {
             // The media list is read under the hub's serialization so it is not walked while
             // another operation changes it.
-            MediaManifestEntry? placeholder = ProjectHub.RunSerialized(() => session.CurrentMedia.FirstOrDefault(entry => entry.Id == placeholderId));
+            MediaManifestEntry? placeholder = ProjectHub.RunSerialized(() => session.Manifest.Entries.FirstOrDefault(entry => entry.Id == placeholderId));
             string mediaKind = placeholder is not null && IsImagesJob(placeholder) ? "image" : "media";
             // With no manifest entry the engine id falls back to "video" and the kind to "media".
             string engineId = placeholder?.Type.ToString() ?? "video";

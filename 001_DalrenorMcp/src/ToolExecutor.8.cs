@@ -55,7 +55,7 @@ public static partial class ToolExecutor
         int w = Math.Max(1, (int)Math.Round(timeline.Width * scale));
         int h = Math.Max(1, (int)Math.Round(timeline.Height * scale));
         using var renderer = new TimelineFrameRenderer(
-            new FfmpegFrameSource(), session.Resolver.ForTransfer(), lookup: SessionTimelineLookup.For(session));
+            new FfmpegFrameSource(), session.Resolver.ForTransfer(), timelineLookup: SessionTimelineLookup.For(session));
         var content = new List<TextContent>();
         // The first content item is the summary, followed by a JSON layer list per frame and then
         // that frame's PNG or a no-video note.

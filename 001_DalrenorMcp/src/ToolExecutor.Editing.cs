@@ -405,8 +405,8 @@ public static partial class ToolExecutor
                 var exporter = new TimelineExporter(
                     Dalrenor.Media.Compositing.CompositorFactory.Create(),
                     new Dalrenor.Media.Export.ExportFrameSource(), session.Resolver.ForTransfer(),
-                    mapping: Dalrenor.Core.Session.SessionTimelineLookup.For(session),
-                    hardwareMode: hwMode)
+                    timelineLookup: Dalrenor.Core.Session.SessionTimelineLookup.For(session),
+                    acceleration: hwMode)
                 {
                     AllowPartialPicture = allowOfflineMedia
                 };

@@ -415,7 +415,7 @@ public static partial class ToolExecutor
         string groupId = Timeline.NewId();
         var snapshot = TakeTimelineSnapshot(timeline);
         var result = CaptionImporter.ImportCaptions(session, parsed.Entries, style: style,
-            layoutForText: text => TextClipCommands.FitTransform(text, style, canvasW, canvasH, 0.5, 0.9),
+            transformFor: text => TextClipCommands.FitTransform(text, style, canvasW, canvasH, 0.5, 0.9),
             captionGroupId: groupId);
         if (!result.Ok) throw new InvalidOperationException("add_captions: " + result.Error);
 
