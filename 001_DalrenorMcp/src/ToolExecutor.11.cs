@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dalrenor.Core.Export;
 using Dalrenor.Core.IO;
+using Dalrenor.Core.Project;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.Generation;
@@ -22,14 +23,7 @@ public static partial class ToolExecutor
 
         // Only the manifest lookup and path resolution run under ProjectHub serialization; the
         // slower beat analysis runs outside it.
-        var filePath = ProjectHub.RunSerialized(() =>
-        {
-            var session = GetSession();
-            var entry = session.Manifest.Entries.FirstOrDefault(e => e.Id == mediaRef)
-                ?? throw new InvalidOperationException($"Media asset not found: {mediaRef}");
-            var (path, _, _) = ResolveEntryFilePath(session, entry, mediaRef);
-            return path;
-        });
+        var filePath = ProjectHub.RunSerialized(() => ResolveBeatSourcePath(mediaRef));
 
         var detector = new Dalrenor.Media.Audio.EnergyFluxBeatDetector();
         var analysis = detector.DetectAsync(filePath).GetAwaiter().GetResult();
@@ -129,57 +123,8 @@ public static partial class ToolExecutor
         // call itself, not the background job.
         var sessionPackagePath = session.PackagePath ?? throw new InvalidOperationException("Open project has no package path.");
 
-        RunGenerationBackground(session, placeholderId, async ct =>
-        {
-            var gen = GetGenerationService();
-            var jobSubmission = await gen.SubmitVideoUpscaleAsync(modelId, sourceUri, ct);
-            var output = await gen.GetVideoUpscaleResultAsync(modelId, jobSubmission, ct);
-
-            var outputUrl = output.UrlString();
-            if (string.IsNullOrEmpty(outputUrl))
-                throw new Exception("Upscale completed but no output url returned (model: " + modelId + ").");
-
-            using var req = new HttpRequestMessage(HttpMethod.Get, outputUrl);
-            using var resp = await _http.SendAsync(req, ct);
-            resp.EnsureSuccessStatusCode();
-            var bytes = await resp.Content!.ReadAsByteArrayAsync(ct);
-
-            var timelineDuration = sourceDuration;
-            // Duration is re-probed only when the upscale output reports no positive duration, the
-            // asset is not an image and the source had a known length. A probe that also finds
-            // nothing leaves the source duration in place.
-            if (output.Duration.Seconds <= 0 && sourceType != ClipType.image && sourceDuration > 0)
-            {
-                var probed = await Dalrenor.Media.Media.Probing.ProbeAsync(sourceUri, ct);
-                if (probed.Duration is { Seconds: > 0 } pd)
-                    timelineDuration = pd.Seconds;
-            }
-
-            // File write and manifest update share one lock, so the placeholder never loses its
-            // "preparing" status before its media file exists on disk.
-            lock (_sessionLock)
-            {
-                var mediaDir = Path.Combine(sessionPackagePath, "media");
-                Directory.CreateDirectory(mediaDir);
-                File.WriteAllBytes(Path.Combine(mediaDir, outFilename), bytes);
-
-                // The placeholder is looked up again by id, because the entry list may have
-                // changed while the job ran; if it was removed, the job throws instead of writing
-                // to a stale object.
-                var target = session.Manifest.Entries.FirstOrDefault(e => e.Id == placeholderId)
-                    ?? throw new Exception("Placeholder entry vanished");
-                target.GenerationStatus = null;
-                if (target.Type != ClipType.image && timelineDuration > 0)
-                    target.Duration = timelineDuration;
-                if (target.Type == ClipType.video)
-                    target.HasAudio = ProbeFileWithStreams(Path.Combine(mediaDir, outFilename)).isVideo
-                        ? ProbeFileWithStreams(Path.Combine(mediaDir, outFilename)).hasAudio
-                        : target.HasAudio;
-
-                session.MarkDirty();
-                session.Save();
-            }
-        });
+        RunGenerationBackground(session, placeholderId,
+            ct => RunUpscaleJobAsync(session, mediaRef, placeholderId, sourceDuration, modelId, sessionPackagePath, ct));
 
         return GenerationAccepted(placeholderId,
             $"Upscale started. Placeholder asset ID: {placeholderId}. Model: {modelId}. Poll get_media pending=true for completion.",
@@ -401,7 +346,7 @@ public static partial class ToolExecutor
         // A path counts as taken if it exists on disk, is reserved by a queued export, or is in
         // flight. This prevents two concurrent exports from choosing the same name.
         bool Taken(string candidate) =>
-            ExportDestination.IsOccupied(candidate) ||
+            ExportDestination.Inspect(candidate) != ExportDestinationKind.Absent ||
             _exportQueue.IsDestinationReserved(candidate) ||
             InFlightDestinations.Contains(candidate);
 
@@ -423,7 +368,7 @@ public static partial class ToolExecutor
     {
         // In welnoren mode the requested path is resolved to a package path before any of the
         // checks below.
-        var path = mode == "welnoren" ? ExportDestination.ResolvePackagePath(requested) : requested;
+        var path = mode == "welnoren" && !ProjectConstants.HasPackageExtension(requested) ? requested + ProjectConstants.PackageExtension : requested;
 
         var enclosing = ExportDestination.EnclosingPackageFolder(path);
         if (enclosing != null)

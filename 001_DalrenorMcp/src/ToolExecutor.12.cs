@@ -52,13 +52,13 @@ public static partial class ToolExecutor
         {
             Id = child.Id,
             Name = child.Name,
-            Type = DalrenorClip.Timeline,
+            Type = DalrenorClip.sequence,
             Duration = child.Rate.SecondsForFrames(child.TotalFrames),
             SourceWidth = child.Width,
             SourceHeight = child.Height,
             HasAudio = EditCommands.TimelineHasAudio(child),
         };
-        return (entry, DalrenorClip.Timeline);
+        return (entry, DalrenorClip.sequence);
     }
 
     // A nested timeline whose graph re-enters `hostId` would contain itself.
@@ -79,7 +79,7 @@ public static partial class ToolExecutor
             {
                 // Either type field marks a nested timeline. References whose id matches no
                 // project timeline are ignored.
-                if (clip.MediaType != DalrenorClip.Timeline && clip.SourceClipType != DalrenorClip.Timeline)
+                if (clip.MediaType != DalrenorClip.sequence && clip.SourceClipType != DalrenorClip.sequence)
                     continue;
                 var next = session.ProjectFile.Timelines.FirstOrDefault(t => t.Id == clip.MediaRef);
                 if (next is not null) queue.Enqueue(next);
@@ -342,7 +342,7 @@ public static partial class ToolExecutor
                 ["reason"] = s.Reason,
             }).ToList(),
         };
-        return GetMutationResult(session, before, extras: extras);
+        return GetMutationResult(session, before, extra: extras);
     }
 
     private static object? SplitClips(JsonObject args)

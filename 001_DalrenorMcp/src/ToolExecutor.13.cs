@@ -117,7 +117,7 @@ public static partial class ToolExecutor
                     // speed; clips that are not media-backed fail here rather than being skipped.
                     if (clip.MediaType is not (ClipType.video or ClipType.audio))
                         throw new InvalidOperationException($"Couldn't map source time {secondOrFrame} on clip {clipId} (media clips only).");
-                    mapped = clip.StartFrame + (timeline.Rate.FramesForSeconds(secondOrFrame) - clip.TrimStartFrame) / (clip.Speed == 0 ? 1 : clip.Speed);
+                    mapped = ToTimelineFrame(secondOrFrame, units, timeline, clip);
                 }
                 else
                     mapped = secondOrFrame; // frames are already timeline project frames.
@@ -176,7 +176,7 @@ public static partial class ToolExecutor
         // Linked expansion is planned once over the merged set, so clips linked to the cut track
         // are cut by the same ranges.
         var cutTracks = LinkedCutTracks(
-            session, new(trackIndex),
+            session, [trackIndex],
             merged.Select(r => new FrameRange(r.a, r.b)).ToList());
         var result = EditCommands.RippleDeleteRanges(session, cutTracks, merged);
         if (!result.Ok)
@@ -461,7 +461,7 @@ public static partial class ToolExecutor
 
         // The relink runs in a second serialized section so manifest changes stay under the
         // project lock.
-        return ProjectHub.RunSerialized(() => ExecuteRelinkMedia(snap.session, mediaRef!, normalized, probed));
+        return ProjectHub.RunSerialized(() => ApplyRelink(mediaRef!, normalized, snap.session, probed));
     }
 
     /// <summary>

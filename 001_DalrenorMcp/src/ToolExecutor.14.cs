@@ -455,7 +455,7 @@ public static partial class ToolExecutor
         ProjectSession session,
         string placeholderId,
         string status,
-        string? jobId,
+        string? jobId = null,
         List<string>? resultUrls = null)
     {
         ProjectHub.RunSerialized(() =>
@@ -645,7 +645,7 @@ public static partial class ToolExecutor
 
         // The picture size is read from the landed file outside the
         // serialization hub.
-        var pictureSize = await LandedPictureSizeAsync(landedPath, token).ConfigureAwait(false);
+        var pictureSize = await ProbeDimensionsAsync(landedPath, token).ConfigureAwait(false);
 
         ProjectHub.RunSerialized(() =>
         {

@@ -298,9 +298,7 @@ public static partial class ToolExecutor
 
         // effectiveRange is reported only when the marks form a valid export range; an invalid
         // pair still succeeds but leaves this field out.
-        ExportRange effective = default;
-        string rangeError = null;
-        if (ExportRange.TryFromMarks(timeline, ref effective, ref rangeError))
+        if (ExportRange.TryFromMarks(timeline, out var effective, out _))
             response["effectiveRange"] = new { startFrame = effective.StartFrame, endFrame = effective.EndFrame };
         return response;
     }
@@ -481,7 +479,7 @@ public static partial class ToolExecutor
         return $"{dropped.Count} {noun} missing from the picture: {listed}{more}.";
     }
 
-    private static IEnumerable<string> OfflineWarnings(ExportMediaPreflightReport preflight, string missingPicture)
+    private static IEnumerable<string> OfflineWarnings(ExportMediaPreflightReport preflight, string? missingPicture = null)
     {
         string sentence = preflight.Sentence;
         if (sentence != null) yield return sentence;

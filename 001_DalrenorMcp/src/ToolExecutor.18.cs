@@ -152,56 +152,9 @@ public static partial class ToolExecutor
                 throw new InvalidOperationException($"No valid media could be imported from folder: {directoryPath}{firstFailure}");
             }
 
-            var foldersCreated = 0;
-            var mediaRefs = new List<string>(preparedItems.Count);
-            ProjectHub.RunSerialized(() =>
-            {
-                if (useDestinationPath)
-                {
-                    // Walk down the destination chain, reusing an existing folder by
-                    // (name, parent) and creating only segments that don't exist yet.
-                    string? chainParent = parentFolderId;
-                    foreach (var segment in destSegments!)
-                    {
-                        // An existing folder matches by name, exact or case-insensitive, under the
-                        // same parent, so rerunning an import reuses folders instead of
-                        // duplicating them.
-                        var existing = session.Manifest.Folders.FirstOrDefault(f =>
-                            (string.Equals(f.Name, segment, StringComparison.Ordinal)
-                             || string.Equals(f.Name, segment, StringComparison.OrdinalIgnoreCase))
-                            && f.ParentFolderId == chainParent);
-                        chainParent = existing != null ? existing.Id : AddFolderWithParent(session, chainParent, segment).Id;
-                    }
-                }
-
-                var imported = preparedItems
-                    .Select(item =>
-                    {
-                        var committed = MediaLibraryCommands.CommitImportedFile(session, item.Prepared);
-                        return (committed.Ok, Entry: committed.Ok ? item.Prepared.Entry : null, committed.Error);
-                    })
-                    .ToList();
-                foreach (var (prepared, result) in preparedItems.Zip(imported))
-                {
-                    if (!result.Ok || result.Entry == null)
-                    {
-                        failures.Add(Path.GetFileName(prepared.Prepared.SourcePath) + ": " + (result.Error ?? "import failed"));
-                        continue;
-                    }
-
-                    // The folder tree is built only for entries that actually imported, so failed
-                    // files leave no empty folders behind.
-                    foldersCreated += EnsureFolderPath(
-                        session, parentFolderId, prepared.FolderPath, preferExistingInTargetParent: true,
-                        assignedFolderId: result.Entry.FolderId ?? parentFolderId, entry: result.Entry);
-                    mediaRefs.Add(result.Entry.ExportFileName);
-                }
-
-                // Folders are canonicalized before the single save, so the manifest is written
-                // once per import.
-                session.Manifest!.Folders = MediaLibraryService.CanonicalizeFolders(session.Manifest!.Folders);
-                session.Save();
-            });
+            var (foldersCreated, mediaRefs) = CompletePreparedMediaImport(
+                session, preparedItems, useDestinationPath, parentFolderId, destSegments ?? []);
+            ProjectHub.RunSerialized(() => session.Save());
             return new DirectoryImportOutcome(mediaRefs.Count, foldersCreated, mediaRefs, failures);
         }
         catch

@@ -287,7 +287,9 @@ public static partial class ToolExecutor
         var quality = args["quality"]?.GetValue<string>();
         string templateArg = args["template"] is JsonValue templateNode
             && templateNode.TryGetValue<string>(out var templateName) ? templateName! : null!;
-        var url = ProjectConstants.ResolveNewPackagePath(docDir, name);
+        var validName = ProjectPackageOperations.ValidateDisplayName(name);
+        if (!validName.IsValid) throw new InvalidOperationException(validName.Error);
+        var url = Path.Combine(docDir, validName.NormalizedName + ProjectConstants.PackageExtension);
         // A file or a folder at the target path blocks creation. This check runs before anything
         // is written to disk.
         if (Directory.Exists(url) || File.Exists(url)) throw new InvalidOperationException($"Project at {url} already exists.");

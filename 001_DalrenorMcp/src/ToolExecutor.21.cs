@@ -267,7 +267,7 @@ public static partial class ToolExecutor
                         ?? throw new InvalidOperationException($"entries[{i}]: angle is required for full-frame switch.");
             }
 
-            var result = MulticamCommands.ChangeCam(session, groupId, start, end, angle, extras, kind, durations, srcDims, ref res);
+            var result = MulticamCommands.ChangeCam(session, groupId, start, end, angle, extras, kind, durations, srcDims, out res);
             if (!result.Ok)
             {
                 throw new InvalidOperationException(result.Error ?? "change_cam failed");

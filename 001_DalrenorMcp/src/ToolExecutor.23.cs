@@ -323,20 +323,17 @@ public static partial class ToolExecutor
         // on it.
         var (quality, proresProfile, bitrateMbps, deprecationNote) = ParseExportQualityOptions(args, codec, "save_export_preset");
 
-        // Saved presets always store extractAudio and audioEnabled as false. The audio settings
-        // travel separately through ReadExportAudio.
+        // The audio settings travel separately through ReadExportAudio.
         var preset = PresetStore.Shared.SaveExportPreset(
             name,
             codec,
             resolution,
             bitrateMbps: bitrateMbps,
-            extractAudio: false,
-            audioEnabled: false,
             customWidth: customW,
             customHeight: customH,
             audio: ReadExportAudio(args),
             quality: quality,
-            proResProfile: proresProfile);
+            proresProfile: proresProfile);
         var result = new Dictionary<string, object?>
         {
             ["status"] = "success",

@@ -166,10 +166,10 @@ public static partial class ToolExecutor
                     }
                     var commit = CommitImport(captured, id, packagePath, ready);
                     // Any outcome other than Moved ends the loop, and so does the third attempt;
-                    // only Ready keeps the landed file.
+                    // only Applied keeps the landed file.
                     if (commit != ImportCommit.Moved || attempt >= 3)
                     {
-                        if (commit == ImportCommit.Ready)
+                        if (commit == ImportCommit.Applied)
                         {
                             RecordSettled(id, true, ready);
                             return;

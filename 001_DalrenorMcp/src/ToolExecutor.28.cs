@@ -35,7 +35,7 @@ public static partial class ToolExecutor
             string mediaKind = placeholder is not null && IsImagesJob(placeholder) ? "image" : "media";
             // With no manifest entry the engine id falls back to "video" and the kind to "media".
             string engineId = placeholder?.Type.ToString() ?? "video";
-            RememberHostedJob(session, placeholderId, mediaKind, engineId, handsOff: false);
+            RememberHostedJob(session, placeholderId, mediaKind, engineId, submitInFlight: false);
             job = PendingGenerations.FindByPlaceholder(placeholderId);
         }
         if (job is null) return;
@@ -71,7 +71,7 @@ public static partial class ToolExecutor
         if (ImageDimensions.TryRead(landedPath, out int w, out int h) && w > 0 && h > 0) return (w, h);
         ClipType type = default;
         // Only files whose extension maps to video are probed; anything else yields null.
-        if (!MediaLibraryCommands.TryGetTypeFromExtension(Path.GetExtension(landedPath), ref type) || type != ClipType.video) return null;
+        if (!MediaLibraryCommands.TryGetTypeFromExtension(Path.GetExtension(landedPath), out type) || type != ClipType.video) return null;
         try
         {
             MediaProbeResult probe = await new FfmpegMediaProbe().ProbeAsync(landedPath, token).ConfigureAwait(false);

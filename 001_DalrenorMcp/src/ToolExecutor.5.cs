@@ -64,7 +64,7 @@ public static partial class ToolExecutor
                 meta["width"] = w;
             if (entry.SourceHeight is int h)
                 meta["height"] = h;
-            if (entry.SourceFps is int fps)
+            if (entry.SourceFps is double fps)
                 meta["fps"] = fps;
 
             // An external, missing or blocked file answers as if it were offline, carrying the state.
@@ -505,9 +505,9 @@ public static partial class ToolExecutor
                 .Select(w => new object?[]
                 {
                     w.Text,
-                    Round3((CaptionImporter.FrameFromSeconds(w.Start, fps) - clip?.TrimStartFrame ?? 0) / speed +
+                    Round3((CaptionImporter.FrameFromSeconds(w.Start!.Value, fps) - clip?.TrimStartFrame ?? 0) / speed +
                            (clip?.StartFrame ?? 0) / fps),
-                    Round3((CaptionImporter.FrameFromSeconds(w.End, fps) - clip?.TrimStartFrame ?? 0) / speed +
+                    Round3((CaptionImporter.FrameFromSeconds(w.End!.Value, fps) - clip?.TrimStartFrame ?? 0) / speed +
                            (clip?.StartFrame ?? 0) / fps)
                 })
                 .ToList();
@@ -568,26 +568,9 @@ public static partial class ToolExecutor
                 folderPath = null;
             }
 
-            if (path is null && source["bytes"]?.GetValue<string>() is string base64)
-            {
-                string resolvedFolderId = FolderBlobFolderId(folderId, folderPath);
-                // Byte and matte imports change the session, so they run on the serialized context
-                // and return from there.
-                return ReadyImportResponse(ProjectHub.RunSerialized(
-                    () => ImportMediaFileBytes(session, base64, source["mimeType"]?.GetValue<string>(), targetName, resolvedFolderId)));
-            }
-
-            if (path is null && source["matte"] is JsonObject matte)
-            {
-                string resolvedFolderId = FolderBlobFolderId(folderId, folderPath);
-                return ReadyImportResponse(ProjectHub.RunSerialized(
-                    () => ImportMatteAsset(
-                        session,
-                        matte["hex"]?.GetValue<string>() ?? throw new InvalidOperationException("source.matte.hex is required"),
-                        matte["aspectRatio"]?.GetValue<string>() ?? "Project",
-                        targetName,
-                        resolvedFolderId)));
-            }
+            // Byte and matte imports change the session, so they run on the serialized context.
+            if (path is null && ImportSourceMedia(session, source, targetName, folderPath, folderId) is { } blob)
+                return ReadyImportResponse(blob);
 
             if (path is null)
                 throw new InvalidOperationException(

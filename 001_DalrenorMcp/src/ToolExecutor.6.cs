@@ -134,7 +134,7 @@ public static partial class ToolExecutor
         {
             Directory.CreateDirectory(dir);
             string tempPath = Path.Combine(dir, "payload.partial");
-            RemoteDownloadResult result = DownloadImportAsync(target, tempPath).GetAwaiter().GetResult();
+            RemoteDownloadResult result = DownloadImportAsync(target, tempPath, CancellationToken.None).GetAwaiter().GetResult();
 
             string filename = Path.GetFileName(result.FinalUri.LocalPath);
             string? overrideExt = null;

@@ -407,7 +407,7 @@ public static partial class ToolExecutor
         var seeds = seedTracks.ToHashSet();
         // Only carried media tracks are checked, in index order, so the error always names the
         // lowest offending track and its earliest overlapping unlinked clip.
-        foreach (int idx in tracks.Where(t => !seeds.Contains(t) && timeline.Tracks[t].Type.IsMedia()).OrderBy(t => t))
+        foreach (int idx in tracks.Where(t => !seeds.Contains(t) && timeline.Tracks[t].Type is ClipType.video or ClipType.audio).OrderBy(t => t))
         {
             var stray = timeline.Tracks[idx].Clips
                 .Where(c => !family.Contains(c.Id) && ClipOverlapsRanges(c, ranges))

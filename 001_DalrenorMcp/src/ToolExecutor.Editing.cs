@@ -426,8 +426,7 @@ public static partial class ToolExecutor
                 {
                     var job = _exportQueue.EnqueueVideo(
                         exporter, timeline, preset, outputPath,
-                        keepRange: true, overwrite: overwrite,
-                        exportRange: exportRange);
+                        overwrite: overwrite, range: exportRange);
                     var queued = new Dictionary<string, object?>
                     {
                         ["status"] = "queued", ["mode"] = mode, ["jobId"] = job.Id,
@@ -460,8 +459,7 @@ public static partial class ToolExecutor
                 // Foreground: enqueue and wait for the job on this thread.
                 var fgJob = _exportQueue.EnqueueVideo(
                     exporter, timeline, preset, outputPath,
-                    keepRange: true, overwrite: overwrite,
-                    exportRange: exportRange);
+                    overwrite: overwrite, range: exportRange);
                 if (preflight is not null) TrackOfflineExport(fgJob, exporter, preflight);
                 // This blocks the tool call until the queued job reaches a final state.
                 WaitForJob(fgJob);
@@ -538,7 +536,7 @@ public static partial class ToolExecutor
                 // reports collected, copied, missing and disallowed media separately.
                 var report = DalrenorProjectExporter.Export(
                     session.ProjectFile, session.Manifest, session.PackagePath, outputPath,
-                    onProgress: null, overwrite: overwrite, resolver: session.Resolver);
+                    progress: null, replaceExistingPackage: overwrite, resolver: session.Resolver);
                 return new
                 {
                     status = "success", mode, outputPath, collected = report.Collected,

@@ -5,7 +5,6 @@ using Dalrenor.Core.Generation;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.Generation;
-using Dalrenor.Media;
 
 namespace Dalrenor.Mcp;
 
@@ -102,20 +101,6 @@ public static partial class ToolExecutor
                 throw new InvalidOperationException("Unknown or expired quote. Call quote_image first; quotes cannot be reused across restarts.");
         }
         throw new InvalidOperationException("The hosted image gateway in this build takes no image jobs.");
-    }
-
-    /// <summary>Width and height of a landed picture, or null when the file has no readable picture.</summary>
-    private static async Task<(int Width, int Height)?> LandedPictureSizeAsync(string path, CancellationToken token)
-    {
-        try
-        {
-            var probe = await new FfmpegMediaProbe().ProbeAsync(path, token).ConfigureAwait(false);
-            return probe.HasVideo && probe.Width is int w and > 0 && probe.Height is int h and > 0 ? (w, h) : null;
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            return null;
-        }
     }
 
     /// <summary>

@@ -122,18 +122,18 @@ public static partial class ToolExecutor
                 updates.Add(new TextUpdateEntry(clipId, patch));
             }
             var snapshot = TakeTimelineSnapshot(session.ActiveTimeline);
-            var result = TextClipCommands.UpdateTextEntries(session, updates, out var updated, out var groupIds);
+            var result = TextClipCommands.UpdateTextEntries(session, updates, out var updated, out _);
             if (!result.Ok) throw new InvalidOperationException(result.Error ?? "update_text failed");
-            return GetMutationResult(session, snapshot, updated, extraFields: new Dictionary<string, object?> { ["updatedCount"] = updated.Count }, captionGroupIds: groupIds);
+            return GetMutationResult(session, snapshot, updated, extra: new Dictionary<string, object> { ["updatedCount"] = updated.Count });
         }
         else
         {
             var clipIds = ParseStrictStringArray(args, "clipIds", "update_text.clipIds");
             string? captionGroupId = OptionalString(args, "captionGroupId", "update_text.captionGroupId");
             var snapshot = TakeTimelineSnapshot(session.ActiveTimeline);
-            var result = TextClipCommands.UpdateText(session, clipIds, captionGroupId, parsedPatch, out var updated, out var groupIds);
+            var result = TextClipCommands.UpdateText(session, clipIds, captionGroupId, parsedPatch, out var updated, out _);
             if (!result.Ok) throw new InvalidOperationException(result.Error ?? "update_text failed");
-            return GetMutationResult(session, snapshot, updated, captionGroupIds: groupIds);
+            return GetMutationResult(session, snapshot, updated);
         }
     }
 
