@@ -1,5 +1,3 @@
-using Dalrenor.Media.Rendering;
-
 namespace Dalrenor.App.ViewModels;
 
 /// <summary>The preview canvas's framer overlay — kept as a <i>field</i> of <see cref="PreviewToolSettings"/>, not a standing store, because a framer is something you toggle while you compose a shot and then turn off (see that type's remarks). Each kind's definition lives in <see cref="GridOverlay"/>;
