@@ -18,12 +18,12 @@ public static class EditorLayoutStore
         {
             // A missing file is the first-run case and gets the same Media|Program default as a
             // corrupt one.
-            if (!File.Exists(location)) return EditorLayoutPreferences.ForPreset(EditorLayoutPreset.MediaProgram);
+            if (!File.Exists(location)) return EditorLayoutPreferences.ForPreset(EditorLayoutPreset.Media);
             return EditorLayoutPreferences.FromJson(File.ReadAllText(location));
         }
         catch
         {
-            return EditorLayoutPreferences.ForPreset(EditorLayoutPreset.MediaProgram);
+            return EditorLayoutPreferences.ForPreset(EditorLayoutPreset.Media);
         }
     }
 
