@@ -58,7 +58,7 @@ public sealed partial class AgentPanelControl : UserControl
     /// Offers the action to the human and waits. Returns an approval only when the
     /// human allowed it and the request was not cancelled meanwhile; otherwise null.
     /// </summary>
-    private async System.Threading.Tasks.Task<AgentToolApproval?> AskForApprovalAsync(
+    private async System.Threading.Tasks.Task<AgentToolApproval?> AskConsentAsync(
         AgentToolConsentRequest request,
         CancellationToken cancellationToken)
     {

@@ -56,52 +56,6 @@ public sealed partial class AgentPanelControl : UserControl
         UpdateHostedEstimate();
     }
 
-    /// <summary>
-    /// Returns true only for the primary button; Cancel, dismissal and the local choice all stop
-    /// the hosted request.
-    /// </summary>
-    private async Task<bool> ConfirmHoldAsync(string message)
-    {
-        var dialog = new ContentDialog
-        {
-            Title = "Cost confirmation",
-            Content = message,
-            PrimaryButtonText = "Continue hosted",
-            SecondaryButtonText = "Use local BYOK",
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Close,
-            XamlRoot = XamlRoot
-        };
-        var choice = await dialog.ShowAsync();
-        // None covers both the Close button and a dismissed dialog.
-        if (choice == ContentDialogResult.None) return false;
-        if (choice == ContentDialogResult.Secondary)
-        {
-            // Degrade to a locally reachable custom model when one exists. This preserves BYOK
-            // instead of destroying it by switching to a nonfunctional empty custom endpoint.
-            var target = OllamaChatModel is { Length: > 0 } local
-                ? AgentChatProvider.Ollama
-                : SavedCustomModel is { Length: > 0 }
-                    ? AgentChatProvider.Custom
-                    : _chat.Provider;
-            // Provider order is Ollama when a local model name is set, then the saved custom
-            // model, otherwise the current provider stays unchanged.
-            _chat.SetProvider(target);
-            // Saved as well as applied, so the choice persists for later sessions.
-            AgentChatService.SaveProvider(target.ToString());
-            ProviderPopover.IsOpen = false;
-            SyncProviderPanel();
-            RenderChat();
-            // When no local or custom model exists the provider is still Hosted, so the notice
-            // reports the credit problem rather than a switch.
-            AppendChatSystem(target == AgentChatProvider.Hosted
-                ? "Hosted AI credits were exhausted."
-                : "Switched to your local model. Messages will not incur hosted-credit charges.");
-            return false;
-        }
-        return true;
-    }
-
     private async void SendTool()
     {
         // An empty draft or a tool already running does nothing, so one tool call runs at a time.

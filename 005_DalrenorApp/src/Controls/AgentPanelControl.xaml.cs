@@ -209,7 +209,7 @@ public sealed partial class AgentPanelControl : UserControl
             return;
         }
 
-        await IntakeAsync(() => _chat.AttachImagesAsync(HostWindow));
+        await IntakeAsync(AttachFromDisk);
     }
 
     private async void InputBox_Paste(object sender, TextControlPasteEventArgs e)
