@@ -268,9 +268,9 @@ public sealed partial class McpSetupControl : UserControl
     /// </summary>
     private static readonly McpExternalAccess[] AccessModes =
     {
-        McpExternalAccess.Off,
-        McpExternalAccess.Observe,
-        McpExternalAccess.ControlWhileOpen,
+        McpExternalAccess.ReadOnly,
+        McpExternalAccess.Ask,
+        McpExternalAccess.Trusted,
     };
 
     private void BuildAccessPicker()

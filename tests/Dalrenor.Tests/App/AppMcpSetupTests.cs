@@ -1,0 +1,33 @@
+using System.Text.Json;
+using Dalrenor.Mcp;
+using Xunit;
+
+namespace Dalrenor.Tests.App;
+
+public class AppMcpSetupTests
+{
+    [Fact]
+    public void EachClientSnippetPointsAtTheListenerWithTheCurrentToken()
+    {
+        var token = McpPreferences.NewAuthToken();
+        var snippets = McpClientSetup.ForCurrent(token);
+
+        Assert.Equal(McpClientSetup.ClientIds, snippets.Select(s => s.Id));
+        Assert.All(snippets, s => Assert.Contains(token, s.Body));
+        Assert.Contains($"{McpDefaults.Endpoint} --header \"X-Dalrenor-Mcp-Token: {token}\"", snippets[0].Body);
+        var server = JsonDocument.Parse(snippets.Single(s => s.Id == "vscode").Body).RootElement.GetProperty("servers").GetProperty("dalrenor");
+        Assert.Equal(McpDefaults.Endpoint, server.GetProperty("url").GetString());
+        Assert.Equal(token, server.GetProperty("headers").GetProperty("X-Dalrenor-Mcp-Token").GetString());
+
+        // Until a token exists there is nothing to paste; a rotated token gives new bodies.
+        Assert.Empty(McpClientSetup.ForCurrent(null));
+        Assert.DoesNotContain(token, McpClientSetup.ForCurrent(McpPreferences.NewAuthToken())[1].Body);
+    }
+
+    [Theory]
+    [InlineData(" Cursor ", "cursor")]
+    [InlineData("zed", null)]
+    [InlineData(null, null)]
+    public void SavedClientIdsAreNormalizedOrDropped(string? saved, string? expected) =>
+        Assert.Equal(expected, McpClientSetup.NormalizeClientId(saved));
+}
