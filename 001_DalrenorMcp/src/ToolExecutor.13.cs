@@ -115,8 +115,9 @@ public static partial class ToolExecutor
                 {
                     // Seconds are source-media time, so the mapping depends on the clip's trim and
                     // speed; clips that are not media-backed fail here rather than being skipped.
-                    if (!session.TryMapSourceTimeToTimelineFrame(timeline, trackIndex, clip, secondOrFrame, out mapped))
+                    if (clip.MediaType is not (ClipType.video or ClipType.audio))
                         throw new InvalidOperationException($"Couldn't map source time {secondOrFrame} on clip {clipId} (media clips only).");
+                    mapped = ToTimelineFrame(secondOrFrame, units, timeline, clip);
                 }
                 else
                     mapped = secondOrFrame; // frames are already timeline project frames.
@@ -175,7 +176,7 @@ public static partial class ToolExecutor
         // Linked expansion is planned once over the merged set, so clips linked to the cut track
         // are cut by the same ranges.
         var cutTracks = LinkedCutTracks(
-            session, new(trackIndex),
+            session, [trackIndex],
             merged.Select(r => new FrameRange(r.a, r.b)).ToList());
         var result = EditCommands.RippleDeleteRanges(session, cutTracks, merged);
         if (!result.Ok)
@@ -460,8 +461,7 @@ public static partial class ToolExecutor
 
         // The relink runs in a second serialized section so manifest changes stay under the
         // project lock.
-        return ProjectHub.RunSerialized(() => ExecuteRelinkMedia(
-            () => BatchMediaRelinker.RelinkMediaCoreAsync(snap.session, mediaRef!, normalized, probed), snap.session));
+        return ProjectHub.RunSerialized(() => ApplyRelink(mediaRef!, normalized, snap.session, probed));
     }
 
     /// <summary>
@@ -507,7 +507,7 @@ public static partial class ToolExecutor
     public static (int? W, int? H) TryProbeCandidateDimensions(string? sourcePath, ClipType type)
     {
         if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath) ||
-            (type != ClipType.Image && type != ClipType.MediaVideo))
+            (type != ClipType.image && type != ClipType.video))
             return (null, null);
         try
         {

@@ -148,7 +148,7 @@ public static partial class ToolExecutor
                         clipsOnTrack.Add(GetCompactClip(clip, linkFoldCg, foldedColorCg));
                     }
                 }
-                ProcessCaptionGroups(clipsOnTrack, full: false, fromFrame: null, toFrame: null,
+                ProcessCaptionGroups(clipsOnTrack, captionDetail: false, startFrame: null, endFrame: null,
                     out _, out var groupsForResponse);
                 foreach (var groupWithTrack in groupsForResponse)
                 {
@@ -204,8 +204,8 @@ public static partial class ToolExecutor
 
                 // With full: true, grouped clips come back as tuples; they are unpacked below into
                 // per-clip entries so each id can be looked up.
-                ProcessCaptionGroups(itemsForTrack, full: true,
-                    fromFrame: null, toFrame: null,
+                ProcessCaptionGroups(itemsForTrack, captionDetail: true,
+                    startFrame: null, endFrame: null,
                     out var compactItems, out var groupedResponses);
 
                 foreach (var item in compactItems)
@@ -423,8 +423,8 @@ public static partial class ToolExecutor
                     // MIME is chosen by entry type only, not by the file's actual format.
                     var mime = entry.Type switch
                     {
-                        ClipType.Audio => "audio/mpeg",
-                        ClipType.Image => "image/png",
+                        ClipType.audio => "audio/mpeg",
+                        ClipType.image => "image/png",
                         _ => "video/mp4"
                     };
                     return (path, mime, entry, mediaRef);
@@ -455,7 +455,7 @@ public static partial class ToolExecutor
         ProjectSession session,
         string placeholderId,
         string status,
-        string? jobId,
+        string? jobId = null,
         List<string>? resultUrls = null)
     {
         ProjectHub.RunSerialized(() =>
@@ -645,7 +645,7 @@ public static partial class ToolExecutor
 
         // The picture size is read from the landed file outside the
         // serialization hub.
-        var pictureSize = await LandedPictureSizeAsync(landedPath, token).ConfigureAwait(false);
+        var pictureSize = await ProbeDimensionsAsync(landedPath, token).ConfigureAwait(false);
 
         ProjectHub.RunSerialized(() =>
         {
@@ -663,7 +663,7 @@ public static partial class ToolExecutor
                 // Probed dimensions apply only to video or image entries, and only when neither
                 // the existing entry nor applyMetadata supplied a size.
                 if (pictureSize is (int width, int height)
-                    && (entry.Type == ClipType.Video || entry.Type == ClipType.Image)
+                    && (entry.Type == ClipType.video || entry.Type == ClipType.image)
                     && !HasSourceSize(entry))
                 {
                     entry.SourceWidth = width;

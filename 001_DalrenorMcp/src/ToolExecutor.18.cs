@@ -133,7 +133,7 @@ public static partial class ToolExecutor
                 // Preparation copies or probes each file without touching the manifest; one bad
                 // file is recorded as a failure and does not stop the rest.
                 var prepared = MediaLibraryCommands.PrepareImportedFile(
-                    context.PackagePath!, context.ManifestUnreadable, createNewMediaEntry: true, item.Path, null, null,
+                    context.PackagePath!, context.ManifestUnreadable, folderExists: true, item.Path, null, null,
                     ValidateAndProbeImportedMediaMetadata, out var preparedImport, referenceInPlace, cancellationToken);
                 if (!prepared.Ok || !preparedImport.HasValue)
                 {
@@ -152,52 +152,9 @@ public static partial class ToolExecutor
                 throw new InvalidOperationException($"No valid media could be imported from folder: {directoryPath}{firstFailure}");
             }
 
-            var foldersCreated = 0;
-            var mediaRefs = new List<string>(preparedItems.Count);
-            ProjectHub.RunSerialized(() =>
-            {
-                if (useDestinationPath)
-                {
-                    // Walk down the destination chain, reusing an existing folder by
-                    // (name, parent) and creating only segments that don't exist yet.
-                    string? chainParent = parentFolderId;
-                    foreach (var segment in destSegments!)
-                    {
-                        // An existing folder matches by name, exact or case-insensitive, under the
-                        // same parent, so rerunning an import reuses folders instead of
-                        // duplicating them.
-                        var existing = session.Manifest.Folders.FirstOrDefault(f =>
-                            (string.Equals(f.Name, segment, StringComparison.Ordinal)
-                             || string.Equals(f.Name, segment, StringComparison.OrdinalIgnoreCase))
-                            && f.ParentId == chainParent);
-                        chainParent = existing != null ? existing.Id : AddFolderWithParent(session, chainParent, segment).Id;
-                    }
-                }
-
-                var imported = preparedItems
-                    .Select(item => MediaLibraryCommands.ImportPreparedEntry(session, item.Prepared))
-                    .ToList();
-                foreach (var (prepared, result) in preparedItems.Zip(imported))
-                {
-                    if (!result.Ok || result.Entry == null)
-                    {
-                        failures.Add(Path.GetFileName(prepared.Prepared.SourcePath) + ": " + (result.Error ?? "import failed"));
-                        continue;
-                    }
-
-                    // The folder tree is built only for entries that actually imported, so failed
-                    // files leave no empty folders behind.
-                    foldersCreated += EnsureFolderPath(
-                        session, parentFolderId, prepared.FolderPath, preferExistingInTargetParent: true,
-                        assignedFolderId: result.Entry.FolderId ?? parentFolderId);
-                    mediaRefs.Add(result.Entry.ExportFileName);
-                }
-
-                // Folders are canonicalized before the single save, so the manifest is written
-                // once per import.
-                session.Manifest!.Folders = MediaLibraryService.CanonicalizeFolders(session.Manifest!.Folders);
-                session.SaveMediaManifest();
-            });
+            var (foldersCreated, mediaRefs) = CompletePreparedMediaImport(
+                session, preparedItems, useDestinationPath, parentFolderId, destSegments ?? []);
+            ProjectHub.RunSerialized(() => session.Save());
             return new DirectoryImportOutcome(mediaRefs.Count, foldersCreated, mediaRefs, failures);
         }
         catch
@@ -218,7 +175,7 @@ public static partial class ToolExecutor
     public static bool IsHostedMediaConfigured()
     {
         if (MediaClientOverride is not null) return true;
-        return ReadGenerationConfig().Configured;
+        return ReadGenerationConfig().useHosted;
     }
 
     public static HostedMediaClient? TryGetMediaClient()
@@ -226,7 +183,7 @@ public static partial class ToolExecutor
         // The override client takes precedence over configuration even when no account is signed
         // in.
         if (MediaClientOverride is not null) return MediaClientOverride;
-        if (!ReadGenerationConfig().Configured) return null;
+        if (!ReadGenerationConfig().useHosted) return null;
 
         var gatewayUrl = Dalrenor.Core.Account.HostedEndpoints.ResolveGatewayUrl();
         // A configured account without a resolvable gateway URL still yields no client.
@@ -266,7 +223,7 @@ public static partial class ToolExecutor
         // The cache key combines the gateway hash with the override client's base URL, so signing
         // into another account or swapping the override client misses the cache even inside the
         // five-minute window.
-        var identity = ReadGenerationConfig().GatewayHash + "|" + MediaClientOverride?.BaseUrl;
+        var identity = ReadGenerationConfig().fingerprint + "|" + MediaClientOverride?.BaseUrl;
         lock (_mediaCatalogLock)
             if (_mediaCatalog is not null && _mediaCatalogIdentity == identity
                 && DateTimeOffset.UtcNow - _mediaCatalogAt < TimeSpan.FromMinutes(5))
@@ -274,7 +231,7 @@ public static partial class ToolExecutor
         var catalog = await GetMediaClient().GetCatalogAsync(cancellationToken).ConfigureAwait(false);
         // The identity is read again after the await; if the account changed during the fetch, the
         // catalog belongs to the old account and is dropped rather than cached under the new key.
-        if (identity != ReadGenerationConfig().GatewayHash + "|" + MediaClientOverride?.BaseUrl)
+        if (identity != ReadGenerationConfig().fingerprint + "|" + MediaClientOverride?.BaseUrl)
             throw new InvalidOperationException("The account changed while loading models. Please try again.");
         lock (_mediaCatalogLock)
         {
@@ -416,7 +373,7 @@ public static partial class ToolExecutor
         if (prompt.Length > 0 && prompt.Length < op.PromptMinLength)
             throw new InvalidOperationException($"This operation needs at least {op.PromptMinLength} prompt characters.");
         var validatedInputs = ValidateMediaInputs(currentSession, inputs, op, profile);
-        var uploads = UploadMediaAssetsAsync(currentSession, client, validatedInputs, config.GatewayHash, cancellationToken).GetAwaiter().GetResult();
+        var uploads = UploadMediaAssetsAsync(currentSession, client, validatedInputs, config.fingerprint, cancellationToken).GetAwaiter().GetResult();
         var hostedRequest = new HostedMediaQuoteRequest
         {
             Model = profile.Id,
@@ -428,8 +385,8 @@ public static partial class ToolExecutor
         var quote = client.QuoteAsync(hostedRequest, cancellationToken).GetAwaiter().GetResult();
         // The quote is bound to the gateway hash seen before upload; if the account changed during
         // upload or quoting, the quote is rejected instead of being stored for the wrong account.
-        var boundGateway = ReadGenerationConfig().GatewayHash;
-        if (boundGateway != config.GatewayHash)
+        var boundGateway = ReadGenerationConfig().fingerprint;
+        if (boundGateway != config.fingerprint)
             throw new InvalidOperationException("The account or connection changed while checking the price. Please try again.");
         // Stale quotes are evicted only here, when a new quote is stored, so the cache shrinks
         // only as quoting continues.
