@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.WebSockets;
 using System.Text;
 using Dalrenor.Core.Account;
 using Xunit;
@@ -7,51 +8,57 @@ namespace Dalrenor.Tests.Core;
 
 public class AgentAccountTests
 {
-    private sealed class Socket(params string[] messages) : IAccountEventsSocket
-    {
-        private readonly Queue<string> _messages = new(messages);
-        public int? CloseCode => 1000;
-        public Task<string?> ReceiveAsync(CancellationToken cancellationToken) =>
-            Task.FromResult(_messages.TryDequeue(out var text) ? text : null);
-        public Task SendAsync(string text, CancellationToken cancellationToken) => Task.CompletedTask;
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-    }
-
-    private sealed class Transport(Socket socket) : IAccountEventsTransport
-    {
-        public List<(Uri Url, IReadOnlyList<string> Protocols)> Connects { get; } = [];
-
-        public Task<IAccountEventsSocket> ConnectAsync(Uri url, IReadOnlyList<string> subprotocols, CancellationToken cancellationToken)
-        {
-            Connects.Add((url, subprotocols));
-            return Task.FromResult<IAccountEventsSocket>(socket);
-        }
-    }
-
     [Fact]
     public async Task EventsLineTicklesOnHelloAndEachNextEventThenResyncsOnAGap()
     {
-        var transport = new Transport(new Socket(
-            "{\"type\":\"hello\",\"epoch\":\"e1\",\"seq\":4,\"jobs\":true}",
-            "{\"type\":\"event\",\"seq\":5,\"kind\":\"credits\"}",
-            "{\"type\":\"event\",\"seq\":7,\"kind\":\"job\"}"));
+        var port = FreePort();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        var served = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            var protocol = context.Request.Headers["Sec-WebSocket-Protocol"];
+            var accepted = await context.AcceptWebSocketAsync(protocol);
+            foreach (var message in new[]
+            {
+                "{\"type\":\"hello\",\"epoch\":\"e1\",\"seq\":4,\"jobs\":true}",
+                "{\"type\":\"event\",\"seq\":5,\"kind\":\"credits\"}",
+                "{\"type\":\"event\",\"seq\":7,\"kind\":\"job\"}",
+            })
+                await accepted.WebSocket.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true, default);
+            await accepted.WebSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, default);
+            return (protocol, context.Request.Url!.Query, context.Request.Headers["X-Dalrenor-Environment"]);
+        });
         var tickles = new List<AccountEventsTickle>();
         var states = new List<AccountEventsState>();
         var closed = new TaskCompletionSource();
-        await using var client = new AccountEventsClient(new Uri("https://events.test"), () => "token", transport,
-            delay: (_, ct) => { closed.TrySetResult(); return Task.Delay(Timeout.Infinite, ct); });
+        await using var client = new AccountEventsClient(new Uri($"http://127.0.0.1:{port}"), () => "token",
+            new ClientWebSocketTransport("development"),
+            delay: (_, ct) => Task.Delay(Timeout.Infinite, ct));
         client.Tickled += tickles.Add;
-        client.StateChanged += states.Add;
+        client.StateChanged += state =>
+        {
+            states.Add(state);
+            if (state == AccountEventsState.Offline) closed.TrySetResult();
+        };
 
         client.Start();
         await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
         await client.StopAsync();
 
-        Assert.Equal(["auth.bearer.token"], transport.Connects[0].Protocols);
+        Assert.Equal(("auth.bearer.token", "", "development"), await served);
         Assert.Equal([true, false, true], tickles.Select(t => t.Reset));
         Assert.True(tickles[1].Credits && !tickles[1].Jobs);
         Assert.Equal(7, client.Seq);
         Assert.Equal([AccountEventsState.Live, AccountEventsState.Offline, AccountEventsState.Stopped], states);
+    }
+
+    private static int FreePort()
+    {
+        using var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        return ((IPEndPoint)probe.LocalEndpoint).Port;
     }
 
     private sealed class BalanceRow(string body) : HttpMessageHandler
