@@ -2,7 +2,7 @@
  * The part of HostedAgentConversation that drives a pending turn to its end (RecoverAsync) and
  * the one way shared state changes (Update). A turn without a service id is quoted, if it has no
  * quote yet, and then reserved under its idempotency key, so a repeat after a lost answer finds
- * the same turn. A reservation the service refuses outright admitted nothing: the user message is
+ * the same turn; one cancelled before anything was sent settles here with no charge. A reservation the service refuses outright admitted nothing: the user message is
  * withdrawn and handed back in the exception. A turn with an id is cancelled if that was asked
  * for, and otherwise streamed until a terminal event, resuming after each batch of tool results.
  */
@@ -25,6 +25,16 @@ public sealed partial class HostedAgentConversation
             ct.ThrowIfCancellationRequested();
             if (!Guid.TryParse(hosted.TurnId, out var turnId) || turnId == Guid.Empty)
             {
+                // A cancel asked for before anything was sent settles here: nothing was reserved.
+                if (hosted.CancelRequested && !hosted.SubmissionAttempted)
+                {
+                    Update(persist, () =>
+                    {
+                        hosted.Terminal = true;
+                        hosted.LastChargeCredits = 0;
+                    });
+                    return;
+                }
                 turnId = await ReserveAsync(client, hosted, progress, persist, ct).ConfigureAwait(false);
             }
             if (hosted.CancelRequested)
