@@ -2,9 +2,10 @@
  * The part of HostedAgentConversation that drives a pending turn to its end (RecoverAsync) and
  * the one way shared state changes (Update). A turn without a service id is quoted, if it has no
  * quote yet, and then reserved under its idempotency key, so a repeat after a lost answer finds
- * the same turn; one cancelled before anything was sent settles here with no charge. A reservation the service refuses outright admitted nothing: the user message is
- * withdrawn and handed back in the exception. A turn with an id is cancelled if that was asked
- * for, and otherwise streamed until a terminal event, resuming after each batch of tool results.
+ * the same turn; one cancelled before anything was sent settles here with no charge. A
+ * reservation the service refuses outright admitted nothing: the user message is withdrawn and
+ * handed back in the exception. A turn with an id is cancelled if that was asked for, and
+ * otherwise streamed until a terminal event, resuming after each batch of tool results.
  */
 using Dalrenor.Core.Account;
 
