@@ -1,0 +1,254 @@
+using Dalrenor.Core.Models;
+using Dalrenor.Core.Session;
+using Xunit;
+
+namespace Dalrenor.Tests.Core;
+
+/// <summary>The editor's jobs, run on the session ProjectHub hands out, as the app and the MCP tools do.</summary>
+[Collection("ProjectHub")]
+public class ProjectEditingTests
+{
+    private static ProjectSession OpenNew()
+    {
+        ProjectHub.ActiveSession = ProjectSession.CreateNew();
+        return ProjectHub.ActiveSession!;
+    }
+
+    private static Clip Image(int start, int duration) => new()
+    {
+        MediaRef = "still", MediaType = ClipType.image, SourceClipType = ClipType.image,
+        StartFrame = start, DurationFrames = duration,
+    };
+
+    private static List<(int Start, int End)> Spans(ProjectSession session, int track = 0) =>
+        session.ActiveTimeline.Tracks[track].Clips.Select(c => (c.StartFrame, c.EndFrame)).ToList();
+
+    [Fact]
+    public void SavedProjectOpensTheSame()
+    {
+        var session = OpenNew();
+        var clip = Image(0, 90);
+        Assert.True(EditCommands.AddClip(session, 0, clip).Ok);
+        Assert.True(EditCommands.AddClip(session, 0, Image(90, 30)).Ok);
+        Assert.True(EditCommands.AddMarker(session, 45, "beat").Ok);
+        Assert.True(KeyframeCommands.StampOpacity(session, clip.Id, 10).Ok);
+        session.Manifest.Entries.Add(new MediaManifestEntry
+        {
+            Id = "still", Name = "still.png", Type = ClipType.image, Source = MediaSource.External("/media/still.png"),
+        });
+        var dir = Path.Combine(Path.GetTempPath(), "dalrenor-test-" + Guid.NewGuid().ToString("N") + ".dalrenor");
+        try
+        {
+            session.Save(dir);
+            Assert.False(session.IsDirty);
+
+            var reopened = ProjectSession.Open(dir);
+            Assert.Equal(session.ProjectFile.Encode(), reopened.ProjectFile.Encode());
+            Assert.Equal(session.Manifest.Encode(), reopened.Manifest.Encode());
+            var source = Assert.IsType<MediaSource.ExternalSource>(reopened.Manifest.Entries[0].Source);
+            Assert.Equal("/media/still.png", source.AbsolutePath);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void ClipEditsAddTrimSplitMoveAndRippleDelete()
+    {
+        var session = OpenNew();
+        var a = Image(0, 100);
+        var b = Image(100, 50);
+        Assert.True(EditCommands.AddClip(session, 0, a).Ok);
+        Assert.True(EditCommands.AddClip(session, 0, b).Ok);
+
+        Assert.True(EditCommands.TrimClipEdge(session, a.Id, leftEdge: false, edgeFrame: 80).Ok);
+        Assert.Equal([(0, 80), (100, 150)], Spans(session));
+
+        Assert.True(EditCommands.SplitClip(session, a.Id, 30).Ok);
+        Assert.Equal([(0, 30), (30, 80), (100, 150)], Spans(session));
+
+        Assert.True(EditCommands.MoveClip(session, b.Id, 0, 200).Ok);
+        Assert.Equal([(0, 30), (30, 80), (200, 250)], Spans(session));
+
+        var middle = session.ActiveTimeline.Tracks[0].Clips[1].Id;
+        Assert.True(EditCommands.RemoveClips(session, [middle], ripple: true).Ok);
+        Assert.Equal([(0, 30), (150, 200)], Spans(session));
+    }
+
+    [Fact]
+    public void OverwriteSplitsTheClipItLandsInside()
+    {
+        var session = OpenNew();
+        Assert.True(EditCommands.AddClip(session, 0, Image(0, 100)).Ok);
+        Assert.True(EditCommands.AddClip(session, 0, Image(40, 20), overwrite: true).Ok);
+        Assert.Equal([(0, 40), (40, 60), (60, 100)], Spans(session));
+    }
+
+    [Fact]
+    public void UndoAndRedoWalkTheHistory()
+    {
+        var session = OpenNew();
+        var clip = Image(0, 60);
+        Assert.True(EditCommands.AddClip(session, 0, clip).Ok);
+        Assert.True(EditCommands.MoveClip(session, clip.Id, 0, 30).Ok);
+
+        session.Undo();
+        Assert.Equal([(0, 60)], Spans(session));
+        session.Undo();
+        Assert.Empty(Spans(session));
+        Assert.False(session.IsDirty);
+
+        session.Redo();
+        session.Redo();
+        Assert.Equal([(30, 90)], Spans(session));
+        Assert.False(session.CanRedo());
+    }
+
+    [Fact]
+    public void MarkersAreAddedMovedAndRemoved()
+    {
+        var session = OpenNew();
+        Assert.True(EditCommands.AddMarker(session, 12, "intro").Ok);
+        var marker = Assert.Single(session.ActiveTimeline.Markers);
+
+        Assert.True(EditCommands.UpdateMarker(session, marker.Id, 48, null, "red", null).Ok);
+        marker = Assert.Single(session.ActiveTimeline.Markers);
+        Assert.Equal((48, "intro", "red"), (marker.Frame, marker.Name, marker.Color));
+
+        Assert.True(EditCommands.RemoveMarker(session, marker.Id).Ok);
+        Assert.Empty(session.ActiveTimeline.Markers);
+        session.Undo();
+        Assert.Single(session.ActiveTimeline.Markers);
+    }
+
+    [Fact]
+    public void TransitionJoinsTouchingClipsOnly()
+    {
+        var session = OpenNew();
+        var a = Image(0, 60);
+        var b = Image(60, 60);
+        var c = Image(200, 60);
+        foreach (var clip in new[] { a, b, c }) Assert.True(EditCommands.AddClip(session, 0, clip).Ok);
+
+        Assert.True(EditCommands.AddTransition(session, a.Id, b.Id, null, 20).Ok);
+        var resolved = Assert.Single(session.ActiveTimeline.ResolvedTransitions);
+        Assert.Equal((a.Id, b.Id), (resolved.ClipA.Id, resolved.ClipB.Id));
+        Assert.False(EditCommands.AddTransition(session, b.Id, c.Id, null, 20).Ok);
+
+        Assert.True(EditCommands.RemoveTransition(session, session.ActiveTimeline.Transitions[0].Id).Ok);
+        Assert.Empty(session.ActiveTimeline.Transitions);
+    }
+
+    [Fact]
+    public void KeyframesInterpolateBetweenStamps()
+    {
+        var session = OpenNew();
+        var clip = Image(100, 100);
+        Assert.True(EditCommands.AddClip(session, 0, clip).Ok);
+        Assert.True(KeyframeCommands.StampOpacity(session, clip.Id, 100).Ok);
+        Assert.True(KeyframeCommands.SetInterpolation(session, clip.Id, "opacity", 0, Interpolation.linear).Ok);
+        Assert.True(KeyframeCommands.UpsertScalarKey(session, clip.Id, "opacity", 50, 0.0).Ok);
+        clip = session.ActiveTimeline.Tracks[0].Clips[0];
+
+        Assert.Equal(2, KeyframeCommands.KeyframeCount(clip, "opacity"));
+        Assert.Equal(1.0, clip.OpacityAt(100), 6);
+        Assert.Equal(0.5, clip.OpacityAt(125), 6);
+        Assert.Equal(0.0, clip.OpacityAt(180), 6);
+    }
+
+    [Fact]
+    public void EditsRefuseLockedTracksAndOverlaps()
+    {
+        var session = OpenNew();
+        var a = Image(0, 50);
+        var b = Image(60, 50);
+        Assert.True(EditCommands.AddClip(session, 0, a).Ok);
+        Assert.True(EditCommands.AddClip(session, 0, b).Ok);
+
+        Assert.False(EditCommands.TrimClipEdge(session, a.Id, leftEdge: false, edgeFrame: 80).Ok);
+        var track = session.ActiveTimeline.Tracks[0];
+        Assert.True(EditCommands.ApplyTrackEdits(session, null, null, null, [(track.Id, true)]).Ok);
+        Assert.False(EditCommands.MoveClip(session, a.Id, 0, 200).Ok);
+        Assert.False(EditCommands.AddClip(session, 0, Image(300, 10)).Ok);
+        Assert.Equal([(0, 50), (60, 110)], Spans(session));
+    }
+
+    [Fact]
+    public void AgentUndoTakesBackTheWholeCall()
+    {
+        var session = OpenNew();
+        var clip = Image(0, 40);
+        Assert.True(EditCommands.AddClip(session, 0, clip).Ok);
+        using (ProjectSession.AgentEditScope("edit"))
+        {
+            Assert.True(EditCommands.MoveClip(session, clip.Id, 0, 100).Ok);
+            Assert.True(EditCommands.AddMarker(session, 5).Ok);
+        }
+
+        Assert.NotNull(session.UndoAgentEdit());
+        Assert.Equal([(0, 40)], Spans(session));
+        Assert.Empty(session.ActiveTimeline.Markers);
+        Assert.Null(session.UndoAgentEdit());
+    }
+
+    [Fact]
+    public void OpenedPackageReadsOutsideMediaOnlyOnceAllowed()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "dalrenor-test-" + Guid.NewGuid().ToString("N"));
+        var outside = Path.Combine(dir, "outside.png");
+        var package = Path.Combine(dir, "p.dalrenor");
+        Directory.CreateDirectory(dir);
+        File.WriteAllBytes(outside, [1]);
+        try
+        {
+            var created = ProjectSession.CreateNew();
+            created.Manifest.Entries.Add(new MediaManifestEntry
+            {
+                Id = "m", Name = "outside.png", Type = ClipType.image, Source = MediaSource.External(outside),
+            });
+            created.Manifest.Entries.Add(new MediaManifestEntry
+            {
+                Id = "p", Name = "inside.png", Type = ClipType.image, Source = MediaSource.Project("media/inside.png"),
+            });
+            created.Save(package);
+
+            var opened = ProjectSession.Open(package);
+            Assert.Null(opened.Resolver.ResolvePath("m"));
+            Assert.Equal(Path.Combine(package, "media", "inside.png"), opened.Resolver.ResolvePath("p"));
+            Assert.Equal(1, opened.AllowExternalMedia([outside]));
+            Assert.Equal(outside, opened.Resolver.ResolvePath("m"));
+
+            Assert.Equal(outside, ProjectSession.Open(package).Resolver.ResolvePath("m"));
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void UnreadableManifestIsWrittenBackUntouched()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "dalrenor-test-" + Guid.NewGuid().ToString("N") + ".dalrenor");
+        try
+        {
+            ProjectSession.CreateNew().Save(dir);
+            var broken = "{ not json"u8.ToArray();
+            File.WriteAllBytes(Path.Combine(dir, "media.json"), broken);
+
+            var session = ProjectSession.Open(dir);
+            Assert.True(session.ManifestUnreadable);
+            Assert.True(EditCommands.AddMarker(session, 3).Ok);
+            session.Save();
+
+            Assert.Equal(broken, File.ReadAllBytes(Path.Combine(dir, "media.json")));
+            Assert.Single(ProjectSession.Open(dir).ActiveTimeline.Markers);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+}
