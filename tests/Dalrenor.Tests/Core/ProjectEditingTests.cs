@@ -251,4 +251,90 @@ public class ProjectEditingTests
             Directory.Delete(dir, recursive: true);
         }
     }
+
+    [Fact]
+    public void MatteIsAPngOfTheAspectInThePackage()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "dalrenor-test-" + Guid.NewGuid().ToString("N") + ".dalrenor");
+        try
+        {
+            var session = OpenNew();
+            session.Save(dir);
+            Assert.False(MediaLibraryCommands.CreateMatte(session, "#zz0000", "9:16", null, null, out _).Ok);
+            Assert.True(MediaLibraryCommands.CreateMatte(session, "#ff8000", "9:16", null, null, out var entry).Ok);
+
+            var path = session.Resolver.ResolvePath(entry)!;
+            var png = File.ReadAllBytes(path);
+            Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], png[..4]);
+            Assert.Equal((1080, 1920), (System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)),
+                System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20))));
+            Assert.Equal(ClipType.image, entry!.Type);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void MulticamCutsEachAngleAtItsSyncOffset()
+    {
+        var session = OpenNew();
+        var specs = new[]
+        {
+            new MulticamCommands.MemberSpec { MediaRef = "camA", Kind = MulticamMemberKind.angle },
+            new MulticamCommands.MemberSpec { MediaRef = "camB", Kind = MulticamMemberKind.both },
+        };
+        var sync = new Dictionary<string, MulticamSyncMap>
+        {
+            ["camA"] = new() { OffsetSeconds = 0, Confidence = 1 },
+            ["camB"] = new() { OffsetSeconds = 2, Confidence = 1 },
+        };
+        var durations = new Dictionary<string, double> { ["camA"] = 4, ["camB"] = 4 };
+        var types = new Dictionary<string, ClipType> { ["camA"] = ClipType.video, ["camB"] = ClipType.video };
+
+        Assert.True(MulticamCommands.CreateGroup(session, specs, sync, "camA", durations, types, "Shoot", 0, out var created).Ok);
+
+        var program = session.ActiveTimeline.Tracks[0].Clips;
+        Assert.Equal([("camA", 0, 120, 0), ("camB", 120, 180, 60)],
+            program.Select(c => (c.MediaRef, c.StartFrame, c.EndFrame, c.TrimStartFrame)).ToList());
+        var group = Assert.Single(session.ProjectFile.MulticamGroups!);
+        Assert.Equal(created.GroupId, group.Id);
+        Assert.Equal("camB", Assert.Single(group.Mics).MediaRef);
+    }
+
+    [Fact]
+    public void ExportPreflightNamesMissingAndGeneratingMedia()
+    {
+        var session = OpenNew();
+        var present = Path.GetTempFileName();
+        try
+        {
+            session.Manifest.Entries.Add(new MediaManifestEntry { Id = "here", Name = "here", Type = ClipType.image, Source = MediaSource.External(present) });
+            session.Manifest.Entries.Add(new MediaManifestEntry { Id = "gone", Name = "gone", Type = ClipType.image, Source = MediaSource.External(present + ".gone") });
+            session.Manifest.Entries.Add(new MediaManifestEntry
+            {
+                Id = "gen", Name = "gen", Type = ClipType.image, Source = MediaSource.Project("media/gen.png"),
+                GenerationStatus = "generating", GenerationInput = new GenerationInput(),
+            });
+            int start = 0;
+            foreach (var id in new[] { "here", "gone", "gen" })
+            {
+                var clip = Image(start, 10);
+                clip.MediaRef = id;
+                Assert.True(EditCommands.AddClip(session, 0, clip).Ok);
+                start += 10;
+            }
+
+            var report = Dalrenor.Core.Export.ExportMediaPreflight.Inspect(session.ActiveTimeline, session.Manifest, session.Resolver);
+            Assert.Equal(
+                [("here", Dalrenor.Core.Export.ExportMediaState.Available), ("gone", Dalrenor.Core.Export.ExportMediaState.Missing),
+                 ("gen", Dalrenor.Core.Export.ExportMediaState.GenerationPending)],
+                report.Items.Select(i => (i.Reference, i.State)).ToList());
+        }
+        finally
+        {
+            File.Delete(present);
+        }
+    }
 }
