@@ -9,14 +9,12 @@ public static class ExportDestination
     public static ExportDestinationKind Inspect(string path)
     {
         var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
+        // A link is reported as one even when its target is gone, so nothing writes through it.
+        if (new FileInfo(full).LinkTarget is not null)
+            return Directory.Exists(full) ? ExportDestinationKind.FolderLink : ExportDestinationKind.FileLink;
         if (Directory.Exists(full))
-        {
-            if (new DirectoryInfo(full).LinkTarget is not null) return ExportDestinationKind.FolderLink;
             return ProjectConstants.HasPackageExtension(full) ? ExportDestinationKind.Package : ExportDestinationKind.Folder;
-        }
-        if (File.Exists(full))
-            return new FileInfo(full).LinkTarget is not null ? ExportDestinationKind.FileLink : ExportDestinationKind.File;
-        return ExportDestinationKind.Absent;
+        return File.Exists(full) ? ExportDestinationKind.File : ExportDestinationKind.Absent;
     }
 
     /// <summary>The nearest folder above the path that is a project package, by name; null for none.</summary>

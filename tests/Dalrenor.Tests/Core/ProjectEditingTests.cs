@@ -337,4 +337,23 @@ public class ProjectEditingTests
             File.Delete(present);
         }
     }
+
+    [Fact]
+    public void StillExportRefusesPackagesFoldersAndLinks()
+    {
+        var dir = Directory.CreateTempSubdirectory("dalrenor-test-").FullName;
+        try
+        {
+            var link = Path.Combine(dir, "link.png");
+            File.CreateSymbolicLink(link, Path.Combine(dir, "missing.png"));
+            Assert.NotNull(Dalrenor.Core.Export.StillFrameExport.ValidateFileDestination(Path.Combine(dir, "p.dalrenor", "still.png")));
+            Assert.NotNull(Dalrenor.Core.Export.StillFrameExport.ValidateFileDestination(dir));
+            Assert.NotNull(Dalrenor.Core.Export.StillFrameExport.ValidateFileDestination(link));
+            Assert.Null(Dalrenor.Core.Export.StillFrameExport.ValidateFileDestination(Path.Combine(dir, "still.png")));
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
 }
