@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dalrenor.Core.Export;
 using Dalrenor.Core.IO;
+using Dalrenor.Core.Project;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.Generation;
@@ -22,14 +23,7 @@ public static partial class ToolExecutor
 
         // Only the manifest lookup and path resolution run under ProjectHub serialization; the
         // slower beat analysis runs outside it.
-        var filePath = ProjectHub.RunSerialized(() =>
-        {
-            var session = GetSession();
-            var entry = session.Manifest.Entries.FirstOrDefault(e => e.Id == mediaRef)
-                ?? throw new InvalidOperationException($"Media asset not found: {mediaRef}");
-            var (path, _, _) = ResolveEntryFilePath(session, entry, mediaRef);
-            return path;
-        });
+        var filePath = ProjectHub.RunSerialized(() => ResolveBeatSourcePath(mediaRef));
 
         var detector = new Dalrenor.Media.Audio.EnergyFluxBeatDetector();
         var analysis = detector.DetectAsync(filePath).GetAwaiter().GetResult();
@@ -72,7 +66,7 @@ public static partial class ToolExecutor
 
         var entry = session.Manifest.Entries.FirstOrDefault(e => e.Id == mediaRef)
             ?? throw new InvalidOperationException("Media asset not found: " + mediaRef);
-        if (entry.Type == ClipType.Audio)
+        if (entry.Type == ClipType.audio)
             throw new InvalidOperationException("Media " + mediaRef + " is audio; upscale_media needs a video or image asset.");
 
         var sourceUri = TransferPath(session, entry, mediaRef);
@@ -85,7 +79,7 @@ public static partial class ToolExecutor
         var modelId = args["model"]?.GetValue<string>() ?? GetDefaultModel(GenerationKind.Upscale, "upscale-v1");
 
         var placeholderId = Guid.NewGuid().ToString().ToUpperInvariant();
-        var ext = entry.Type == ClipType.Image ? "png" : "mp4";
+        var ext = entry.Type == ClipType.image ? "png" : "mp4";
         // The file name uses the first 8 characters of the upper-case GUID, e.g.
         // "gen-3F2A9C1B.mp4"; images get .png and everything else gets .mp4.
         var outFilename = "gen-" + placeholderId[..8] + "." + ext;
@@ -129,57 +123,8 @@ public static partial class ToolExecutor
         // call itself, not the background job.
         var sessionPackagePath = session.PackagePath ?? throw new InvalidOperationException("Open project has no package path.");
 
-        RunGenerationBackground(session, placeholderId, async ct =>
-        {
-            var gen = GetGenerationService();
-            var jobSubmission = await gen.SubmitVideoUpscaleAsync(modelId, sourceUri, ct);
-            var output = await gen.GetVideoUpscaleResultAsync(modelId, jobSubmission, ct);
-
-            var outputUrl = output.UrlString();
-            if (string.IsNullOrEmpty(outputUrl))
-                throw new Exception("Upscale completed but no output url returned (model: " + modelId + ").");
-
-            using var req = new HttpRequestMessage(HttpMethod.Get, outputUrl);
-            using var resp = await _http.SendAsync(req, ct);
-            resp.EnsureSuccessStatusCode();
-            var bytes = await resp.Content!.ReadAsByteArrayAsync(ct);
-
-            var timelineDuration = sourceDuration;
-            // Duration is re-probed only when the upscale output reports no positive duration, the
-            // asset is not an image and the source had a known length. A probe that also finds
-            // nothing leaves the source duration in place.
-            if (output.Duration.Seconds <= 0 && sourceType != ClipType.Image && sourceDuration > 0)
-            {
-                var probed = await Dalrenor.Media.Media.Probing.ProbeAsync(sourceUri, ct);
-                if (probed.Duration is { Seconds: > 0 } pd)
-                    timelineDuration = pd.Seconds;
-            }
-
-            // File write and manifest update share one lock, so the placeholder never loses its
-            // "preparing" status before its media file exists on disk.
-            lock (_sessionLock)
-            {
-                var mediaDir = Path.Combine(sessionPackagePath, "media");
-                Directory.CreateDirectory(mediaDir);
-                File.WriteAllBytes(Path.Combine(mediaDir, outFilename), bytes);
-
-                // The placeholder is looked up again by id, because the entry list may have
-                // changed while the job ran; if it was removed, the job throws instead of writing
-                // to a stale object.
-                var target = session.Manifest.Entries.FirstOrDefault(e => e.Id == placeholderId)
-                    ?? throw new Exception("Placeholder entry vanished");
-                target.GenerationStatus = null;
-                if (target.Type != ClipType.Image && timelineDuration > 0)
-                    target.Duration = timelineDuration;
-                if (target.Type == ClipType.Video)
-                    target.HasAudio = ProbeFileWithStreams(Path.Combine(mediaDir, outFilename)).isVideo
-                        ? ProbeFileWithStreams(Path.Combine(mediaDir, outFilename)).hasAudio
-                        : target.HasAudio;
-
-                session.MarkDirty();
-                session.Save();
-            }
-        });
+        RunGenerationBackground(session, placeholderId,
+            ct => RunUpscaleJobAsync(session, mediaRef, placeholderId, sourceDuration, modelId, sessionPackagePath, ct));
 
         return GenerationAccepted(placeholderId,
             $"Upscale started. Placeholder asset ID: {placeholderId}. Model: {modelId}. Poll get_media pending=true for completion.",
@@ -211,12 +156,12 @@ public static partial class ToolExecutor
                     // A queued job is reported as "removed" with mutated=true whatever Cancel
                     // returns. For an exporting job, the reported state depends on whether Cancel
                     // succeeded.
-                    case ExportJobState.Queued:
+                    case ExportJobState.Waiting:
                         _exportQueue.Cancel(cancelRequestedJobId);
                         stateReported = "removed";
                         mutated = true;
                         break;
-                    case ExportJobState.Exporting:
+                    case ExportJobState.Rendering:
                         mutated = _exportQueue.Cancel(cancelRequestedJobId);
                         stateReported = mutated ? "canceling" : target.State.ReportName();
                         break;
@@ -242,7 +187,7 @@ public static partial class ToolExecutor
         // QueueCountsAsWaiting holds for a job that is not Queued, IndexOf gives -1 and the
         // position is 0.
         var queuedIds = _exportQueue.Jobs
-            .Where(j => j.State == ExportJobState.Queued)
+            .Where(j => j.State == ExportJobState.Waiting)
             .Select(j => j.Id)
             .ToList();
 
@@ -268,19 +213,19 @@ public static partial class ToolExecutor
 
     static VideoCodec ParseCodec(string? s) => s switch
     {
-        "H.265" or "h265" or "HEVC" => VideoCodec.HEVC,
+        "H.265" or "h265" or "HEVC" => VideoCodec.H265,
         "ProRes" or "prores" => VideoCodec.ProRes,
-        "HEVC 10-bit HDR" or "HEVC HDR" or "HDR" or "hdr" => VideoCodec.HEVC_HDR,
+        "HEVC 10-bit HDR" or "HEVC HDR" or "HDR" or "hdr" => VideoCodec.HevcHdr,
         _ => VideoCodec.H264
     };
 
     static ExportResolution ParseResolution(string? s) => s switch
     {
-        "720p" => ExportResolution.SevenTwentyP,
-        "1080p" => ExportResolution.OneEightyP,
-        "2K" => ExportResolution.TwoK,
-        "4K" => ExportResolution.FourK,
-        _ => ExportResolution.Project
+        "720p" => ExportResolution.R720p,
+        "1080p" => ExportResolution.R1080p,
+        "2K" => ExportResolution.R1440p,
+        "4K" => ExportResolution.R4k,
+        _ => ExportResolution.MatchTimeline
     };
 
     static int? ReadOptionalInt(JsonNode? node, string label)
@@ -341,7 +286,7 @@ public static partial class ToolExecutor
         // uses the clamped value.
         fps = Math.Max(1.0, fps);
 
-        bool isImage = entryType == ClipType.Image;
+        bool isImage = entryType == ClipType.image;
         double assetSeconds = entry?.Duration ?? 0;
 
         if (sourceWindow != null)
@@ -401,7 +346,7 @@ public static partial class ToolExecutor
         // A path counts as taken if it exists on disk, is reserved by a queued export, or is in
         // flight. This prevents two concurrent exports from choosing the same name.
         bool Taken(string candidate) =>
-            ExportDestination.IsOccupied(candidate) ||
+            ExportDestination.Inspect(candidate) != ExportDestinationKind.Absent ||
             _exportQueue.IsDestinationReserved(candidate) ||
             InFlightDestinations.Contains(candidate);
 
@@ -423,7 +368,7 @@ public static partial class ToolExecutor
     {
         // In welnoren mode the requested path is resolved to a package path before any of the
         // checks below.
-        var path = mode == "welnoren" ? ExportDestination.ResolvePackagePath(requested) : requested;
+        var path = mode == "welnoren" && !ProjectConstants.HasPackageExtension(requested) ? requested + ProjectConstants.PackageExtension : requested;
 
         var enclosing = ExportDestination.EnclosingPackageFolder(path);
         if (enclosing != null)
@@ -444,7 +389,7 @@ public static partial class ToolExecutor
         var existing = ExportDestination.Inspect(path);
         // Any existing destination is refused unless overwrite is set. Even with overwrite, the
         // kind checks below still apply.
-        if (existing != ExportDestinationKind.Nothing && !overwrite)
+        if (existing != ExportDestinationKind.Absent && !overwrite)
             throw new InvalidOperationException("outputPath already exists and overwrite=false: " + path);
 
         if (mode == "welnoren")
@@ -454,12 +399,12 @@ public static partial class ToolExecutor
         }
         else
         {
-            if (existing is ExportDestinationKind.ProjectPackage
-                or ExportDestinationKind.ProjectBundle
-                or ExportDestinationKind.Directory)
+            if (existing is ExportDestinationKind.Package
+                or ExportDestinationKind.FolderLink
+                or ExportDestinationKind.Folder)
                 throw new InvalidOperationException(
                     $"outputPath is a folder: {path}. {mode} mode writes a file, so name the file.");
-            if (existing == ExportDestinationKind.SymbolicLink)
+            if (existing == ExportDestinationKind.FileLink)
                 throw new InvalidOperationException(
                     "outputPath is a symbolic link, which export_project never writes through: " + path + ". Name the file itself.");
         }

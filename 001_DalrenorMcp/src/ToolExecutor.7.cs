@@ -207,7 +207,7 @@ public static partial class ToolExecutor
         if (indicesJson is not null && matchesJson is not null)
             throw new InvalidOperationException("remove_words: pass either words or matches, not both.");
 
-        var aggressiveness = CutAggressiveness.Standard;
+        var aggressiveness = CutAggressiveness.balanced;
         // Enum.TryParse is case-sensitive here and also accepts numeric strings; a failed parse
         // resets aggressiveness, but the throw follows anyway.
         if (args["cutAggressiveness"]?.GetValue<string>() is { } root
@@ -407,7 +407,7 @@ public static partial class ToolExecutor
         var seeds = seedTracks.ToHashSet();
         // Only carried media tracks are checked, in index order, so the error always names the
         // lowest offending track and its earliest overlapping unlinked clip.
-        foreach (int idx in tracks.Where(t => !seeds.Contains(t) && timeline.Tracks[t].Type.IsMedia()).OrderBy(t => t))
+        foreach (int idx in tracks.Where(t => !seeds.Contains(t) && timeline.Tracks[t].Type is ClipType.video or ClipType.audio).OrderBy(t => t))
         {
             var stray = timeline.Tracks[idx].Clips
                 .Where(c => !family.Contains(c.Id) && ClipOverlapsRanges(c, ranges))
