@@ -297,7 +297,7 @@ public static class HostedStatusReads
         // This runs only after the retryable classes. A refusal status whose body still describes
         // a live or finished job keeps that job rather than failing it.
         var bodyEarly = FromJobBody(body);
-        if (bodyEarly is { Kind: Core.Generation.HostedWatchKind.Working or Core.Generation.HostedWatchKind.Succeeded })
+        if (bodyEarly is { Kind: Core.Generation.HostedWatchKind.StillWorking or Core.Generation.HostedWatchKind.Succeeded })
             return bodyEarly;
 
         if (statusCode is 400 or 409 or 410 or 422 or 402 or 403 or 404)
@@ -373,7 +373,7 @@ public static class HostedStatusReads
             if (status is "canceled" or "cancelled")
                 return new HostedCancelResult(HostedCancelResult.Canceled,
                     Core.Generation.HostedJobObservation.Failed("Cancellation requested"));
-            if (statusCode is >= 200 and < 300 && body2 is { Kind: Core.Generation.HostedWatchKind.Working })
+            if (statusCode is >= 200 and < 300 && body2 is { Kind: Core.Generation.HostedWatchKind.StillWorking })
                 return new HostedCancelResult(HostedCancelResult.Transport, body2);
         }
 

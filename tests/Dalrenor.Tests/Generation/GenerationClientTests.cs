@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using Dalrenor.Core.Models;
+using Dalrenor.Core.Session;
 using Dalrenor.Generation;
 using GenerationServer;
 using Xunit;
@@ -66,20 +68,27 @@ public sealed class GenerationClientTests : IDisposable
     }
 
     [Fact]
-    public async Task UploadedReferenceFeedsAnUpscaleJob()
+    public async Task ProjectReferenceIsUploadedAndFeedsAnUpscaleJob()
     {
         var firstId = await _client.SubmitGenerationAsync("standin-image",
             new ImageGenerationParams { Prompt = "seed", AspectRatio = "1:1", Resolution = "64x64" });
-        var still = await FetchAsync((await PollAsync(_client, firstId)).ResultUrls![0], "seed.png");
+        var package = Path.Combine(_work, "project");
+        Directory.CreateDirectory(Path.Combine(package, "media"));
+        File.Move(await FetchAsync((await PollAsync(_client, firstId)).ResultUrls![0], "seed.png"),
+            Path.Combine(package, "media", "seed.png"));
+        var manifest = new MediaManifest();
+        manifest.Entries.Add(new MediaManifestEntry { Id = "R1", Type = ClipType.image, Source = MediaSource.Project("media/seed.png") });
+        var service = new GenerationService(_client);
+        var bridge = new GenerationBridge(new ProjectSession(new ProjectFile(), manifest, package), service);
 
-        var reference = await _client.UploadReferenceAsync(still, "image/png");
-        var jobId = await _client.SubmitGenerationAsync("standin-upscale",
-            new UpscaleGenerationParams { SourceUrl = reference, DurationSeconds = 0 });
-        var job = await PollAsync(_client, jobId);
+        var reference = Assert.Single(await bridge.ResolveImageAsync("R1", "sharper", CancellationToken.None));
+        var job = await service.PollJobAsync(
+            await _client.SubmitGenerationAsync("standin-upscale", new UpscaleGenerationParams { SourceUrl = reference }),
+            TimeSpan.FromMilliseconds(20), TimeSpan.FromSeconds(60));
 
-        Assert.Equal(BackendGenerationStatus.Succeeded, job.Status);
         Assert.True(ImageDimensions.TryRead(await FetchAsync(job.ResultUrls![0], "up.png"), out var width, out var height));
         Assert.Equal((128, 128), (width, height));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => bridge.ResolveVideoAsync("R9", "", CancellationToken.None));
     }
 
     [Fact]

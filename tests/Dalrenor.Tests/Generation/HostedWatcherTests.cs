@@ -1,0 +1,86 @@
+using Dalrenor.Core.Generation;
+using Dalrenor.Generation;
+using Xunit;
+
+namespace Dalrenor.Tests.Generation;
+
+public class HostedWatcherTests
+{
+    private sealed class ScriptedTransport(params HostedJobObservation[] steps) : IHostedJobTransport
+    {
+        private int _next;
+        public Task<HostedJobObservation> AdvanceAsync(HostedPendingJob job, CancellationToken cancellationToken) =>
+            Task.FromResult(steps[Math.Min(_next++, steps.Length - 1)]);
+    }
+
+    private static HostedPendingStore NewStore() =>
+        new(Path.Combine(Path.GetTempPath(), "dalrenor-pending-test", Guid.NewGuid().ToString("N"), "pending.json"));
+
+    private static HostedPendingJob Job(string placeholder, string account = "u1") => new()
+    {
+        Environment = "test", AccountId = account, PlaceholderId = placeholder, QuoteId = "q-" + placeholder, Phase = "pending",
+    };
+
+    [Fact]
+    public async Task WatcherReportsPhasesAndDropsSettledJobs()
+    {
+        var store = NewStore();
+        store.Upsert(Job("P1"));
+        var phases = new List<string>();
+        var settled = new TaskCompletionSource<HostedJobObservation>();
+        var watcher = new HostedJobWatcher(store,
+            new ScriptedTransport(HostedJobObservation.Working("rendering", "j1"),
+                HostedJobObservation.Succeeded(["https://cdn.example/a.mp4"], "j1", 4)), "test", "u1")
+        {
+            OnPhase = (_, phase) => phases.Add(phase),
+            OnSettled = (job, observation, _) => { settled.TrySetResult(observation); return Task.FromResult(true); },
+        };
+
+        watcher.Wake();
+        var outcome = await settled.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        // The store drops the job right after OnSettled answers true.
+        for (var i = 0; i < 300 && store.FindByPlaceholder("P1") is not null; i++) await Task.Delay(10);
+        watcher.Stop();
+
+        Assert.Equal(HostedWatchKind.Succeeded, outcome.Kind);
+        Assert.Equal(["rendering"], phases);
+        Assert.Null(store.FindByPlaceholder("P1"));
+    }
+
+    [Fact]
+    public async Task SuspensionStopsTheWatcherAndMarksTheAccount()
+    {
+        var store = NewStore();
+        store.Upsert(Job("P2"));
+        var suspended = new TaskCompletionSource<string>();
+        var watcher = new HostedJobWatcher(store, new ScriptedTransport(HostedJobObservation.Suspended()), "test", "u1")
+        {
+            OnSuspended = account => suspended.TrySetResult(account),
+        };
+
+        watcher.Wake();
+
+        Assert.Equal("u1", await suspended.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.True(store.IsSuspended("u1"));
+        Assert.NotNull(store.FindByPlaceholder("P2"));
+    }
+
+    [Fact]
+    public void StoreKeepsJobsPerAccountAndHandsNoticesOutOnce()
+    {
+        var store = NewStore();
+        store.Upsert(Job("P3", account: ""));
+        store.Upsert(Job("P4", account: "u2") );
+        store.Update("P4", job => job.Phase = "failed");
+
+        store.AdoptAccount("u1");
+        store.AddNotice("suspended", "first");
+        store.AddNotice("suspended", "second");
+
+        Assert.Equal(["P3"], store.Active("test", "u1").Select(j => j.PlaceholderId));
+        Assert.Equal("P3", store.FindOpenByQuote("u1", "q-P3")!.PlaceholderId);
+        Assert.Null(store.FindOpenByQuote("u2", "q-P4"));
+        Assert.Equal(["second"], store.TakeNotices().Select(n => n.Message));
+        Assert.Empty(store.TakeNotices());
+    }
+}
