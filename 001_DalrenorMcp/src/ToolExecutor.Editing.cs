@@ -236,7 +236,7 @@ public static partial class ToolExecutor
         var codec = mode == "video" ? ParseCodec(args["codec"]?.GetValue<string>()) : VideoCodec.H264;
         var (quality, proresProfile, bitrateMbps, deprecationWarning) = mode == "video"
             ? ParseExportQualityOptions(args, codec, "export_project")
-            : (ExportQuality.Medium, Dalrenor.Core.Models.ProResProfile.Hq, (double?)null, (string?)null);
+            : (ExportQuality.High, Dalrenor.Core.Models.ProResProfile.Hq, (double?)null, (string?)null);
 
         var outputPath = args["outputPath"]?.GetValue<string>();
         var omittedPath = string.IsNullOrWhiteSpace(outputPath);
@@ -389,8 +389,8 @@ public static partial class ToolExecutor
                     ?? UserPreferences.Load().ResolvePreferHardwareEncode();
 
                 var hwMode = preferHardware
-                    ? Dalrenor.Media.Hardware.HardwareAccelerationMode.GpuWhenAvailable
-                    : Dalrenor.Media.Hardware.HardwareAccelerationMode.SoftwareOnly;
+                    ? Dalrenor.Media.Hardware.HardwareAccelerationMode.PreferHardware
+                    : Dalrenor.Media.Hardware.HardwareAccelerationMode.Software;
 
                 // This repeats the queue check right before enqueueing, since ExportProject's
                 // check against pending jobs applied only to non-video modes.
@@ -405,8 +405,8 @@ public static partial class ToolExecutor
                 var exporter = new TimelineExporter(
                     Dalrenor.Media.Compositing.CompositorFactory.Create(),
                     new Dalrenor.Media.Export.ExportFrameSource(), session.Resolver.ForTransfer(),
-                    mapping: Dalrenor.Core.Session.SessionTimelineLookup.For(session),
-                    hardwareMode: hwMode)
+                    timelineLookup: Dalrenor.Core.Session.SessionTimelineLookup.For(session),
+                    acceleration: hwMode)
                 {
                     AllowPartialPicture = allowOfflineMedia
                 };
@@ -426,8 +426,7 @@ public static partial class ToolExecutor
                 {
                     var job = _exportQueue.EnqueueVideo(
                         exporter, timeline, preset, outputPath,
-                        keepRange: true, overwrite: overwrite,
-                        exportRange: exportRange);
+                        overwrite: overwrite, range: exportRange);
                     var queued = new Dictionary<string, object?>
                     {
                         ["status"] = "queued", ["mode"] = mode, ["jobId"] = job.Id,
@@ -438,8 +437,8 @@ public static partial class ToolExecutor
                         queued["range"] = new { startFrame = qr.StartFrame, endFrame = qr.EndFrame };
                     // A ProRes export reports its profile. Every other codec reports its quality
                     // level.
-                    if (codec == VideoCodec.ProRes) queued["proresProfile"] = proresProfile.ToWireValue();
-                    else queued["quality"] = quality.ToWireValue();
+                    if (codec == VideoCodec.ProRes) queued["proresProfile"] = ProResProfileParsing.ToWireValue(proresProfile);
+                    else queued["quality"] = ExportQualityParsing.ToWireValue(quality);
                     if (bitrateMbps is { } qb) queued["bitrateMbps"] = qb;
                     // The custom size is reported only when both dimensions are present, matching
                     // the pair rule in ParseCustomExportDimensions.
@@ -460,8 +459,7 @@ public static partial class ToolExecutor
                 // Foreground: enqueue and wait for the job on this thread.
                 var fgJob = _exportQueue.EnqueueVideo(
                     exporter, timeline, preset, outputPath,
-                    keepRange: true, overwrite: overwrite,
-                    exportRange: exportRange);
+                    overwrite: overwrite, range: exportRange);
                 if (preflight is not null) TrackOfflineExport(fgJob, exporter, preflight);
                 // This blocks the tool call until the queued job reaches a final state.
                 WaitForJob(fgJob);
@@ -481,8 +479,8 @@ public static partial class ToolExecutor
                 };
                 if (queueExportRange is { } qr0)
                     resultData["range"] = new { startFrame = qr0.StartFrame, endFrame = qr0.EndFrame };
-                if (codec == VideoCodec.ProRes) resultData["proresProfile"] = proresProfile.ToWireValue();
-                else resultData["quality"] = quality.ToWireValue();
+                if (codec == VideoCodec.ProRes) resultData["proresProfile"] = ProResProfileParsing.ToWireValue(proresProfile);
+                else resultData["quality"] = ExportQualityParsing.ToWireValue(quality);
                 if (bitrateMbps is { } resultBitrateMbps) resultData["bitrateMbps"] = resultBitrateMbps;
                 if (fgJob.AudioMeasurement is { } audioMeasurement) resultData["audioMeasurement"] = audioMeasurement;
                 if (customWidth is { } cw && customHeight is { } ch) { resultData["customWidth"] = cw; resultData["customHeight"] = ch; }
@@ -538,7 +536,7 @@ public static partial class ToolExecutor
                 // reports collected, copied, missing and disallowed media separately.
                 var report = DalrenorProjectExporter.Export(
                     session.ProjectFile, session.Manifest, session.PackagePath, outputPath,
-                    onProgress: null, overwrite: overwrite, resolver: session.Resolver);
+                    progress: null, replaceExistingPackage: overwrite, resolver: session.Resolver);
                 return new
                 {
                     status = "success", mode, outputPath, collected = report.Collected,

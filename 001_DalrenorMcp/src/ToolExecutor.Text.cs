@@ -122,18 +122,18 @@ public static partial class ToolExecutor
                 updates.Add(new TextUpdateEntry(clipId, patch));
             }
             var snapshot = TakeTimelineSnapshot(session.ActiveTimeline);
-            var result = TextClipCommands.UpdateTextEntries(session, updates, out var updated, out var groupIds);
+            var result = TextClipCommands.UpdateTextEntries(session, updates, out var updated, out _);
             if (!result.Ok) throw new InvalidOperationException(result.Error ?? "update_text failed");
-            return GetMutationResult(session, snapshot, updated, extraFields: new Dictionary<string, object?> { ["updatedCount"] = updated.Count }, captionGroupIds: groupIds);
+            return GetMutationResult(session, snapshot, updated, extra: new Dictionary<string, object> { ["updatedCount"] = updated.Count });
         }
         else
         {
             var clipIds = ParseStrictStringArray(args, "clipIds", "update_text.clipIds");
             string? captionGroupId = OptionalString(args, "captionGroupId", "update_text.captionGroupId");
             var snapshot = TakeTimelineSnapshot(session.ActiveTimeline);
-            var result = TextClipCommands.UpdateText(session, clipIds, captionGroupId, parsedPatch, out var updated, out var groupIds);
+            var result = TextClipCommands.UpdateText(session, clipIds, captionGroupId, parsedPatch, out var updated, out _);
             if (!result.Ok) throw new InvalidOperationException(result.Error ?? "update_text failed");
-            return GetMutationResult(session, snapshot, updated, captionGroupIds: groupIds);
+            return GetMutationResult(session, snapshot, updated);
         }
     }
 
@@ -391,7 +391,7 @@ public static partial class ToolExecutor
     {
         var entry = session.Manifest.Entries.FirstOrDefault(e => e.Id == subtitleRef)
             ?? throw new InvalidOperationException("Media asset not found: " + subtitleRef);
-        if (entry.Type != ClipType.Subtitle)
+        if (entry.Type != ClipType.subtitle)
             throw new InvalidOperationException($"add_captions: subtitleMediaRef must reference an SRT or WebVTT asset (got {entry.Type}).");
         // The asset must resolve to an existing local file. A missing path or file is reported as
         // offline, using the asset's display name.
@@ -415,7 +415,7 @@ public static partial class ToolExecutor
         string groupId = Timeline.NewId();
         var snapshot = TakeTimelineSnapshot(timeline);
         var result = CaptionImporter.ImportCaptions(session, parsed.Entries, style: style,
-            layoutForText: text => TextClipCommands.FitTransform(text, style, canvasW, canvasH, 0.5, 0.9),
+            transformFor: text => TextClipCommands.FitTransform(text, style, canvasW, canvasH, 0.5, 0.9),
             captionGroupId: groupId);
         if (!result.Ok) throw new InvalidOperationException("add_captions: " + result.Error);
 
