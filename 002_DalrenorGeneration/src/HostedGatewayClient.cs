@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Dalrenor.Core.Account;
 using Dalrenor.Core.Generation;
 
 namespace Dalrenor.Generation;
@@ -71,6 +72,7 @@ public abstract class HostedGatewayClient
         using var request = new HttpRequestMessage(method, BaseUrl + _prefix + path) { Content = content };
         if (_accessToken() is { Length: > 0 } token)
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        HostedEndpoints.StampEnvironment(request);
         if (idempotency.HasValue)
             request.Headers.TryAddWithoutValidation("Idempotency-Key", idempotency.Value.ToString("D"));
         return await _http.SendAsync(request, cancellationToken).ConfigureAwait(false);
