@@ -259,8 +259,8 @@ public sealed class ShotCutDetector
             analysisWidth,
             analysisHeight,
             cancellationToken,
-            bufferPool: pool,
-            fpsDenominator: sampleDenominator).ConfigureAwait(false))
+            framePool: pool,
+            outputFpsDenominator: sampleDenominator).ConfigureAwait(false))
         {
             for (var sampleIndex = 0; sampleIndex < expectedSampleCount; sampleIndex++)
             {

@@ -232,9 +232,9 @@ public sealed class ClipSyncEngine
 
             var correlation = AudioSyncCorrelator.SeededCorrelate(
                 refEnv.Samples, tEnv.Samples,
-                expectedLagHops: null,
+                seedHops: null,
                 maxLagHops: maxLag,
-                searchWindowHops: maxLag,
+                seedWindowHops: maxLag,
                 minOverlapHops: overlapHops,
                 minConfidence: minConfidence);
 
@@ -338,7 +338,7 @@ public sealed class ClipSyncEngine
         {
             // All moves go out as one command without ripple. If it fails, the synced list is
             // cleared so the report claims no placement that did not happen.
-            var moveResult = EditCommands.MoveClips(session, moves, ripple: false);
+            var moveResult = EditCommands.MoveClips(session, moves);
             if (!moveResult.Ok)
             {
                 report.Failures.Add(new SyncFailure { ClipId = referenceClipId, Reason = moveResult.Error ?? "Move clips failed." });
@@ -476,7 +476,7 @@ public sealed class ClipSyncEngine
 
         if (moves.Count > 0)
         {
-            var moveResult = EditCommands.MoveClips(session, moves, ripple: false);
+            var moveResult = EditCommands.MoveClips(session, moves);
             if (!moveResult.Ok)
             {
                 report.Failures.Add(new SyncFailure { ClipId = referenceClipId, Reason = moveResult.Error ?? "Move clips failed." });

@@ -368,7 +368,7 @@ public sealed class TimelineAudioDecoder(IAudioSource? source = null)
             var first = checked((int)(rate.SampleOffset(transition.StartFrame, sampleRate) - origin));
             var end = checked((int)(rate.SampleOffset(transition.EndFrame, sampleRate) - origin));
             var span = Math.Max(1, end - first - 1);
-            var linear = transition.Transition.Type == TransitionType.Mix;
+            var linear = transition.Transition.Type == TransitionType.EqualGain;
             for (var sample = first; sample < end; sample++)
             {
                 var progress = (sample - first) / (double)span;

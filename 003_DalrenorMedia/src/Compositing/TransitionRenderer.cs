@@ -35,8 +35,8 @@ public static class TransitionRenderer
         switch (type)
         {
             case TransitionType.CrossDissolve: CrossDissolve(a, b, dst, width, height, p); break;
-            case TransitionType.FadeThroughBlack: FadeThroughColor(a, b, dst, width, height, p, 0, 0, 0); break;
-            case TransitionType.FadeThroughWhite: FadeThroughColor(a, b, dst, width, height, p, 255, 255, 255); break;
+            case TransitionType.FadeToBlack: FadeThroughColor(a, b, dst, width, height, p, 0, 0, 0); break;
+            case TransitionType.FadeToWhite: FadeThroughColor(a, b, dst, width, height, p, 255, 255, 255); break;
             // The dx/dy sign is the direction the source window moves through the outgoing frame.
             // +1 reads the outgoing frame further right, so its content travels left and the
             // incoming frame enters from the right edge.
@@ -44,7 +44,7 @@ public static class TransitionRenderer
             case TransitionType.SlideRight: Slide(a, b, dst, width, height, p, dx: -1, dy: 0); break;
             case TransitionType.SlideUp: Slide(a, b, dst, width, height, p, dx: 0, dy: +1); break;
             case TransitionType.SlideDown: Slide(a, b, dst, width, height, p, dx: 0, dy: -1); break;
-            case TransitionType.WipeRight: Wipe(a, b, dst, width, height, p); break;
+            case TransitionType.Wipe: Wipe(a, b, dst, width, height, p); break;
             default: throw new ArgumentOutOfRangeException(nameof(type), type, "Unknown transition type.");
         }
 

@@ -1,5 +1,4 @@
 using Dalrenor.Media.Hardware;
-using Dalrenor.Media.Titles;
 
 namespace Dalrenor.Media.Effects;
 
@@ -11,7 +10,7 @@ public static class EffectsRendererFactory
     /// </summary>
     public static IFrameEffectsRenderer Create(HardwareAccelerationMode mode = HardwareAccelerationMode.PreferHardware)
     {
-        if (mode == HardwareAccelerationMode.ForceSoftware)
+        if (mode == HardwareAccelerationMode.Software)
         {
             return new CpuEffectsRenderer();
         }

@@ -1199,7 +1199,7 @@ void CSMain(uint3 id : SV_DispatchThreadID)
 
     // Mirrors the HLSL Params cbuffer (16 bytes): width, height,
     // isBgra and the number of entries in the op list.
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential)]
     private struct GpuConstants
     {
         public uint Width;

@@ -13,7 +13,6 @@ public static class ExportContainer
         codec switch
         {
             VideoCodec.ProRes => ".mov",
-            VideoCodec.Av1 => ".mov",
             _ => ".mp4",
         };
 
@@ -22,7 +21,6 @@ public static class ExportContainer
         codec switch
         {
             VideoCodec.ProRes => new[] { ".mov" },
-            VideoCodec.Av1 => new[] { ".mov", ".mp4" },
             VideoCodec.H265 => new[] { ".mp4", ".mov", ".mkv" },
             _ => new[] { ".mp4", ".mov", ".mkv" },
         };

@@ -35,7 +35,7 @@ public static class ExportEncodeArguments
         double megapixels = (double)width * height / 1_000_000;
         return codec switch
         {
-            VideoCodec.Hevc => megapixels * 4,
+            VideoCodec.H265 => megapixels * 4,
             VideoCodec.ProRes => megapixels * 40,
             _ => megapixels * 6, // H.264 and HDR HEVC
         };
@@ -48,9 +48,9 @@ public static class ExportEncodeArguments
     /// </summary>
     public static double QualityCeilingMultiplier(ExportQuality quality) => quality switch
     {
-        ExportQuality.Fast => 1.5,
-        ExportQuality.Better => 2,
-        ExportQuality.Best => 3,
+        ExportQuality.Standard => 1.5,
+        ExportQuality.High => 2,
+        ExportQuality.Maximum => 3,
         _ => 1.5,
     };
 
@@ -106,7 +106,7 @@ public static class ExportEncodeArguments
             : null;
         double encodedFps = changedOutputFps ?? fps.FramesPerSecond;
         bool hdr = codec == VideoCodec.HevcHdr;
-        bool isHevc = codec == VideoCodec.Hevc || codec == VideoCodec.HevcHdr;
+        bool isHevc = codec == VideoCodec.H265 || codec == VideoCodec.HevcHdr;
 
         // The three hardware families + the software paths each want their own
         // rate-control grammar; substring-matching the encoder name keeps this unit
@@ -125,7 +125,7 @@ public static class ExportEncodeArguments
 
         string pixFmt;
         if (codec == VideoCodec.ProRes)
-            pixFmt = proresProfile == ProResProfile.Hq4444 ? "yuva444p10le" : "yuv422p10le";
+            pixFmt = proresProfile == ProResProfile.Profile4444 ? "yuva444p10le" : "yuv422p10le";
         else if (hdr)
             pixFmt = isHardware ? "p010le" : "yuv420p10le";
         else if (isHardware)
@@ -135,7 +135,7 @@ public static class ExportEncodeArguments
 
         // An explicit bitrate always gets the Fast preset, whatever quality was asked for; quality
         // then only picks the rate-control knobs on the derived path.
-        string presetFlag = PresetFlag(explicitBitrate ? ExportQuality.Fast : quality, isX264, isX265, isNvenc, isAmf, isQsv);
+        string presetFlag = PresetFlag(explicitBitrate ? ExportQuality.Standard : quality, isX264, isX265, isNvenc, isAmf, isQsv);
         string rateFlags = RateControl(codec, isHevc, bitrateMbps, quality, explicitBitrate, isNvenc, isAmf, isQsv, isOpenh264, isX264, isX265);
         string ratePart = string.IsNullOrEmpty(rateFlags) ? "" : " " + rateFlags;
         string profilePart = codec switch
@@ -174,7 +174,7 @@ public static class ExportEncodeArguments
         string tagPart = codec switch
         {
             VideoCodec.H264 => " -tag:v avc1",
-            VideoCodec.Hevc or VideoCodec.HevcHdr => " -tag:v hvc1",
+            VideoCodec.H265 or VideoCodec.HevcHdr => " -tag:v hvc1",
             _ => "", // ProRes: the muxer's own default tag
         };
         string faststartPart = writeFaststart ? " -movflags +faststart" : "";
@@ -263,13 +263,13 @@ public static class ExportEncodeArguments
     private static string PresetFlag(ExportQuality quality, bool isX264, bool isX265, bool isNvenc, bool isAmf, bool isQsv)
     {
         if (isX264 || isX265) return " -preset medium";
-        if (isNvenc) return quality == ExportQuality.Best ? " -preset p7 -tune hq" : " -preset p5 -tune hq";
-        if (isAmf) return quality == ExportQuality.Best ? " -quality high_quality" : " -quality quality";
+        if (isNvenc) return quality == ExportQuality.Maximum ? " -preset p7 -tune hq" : " -preset p5 -tune hq";
+        if (isAmf) return quality == ExportQuality.Maximum ? " -quality high_quality" : " -quality quality";
         if (isQsv) return quality switch
         {
-            ExportQuality.Fast => " -preset slow",
-            ExportQuality.Better => " -preset slower",
-            ExportQuality.Best => " -preset veryslow",
+            ExportQuality.Standard => " -preset slow",
+            ExportQuality.High => " -preset slower",
+            ExportQuality.Maximum => " -preset veryslow",
             _ => " -preset slow",
         };
         return ""; // libopenh264 has no preset
@@ -312,8 +312,8 @@ public static class ExportEncodeArguments
         {
             int crf = quality switch
             {
-                ExportQuality.Better => 20,
-                ExportQuality.Best => 18,
+                ExportQuality.High => 20,
+                ExportQuality.Maximum => 18,
                 _ => 23,
             };
             return $"-crf {crf.ToString(invariant)} -maxrate {maxrate}M -bufsize {bufsize}M";
@@ -323,16 +323,16 @@ public static class ExportEncodeArguments
             int cq = isHevc
                 ? quality switch
                 {
-                    ExportQuality.Fast => 28,
-                    ExportQuality.Better => 25,
-                    ExportQuality.Best => 23,
+                    ExportQuality.Standard => 28,
+                    ExportQuality.High => 25,
+                    ExportQuality.Maximum => 23,
                     _ => 28,
                 }
                 : quality switch
                 {
-                    ExportQuality.Fast => 28,
-                    ExportQuality.Better => 26,
-                    ExportQuality.Best => 24,
+                    ExportQuality.Standard => 28,
+                    ExportQuality.High => 26,
+                    ExportQuality.Maximum => 24,
                     _ => 28,
                 };
             // -b:v 0 leaves no target average, so -cq sets the level and maxrate only caps the
@@ -345,8 +345,8 @@ public static class ExportEncodeArguments
             {
                 int level = quality switch
                 {
-                    ExportQuality.Better => 42,
-                    ExportQuality.Best => 46,
+                    ExportQuality.High => 42,
+                    ExportQuality.Maximum => 46,
                     _ => 38,
                 };
                 // A higher level means better quality on this scale, the opposite of the QP and
@@ -355,8 +355,8 @@ public static class ExportEncodeArguments
             }
             int qp = quality switch
             {
-                ExportQuality.Better => 26,
-                ExportQuality.Best => 24,
+                ExportQuality.High => 26,
+                ExportQuality.Maximum => 24,
                 _ => 28,
             };
             string qpText = qp.ToString(invariant);
@@ -369,16 +369,16 @@ public static class ExportEncodeArguments
             int globalQuality = isHevc
                 ? quality switch
                 {
-                    ExportQuality.Fast => 27,
-                    ExportQuality.Better => 23,
-                    ExportQuality.Best => 20,
+                    ExportQuality.Standard => 27,
+                    ExportQuality.High => 23,
+                    ExportQuality.Maximum => 20,
                     _ => 26,
                 }
                 : quality switch
                 {
-                    ExportQuality.Fast => 26,
-                    ExportQuality.Better => 22,
-                    ExportQuality.Best => 19,
+                    ExportQuality.Standard => 26,
+                    ExportQuality.High => 22,
+                    ExportQuality.Maximum => 19,
                     _ => 26,
                 };
             // Quick Sync gets only a quality value here, with no maxrate or bufsize.
@@ -388,8 +388,8 @@ public static class ExportEncodeArguments
         {
             double factor = quality switch
             {
-                ExportQuality.Better => 1.5,
-                ExportQuality.Best => 2,
+                ExportQuality.High => 1.5,
+                ExportQuality.Maximum => 2,
                 _ => 1,
             };
             // libopenh264 has no quality knob, so quality scales the target bitrate itself: 8 Mbps

@@ -85,7 +85,7 @@ public static class FfmpegEncoderCapabilities
         VideoCodec.H264 => "H.264",
         VideoCodec.H265 => "H.265",
         VideoCodec.ProRes => "ProRes",
-        VideoCodec.Hdr10Hevc => "HEVC 10-bit HDR",
+        VideoCodec.HevcHdr => "HEVC 10-bit HDR",
         _ => codec.ToString(),
     };
 
@@ -95,7 +95,7 @@ public static class FfmpegEncoderCapabilities
         VideoCodec.H264 => new[] { "libx264", "libopenh264", "h264_nvenc", "h264_qsv", "h264_amf" },
         VideoCodec.H265 => new[] { "libx265", "hevc_nvenc", "hevc_qsv", "hevc_amf" },
         VideoCodec.ProRes => new[] { "prores_ks", "prores" },
-        VideoCodec.Hdr10Hevc => new[] { "libx265", "hevc_nvenc", "hevc_qsv", "hevc_amf" },
+        VideoCodec.HevcHdr => new[] { "libx265", "hevc_nvenc", "hevc_qsv", "hevc_amf" },
         _ => new[] { "libx264" },
     };
 
@@ -119,7 +119,7 @@ public static class FfmpegEncoderCapabilities
         VideoCodec.H264 => new[] { "h264_nvenc", "h264_qsv", "h264_amf", "libx264", "libopenh264" },
         VideoCodec.H265 => new[] { "hevc_nvenc", "hevc_qsv", "hevc_amf", "libx265" },
         VideoCodec.ProRes => new[] { "prores_ks", "prores" },
-        VideoCodec.Hdr10Hevc => new[] { "hevc_nvenc", "hevc_qsv", "hevc_amf", "libx265" },
+        VideoCodec.HevcHdr => new[] { "hevc_nvenc", "hevc_qsv", "hevc_amf", "libx265" },
         _ => new[] { "h264_nvenc", "libx264" },
     };
 

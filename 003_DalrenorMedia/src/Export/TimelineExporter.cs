@@ -99,7 +99,7 @@ public sealed class TimelineExporter : IDisposable
         if (string.IsNullOrWhiteSpace(outputPath)) throw new ArgumentException("Output path is required.", nameof(outputPath));
         // This early check avoids rendering a doomed export. The race is settled again at publish
         // time.
-        if (!overwrite && ExportDestination.Inspect(outputPath) != ExportDestinationKind.Missing) throw DestinationTaken(outputPath, rendered: false);
+        if (!overwrite && ExportDestination.Inspect(outputPath) != ExportDestinationKind.Absent) throw DestinationTaken(outputPath, rendered: false);
 
         var ffmpeg = FFmpegResolver.GetFFmpegPath();
         var fitted = ExportOutputSize.ResolveFrame(timeline, preset);
@@ -117,8 +117,8 @@ public sealed class TimelineExporter : IDisposable
         preset.Audio.Validate(outputPath);
         ExportPreset.ValidateBitrateMbps(preset.BitrateMbps);
         ExportContainer.EnsureCodecMatchesContainer(effectiveCodec, outputPath);
-        if (effectiveCodec == VideoCodec.ProResHdr) FfmpegEncoderCapabilities.RequireHdrColorSupport();
-        var preferHw = _accelMode is Dalrenor.Media.Hardware.HardwareAccelerationMode.PreferHardware or Dalrenor.Media.Hardware.HardwareAccelerationMode.ForceHardware;
+        if (effectiveCodec == VideoCodec.HevcHdr) FfmpegEncoderCapabilities.RequireHdrColorSupport();
+        var preferHw = _accelMode is Dalrenor.Media.Hardware.HardwareAccelerationMode.PreferHardware or Dalrenor.Media.Hardware.HardwareAccelerationMode.ForceHardwareWhereAvailable;
         // Hardware encoders cap frame dimensions per encoder, so a frame above the cap cannot run
         // on hardware at all. Decide before picking the encoder so LastEncoderName names the
         // encoder that actually runs.
@@ -142,7 +142,7 @@ public sealed class TimelineExporter : IDisposable
         var quality = preset.Quality;
         var proresProfile = preset.ProResProfile;
 
-        bool isProRes = effectiveCodec is VideoCodec.ProRes or VideoCodec.ProResHdr;
+        bool isProRes = effectiveCodec is VideoCodec.ProRes or VideoCodec.HevcHdr;
         string tempVideoPath = Path.Combine(Path.GetTempPath(), $"dalrenor_export_{Guid.NewGuid():N}_video{(isProRes?".mov":".mp4")}");
         // With no audio the video temp file is itself the final file, so only one temp path
         // exists.
@@ -305,7 +305,7 @@ public sealed class TimelineExporter : IDisposable
                 var measurement = await MuxAudioPassAsync(
                     ffmpeg, timeline, decodedAudio!.Segments,
                     tempVideoPath, tempFinalPath, exportRange, preset.Audio,
-                    hdr:effectiveCodec== VideoCodec.ProResHdr,
+                    hdr:effectiveCodec== VideoCodec.HevcHdr,
                     cancellationToken).ConfigureAwait(false);
                 LastAudioMeasurement = measurement;
             }
@@ -354,7 +354,7 @@ public sealed class TimelineExporter : IDisposable
         ArgumentNullException.ThrowIfNull(timeline);
         if (frame < 0) throw new ArgumentOutOfRangeException(nameof(frame), "Frame index cannot be negative.");
         if (string.IsNullOrWhiteSpace(outputPath)) throw new ArgumentException("Output path is required.", nameof(outputPath));
-        if (!overwrite && ExportDestination.Inspect(outputPath) != ExportDestinationKind.Missing) throw DestinationTaken(outputPath, rendered: false);
+        if (!overwrite && ExportDestination.Inspect(outputPath) != ExportDestinationKind.Absent) throw DestinationTaken(outputPath, rendered: false);
 
         var fitted = StillFrameExport.ResolveSize(timeline, customWidth, customHeight);
         var skipped = new Dictionary<string, Dalrenor.Media.Playback.TimelineFrameRenderer.SkippedLayer>(StringComparer.Ordinal);
@@ -462,7 +462,7 @@ public sealed class TimelineExporter : IDisposable
             try { move(staged, outputPath, false); }
             // A refused rename is reported as a collision only when something really is at the
             // destination; any other failure propagates as it is.
-            catch (Exception ex) when ((ex is IOException or UnauthorizedAccessException) && ExportDestination.IsOccupied(outputPath)) { throw DestinationTaken(outputPath, rendered: true); }
+            catch (Exception ex) when ((ex is IOException or UnauthorizedAccessException) && ExportDestination.Inspect(outputPath) != ExportDestinationKind.Absent) { throw DestinationTaken(outputPath, rendered: true); }
         }
         finally { DeleteIfExists(staged); }
     }
@@ -566,10 +566,9 @@ public sealed class TimelineExporter : IDisposable
         long bytesWritten = 0;
         try
         {
-            var args = ExportEncodeArguments.Build(
-                renderW, renderH, codec, outputPath, bitrateMbps, explicitBitrate, writeFaststart,
-                codedWidth: codedW, codedHeight: codedH, outputFps: outputFps,
-                effectiveCodec: presetCodec, proresProfile: proresProfile);
+            var args = ExportEncodeArguments.BuildVideoPassArguments(
+                codec, renderW, renderH, timeline.Rate, presetCodec, bitrateMbps, quality, explicitBitrate, writeFaststart, outputPath,
+                codedWidth: codedW, codedHeight: codedH, outputFps: outputFps, proresProfile: proresProfile);
             process = StartFfmpegProcess(ffmpegPath, args);
             var proc = process;
             // Wire cancellation to killing ffmpeg: without this, a cancelled export would run
@@ -803,7 +802,7 @@ public sealed class TimelineExporter : IDisposable
             return resolved;
         // A known resolver entry that did not resolve, or a loose file the resolver forbids, is
         // never replaced by a raw path on disk.
-        if (_mediaResolver is not null && (_mediaResolver.Entry(mediaRef) is not null || !_mediaResolver.AllowsLooseFile(mediaRef)))
+        if (_mediaResolver is not null && (_mediaResolver.Entry(mediaRef) is not null || _mediaResolver.IsBlocked(new MediaManifestEntry { Source = MediaSource.External(mediaRef) })))
             return null;
         // With no resolver, the media reference is tried as a file path as it stands.
         return File.Exists(mediaRef) ? mediaRef : null;

@@ -111,12 +111,12 @@ public static class HardwareBenchmark
         ExportPreset preset = new(
             "bench",
             codec,
-            ExportResolution.P720,
+            ExportResolution.R720p,
             null,
             false,
             false,
             null,
-            ProResProfile.Hq422);
+            ProResProfile.Hq);
 
         using TimelineExporter exporter = new(
             CompositorFactory.Create(),

@@ -53,7 +53,7 @@ public sealed class HardwareCapabilities
         codec switch
         {
             VideoCodec.H264 => NvencH264,
-            VideoCodec.H265 or VideoCodec.Av1 => NvencHevc,
+            VideoCodec.H265 => NvencHevc,
             _ => false,
         };
 

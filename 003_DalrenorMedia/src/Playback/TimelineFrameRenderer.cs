@@ -2,7 +2,6 @@ using System.Text;
 using Dalrenor.Core.Lottie;
 using Dalrenor.Core.Captions;
 using Dalrenor.Core.Editing;
-using Dalrenor.Core.Effects;
 using Dalrenor.Core.IO;
 using Dalrenor.Core.Models;
 using Dalrenor.Media.Compositing;

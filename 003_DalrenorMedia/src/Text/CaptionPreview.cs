@@ -57,7 +57,7 @@ public static class CaptionPreview
     /// <see cref="PerWordLoopFrames"/>, everything else <see cref="EntranceLoopFrames"/>.
     /// </summary>
     public static int LoopFrames(string? preset) =>
-        TextAnimation.ModeOf(preset) == TextAnimation.RenderMode.WordReveal
+        TextAnimation.ModeOf(preset) == TextAnimation.RenderMode.PerWord
             ? PerWordLoopFrames
             : EntranceLoopFrames;
 

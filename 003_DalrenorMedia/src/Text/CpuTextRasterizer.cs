@@ -28,6 +28,9 @@ public sealed class CpuTextRasterizer : ITextRasterizer
         }
     }
 
+    /// <summary>The font families the text path can draw with, in the font manager's order.</summary>
+    public static IReadOnlyList<string> ListFamilyNames() => SKFontManager.Default.FontFamilies.ToList();
+
     public TextRasterization Rasterize(string text, TextStyle style, int canvasWidth, int canvasHeight)
         => Rasterize(text, style, canvasWidth, canvasHeight, 0.5, 0.5, 1.0, 1.0, null);
 

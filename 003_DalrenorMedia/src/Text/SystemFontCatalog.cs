@@ -23,8 +23,7 @@ public static class SystemFontCatalog
             if (_cached is not null)
                 return _cached;
 
-            var dw = DirectWriteTextRasterizer.ListFamilyNames();
-            // On other systems an empty DirectWrite list stays empty, leaving only the brand name.
+            var dw = CpuTextRasterizer.ListFamilyNames();
             if (dw.Count == 0 && OperatingSystem.IsWindows())
                 dw = GdiFamilyNames();
 
