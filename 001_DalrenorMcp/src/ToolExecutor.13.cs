@@ -549,7 +549,7 @@ public static partial class ToolExecutor
         var jobId = entry?.GenerationInput?.BackendJobId ?? hosted?.JobId;
         // With no entry state and no hosted phase, a tracked token means "pending" and no token
         // means "landed".
-        var phase = state?.Stage ?? hosted?.Phase ?? (tracked ? "pending" : "landed");
+        var phase = state?.Phase ?? hosted?.Phase ?? (tracked ? "pending" : "landed");
 
         // A job can only be canceled while it is queued on the backend. Once it is
         // rendering — or already recovering/landed/failed — refuse up front with an

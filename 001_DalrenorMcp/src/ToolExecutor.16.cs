@@ -36,7 +36,7 @@ public static partial class ToolExecutor
             {
                 throw new InvalidOperationException("There is no pending generation to resume.");
             }
-            var entryState = Core.Generation.GenerationEntryGuard.Describe(target);
+            var entryState = GenerationEntryGuard.Describe(target);
             // Both branches report "resumed"; the phase falls back to "pending" when the guard has
             // no state to describe for the entry.
             return new Dictionary<string, object?>
@@ -211,7 +211,7 @@ public static partial class ToolExecutor
                 ApplyGenerationPlaceholderStatus(entry, "generating",
                     input.BackendJobId, input.ResultUrls);
             }
-            Core.Generation.GenerationEntryGuard.Touch(entry);
+            GenerationEntryGuard.Touch(entry);
             session.MarkDirty();
             // The manifest is saved before the store upsert, so the placeholder on disk already
             // shows generating when the watcher can see the job.
@@ -523,7 +523,7 @@ public static partial class ToolExecutor
     private static void AddHostedGenerationFields(Dictionary<string, object?> asset,
         MediaManifestEntry entry)
     {
-        var state = Core.Generation.GenerationEntryGuard.Describe(entry);
+        var state = GenerationEntryGuard.Describe(entry);
         if (state is not (var phase, var reason))
         {
             return;

@@ -245,7 +245,7 @@ public static partial class ToolExecutor
             var sourcedSizeKnown = HasSourceSize(entry);
             entry.Source = MediaSource.Project("media/" + Path.GetFileName(landed[0]));
             entry.GenerationStatus = CompletedGenerationStatus();
-            Dalrenor.Core.Generation.GenerationEntryGuard.Touch(entry);
+            GenerationEntryGuard.Touch(entry);
             entry.Type = outputType;
             ApplyProbedMetadata(entry, probed, landed[0], outputType);
             RefitClipsPlacedBeforeSize(session, entry, sourcedSizeKnown);
@@ -298,7 +298,7 @@ public static partial class ToolExecutor
                 {
                     sibling.Source = MediaSource.Project("media/" + Path.GetFileName(landed[i]));
                     sibling.GenerationStatus = CompletedGenerationStatus();
-                    Dalrenor.Core.Generation.GenerationEntryGuard.Touch(sibling);
+                    GenerationEntryGuard.Touch(sibling);
                     sibling.Type = outputType;
                     {
                         var gi = sibling.GenerationInput;
