@@ -18,6 +18,7 @@ using Dalrenor.Core.Account;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.Core.Editing;
+using Dalrenor.Generation;
 
 namespace Dalrenor.Mcp;
 

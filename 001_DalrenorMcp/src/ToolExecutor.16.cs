@@ -144,7 +144,7 @@ public static partial class ToolExecutor
                     current.Phase = "failed";
                     current.ServerReason = observation.Reason;
                 }
-                else if (observation.Kind == HostedWatchKind.Working)
+                else if (observation.Kind == HostedWatchKind.StillWorking)
                 {
                     if (!string.IsNullOrEmpty(observation.Phase))
                     {
