@@ -66,7 +66,7 @@ public static partial class ToolExecutor
             // timeline against its state before the edit.
             var snap = TakeTimelineSnapshot(session.ActiveTimeline);
             var result = Dalrenor.Core.Session.EditCommands.SetClipProperties(
-                session, new[] { clipId },
+                session, new[] { clipId }, null, null, null, null, null, null, null, null,
                 crop: crop);
             if (!result.Ok)
                 throw new InvalidOperationException(result.Error ?? "suggest_crop apply failed");
@@ -115,7 +115,7 @@ public static partial class ToolExecutor
             {
                 var clip = FindClip(session, clipId)
                     ?? throw new InvalidOperationException($"Clip not found: {clipId}");
-                if (clip.MediaType != ClipType.Audio)
+                if (clip.MediaType != ClipType.audio)
                     throw new InvalidOperationException(
                         $"Clip {clipId} is a {clip.MediaType} clip; denoise_audio needs an audio clip.");
 
