@@ -57,9 +57,9 @@ internal static class SingleInstance
     }
 
     /// <summary>
-    /// Every build environment other than Release shares the dev caption.
+    /// Every build environment other than Production shares the dev caption.
     /// </summary>
-    private static string AppName => Dalrenor.Core.Account.HostedEndpoints.BuildEnvironment != DalrenorEnvironment.Release ? "Dalrenor-Dev" : "Dalrenor";
+    private static string AppName => Dalrenor.Core.Account.HostedEndpoints.BuildEnvironment != DalrenorEnvironment.Production ? "Dalrenor-Dev" : "Dalrenor";
     private static string PidPath => Path.Combine(Dalrenor.Core.IO.UserDataRoots.LocalAppDataRoot, "instance.pid");
     private static string RecordPath => Path.Combine(Dalrenor.Core.IO.UserDataRoots.LocalAppDataRoot, "instance.json");
 

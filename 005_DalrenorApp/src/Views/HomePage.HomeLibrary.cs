@@ -184,11 +184,11 @@ public sealed partial class HomePage
             // A size sort is only correct once every size is known, so the list is sorted again
             // once after the loop rather than for each item. The sort is checked again on the UI
             // thread in case the user changed it meanwhile.
-            if (!ct.IsCancellationRequested && _sortBy == HomeProjectSort.LargestSize)
+            if (!ct.IsCancellationRequested && _sortBy == HomeProjectSort.Size)
             {
                 DispatcherQueue.TryEnqueue(() =>
                 {
-                    if (!ct.IsCancellationRequested && _sortBy == HomeProjectSort.LargestSize)
+                    if (!ct.IsCancellationRequested && _sortBy == HomeProjectSort.Size)
                         ApplyFilterAndSort();
                 });
             }

@@ -424,10 +424,10 @@ public sealed partial class HomePage : Page
                 // The background scans are stopped first so they are not reading folders while
                 // those folders are moved.
                 await CancelAndWaitBackgroundLoadAsync();
-                // Runs the recycle on a worker thread with skipLockedProjects set, unlike the
+                // Runs the recycle on a worker thread and removes the list entries, unlike the
                 // unlisted-project path, which passes false.
                 result = await Task.Run(() => AppSession.Current.DeleteProjectsToRecycleBin(
-                    toRecycle.Select(i => i.Path), skipLockedProjects: true));
+                    toRecycle.Select(i => i.Path), removeFromRegistry: true));
                 // Missing entries are removed only after the recycle has returned.
                 if (toUnlistMissing.Count > 0)
                     unlistedMissingCount = AppSession.Current.RemoveManyFromRegistry(toUnlistMissing.Select(i => i.Path));
@@ -556,9 +556,9 @@ public sealed partial class HomePage : Page
             try
             {
                 await CancelAndWaitBackgroundLoadAsync();
-                // Here skipLockedProjects is false, unlike the list's delete path.
+                // Unlisted projects have no list entry, so removeFromRegistry is false here.
                 result = await Task.Run(() => AppSession.Current.DeleteProjectsToRecycleBin(
-                    choice!.Selected.Select(s => s.Path), skipLockedProjects: false));
+                    choice!.Selected.Select(s => s.Path), removeFromRegistry: false));
             }
             catch (Exception ex)
             {
