@@ -504,15 +504,15 @@ public sealed partial class AccountControl : UserControl
         try
         {
             var outcome = await AccountSessionService.Current.SignInWithGoogleAsync(null);
-            if (outcome.Kind == SignInOutcomeKind.SignedIn)
+            if (outcome.Kind == SignInOutcomeKind.Exchanged)
                 freshSignIn = true;
             StatusText.Text = outcome.Kind switch
             {
-                SignInOutcomeKind.SignedIn => "Signed in.",
+                SignInOutcomeKind.Exchanged => "Signed in.",
                 SignInOutcomeKind.Cancelled => "Sign-in cancelled.",
                 _ => outcome.Detail ?? "Sign-in did not complete.",
             };
-            StatusText.Foreground = outcome.Kind == SignInOutcomeKind.SignedIn
+            StatusText.Foreground = outcome.Kind == SignInOutcomeKind.Exchanged
                 ? AppTheme.Status.SuccessBrush
                 : AppTheme.Status.ErrorBrush;
         }

@@ -247,14 +247,14 @@ public sealed class AccountSessionService : IAccountSessionSource
         var initialBackend = HostedEndpoints.Current;
         // Nothing listens or opens a browser until the backend has a project URL and a loopback
         // redirect that parse.
-        if (!initialBackend.AuthConfigured) return new(SignInOutcomeKind.Failed, null, HostedEndpoints.NotConfiguredMessage);
+        if (!initialBackend.AuthConfigured) return new(SignInOutcomeKind.Rejected, null, HostedEndpoints.NotConfiguredMessage);
         var projectUrl = AccountStoreKey.Origin(initialBackend.SupabaseUrl);
-        if (projectUrl is null) return new(SignInOutcomeKind.Failed, null, HostedEndpoints.NotConfiguredMessage);
+        if (projectUrl is null) return new(SignInOutcomeKind.Rejected, null, HostedEndpoints.NotConfiguredMessage);
 
         var redirect = initialBackend.RedirectUri;
         if (!HostedEndpoints.TryParseLoopbackRedirect(redirect, out var port, out var path))
         {
-            return new(SignInOutcomeKind.Failed, null,
+            return new(SignInOutcomeKind.Rejected, null,
                 "The redirect URI must be a query-free http://127.0.0.1 loopback URL.");
         }
 
@@ -265,7 +265,7 @@ public sealed class AccountSessionService : IAccountSessionSource
         }
         catch (Exception ex) when (ex is System.Net.Sockets.SocketException or InvalidOperationException)
         {
-            return new(SignInOutcomeKind.ListenerFailed, null, $"Could not listen on 127.0.0.1:{port}.");
+            return new(SignInOutcomeKind.Unknown, null, $"Could not listen on 127.0.0.1:{port}.");
         }
 
         // Linked to the caller's token, so either CancelSignIn or the caller can abort the browser
@@ -294,7 +294,7 @@ public sealed class AccountSessionService : IAccountSessionSource
             var callback = await loopback.WaitAsync(path, GoogleSignInFlow.Lifetime, ct).ConfigureAwait(true);
             var outcome = await _flow.CompleteAsync(callback, client, ct).ConfigureAwait(true);
 
-            if (outcome.Kind == SignInOutcomeKind.Succeeded && outcome.Session is { } session)
+            if (outcome.Kind == SignInOutcomeKind.Exchanged && outcome.Session is { } session)
             {
                 // A session issued by one project is kept only while that project is
                 // still the one configured.
@@ -303,7 +303,7 @@ public sealed class AccountSessionService : IAccountSessionSource
                 // old project is then discarded and never reaches the vault.
                 if (!AccountStoreKey.SameProject(projectUrl, nowProject))
                 {
-                    return new(SignInOutcomeKind.Failed, null,
+                    return new(SignInOutcomeKind.Rejected, null,
                         ProjectChangedDuringSignInMessage);
                 }
 
@@ -314,7 +314,7 @@ public sealed class AccountSessionService : IAccountSessionSource
                 await RefreshBalanceAsync(ct).ConfigureAwait(true);
             }
 
-            return outcome.Kind == SignInOutcomeKind.Succeeded ? outcome : new(outcome.Kind, null, DescribeSignIn(outcome, callback));
+            return outcome.Kind == SignInOutcomeKind.Exchanged ? outcome : new(outcome.Kind, null, DescribeSignIn(outcome, callback));
         }
         catch (OperationCanceledException)
         {
@@ -597,13 +597,13 @@ public sealed class AccountSessionService : IAccountSessionSource
                 DropLocked();
                 changed = true;
             }
-            else if (outcome.Kind == SignInOutcomeKind.Succeeded && outcome.Session is { } fresh)
+            else if (outcome.Kind == SignInOutcomeKind.Exchanged && outcome.Session is { } fresh)
             {
                 _store.Save(fresh);
                 _bundle = fresh;
                 changed = true;
             }
-            else if (outcome.Kind is SignInOutcomeKind.Failed or SignInOutcomeKind.TimedOut)
+            else if (outcome.Kind is SignInOutcomeKind.Rejected or SignInOutcomeKind.Expired)
             {
                 _store.Clear();
                 _pendingVerifier.Clear();
@@ -997,9 +997,9 @@ public sealed class AccountSessionService : IAccountSessionSource
         return outcome.Kind switch
         {
             SignInOutcomeKind.Cancelled    => "Sign-in cancelled.",
-            SignInOutcomeKind.TimedOut     => "Sign-in timed out. The Google redirect URI may not be allowlisted yet.",
-            SignInOutcomeKind.Replayed     => "That sign-in link was already used.",
-            SignInOutcomeKind.Failed       => "Google sign-in did not complete.",
+            SignInOutcomeKind.Expired     => "Sign-in timed out. The Google redirect URI may not be allowlisted yet.",
+            SignInOutcomeKind.Replay     => "That sign-in link was already used.",
+            SignInOutcomeKind.Rejected       => "Google sign-in did not complete.",
             _ => "Sign-in did not complete.",
         };
     }
