@@ -27,15 +27,19 @@ public class HostedWatcherTests
         var store = NewStore();
         store.Upsert(Job("P1"));
         var phases = new List<string>();
+        var phaseSeen = new TaskCompletionSource();
         var settled = new TaskCompletionSource<HostedJobObservation>();
         var watcher = new HostedJobWatcher(store,
             new ScriptedTransport(HostedJobObservation.Working("rendering", "j1"),
                 HostedJobObservation.Succeeded(["https://cdn.example/a.mp4"], "j1", 4)), "test", "u1")
         {
-            OnPhase = (_, phase) => phases.Add(phase),
+            OnPhase = (_, phase) => { phases.Add(phase); phaseSeen.TrySetResult(); },
             OnSettled = (job, observation, _) => { settled.TrySetResult(observation); return Task.FromResult(true); },
         };
 
+        watcher.Wake();
+        // Waking again cuts the poll interval short, as a push from the account events does.
+        await phaseSeen.Task.WaitAsync(TimeSpan.FromSeconds(30));
         watcher.Wake();
         var outcome = await settled.Task.WaitAsync(TimeSpan.FromSeconds(30));
         // The store drops the job right after OnSettled answers true.
