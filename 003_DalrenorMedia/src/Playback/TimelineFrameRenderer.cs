@@ -220,6 +220,12 @@ public sealed class TimelineFrameRenderer : IDisposable
                     continue;
                 }
 
+                // Text clips have no media; AppendTextLayers draws them.
+                if (layer.MediaType == ClipType.text)
+                {
+                    continue;
+                }
+
                 if (layer.MediaType == ClipType.sequence)
                 {
                     orderedLayers[index] = await RenderSequenceLayerAsync(layer, frame, timeline, depth, cancellationToken).ConfigureAwait(false);
