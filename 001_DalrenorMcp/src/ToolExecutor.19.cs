@@ -133,9 +133,9 @@ public static partial class ToolExecutor
             HostedMediaInputSlot slot = slots.First(s => string.Equals(s.Role, item.Role, StringComparison.Ordinal));
             string? kind = item.Type switch
             {
-                ClipType.Image => "image",
-                ClipType.Video => "video",
-                ClipType.Audio => "audio",
+                ClipType.image => "image",
+                ClipType.video => "video",
+                ClipType.audio => "audio",
                 _ => null,
             };
             // Clip types other than image, video or audio, or a slot with no Kinds, reject the
@@ -216,7 +216,7 @@ public static partial class ToolExecutor
             // this upload started with. An upload made under settings that changed meanwhile is
             // returned but not cached.
             if (DateTimeOffset.TryParse(result.ExpiresAt, out var asExpires) &&
-                identity == ReadGenerationConfig().requestIdentity + "|" + client.BaseUrl)
+                identity == ReadGenerationConfig().fingerprint + "|" + client.BaseUrl)
                 lock (_mediaQuoteLock)
                 {
                     // Prune expired entries first, so the size cap below counts only live ones.

@@ -287,7 +287,9 @@ public static partial class ToolExecutor
         var quality = args["quality"]?.GetValue<string>();
         string templateArg = args["template"] is JsonValue templateNode
             && templateNode.TryGetValue<string>(out var templateName) ? templateName! : null!;
-        var url = ProjectConstants.ResolveNewPackagePath(docDir, name);
+        var validName = ProjectPackageOperations.ValidateDisplayName(name);
+        if (!validName.IsValid) throw new InvalidOperationException(validName.Error);
+        var url = Path.Combine(docDir, validName.NormalizedName + ProjectConstants.PackageExtension);
         // A file or a folder at the target path blocks creation. This check runs before anything
         // is written to disk.
         if (Directory.Exists(url) || File.Exists(url)) throw new InvalidOperationException($"Project at {url} already exists.");
@@ -540,8 +542,8 @@ public static partial class ToolExecutor
         foreach (var members in clipsByGroup.Values)
         {
             if (members.Count != 2) continue; // only the strict 1v1 shape folds
-            var audio = members.FindIndex(m => m.Clip.MediaType == ClipType.Audio);
-            var visual = members.FindIndex(m => m.Clip.MediaType != ClipType.Audio);
+            var audio = members.FindIndex(m => m.Clip.MediaType == ClipType.audio);
+            var visual = members.FindIndex(m => m.Clip.MediaType != ClipType.audio);
             if (audio < 0 || visual < 0) continue; // same shape, but both one kind (e.g. a caption stack)
             var (audioClip, trackIndex) = members[audio];
             var (visualClip, _) = members[visual];
