@@ -1319,7 +1319,7 @@ public sealed partial class AccountControl : UserControl
             _firstSignInNoticeError = false;
             _firstSignInNotice = state.Status switch
             {
-                AccountEmailUpdatesStatus.Pending => state.ConfirmationSent
+                AccountEmailUpdatesStatus.ConfirmationPending => state.ConfirmationSent
                     ? "Confirmation email sent. Open the link in your inbox to finish subscribing. Manage anytime in Settings → Privacy."
                     : "A confirmation email was sent recently. Check your inbox to confirm. Manage anytime in Settings → Privacy.",
                 AccountEmailUpdatesStatus.Subscribed => "Subscribed. Uncheck anytime to stop; account emails are not affected.",

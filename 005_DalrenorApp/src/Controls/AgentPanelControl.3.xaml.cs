@@ -15,7 +15,6 @@ using Dalrenor.App.Controls.Shared;
 using Dalrenor.App.Services;
 using Dalrenor.Core.Account;
 using Dalrenor.Core.Agent;
-using Dalrenor.Core.State;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Input;

@@ -32,12 +32,10 @@ using WinRT;
 using WinRT.Interop;
 using Dalrenor.App.Theme;
 using Dalrenor.App.Views;
-using Dalrenor.App.Dialogs;
 using Dalrenor.App.Controls.Shared;
 using Dalrenor.App.Controls;
 using Dalrenor.Core.Agent;
 using Dalrenor.Media;
-using Dalrenor.Core.Acquisition.Query;
 
 namespace Dalrenor.App.Controls
 {
@@ -84,7 +82,5 @@ namespace Dalrenor.App.Controls
                 return await answer.Task.ConfigureAwait(false);
             }
         }
-
-        private sealed record HostedPickerEntry(string Tag, string Label, bool Header = false, string? MarkKey = null);
     }
 }

@@ -14,9 +14,6 @@ using Microsoft.Windows.ApplicationModel.Resources;
 using Dalrenor.App.Controls.Shared;
 using Dalrenor.App.Services;
 using Dalrenor.Core.Agent;
-using Dalrenor.Core.Setup;
-using Dalrenor.Core.Shared.Platform;
-using Dalrenor.Core.Shared.Setup;
 using Windows.System;
 
 namespace Dalrenor.App.Controls
@@ -50,49 +47,6 @@ namespace Dalrenor.App.Controls
             if (files is null || files.Count == 0) return;
 
             await AddFilesAsync(files);
-        }
-
-        /// <summary>
-        /// Attaches the image-typed files, one stream each, until the per-message cap is reached;
-        /// past the cap the note says why, once. Files that are not images are counted for one
-        /// inline note.
-        /// </summary>
-        private async Task AddFilesAsync(IReadOnlyList<Windows.Storage.StorageFile> files)
-        {
-            int skipped = 0;
-
-            foreach (var file in files)
-            {
-                // The cap counts pending intakes as well as attachments, and it is checked before
-                // each file, so it sees whatever AddAsync left from the previous file. Once the
-                // cap is reached the loop stops, and later files are neither attached nor counted
-                // as skipped.
-                if (_attachments.Count + _pendingIntakes >= MaxPendingImages)
-                {
-                    ShowAttachmentError($"Only the first {MaxPendingImages} images were attached; a message can carry {MaxPendingImages}.");
-                    break;
-                }
-
-                // Lowercasing makes the match case-insensitive, as long as ImageExtensions holds
-                // lowercase entries.
-                if (!ImageExtensions.Contains(file.FileType.ToLowerInvariant()))
-                {
-                    skipped++;
-                    continue;
-                }
-
-                // The stream is disposed at the end of this iteration, after AddAsync has been
-                // awaited, so only one file's stream is open at a time.
-                using var stream = await file.OpenReadAsync();
-                await AddAsync(stream, file.Name);
-            }
-
-            // This runs after the loop, so when the cap note was also shown, this note comes
-            // second.
-            if (skipped > 0)
-                ShowAttachmentError(skipped == 1
-                    ? "That file is not an image, so it was not attached."
-                    : $"{skipped} files are not images, so they were not attached.");
         }
 
         /// <summary>

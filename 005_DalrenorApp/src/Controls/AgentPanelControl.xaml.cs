@@ -28,7 +28,6 @@ using Dalrenor.App.Services;
 using Dalrenor.App.Theme;
 using Dalrenor.Core.Agent;
 using Dalrenor.Generation;
-using Dalrenor.Generation.Json;
 using Windows.Graphics.Imaging;
 
 namespace Dalrenor.App.Controls;

@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Dalrenor.App.Controls.Shared;
-using Dalrenor.App.Ipc;
 using Dalrenor.App.Services;
 using Dalrenor.App.Theme;
 using Dalrenor.Core.Agent.Skills;
