@@ -183,9 +183,7 @@ public static partial class ToolExecutor
                 throw new InvalidOperationException("manage_exports: action must be list or cancel");
         }
 
-        // A job's queue position is 1-based among Queued jobs, in Jobs order. If
-        // QueueCountsAsWaiting holds for a job that is not Queued, IndexOf gives -1 and the
-        // position is 0.
+        // A job's queue position is 1-based among waiting jobs, in Jobs order.
         var queuedIds = _exportQueue.Jobs
             .Where(j => j.State == ExportJobState.Waiting)
             .Select(j => j.Id)
@@ -196,13 +194,8 @@ public static partial class ToolExecutor
             ["jobId"] = j.Id,
             ["outputFilename"] = Path.GetFileName(j.OutputPath),
             ["state"] = j.State.ReportName(),
-            ["percent"] = j.EffectiveProgressFraction is { } pct
-                ? (int)Math.Round(100 * Math.Clamp(pct, 0, 1))
-                : null,
-            ["elapsedSeconds"] = j.StartTime is { } start
-                ? (int)Math.Max(0, (DateTimeOffset.UtcNow - start).TotalSeconds)
-                : (int?)null,
-            ["position"] = j.QueueCountsAsWaiting() ? queuedIds.IndexOf(j.Id) + 1 : (int?)null,
+            ["percent"] = (int)Math.Round(100 * Math.Clamp(j.Progress, 0, 1)),
+            ["position"] = j.State == ExportJobState.Waiting ? queuedIds.IndexOf(j.Id) + 1 : (int?)null,
             ["error"] = j.Error
         }).ToList();
 
