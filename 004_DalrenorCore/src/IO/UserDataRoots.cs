@@ -16,11 +16,11 @@ public static class UserDataRoots
 
     /// <summary>User-visible documents: projects and the project registry.</summary>
     public static string DocumentsRoot =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), AppFolder);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create), AppFolder);
 
     /// <summary>Machine-local per-user state: preferences, caches, logs.</summary>
     public static string LocalAppDataRoot =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppFolder);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), AppFolder);
 
     /// <summary>Local state shared by every user of the machine.</summary>
     public static string SharedLocalAppDataRoot =>
