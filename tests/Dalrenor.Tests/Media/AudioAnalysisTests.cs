@@ -84,4 +84,18 @@ public class AudioAnalysisTests
         for (int i = start; i < end; i++) sum += samples[i] * (double)samples[i];
         return Math.Sqrt(sum / (end - start));
     }
+    [Fact]
+    public async Task AudioMomentsMarkTheLoudnessJump()
+    {
+        // A quiet bed for six seconds, three loud seconds, then quiet again.
+        string bed = TestMedia.Make("quiet-loud-quiet.wav",
+            "-f lavfi -i \"aevalsrc='if(between(t,6,9),0.5,0.02)*sin(2*PI*500*t)':s=48000:d=12\"");
+
+        var result = await new AudioMomentDetector(new Dalrenor.Media.Analysis.MomentAnalysisCache(TestMedia.TempPath("audio-moments")))
+            .DetectAsync(bed, "bed", new AudioMomentDetectionOptions());
+
+        var jump = Assert.Single(result.Moments);
+        Assert.InRange(jump.StartSeconds, 5.8, 6.3);
+        Assert.InRange(jump.Score, 0.9, 1.0);
+    }
 }
