@@ -84,6 +84,7 @@ public class AudioAnalysisTests
         for (int i = start; i < end; i++) sum += samples[i] * (double)samples[i];
         return Math.Sqrt(sum / (end - start));
     }
+
     [Fact]
     public async Task AudioMomentsMarkTheLoudnessJump()
     {

@@ -66,4 +66,27 @@ public class SearchAndTranscriptionTests
         Assert.Equal(3, board.TileTimestamps.Count);
         Assert.All(board.TileTimestamps.Zip(new[] { 0.0, 2.0, 4.0 }), pair => Assert.InRange(pair.First, pair.Second, pair.Second + 2));
     }
+
+    [Fact]
+    public async Task VisualMatchFindsTheScenesThatLookLikeTheExample()
+    {
+        // Two seconds of a test card between two-second stretches of colour bars; the example is the bars.
+        string bars = "smptebars=s=320x180:r=25:d=2";
+        string clip = TestMedia.Make("match.mp4",
+            $"-f lavfi -i {bars} -f lavfi -i testsrc=s=320x180:r=25:d=2 -f lavfi -i {bars} " +
+            "-filter_complex \"[0][1][2]concat=n=3:v=1:a=0\" -pix_fmt yuv420p");
+        string example = TestMedia.Make("match-example.png", $"-f lavfi -i {bars} -frames:v 1");
+        SiglipModelStore.SetPathsForTests(TestMedia.TempPath("no-siglip"), TestMedia.TempPath("no-siglip"));
+
+        using var detector = new VisualSimilarityDetector();
+        var result = await detector.FindSimilarFramesAsync(clip, VisualSimilarityExample.FromImagePath(example), "match",
+            new VisualSimilarityOptions());
+
+        Assert.Equal(VisualSimilarityDetector.FallbackBackend, result.Backend);
+        var scenes = result.Matches.OrderBy(m => m.StartSeconds).ToList();
+        Assert.Equal(2, scenes.Count);
+        Assert.InRange(scenes[0].StartSeconds, 0, 0.1);
+        Assert.InRange(scenes[0].EndSeconds, 1.9, 2.6);
+        Assert.InRange(scenes[1].StartSeconds, 3.9, 4.6);
+    }
 }
