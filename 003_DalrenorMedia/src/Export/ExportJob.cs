@@ -24,6 +24,11 @@ public sealed class ExportJob
     public int TotalFrames { get; private set; }
     /// <summary>Done fraction, 0–1.</summary>
     public double Progress => State == ExportJobState.Completed ? 1 : TotalFrames > 0 ? Math.Clamp(CurrentFrame / (double)TotalFrames, 0, 1) : 0;
+    /// <summary>The done fraction once there is one: rendering with a known total, or completed; otherwise null.</summary>
+    public double? EffectiveProgressFraction =>
+        State == ExportJobState.Completed || (State == ExportJobState.Rendering && TotalFrames > 0) ? Progress : null;
+    /// <summary>When rendering began.</summary>
+    public DateTimeOffset? StartTime { get; private set; }
     public string? Error { get; private set; }
     public string? EncoderName { get; private set; }
     /// <summary>Why the software encoder was used instead of a hardware one, when it was.</summary>
@@ -32,7 +37,15 @@ public sealed class ExportJob
 
     internal bool TryCancelWaiting() => Move(ExportJobState.Waiting, ExportJobState.Cancelled);
 
-    internal bool TryBeginRendering() => Move(ExportJobState.Waiting, ExportJobState.Rendering);
+    internal bool TryBeginRendering()
+    {
+        if (!Move(ExportJobState.Waiting, ExportJobState.Rendering)) return false;
+        StartTime = DateTimeOffset.UtcNow;
+        return true;
+    }
+
+    /// <summary>Whether the job holds a place in the waiting line.</summary>
+    public bool QueueCountsAsWaiting() => State == ExportJobState.Waiting;
 
     /// <summary>True when the reported frame counts changed.</summary>
     internal bool TryReportProgress(int current, int total)
