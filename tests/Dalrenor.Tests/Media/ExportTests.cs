@@ -4,6 +4,7 @@ using Dalrenor.Core.Models;
 using Dalrenor.Media;
 using Dalrenor.Media.Compositing;
 using Dalrenor.Media.Export;
+using Dalrenor.Media.Text;
 using Xunit;
 
 namespace Dalrenor.Tests.Media;
@@ -92,5 +93,18 @@ public class ExportTests
         // The white title sits on the black picture's centre line, and nowhere near its corners.
         Assert.Contains(Enumerable.Range(80, 160), x => Luma(x, 90) > 200);
         Assert.True(Luma(5, 5) < 30 && Luma(314, 174) < 30);
+    }
+
+    [Fact]
+    public async Task CaptionPreviewKeepsTheBackgroundTransparent()
+    {
+        var clip = CaptionPreview.BuildClip(CaptionPreview.GallerySample, new TextStyle(), CaptionPreview.GalleryTransform(), null);
+
+        using var frame = await CaptionPreview.RenderAsync(clip, 0, 320, 180);
+
+        int Alpha(int x, int y) => frame.Data[(y * frame.Width + x) * 4 + 3];
+        Assert.Equal(0, Alpha(2, 2));
+        Assert.Equal(0, Alpha(317, 177));
+        Assert.Contains(Enumerable.Range(40, 240), x => Alpha(x, 90) == 255);
     }
 }
