@@ -1,0 +1,164 @@
+using Xunit;
+using System.Text.Json.Nodes;
+using Dalrenor.Core.Agent.Skills;
+using Dalrenor.Core.Session;
+using Dalrenor.Mcp;
+using static Dalrenor.Tests.Mcp.McpTools;
+
+namespace Dalrenor.Tests.Mcp;
+
+/// <summary>Each tool group end to end through ToolExecutor, on clips made with ffmpeg.</summary>
+[Collection("ProjectHub")]
+public sealed class McpToolTests
+{
+    private static readonly string Red = Clip("red.mp4", "color=c=red", 3);
+    private static readonly string Blue = Clip("blue.mp4", "color=c=blue", 2);
+
+    private static JsonArray Tracks() => Run("get_timeline")["tracks"]!.AsArray();
+
+    private static List<JsonNode> VideoClips() => Tracks()
+        .Where(t => t!["type"]!.GetValue<string>() == "video")
+        .SelectMany(t => t!["clips"]?.AsArray() ?? new JsonArray())
+        .Select(c => c!).OrderBy(c => c["frames"]![0]!.GetValue<int>()).ToList();
+
+    private static int[] Frames(JsonNode clip) => clip["frames"]!.AsArray().Select(f => f!.GetValue<int>()).ToArray();
+
+    [Fact]
+    public void Projects_are_created_saved_as_templates_and_reopened_from_them()
+    {
+        NewProjectWith();
+        Run("set_project_settings", new { fps = 25 });
+        string template = "tpl-" + Guid.NewGuid().ToString("N")[..8];
+        Run("save_project_template", new { name = template });
+        Assert.Contains(Run("list_project_templates")["templates"]!.AsArray(), t => t!["name"]!.GetValue<string>() == template);
+
+        ProjectHub.ActiveSession = null;
+        Assert.Equal(25, Run("new_project", new { name = "From " + template, template })["fps"]!.GetValue<int>());
+        Assert.Contains("template not found", Fail("new_project", new { name = "Nope", template = template + "-missing" }));
+        Run("remove_project_template", new { name = template });
+    }
+
+    [Fact]
+    public void Imported_clips_are_placed_trimmed_split_moved_and_undone()
+    {
+        var refs = NewProjectWith(Red, Blue);
+        Run("add_clips", new { entries = new object[] { new { mediaRef = refs[0], startFrame = 0 }, new { mediaRef = refs[1], startFrame = 90 } } });
+        var clips = VideoClips();
+        Assert.Equal(new[] { 0, 90 }, Frames(clips[0]));
+        Assert.Equal(new[] { 90, 150 }, Frames(clips[1]));
+
+        Run("trim_clips", new { trims = new[] { new { clipId = clips[1]["id"]!.GetValue<string>(), edge = "end", toFrame = 140 } } });
+        Run("split_clips", new { splits = new[] { new { clipId = clips[0]["id"]!.GetValue<string>(), atFrame = 45 } } });
+        Run("move_clips", new { moves = new[] { new { clipId = clips[1]["id"]!.GetValue<string>(), toFrame = 100 } } });
+        Assert.Equal(new[] { new[] { 0, 45 }, new[] { 45, 90 }, new[] { 100, 150 } }, VideoClips().Select(Frames));
+
+        Run("undo");
+        Assert.Equal(new[] { 90, 140 }, Frames(VideoClips()[2]));
+        Run("redo");
+        Assert.Equal(new[] { 100, 150 }, Frames(VideoClips()[2]));
+    }
+
+    [Fact]
+    public void Texts_markers_and_transitions_land_on_the_timeline()
+    {
+        var refs = NewProjectWith(Red, Blue);
+        Run("add_clips", new { entries = new object[] { new { mediaRef = refs[0], startFrame = 0 }, new { mediaRef = refs[1], startFrame = 90 } } });
+        var clips = VideoClips();
+        Run("add_transition", new { clipIdA = clips[0]["id"]!.GetValue<string>(), clipIdB = clips[1]["id"]!.GetValue<string>(), durationFrames = 10 });
+        Run("add_texts", new { entries = new[] { new { startFrame = 0, endFrame = 60, content = "Hello" } } });
+        var marker = Run("add_marker", new { frame = 30, name = "Beat" });
+
+        Assert.Contains(Tracks().SelectMany(t => t!["clips"]?.AsArray() ?? new JsonArray()), c => c!["textContent"]?.GetValue<string>() == "Hello");
+        Assert.Equal(marker["markerId"]!.GetValue<string>(), Run("list_markers")["markers"]![0]!["markerId"]!.GetValue<string>());
+        Assert.Single(Run("list_transitions")["transitions"]!.AsArray());
+    }
+
+    [Fact]
+    public void Color_effects_and_keyframes_are_reported_by_get_timeline()
+    {
+        var refs = NewProjectWith(Red);
+        Run("add_clips", new { entries = new[] { new { mediaRef = refs[0], startFrame = 0 } } });
+        string clip = VideoClips()[0]["id"]!.GetValue<string>();
+
+        Run("apply_color", new { clipIds = new[] { clip }, color = new { exposure = 0.5 } });
+        Run("apply_effect", new { clipIds = new[] { clip }, effects = new[] { new { type = "stylize.vignette" } } });
+        Run("set_keyframes", new { clipId = clip, property = "opacity", keyframes = new object[] { new object[] { 0, 0 }, new object[] { 20, 1, "linear" } } });
+
+        var compact = VideoClips()[0];
+        Assert.Equal(0.5, compact["color"]!["exposure"]!.GetValue<double>());
+        Assert.Equal("stylize.vignette", compact["effects"]![0]!["type"]!.GetValue<string>());
+        Assert.Equal("[[0,0],[20,1,\"linear\"]]", compact["keyframes"]!["opacity"]!.ToJsonString());
+    }
+
+    [Fact]
+    public void Timeline_renders_to_a_png_a_still_and_an_mp4()
+    {
+        var refs = NewProjectWith(Red, Blue);
+        Run("add_clips", new { entries = new object[] { new { mediaRef = refs[0], startFrame = 0 }, new { mediaRef = refs[1], startFrame = 90 } } });
+
+        var inspect = ToolExecutor.Execute("inspect_timeline", Args(new { startFrame = 100 }));
+        Assert.False(inspect.IsError, inspect.Content[0].Text);
+        var png = Convert.FromBase64String(inspect.Content.Single(c => c.Type == "image").Data!);
+        Assert.Equal(0x89, png[0]);
+
+        string still = Path.Combine(Root, Guid.NewGuid().ToString("N") + ".png");
+        Assert.Equal(1080, Run("export_frame", new { frame = 10, outputPath = still })["height"]!.GetValue<int>());
+        Assert.True(new FileInfo(still).Length > 0);
+
+        string movie = Path.Combine(Root, Guid.NewGuid().ToString("N") + ".mp4");
+        Assert.Equal("success", Run("export_project", new { mode = "video", outputPath = movie, resolution = "720p" })["status"]!.GetValue<string>());
+        var (exit, probe) = RunProcess("ffprobe", $"-v error -show_entries stream=codec_name,height -of csv=p=0 \"{movie}\"");
+        Assert.Equal(0, exit);
+        Assert.Contains("h264,720", probe);
+    }
+
+    [Fact]
+    public void Presets_are_saved_listed_and_removed()
+    {
+        var refs = NewProjectWith(Red);
+        string name = "preset-" + Guid.NewGuid().ToString("N")[..8];
+        string id = Run("save_export_preset", new { name, codec = "H.264", resolution = "720p" })["id"]!.GetValue<string>();
+        Assert.Contains(Run("list_export_presets")["exportPresets"]!.AsArray(), p => p!["name"]!.GetValue<string>() == name);
+        Run("remove_export_preset", new { presetId = id });
+        Assert.Contains("not found", Fail("remove_export_preset", new { presetId = id }));
+
+        Run("add_texts", new { entries = new[] { new { startFrame = 0, endFrame = 30, content = "Styled" } } });
+        string text = Tracks().SelectMany(t => t!["clips"]?.AsArray() ?? new JsonArray()).First(c => c!["textContent"] is not null)!["id"]!.GetValue<string>();
+        string styleId = Run("save_text_style", new { name, clipIds = new[] { text } })["styleId"]!.GetValue<string>();
+        Assert.Contains(Run("list_text_styles")["textStyles"]!.AsArray(), s => s!["id"]!.GetValue<string>() == styleId);
+        Run("remove_text_style", new { styleId });
+    }
+
+    [Fact]
+    public void Media_is_organized_into_folders_and_found_by_colour()
+    {
+        var refs = NewProjectWith(Red, Blue);
+        Run("organize_media", new { createFolders = new[] { "Footage/Day 1" }, moves = new[] { new { items = new[] { refs[1] }, into = "Footage/Day 1" } } });
+        var blue = Run("get_media")["assets"]!.AsArray().Single(a => a!["id"]!.GetValue<string>() == refs[1])!;
+        Assert.Equal("Footage/Day 1", blue["folder"]!.GetValue<string>());
+
+        var ranking = Run("search_media", new { query = "blue", scope = "visual" })["ranking"]!.AsArray();
+        Assert.Equal(refs[1], ranking[0]!["mediaRef"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public void Skills_are_read_with_the_note_that_they_grant_nothing()
+    {
+        string root = Path.Combine(Root, "skills-" + Guid.NewGuid().ToString("N"));
+        var store = new SkillStore(Path.Combine(root, "user"), statePath: Path.Combine(root, "state.json"));
+        store.Create("---\nname: pacing\ndescription: Keeps cuts short.\n---\n\nCut on the beat.\n");
+        var previous = SkillLibrary.Current;
+        SkillLibrary.Current = store;
+        try
+        {
+            var read = Run("read_skill", new { id = "pacing" });
+            Assert.Contains("Cut on the beat.", read["content"]!.GetValue<string>());
+            Assert.Contains("grants no tool", read["note"]!.GetValue<string>());
+            Assert.Contains("not found", Fail("read_skill", new { id = "missing" }));
+        }
+        finally
+        {
+            SkillLibrary.Current = previous;
+        }
+    }
+}
