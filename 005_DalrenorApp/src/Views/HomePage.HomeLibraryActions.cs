@@ -45,11 +45,11 @@ public sealed partial class HomePage
     private void UpdateSidebar_PointerExited(object sender, PointerRoutedEventArgs e) =>
         UpdateSidebarCard.Background = AppTheme.Background.RaisedBrush;
 
-    /// <summary>Shows the sidebar update tile only while an update install is pending.</summary>
+    /// <summary>Shows the sidebar update tile only while an update is available.</summary>
     private void ApplyUpdateSidebar(UpdateCheckResult? result)
     {
         // A null result or any other kind hides the tile.
-        var show = result?.Kind == UpdateCheckKind.InstallPending;
+        var show = result?.Kind == UpdateCheckKind.UpdateAvailable;
         UpdateSidebarCard.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         // The hover colour is reset each time the tile is shown or hidden.
         UpdateSidebarCard.Background = AppTheme.Background.RaisedBrush;
