@@ -591,6 +591,8 @@ public static class AppTheme
         public const double Title1 = 22;
         public const double Title2 = 28;
         public const double Display = 36;
+        /// <summary>Flyout and panel titles, between Xl and Title1.</summary>
+        public const double LgHero = 20;
     }
 
     /// <summary>R3 normative composer (r3-media S-04/S-05/S-06/S-08; media-media media-
@@ -685,6 +687,17 @@ public static class AppTheme
         public const double Xl = 20;
         public const double XlXxl = 24;
         public const double Xxl = 28;
+        /// <summary>Half steps for dense filter rows: between Xxs and Xs, and between SmMd and Md.</summary>
+        public const double XxsNudge = 3;
+        public const double MdNudge = 9;
+    }
+
+    /// <summary>Sizes of the square swatch buttons in the media filter.</summary>
+    public static class Sizes
+    {
+        public const double WorkspaceRailWidth = MediaPanel.RailButtonSize;
+        public const double RadiusMd = Radius.Md;
+        public const double SpecialButtonIconSize = IconSize.Xs;
     }
 
     public static class Waveform
