@@ -15,8 +15,6 @@ using Microsoft.UI.Xaml.Shapes;
 using Task = System.Threading.Tasks.Task;
 using Dalrenor.App.Controls.Shared;
 using Dalrenor.App.Theme;
-using Dalrenor.Core.Conversation;
-using Dalrenor.Core.Resources;
 using Dalrenor.Core.Ui;
 using Dalrenor.Generation;
 using Dalrenor.Media;

@@ -16,7 +16,6 @@ using Dalrenor.App.Theme;
 using Dalrenor.Core.Account;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
-using Dalrenor.Core.Settings;
 using Dalrenor.Generation;
 using Dalrenor.Mcp;
 

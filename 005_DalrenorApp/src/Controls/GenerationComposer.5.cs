@@ -6,8 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
-using Dalrenor.Core.Textures;
-using Dalrenor.Core.Timeline;
 using Dalrenor.Generation;
 using Dalrenor.Media;
 using Microsoft.UI;
@@ -20,7 +18,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Dispatching;
 using Dalrenor.App.Controls.Shared;
-using Dalrenor.App.Helpers;
 
 namespace Dalrenor.App.Controls;
 

@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Media;
 using Dalrenor.Core.Session;
 using Dalrenor.App.Services;
 using Dalrenor.App.Theme;
-using Dalrenor.App.Controls.Models;
 using Dalrenor.App.Controls.Shared;
 using Dalrenor.Generation;
 

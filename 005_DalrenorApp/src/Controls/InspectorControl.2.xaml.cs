@@ -7,15 +7,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Windows.UI;
-using Dalrenor.App.Generation;
-using Dalrenor.Core.Catalog;
 using Dalrenor.Core.Editing;
 using Dalrenor.Core.Generation;
 using Dalrenor.Core.Session;
-using Dalrenor.Core.Transitions;
 using Dalrenor.App.Controls.Shared;
 using Dalrenor.Core.Models;
-using Dalrenor.Core.State;
 using Dalrenor.Core.Ui;
 
 namespace Dalrenor.App.Controls;

@@ -15,7 +15,6 @@ using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.Core.Ui;
 using Dalrenor.Media.Lottie;
-using Dalrenor.Media.Subtitles;
 using Windows.UI;
 
 namespace Dalrenor.App.Controls;

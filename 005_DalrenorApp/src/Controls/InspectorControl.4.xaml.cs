@@ -1,7 +1,6 @@
 using MdiColor = Microsoft.UI.Colors;
 using Microsoft.UI;
 using Dalrenor.Core.Models;
-using Dalrenor.Core.Transcript;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -15,7 +14,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Composition;
-using Dalrenor.Core.Effects;
 using Dalrenor.Core.Editing;
 using Dalrenor.App.Theme;
 using Windows.ApplicationModel.DataTransfer;
@@ -25,8 +23,6 @@ using Windows.System;
 using Windows.UI;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using Dalrenor.Core.Commands;
-using Dalrenor.Core.Keyframing;
 using Launcher = Windows.System.Launcher;
 
 namespace Dalrenor.App.Controls;

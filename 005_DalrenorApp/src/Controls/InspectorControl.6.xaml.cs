@@ -9,14 +9,11 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Dispatching;
 using Dalrenor.App.Services;
-using Dalrenor.App.Theming;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.Core.Project;
 using Dalrenor.Core.Ui;
-using Dalrenor.Generation.Media;
 using Dalrenor.Media;
-using Dalrenor.Media.Serialization;
 
 namespace Dalrenor.App.Controls;
 

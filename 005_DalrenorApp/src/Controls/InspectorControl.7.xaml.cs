@@ -10,8 +10,6 @@ using Microsoft.UI.Xaml.Controls;
 using Dalrenor.App.ViewModels;
 using Dalrenor.Core.Editing;
 using Dalrenor.Core.Models;
-using Dalrenor.Core.Models.TransitionEffects;
-using Dalrenor.Core.Services;
 using Dalrenor.Core.Session;
 using Dalrenor.Core.Ui;
 

@@ -2,7 +2,6 @@
  * Holds per-kind marker totals as supplied, with Total passed in separately rather than summed,
  * and derives the detected sum and a tab's count.
  */
-using Dalrenor.Core.Markers;
 
 namespace Dalrenor.App.Controls;
 

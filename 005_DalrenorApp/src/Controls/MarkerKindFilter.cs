@@ -1,7 +1,6 @@
 /*
  * Marker kinds that a marker list can be filtered to, with All to show every kind.
  */
-using Dalrenor.Media.Markers;
 
 namespace Dalrenor.App.Controls;
 

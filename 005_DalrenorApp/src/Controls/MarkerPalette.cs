@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml.Media;
 using Dalrenor.App.Services;
 using Dalrenor.App.Theme;
 using Dalrenor.Core.Editing;
-using Dalrenor.Core.Models.TextStyle;
 using Dalrenor.Core.Session;
 
 namespace Dalrenor.App.Controls;

@@ -21,13 +21,11 @@ using Dalrenor.Core.Audio;
 using Dalrenor.Core.Captions;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Preview;
-using Dalrenor.Core.Providers;
 using Dalrenor.Core.Session;
 using Dalrenor.Core.Ui;
 using Dalrenor.Media;
 using Dalrenor.Media.Audio;
 using Dalrenor.Media.Playback;
-using Dalrenor.Media.Preview;
 
 namespace Dalrenor.App.Controls;
 

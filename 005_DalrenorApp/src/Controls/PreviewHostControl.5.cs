@@ -7,11 +7,9 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Shapes;
 using Dalrenor.App.Controls.Shared;
-using Dalrenor.App.Infrastructure;
 using Dalrenor.App.Theme;
 using Dalrenor.Core.IO;
 using Dalrenor.Core.Session;
-using Dalrenor.Core.Tools;
 using Dalrenor.Core.Ui;
 using Dalrenor.Media.Playback;
 

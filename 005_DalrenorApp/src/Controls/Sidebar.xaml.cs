@@ -5,9 +5,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using Dalrenor.App.Controls.Shared;
-using Dalrenor.App.Media;
 using Dalrenor.Core.Editing;
-using Dalrenor.Core.Model;
 using Dalrenor.Core.Ui;
 using Windows.System;
 

@@ -1,9 +1,7 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Dalrenor.Core.Data;
 using Dalrenor.Core.Models;
 using Dalrenor.Media.Playback;
-using Dalrenor.Media.Preview;
 using System.Buffers;
 using System.Collections.Concurrent;
 using Dalrenor.App.Services;

@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.UI.Text;
 using Dalrenor.Core.Editing;
-using Dalrenor.Core.Exceptions;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.App.Controls.Shared;

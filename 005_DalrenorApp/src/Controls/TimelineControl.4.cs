@@ -22,7 +22,6 @@ using Dalrenor.Core;
 using Dalrenor.Core.Editing;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
-using Dalrenor.Core.Session.EditCommands;
 using Dalrenor.Media;
 using Windows.Foundation;
 using Windows.Graphics.Imaging;

@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Dalrenor.Core.Editing;
-using Dalrenor.Core.Model;
 using Dalrenor.Media.Audio;
 
 namespace Dalrenor.App.Controls;

@@ -14,7 +14,6 @@ using Windows.Graphics;
 using Dalrenor.App.Services;
 using Dalrenor.App.Theme;
 using Dalrenor.Core.Editing;
-using Dalrenor.Core.Editing.SnapEngine;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 

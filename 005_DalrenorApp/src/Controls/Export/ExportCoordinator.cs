@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Dalrenor.App.Controls.Export.Dialogs;
 using Dalrenor.App.Services;
 using Dalrenor.App.Theme;
 using Dalrenor.Core.Export;

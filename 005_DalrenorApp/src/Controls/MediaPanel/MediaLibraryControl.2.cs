@@ -16,7 +16,6 @@ using Dalrenor.App.Theme;
 using Dalrenor.App.ViewModels;
 using Dalrenor.Core.Ui;
 using Dalrenor.Generation;
-using Dalrenor.Media.Thumbnails;
 namespace Dalrenor.App.Controls.MediaPanel;
 
 public sealed partial class MediaLibraryControl

@@ -15,14 +15,12 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Dalrenor.App.Controls.Shared;
-using Dalrenor.App.Models;
 using Dalrenor.App.Services;
 using Dalrenor.App.ViewModels;
 using Dalrenor.Core.Session;
 using Dalrenor.Core.Ui;
 using Windows.Foundation;
 using Windows.Storage.Pickers;
-using Dalrenor.Core.Logic;
 using Dalrenor.Core.Models;
 using Dalrenor.App.Views.Editor;
 

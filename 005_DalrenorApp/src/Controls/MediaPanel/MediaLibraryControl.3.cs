@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Media;
 using Dalrenor.App.ViewModels;
 using Dalrenor.App.Controls.Shared;
 using Dalrenor.App.Services;
-using Dalrenor.App.Services.MediaProbes;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Dalrenor.Core.IO;
 using Dalrenor.Core.Models;

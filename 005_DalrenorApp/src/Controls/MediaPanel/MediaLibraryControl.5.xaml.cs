@@ -25,15 +25,12 @@ using Dalrenor.App.Controls.Shared;
 using Dalrenor.App.Services;
 using Dalrenor.App.Theme;
 using Dalrenor.App.Views.Editor;
-using Dalrenor.Core.Colab;
 using Dalrenor.Core.Generation;
 using Dalrenor.Core.IO;
 using Dalrenor.Core.Media;
 using Dalrenor.Core.Models;
-using Dalrenor.Core.Security;
 using Dalrenor.Core.Session;
 using Dalrenor.Core.Ui;
-using Dalrenor.Core.Voice;
 using Windows.Foundation;
 using Windows.UI;
 

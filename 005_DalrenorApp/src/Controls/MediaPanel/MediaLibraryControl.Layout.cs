@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Controls.Primitives;
-using Dalrenor.Core.Facades;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.Core.Ui;
@@ -16,10 +15,7 @@ using Microsoft.UI;
 using Windows.System;
 using Windows.ApplicationModel.DataTransfer;
 using System.IO;
-using Dalrenor.App.Imaging;
 using Dalrenor.App.ViewModels;
-using Dalrenor.Core.Ui.Commands;
-using Dalrenor.App.Editing.Operations;
 
 namespace Dalrenor.App.Controls.MediaPanel;
 

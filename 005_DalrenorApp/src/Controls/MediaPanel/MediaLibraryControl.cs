@@ -13,7 +13,6 @@ using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
-using Dalrenor.App.Application;
 using Dalrenor.App.Controls.Editor;
 using Dalrenor.App.Controls.Shared;
 using Dalrenor.App.Services;

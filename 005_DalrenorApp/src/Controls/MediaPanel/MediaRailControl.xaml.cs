@@ -9,13 +9,11 @@ using Dalrenor.App.Controls.TimelineChrome;
 using Dalrenor.App.Controls.Shared;
 using Dalrenor.App.ViewModels;
 using Dalrenor.App.Views.Editor;
-using Dalrenor.App.Views.Dialogs;
 using Dalrenor.Core.Session;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Ui;
 using Dalrenor.Core.IO;
 using Dalrenor.Generation;
-using Dalrenor.App.Views.Editor.Captions;
 
 namespace Dalrenor.App.Controls.MediaPanel;
 

@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Dalrenor.Core.Models.TextStyle;
 
 namespace Dalrenor.App.Controls.Shared;
 
