@@ -1,3 +1,4 @@
+using Dalrenor.Core.Models;
 using Dalrenor.Media.Audio;
 using Xunit;
 
@@ -61,19 +62,31 @@ public class AudioAnalysisTests
     }
 
     [Fact]
-    public async Task DenoiseQuietsTheNoiseBedAndKeepsTheTone()
+    public async Task DenoiseEffectQuietsTheNoiseBedAndKeepsTheTone()
     {
         // Two seconds of a faint noise bed with a tone over its second half.
         string noisy = TestMedia.Make("noisy-tone.wav",
             "-f lavfi -i anoisesrc=a=0.01:c=white:d=2:r=48000 -f lavfi -i sine=frequency=300:duration=1:sample_rate=48000 " +
             "-filter_complex \"[1]adelay=1000,volume=3[t];[0][t]amix=inputs=2:normalize=0\" -ac 1");
-        var audio = await new FfmpegAudioSource().ReadAudioAsync(noisy, 48000, 1);
+        async Task<float[]> Timeline(params Effect[] effects)
+        {
+            var timeline = new Timeline
+            {
+                Fps = 25,
+                Tracks = [new Track { Type = ClipType.audio, Clips = [new Clip
+                {
+                    MediaRef = "noisy", MediaType = ClipType.audio, SourceClipType = ClipType.audio, DurationFrames = 50, Effects = [.. effects],
+                }] }],
+            };
+            var decoded = await new TimelineAudioDecoder().DecodeAsync(timeline, _ => noisy, 48000, 1);
+            return AudioMixer.Mix(decoded.Segments, 0, 50, timeline.Rate, 48000, 1, false);
+        }
 
-        var result = DenoiseProcessor.Apply(audio.Samples, 48000, 1, 1.0);
+        float[] dry = await Timeline();
+        float[] wet = await Timeline(new Effect { Type = "audio.denoise", Params = { ["amount"] = new EffectParam { Value = 1.0 } } });
 
-        Assert.True(result.Applied, result.Detail);
-        double noiseBefore = Rms(audio.Samples, 0, 48000), noiseAfter = Rms(result.Samples, 0, 48000);
-        double toneBefore = Rms(audio.Samples, 48000, 96000), toneAfter = Rms(result.Samples, 48000, 96000);
+        double noiseBefore = Rms(dry, 0, 48000), noiseAfter = Rms(wet, 0, 48000);
+        double toneBefore = Rms(dry, 48000, 96000), toneAfter = Rms(wet, 48000, 96000);
         Assert.True(noiseAfter < noiseBefore * 0.5, $"noise {noiseBefore} -> {noiseAfter}");
         Assert.True(toneAfter > toneBefore * 0.8, $"tone {toneBefore} -> {toneAfter}");
     }
