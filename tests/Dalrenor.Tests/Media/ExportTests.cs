@@ -107,4 +107,27 @@ public class ExportTests
         Assert.Equal(0, Alpha(317, 177));
         Assert.Contains(Enumerable.Range(40, 240), x => Alpha(x, 90) == 255);
     }
+
+    [Fact]
+    public async Task ExportQueueRunsJobsInTurnAndCancelsAWaitingOne()
+    {
+        string clip = TestMedia.Make("queue-clip.mp4", "-f lavfi -i testsrc=size=160x90:rate=25:duration=1 -pix_fmt yuv420p");
+        var timeline = new Timeline { Fps = 25, Width = 160, Height = 90, Tracks = [new Track { Type = ClipType.video, Clips = [Video("q", 0, 25)] }] };
+        var queue = new ExportJobQueue();
+        var finished = new TaskCompletionSource();
+        queue.JobChanged += job => { if (job.Kind == "video" && job.State.IsFinished()) finished.TrySetResult(); };
+
+        var exporter = new TimelineExporter(new CpuCompositor(), new ExportFrameSource(), Resolver(("q", clip, ClipType.video)), ownsFrameSource: true);
+        var first = queue.EnqueueVideo(exporter, timeline, new ExportPreset { Codec = VideoCodec.H264 }, TestMedia.TempPath("queued.mp4"));
+        var second = queue.Enqueue("still", TestMedia.TempPath("queued.png"), (_, _) => Task.CompletedTask);
+        Assert.True(queue.IsDestinationReserved(TestMedia.TempPath("queued.mp4")));
+        Assert.True(queue.Cancel(second.Id));
+        await finished.Task.WaitAsync(TimeSpan.FromMinutes(2));
+
+        Assert.Equal(ExportJobState.Cancelled, second.State);
+        Assert.Equal(ExportJobState.Completed, first.State);
+        Assert.Equal(1.0, first.Progress);
+        Assert.Equal("libx264", first.EncoderName);
+        Assert.False(queue.HasActivity);
+    }
 }
