@@ -130,4 +130,22 @@ public class ExportTests
         Assert.Equal("libx264", first.EncoderName);
         Assert.False(queue.HasActivity);
     }
+
+    [Fact]
+    public async Task PreviewCompositesATitleOverTheClipAtThePreviewSize()
+    {
+        string clip = TestMedia.Make("preview-clip.mp4", "-f lavfi -i color=black:s=640x360:r=25:d=1 -pix_fmt yuv420p");
+        var timeline = new Timeline
+        {
+            Fps = 25, Width = 640, Height = 360,
+            Tracks = [new Track { Type = ClipType.video, Clips = [Video("p", 0, 25)] }, new Track { Type = ClipType.video, Clips = [Title("HELLO", 0, 25)] }],
+        };
+        var provider = new Dalrenor.Media.Playback.PreviewFrameProvider(new FfmpegFrameSource(), Resolver(("p", clip, ClipType.video)), null,
+            Dalrenor.Media.Hardware.HardwareAccelerationMode.Software, maxDimension: 320);
+
+        using var frame = await provider.GetCompositedFrameAsync(timeline, 5);
+
+        Assert.Equal((320, 180), (frame.Width, frame.Height));
+        Assert.Contains(Enumerable.Range(40, 240), x => frame.Data[(90 * 320 + x) * 4 + 1] > 200);
+    }
 }
