@@ -105,7 +105,7 @@ public sealed class AccountSessionService : IAccountSessionSource
         {
             var state = _events?.State;
 
-            return state is AccountEventsState.Connected or AccountEventsState.FellBackToPolling;
+            return state is AccountEventsState.Live;
         }
     }
 
@@ -920,12 +920,12 @@ public sealed class AccountSessionService : IAccountSessionSource
     {
         // The flag is live only when connected and the server has confirmed job events. Polling
         // fallback does not count.
-        Dalrenor.Core.Generation.HostedJobPush.Live = state is AccountEventsState.Connected
+        Dalrenor.Core.Generation.HostedJobPush.Live = state is AccountEventsState.Live
             && _events is { JobEventsLive: true };
 
-        // DeletionPending is terminal: it marks the account suspended, and the next SyncEvents
+        // Suspended is terminal: it marks the account suspended, and the next SyncEvents
         // tears the socket down and keeps it down until a new bundle arrives.
-        if (state != AccountEventsState.DeletionPending) return;
+        if (state != AccountEventsState.Suspended) return;
 
         _dispatcher?.TryEnqueue(() =>
         {
