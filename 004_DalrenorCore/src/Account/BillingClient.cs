@@ -25,10 +25,20 @@ public sealed class BillingClient(HttpClient? http)
     {
         var root = await SendAsync(HttpMethod.Get, accountsUrl, "/api/billing/catalog", accessToken, null, null, cancellationToken).ConfigureAwait(false);
         var plans = (root?["plans"] as JsonArray ?? [])
-            .Select(p => new BillingPlanOffer((string?)p?["tierKey"] ?? "", (string?)p?["displayName"] ?? "", (long?)p?["credits"] ?? 0))
+            .Select(p => new BillingPlanOffer((string?)p?["tierKey"] ?? "", (string?)p?["displayName"] ?? "", (long?)p?["credits"] ?? 0)
+            {
+                UnitAmount = (long?)p?["unitAmount"] ?? 0,
+                Currency = (string?)p?["currency"] ?? "usd",
+            })
             .Where(p => p.TierKey.Length > 0)
             .ToList();
-        return new BillingCatalog(plans, new CreditPackOffer((long?)root?["topUp"]?["credits"] ?? 0));
+        var pack = root?["topUp"];
+        return new BillingCatalog(plans, new CreditPackOffer((long?)pack?["credits"] ?? 0)
+        {
+            UnitAmount = (long?)pack?["unitAmount"] ?? 0,
+            Currency = (string?)pack?["currency"] ?? "usd",
+            MaxQuantity = Math.Max(1, (int?)pack?["maxQuantity"] ?? 1),
+        });
     }
 
     public Task<CheckoutStart> StartCheckoutAsync(string accountsUrl, string accessToken, string tier, CancellationToken cancellationToken = default) =>

@@ -1023,7 +1023,7 @@ public sealed partial class AccountControl : UserControl
         _checkoutPending = false;
         _awaitingReturn = false;
         _balanceBeforeGrant = null;
-        ShowBilling(null, BillingSurfaceCopy.CheckoutUpdated(balance.Value.Available), calm: true, success: true);
+        ShowBilling(null, BillingSurfaceCopy.CheckoutUpdated(balance!.Available), calm: true, success: true);
         return true;
     }
 

@@ -588,7 +588,7 @@ public sealed partial class AgentPanelControl : UserControl
         {
             _toolSendId = 0;                 // any finishing tool work is ignored when it lands
             ApplyBusy();
-            AppendToolsAssistant("Cancelled.", italic: true);
+            AppendToolsAssistant("Cancelled.");
         }
     }
 
@@ -626,15 +626,11 @@ public sealed partial class AgentPanelControl : UserControl
             // is dropped.
             if (generation == _sendGeneration)
             {
-                // On total failure the finish hook drained the draft text AND the attachments back
-                // (they carried images); stacking the snapshot onto either would duplicate them. If
-                // the send partially succeeded, the draft already went and stays settled.
-                if (_chat.ConsumeRestoreLocked()) ShowChatError(ex.Message);
-                else
-                {
-                    if (_chat.TakeWithdrawnDraft() is { Length: > 0 } withdrawn) RestoreDraft(withdrawn);
-                    RestoreAttachments(_chat.TakeWithdrawnImages());
-                }
+                // Whatever the controller withdrew (text and images) goes back to the composer;
+                // the snapshot is not stacked onto it, which would duplicate them.
+                ShowChatError(ex.Message);
+                if (_chat.TakeWithdrawnDraft() is { Length: > 0 } withdrawn) RestoreDraft(withdrawn);
+                RestoreAttachments(_chat.TakeWithdrawnImages());
             }
         }
         finally

@@ -100,7 +100,7 @@ public sealed partial class AgentPanelControl : UserControl
 
         for (int attempt = 0; attempt < 6; attempt++)
         {
-            using SoftwareBitmap decoded = await DecodeAsync(decoder, width, height);
+            using SoftwareBitmap decoded = await DecodePreviewAsync(decoder, width, height);
 
             // Lossless output is preferred whenever it already fits.
             if (isPng || attempt == 0)

@@ -272,21 +272,21 @@ public sealed partial class AgentPanelControl : UserControl
         foreach (var message in session.Messages)
         {
             // System messages are never drawn.
-            if (message.Role == AgentMessageRole.System) continue;
+            if (message.Role == AgentMessageRole.system) continue;
             // Attached images come before the user's text bubble of the same message.
-            if (message.Role == AgentMessageRole.User) // a user turn can carry its own images (chat attach)
+            if (message.Role == AgentMessageRole.user) // a user turn can carry its own images (chat attach)
                 if (message.Images is { Count: > 0 } imgs)
                     AppendBubble(ChatHost, SentImages(imgs), user: true, error: false);
             foreach (var block in message.Blocks)
             {
-                if (block.Kind == AgentContentBlockKind.Text)
+                if (block.Kind == AgentContentBlock.KindText)
                 {
                     if (!string.IsNullOrEmpty(block.Text))
-                        AppendChatBubble(ChatHost, block.Text, message.Role == AgentMessageRole.User,
+                        AppendChatBubble(ChatHost, block.Text, message.Role == AgentMessageRole.user,
                             error: false, receipt: false);
                 }
-                else if (block.Kind == AgentContentBlockKind.ToolUse
-                    && block.Name == HostedToolGroups.LoadToolsName)
+                else if (block.Kind == AgentContentBlock.KindToolUse
+                    && block.Name == HostedToolGroups.Loader)
                 {
                     // The helper's id is remembered so its result further down can be hidden; this
                     // depends on a tool use coming before its result in message order.
@@ -298,11 +298,11 @@ public sealed partial class AgentPanelControl : UserControl
                         "Loading tools: " + (requested.Count > 0 ? string.Join(", ", requested) : "none named"),
                         user: false, error: false, receipt: true);
                 }
-                else if (block.Kind == AgentContentBlockKind.ToolResult
+                else if (block.Kind == AgentContentBlock.KindToolResult
                     && block.IsError != true && block.ToolUseId is not null
                     && helperToolUseIds.Contains(block.ToolUseId))
                     continue;
-                else if (block.Kind == AgentContentBlockKind.ToolUse)
+                else if (block.Kind == AgentContentBlock.KindToolUse)
                 {
                     // A read_skill call shows the skill id only when SkillId accepts it, otherwise
                     // the plain tool name.
@@ -311,11 +311,11 @@ public sealed partial class AgentPanelControl : UserControl
                     AppendChatBubble(ChatHost, skill is null ? $"tool {block.Name}" : $"Reading skill {skill}",
                         user: false, error: false, receipt: true);
                 }
-                else if (block.Kind == AgentContentBlockKind.ToolResult)
+                else if (block.Kind == AgentContentBlock.KindToolResult)
                 {
                     // Only the first text part of a result is shown, and a result without text
                     // becomes an empty string.
-                    var text = block.Content?.FirstOrDefault(c => c.Kind == AgentToolResultContentKind.Text)?.Text ?? "";
+                    var text = block.Content?.FirstOrDefault(c => c.Kind == AgentToolResultBlock.KindText)?.Text ?? "";
                     // A successful read_skill result is replaced by "skill loaded" instead of the
                     // skill's content; failures keep their text.
                     if (block.IsError != true && block.ToolUseId is not null
@@ -412,7 +412,7 @@ public sealed partial class AgentPanelControl : UserControl
             target.Source = cached;
             return;
         }
-        await LoadThumbnailAsync(target, base64, decodeWidth);
+        await SetPreviewAsync(target, base64, decodeWidth);
         // Only a BitmapImage source is cached, so a failed or different load is not stored.
         if (target.Source is BitmapImage thumb)
         {

@@ -132,7 +132,7 @@ public sealed partial class AgentPanelControl : UserControl
         };
         AutomationProperties.SetName(thumbnail, $"{label}, {image.Width} by {image.Height}");
         // The load is not awaited, so the chip appears at once and its picture fills in later.
-        _ = LoadThumbnailAsync(thumbnail, image.Base64, 56);
+        _ = SetPreviewAsync(thumbnail, image.Base64, 56);
 
         var remove = new Button
         {
@@ -388,7 +388,7 @@ public sealed partial class AgentPanelControl : UserControl
         AgentImageAttachment? prepared = null;
         try
         {
-            prepared = await PrepareAsync(stream, name);
+            prepared = await PrepareAttachmentAsync(stream, name);
         }
         catch (Exception ex) when (ex is COMException
                                       or InvalidOperationException

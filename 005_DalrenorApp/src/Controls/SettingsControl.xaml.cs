@@ -193,7 +193,7 @@ public sealed partial class SettingsControl : UserControl
             ? HostedModelNames.EffortFor(profile, null, false, _hostedEffort)
             : _hostedEffort.Length > 0 ? _hostedEffort : "high";
         string label;
-        if (state == HostedChoiceState.Unavailable)
+        if (state == HostedChoiceState.NotAvailable)
         {
             label = HostedModelNames.LabelFor(_hostedChoice) + " (not available)";
         }
@@ -213,7 +213,7 @@ public sealed partial class SettingsControl : UserControl
         // When the choice is unavailable, profile is null, so the note names the catalogue
         // default.
         var defaultLabel = HostedModelNames.LabelFor(profile?.Id ?? defaultId);
-        var note = state == HostedChoiceState.Unavailable
+        var note = state == HostedChoiceState.NotAvailable
             ? HostedModelNames.LabelFor(_hostedChoice) + " is not available right now, so new projects use "
                 + defaultLabel + "."
             : "Used for new projects. Existing projects keep their last model and effort.";
@@ -229,7 +229,7 @@ public sealed partial class SettingsControl : UserControl
         WindowPopout.AttachMenu(flyout, AgentDefaultModelButton, PopoutSide.Left, PopoutAlignment.Ear, 480);
         // An unavailable saved choice is listed first and disabled, so the user sees what was lost
         // without being able to pick it.
-        if (state == HostedChoiceState.Unavailable)
+        if (state == HostedChoiceState.NotAvailable)
         {
             flyout.Items.Add(NamedItem(new MenuFlyoutItem
             {
@@ -252,7 +252,7 @@ public sealed partial class SettingsControl : UserControl
             });
             item.Click += DefaultModelPlain_Click;
             flyout.Items.Add(item);
-            if (_hostedChoice.Length > 0 && state == HostedChoiceState.NeedsReverification)
+            if (_hostedChoice.Length > 0 && state == HostedChoiceState.CatalogUnknown)
             {
                 // The saved model is launchable again but the catalogue has not been read yet,
                 // so it keeps its own entry until the answer arrives.
@@ -291,7 +291,7 @@ public sealed partial class SettingsControl : UserControl
                     {
                         Text = AgentChatController.EffortLabel(e),
                         GroupName = "DefaultModelEffort",
-                        IsChecked = state != HostedChoiceState.Unavailable
+                        IsChecked = state != HostedChoiceState.NotAvailable
                             && selected is not null
                             && string.Equals(selected.Id, profile.Id, StringComparison.Ordinal)
                             && string.Equals(effort, e, StringComparison.OrdinalIgnoreCase),
@@ -439,7 +439,7 @@ public sealed partial class SettingsControl : UserControl
         if (_loading || _updateBusy) return;
         // A website-distributed build cannot install silently: opening the download page is the
         // whole action.
-        if (AppUpdateService.Delivery == UpdateDelivery.Webpage)
+        if (AppUpdateService.Delivery == UpdateDelivery.DownloadsRelease)
         {
             AppUpdateService.OpenDownloadPage();
             return;
@@ -517,9 +517,8 @@ public sealed partial class SettingsControl : UserControl
         // success colour.
         SetUpdateStatus(message, result.Kind switch
         {
-            UpdateCheckKind.Failed => AppTheme.Status.ErrorBrush,
-            UpdateCheckKind.FeedMalformed => AppTheme.Accent.TimecodeBrush,
-            UpdateCheckKind.NotConfigured => AppTheme.Text.TertiaryBrush,
+            UpdateCheckKind.Error => AppTheme.Status.ErrorBrush,
+            UpdateCheckKind.Unconfigured => AppTheme.Text.TertiaryBrush,
             _ => AppTheme.Status.SuccessBrush
         });
 
@@ -584,8 +583,8 @@ public sealed partial class SettingsControl : UserControl
         // not the space it did free.
         var text = result.FilesSkipped switch
         {
-            0 when result.BytesFreed > 0 =>
-                "Cleared " + Dalrenor.Media.Search.VisualSearchCache.FormatSize(result.BytesFreed)
+            0 when result.BytesRemoved > 0 =>
+                "Cleared " + Dalrenor.Media.Search.VisualSearchCache.FormatSize(result.BytesRemoved)
                 + ". The index rebuilds the next time you search.",
             0 => "Cleared. The index rebuilds the next time you search.",
             1 => "1 file is in use and was left. Try again when no search is running.",

@@ -161,7 +161,7 @@ public sealed partial class SkillsControl : UserControl
     {
         SkillStatus.On => ("On", AppTheme.Status.SuccessBrush),
         SkillStatus.Off => ("Off", AppTheme.Text.TertiaryBrush),
-        SkillStatus.ToReview => ("Review to turn on", AppTheme.Status.WarningBrush),
+        SkillStatus.New => ("Review to turn on", AppTheme.Status.WarningBrush),
         SkillStatus.Changed => ("Changed outside Dalrenor", AppTheme.Status.WarningBrush),
         SkillStatus.Overridden => ("Replaced by yours", AppTheme.Text.TertiaryBrush),
         _ => ("Can't be used", AppTheme.Status.ErrorBrush),
@@ -211,7 +211,7 @@ public sealed partial class SkillsControl : UserControl
             ShowListError(error.Message);
         }
         // Only skills in the user root can be edited; built-in and other sources open read-only.
-        ShowDetail(entry.Name, text, editable: entry.Source == SkillSource.UserRoot);
+        ShowDetail(entry.Name, text, editable: entry.Source == SkillSource.User);
         DetailSource.Text = SourceText(entry);
         ToolTipService.SetToolTip(DetailSource, entry.Origin?.From ?? entry.FilePath);
         ShowNotice(entry);
@@ -226,7 +226,7 @@ public sealed partial class SkillsControl : UserControl
         InfoBarSeverity severity = InfoBarSeverity.Informational;
         switch (entry.Status)
         {
-            case SkillStatus.ToReview:
+            case SkillStatus.New:
                 notes.Add("This skill was added outside Dalrenor. Read it, then turn it on if you want the assistant to follow it.");
                 severity = InfoBarSeverity.Warning;
                 break;
@@ -321,13 +321,13 @@ public sealed partial class SkillsControl : UserControl
         // Turning on or off is offered only for a clean, usable skill: with edits pending, the
         // on/off state would apply to the file on disk, not to what is on screen.
         bool managed = _mode == Mode.Skill && entry is { } && !dirty
-            && entry.Status is not (SkillStatus.Collision or SkillStatus.Unusable);
-        // Any status other than On, including ToReview, Changed and Overridden, shows Turn on;
-        // Collision and Unusable show neither button.
+            && entry.Status is not SkillStatus.Invalid;
+        // Any status other than On, including New, Changed and Overridden, shows Turn on;
+        // Invalid shows neither button.
         TurnOnButton.Visibility = managed && entry!.Status != SkillStatus.On ? Visibility.Visible : Visibility.Collapsed;
         TurnOffButton.Visibility = managed && entry!.Status == SkillStatus.On ? Visibility.Visible : Visibility.Collapsed;
         RevealButton.Visibility = _mode == Mode.Skill && entry is not null ? Visibility.Visible : Visibility.Collapsed;
-        RemoveButton.Visibility = _mode == Mode.Skill && entry is { Source: SkillSource.UserRoot } ? Visibility.Visible : Visibility.Collapsed;
+        RemoveButton.Visibility = _mode == Mode.Skill && entry is { Source: SkillSource.User } ? Visibility.Visible : Visibility.Collapsed;
         // Back is disabled while there are edits, so a change is never lost without an explicit
         // save or discard.
         BackButton.IsEnabled = !dirty;
@@ -406,7 +406,7 @@ public sealed partial class SkillsControl : UserControl
         {
             // Only a user skill that is not yet approved goes through approval; built-in and
             // already approved skills are just switched on.
-            if (entry.Source == SkillSource.UserRoot && !entry.Approved)
+            if (entry.Source == SkillSource.User && !entry.Approved)
             {
                 // Approve what was shown: an external edit while Settings is open
                 // then fails Approve's digest check instead of enabling an unread file.
@@ -483,7 +483,7 @@ public sealed partial class SkillsControl : UserControl
 
     private void New_Click(object sender, RoutedEventArgs e)
     {
-        var taken = Store.Scan().All.Where(s => s.Source == SkillSource.UserRoot)
+        var taken = Store.Scan().All.Where(s => s.Source == SkillSource.User)
             .Select(s => s.Name).ToHashSet(StringComparer.Ordinal);
         string name = "my-skill";
         // Picks the first free name among the user's skills, for example my-skill, then

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Dalrenor.Core.Account;
 using Dalrenor.Core.Generation;
 using Dalrenor.Environments;
+using Dalrenor.Generation;
 
 namespace Dalrenor.App.Services;
 

@@ -401,7 +401,7 @@ public sealed class AgentChatController : IDisposable
     /// <summary>
     /// Estimate for text alone, with no images attached.
     /// </summary>
-    public (long, long)? DraftEstimate(string? draft) => DraftEstimate(draft, null);
+    public (long Low, long High)? DraftEstimate(string? draft) => DraftEstimate(draft, null);
 
     /// <summary>
     /// Credit bounds for an ordinary hosted turn with this draft and these images,
@@ -409,7 +409,7 @@ public sealed class AgentChatController : IDisposable
     /// attached to it are cached while the session is unchanged.
     /// Returns null when no catalog has been fetched yet.
     /// </summary>
-    public (long, long)? DraftEstimate(
+    public (long Low, long High)? DraftEstimate(
         string? draft,
         IReadOnlyList<AgentImageAttachment>? images)
     {
@@ -670,7 +670,7 @@ public sealed class AgentChatController : IDisposable
             try
             {
                 if (TryHostedClient() is not { } client)
-                    throw new HostedApiException("Sign in to hosted chat to run this turn.", errorCode: "agent_not_ready");
+                    throw new HostedApiException("Sign in to hosted chat to run this turn.", code: "agent_not_ready");
 
                 // Refreshes when there is no catalog or the catalog does not declare estimated
                 // holds. _catalog is then read again, since the refresh replaces it.
@@ -678,7 +678,7 @@ public sealed class AgentChatController : IDisposable
                 if (catalog is null || catalog.BillingPolicy?.EstimatedHolds != true)
                     await RefreshCatalogAsync().ConfigureAwait(true);
                 if (_catalog is not { Configured: true, AcceptTurns: true })
-                    throw new HostedApiException(_catalogError ?? "Hosted chat is not configured.", errorCode: "agent_not_ready");
+                    throw new HostedApiException(_catalogError ?? "Hosted chat is not configured.", code: "agent_not_ready");
                 // Applies the conversation type's own check for estimated holds to the refreshed
                 // catalog.
                 HostedAgentConversation.RequireEstimatedHolds(_catalog);
@@ -746,11 +746,11 @@ public sealed class AgentChatController : IDisposable
             // reads as still pending. Any other outcome clears the status.
             HostedStatus = outcome switch
             {
-                HostedAgentConversation.DiscardOutcome.DeletedLocallyOnly =>
+                HostedAgentConversation.DiscardOutcome.Withdrawn =>
                     "Discarded. It was never sent, so no credits were charged.",
                 HostedAgentConversation.DiscardOutcome.Cancelled =>
                     "Discarded and cancelled. " + (charge is > 0 ? $"Final charge {charge} credits." : charge == 0 ? "No credits charged." : "Final charge is pending."),
-                HostedAgentConversation.DiscardOutcome.StartedElsewhere =>
+                HostedAgentConversation.DiscardOutcome.Forgotten =>
                     "Discarded here. It was started elsewhere, so any charge stays with the account that started it.",
                 _ => null,
             };
@@ -903,9 +903,9 @@ public sealed class AgentChatController : IDisposable
                 Runner(),
                 cancellationToken: ct,
                 maxIterations: MaxIterations,
-                toolGate: Gate(),
+                gate: Gate(),
                 images: images,
-                watchStream: () =>
+                onUpdate: () =>
                 {
                     // Set once per turn. The event fires on every streamed change regardless.
                     if (!_replyStreaming && LastIsReplyText(conversation.Session))
@@ -938,7 +938,7 @@ public sealed class AgentChatController : IDisposable
         // message added after that text ends the stop offer.
         lock (session.SyncRoot)
             return session.Messages.Count > 0 &&
-                session.Messages[^1] is { Role: AgentMessageRole.Assistant } last &&
+                session.Messages[^1] is { Role: AgentMessageRole.assistant } last &&
                 last.Blocks.Exists(b => b.Kind == "text" && !string.IsNullOrEmpty(b.Text));
     }
 
@@ -1003,7 +1003,7 @@ public sealed class AgentChatController : IDisposable
     private async Task SendHostedAsync(string text, IReadOnlyList<AgentImageAttachment>? images, long explicitHold, CancellationToken ct)
     {
         var client = TryHostedClient()
-            ?? throw new HostedApiException("Hosted chat is not configured.", errorCode: "agent_not_ready");
+            ?? throw new HostedApiException("Hosted chat is not configured.", code: "agent_not_ready");
         if (_hosted.HasPendingTurn)
         {
             await _hosted.ResumeAsync(client, Runner(), Progress(), Persist, ct, Gate()).ConfigureAwait(true);
@@ -1014,7 +1014,7 @@ public sealed class AgentChatController : IDisposable
         if (catalog is null || catalog.BillingPolicy?.EstimatedHolds != true)
             await RefreshCatalogAsync().ConfigureAwait(true);
         if (_catalog is not { Configured: true, AcceptTurns: true })
-            throw new HostedApiException(_catalogError ?? "Hosted chat is not configured.", errorCode: "agent_not_ready");
+            throw new HostedApiException(_catalogError ?? "Hosted chat is not configured.", code: "agent_not_ready");
         HostedAgentConversation.RequireEstimatedHolds(_catalog);
         var profile = SelectedProfile()
             ?? throw new HostedApiException("The hosted catalog has no qualified models.");
@@ -1149,7 +1149,7 @@ public sealed class AgentChatController : IDisposable
                     return null;
                 var token = current.AccessToken;
                 return current.UserId == owner ? token : null;
-            }, owner: owner)
+            }, accountId: owner)
             : null;
     }
 
@@ -1281,7 +1281,7 @@ public sealed class AgentChatController : IDisposable
     // An image stands in for words here: "what is in this?" is a real question,
     // and requiring non-empty text would have left it unsendable.
     internal static bool IsSendableTurnText(AgentMessage m) =>
-        m.Role == AgentMessageRole.User && m.Origin == null &&
+        m.Role == AgentMessageRole.user && m.Origin == null &&
         (m.Blocks.Exists(b => b.Kind == "text" && !string.IsNullOrWhiteSpace(b.Text)) ||
          m.Images is { Count: > 0 });
 
