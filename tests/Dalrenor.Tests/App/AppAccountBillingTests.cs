@@ -70,4 +70,18 @@ public class AppAccountBillingTests
         Assert.False(BillingClient.IsStripeUrl("http://checkout.stripe.com/c/1"));
         Assert.False(BillingClient.IsStripeUrl("https://stripe.com.evil.example/"));
     }
+
+    [Fact]
+    public void ACreditPackHasArrivedOnlyWhenANewGrantOfItsAmountShowsUp()
+    {
+        var old = new TopUpGrantMark(Guid.NewGuid(), 1500, DateTimeOffset.UtcNow.AddDays(-1));
+        var fresh = new TopUpGrantMark(Guid.NewGuid(), 1500, DateTimeOffset.UtcNow);
+
+        Assert.Equal(fresh, CreditPackOffer.ArrivedGrant(true, old, [fresh, old], 1500));
+        Assert.Null(CreditPackOffer.ArrivedGrant(true, old, [old], 1500));
+        Assert.Null(CreditPackOffer.ArrivedGrant(true, null, [fresh with { Amount = 500 }], 1500));
+        Assert.Null(CreditPackOffer.ArrivedGrant(false, null, [fresh], 1500));
+        Assert.False(CreditPackOffer.IsEntitled(new AccountSubscription("pro", "canceled", false, null)));
+        Assert.Equal("Buy 1,500 credits · $15.00", new CreditPackOffer(500) { UnitAmount = 500 }.ActionLabel(3));
+    }
 }
