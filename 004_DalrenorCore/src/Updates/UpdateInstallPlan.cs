@@ -55,4 +55,46 @@ public sealed class UpdateInstallPlan
         problem = null;
         return true;
     }
+
+    /// <summary>
+    /// An AUMID as Windows forms it for a packaged app: the package family name (name, "_", the
+    /// 13-character publisher id) and the application id, joined by "!". Nothing else may reach
+    /// the installer's environment or the shell's AppsFolder link.
+    /// </summary>
+    public static bool IsValidAppUserModelId(string? value) =>
+        value is { Length: <= 256 }
+        && System.Text.RegularExpressions.Regex.IsMatch(value, @"^[A-Za-z0-9.\-]{3,50}_[a-z0-9]{13}![A-Za-z][A-Za-z0-9.]{0,63}$");
+
+    /// <summary>
+    /// The detached installer's PowerShell script. Its text is fixed: the package path, AUMID,
+    /// parent process id and delete request come from the DALRENOR_UPDATE_* environment variables,
+    /// so no value is ever part of the script. It writes PROGRESS:n lines when asked, then
+    /// INSTALLED, or FAILED: and the reason; with <paramref name="relaunch"/> it waits for the app
+    /// to exit and starts it again through its AUMID.
+    /// </summary>
+    public static string BuildInstallScript(bool reportProgress, bool relaunch)
+    {
+        var progress = reportProgress ? "[Console]::Out.WriteLine('PROGRESS:{0}'); [Console]::Out.Flush()" : "";
+        var script = new System.Text.StringBuilder()
+            .AppendLine("$ErrorActionPreference = 'Stop'")
+            .AppendLine("$ProgressPreference = 'SilentlyContinue'")
+            .AppendLine("$package = $env:DALRENOR_UPDATE_PACKAGE")
+            .AppendLine("try {")
+            .AppendLine("  " + string.Format(progress, 0))
+            .AppendLine("  Add-AppxPackage -LiteralPath $package -ForceApplicationShutdown -ForceUpdateFromAnyVersion")
+            .AppendLine("  " + string.Format(progress, 100))
+            .AppendLine("  [Console]::Out.WriteLine('INSTALLED'); [Console]::Out.Flush()")
+            .AppendLine("} catch {")
+            .AppendLine("  [Console]::Out.WriteLine('FAILED: ' + $_.Exception.Message); [Console]::Out.Flush()")
+            .AppendLine("  exit 1")
+            .AppendLine("} finally {")
+            .AppendLine("  if ($env:DALRENOR_UPDATE_DELETE_PACKAGE -eq '1') { Remove-Item -LiteralPath $package -ErrorAction SilentlyContinue }")
+            .AppendLine("}");
+        if (relaunch)
+        {
+            script.AppendLine("Wait-Process -Id ([int]$env:DALRENOR_UPDATE_PARENT_PID) -Timeout 60 -ErrorAction SilentlyContinue")
+                .AppendLine("Start-Process -FilePath 'explorer.exe' -ArgumentList ('shell:AppsFolder\\' + $env:DALRENOR_UPDATE_AUMID)");
+        }
+        return script.AppendLine("exit 0").ToString();
+    }
 }
