@@ -2,7 +2,6 @@ using System.Text;
 using Dalrenor.Core.Lottie;
 using Dalrenor.Core.Captions;
 using Dalrenor.Core.Editing;
-using Dalrenor.Core.Effects;
 using Dalrenor.Core.IO;
 using Dalrenor.Core.Models;
 using Dalrenor.Media.Compositing;
@@ -217,6 +216,12 @@ public sealed class TimelineFrameRenderer : IDisposable
                 // again below and drawn only through the transition layer, so they are not drawn
                 // twice.
                 if (transitionClipIds.Contains(layer.ClipId))
+                {
+                    continue;
+                }
+
+                // Text clips have no media; AppendTextLayers draws them.
+                if (layer.MediaType == ClipType.text)
                 {
                     continue;
                 }

@@ -1,8 +1,8 @@
 namespace Dalrenor.Core.Generation;
 
 /// <summary>
-/// Whether the account's event connection is live with job events confirmed by the server. The app
-/// sets it from that connection; while it is false, hosted job watchers rely on polling alone.
+/// Whether hosted job changes are pushed over the account events line right now. The app sets it
+/// as that line connects and drops; while it is false, job watchers keep polling.
 /// </summary>
 public static class HostedJobPush
 {
