@@ -45,6 +45,8 @@ public static class SignupVerifierRules
     /// </summary>
     public static bool MayAnswerLater(Exception failure) => failure switch
     {
+        HostedApiException { StatusCode: null } => true,
+        HostedApiException { StatusCode: { } code } => code is 408 or 429 or >= 500,
         HttpRequestException { StatusCode: null } => true,
         HttpRequestException { StatusCode: { } status } => (int)status is 408 or 429 or >= 500,
         TimeoutException or TaskCanceledException => true,

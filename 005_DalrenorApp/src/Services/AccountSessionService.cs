@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Dalrenor.Core.Account;
 using Dalrenor.Core.Generation;
 using Dalrenor.Environments;
-using Dalrenor.Generation;
 
 namespace Dalrenor.App.Services;
 

@@ -104,6 +104,8 @@ public class AppAccountSignInTests
         Assert.False(SignupVerifierRules.Belongs(pending, "u1", "https://project.example", now.AddDays(2)));
         Assert.False(SignupVerifierRules.Retrying(pending, now));
 
+        Assert.True(SignupVerifierRules.MayAnswerLater(new HostedApiException("could not be read", code: "balance_unavailable")));
+        Assert.False(SignupVerifierRules.MayAnswerLater(new HostedApiException("refused", 403, "signup_verifier_rejected")));
         Assert.True(SignupVerifierRules.MayAnswerLater(new HttpRequestException("down")));
         Assert.True(SignupVerifierRules.MayAnswerLater(new HttpRequestException("busy", null, HttpStatusCode.TooManyRequests)));
         Assert.False(SignupVerifierRules.MayAnswerLater(new HttpRequestException("no", null, HttpStatusCode.Forbidden)));
