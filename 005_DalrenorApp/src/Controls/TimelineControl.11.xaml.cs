@@ -173,5 +173,3 @@ public sealed partial class TimelineControl : UserControl
         }
     }
 }
-
-internal sealed record MarkerEdit(string Name, string ColorHex, string Note);

@@ -429,7 +429,6 @@ public sealed partial class TimelineControl : UserControl
     private IReadOnlyList<TransitionBlock> _transitionBlocks = [];
     private readonly List<BlockHit> _blockHits = [];
     private readonly Dictionary<int, List<UIElement>> _blockElements = new();
-    private readonly Dictionary<string, double> _labelWidths = new(StringComparer.Ordinal);
     private readonly Dictionary<string, ClipLabelSlot> _clipLabels = new(StringComparer.Ordinal);
     private bool _selectedTransitionExpandLinks = true;
     private readonly List<UIElement> _tabVisuals = new();

@@ -426,7 +426,7 @@ public sealed partial class TimelineControl
 		_zoomSettleTimer.Start();
 	}
 
-	private void ZoomSettleTimer_Tick(DispatcherQueueTimer sender, object args)
+	private void ZoomSettleTimer_Tick(Microsoft.UI.Dispatching.DispatcherQueueTimer sender, object args)
 	{
 		// The timer is one-shot, but it is stopped anyway so a tick that is already queued does
 		// not run again.

@@ -28,7 +28,7 @@ namespace Dalrenor.App.Controls;
 /// <summary>
 /// Multi-track timeline with a time ruler, playhead and transition blocks.
 /// </summary>
-public sealed partial class TimelineControl : IComponentConnector
+public sealed partial class TimelineControl
 {
 
     // -------------------------------------------------------------------

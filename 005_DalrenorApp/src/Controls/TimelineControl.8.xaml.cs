@@ -13,7 +13,6 @@ public sealed partial class TimelineControl
     private static readonly TimeSpan WaveformRevalidateInterval = TimeSpan.FromSeconds(2);
     private readonly record struct BladeResolveResult(int Frame, bool SnappedToPlayhead, double ContentX);
 
-    private sealed partial record ClipLabelSlot(Border Label, double Vx, double Vw, double Cx, double Cw);
 
     /// <summary>
     /// The caller's point collection is assigned as is, so later changes to it reshape this curve.
