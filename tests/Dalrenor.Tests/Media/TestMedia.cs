@@ -8,6 +8,11 @@ internal static class TestMedia
     private static readonly string Folder = Directory.CreateTempSubdirectory("dalrenor-media-tests-").FullName;
     private static readonly object Gate = new();
 
+    static TestMedia() => AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+    {
+        try { Directory.Delete(Folder, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    };
+
     /// <summary>Runs <c>ffmpeg -y {arguments} {file}</c> for <paramref name="name"/> unless that file exists.</summary>
     public static string Make(string name, string arguments)
     {
