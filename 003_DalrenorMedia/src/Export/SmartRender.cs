@@ -141,7 +141,7 @@ public sealed class SmartRenderAnalyzer(IVideoStreamProbe probe, MediaResolver? 
         if (layers.Count != 1) return null;
         var layer = layers[0];
         var t = layer.Transform;
-        if (layer.MediaType != ClipType.video || layer.MediaPath is null || layer.Opacity < 1 || layer.Effects.Count > 0
+        if (layer.MediaType != ClipType.video || layer.MediaPath is null || layer.Opacity < 1 || layer.Effects is { Count: > 0 }
             || !string.IsNullOrEmpty(layer.BlendMode) && !string.Equals(layer.BlendMode, "normal", StringComparison.OrdinalIgnoreCase)
             || layer.Crop is { IsIdentity: false }
             || t.Rotation != 0 || t.FlipHorizontal || t.FlipVertical || t.CenterX != 0.5 || t.CenterY != 0.5 || t.Width != 1 || t.Height != 1)

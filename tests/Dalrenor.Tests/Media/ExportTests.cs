@@ -148,4 +148,35 @@ public class ExportTests
         Assert.Equal((320, 180), (frame.Width, frame.Height));
         Assert.Contains(Enumerable.Range(40, 240), x => frame.Data[(90 * 320 + x) * 4 + 1] > 200);
     }
+
+    [Fact]
+    public async Task SmartRenderCopiesTheSourceBetweenKeyframesAndEncodesTheRest()
+    {
+        // H.264 4:2:0 at the timeline's size and rate, a keyframe every second.
+        string source = TestMedia.Make("smart-source.mp4",
+            "-f lavfi -i testsrc=size=320x180:rate=25:duration=4 -c:v libx264 -g 25 -keyint_min 25 -sc_threshold 0 -pix_fmt yuv420p");
+        var timeline = new Timeline
+        {
+            Fps = 25, Width = 320, Height = 180,
+            // Starts half a second into the source, so the span up to the next keyframe has to be encoded.
+            Tracks = [new Track { Type = ClipType.video, Clips = [new Clip
+            {
+                MediaRef = "s", MediaType = ClipType.video, SourceClipType = ClipType.video, DurationFrames = 75, TrimStartFrame = 12,
+            }] }],
+        };
+        string output = TestMedia.TempPath("smart.mp4");
+
+        using var exporter = new TimelineExporter(new CpuCompositor(), new ExportFrameSource(), Resolver(("s", source, ClipType.video)),
+            acceleration: Dalrenor.Media.Hardware.HardwareAccelerationMode.Software, ownsFrameSource: true);
+        await exporter.ExportAsync(timeline, new ExportPreset { Codec = VideoCodec.H264, Quality = ExportQuality.High }, output);
+
+        Assert.Null(exporter.LastSmartRenderFallbackReason);
+        var plan = exporter.LastSmartRenderPlan!;
+        Assert.Equal([SmartRenderSegmentKind.Encode, SmartRenderSegmentKind.Copy, SmartRenderSegmentKind.Encode], plan.Segments.Select(s => s.Kind));
+        Assert.Equal(13, plan.Segments[0].FrameCount);
+        Assert.Equal(50, plan.CopiedFrames);
+        var probe = await new FfmpegMediaProbe().ProbeAsync(output);
+        Assert.InRange(probe.DurationSeconds, 2.9, 3.1);
+        Assert.Equal((320, 180), (probe.Width, probe.Height));
+    }
 }
