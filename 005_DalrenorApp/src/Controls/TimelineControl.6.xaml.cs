@@ -12,11 +12,7 @@ using Microsoft.UI.Xaml.Shapes;
 using System.Linq;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Dalrenor.App.Controls.Shared;
-using Dalrenor.App.Features;
-using Dalrenor.App.Features.Analysis;
-using Dalrenor.App.Features.MagicMoment;
 using Dalrenor.App.Services;
-using Dalrenor.App.Services.Media;
 using Dalrenor.App.Theme;
 using Dalrenor.Core;
 using Dalrenor.Core.Editing;
@@ -32,7 +28,7 @@ namespace Dalrenor.App.Controls;
 /// <summary>
 /// Multi-track timeline with a time ruler, playhead and transition blocks.
 /// </summary>
-public sealed partial class TimelineControl : IComponentConnector
+public sealed partial class TimelineControl
 {
 
     // -------------------------------------------------------------------
