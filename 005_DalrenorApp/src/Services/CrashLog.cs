@@ -10,7 +10,7 @@ internal static class CrashLog
     private static readonly object Gate = new();
     private static bool _windowClosed;
 
-    public static string LogPath => Path.Combine(UserDataRoots.LocalAppDataRoot, "logs", "crash.log");
+    private static string LogPath => Path.Combine(UserDataRoots.LocalAppDataRoot, "logs", "crash.log");
 
     /// <summary>Hooks the XAML, app-domain and unobserved-task error events; the XAML ones stay unhandled.</summary>
     public static void Install(Application app)

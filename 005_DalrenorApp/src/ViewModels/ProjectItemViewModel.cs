@@ -25,7 +25,6 @@ public sealed class ProjectItemViewModel : INotifyPropertyChanged
 
     public ProjectItemViewModel(ProjectEntry entry)
     {
-        Entry = entry;
         Name = entry.Name;
         Path = entry.Url.StartsWith("file:") ? new Uri(entry.Url).LocalPath : entry.Url;
         LastOpened = entry.LastOpenedDate;
@@ -37,7 +36,6 @@ public sealed class ProjectItemViewModel : INotifyPropertyChanged
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
-    public ProjectEntry Entry { get; }
     public string Name { get; }
     public string Path { get; }
     public DateTimeOffset LastOpened { get; }
