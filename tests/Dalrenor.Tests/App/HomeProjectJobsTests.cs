@@ -6,8 +6,9 @@ using Xunit;
 namespace Dalrenor.Tests.App;
 
 /// <summary>The home page's jobs end in these library calls (through the App's AppSession, which the tests can't
-/// load): each test makes the call the way AppSession makes it, on a registry and projects folder of its own.</summary>
-[Collection("ProjectRegistry")]
+/// load): each test makes the call the way AppSession makes it, on a registry and projects folder of its own. The
+/// registry path is process-wide, so these tests share the MCP tests' collection and never run beside them.</summary>
+[Collection("ProjectHub")]
 public sealed class HomeProjectJobsTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("dalrenor-home-").FullName;
