@@ -81,7 +81,7 @@ public sealed partial class AgentPanelControl : UserControl
         // touching a dialog that is already gone.
         using var registration = cancellationToken.Register(() =>
         {
-            AppDialog.TryDismiss(dialog);
+            DispatcherQueue.TryEnqueue(dialog.Hide);
         });
 
         var result = await dialog.ShowAsync();

@@ -369,7 +369,7 @@ public sealed partial class AgentPanelControl : UserControl
         _historyFlyout = flyout;
         FillHistory(body);
         DalrenorMenu.ShowPopover(flyout, HistoryButton, scroll,
-            PopoutSide.Below, PopoutAlignment.Start);
+            PopoutSide.Bottom, PopoutAlignment.Left);
     }
 
     private void FillHistory(StackPanel body)
