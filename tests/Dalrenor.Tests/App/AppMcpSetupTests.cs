@@ -1,11 +1,39 @@
+using System.Net;
 using System.Text.Json;
 using Dalrenor.Mcp;
+using Dalrenor.Tests.Mcp;
 using Xunit;
 
 namespace Dalrenor.Tests.App;
 
+[Collection("ProjectHub")]
 public class AppMcpSetupTests
 {
+    [Fact]
+    public void RotatingTheTokenCutsOffClientsThatStillSendTheOldOne()
+    {
+        var port = McpTools.FreePort();
+        var before = McpPreferences.NewAuthToken();
+        var server = new McpServer("127.0.0.1", port, before);
+        server.Start();
+        Assert.Equal(HttpStatusCode.OK, McpTools.Post(port, before, "initialize").Status);
+
+        // What App.RotateMcpAuthToken does: a new token, and the listener restarted with it.
+        var after = McpPreferences.NewAuthToken();
+        server.Stop();
+        server = new McpServer("127.0.0.1", port, after);
+        server.Start();
+        try
+        {
+            Assert.Equal(HttpStatusCode.Unauthorized, McpTools.Post(port, before, "initialize").Status);
+            Assert.Equal(HttpStatusCode.OK, McpTools.Post(port, after, "initialize").Status);
+        }
+        finally
+        {
+            server.Stop();
+        }
+    }
+
     [Fact]
     public void EachClientSnippetPointsAtTheListenerWithTheCurrentToken()
     {
