@@ -8,6 +8,7 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Dalrenor.App.Theme;
+using Dalrenor.Generation;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;

@@ -14,7 +14,6 @@ using Dalrenor.Core.Ui;
 using Dalrenor.Generation;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using Project = Dalrenor.Core.Models.DscProject;
 
 namespace Dalrenor.App.Controls;
 
