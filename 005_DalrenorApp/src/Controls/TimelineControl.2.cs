@@ -464,7 +464,7 @@ public sealed partial class TimelineControl : UserControl
             SetSelectedClips(LinkedUnlessAlt(spec.ClipId), spec.ClipId);
         // The down frame is clamped so a grab just before zero never reports a negative frame.
         int downFrame = Math.Max(0, (int)Math.Floor(startX / _pixelsPerFrame));
-        BeginDrag(spec.LeftEdge ? DragKind.TrimClipStart : DragKind.TrimClipEnd, new ClipTag(spec.ClipId, trackIndex), downFrame);
+        BeginDrag(spec.LeftEdge ? DragKind.TrimLeft : DragKind.TrimRight, new ClipTag(spec.ClipId, trackIndex), downFrame);
         TimelineTrace.Mark("down", downFrame, toEdge);
         await Task.Delay(spec.PressMs);   // hold the grab
         var clock = Stopwatch.StartNew();
@@ -530,7 +530,7 @@ public sealed partial class TimelineControl : UserControl
         FlushTrimTarget();             // apply any final frame change deterministically
         TimelineTrace.Mark("up", _dragFrameDelta);
         // The release, through the same commit a real trim drag uses
-        if (_session != null && (_dragKind == DragKind.TrimClipStart || _dragKind == DragKind.TrimClipEnd))
+        if (_session != null && (_dragKind == DragKind.TrimLeft || _dragKind == DragKind.TrimRight))
             CommitTrimDrag();
         TimelineTrace.Mark("up1");
         await Task.Delay(spec.RestMs);

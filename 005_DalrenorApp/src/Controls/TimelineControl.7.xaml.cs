@@ -144,7 +144,7 @@ public sealed partial class TimelineControl
         for (var i = 0; i < timeline.Tracks.Count; i++)
         {
             if (timeline.Tracks[i].Locked) continue;
-            if (scope == SelectForwardScope.All || i == trackIndex)
+            if (scope == SelectForwardScope.AllTracks || i == trackIndex)
             {
                 foreach (var clip in timeline.Tracks[i].Clips)
                     if (clip.StartFrame >= from.StartFrame) ids.Add(clip.Id);

@@ -255,7 +255,7 @@ public sealed partial class TimelineControl
             if (AltIgnoresLinks() || !_selectedClipIds.Contains(block.Clip.Id))
                 SetSelectedClips(LinkedUnlessAlt(block.Clip.Id), anchorClipId: block.Clip.Id);
             bool inHead = block.Kind == Dalrenor.Core.Editing.TransitionBlockKind.FadeIn;
-            BeginDrag(inHead ? DragKind.TrimStart : DragKind.TrimEnd, new ClipTag(block.Clip.Id, tag.TrackIndex), FrameAt(laneCanvas.X));
+            BeginDrag(inHead ? DragKind.TrimLeft : DragKind.TrimRight, new ClipTag(block.Clip.Id, tag.TrackIndex), FrameAt(laneCanvas.X));
             // Capture only when BeginDrag actually started a drag; it can decline.
             if (_dragKind != DragKind.None) ((UIElement)LaneCanvas).CapturePointer(e.Pointer);
             return;

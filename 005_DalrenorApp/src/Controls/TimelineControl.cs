@@ -111,7 +111,7 @@ public sealed partial class TimelineControl
         _trimVisualApplied = false;
         // Every drag starts without a held snap target.
         _snapState.CurrentlySnappedTo = null;
-        if (kind is DragKind.Trim or DragKind.RippleTrim)
+        if (kind is DragKind.TrimLeft or DragKind.TrimRight)
         {
             // Trims prefer already cached strips while dragging (RT9-C8-06).
             _preferCachedStrip = true;
@@ -430,7 +430,7 @@ public sealed partial class TimelineControl
             return;
         }
         if (_dragKind == DragKind.None) return;
-        if (_dragKind is DragKind.Trim or DragKind.RippleTrim)
+        if (_dragKind is DragKind.TrimLeft or DragKind.TrimRight)
             RestoreTrimPreview();
         ResetDragState();
         Rebuild();
