@@ -41,8 +41,11 @@ public class AppAccountSignInTests
         Assert.Contains($"code_challenge={intent.Challenge}", client.AuthorizeUrl(intent.Challenge, redirect, "email profile"));
 
         var wait = loopback.WaitAsync("/callback", TimeSpan.FromSeconds(10), CancellationToken.None);
+        using (var preconnect = new System.Net.Sockets.TcpClient())
         using (var browser = new HttpClient())
         {
+            // A browser's unused preconnect must not hold up the callback behind it.
+            await preconnect.ConnectAsync(IPAddress.Loopback, loopback.Port);
             Assert.Equal(HttpStatusCode.NotFound, (await browser.GetAsync($"http://127.0.0.1:{loopback.Port}/favicon.ico")).StatusCode);
             var page = await browser.GetStringAsync($"{redirect}?code=the-code");
             Assert.Contains("signed in", page);
