@@ -8,15 +8,12 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Dalrenor.App.Controls.Shared;
-using Dalrenor.Core.Formatting;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Media;
 using Dalrenor.Core.Ui;
-using Dalrenor.Core.Validation;
 using Dalrenor.Generation;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using Project = Dalrenor.Core.Models.DscProject;
 
 namespace Dalrenor.App.Controls;
 

@@ -8,12 +8,9 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using Dalrenor.App.Services;
-using Dalrenor.Core.Assets;
-using Dalrenor.Core.Diagnostics;
 using Dalrenor.Core.Editing;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
-using Dalrenor.Core.Time;
 using Windows.Foundation;
 using Windows.UI;
 using Windows.UI.Core;
@@ -147,7 +144,7 @@ public sealed partial class TimelineControl
         for (var i = 0; i < timeline.Tracks.Count; i++)
         {
             if (timeline.Tracks[i].Locked) continue;
-            if (scope == SelectForwardScope.All || i == trackIndex)
+            if (scope == SelectForwardScope.AllTracks || i == trackIndex)
             {
                 foreach (var clip in timeline.Tracks[i].Clips)
                     if (clip.StartFrame >= from.StartFrame) ids.Add(clip.Id);
