@@ -28,7 +28,6 @@ using Dalrenor.App.Services;
 using Dalrenor.App.Theme;
 using Dalrenor.Core.Agent;
 using Dalrenor.Generation;
-using Dalrenor.Generation.Json;
 using Windows.Graphics.Imaging;
 
 namespace Dalrenor.App.Controls;
@@ -133,7 +132,7 @@ public sealed partial class AgentPanelControl : UserControl
         };
         AutomationProperties.SetName(thumbnail, $"{label}, {image.Width} by {image.Height}");
         // The load is not awaited, so the chip appears at once and its picture fills in later.
-        _ = LoadThumbnailAsync(thumbnail, image.Base64, 56);
+        _ = SetPreviewAsync(thumbnail, image.Base64, 56);
 
         var remove = new Button
         {
@@ -389,7 +388,7 @@ public sealed partial class AgentPanelControl : UserControl
         AgentImageAttachment? prepared = null;
         try
         {
-            prepared = await PrepareAsync(stream, name);
+            prepared = await PrepareAttachmentAsync(stream, name);
         }
         catch (Exception ex) when (ex is COMException
                                       or InvalidOperationException

@@ -4,6 +4,7 @@ using Dalrenor.Core.Models;
 using Dalrenor.Media;
 using Dalrenor.Media.Compositing;
 using Dalrenor.Media.Export;
+using Dalrenor.Media.Text;
 using Xunit;
 
 namespace Dalrenor.Tests.Media;
@@ -92,5 +93,90 @@ public class ExportTests
         // The white title sits on the black picture's centre line, and nowhere near its corners.
         Assert.Contains(Enumerable.Range(80, 160), x => Luma(x, 90) > 200);
         Assert.True(Luma(5, 5) < 30 && Luma(314, 174) < 30);
+    }
+
+    [Fact]
+    public async Task CaptionPreviewKeepsTheBackgroundTransparent()
+    {
+        var clip = CaptionPreview.BuildClip(CaptionPreview.GallerySample, new TextStyle(), CaptionPreview.GalleryTransform(), null);
+
+        using var frame = await CaptionPreview.RenderAsync(clip, 0, 320, 180);
+
+        int Alpha(int x, int y) => frame.Data[(y * frame.Width + x) * 4 + 3];
+        Assert.Equal(0, Alpha(2, 2));
+        Assert.Equal(0, Alpha(317, 177));
+        Assert.Contains(Enumerable.Range(40, 240), x => Alpha(x, 90) == 255);
+    }
+
+    [Fact]
+    public async Task ExportQueueRunsJobsInTurnAndCancelsAWaitingOne()
+    {
+        string clip = TestMedia.Make("queue-clip.mp4", "-f lavfi -i testsrc=size=160x90:rate=25:duration=1 -pix_fmt yuv420p");
+        var timeline = new Timeline { Fps = 25, Width = 160, Height = 90, Tracks = [new Track { Type = ClipType.video, Clips = [Video("q", 0, 25)] }] };
+        var queue = new ExportJobQueue();
+        var finished = new TaskCompletionSource();
+        queue.JobChanged += job => { if (job.Kind == "video" && job.State.IsFinished()) finished.TrySetResult(); };
+
+        var exporter = new TimelineExporter(new CpuCompositor(), new ExportFrameSource(), Resolver(("q", clip, ClipType.video)), ownsFrameSource: true);
+        var first = queue.EnqueueVideo(exporter, timeline, new ExportPreset { Codec = VideoCodec.H264 }, TestMedia.TempPath("queued.mp4"));
+        var second = queue.Enqueue("still", TestMedia.TempPath("queued.png"), (_, _) => Task.CompletedTask);
+        Assert.True(queue.IsDestinationReserved(TestMedia.TempPath("queued.mp4")));
+        Assert.True(queue.Cancel(second.Id));
+        await finished.Task.WaitAsync(TimeSpan.FromMinutes(2));
+
+        Assert.Equal(ExportJobState.Cancelled, second.State);
+        Assert.Equal(ExportJobState.Completed, first.State);
+        Assert.Equal(1.0, first.Progress);
+        Assert.Equal("libx264", first.EncoderName);
+        Assert.False(queue.HasActivity);
+    }
+
+    [Fact]
+    public async Task PreviewCompositesATitleOverTheClipAtThePreviewSize()
+    {
+        string clip = TestMedia.Make("preview-clip.mp4", "-f lavfi -i color=black:s=640x360:r=25:d=1 -pix_fmt yuv420p");
+        var timeline = new Timeline
+        {
+            Fps = 25, Width = 640, Height = 360,
+            Tracks = [new Track { Type = ClipType.video, Clips = [Video("p", 0, 25)] }, new Track { Type = ClipType.video, Clips = [Title("HELLO", 0, 25)] }],
+        };
+        var provider = new Dalrenor.Media.Playback.PreviewFrameProvider(new FfmpegFrameSource(), Resolver(("p", clip, ClipType.video)), null,
+            Dalrenor.Media.Hardware.HardwareAccelerationMode.Software, maxDimension: 320);
+
+        using var frame = await provider.GetCompositedFrameAsync(timeline, 5);
+
+        Assert.Equal((320, 180), (frame.Width, frame.Height));
+        Assert.Contains(Enumerable.Range(40, 240), x => frame.Data[(90 * 320 + x) * 4 + 1] > 200);
+    }
+
+    [Fact]
+    public async Task SmartRenderCopiesTheSourceBetweenKeyframesAndEncodesTheRest()
+    {
+        // H.264 4:2:0 at the timeline's size and rate, a keyframe every second.
+        string source = TestMedia.Make("smart-source.mp4",
+            "-f lavfi -i testsrc=size=320x180:rate=25:duration=4 -c:v libx264 -g 25 -keyint_min 25 -sc_threshold 0 -pix_fmt yuv420p");
+        var timeline = new Timeline
+        {
+            Fps = 25, Width = 320, Height = 180,
+            // Starts half a second into the source, so the span up to the next keyframe has to be encoded.
+            Tracks = [new Track { Type = ClipType.video, Clips = [new Clip
+            {
+                MediaRef = "s", MediaType = ClipType.video, SourceClipType = ClipType.video, DurationFrames = 75, TrimStartFrame = 12,
+            }] }],
+        };
+        string output = TestMedia.TempPath("smart.mp4");
+
+        using var exporter = new TimelineExporter(new CpuCompositor(), new ExportFrameSource(), Resolver(("s", source, ClipType.video)),
+            acceleration: Dalrenor.Media.Hardware.HardwareAccelerationMode.Software, ownsFrameSource: true);
+        await exporter.ExportAsync(timeline, new ExportPreset { Codec = VideoCodec.H264, Quality = ExportQuality.High }, output);
+
+        Assert.Null(exporter.LastSmartRenderFallbackReason);
+        var plan = exporter.LastSmartRenderPlan!;
+        Assert.Equal([SmartRenderSegmentKind.Encode, SmartRenderSegmentKind.Copy, SmartRenderSegmentKind.Encode], plan.Segments.Select(s => s.Kind));
+        Assert.Equal(13, plan.Segments[0].FrameCount);
+        Assert.Equal(50, plan.CopiedFrames);
+        var probe = await new FfmpegMediaProbe().ProbeAsync(output);
+        Assert.InRange(probe.DurationSeconds, 2.9, 3.1);
+        Assert.Equal((320, 180), (probe.Width, probe.Height));
     }
 }
