@@ -369,7 +369,7 @@ public sealed partial class AgentPanelControl : UserControl
         _historyFlyout = flyout;
         FillHistory(body);
         DalrenorMenu.ShowPopover(flyout, HistoryButton, scroll,
-            PopoutSide.Bottom, PopoutAlignment.Left);
+            PopoutSide.Below, PopoutAlignment.Start);
     }
 
     private void FillHistory(StackPanel body)
