@@ -259,8 +259,8 @@ public sealed class ShotCutDetector
             analysisWidth,
             analysisHeight,
             cancellationToken,
-            bufferPool: pool,
-            fpsDenominator: sampleDenominator).ConfigureAwait(false))
+            framePool: pool,
+            outputFpsDenominator: sampleDenominator).ConfigureAwait(false))
         {
             for (var sampleIndex = 0; sampleIndex < expectedSampleCount; sampleIndex++)
             {
@@ -334,7 +334,7 @@ public sealed class ShotCutDetector
             var track = timeline.Tracks[trackIndex];
             // Only visible video tracks contribute. Clips are taken in start order within each
             // track, so tokens and analysis order are deterministic for a given timeline.
-            if (track.Type != ClipType.Video || track.Hidden)
+            if (track.Type != ClipType.video || track.Hidden)
             {
                 continue;
             }
@@ -356,7 +356,7 @@ public sealed class ShotCutDetector
 
                 // Clips on video tracks whose media is audio, a still image, text or a solid color
                 // have no motion content, so they are skipped without counting as offline.
-                if (clip.MediaType is ClipType.Audio or ClipType.Image or ClipType.Text or ClipType.Color)
+                if (clip.MediaType is ClipType.audio or ClipType.image or ClipType.text)
                 {
                     continue;
                 }

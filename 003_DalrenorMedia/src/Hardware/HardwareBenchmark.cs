@@ -72,13 +72,13 @@ public static class HardwareBenchmark
             {
                 new()
                 {
-                    Type = ClipType.Video,
+                    Type = ClipType.video,
                     Clips = new List<Clip>
                     {
                         new()
                         {
                             MediaRef = "bench",
-                            MediaType = ClipType.Video,
+                            MediaType = ClipType.video,
                             DurationFrames = frames,
                             Effects = new List<Effect>
                             {
@@ -111,12 +111,12 @@ public static class HardwareBenchmark
         ExportPreset preset = new(
             "bench",
             codec,
-            ExportResolution.P720,
+            ExportResolution.R720p,
             null,
             false,
             false,
             null,
-            ProResProfile.Hq422);
+            ProResProfile.Hq);
 
         using TimelineExporter exporter = new(
             CompositorFactory.Create(),

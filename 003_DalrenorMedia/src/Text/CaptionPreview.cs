@@ -57,7 +57,7 @@ public static class CaptionPreview
     /// <see cref="PerWordLoopFrames"/>, everything else <see cref="EntranceLoopFrames"/>.
     /// </summary>
     public static int LoopFrames(string? preset) =>
-        TextAnimation.ModeOf(preset) == TextAnimation.RenderMode.WordReveal
+        TextAnimation.ModeOf(preset) == TextAnimation.RenderMode.PerWord
             ? PerWordLoopFrames
             : EntranceLoopFrames;
 
@@ -92,8 +92,8 @@ public static class CaptionPreview
         var clip = new Clip
         {
             MediaRef = "",
-            MediaType = ClipType.Text,
-            SourceClipType = ClipType.Text,
+            MediaType = ClipType.text,
+            SourceClipType = ClipType.text,
             StartFrame = 0,
             DurationFrames = loopFrames,
             Opacity = 1,
@@ -290,7 +290,7 @@ public static class CaptionPreview
             Fps = Math.Max(1, fps),
             Width = pixelWidth,
             Height = pixelHeight,
-            Tracks = [new Track { Type = ClipType.Video, Clips = [clip] }]
+            Tracks = [new Track { Type = ClipType.video, Clips = [clip] }]
         };
         return RenderOnceAsync(timeline, frame, pixelWidth, pixelHeight, cancellationToken);
     }

@@ -58,7 +58,7 @@ public sealed partial class AgentPanelControl : UserControl
     /// Offers the action to the human and waits. Returns an approval only when the
     /// human allowed it and the request was not cancelled meanwhile; otherwise null.
     /// </summary>
-    private async System.Threading.Tasks.Task<AgentToolApproval?> AskForApprovalAsync(
+    private async System.Threading.Tasks.Task<AgentToolApproval?> AskConsentAsync(
         AgentToolConsentRequest request,
         CancellationToken cancellationToken)
     {
@@ -81,7 +81,7 @@ public sealed partial class AgentPanelControl : UserControl
         // touching a dialog that is already gone.
         using var registration = cancellationToken.Register(() =>
         {
-            AppDialog.TryDismiss(dialog);
+            DispatcherQueue.TryEnqueue(dialog.Hide);
         });
 
         var result = await dialog.ShowAsync();

@@ -369,7 +369,7 @@ public sealed partial class AgentPanelControl : UserControl
         _historyFlyout = flyout;
         FillHistory(body);
         DalrenorMenu.ShowPopover(flyout, HistoryButton, scroll,
-            PopoutSide.Below, PopoutAlignment.Start);
+            PopoutSide.Bottom, PopoutAlignment.Left);
     }
 
     private void FillHistory(StackPanel body)
@@ -588,7 +588,7 @@ public sealed partial class AgentPanelControl : UserControl
         {
             _toolSendId = 0;                 // any finishing tool work is ignored when it lands
             ApplyBusy();
-            AppendToolsAssistant("Cancelled.", italic: true);
+            AppendToolsAssistant("Cancelled.");
         }
     }
 
@@ -626,15 +626,11 @@ public sealed partial class AgentPanelControl : UserControl
             // is dropped.
             if (generation == _sendGeneration)
             {
-                // On total failure the finish hook drained the draft text AND the attachments back
-                // (they carried images); stacking the snapshot onto either would duplicate them. If
-                // the send partially succeeded, the draft already went and stays settled.
-                if (_chat.ConsumeRestoreLocked()) ShowChatError(ex.Message);
-                else
-                {
-                    if (_chat.TakeWithdrawnDraft() is { Length: > 0 } withdrawn) RestoreDraft(withdrawn);
-                    RestoreAttachments(_chat.TakeWithdrawnImages());
-                }
+                // Whatever the controller withdrew (text and images) goes back to the composer;
+                // the snapshot is not stacked onto it, which would duplicate them.
+                ShowChatError(ex.Message);
+                if (_chat.TakeWithdrawnDraft() is { Length: > 0 } withdrawn) RestoreDraft(withdrawn);
+                RestoreAttachments(_chat.TakeWithdrawnImages());
             }
         }
         finally
@@ -717,58 +713,5 @@ public sealed partial class AgentPanelControl : UserControl
             ApplyChatCapability();
             RenderChat();
         }
-    }
-
-    private async Task<AgentToolApproval> AskConsentAsync(AgentToolConsentRequest request, CancellationToken cancellationToken)
-    {
-        // Off the UI thread, the method reposts itself onto the dispatcher and passes its outcome
-        // to the caller through a completion source.
-        if (!DispatcherQueue.HasThreadAccess)
-        {
-            // Continuations run asynchronously, so the waiting caller does not resume inline
-            // inside TrySet on the thread that completes it.
-            var completion = new TaskCompletionSource<AgentToolApproval>(TaskCreationOptions.RunContinuationsAsynchronously);
-            if (!DispatcherQueue.TryEnqueue(() =>
-                {
-                    _ = AskConsentAsync(request, cancellationToken)
-                        .ContinueWith(task =>
-                        {
-                            // Cancellation, the first inner exception or the result is copied
-                            // across unchanged to the off-thread caller.
-                            if (task.IsCanceled) completion.TrySetCanceled(cancellationToken);
-                            else if (task.Exception is { } exception) completion.TrySetException(exception.InnerException ?? exception);
-                            else completion.TrySetResult(task.Result);
-                        }, TaskScheduler.Default);
-                }))
-                throw new AgentError("The editor UI is not ready for a tool permission prompt.");
-            // The off-thread caller resumes without returning to the UI thread.
-            return await completion.Task.ConfigureAwait(false);
-        }
-
-        var body = new AgentToolConsentDialog(request);
-        var dialog = new ContentDialog
-        {
-            Title = request.Title,
-            Content = body,
-            PrimaryButtonText = request.AllowLabel,
-            SecondaryButtonText = request.RejectLabel,
-            CloseButtonText = "Not now",
-            DefaultButton = ContentDialogButton.Secondary,
-            XamlRoot = XamlRoot,
-            RequestedTheme = ActualTheme,
-        };
-        // The caller's token cancels the dialog wait and ends this call as cancelled.
-        var result = await dialog.ShowAsync().AsTask(cancellationToken).ConfigureAwait(true);
-
-        // Allow with "permanent" commits a permanent grant; Allow with "session" keeps session
-        // grants. Every other outcome, such as a reject, close or plain allow, clears session
-        // grants. Example: Reject with "session" chosen still clears them.
-        if (result == ContentDialogResult.Primary && Equals(body.RememberSelection, "permanent"))
-            AgentToolConsent.CommitGrant(AgentToolConsent.Permanent);
-        else if (result != ContentDialogResult.Primary || !Equals(body.RememberSelection, "session"))
-            AgentToolConsent.ClearSessionGrants();
-
-        // Only the primary button allows; the secondary and close buttons both reject.
-        return result == ContentDialogResult.Primary ? AgentToolApproval.Allow : AgentToolApproval.Reject;
     }
 }

@@ -1,0 +1,59 @@
+using Dalrenor.Core.Generation;
+using Dalrenor.Core.Models;
+using Dalrenor.Core.Ui;
+using Dalrenor.Generation;
+
+namespace Dalrenor.Mcp;
+
+// The hosted watcher's side of ToolExecutor: how it moves a stored job forward, and the placeholder
+// status each hosted phase shows in the media list.
+public static partial class ToolExecutor
+{
+    /// <summary>
+    /// Moves a stored hosted job one step: a job the gateway has not numbered yet is (re)submitted under its
+    /// stored key, which the gateway deduplicates; a numbered one is observed through its kind's client.
+    /// </summary>
+    private sealed class GatewayHostedTransport : IHostedJobTransport
+    {
+        public async Task<HostedJobObservation> AdvanceAsync(HostedPendingJob job, CancellationToken cancellationToken)
+        {
+            if (string.IsNullOrEmpty(job.JobId)) return await SubmitHostedJobAsync(job, cancellationToken).ConfigureAwait(false);
+            HostedGatewayClient? client = job.Kind == "image" ? TryGetImageClient() : TryGetMediaClient();
+            return client is null
+                ? HostedJobObservation.Working()
+                : await client.ObserveJobAsync(job.JobId, cancellationToken).ConfigureAwait(false);
+        }
+    }
+
+    private static class HostedJobPhases
+    {
+        /// <summary>The media-list status of a hosted phase, the inverse of PhaseFor.</summary>
+        public static string ManifestStatus(string phase, bool cantCancel) => phase switch
+        {
+            "rendering" => cantCancel ? "Rendering — can't cancel" : "rendering",
+            "recovering" => ImportDownloadingStatus,
+            "failed" => "failed",
+            _ => "generating",
+        };
+    }
+
+    /// <summary>Where a generation placeholder stands, read from its manifest status.</summary>
+    private static class GenerationEntryGuard
+    {
+        public sealed record State(string Phase, string? Reason);
+
+        /// <summary>Pending, rendering, recovering or failed (with its reason); null once landed or for plain media.</summary>
+        public static State? Describe(MediaManifestEntry entry)
+        {
+            if ((entry.GenerationInput is null && entry.ImportInput is null) || string.IsNullOrEmpty(entry.GenerationStatus)) return null;
+            if (MediaGenerationPresentation.FailureReason(entry.GenerationStatus) is { } reason) return new State("failed", reason);
+            return new State(PhaseFor(entry.GenerationStatus), null);
+        }
+
+        /// <summary>Stamps a generation that carries no start time, so its progress has an anchor.</summary>
+        public static void Touch(MediaManifestEntry entry)
+        {
+            if (entry.GenerationInput is { CreatedAt: null } input) input.CreatedAt = DateTimeOffset.UtcNow;
+        }
+    }
+}
