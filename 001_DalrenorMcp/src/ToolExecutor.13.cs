@@ -542,7 +542,7 @@ public static partial class ToolExecutor
         if (entry != null && entry.GenerationInput == null && hosted == null && !tracked)
             throw new InvalidOperationException("Media asset '" + mediaRef + "' is not a generation job.");
 
-        var state = entry != null ? GenerationEntryGuard.Describe(entry) : null;
+        var state = entry != null ? GenerationEntryGuard.Describe(entry, PhaseFor) : null;
         bool isImagesOrMedia = (entry != null && (IsImagesJob(entry) || IsMediaJob(entry))) ||
                                hosted != null;
         // Prefer entry provenance; fall back to hosted store.

@@ -36,7 +36,7 @@ public static partial class ToolExecutor
             {
                 throw new InvalidOperationException("There is no pending generation to resume.");
             }
-            var entryState = GenerationEntryGuard.Describe(target);
+            var entryState = GenerationEntryGuard.Describe(target, PhaseFor);
             // Both branches report "resumed"; the phase falls back to "pending" when the guard has
             // no state to describe for the entry.
             return new Dictionary<string, object?>
@@ -523,7 +523,7 @@ public static partial class ToolExecutor
     private static void AddHostedGenerationFields(Dictionary<string, object?> asset,
         MediaManifestEntry entry)
     {
-        var state = GenerationEntryGuard.Describe(entry);
+        var state = GenerationEntryGuard.Describe(entry, PhaseFor);
         if (state is not (var phase, var reason))
         {
             return;

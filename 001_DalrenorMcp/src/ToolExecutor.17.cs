@@ -400,7 +400,7 @@ public static partial class ToolExecutor
         string stagingDirectory = Path.Combine(
             Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(Path.GetFullPath(packagePath)))!,
             $".dalrenor-import-{Guid.NewGuid():N}.partial");
-        StartFetchJob(session, placeholderId, type, placeholderPath, stagingDirectory, fetch, probed);
+        StartImportSettle(session, placeholderId, placeholderPath, type, probed, stagingDirectory, fetch, RegisterGenerationCancel(placeholderId));
         return new Dictionary<string, object?>
         {
             ["mediaRef"] = placeholderId,
@@ -688,7 +688,7 @@ public static partial class ToolExecutor
                 }
                 else return ImportCommit.Gone;
 
-                // Every caller here passes null, so this check never returns Moved for these jobs.
+                // Only StartImportSettle passes the package it moved the file into; the others pass null.
                 if (expectedPackage is not null && !PathEquals(session.PackagePath, expectedPackage))
                     return ImportCommit.Moved;
 

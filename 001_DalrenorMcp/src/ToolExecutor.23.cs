@@ -533,7 +533,7 @@ public static partial class ToolExecutor
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             await Task.CompletedTask;
-            if (request.RequestUri != null && request.RequestUri.Host == "fake.dalrenor.example")
+            if (request.RequestUri != null && request.RequestUri.Host == "fake-cdn.example")
             {
                 return new HttpResponseMessage(HttpStatusCode.OK)
                 {

@@ -812,7 +812,7 @@ public static partial class ToolExecutor
             };
 
             string generationId = await client.SubmitGenerationAsync(
-                model, audioParams, lyrics ?? prompt, token);
+                model, audioParams, null, token);
 
             await PollDownloadAndLandAsync(session, placeholderId, packagePath, generationId,
                 TimeSpan.FromMinutes(5), token, service);

@@ -36,24 +36,4 @@ public static partial class ToolExecutor
             _ => "generating",
         };
     }
-
-    /// <summary>Where a generation placeholder stands, read from its manifest status.</summary>
-    private static class GenerationEntryGuard
-    {
-        public sealed record State(string Phase, string? Reason);
-
-        /// <summary>Pending, rendering, recovering or failed (with its reason); null once landed or for plain media.</summary>
-        public static State? Describe(MediaManifestEntry entry)
-        {
-            if ((entry.GenerationInput is null && entry.ImportInput is null) || string.IsNullOrEmpty(entry.GenerationStatus)) return null;
-            if (MediaGenerationPresentation.FailureReason(entry.GenerationStatus) is { } reason) return new State("failed", reason);
-            return new State(PhaseFor(entry.GenerationStatus), null);
-        }
-
-        /// <summary>Stamps a generation that carries no start time, so its progress has an anchor.</summary>
-        public static void Touch(MediaManifestEntry entry)
-        {
-            if (entry.GenerationInput is { CreatedAt: null } input) input.CreatedAt = DateTimeOffset.UtcNow;
-        }
-    }
 }

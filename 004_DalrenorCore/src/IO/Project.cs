@@ -161,7 +161,7 @@ public sealed class ProjectTemplateStore
         return new string(name.Trim().Select(c => invalid.Contains(c) ? '_' : c).ToArray());
     }
 
-    static readonly JsonSerializerOptions TemplateJson = new() { WriteIndented = true };
+    static readonly JsonSerializerOptions TemplateJson = JsonOptions.ForProject;
 }
 
 public sealed record ProjectTemplateInfo(string Name, string Path, DateTimeOffset ModifiedUtc);

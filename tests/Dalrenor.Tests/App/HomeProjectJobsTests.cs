@@ -7,7 +7,7 @@ namespace Dalrenor.Tests.App;
 
 /// <summary>The home page's jobs end in these library calls (through the App's AppSession, which the tests can't
 /// load): each test makes the call the way AppSession makes it, on a registry and projects folder of its own.</summary>
-[Collection("ProjectRegistry")]
+[Collection("ProjectHub")]
 public sealed class HomeProjectJobsTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("dalrenor-home-").FullName;

@@ -1,6 +1,7 @@
 using Xunit;
 using System.Text.Json.Nodes;
 using Dalrenor.Core.Agent.Skills;
+using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.Mcp;
 using static Dalrenor.Tests.Mcp.McpTools;
@@ -26,7 +27,7 @@ public sealed class McpToolTests
     [Fact]
     public void Projects_are_created_saved_as_templates_and_reopened_from_them()
     {
-        NewProjectWith();
+        NewProjectWith(Red);
         Run("set_project_settings", new { fps = 25 });
         string template = "tpl-" + Guid.NewGuid().ToString("N")[..8];
         Run("save_project_template", new { name = template });
@@ -34,6 +35,7 @@ public sealed class McpToolTests
 
         ProjectHub.ActiveSession = null;
         Assert.Equal(25, Run("new_project", new { name = "From " + template, template })["fps"]!.GetValue<int>());
+        Assert.Single(ProjectHub.ActiveSession!.Manifest.Entries);
         Assert.Contains("template not found", Fail("new_project", new { name = "Nope", template = template + "-missing" }));
         Run("remove_project_template", new { name = template });
     }
@@ -56,6 +58,24 @@ public sealed class McpToolTests
         Assert.Equal(new[] { 90, 140 }, Frames(VideoClips()[2]));
         Run("redo");
         Assert.Equal(new[] { 100, 150 }, Frames(VideoClips()[2]));
+    }
+
+    [Fact]
+    public void Large_imports_are_queued_and_land_in_the_projects_media_folder()
+    {
+        NewProjectWith();
+        ToolExecutor.QueuedCopyThresholdBytes = 1;
+        try
+        {
+            var queued = Run("import_media", new { source = new { path = Red } });
+            Assert.Equal(ToolExecutor.ImportDownloadingStatus, queued["status"]!.GetValue<string>());
+            var session = ProjectHub.ActiveSession!;
+            var entry = session.Manifest.Entries.Single();
+            for (int i = 0; i < 150 && ProjectHub.RunSerialized(() => entry.GenerationStatus) is not null; i++) Thread.Sleep(100);
+            Assert.Null(entry.GenerationStatus);
+            Assert.True(File.Exists(Path.Combine(session.PackagePath!, ((MediaSource.ProjectSource)entry.Source).RelativePath)));
+        }
+        finally { ToolExecutor.QueuedCopyThresholdBytes = 64L * 1024 * 1024; }
     }
 
     [Fact]

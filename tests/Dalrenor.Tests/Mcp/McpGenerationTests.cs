@@ -1,0 +1,40 @@
+using Xunit;
+using Dalrenor.Core.Models;
+using Dalrenor.Core.Session;
+using Dalrenor.Mcp;
+using static Dalrenor.Tests.Mcp.McpTools;
+
+namespace Dalrenor.Tests.Mcp;
+
+/// <summary>Generation tools on the project's own fake generation client.</summary>
+[Collection("ProjectHub")]
+public sealed class McpGenerationTests
+{
+    [Fact]
+    public void Fake_generation_lands_its_result_in_the_project()
+    {
+        Environment.SetEnvironmentVariable("DALRENOR_USE_FAKE_GENERATION", "true");
+        try
+        {
+            NewProjectWith();
+            string id = Run("generate_audio", new { prompt = "a short chime" })["mediaRef"]!.GetValue<string>();
+            var session = ProjectHub.ActiveSession!;
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            string? status = "preparing";
+            while (DateTime.UtcNow < deadline)
+            {
+                lock (session) status = session.Manifest.Entries.First(e => e.Id.StartsWith(id, StringComparison.OrdinalIgnoreCase)).GenerationStatus;
+                if (status is ToolExecutor.DemoGenerationStatus or "failed") break;
+                Thread.Sleep(200);
+            }
+            var entry = session.Manifest.Entries.First(e => e.Id.StartsWith(id, StringComparison.OrdinalIgnoreCase));
+            Assert.Equal(ToolExecutor.DemoGenerationStatus, status);
+            Assert.True(File.Exists(Path.Combine(session.PackagePath!, ((MediaSource.ProjectSource)entry.Source).RelativePath)));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DALRENOR_USE_FAKE_GENERATION", null);
+            ToolExecutor.ResetGenerationService();
+        }
+    }
+}
