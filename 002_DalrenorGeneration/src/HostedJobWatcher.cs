@@ -73,9 +73,10 @@ public sealed class HostedJobWatcher(
                 if (token.IsCancellationRequested) return;
                 if (!await AdvanceAsync(job, token).ConfigureAwait(false)) return;
             }
-            // With nothing pending the watcher sleeps until woken.
+            // With nothing pending the watcher sleeps until woken. While job events are pushed
+            // (HostedJobPush.Live) only a wake moves it on; otherwise it polls.
             if (jobs.Count == 0) await _wake.WaitAsync(token).ConfigureAwait(false);
-            else await _wake.WaitAsync(PollInterval, token).ConfigureAwait(false);
+            else while (!await _wake.WaitAsync(PollInterval, token).ConfigureAwait(false) && HostedJobPush.Live) { }
         }
     }
 

@@ -51,6 +51,37 @@ public class HostedWatcherTests
         Assert.Null(store.FindByPlaceholder("P1"));
     }
 
+    private sealed class CountingTransport : IHostedJobTransport
+    {
+        public int Calls;
+        public Task<HostedJobObservation> AdvanceAsync(HostedPendingJob job, CancellationToken cancellationToken)
+        {
+            Interlocked.Increment(ref Calls);
+            return Task.FromResult(HostedJobObservation.Working("rendering", "j1"));
+        }
+    }
+
+    [Fact]
+    public async Task WhileJobEventsArePushedTheWatcherWaitsForAWakeInsteadOfPolling()
+    {
+        var store = NewStore();
+        store.Upsert(Job("P5"));
+        var transport = new CountingTransport();
+        var watcher = new HostedJobWatcher(store, transport, "test", "u1");
+        HostedJobPush.Live = true;
+        try
+        {
+            watcher.Wake();
+            await Task.Delay(HostedJobWatcher.PollInterval + TimeSpan.FromSeconds(1));
+            // The first wake both starts the watcher and releases its wait: two rounds, then no poll.
+            Assert.Equal(2, transport.Calls);
+            watcher.Wake();
+            for (var i = 0; i < 300 && transport.Calls < 3; i++) await Task.Delay(10);
+            Assert.Equal(3, transport.Calls);
+        }
+        finally { HostedJobPush.Live = false; watcher.Stop(); }
+    }
+
     [Fact]
     public async Task SuspensionStopsTheWatcherAndMarksTheAccount()
     {
