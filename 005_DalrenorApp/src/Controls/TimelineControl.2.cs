@@ -84,7 +84,7 @@ public sealed partial class TimelineControl : UserControl
         if (_selectedTransition == blockRef && !clearClips && outcomeNoop) return;
         // restyle is false because the Rebuild or restyle below covers the visuals; styling twice
         // would be wasted work.
-        if (clearClips) ApplySelection([], null, false, restyle: false);
+        if (clearClips) ApplySelection([], null, false, rebuild: false);
         _selectedTransition = blockRef;
         _selectedTransitionExpandLinks = nextExpandLinks;
         if (deferNotify)
@@ -230,7 +230,7 @@ public sealed partial class TimelineControl : UserControl
     private void SelectNewBlock(TransitionBlockRef created, bool expandLinks = true)
     {
         // Clip selection is cleared without a restyle; NotifyEdited follows and covers the redraw.
-        ApplySelection([], null, false, restyle: false);
+        ApplySelection([], null, false, rebuild: false);
         _selectedTransition = created;
         _selectedTransitionExpandLinks = expandLinks;
         NotifyEdited();

@@ -394,7 +394,7 @@ public sealed partial class TimelineControl : UserControl
         => SetSelectedClips(id == null ? [] : [id], id);
 
     public void SetSelectedClips(IEnumerable<string> ids, string? focusedClipId = null)
-        => ApplySelection(ids, focusedClipId, notifyHost: true, redraw: true);
+        => ApplySelection(ids, focusedClipId, notify: true, rebuild: true);
 
     /// <summary>Fires when the selection changes (native docking panes).</summary>
     public event EventHandler<string?>? SelectionChanged;
@@ -604,8 +604,7 @@ public sealed partial class TimelineControl : UserControl
     public double PixelsPerFrame
     {
         get => _pixelsPerFrame;
-        set => ApplyZoom(value, anchorLocalX: null, anchorFrame: null,
-            recenterAnchor: false);
+        set => ApplyZoom(value, anchorViewportX: null);
     }
 
     public void Bind(ProjectSession session)
@@ -709,8 +708,8 @@ public sealed partial class TimelineControl : UserControl
         ApplySelection(
             keptClipIds,
             editContext.SelectedClipId,
-            notifyHost: false,
-            redraw: false);
+            notify: false,
+            rebuild: false);
         // Rebuild runs before PlayheadChanged so the host sees the playhead after the view has
         // been restored.
         Rebuild(restoredOffset);

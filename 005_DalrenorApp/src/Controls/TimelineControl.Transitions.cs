@@ -239,7 +239,7 @@ public sealed partial class TimelineControl
         {
             Point p = e.GetCurrentPoint(fe).Position;
             bool expandLinks = ResolveTransitionExpandLinks(tag.Ref);
-            SelectTransition(tag.Ref, expandLink: expandLinks);
+            SelectTransition(tag.Ref, expandLinks: expandLinks);
             // The menu is anchored on the redrawn block element when one exists, falling back to
             // the pressed element.
             ShowTransitionMenu(BlockElement(tag.Ref, tag.TrackIndex) ?? fe, p, block);
@@ -253,7 +253,7 @@ public sealed partial class TimelineControl
         {
             // The clip is selected first, with its links unless Alt is held.
             if (AltIgnoresLinks() || !_selectedClipIds.Contains(block.Clip.Id))
-                SetSelectedClips(LinkedUnlessAlt(block.Clip.Id), anchorClipId: block.Clip.Id);
+                SetSelectedClips(LinkedUnlessAlt(block.Clip.Id), focusedClipId: block.Clip.Id);
             bool inHead = block.Kind == Dalrenor.Core.Editing.TransitionBlockKind.FadeIn;
             BeginDrag(inHead ? DragKind.TrimLeft : DragKind.TrimRight, new ClipTag(block.Clip.Id, tag.TrackIndex), FrameAt(laneCanvas.X));
             // Capture only when BeginDrag actually started a drag; it can decline.
@@ -302,7 +302,7 @@ public sealed partial class TimelineControl
         var drag = Dalrenor.Core.Session.TransitionDrag.BeginResize(_session, block.Ref, edgeIn, expand);
         if (drag is null) return false;
         // Selected before the drag starts so the block being resized is highlighted throughout.
-        SelectTransition(block.Ref, true, expandLink: expand);
+        SelectTransition(block.Ref, true, expandLinks: expand);
         StartTransitionDrag(drag, BlockFrameAt(lanePoint.X) - drag.EdgeFrame, e, expand);
         return true;
     }
@@ -417,7 +417,7 @@ public sealed partial class TimelineControl
         // and the selection change itself, skipping the rebuild below.
         if (committed && created is not null)
         {
-            SelectTransition(created, true, expandLink: expand);
+            SelectTransition(created, true, expandLinks: expand);
             _transitionSelectionPending = false;
             NotifyEdited();
             SelectionChanged?.Invoke(this, null);

@@ -406,7 +406,7 @@ public sealed partial class TimelineControl
                 var trackId = revealTrackId;
                 // The scroll is deferred at low priority so it runs after the rebuild triggered by
                 // NotifyEdited. If the queue refuses the work, it scrolls at once.
-                if (!DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => ScrollTrackIntoView(trackId)))
+                if (!DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => ScrollTrackIntoView(trackId)))
                     ScrollTrackIntoView(trackId);
             }
         }
