@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Dalrenor.App.Controls.Shared;
 using Dalrenor.Core.Models;
-using Dalrenor.Core.Media;
 using Dalrenor.Core.Ui;
 using Dalrenor.Generation;
 using Windows.Storage.Pickers;

@@ -4,7 +4,7 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
-using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Imaging;
 using Dalrenor.Core.Session;
 using Dalrenor.Generation;
 using Dalrenor.Media.Cache;
@@ -73,7 +73,7 @@ public sealed partial class GenerationComposer
     private readonly Dictionary<string, FrameworkElement> _mediaSettingGroups = new();
     private ProjectSession? _project;
     private string? _packagePath;
-    private readonly Dictionary<string, ImageSource> _sourceImages = new();
+    private readonly Dictionary<string, BitmapImage> _sourceImages = new();
     private readonly ThumbnailCache _libraryThumbnails = new(MediaCachePaths.Default);
 
     // The credit quote.
