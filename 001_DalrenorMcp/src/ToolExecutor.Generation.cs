@@ -296,8 +296,13 @@ public static partial class ToolExecutor
     private static object ListMarkers(JsonObject args)
     {
         var session = GetSession();
+        // 'manual' keeps markers without a kind; minScore drops markers without a score.
+        string? kind = args["kind"]?.GetValue<string>();
+        double? minScore = Num(args["minScore"]);
         // Markers are listed in frame order, not insertion order.
         var markers = session.ActiveTimeline.Markers.OrderBy(m => m.Frame)
+            .Where(m => kind is null || (kind == "manual" ? m.Kind is null : m.Kind == kind))
+            .Where(m => minScore is null || m.Score >= minScore)
             .Select(m =>
             {
                 var row = new Dictionary<string, object?>
@@ -312,6 +317,9 @@ public static partial class ToolExecutor
                 {
                     row["comment"] = m.Note;
                 }
+                if (m.Kind is not null) row["kind"] = m.Kind;
+                if (m.Score is not null) row["score"] = m.Score;
+                if (m.EndFrame is not null) row["endFrame"] = m.EndFrame;
 
                 return row;
             })

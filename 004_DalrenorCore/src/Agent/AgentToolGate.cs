@@ -49,6 +49,7 @@ public sealed class AgentToolGate
             "import_media" when Text(source?["url"]) is not null => AgentToolConsentKind.Download,
             "import_media" when Text(source?["path"]) is not null || Text(input["path"]) is not null
                 => AgentToolConsentKind.OutsideFile,
+            "find_similar_frames" when Text(input["exampleImagePath"]) is not null => AgentToolConsentKind.OutsideFile,
             _ when SpendTools.Contains(toolName) => AgentToolConsentKind.Spend,
             _ => null,
         };

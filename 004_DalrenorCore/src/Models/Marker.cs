@@ -21,4 +21,15 @@ public sealed class Marker
 
     [JsonPropertyName("note")]
     public string? Note { get; set; }
+
+    /// <summary>Detector kind ('shot_cut', 'audio_moment', 'visual_match'); null for a manual marker.</summary>
+    [JsonPropertyName("kind")]
+    public string? Kind { get; set; }
+
+    [JsonPropertyName("score")]
+    public double? Score { get; set; }
+
+    /// <summary>End of a range marker (after <see cref="Frame"/>); null for a point marker.</summary>
+    [JsonPropertyName("endFrame")]
+    public int? EndFrame { get; set; }
 }

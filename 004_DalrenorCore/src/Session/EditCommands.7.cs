@@ -316,6 +316,33 @@ public static partial class EditCommands
         });
     }
 
+    /// <summary>
+    /// Adds detector markers of <paramref name="kind"/> in one undo step; with
+    /// <paramref name="replaceExisting"/> the earlier markers of that kind go first, while manual
+    /// markers and other kinds stay.
+    /// </summary>
+    public static EditResult ReplaceMomentMarkers(
+        ProjectSession session, string kind, IReadOnlyList<MomentMarkerInput> inputs, bool replaceExisting = true) =>
+        ExecuteWithUndo(session, () =>
+        {
+            var markers = session.ActiveTimeline.Markers;
+            if (replaceExisting)
+                markers.RemoveAll(m => string.Equals(m.Kind, kind, StringComparison.Ordinal));
+            foreach (var input in inputs)
+                markers.Add(new Marker
+                {
+                    Frame = input.Frame,
+                    Name = input.Name,
+                    Color = input.Color,
+                    Note = input.Note,
+                    Kind = kind,
+                    Score = input.Score,
+                    EndFrame = input.EndFrame
+                });
+            session.MarkDirty();
+            return EditResult.Success();
+        });
+
     public static EditResult UpdateMarker(ProjectSession session, string markerId, int? frame, string? name, string? color, string? comment) =>
         ExecuteWithUndo(session, () =>
         {
@@ -688,3 +715,6 @@ public static partial class EditCommands
         PlaceClip(track, clip, overwrite: false, ripple: true);
     }
 }
+
+/// <summary>One detector marker to write: a frame, or a range up to <see cref="EndFrame"/>, with its 0-1 score.</summary>
+public sealed record MomentMarkerInput(int Frame, string? Name, string? Color, string? Note, double? Score, int? EndFrame);

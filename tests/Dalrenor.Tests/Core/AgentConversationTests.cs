@@ -88,6 +88,8 @@ public class AgentConversationTests
         Assert.Equal(AgentToolConsentKind.OutsideFile,
             AgentToolGate.ConsentFor("import_media", "{\"path\":\"/home/a.mp4\"}")!.Kind);
         Assert.Null(AgentToolGate.ConsentFor("import_media", "{\"source\":{\"matte\":{\"hex\":\"#000\"}}}"));
+        Assert.Equal(AgentToolConsentKind.OutsideFile,
+            AgentToolGate.ConsentFor("find_similar_frames", "{\"exampleImagePath\":\"/home/a.png\"}")!.Kind);
         Assert.Throws<ArgumentException>(() => AgentToolGate.ConsentFor("export_frame", "[1]"));
 
         var declined = new AgentToolGate(["generate_image"], new Answer(false));

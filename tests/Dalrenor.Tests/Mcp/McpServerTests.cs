@@ -44,7 +44,6 @@ public sealed class McpServerTests : IDisposable
         var addClips = tools.Single(t => t!["name"]!.GetValue<string>() == "add_clips")!;
         Assert.Equal("object", addClips["inputSchema"]!["type"]!.GetValue<string>());
         Assert.False(addClips["annotations"]!["readOnlyHint"]!.GetValue<bool>());
-        Assert.DoesNotContain(tools, t => t!["name"]!.GetValue<string>() == "detect_shot_cuts");
 
         var resources = Post(_port, Token, "resources/list").Body!["result"]!["resources"]!.AsArray();
         Assert.Contains(resources, r => r!["uri"]!.GetValue<string>() == "dalrenor://effects");
