@@ -358,7 +358,7 @@ public sealed partial class AgentPanelControl : UserControl
         // A fresh open never shows a confirmation left over from an earlier one.
         _armedDelete = null;
         var body = new StackPanel();
-        var flyout = DalrenorMenu.Popover(body, out var scroll, keepWithinWindow: true);
+        var flyout = DalrenorMenu.Popover(body, out var scroll);
         flyout.Closed += (_, _) =>
         {
             _armedDelete = null;
@@ -369,7 +369,7 @@ public sealed partial class AgentPanelControl : UserControl
         _historyFlyout = flyout;
         FillHistory(body);
         DalrenorMenu.ShowPopover(flyout, HistoryButton, scroll,
-            PopoutSide.Below, PopoutAlignment.Start);
+            PopoutSide.Bottom, PopoutAlignment.Left);
     }
 
     private void FillHistory(StackPanel body)

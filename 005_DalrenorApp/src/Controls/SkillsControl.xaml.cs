@@ -55,7 +55,7 @@ public sealed partial class SkillsControl : UserControl
         InitializeComponent();
         Loaded += (_, _) => Refresh();
         WindowPopout.AttachMenu(ImportSkillFlyout, ImportSkillButton);
-        WindowPopout.AttachFlyout(RemoveFlyout, RemoveButton, alignment: PopoutAlignment.Start);
+        WindowPopout.AttachFlyout(RemoveFlyout, RemoveButton, alignment: PopoutAlignment.Left);
         // The question is built each time the flyout opens, so it names the skill open at that
         // moment.
         RemoveFlyout.Opening += (_, _) => RemoveQuestion.Text = _entry is { } entry

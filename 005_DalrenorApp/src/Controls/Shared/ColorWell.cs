@@ -275,7 +275,7 @@ public sealed class ColorWell : UserControl
             VerticalScrollBarVisibility = Microsoft.UI.Xaml.Controls.ScrollBarVisibility.Auto,
         };
         var flyout = new Microsoft.UI.Xaml.Controls.Flyout { Content = scroller };
-        WindowPopout.AttachFlyout(flyout, _button, scroller, PopoutSide.Below, PopoutAlignment.StretchToWindow);
+        WindowPopout.AttachFlyout(flyout, _button, scroller, PopoutSide.Bottom, PopoutAlignment.Center);
         // One editing session per opening of the flyout: it banks once, and only if the colour changed.
         flyout.Opened += (_, _) => { _dirtySinceOpen = false; };
         flyout.Closed += (_, _) =>

@@ -225,7 +225,7 @@ public static class DalrenorMenu
         FrameworkElement anchor,
         ScrollViewer scroll,
         PopoutSide side = PopoutSide.Bottom,
-        PopoutAlignment alignment = PopoutAlignment.Start) =>
+        PopoutAlignment alignment = PopoutAlignment.Left) =>
         WindowPopout.ShowFlyoutAt(flyout, anchor, scroll, side, alignment, 360d, 304d);
 
     /// <summary>Builds-or-UPDATES a standard trigger: a trimmed label

@@ -13,6 +13,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
+using RGBA = Dalrenor.Core.Models.TextStyle.RGBA;
 
 namespace Dalrenor.App.Controls.Shared;
 

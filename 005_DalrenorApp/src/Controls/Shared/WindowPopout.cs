@@ -58,8 +58,8 @@ public static class WindowPopout
     public static void ShowMenuAt(
         MenuFlyout menu,
         FrameworkElement anchor,
-        UiPopoutSide preferredSide = UiPopoutSide.Down,
-        UiPopoutAlignment alignment = UiPopoutAlignment.End,
+        UiPopoutSide preferredSide = UiPopoutSide.Bottom,
+        UiPopoutAlignment alignment = UiPopoutAlignment.Right,
         double? maxCap = null)
     {
         ApplyMenuLayout(menu, anchor, preferredSide, alignment, maxCap);
@@ -77,8 +77,8 @@ public static class WindowPopout
     public static void AttachMenu(
         MenuFlyout menu,
         FrameworkElement anchor,
-        UiPopoutSide preferredSide = UiPopoutSide.Down,
-        UiPopoutAlignment alignment = UiPopoutAlignment.End,
+        UiPopoutSide preferredSide = UiPopoutSide.Bottom,
+        UiPopoutAlignment alignment = UiPopoutAlignment.Right,
         double? maxCap = null)
     {
         // Placement is set now so a menu that opens before its Opening handler has run still uses
@@ -93,8 +93,8 @@ public static class WindowPopout
     public static void ApplyMenuLayout(
         MenuFlyout menu,
         FrameworkElement anchor,
-        UiPopoutSide preferredSide = UiPopoutSide.Down,
-        UiPopoutAlignment alignment = UiPopoutAlignment.End,
+        UiPopoutSide preferredSide = UiPopoutSide.Bottom,
+        UiPopoutAlignment alignment = UiPopoutAlignment.Right,
         double? maxCap = null)
     {
         menu.ShouldConstrainToRootBounds = true;
@@ -108,8 +108,8 @@ public static class WindowPopout
         Flyout flyout,
         FrameworkElement anchor,
         ScrollViewer? scroll = null,
-        UiPopoutSide preferredSide = UiPopoutSide.Down,
-        UiPopoutAlignment alignment = UiPopoutAlignment.End,
+        UiPopoutSide preferredSide = UiPopoutSide.Bottom,
+        UiPopoutAlignment alignment = UiPopoutAlignment.Right,
         double? maxHeightCap = null,
         double? preferredWidth = null)
     {
@@ -122,8 +122,8 @@ public static class WindowPopout
         Flyout flyout,
         FrameworkElement anchor,
         ScrollViewer? scroll = null,
-        UiPopoutSide preferredSide = UiPopoutSide.Down,
-        UiPopoutAlignment alignment = UiPopoutAlignment.End,
+        UiPopoutSide preferredSide = UiPopoutSide.Bottom,
+        UiPopoutAlignment alignment = UiPopoutAlignment.Right,
         double? maxHeightCap = null,
         double? preferredWidth = null)
     {
@@ -137,8 +137,8 @@ public static class WindowPopout
         Flyout flyout,
         FrameworkElement anchor,
         ScrollViewer? scroll = null,
-        UiPopoutSide preferredSide = UiPopoutSide.Down,
-        UiPopoutAlignment alignment = UiPopoutAlignment.End,
+        UiPopoutSide preferredSide = UiPopoutSide.Bottom,
+        UiPopoutAlignment alignment = UiPopoutAlignment.Right,
         double? maxHeightCap = null,
         double? preferredWidth = null)
     {
@@ -213,16 +213,16 @@ public static class WindowPopout
     }
 
     /// <summary>
-    /// Start maps to the left edge and End to the right; any other alignment falls back to centred
+    /// Left maps to the left edge and Right to the right; any other alignment falls back to centred
     /// Top or Bottom.
     /// </summary>
     private static FlyoutPlacementMode ToFlyoutPlacement(UiPopoutSide side, UiPopoutAlignment alignment) => side switch
     {
-        UiPopoutSide.Up when alignment == UiPopoutAlignment.Start => FlyoutPlacementMode.TopEdgeAlignedLeft,
-        UiPopoutSide.Up when alignment == UiPopoutAlignment.End => FlyoutPlacementMode.TopEdgeAlignedRight,
-        UiPopoutSide.Up => FlyoutPlacementMode.Top,
-        UiPopoutSide.Down when alignment == UiPopoutAlignment.Start => FlyoutPlacementMode.BottomEdgeAlignedLeft,
-        UiPopoutSide.Down when alignment == UiPopoutAlignment.End => FlyoutPlacementMode.BottomEdgeAlignedRight,
+        UiPopoutSide.Top when alignment == UiPopoutAlignment.Left => FlyoutPlacementMode.TopEdgeAlignedLeft,
+        UiPopoutSide.Top when alignment == UiPopoutAlignment.Right => FlyoutPlacementMode.TopEdgeAlignedRight,
+        UiPopoutSide.Top => FlyoutPlacementMode.Top,
+        UiPopoutSide.Bottom when alignment == UiPopoutAlignment.Left => FlyoutPlacementMode.BottomEdgeAlignedLeft,
+        UiPopoutSide.Bottom when alignment == UiPopoutAlignment.Right => FlyoutPlacementMode.BottomEdgeAlignedRight,
         _ => FlyoutPlacementMode.Bottom,
     };
 
@@ -337,7 +337,7 @@ public static class WindowPopout
 
         // A 40-high anchor at the top with the whole root height beneath it stands in for the real
         // anchor, so the cap is the most room a downward menu could get.
-        var maxHeight = UiPopoutPlacement.Resolve(0, 40, xamlRoot.Size.Height, UiPopoutSide.Down).MaxHeight;
+        var maxHeight = UiPopoutPlacement.Resolve(0, 40, xamlRoot.Size.Height, UiPopoutSide.Bottom, 24).MaxHeight;
         presenter.MaxHeight = maxHeight;
         marker.ManagedByFallback = true;
     }

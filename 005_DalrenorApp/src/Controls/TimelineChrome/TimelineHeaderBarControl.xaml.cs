@@ -523,7 +523,7 @@ public sealed partial class TimelineHeaderBarControl : UserControl, IEditorPanel
         addText.Click += AddText_Click;
         menu.Items.Add(addText);
 
-        WindowPopout.ShowMenuAt(menu, ToolOverflowButton, PopoutSide.Bottom, PopoutAlignment.End);
+        WindowPopout.ShowMenuAt(menu, ToolOverflowButton, PopoutSide.Bottom, PopoutAlignment.Right);
     }
 
     private void TimelineTab_Click(object sender, RoutedEventArgs e)
