@@ -226,7 +226,7 @@ public sealed partial class SettingsControl : UserControl
     {
         // The menu and its submenus open to the left of the button.
         var flyout = new MenuFlyout();
-        WindowPopout.AttachMenu(flyout, AgentDefaultModelButton, PopoutSide.Bottom, PopoutAlignment.Center, 480);
+        WindowPopout.AttachMenu(flyout, AgentDefaultModelButton, PopoutSide.Bottom, PopoutAlignment.Right, 480);
         // An unavailable saved choice is listed first and disabled, so the user sees what was lost
         // without being able to pick it.
         if (state == HostedChoiceState.NotAvailable)
