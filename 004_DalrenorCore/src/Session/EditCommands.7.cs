@@ -317,16 +317,18 @@ public static partial class EditCommands
     }
 
     /// <summary>
-    /// Adds detector markers of <paramref name="kind"/> in one undo step; with
-    /// <paramref name="replaceExisting"/> the earlier markers of that kind go first, while manual
-    /// markers and other kinds stay.
+    /// Adds detector markers of <paramref name="kind"/> in one undo step to the timeline with
+    /// <paramref name="timelineId"/> (the active one when null); with <paramref name="detected"/>
+    /// the earlier detected markers of that kind go first, while manual markers and other kinds stay.
     /// </summary>
     public static EditResult ReplaceMomentMarkers(
-        ProjectSession session, string kind, IReadOnlyList<MomentMarkerInput> inputs, bool replaceExisting = true) =>
+        ProjectSession session, string kind, IReadOnlyList<MomentMarkerInput> inputs, bool detected = true, string? timelineId = null) =>
         ExecuteWithUndo(session, () =>
         {
-            var markers = session.ActiveTimeline.Markers;
-            if (replaceExisting)
+            if (MarkerTimeline(session, timelineId) is not { } timeline)
+                return EditResult.Fail("Timeline not found: " + timelineId);
+            var markers = timeline.Markers;
+            if (detected)
                 markers.RemoveAll(m => string.Equals(m.Kind, kind, StringComparison.Ordinal));
             foreach (var input in inputs)
                 markers.Add(new Marker
@@ -342,6 +344,28 @@ public static partial class EditCommands
             session.MarkDirty();
             return EditResult.Success();
         });
+
+    /// <summary>
+    /// Removes the detected markers of <paramref name="kind"/> in one undo step; with none to
+    /// remove, nothing is recorded.
+    /// </summary>
+    public static EditResult ClearMarkersByKind(ProjectSession session, string kind, out int removed, string? timelineId = null)
+    {
+        removed = 0;
+        if (MarkerTimeline(session, timelineId) is not { } timeline)
+            return EditResult.Fail("Timeline not found: " + timelineId);
+        if (!timeline.Markers.Any(m => string.Equals(m.Kind, kind, StringComparison.Ordinal)))
+            return EditResult.Success();
+        session.RecordBeforeEdit();
+        removed = timeline.Markers.RemoveAll(m => string.Equals(m.Kind, kind, StringComparison.Ordinal));
+        session.MarkDirty();
+        return EditResult.Success();
+    }
+
+    private static Timeline? MarkerTimeline(ProjectSession session, string? timelineId) =>
+        timelineId is null
+            ? session.ActiveTimeline
+            : session.ProjectFile.Timelines.FirstOrDefault(t => string.Equals(t.Id, timelineId, StringComparison.Ordinal));
 
     public static EditResult UpdateMarker(ProjectSession session, string markerId, int? frame, string? name, string? color, string? comment) =>
         ExecuteWithUndo(session, () =>

@@ -356,4 +356,21 @@ public class ProjectEditingTests
             Directory.Delete(dir, recursive: true);
         }
     }
+
+    [Fact]
+    public void DetectedMarkersReplaceTheirKindOnTheGivenTimelineAndClear()
+    {
+        var session = OpenNew();
+        var timeline = session.ActiveTimeline;
+        Assert.True(EditCommands.AddMarker(session, 5, "manual").Ok);
+        MomentMarkerInput Cut(int frame) => new(frame, "cut", null, null, 0.9, null);
+        Assert.True(EditCommands.ReplaceMomentMarkers(session, "shot_cut", [Cut(10), Cut(20)], detected: true, timeline.Id).Ok);
+        Assert.True(EditCommands.ReplaceMomentMarkers(session, "shot_cut", [Cut(30)], detected: true, timeline.Id).Ok);
+        Assert.Equal([5, 30], timeline.Markers.Select(m => m.Frame).Order());
+        Assert.False(EditCommands.ReplaceMomentMarkers(session, "shot_cut", [Cut(40)], detected: true, "gone").Ok);
+
+        Assert.True(EditCommands.ClearMarkersByKind(session, "shot_cut", out var removed, null).Ok);
+        Assert.Equal(1, removed);
+        Assert.Equal("manual", session.ActiveTimeline.Markers.Single().Name);
+    }
 }
