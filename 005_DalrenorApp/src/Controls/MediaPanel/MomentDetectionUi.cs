@@ -709,7 +709,7 @@ internal static class MomentDetectionUi
         for (var i = resolved.Count - 1; i >= 0; i--)
         {
             var clip = resolved[i];
-            if (clip.MediaType is not (ClipType.Video or ClipType.Image))
+            if (clip.MediaType is not (ClipType.video or ClipType.image))
                 continue;
             if (string.IsNullOrWhiteSpace(clip.MediaPath) || !File.Exists(clip.MediaPath))
                 continue;
@@ -740,11 +740,11 @@ internal static class MomentDetectionUi
         var assets = new List<VisualSearchAsset>();
         foreach (var track in timeline.Tracks)
         {
-            if (track.Type == Dalrenor.Core.Models.ClipType.Audio)
+            if (track.Type == Dalrenor.Core.Models.ClipType.audio)
                 continue;
             foreach (var clip in track.Clips)
             {
-                if (clip.MediaType != ClipType.Video)
+                if (clip.MediaType != ClipType.video)
                     continue;
                 if (string.IsNullOrWhiteSpace(clip.MediaRef) || !seen.Add(clip.MediaRef))
                     continue;
@@ -791,7 +791,7 @@ internal static class MomentDetectionUi
                     // Cuts are anchored at their peak and all other kinds at their start. If the
                     // clip yields no timeline frame for that time, the peak is tried; if that also
                     // fails, the moment is skipped for this clip.
-                    var sourceSeconds = moment.Kind == MomentKind.Cut ? moment.PeakSeconds : moment.StartSeconds;
+                    var sourceSeconds = moment.Kind == MomentKind.ShotCut ? moment.PeakSeconds : moment.StartSeconds;
                     var timelineFrame = clip.TimelineFrameFromSourceSeconds(sourceSeconds, fps)
                                         ?? clip.TimelineFrameFromSourceSeconds(moment.PeakSeconds, fps);
                     if (timelineFrame is null)
@@ -844,7 +844,7 @@ internal static class MomentDetectionUi
         var inputs = new List<MomentMarkerInput>(moments.Count);
         foreach (var moment in moments)
         {
-            var sourceSeconds = moment.Kind == MomentKind.Cut ? moment.PeakSeconds : moment.StartSeconds;
+            var sourceSeconds = moment.Kind == MomentKind.ShotCut ? moment.PeakSeconds : moment.StartSeconds;
             var frame = Math.Max(0, (int)Math.Round(sourceSeconds * fps, MidpointRounding.AwayFromZero));
             int? end = null;
             // Same 0.05 s threshold as the media mapping. An end that rounds onto or before the
@@ -885,7 +885,7 @@ internal static class MomentDetectionUi
             return moment.Label!.Trim();
         return moment.Kind switch
         {
-            MomentKind.Cut => MomentSubKinds.IsFade(moment.SubKind) ? "Fade / Dissolve" : "Shot cut",
+            MomentKind.ShotCut => MomentSubKinds.IsFade(moment.SubKind) ? "Fade / Dissolve" : "Shot cut",
             MomentKind.VisualSimilarity => "Visual match",
             _ => "Detected moment",
         };
@@ -899,7 +899,7 @@ internal static class MomentDetectionUi
     private static string? FormatMarkerNote(DetectedMoment moment)
     {
         var parts = new List<string>();
-        if (moment.Kind == MomentKind.Cut && MomentSubKinds.IsFade(moment.SubKind))
+        if (moment.Kind == MomentKind.ShotCut && MomentSubKinds.IsFade(moment.SubKind))
             parts.Add("Transition");
         else if (moment.Kind == MomentKind.Audio && moment.TrackIndex is { } ti)
             parts.Add($"Audio track {ti + 1}");
