@@ -186,15 +186,15 @@ public sealed partial class TimelineControl : UserControl
         Timeline t = s.ActiveTimeline;
         // One index built per menu serves the free check for both edges.
         var index = new TransitionIndex(t);
-        foreach (FadeEdge edge in new[] { FadeEdge.Start, FadeEdge.End })
+        foreach (FadeEdge edge in new[] { FadeEdge.In, FadeEdge.Out })
         {
             // An edge without a corner gets no item at all, not a disabled one.
             if (TransitionBlocks.Corner(t, clipId, edge, s) is not { } corner) continue;
             // A corner that creates a cut is named after the default type for the clip's media;
             // other corners are plain fades.
             string what = corner.CreatesCut
-                ? $"Add {TransitionBlocks.DisplayName(TransitionBlocks.DefaultTypeFor(corner.Clip.MediaType))} at {(edge == FadeEdge.Start ? "Start" : "End")}"
-                : edge == FadeEdge.Start ? "Add Fade In" : "Add Fade Out";
+                ? $"Add {TransitionBlocks.DisplayName(TransitionBlocks.DefaultTypeFor(corner.Clip.MediaType))} at {(edge == FadeEdge.In ? "Start" : "End")}"
+                : edge == FadeEdge.In ? "Add Fade In" : "Add Fade Out";
             var item = new MenuFlyoutItem
             {
                 Text = what,
@@ -285,7 +285,7 @@ public sealed partial class TimelineControl : UserControl
         else
         {
             foreach ((string curveLabel, Interpolation curve) in new[]
-                     { ("Linear", Interpolation.Linear), ("Smooth", Interpolation.Smooth) })
+                     { ("Linear", Interpolation.linear), ("Smooth", Interpolation.smooth) })
             {
                 var item = new ToggleMenuFlyoutItem { Text = curveLabel, IsChecked = block.Curve == curve };
                 item.Click += (_, _) => RetuneFade(block, expand, curve);

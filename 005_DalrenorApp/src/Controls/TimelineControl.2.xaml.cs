@@ -499,7 +499,7 @@ public sealed partial class TimelineControl
                     AddLaneChild(overlay);
                 }
 
-                if (clip.MediaType == ClipType.Audio && generatingState == MediaGenerationState.None)
+                if (clip.MediaType == ClipType.audio && generatingState == MediaGenerationState.None)
                 {
                     // This records the element count before the waveform is added. Only the
                     // elements added after it are dimmed.

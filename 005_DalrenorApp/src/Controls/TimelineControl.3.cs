@@ -81,7 +81,7 @@ public sealed partial class TimelineControl : UserControl
         if (_session == null || string.IsNullOrEmpty(clip.MediaRef)) return;
         // Only audio clips have peaks; stills keep the
         // Phase 6F cover-art placeholder.
-        if (clip.MediaType != ClipType.Audio) return;
+        if (clip.MediaType != ClipType.audio) return;
         // A ready entry is final; offline entries are retried after WaveformRevalidateInterval;
         // other failures are retried only when the source file identity changed.
         if (_waveformCache.TryGetValue(clip.MediaRef, out var cached))

@@ -513,7 +513,7 @@ public sealed partial class TimelineControl : UserControl
             frame: null,
             name: result.Name,
             color: result.ColorHex,
-            note: result.Note);
+            comment: result.Note);
         // If the edit fails, no redraw is triggered.
         if (!r.Ok)
         {

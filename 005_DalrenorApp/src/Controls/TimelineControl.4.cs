@@ -47,14 +47,14 @@ public sealed partial class TimelineControl : UserControl
             flyout.Items.Add(item);
         }
         internal bool MatchesTrack(Track t) => t.Id == trackId;
-        internal void InsertVideoTrackAt() => this.owner.TryAddTrack(ClipType.Video, trackIndex);
-        internal void InsertVideoTrackAfter() => this.owner.TryAddTrack(ClipType.Video, trackIndex + 1);
-        internal void AppendAudioTrack() => this.owner.TryAddTrack(ClipType.Audio);
-        internal void InsertAudioTrackAt() => this.owner.TryAddTrack(ClipType.Audio, trackIndex);
-        internal void InsertAudioTrackAfter() => this.owner.TryAddTrack(ClipType.Audio, trackIndex + 1);
-        internal void AppendVideoTrack() => this.owner.TryAddTrack(ClipType.Video);
-        internal void AddAudioTrack() => this.owner.TryAddTrack(ClipType.Audio);
-        internal void AddVideoTrack() => this.owner.TryAddTrack(ClipType.Video);
+        internal void InsertVideoTrackAt() => this.owner.TryAddTrack(ClipType.video, trackIndex);
+        internal void InsertVideoTrackAfter() => this.owner.TryAddTrack(ClipType.video, trackIndex + 1);
+        internal void AppendAudioTrack() => this.owner.TryAddTrack(ClipType.audio);
+        internal void InsertAudioTrackAt() => this.owner.TryAddTrack(ClipType.audio, trackIndex);
+        internal void InsertAudioTrackAfter() => this.owner.TryAddTrack(ClipType.audio, trackIndex + 1);
+        internal void AppendVideoTrack() => this.owner.TryAddTrack(ClipType.video);
+        internal void AddAudioTrack() => this.owner.TryAddTrack(ClipType.audio);
+        internal void AddVideoTrack() => this.owner.TryAddTrack(ClipType.video);
     }
     private sealed class TrackMenuTrackContext
     {

@@ -71,10 +71,10 @@ namespace Dalrenor.App.Controls
             var tracks = _session.ActiveTimeline.Tracks;
             // A non-audio drag whose body rises above the lanes previews a new video track
             // inserted at index 0. No track offset is applied in that case.
-            if (primary.MediaType != ClipType.Audio && bodyPoint.Y < 0)
+            if (primary.MediaType != ClipType.audio && bodyPoint.Y < 0)
             {
                 _dragNewTrackInsertIndex = 0;
-                _dragNewTrackType = ClipType.Video;
+                _dragNewTrackType = ClipType.video;
                 _dragFrameDelta = frameDelta;
                 _dragTrackOffset = 0;
                 DrawMoveGhosts();
@@ -83,10 +83,10 @@ namespace Dalrenor.App.Controls
 
             // An audio drag below the threshold previews a new audio track appended after all
             // existing tracks.
-            if (primary.MediaType == ClipType.Audio && point.Y >= BottomNewAudioTrackThreshold())
+            if (primary.MediaType == ClipType.audio && point.Y >= BottomNewAudioTrackThreshold())
             {
                 _dragNewTrackInsertIndex = tracks.Count;
-                _dragNewTrackType = ClipType.Audio;
+                _dragNewTrackType = ClipType.audio;
                 _dragFrameDelta = frameDelta;
                 _dragTrackOffset = 0;
                 DrawMoveGhosts();
@@ -320,8 +320,8 @@ namespace Dalrenor.App.Controls
                 _session.ActiveTimeline.Tracks,
                 _playheadFrame,
                 excludeClipIds,
-                includeClipEdges: true,
-                clipBeats: clip => BeatSnapFrames(clip, fps),
+                includePlayhead: true,
+                beatFrames: clip => BeatSnapFrames(clip, fps),
                 includeExcludedClipBeats: includeExcludedClipBeats);
 
             // The in and out points are added as marker targets only when they are set.
@@ -377,7 +377,7 @@ namespace Dalrenor.App.Controls
         /// </summary>
         private bool AddClipFilmstrip(Dalrenor.Core.Models.Clip clip, double cx, double cw, double cy, double ch, double vx, double vw, double opacity)
         {
-            if (_session == null || clip.MediaType is not (ClipType.Video or ClipType.Image or ClipType.Text))
+            if (_session == null || clip.MediaType is not (ClipType.video or ClipType.image or ClipType.text))
             {
                 return false;
             }
@@ -400,7 +400,7 @@ namespace Dalrenor.App.Controls
                 clip.DurationFrames,
                 clip.Speed,
                 framesPerSecond);
-            var isStill = clip.MediaType == ClipType.Image;
+            var isStill = clip.MediaType == ClipType.image;
 
             // These are fractions of the clip width that fall inside the visible window. With cx
             // 100, cw 400, vx 200 and vw 100 they are 0.25 and 0.5, so an 8-second source shows
@@ -637,7 +637,7 @@ namespace Dalrenor.App.Controls
                 HeaderCanvas.Children.Add(resize);
             }
 
-            var firstAudioTrackIndex = timeline.Tracks.FindIndex(track => track.Type == ClipType.Audio);
+            var firstAudioTrackIndex = timeline.Tracks.FindIndex(track => track.Type == ClipType.audio);
             // A divider is drawn only when audio tracks follow at least one other track. FindIndex
             // returning -1 (no audio) or 0 (audio first) draws none.
             if (firstAudioTrackIndex > 0 && firstAudioTrackIndex < timeline.Tracks.Count)

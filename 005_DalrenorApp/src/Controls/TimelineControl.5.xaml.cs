@@ -41,17 +41,17 @@ public sealed partial class TimelineControl
 			// track holding any clip with a multicam group.
 			var canDeleteTrack = timeline.Tracks.Count > 1 && !clipLockedOnTrack && !track.Locked;
 
-			if (track.Type == ClipType.Audio)
+			if (track.Type == ClipType.audio)
 			{
-				AddMenuAction(flyout, "Add Audio Track Above", () => AddTrackColocated(trackId!, above: true, ClipType.Audio));
-				AddMenuAction(flyout, "Add Audio Track Below", () => AddTrackColocated(trackId!, above: false, ClipType.Audio));
-				AddMenuAction(flyout, "Add Video Track", () => AddTrackGlobal(ClipType.Video));
+				AddMenuAction(flyout, "Add Audio Track Above", () => AddTrackColocated(trackId!, above: true, ClipType.audio));
+				AddMenuAction(flyout, "Add Audio Track Below", () => AddTrackColocated(trackId!, above: false, ClipType.audio));
+				AddMenuAction(flyout, "Add Video Track", () => AddTrackGlobal(ClipType.video));
 			}
 			else
 			{
-				AddMenuAction(flyout, "Add Video Track Above", () => AddTrackColocated(trackId!, above: true, ClipType.Video));
-				AddMenuAction(flyout, "Add Video Track Below", () => AddTrackColocated(trackId!, above: false, ClipType.Video));
-				AddMenuAction(flyout, "Add Audio Track", () => AddTrackGlobal(ClipType.Audio));
+				AddMenuAction(flyout, "Add Video Track Above", () => AddTrackColocated(trackId!, above: true, ClipType.video));
+				AddMenuAction(flyout, "Add Video Track Below", () => AddTrackColocated(trackId!, above: false, ClipType.video));
+				AddMenuAction(flyout, "Add Audio Track", () => AddTrackGlobal(ClipType.audio));
 			}
 
 			flyout.Items.Add(new Microsoft.UI.Xaml.Controls.MenuFlyoutSeparator());
@@ -60,8 +60,8 @@ public sealed partial class TimelineControl
 		}
 		else
 		{
-			AddMenuAction(flyout, "Add Video Track", () => AddTrackGlobal(ClipType.Video));
-			AddMenuAction(flyout, "Add Audio Track", () => AddTrackGlobal(ClipType.Audio));
+			AddMenuAction(flyout, "Add Video Track", () => AddTrackGlobal(ClipType.video));
+			AddMenuAction(flyout, "Add Audio Track", () => AddTrackGlobal(ClipType.audio));
 		}
 
 		Dalrenor.App.Controls.Shared.WindowPopout.ShowContextMenuAt(flyout, anchor, at);
@@ -89,12 +89,12 @@ public sealed partial class TimelineControl
 
 	private static global::Windows.UI.Color TrackColor(ClipType type) => type switch
 	{
-		ClipType.Video => Dalrenor.App.Theme.AppTheme.TrackColor.Video,
-		ClipType.Audio => Dalrenor.App.Theme.AppTheme.TrackColor.Audio,
-		ClipType.Image => Dalrenor.App.Theme.AppTheme.TrackColor.Image,
-		ClipType.Text => Dalrenor.App.Theme.AppTheme.TrackColor.Text,
-		ClipType.LottieAnimation => Dalrenor.App.Theme.AppTheme.TrackColor.Lottie,
-		ClipType.Sequence => Dalrenor.App.Theme.AppTheme.TrackColor.Sequence,
+		ClipType.video => Dalrenor.App.Theme.AppTheme.TrackColor.Video,
+		ClipType.audio => Dalrenor.App.Theme.AppTheme.TrackColor.Audio,
+		ClipType.image => Dalrenor.App.Theme.AppTheme.TrackColor.Image,
+		ClipType.text => Dalrenor.App.Theme.AppTheme.TrackColor.Text,
+		ClipType.lottie => Dalrenor.App.Theme.AppTheme.TrackColor.Lottie,
+		ClipType.sequence => Dalrenor.App.Theme.AppTheme.TrackColor.Sequence,
 		_ => Dalrenor.App.Theme.AppTheme.Background.Prominent,
 	};
 

@@ -443,10 +443,10 @@ public sealed partial class TimelineControl
         return block.Kind switch
         {
             // Head fade: from the clip's first frame, never wider than the clip.
-            TransitionBlockKind.HeadFade
+            TransitionBlockKind.FadeIn
                 => (block.Clip.StartFrame * _pixelsPerFrame, Math.Min(minimum, clipWidth)),
             // Tail fade: ending on the clip's last frame, never wider than the clip.
-            TransitionBlockKind.TailFade
+            TransitionBlockKind.FadeOut
                 => (block.Clip.EndFrame * _pixelsPerFrame - Math.Min(minimum, clipWidth), Math.Min(minimum, clipWidth)),
             // Everything else: centred on the anchor.
             _ => (block.AnchorFrame * _pixelsPerFrame - minimum / 2, minimum),
@@ -459,7 +459,7 @@ public sealed partial class TimelineControl
         // new block objects.
         var selected = _selectedTransition is { } selectedBlock && selectedBlock == block.Ref;
         var locked = IsTrackLocked(block.TrackIndex);
-        var isAudio = block.Clip.MediaType == ClipType.Audio;
+        var isAudio = block.Clip.MediaType == ClipType.audio;
         var fps = _session?.ActiveTimeline.Rate.FramesPerSecond ?? 30;
 
         var element = new TransitionBlockElement(() =>
@@ -568,7 +568,7 @@ public sealed partial class TimelineControl
         if (block.IsCut)
         {
             var transitionType = block.Transition?.Type;
-            var handle = transitionType is TransitionType.DipToBlack or TransitionType.DipToWhite;
+            var handle = transitionType is TransitionType.FadeToBlack or TransitionType.FadeToWhite;
             if (block.Transition?.Type == TransitionType.DissolveToBlack)
             {
                 // Two eased curves crossing: one side eases out as the other eases in.
@@ -605,7 +605,7 @@ public sealed partial class TimelineControl
             var px = sample.T * w;
             // Tail samples are mirrored so the ramp ends on the block's right edge, the clip's
             // last frame.
-            var x = edge == FadeEdge.Head ? px : w - px;
+            var x = edge == FadeEdge.In ? px : w - px;
             points.Add(new Point(x, bottom - sample.Multiplier * (bottom - top)));
         }
         // A polyline needs at least two points; with fewer, the fade draws no curve.

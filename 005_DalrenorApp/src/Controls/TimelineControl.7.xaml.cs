@@ -239,7 +239,7 @@ public sealed partial class TimelineControl
                 : Array.Empty<string>();
         if (targetIds.Length == 0) return false;
 
-        var result = EditCommands.MarkClips(_session, targetIds, label: null);
+        var result = EditCommands.MarkClips(_session, targetIds);
         if (!result.Ok) return false;
         NotifyEdited();
         return true;
@@ -251,14 +251,14 @@ public sealed partial class TimelineControl
         {
             // The first pass skips audio so a video or other visual clip wins over audio at the
             // same frame. Hidden tracks are never chosen, and zero-length clips are ignored.
-            if (track.Type == ClipType.Audio || track.Hidden) continue;
+            if (track.Type == ClipType.audio || track.Hidden) continue;
             var clip = track.Clips.FirstOrDefault(c => c.DurationFrames > 0
                 && c.Contains(playheadFrame));
             if (clip is not null) return clip.Id;
         }
         foreach (var track in timeline.Tracks)
         {
-            if (track.Type != ClipType.Audio || track.Hidden) continue;
+            if (track.Type != ClipType.audio || track.Hidden) continue;
             var clip = track.Clips.FirstOrDefault(c => c.DurationFrames > 0
                 && c.Contains(playheadFrame));
             if (clip is not null) return clip.Id;
@@ -332,7 +332,7 @@ public sealed partial class TimelineControl
         }
 
         DropStaleTransitionSelection(timeline);
-        _geo = TimelineGeometry.FromTimeline(timeline, _pixelsPerFrame, leftGutter: 0, topAxis: 0);
+        _geo = TimelineGeometry.FromTimeline(timeline, _pixelsPerFrame, headerWidth: 0, rulerHeight: 0);
 
         var liveViewWidth = LiveViewportWidth();
         var surfaceWidth = TimelineZoom.ContentWidth(

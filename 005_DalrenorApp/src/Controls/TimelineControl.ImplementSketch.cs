@@ -81,7 +81,7 @@ public sealed partial class TimelineControl : UserControl
             Spacing = 1,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        if (track.Type == ClipType.Audio)
+        if (track.Type == ClipType.audio)
         {
             // The accent tint marks the active state. The glyph also changes, so the state does
             // not rest on colour alone.
@@ -398,12 +398,12 @@ public sealed partial class TimelineControl : UserControl
         // drop target means. With tracks V,V,A,A and the audio track at index 3 moving, the
         // remaining list is V,V,A, firstAudioIndex is 2, and the target is clamped to 2..3.
         var remaining = tracks.Where((_, index) => index != sourceIndex).ToList();
-        var firstAudioIndex = remaining.FindIndex(track => track.Type == ClipType.Audio);
+        var firstAudioIndex = remaining.FindIndex(track => track.Type == ClipType.audio);
         // With no audio tracks left, the boundary is the end of the list, so a video track may go
         // anywhere.
         if (firstAudioIndex < 0) firstAudioIndex = remaining.Count;
         // Video tracks stay above the first audio track, audio tracks below it.
-        if (moving.Type != ClipType.Audio)
+        if (moving.Type != ClipType.audio)
             return Math.Clamp(requestedIndex, 0, firstAudioIndex);
         return Math.Clamp(requestedIndex, firstAudioIndex, remaining.Count);
     }
@@ -532,12 +532,12 @@ public sealed partial class TimelineControl : UserControl
 
     private void AddVideoTrack_Click(object sender, RoutedEventArgs e)
     {
-        TryAddTrack(ClipType.Video);
+        TryAddTrack(ClipType.video);
     }
 
     private void AddAudioTrack_Click(object sender, RoutedEventArgs e)
     {
-        TryAddTrack(ClipType.Audio);
+        TryAddTrack(ClipType.audio);
     }
 
     private void TrackHeader_RightTapped(object sender, RightTappedRoutedEventArgs e)

@@ -326,9 +326,9 @@ namespace Dalrenor.App.Controls
             // Any type other than Audio or Image is placed as Video.
             var mediaType = entry.Type switch
             {
-                ClipType.Audio => ClipType.Audio,
-                ClipType.Image => ClipType.Image,
-                _ => ClipType.Video
+                ClipType.audio => ClipType.audio,
+                ClipType.image => ClipType.image,
+                _ => ClipType.video
             };
 
             int trackIndex;
@@ -343,7 +343,7 @@ namespace Dalrenor.App.Controls
                 if (trackIndex < 0)
                 {
                     newTrackInsertIndex = EditCommands.PartitionedInsertionIndex(
-                        _session.ActiveTimeline, mediaType == ClipType.Audio ? ClipType.Audio : ClipType.Video);
+                        _session.ActiveTimeline, mediaType == ClipType.audio ? ClipType.audio : ClipType.video);
                 }
             }
             else
@@ -378,7 +378,7 @@ namespace Dalrenor.App.Controls
             int track = EditCommands.DefaultTrackForMedia(_session.ActiveTimeline, mediaType);
             if (track >= 0) return InsertLibraryMedia(mediaRef, track, _playheadFrame);
             int insert = EditCommands.PartitionedInsertionIndex(
-                _session.ActiveTimeline, mediaType == ClipType.Audio ? ClipType.Audio : ClipType.Video);
+                _session.ActiveTimeline, mediaType == ClipType.audio ? ClipType.audio : ClipType.video);
             return InsertLibraryMediaToNewTrack(mediaRef, insert, _playheadFrame);
         }
 
@@ -396,7 +396,7 @@ namespace Dalrenor.App.Controls
 
             var mediaType = MediaTypeForRef(mediaRef);
             int durationFrames = MediaDurationFrames(mediaRef);
-            var videoLane = mediaType == ClipType.Audio ? ClipType.Audio : ClipType.Video;
+            var videoLane = mediaType == ClipType.audio ? ClipType.audio : ClipType.video;
 
             var clip = new Clip
             {
@@ -413,7 +413,7 @@ namespace Dalrenor.App.Controls
 
             // Only an explicit HasAudio of false suppresses linked audio. A null value still pairs
             // the video with audio.
-            bool insertLinkedAudio = mediaType == ClipType.Video
+            bool insertLinkedAudio = mediaType == ClipType.video
                                      && entry.HasAudio != false;
 
             var result = EditCommands.AddMediaToNewTrack(
@@ -476,7 +476,7 @@ namespace Dalrenor.App.Controls
             // Images have no audio; an explicit HasAudio == false never got a paired
             // audio item from the library. Genuinely-absent metadata keeps the
             // pre-metadata behavior of always pairing video.
-            bool insertLinkedAudio = mediaType == ClipType.Video
+            bool insertLinkedAudio = mediaType == ClipType.video
                                      && entry.HasAudio != false;
 
             EditResult result;
@@ -520,7 +520,7 @@ namespace Dalrenor.App.Controls
             {
                 // A non-audio item above the viewport (negative y) asks for a new track at index
                 // 0.
-                if (mediaType != ClipType.Audio && pos.Y < 0)
+                if (mediaType != ClipType.audio && pos.Y < 0)
                 {
                     HideSnapIndicator();
                     return (-1, startFrame, 0);
@@ -528,7 +528,7 @@ namespace Dalrenor.App.Controls
 
                 // An audio item below the threshold asks for a new track appended after every
                 // existing track.
-                if (mediaType == ClipType.Audio && contentY >= BottomNewAudioTrackThreshold())
+                if (mediaType == ClipType.audio && contentY >= BottomNewAudioTrackThreshold())
                 {
                     HideSnapIndicator();
                     return (-1, startFrame, sessionForTarget.ActiveTimeline.Tracks.Count);
@@ -556,7 +556,7 @@ namespace Dalrenor.App.Controls
                     HideSnapIndicator();
                     int insertIndex = EditCommands.PartitionedInsertionIndex(
                         sessionWithoutCompatibleTrack.ActiveTimeline,
-                        mediaType == ClipType.Audio ? ClipType.Audio : ClipType.Video);
+                        mediaType == ClipType.audio ? ClipType.audio : ClipType.video);
                     return (-1, startFrame, insertIndex);
                 }
                 // Without a session, the drop is rejected, and the frame is floored at 0.
@@ -580,9 +580,9 @@ namespace Dalrenor.App.Controls
             var entry = _session?.Manifest.Entries.FirstOrDefault(e => e.Id == mediaRef);
             return entry?.Type switch
             {
-                ClipType.Audio => ClipType.Audio,
-                ClipType.Image => ClipType.Image,
-                _ => ClipType.Video
+                ClipType.audio => ClipType.audio,
+                ClipType.image => ClipType.image,
+                _ => ClipType.video
             };
         }
 
