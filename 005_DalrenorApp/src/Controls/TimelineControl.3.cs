@@ -119,7 +119,7 @@ public sealed partial class TimelineControl : UserControl
         }
         // The current waveform generation is passed so a completion after a rebind or unload can
         // be told apart from current work.
-        GenerateWaveformAsync(clip.MediaRef, path, _waveformGeneration);
+        LoadWaveformAsync(clip.MediaRef, path, _waveformGeneration);
     }
 
     private readonly Dictionary<string, WaveformEntry> _waveformCache =
@@ -254,7 +254,7 @@ public sealed partial class TimelineControl : UserControl
                     _stripGate.Release();
                 }
                 token.ThrowIfCancellationRequested();
-                return await DecodeStripCellAsync(thumbPath).ConfigureAwait(false);
+                return await DecodeStripPixelsAsync(thumbPath).ConfigureAwait(false);
             }, token).ConfigureAwait(true);
             // Back on the UI thread (ConfigureAwait(true)), a result from an older generation or a
             // cancelled token is dropped rather than written into the current strip cache.

@@ -43,25 +43,25 @@ public sealed partial class TimelineControl
 
 			if (track.Type == ClipType.audio)
 			{
-				AddMenuAction(flyout, "Add Audio Track Above", () => AddTrackColocated(trackId!, above: true, ClipType.audio));
-				AddMenuAction(flyout, "Add Audio Track Below", () => AddTrackColocated(trackId!, above: false, ClipType.audio));
-				AddMenuAction(flyout, "Add Video Track", () => AddTrackGlobal(ClipType.video));
+				AddMenuAction(flyout, "Add Audio Track Above", () => TryAddTrack(ClipType.audio, trackIndex));
+				AddMenuAction(flyout, "Add Audio Track Below", () => TryAddTrack(ClipType.audio, trackIndex + 1));
+				AddMenuAction(flyout, "Add Video Track", () => TryAddTrack(ClipType.video));
 			}
 			else
 			{
-				AddMenuAction(flyout, "Add Video Track Above", () => AddTrackColocated(trackId!, above: true, ClipType.video));
-				AddMenuAction(flyout, "Add Video Track Below", () => AddTrackColocated(trackId!, above: false, ClipType.video));
-				AddMenuAction(flyout, "Add Audio Track", () => AddTrackGlobal(ClipType.audio));
+				AddMenuAction(flyout, "Add Video Track Above", () => TryAddTrack(ClipType.video, trackIndex));
+				AddMenuAction(flyout, "Add Video Track Below", () => TryAddTrack(ClipType.video, trackIndex + 1));
+				AddMenuAction(flyout, "Add Audio Track", () => TryAddTrack(ClipType.audio));
 			}
 
 			flyout.Items.Add(new Microsoft.UI.Xaml.Controls.MenuFlyoutSeparator());
-			AddMenuAction(flyout, track.Locked ? "Unlock Track " + trackLabel : "Lock Track " + trackLabel, () => ToggleTrackLock(trackId!));
-			AddMenuAction(flyout, "Delete Track " + trackLabel, () => DeleteTrack(trackId!), enabled: canDeleteTrack);
+			AddMenuAction(flyout, track.Locked ? "Unlock Track " + trackLabel : "Lock Track " + trackLabel, () => TryToggleTrackLocked(trackId!));
+			AddMenuAction(flyout, "Delete Track " + trackLabel, () => TryRemoveTrack(trackId!), enabled: canDeleteTrack);
 		}
 		else
 		{
-			AddMenuAction(flyout, "Add Video Track", () => AddTrackGlobal(ClipType.video));
-			AddMenuAction(flyout, "Add Audio Track", () => AddTrackGlobal(ClipType.audio));
+			AddMenuAction(flyout, "Add Video Track", () => TryAddTrack(ClipType.video));
+			AddMenuAction(flyout, "Add Audio Track", () => TryAddTrack(ClipType.audio));
 		}
 
 		Dalrenor.App.Controls.Shared.WindowPopout.ShowContextMenuAt(flyout, anchor, at);

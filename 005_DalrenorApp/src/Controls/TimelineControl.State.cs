@@ -25,6 +25,18 @@ public sealed partial class TimelineControl
     /// <summary>Data-package property that carries a media entry's ref onto the lanes.</summary>
     internal const string MediaRefDragKey = "Dalrenor.MediaRef";
 
+    /// <summary>
+    /// Cap on the still tiles one pass lays over a clip; the waveform loads and the glide's spin
+    /// wait use the same count (peaks per second, spin iterations).
+    /// </summary>
+    private const int MaxStillTiles = 200;
+
+    /// <summary>Cap on the waveform's drawn columns (one per ~3 px).</summary>
+    private const int WaveformColumnsMax = 1024;
+
+    /// <summary>Narrowest clip, in pixels, that gets a waveform state label.</summary>
+    private const double WaveformStateMinWidth = 48;
+
     // Virtual-key codes for GetAsyncKeyState.
     private const int VkShift = 0x10;
     private const int VkControl = 0x11;

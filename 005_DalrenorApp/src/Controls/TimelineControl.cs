@@ -80,7 +80,7 @@ public sealed partial class TimelineControl
         // Expansion drops clips on locked tracks, so the id set can become empty even with a
         // non-empty selection.
         if (ids.Count == 0) return false;
-        var result = EditCommands.ToggleClipsEnabled(_session, ids.ToArray(), ref enabled, false);
+        var result = EditCommands.ToggleClipsEnabled(_session, ids.ToArray(), out enabled, false);
         if (!result.Ok) return false;
         NotifyEdited();
         return true;

@@ -482,10 +482,10 @@ namespace Dalrenor.App.Controls
             EditResult result;
             if (insertLinkedAudio)
             {
-                // Passed by reference to AddLinkedMediaDrop. The value after the call is not read
+                // Filled by AddLinkedMediaDrop (an out argument). The value after the call is not read
                 // here.
                 int linkedTrack = 0;
-                result = EditCommands.AddLinkedMediaDrop(_session, trackIndex, clip, true, ref linkedTrack, overwrite, ripple);
+                result = EditCommands.AddLinkedMediaDrop(_session, trackIndex, clip, true, out linkedTrack, overwrite, ripple);
             }
             else
             {
