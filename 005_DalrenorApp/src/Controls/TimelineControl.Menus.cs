@@ -1,3 +1,6 @@
+using Dalrenor.Core.Editing;
+using Dalrenor.Core.Models;
+using Dalrenor.Core.Session;
 using Microsoft.UI.Xaml.Controls;
 
 namespace Dalrenor.App.Controls;
@@ -22,4 +25,16 @@ public sealed partial class TimelineControl
         MenuItem(text, () => RunCommand(action), accelerator: shortcut);
 
     private void RunCommand(string action) => ContextActionRequested?.Invoke(this, action);
+
+    /// <summary>Transition menu: gives the cut another type (a cut's type has no link scope).</summary>
+    private void RetypeTransition(TransitionBlock block, bool expandLinks, TransitionType type)
+    {
+        if (_session is { } s && TransitionCommands.SetType(s, block.Ref, type).Ok) NotifyEdited();
+    }
+
+    /// <summary>Transition menu: gives the fade another curve, on its linked partners too when expanded.</summary>
+    private void RetuneFade(TransitionBlock block, bool expandLinks, Interpolation curve)
+    {
+        if (_session is { } s && TransitionCommands.SetCurve(s, block.Ref, curve, expandLinks).Ok) NotifyEdited();
+    }
 }
