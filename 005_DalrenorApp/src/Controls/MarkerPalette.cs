@@ -12,6 +12,7 @@ using Microsoft.UI.Xaml.Media;
 using Dalrenor.App.Services;
 using Dalrenor.App.Theme;
 using Dalrenor.Core.Editing;
+using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 
 namespace Dalrenor.App.Controls;
@@ -73,7 +74,7 @@ internal static class MarkerPalette
         return $"#{c.R:X2}{c.G:X2}{c.B:X2}";
     }
 
-    public static RGBA ToRgba(Windows.UI.Color color) => new RGBA
+    public static TextStyle.RGBA ToRgba(Windows.UI.Color color) => new TextStyle.RGBA
     {
         R = color.R / 255.0,
         G = color.G / 255.0,
@@ -81,7 +82,7 @@ internal static class MarkerPalette
         A = color.A / 255.0
     };
 
-    private static Windows.UI.Color RgbaToColor(RGBA rgba)
+    private static Windows.UI.Color RgbaToColor(TextStyle.RGBA rgba)
     {
         // Scales a 0..1 channel to a byte and clamps, so out-of-range input saturates instead of
         // wrapping: 0.5 gives 128, 1.2 gives 255, -0.1 gives 0.
