@@ -724,8 +724,8 @@ public static class RelinkMediaDialog
                 row.Offline.Type,
                 sourceKind: "located",
                 reason: "selected manually",
-                width: probe.Width,
-                height: probe.Height);
+                width: probe.W,
+                height: probe.H);
 
             // A manual pick checks the row and clears any earlier error, because the rebuilt card
             // reads ErrorMessage to choose between its neutral and error styling.
@@ -809,7 +809,7 @@ public static class RelinkMediaDialog
         var inner = new Grid { Width = 48, Height = 32 };
         // Only image candidates get a real preview, and only when the file exists. Everything
         // else, and any failure to create the image, falls back to the type glyph.
-        if (type == ClipType.Image && File.Exists(cand.FullPath))
+        if (type == ClipType.image && File.Exists(cand.FullPath))
         {
             try
             {
@@ -857,9 +857,9 @@ public static class RelinkMediaDialog
         Height = 14,
         Icon = type switch
         {
-            ClipType.Video => Icons.Video,
-            ClipType.Audio => Icons.MusicNote2,
-            ClipType.Image => Icons.Image,
+            ClipType.video => Icons.Video,
+            ClipType.audio => Icons.MusicNote2,
+            ClipType.image => Icons.Image,
             _ => Icons.Document,
         },
         Fill = AppTheme.Text.TertiaryBrush,
@@ -957,11 +957,11 @@ public static class RelinkMediaDialog
 
     private static string CapitalizeKind(ClipType type) => type switch
     {
-        ClipType.Video => "Video",
-        ClipType.Audio => "Audio",
-        ClipType.Image => "Image",
-        ClipType.Lottie => "Lottie",
-        ClipType.Subtitle => "Subtitle",
+        ClipType.video => "Video",
+        ClipType.audio => "Audio",
+        ClipType.image => "Image",
+        ClipType.lottie => "Lottie",
+        ClipType.subtitle => "Subtitle",
         _ => type.ToString(),
     };
 }

@@ -412,7 +412,7 @@ namespace Dalrenor.App.Controls.MediaPanel
                 cancellationToken.ThrowIfCancellationRequested();
                 foreach (var clip in timeline.Tracks[trackIndex].Clips)
                 {
-                    if (clip.MediaType != ClipType.Video && clip.MediaType != ClipType.Audio)
+                    if (clip.MediaType != ClipType.video && clip.MediaType != ClipType.audio)
                         continue;
                     var entry = session.Manifest.Entries.FirstOrDefault(e => e.Id == clip.MediaRef);
                     // HasAudio == false skips only clips known to have no audio. A null value
@@ -608,7 +608,7 @@ namespace Dalrenor.App.Controls.MediaPanel
             // video still hides the empty state.
             var hasAudio = session != null && session.ActiveTimeline.Tracks
                 .SelectMany(track => track.Clips)
-                .Any(clip => clip.MediaType == ClipType.Video || clip.MediaType == ClipType.Audio);
+                .Any(clip => clip.MediaType == ClipType.video || clip.MediaType == ClipType.audio);
             this.AudioEmpty.Visibility = hasAudio ? Visibility.Collapsed : Visibility.Visible;
         }
 

@@ -146,7 +146,7 @@ public sealed partial class MediaLibraryControl
         var textStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 2 };
         if (isRenaming)
         {
-            textStack.Children.Add(CreateInlineRenameTextBox(item.Name, name => CommitInlineRename(item.Id, name), CancelInlineRename));
+            textStack.Children.Add(CreateInlineRenameTextBox(item.Name, name => CommitInlineMediaRename(item.Id, name), CancelInlineRename));
         }
         else
         {
@@ -220,7 +220,7 @@ public sealed partial class MediaLibraryControl
         // grouping the group header already shows the folder. Example: "Video · Shots/Day1".
         if (!string.IsNullOrEmpty(item.FolderPath) &&
             (_mediaFilter.HasActiveFacetFilters || !string.IsNullOrWhiteSpace(_mediaLiveSearchText) ||
-             _mediaViewState.GroupBy != MediaLibraryGroupBy.Folder))
+             _mediaViewState.GroupBy != MediaLibraryGroupBy.Folders))
         {
             subCaption = $"{subCaption} · {item.FolderPath}";
         }

@@ -463,9 +463,9 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
 
         // Grouping switches to Folder, and that choice is saved, so the new folder is visible for
         // inline rename.
-        if (_mediaViewState.GroupBy != MediaLibraryGroupBy.Folder)
+        if (_mediaViewState.GroupBy != MediaLibraryGroupBy.Folders)
         {
-            _mediaViewState = _mediaViewState.WithGroupBy(MediaLibraryGroupBy.Folder);
+            _mediaViewState = _mediaViewState.WithGroupBy(MediaLibraryGroupBy.Folders);
             MediaLibraryViewStore.Save(_mediaViewState);
         }
 

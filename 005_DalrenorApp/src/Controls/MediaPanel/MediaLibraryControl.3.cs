@@ -308,7 +308,7 @@ public sealed partial class MediaLibraryControl : UserControl, Views.Editor.IEdi
         foreach (var id in refAssetIds)
         {
             var entry = session.Resolver.Entry(id);
-            if (entry == null || entry.Type != ClipType.Image)
+            if (entry == null || entry.Type != ClipType.image)
                 continue;
             if (MediaGenerationPresentation.IsFileNotExpectedYet(entry.GenerationStatus) ||
                 session.Resolver.IsBlocked(entry))

@@ -40,12 +40,12 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
         // Breadcrumb segments accept drops too, so items can be moved into any ancestor folder;
         // the highlight is cleared back to transparent on leave.
         WireDropTarget(button, folderId, label,
-            onDragOver: () =>
+            onEnter: () =>
             {
                 button.Background = AppTheme.Accent.SelectedBrush;
                 button.BorderBrush = AppTheme.Accent.BrandBrush;
             },
-            onDragLeave: () =>
+            onLeave: () =>
             {
                 button.Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
                 button.BorderBrush = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
@@ -136,8 +136,8 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
         {
             var renameBox = CreateInlineRenameTextBox(
                 folder.Name,
-                commit: newName => CommitInlineFolderRename(folder.Id, newName),
-                cancel: CancelInlineRename);
+                onCommit: newName => CommitInlineFolderRename(folder.Id, newName),
+                onCancel: CancelInlineRename);
             Grid.SetColumn(renameBox, 2);
             row.Children.Add(renameBox);
         }
@@ -253,12 +253,12 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
             container,
             folder.Id,
             folder.Name,
-            onDragOver: () =>
+            onEnter: () =>
             {
                 container.Background = AppTheme.Accent.SelectedBrush;
                 container.BorderBrush = AppTheme.Accent.BrandBrush;
             },
-            onDragLeave: () =>
+            onLeave: () =>
             {
                 // On drag leave, the selection is read again at that moment rather than using the
                 // captured isSelected, since selection may have changed since the row was built.

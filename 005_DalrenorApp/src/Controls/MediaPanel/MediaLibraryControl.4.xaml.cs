@@ -21,7 +21,6 @@ using Dalrenor.App.Theme;
 using Dalrenor.App.ViewModels;
 using Dalrenor.App.Views.Editor;
 using Dalrenor.Core.IO;
-using Dalrenor.Core.Media;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.Core.Ui;
@@ -105,7 +104,7 @@ public sealed partial class MediaLibraryControl : IEditorPanelSurface
             string orderName = _mediaViewState.SortAscending ? "Asc" : "Desc";
             string groupName = _mediaViewState.GroupBy switch
             {
-                MediaLibraryGroupBy.Kind => "Folders",
+                MediaLibraryGroupBy.Folders => "Folders",
                 MediaLibraryGroupBy.Type => "Type",
                 _ => "None"
             };
@@ -238,7 +237,7 @@ public sealed partial class MediaLibraryControl : IEditorPanelSurface
         // ── Asset Type ──────────────────────────────────────────────
         stack.Children.Add(SectionLabel("Assets"));
         var typePanel = new StackPanel { Spacing = AppTheme.Spacing.XxsNudge };
-        var typeChips = new[] { ClipType.Video, ClipType.Image, ClipType.Audio, ClipType.Project, ClipType.Other };
+        var typeChips = new[] { ClipType.video, ClipType.image, ClipType.audio, ClipType.Project, ClipType.Other };
         foreach (var t in typeChips)
         {
             var cb = new CheckBox
@@ -388,7 +387,7 @@ public sealed partial class MediaLibraryControl : IEditorPanelSurface
             menu.Items.Add(item);
         }
 
-        AddGroupItem("Group by Folders", MediaLibraryGroupBy.Kind);
+        AddGroupItem("Group by Folders", MediaLibraryGroupBy.Folders);
         AddGroupItem("Group by Type", MediaLibraryGroupBy.Type);
         AddGroupItem("No grouping (Flat)", MediaLibraryGroupBy.None);
 
@@ -474,7 +473,7 @@ public sealed partial class MediaLibraryControl : IEditorPanelSurface
         flyout.Items.Add(new MenuFlyoutSeparator());
 
         var organizeItem = new MenuFlyoutItem { Text = "Organize with Agent…" };
-        organizeItem.Click += (_, _) => StartOrganizeWithAgent(runNow: false);
+        organizeItem.Click += (_, _) => StartOrganizeWithAgent(scopedToSelection: false);
         flyout.Items.Add(organizeItem);
 
         flyout.ShowAt(MediaMoreBtn);

@@ -27,7 +27,6 @@ using Dalrenor.App.Theme;
 using Dalrenor.App.Views.Editor;
 using Dalrenor.Core.Generation;
 using Dalrenor.Core.IO;
-using Dalrenor.Core.Media;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.Core.Ui;

@@ -124,7 +124,7 @@ public sealed partial class MediaLibraryControl
             if (!hasMedia && !hasFolder)
                 return;
 
-            var session = App.Services.AppSession.Current.Session;
+            var session = Services.AppSession.Current.Session;
             if (session == null)
             {
                 args.AcceptedOperation = Windows.ApplicationModel.DataTransfer.DataPackageOperation.None;
@@ -191,7 +191,7 @@ public sealed partial class MediaLibraryControl
             // The highlight is cleared before any early return, so a drop with no session still
             // removes it.
             onLeave();
-            var session = App.Services.AppSession.Current.Session;
+            var session = Services.AppSession.Current.Session;
             if (session == null)
                 return;
 
@@ -260,7 +260,7 @@ public sealed partial class MediaLibraryControl
         {
             Text = initialText,
             MinHeight = 28,
-            Padding = App.Theme.AppTheme.Padding.SmXxs,
+            Padding = Theme.AppTheme.Padding.SmXxs,
             FontSize = 12,
             VerticalAlignment = VerticalAlignment.Center,
         };
@@ -357,7 +357,7 @@ public sealed partial class MediaLibraryControl
         // The rename state is cleared before validation, so every exit path leaves rename mode.
         _renamingMediaId = null;
         _flushInlineRename = null;
-        var session = App.Services.AppSession.Current.Session;
+        var session = Services.AppSession.Current.Session;
         var trimmed = rawName.Trim();
         // An empty or whitespace-only name, or an unchanged one, just redraws the original, with
         // no command and no mutation event.
@@ -389,7 +389,7 @@ public sealed partial class MediaLibraryControl
     {
         _renamingFolderId = null;
         _flushInlineRename = null;
-        var session = App.Services.AppSession.Current.Session;
+        var session = Services.AppSession.Current.Session;
         var trimmed = rawName.Trim();
         if (session == null || trimmed.Length == 0)
         {

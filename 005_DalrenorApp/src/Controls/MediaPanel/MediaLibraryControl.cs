@@ -19,7 +19,6 @@ using Dalrenor.App.Services;
 using Dalrenor.App.Theme;
 using Dalrenor.App.ViewModels;
 using Dalrenor.App.Views.Editor;
-using Dalrenor.Core.Media;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.Mcp;
@@ -40,8 +39,8 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
     private void SetMediaEmptyCopy(Core.Ui.MediaLibraryEmptyReason reason)
     {
         if (MediaEmptyTitle is null || MediaEmptyBody is null) return;
-        _mediaEmptyOffersLibraryRoot = reason == Core.Ui.MediaLibraryEmptyReason.UnassignedOnly;
-        if (reason == Core.Ui.MediaLibraryEmptyReason.NoMatches)
+        _mediaEmptyOffersLibraryRoot = reason == Core.Ui.MediaLibraryEmptyReason.NothingInThisFolder;
+        if (reason == Core.Ui.MediaLibraryEmptyReason.NoFilterMatches)
         {
             MediaEmptyTitle.Text = "No matching media";
             MediaEmptyBody.Text = "Nothing matches your current filters or search. Clear filters to see the library.";
@@ -53,7 +52,7 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
             }
             return;
         }
-        if (reason == Core.Ui.MediaLibraryEmptyReason.UnassignedOnly)
+        if (reason == Core.Ui.MediaLibraryEmptyReason.NothingInThisFolder)
         {
             int count = _allMediaItems.Count;
             MediaEmptyTitle.Text = "Nothing here";
@@ -254,7 +253,7 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
             SyncMediaSelectionBar();
             RebuildActiveFilterChips();
             UpdateSpokenSearchHint();
-            SetMediaEmptyCopy(Core.Ui.MediaLibraryEmptyReason.TrulyEmpty);
+            SetMediaEmptyCopy(Core.Ui.MediaLibraryEmptyReason.ProjectHasNoMedia);
             MediaEmpty.Visibility = Visibility.Visible;
             MediaSearchStatus.Text = "0 items";
             MediaScopeBadge.Visibility = Visibility.Collapsed;
@@ -278,7 +277,7 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
 
         Core.Ui.MediaLibraryFilter filter = _mediaFilter with { SearchText = _mediaLiveSearchText };
         Core.Ui.MediaLibraryQueryResult queryResult = Core.Ui.MediaLibraryQuery.Execute(
-            session, _currentMediaFolderId, _mediaViewState, filter, applySearch: true);
+            session, _currentMediaFolderId, _mediaViewState, filter);
 
         var matchedTagsById = new Dictionary<string, IReadOnlyList<string>>(StringComparer.Ordinal);
         List<MediaEntryItem> visible;
@@ -289,7 +288,7 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
             // the facet-only query yields the allowed ids, and deep-search ranking sets the order.
             HashSet<string>? facetIds = _mediaFilter.HasActiveFacetFilters
                 ? Core.Ui.MediaLibraryQuery
-                    .Execute(session, _currentMediaFolderId, _mediaViewState, _mediaFilter with { SearchText = "" }, applySearch: true)
+                    .Execute(session, _currentMediaFolderId, _mediaViewState, _mediaFilter with { SearchText = "" })
                     .Items.Select(x => x.Entry.Id)
                     .ToHashSet(StringComparer.Ordinal)
                 : null;
@@ -364,7 +363,7 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
                 if (!isExpanded) continue;
 
                 Core.Ui.MediaLibraryQueryResult childResult = Core.Ui.MediaLibraryQuery.Execute(
-                    session, folder.Id, expandViewState, Core.Ui.MediaLibraryFilter.Empty, applySearch: true);
+                    session, folder.Id, expandViewState, Core.Ui.MediaLibraryFilter.Empty);
                 List<MediaEntryItem> childItems = childResult.Items
                     .Select(ci => byId.TryGetValue(ci.Entry.Id, out MediaEntryItem? vm) ? vm : null)
                     .OfType<MediaEntryItem>()
@@ -420,7 +419,7 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
         if (visible.Count > 0)
         {
             // Kind grouping is skipped for deep-search results so their ranked order is preserved.
-            if (_mediaViewState.GroupBy == Core.Ui.MediaLibraryGroupBy.Kind && _mediaDeepSearchRefs is null)
+            if (_mediaViewState.GroupBy == Core.Ui.MediaLibraryGroupBy.Type && _mediaDeepSearchRefs is null)
             {
                 foreach (MediaKindGroup group in MediaKindGroup.FromItems(visible))
                 {

@@ -122,7 +122,7 @@ public sealed partial class MediaLibraryControl : UserControl, Dalrenor.App.View
         };
 
         // Keep the context menu constrained to the hosting window.
-        WindowPopout.SetConstrainContextMenu(flyout, constrainMenu: true);
+        WindowPopout.SetConstrainContextMenu(flyout, true);
 
         // Open, Add to timeline, Properties, Reveal, Relink and Rename act on a single item, so
         // they appear only when the menu targets one entry.
@@ -242,7 +242,7 @@ public sealed partial class MediaLibraryControl : UserControl, Dalrenor.App.View
         };
 
         // See BuildMediaContextMenu's same call.
-        WindowPopout.SetConstrainContextMenu(flyout, constrainMenu: true);
+        WindowPopout.SetConstrainContextMenu(flyout, true);
 
         var open = new MenuFlyoutItem { Text = "Open folder" };
         open.Click += (_, _) => NavigateToMediaFolder(folder.Id);

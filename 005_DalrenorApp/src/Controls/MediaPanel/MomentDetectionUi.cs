@@ -35,6 +35,7 @@ using Dalrenor.Media.Analysis;
 using Dalrenor.Media.Audio;
 using Dalrenor.Media.Playback;
 using Dalrenor.Media.Search;
+using TextAlignment = Microsoft.UI.Xaml.TextAlignment;
 
 namespace Dalrenor.App.Controls.MediaPanel;
 
@@ -510,7 +511,7 @@ internal static class MomentDetectionUi
                     m.Score,
                     MomentKind.VisualSimilarity,
                     "visual_match",
-                    SourceTrackIndex: null,
+                    TrackIndex: null,
                     m.Label)).ToList();
                 // Case-insensitive compare on the backend name the detector reports; only this
                 // value counts as the fast fallback.
@@ -652,7 +653,7 @@ internal static class MomentDetectionUi
                         m.Score,
                         MomentKind.VisualSimilarity,
                         "visual_match",
-                        SourceTrackIndex: null,
+                        TrackIndex: null,
                         m.Label)).ToList();
                     pending.AddRange(MapMediaMomentsToTimelineInputs(
                         targetTimeline,
@@ -1478,7 +1479,7 @@ internal static class MomentDetectionUi
         table.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         table.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-        void AddCell(UIElement cell, int row, int column)
+        void AddCell(FrameworkElement cell, int row, int column)
         {
             Grid.SetRow(cell, row);
             Grid.SetColumn(cell, column);
