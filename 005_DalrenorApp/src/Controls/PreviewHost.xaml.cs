@@ -47,4 +47,7 @@ public sealed partial class PreviewHostControl : UserControl
         using var fs = System.IO.File.Create(outputPath);
         await pngStream.CopyToAsync(fs);
     }
+
+    /// <summary>The element a screenshot renders: the preview canvas with its overlays.</summary>
+    private FrameworkElement? GetRenderElement() => PreviewCanvasGrid;
 }

@@ -49,7 +49,7 @@ public sealed partial class PreviewHostControl : UserControl
     {
         if (_transformDragging || _transformDragLive.IsActive)
         {
-            FinishTransformDrag(commit: false);
+            FinishTransformDrag(false, null, false, true);
             return true;
         }
 
@@ -83,7 +83,7 @@ public sealed partial class PreviewHostControl : UserControl
         // to avoid clearing state twice.
         if (_transformDragging || _transformDragLive.IsActive)
         {
-            FinishTransformDrag(commit: false);
+            FinishTransformDrag(false, null, true, true);
             return;
         }
 
@@ -307,7 +307,7 @@ public sealed partial class PreviewHostControl : UserControl
         }
         else
         {
-            ApplyPreviewCursor(PreviewTransformCursor.SizeAll);
+            ApplyPreviewCursor(PreviewTransformCursor.Move);
         }
 
         if (pointer is not null)
@@ -388,7 +388,7 @@ public sealed partial class PreviewHostControl : UserControl
         var clip = FindTimelineClip(_armedTransformClipId);
         if (clip is null)
         {
-            FinishTransformDrag(commit: false);
+            FinishTransformDrag(false, null, true, true);
             return;
         }
         if (_transformDragKind == PreviewTransformHitKind.Rotate)
@@ -416,8 +416,8 @@ public sealed partial class PreviewHostControl : UserControl
             deltaX,
             deltaY,
             _transformDragLetterbox,
-            altHeld: altBypassOverride ?? IsAltKeyDown(),
-            marginPixels: 8,
+            bypassSnap: altBypassOverride ?? IsAltKeyDown(),
+            snapThresholdPixels: 8,
             visualCenterOffsetX: _transformDragVisualOffsetX,
             visualCenterOffsetY: _transformDragVisualOffsetY);
         // The comparison uses the clip's current in-memory transform at the drag frame. A move
@@ -473,8 +473,8 @@ public sealed partial class PreviewHostControl : UserControl
             _transformDragLetterbox,
             _transformDragMinScaleFactor,
             _transformDragMaxScaleFactor,
-            altHeld: altBypassOverride ?? IsAltKeyDown(),
-            marginPixels: 8,
+            bypassSnap: altBypassOverride ?? IsAltKeyDown(),
+            snapThresholdPixels: 8,
             visualCenterOffsetX: _transformDragVisualOffsetX,
             visualCenterOffsetY: _transformDragVisualOffsetY);
         var start = clip.TransformAt(_transformDragPictureFrame);
@@ -610,9 +610,9 @@ public sealed partial class PreviewHostControl : UserControl
         PreviewOverlayBox dragBox,
         Func<Clip, (int W, int H)?> sourceSize)
     {
-        var excludedFromText = clip.MediaType is ClipType.Audio or ClipType.Adjustment;
+        var excludedFromText = clip.MediaType is ClipType.audio;
         if (!excludedFromText
-            && (clip.MediaType == ClipType.Text || !string.IsNullOrEmpty(clip.TextContent)))
+            && (clip.MediaType == ClipType.text || !string.IsNullOrEmpty(clip.TextContent)))
         {
             var style = ReadClipTextStyle(clip);
             // A font scale that is zero, negative, NaN or infinite counts as 1 so that the scale
@@ -711,7 +711,7 @@ public sealed partial class PreviewHostControl : UserControl
             _captionOverlayTransform?.CenterX ?? 0.5,
             _captionOverlayTransform?.CenterY ?? 0.9,
             isFinal: true));
-        EndCaptionOverlayDrag(commitSelection: false);
+        EndCaptionOverlayDrag(commit: false);
     }
 
     /// <summary>

@@ -43,7 +43,7 @@ public sealed partial class PreviewHostControl
             // Only existing, unblocked image entries whose files should already exist can be used.
             // Network paths are skipped so File.Exists does not block on the network.
             if (referenced is null
-                || referenced.Type != ClipType.Image
+                || referenced.Type != ClipType.image
                 || MediaGenerationPresentation.IsFileNotExpectedYet(referenced.GenerationStatus)
                 || session.Resolver.IsBlocked(referenced))
             {
@@ -76,7 +76,7 @@ public sealed partial class PreviewHostControl
 
         foreach (var track in session.ActiveTimeline.Tracks)
         {
-            if (track.Type == ClipType.Audio || track.Hidden)
+            if (track.Type == ClipType.audio || track.Hidden)
                 continue;
 
             foreach (var clip in track.Clips)
@@ -84,7 +84,7 @@ public sealed partial class PreviewHostControl
                 // Disabled clips, text clips, clips without media and clips at or below 1% opacity
                 // are skipped, because none of them show generated media.
                 if (!clip.Enabled
-                    || clip.MediaType == ClipType.Text
+                    || clip.MediaType == ClipType.text
                     || string.IsNullOrEmpty(clip.MediaRef)
                     || !clip.Contains(pictureFrame)
                     || clip.OpacityAt(pictureFrame) <= 0.01)
@@ -300,13 +300,13 @@ public sealed partial class PreviewHostControl
         if (!CanPlayActiveTab())
             return;
 
-        EnsureClock(paused: false);
+        EnsureClock(false);
         _ = StartPlaybackAsync();
     }
 
     public void Step(int delta)
     {
-        EnsureClock(paused: false);
+        EnsureClock(false);
         if (_clock!.IsPlaying)
             PauseTransport();
         PlayheadFrame = Math.Max(0, PlayheadFrame + delta);
@@ -380,7 +380,7 @@ public sealed partial class PreviewHostControl
 
     bool UsesNativeSourceVideo =>
         !_tabs.IsTimeline
-        && _tabs.Active.MediaType == ClipType.Video
+        && _tabs.Active.MediaType == ClipType.video
         && _nativeSourcePath is not null;
 
     bool UsesNativeTimelineVideo =>
@@ -442,7 +442,7 @@ public sealed partial class PreviewHostControl
             _sourceAudioTimeline = null;
             ConfigureTimelineNative(_timelinePlayhead);
         }
-        EnsureClock(paused: false);
+        EnsureClock(false);
         // Setting the playhead comes after the clock exists so that it can seek it.
         PlayheadFrame = _tabs.IsTimeline ? _timelinePlayhead : _sourcePlayhead;
         RebuildTabStrip();
@@ -453,7 +453,7 @@ public sealed partial class PreviewHostControl
     void SyncSourceFromActiveTab()
     {
         var tab = _tabs.Active;
-        if (tab.Kind != PreviewMonitorKind.MediaBin || tab.MediaRef is null)
+        if (tab.Kind != PreviewMonitorKind.MediaAsset || tab.MediaRef is null)
         {
             _sourceAudioTimeline = null;
             ClearNativeSource();
@@ -461,7 +461,7 @@ public sealed partial class PreviewHostControl
         }
         var entry = _session?.Resolver.Entry(tab.MediaRef);
         var durationSeconds = entry?.Duration ?? 0;
-        var type = tab.MediaType ?? ClipType.Video;
+        var type = tab.MediaType ?? ClipType.video;
         ConfigureSource(tab.MediaRef, type, durationSeconds);
         ConfigureNativeSource(tab.MediaRef, type);
     }
@@ -471,7 +471,7 @@ public sealed partial class PreviewHostControl
         var fps = MonitorRate.FramesPerSecond;
         // Images and text are one frame long; other media have at least one frame, even with zero
         // or negative duration.
-        _sourceDurationFrames = type is ClipType.Image or ClipType.Text
+        _sourceDurationFrames = type is ClipType.image or ClipType.text
             ? 1
             : Math.Max(1, CaptionImporter.FrameFromSeconds(Math.Max(0, durationSeconds), fps));
         if (SourceMonitorPlayback.BuildsSourceAudioTimeline(type))
@@ -528,7 +528,7 @@ public sealed partial class PreviewHostControl
         if (active.Count != 1)
             return false;
         var resolved = active[0];
-        if (resolved.MediaType != ClipType.Video ||
+        if (resolved.MediaType != ClipType.video ||
             string.IsNullOrWhiteSpace(resolved.MediaPath) ||
             !File.Exists(resolved.MediaPath))
         {
@@ -577,7 +577,7 @@ public sealed partial class PreviewHostControl
                 if (!clip.Contains(frame))
                     continue;
                 // A clip counts as text either by type or by having text content on any clip type.
-                if (clip.MediaType != ClipType.Text && string.IsNullOrEmpty(clip.TextContent))
+                if (clip.MediaType != ClipType.text && string.IsNullOrEmpty(clip.TextContent))
                     continue;
                 if (!string.IsNullOrEmpty(clip.TextContent) && clip.OpacityAt(frame) > 0)
                     return true;
@@ -652,7 +652,7 @@ public sealed partial class PreviewHostControl
         _nativeTimelineClip = keepTimelineClip;
         try
         {
-            _sourceMedia = MediaSource.CreateFromUri(new Uri(full));
+            _sourceMedia = Windows.Media.Core.MediaSource.CreateFromUri(new Uri(full));
             _nativeSourcePath = full;
             _pendingNativeSeekFrame = seekFrame;
             ApplyNativePlaybackRate(playbackRate);

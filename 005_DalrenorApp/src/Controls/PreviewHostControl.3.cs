@@ -27,7 +27,6 @@ using Windows.UI;
 using Dalrenor.App.Controls.Shared;
 using System.Text.Json;
 using System.Threading;
-using Dalrenor.Core.Media;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Preview;
 using Dalrenor.Core.Session;
@@ -36,7 +35,6 @@ using Dalrenor.Media.Audio;
 using Dalrenor.App;
 using Dalrenor.Media.Playback;
 using System.IO;
-using static Dalrenor.App.AppResources;
 
 namespace Dalrenor.App.Controls
 {
@@ -90,8 +88,8 @@ namespace Dalrenor.App.Controls
                 {
                     ApplyTransformDragMove(
                         _transformRotatePointerPos,
-                        altDown: null,
-                        shiftDown: null);
+                        altBypassOverride: null,
+                        shiftSnapOverride: null);
                 }
                 return;
             }
@@ -155,7 +153,7 @@ namespace Dalrenor.App.Controls
             _previewProbeTimer = null;
         }
 
-        private async void PreviewProbeTimer_Tick(DispatcherQueueTimer sender, object args)
+        private async void PreviewProbeTimer_Tick(Microsoft.UI.Dispatching.DispatcherQueueTimer sender, object args)
         {
             if (_resourcesDisposed || _previewProbeBusy || _session is null || XamlRoot is null)
                 return;
@@ -242,7 +240,7 @@ namespace Dalrenor.App.Controls
                         : string.Empty;
                     if (string.IsNullOrWhiteSpace(outputPath))
                         throw new ArgumentException("capture requires <outputPath>.");
-                    await CaptureProbeVisualTreeAsync(outputPath);
+                    await CaptureWindowAsync(outputPath);
                     return;
                 }
 
@@ -311,7 +309,7 @@ namespace Dalrenor.App.Controls
                     if (_transformDragging)
                     {
                         ApplyTransformDragMove(point, altOnRelease, shiftOnRelease);
-                        FinishTransformDrag(commit: true);
+                        FinishTransformDrag(true, null, false, true, false);
                         // Hover is refreshed after the commit so the hover and cursor state in the
                         // ack match the pointer's resting position.
                         UpdateTransformHover(point, ctrlOnRelease);
@@ -327,7 +325,7 @@ namespace Dalrenor.App.Controls
                     if (_transformDragging)
                     {
                         ApplyTransformDragMove(point, altOnRelease, shiftOnRelease);
-                        FinishTransformDrag(commit: true);
+                        FinishTransformDrag(true, null, false, true, false);
                         UpdateTransformHover(point, ctrlOnRelease);
                     }
                     return;
@@ -364,7 +362,7 @@ namespace Dalrenor.App.Controls
                             e => string.Equals(e.Name, idArg, StringComparison.Ordinal));
                     var mediaId = entry?.Id ?? idArg;
                     var clipName = string.IsNullOrWhiteSpace(entry?.Name) ? mediaId : entry!.Name;
-                    OpenSourceTab(mediaId, clipName, entry?.Type ?? ClipType.Video, entry?.Duration ?? 0);
+                    OpenSourceTab(mediaId, clipName, entry?.Type ?? ClipType.video, entry?.Duration ?? 0);
                     return;
                 }
                 case "timeline-tab":
@@ -606,7 +604,7 @@ namespace Dalrenor.App.Controls
                         w = transform.Width,
                         h = transform.Height,
                         deg = transform.Rotation,
-                        cropSize = clip.MediaType == ClipType.Image
+                        cropSize = clip.MediaType == ClipType.image
                                    || !string.IsNullOrEmpty(clip.TextContent)
                             ? ReadClipTextStyle(clip).FontScale
                             : (double?)null,
@@ -691,7 +689,7 @@ namespace Dalrenor.App.Controls
                 return false;
             // Video and audio sources also need their file on disk to play. Other playable types
             // only need SourceMonitorPlayback to accept them.
-            return type is not (ClipType.Video or ClipType.Audio)
+            return type is not (ClipType.video or ClipType.audio)
                    || ActiveSourceFileExists();
         }
 
@@ -853,7 +851,7 @@ namespace Dalrenor.App.Controls
                 return;
             // The scrub flag is checked again after the await. Audio preparation can finish after
             // the user has already released the scrub, and then nothing should play.
-            if (await PrepareAudioAsync().ConfigureAwait(true) && _scrubbing)
+            if (await EnsurePlaybackAudioAsync().ConfigureAwait(true) && _scrubbing)
                 _audioPlayback.PlayScrubAtFrame(PlayheadFrame);
         }
     }

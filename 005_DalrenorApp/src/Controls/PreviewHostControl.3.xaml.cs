@@ -181,14 +181,14 @@ public sealed partial class PreviewHostControl : UserControl
             [
                 new Track
                 {
-                    Type = ClipType.Audio,
+                    Type = ClipType.audio,
                     Clips =
                     [
                         new Clip
                         {
                             Id = "source",
                             MediaRef = mediaRef,
-                            MediaType = ClipType.Audio,
+                            MediaType = ClipType.audio,
                             SourceClipType = type,
                             StartFrame = 0,
                             DurationFrames = duration,
@@ -284,7 +284,7 @@ public sealed partial class PreviewHostControl : UserControl
         {
             var capturedPath = _session.Resolver.ResolvePath(capturedRef);
             // A tab with no media type is treated as video, matching the default in TabUnderline.
-            if ((_tabs.Active.MediaType ?? ClipType.Video) == ClipType.Video
+            if ((_tabs.Active.MediaType ?? ClipType.video) == ClipType.video
                 && !string.IsNullOrEmpty(capturedPath) && File.Exists(capturedPath))
             {
                 var seconds = MonitorRate.SecondsForFrames(PlayheadFrame);
@@ -304,17 +304,10 @@ public sealed partial class PreviewHostControl : UserControl
     {
         var session = _session;
         if (session == null) return;
-        var pixels = session.PreviewPixelSize();
         try
         {
-            // The capture is passed as a delegate, so ProjectThumbnailCache.EnsureAsync decides
-            // whether a capture happens at all. A history checkpoint is recorded only when it
-            // returns a path.
-            var path = await ProjectThumbnailCache.EnsureAsync(
-                () => CaptureDisplayedFrameAsync(),
-                pixels.w,
-                pixels.h).ConfigureAwait(true);
-            if (path != null) SaveHistoryCheckpoint($"Project thumbnail");
+            // RenderProjectThumbnailAsync decides whether a capture happens at all.
+            await RenderProjectThumbnailAsync().ConfigureAwait(true);
         }
         catch (Exception ex)
         {
@@ -328,9 +321,9 @@ public sealed partial class PreviewHostControl : UserControl
         var png = await FfmpegPngEncoder.EncodeAsync(frame).ConfigureAwait(true);
         // Names carry millisecond precision. Two captures within the same millisecond would share
         // a name, and File.WriteAllBytesAsync would overwrite the earlier one.
-        var dir = Path.Combine(UserDataRoots.LocalAppDataRoot, "captures");
+        var dir = System.IO.Path.Combine(UserDataRoots.LocalAppDataRoot, "captures");
         Directory.CreateDirectory(dir);
-        var path = Path.Combine(
+        var path = System.IO.Path.Combine(
             dir,
             $"frame-{DateTime.Now:yyyyMMdd-HHmmss-fff}.png");
         await File.WriteAllBytesAsync(path, png).ConfigureAwait(true);
@@ -354,9 +347,9 @@ public sealed partial class PreviewHostControl : UserControl
         var rtb = new RenderTargetBitmap();
         await rtb.RenderAsync(PreviewImage, w, h);
         var pixelBuffer = await rtb.GetPixelsAsync();
-        var dir = Path.Combine(UserDataRoots.LocalAppDataRoot, "captures");
+        var dir = System.IO.Path.Combine(UserDataRoots.LocalAppDataRoot, "captures");
         Directory.CreateDirectory(dir);
-        var path = Path.Combine(
+        var path = System.IO.Path.Combine(
             dir,
             $"frame-{DateTime.Now:yyyyMMdd-HHmmss-fff}.png");
         await using var stream = File.Create(path);
@@ -433,7 +426,7 @@ public sealed partial class PreviewHostControl : UserControl
             (double)canvasW / canvasH);
         if (cw <= 0 || ch <= 0) return;
 
-        if (_guides.Grid != PreviewGridDivisions.Off)
+        if (_guides.Grid != PreviewGridMode.None)
         {
             // The enum value is the number of divisions, and lines are drawn only at interior
             // positions. Thirds gives two lines on each axis.
@@ -611,7 +604,7 @@ public sealed partial class PreviewHostControl : UserControl
                 MinHeight = TransformAnglePillOffsetY,
                 Background = isActive
                     ? AppTheme.Background.ProminentBrush
-                    : new SolidColorBrush(Colors.Transparent),
+                    : new SolidColorBrush(Microsoft.UI.Colors.Transparent),
                 BorderThickness = new Thickness(0, 0, 0, isActive ? 2 : 0),
                 BorderBrush = underline,
                 Foreground = isActive ? AppTheme.Text.PrimaryBrush : AppTheme.Text.SecondaryBrush,
@@ -638,7 +631,7 @@ public sealed partial class PreviewHostControl : UserControl
                     Width = 20,
                     MinHeight = TransformAnglePillOffsetY,
                     Padding = AppTheme.Padding.None,
-                    Background = new SolidColorBrush(Colors.Transparent),
+                    Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent),
                     BorderThickness = new Thickness(0, 0, 0, isActive ? 2 : 0),
                     BorderBrush = underline,
                     Foreground = AppTheme.Text.TertiaryBrush,
@@ -666,13 +659,13 @@ public sealed partial class PreviewHostControl : UserControl
         if (tab.Kind == PreviewMonitorKind.Timeline)
             return AppTheme.Accent.PrimaryBrush;
 
-        return (tab.MediaType ?? ClipType.Video) switch
+        return (tab.MediaType ?? ClipType.video) switch
         {
-            ClipType.Audio => AppTheme.TrackColor.AudioBrush,
-            ClipType.Image => AppTheme.TrackColor.ImageBrush,
-            ClipType.Lottie => AppTheme.TrackColor.LottieBrush,
-            ClipType.TempoSequence => AppTheme.TrackColor.SequenceBrush,
-            ClipType.Text => AppTheme.TrackColor.TextBrush,
+            ClipType.audio => AppTheme.TrackColor.AudioBrush,
+            ClipType.image => AppTheme.TrackColor.ImageBrush,
+            ClipType.lottie => AppTheme.TrackColor.LottieBrush,
+            ClipType.sequence => AppTheme.TrackColor.SequenceBrush,
+            ClipType.text => AppTheme.TrackColor.TextBrush,
             _ => AppTheme.TrackColor.VideoBrush,
         };
     }

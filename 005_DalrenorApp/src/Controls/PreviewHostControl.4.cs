@@ -17,7 +17,6 @@ using Dalrenor.App.Audio;
 using Dalrenor.App.ViewModels;
 using Dalrenor.Core.IO;
 using Dalrenor.Core.Session;
-using Dalrenor.Core.Media;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Project;
 using Dalrenor.Core.Ui;
@@ -367,7 +366,7 @@ public sealed partial class PreviewHostControl : UserControl
             Text = "Canvas Size…",
             IsEnabled = _session is not null,
         };
-        canvasItem.Click += (_, _) => _ = ShowCustomCanvasSizeDialogAsync();
+        canvasItem.Click += (_, _) => _ = OpenCanvasSizeDialogAsync();
         flyout.Items.Add(canvasItem);
 
         var previewResolution = new MenuFlyoutSubItem { Text = "Frame Preview" };
@@ -383,7 +382,7 @@ public sealed partial class PreviewHostControl : UserControl
         };
         closeAll.Click += (_, _) => CloseAllSourceTabs();
         flyout.Items.Add(closeAll);
-        Controls.Shared.WindowPopout.ShowMenuAt(flyout, BtnCloseAllTabs, PopoutSide.Below, PopoutAlignment.End);
+        Controls.Shared.WindowPopout.ShowMenuAt(flyout, BtnCloseAllTabs, PopoutSide.Bottom, PopoutAlignment.Right);
     }
 
     // ---- preview resolution ------------------------------------------------
@@ -392,7 +391,7 @@ public sealed partial class PreviewHostControl : UserControl
     {
         var flyout = new MenuFlyout();
         PopulatePreviewResolutionMenuItems(flyout.Items);
-        Controls.Shared.WindowPopout.ShowMenuAt(flyout, BtnPreviewResolution, PopoutSide.Above, PopoutAlignment.End);
+        Controls.Shared.WindowPopout.ShowMenuAt(flyout, BtnPreviewResolution, PopoutSide.Top, PopoutAlignment.Right);
     }
 
     private void PopulatePreviewResolutionMenuItems(IList<MenuFlyoutItemBase> items)
@@ -417,7 +416,7 @@ public sealed partial class PreviewHostControl : UserControl
             Text = _previewResolution.CustomMenuLabel(nativeWidth, nativeHeight),
             IsChecked = _previewResolution.IsCustom,
         };
-        custom.Click += (_, _) => _ = ShowCustomPreviewResolutionDialogAsync();
+        custom.Click += (_, _) => _ = OpenPreviewResolutionDialogAsync();
         items.Add(custom);
     }
 
@@ -598,9 +597,9 @@ public sealed partial class PreviewHostControl : UserControl
             Text = isCustom ? $"Custom ({timeline.Width}×{timeline.Height})…" : "Custom size…",
             IsChecked = isCustom,
         };
-        custom.Click += (_, _) => _ = ShowCustomCanvasSizeDialogAsync();
+        custom.Click += (_, _) => _ = OpenCanvasSizeDialogAsync();
         flyout.Items.Add(custom);
-        Controls.Shared.WindowPopout.ShowMenuAt(flyout, BtnCanvasSize, PopoutSide.Below, PopoutAlignment.End);
+        Controls.Shared.WindowPopout.ShowMenuAt(flyout, BtnCanvasSize, PopoutSide.Bottom, PopoutAlignment.Right);
     }
 
     private void ApplyCanvasSettings(string? aspectRatio, string? quality, int? width = null, int? height = null)

@@ -24,8 +24,6 @@ using Dalrenor.Media;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
 using WinRT.Interop;
-using ReplaceClipCommand = Dalrenor.Core.Commands.ReplaceClipCommand;
-using VideoLibrary = Dalrenor.Media.VideoLibrary;
 
 namespace Dalrenor.App.Controls
 {
@@ -155,7 +153,7 @@ namespace Dalrenor.App.Controls
 
                 _audioProgram = program;
                 var applied = decoded.Effects.Count(effect => effect.State == TimelineAudioEffectState.Applied);
-                var managed = decoded.Effects.Count(effect => effect.State == TimelineAudioEffectState.Managed);
+                var managed = decoded.Effects.Count(effect => effect.State == TimelineAudioEffectState.Bypassed);
                 var unavailable = decoded.Effects.Count(effect => effect.State == TimelineAudioEffectState.Unavailable);
                 var parts = new List<string> { "Audio ready" };
                 if (applied > 0) parts.Add($"{applied} effect(s) applied");

@@ -341,7 +341,7 @@ public sealed partial class PreviewHostControl : global::Microsoft.UI.Xaml.Contr
             // never points at a disposed provider in between.
             var oldProvider = _provider;
             SyncPreviewResolutionPipeline();
-            _provider = session is null ? null : new PreviewFrameProvider(_playbackFrames, session.Resolver, SessionTimelineLookup.For(session), global::Dalrenor.Media.Hardware.HardwareAccelerationMode.Auto, _previewResolution.MaxDimension);
+            _provider = session is null ? null : new PreviewFrameProvider(_playbackFrames, session.Resolver, SessionTimelineLookup.For(session), global::Dalrenor.Media.Hardware.HardwareAccelerationMode.PreferHardware, _previewResolution.MaxDimension);
             oldProvider?.Dispose();
         }
         else
@@ -422,7 +422,7 @@ public sealed partial class PreviewHostControl : global::Microsoft.UI.Xaml.Contr
             SyncPreviewResolutionPipeline();
             EnsureClock(false);
             var selectedSource = _tabs.Active.MediaRef is null ? null : session.Resolver.Entry(_tabs.Active.MediaRef);
-            var generationChanged = MediaGenerationPresentation.Classify(selectedSource) != MediaGenerationState.Ready
+            var generationChanged = MediaGenerationPresentation.Classify(selectedSource) != MediaGenerationState.None
                 || PreviewGeneratingOverlay.Visibility == Visibility.Visible
                 || Placeholder.Visibility == Visibility.Visible
                 || !string.Equals(_previewGeneratingMediaRef, selectedSource?.Id, StringComparison.Ordinal)

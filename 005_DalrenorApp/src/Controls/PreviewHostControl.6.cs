@@ -49,8 +49,8 @@ public sealed partial class PreviewHostControl : UserControl
         var errorBar = new InfoBar { Severity = InfoBarSeverity.Error, IsOpen = false, IsClosable = true };
 
         var panel = new StackPanel { Spacing = TransformPivotRingSize, MinWidth = 280 };
-        panel.Children.Add(BuildLabeledRow("Width", widthField));
-        panel.Children.Add(BuildLabeledRow("Height", heightField));
+        panel.Children.Add(LabeledRow("Width", widthField));
+        panel.Children.Add(LabeledRow("Height", heightField));
         panel.Children.Add(errorBar);
 
         var dlg = AppDialog.Create(XamlRoot);
@@ -69,21 +69,10 @@ public sealed partial class PreviewHostControl : UserControl
             // 1919.6 becomes 1920.
             var w = (int)Math.Round(widthField.Value);
             var h = (int)Math.Round(heightField.Value);
-            // Width is checked first and returns early, so only one message is shown at a time
-            // even when both values fail.
-            var (wok, _, wmsg) = Dalrenor.Core.Validation.ResolutionValidator.ValidateLength(w);
-            if (!wok)
+            if (!Core.Project.CanvasSizePresets.TryValidateCustomCanvas(w, h, out var error))
             {
                 e.Cancel = true;
-                errorBar.Message = "Width " + wmsg;
-                errorBar.IsOpen = true;
-                return;
-            }
-            var (hok, _, hmsg) = Dalrenor.Core.Validation.ResolutionValidator.ValidateLength(h);
-            if (!hok)
-            {
-                e.Cancel = true;
-                errorBar.Message = "Height " + hmsg;
+                errorBar.Message = error;
                 errorBar.IsOpen = true;
                 return;
             }
@@ -140,7 +129,7 @@ public sealed partial class PreviewHostControl : UserControl
         {
             // Unknown or non-positive monitor sizes are forced to at least 1 so the estimate
             // always has a size to scale, even if it is then only a nominal figure.
-            var (pw, ph) = PreviewResolution.FromCustomMaxDimension(max).ComputeScaledCanvasSize(Math.Max(1, canvasW ?? 1), Math.Max(1, canvasH ?? 1));
+            var (pw, ph) = PreviewResolution.FromCustomMaxDimension(max).FitDimensions(Math.Max(1, canvasW ?? 1), Math.Max(1, canvasH ?? 1));
             resultText.Text = $"Scaled estimate: {pw}×{ph} px.";
         }
         UpdateResult(currentCanvasMax);

@@ -133,10 +133,10 @@ public sealed partial class PreviewHostControl
     {
         var shape = cursor switch {
             PreviewTransformCursor.Move => InputSystemCursorShape.SizeAll,
-            PreviewTransformCursor.ResizeNwSe => InputSystemCursorShape.SizeNorthwestSoutheast,
-            PreviewTransformCursor.ResizeNeSw => InputSystemCursorShape.SizeNortheastSouthwest,
-            PreviewTransformCursor.ResizeWe => InputSystemCursorShape.SizeWestEast,
-            PreviewTransformCursor.ResizeNs => InputSystemCursorShape.SizeNorthSouth,
+            PreviewTransformCursor.ResizeNorthWestSouthEast => InputSystemCursorShape.SizeNorthwestSoutheast,
+            PreviewTransformCursor.ResizeNorthEastSouthWest => InputSystemCursorShape.SizeNortheastSouthwest,
+            PreviewTransformCursor.ResizeWestEast => InputSystemCursorShape.SizeWestEast,
+            PreviewTransformCursor.ResizeNorthSouth => InputSystemCursorShape.SizeNorthSouth,
             _ => InputSystemCursorShape.Arrow
         };
 
@@ -213,7 +213,7 @@ public sealed partial class PreviewHostControl
 
     private void ResetPreviewCursor()
     {
-        ApplyPreviewCursor(PreviewTransformCursor.None);
+        ApplyPreviewCursor(PreviewTransformCursor.Arrow);
     }
 
     private void DisposePreviewCursors()

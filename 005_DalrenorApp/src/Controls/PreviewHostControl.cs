@@ -51,7 +51,7 @@ public sealed partial class PreviewHostControl : UserControl
     private static bool _playbackTraceHeader;
     private const long ProxyCacheBudgetBytes = 4294967296L;
 
-    private readonly ProxySourceSelector _proxies = new();
+    private readonly ProxySourceSelector? _proxies;
     private readonly SequentialFrameSource _playbackFrames = new();
     private string? _proxyStatus;
     private string? _statusMessage;
@@ -170,7 +170,7 @@ public sealed partial class PreviewHostControl : UserControl
         SyncGuideMenu();
         // Layout is applied on opening so the menu opens above the guides button, aligned to its
         // end.
-        WindowPopout.ApplyMenuLayout(GuideFlyout, BtnGuides, PopoutSide.Top, PopoutAlignment.End, null);
+        WindowPopout.ApplyMenuLayout(GuideFlyout, BtnGuides, PopoutSide.Top, PopoutAlignment.Right, null);
     }
 
     private void GuideFlyout_Closed(object sender, object e)
@@ -406,7 +406,7 @@ public sealed partial class PreviewHostControl : UserControl
     {
         if (!_captionOverlayDragging || _captionOverlay is null) return;
         // Moves preview the new position without committing; only the release commits.
-        ApplyCaptionOverlayDrag(e.GetCurrentPoint(_captionOverlay).Position, commit: false);
+        ApplyCaptionOverlayDrag(e.GetCurrentPoint(_captionOverlay).Position, isFinal: false);
         e.Handled = true;
     }
 
@@ -415,7 +415,7 @@ public sealed partial class PreviewHostControl : UserControl
         if (!_captionOverlayDragging || _captionOverlay is null) return;
         // The final point is applied with commit before the drag state is cleared, since ending
         // the drag first would make the commit lose its origin.
-        ApplyCaptionOverlayDrag(e.GetCurrentPoint(_captionOverlay).Position, commit: true);
+        ApplyCaptionOverlayDrag(e.GetCurrentPoint(_captionOverlay).Position, isFinal: true);
         EndCaptionOverlayDrag(false);
         e.Handled = true;
     }
@@ -423,12 +423,12 @@ public sealed partial class PreviewHostControl : UserControl
     private void CaptionOverlay_PointerCanceled(object sender, PointerRoutedEventArgs e)
     {
         if (!_captionOverlayDragging) return;
-        // On cancel the listener gets the pre-drag transform with Cancelled set, so it can restore
-        // the caption rather than keep a partial move.
+        // On cancel the listener gets the overlay's centre as a final position, as on lost
+        // capture, so every drag ends with a closing event.
         CaptionOverlayPositionChanged?.Invoke(this, new CaptionOverlayPositionEventArgs(
             _captionOverlayTransform?.CenterX ?? 0.5,
             _captionOverlayTransform?.CenterY ?? 0.9,
-            Cancelled: true));
+            isFinal: true));
         EndCaptionOverlayDrag(false);
         e.Handled = true;
     }

@@ -71,7 +71,7 @@ public sealed partial class PreviewHostControl
             var playbackMonitorId = _tabs.ActiveId;
             var prepared = false;
             if (mixWasapi)
-                prepared = await PrepareAudioAsync().ConfigureAwait(true);
+                prepared = await EnsurePlaybackAudioAsync().ConfigureAwait(true);
 
             // The session and active monitor are compared by identity and ordinal id, so switching
             // project or tab during the await drops this start without playing audio.
@@ -153,7 +153,7 @@ public sealed partial class PreviewHostControl
     {
         var snapshot = _proxies?.Statuses ?? Array.Empty<Dalrenor.Media.Cache.ProxyStatus>();
         var text = (string?)null;
-        if (snapshot.Any(s => s.State == Dalrenor.Media.Cache.ProxyState.Building))
+        if (snapshot.Any(s => s.State == Dalrenor.Media.Cache.ProxyState.Generating))
             text = "Proxy building…";
         else if (snapshot.Any(s => s.State == Dalrenor.Media.Cache.ProxyState.Ready))
             text = "Proxy";
@@ -218,11 +218,11 @@ public sealed partial class PreviewHostControl
     {
         foreach (var track in timeline.Tracks)
         {
-            if (track.Muted || track.Hidden || track.Type != Dalrenor.Core.Models.ClipType.Video)
+            if (track.Muted || track.Hidden || track.Type != Dalrenor.Core.Models.ClipType.video)
                 continue;
             foreach (var clip in track.Clips)
             {
-                if (clip.MediaType != Dalrenor.Core.Models.ClipType.Video)
+                if (clip.MediaType != Dalrenor.Core.Models.ClipType.video)
                     continue;
                 var entry = session.Manifest.Entries.FirstOrDefault(e => e.Id == clip.MediaRef);
                 // A missing entry or one with HasAudio true or unknown is skipped; only an
@@ -230,7 +230,7 @@ public sealed partial class PreviewHostControl
                 if (entry?.HasAudio != false)
                     continue;
                 if (!string.IsNullOrEmpty(clip.LinkGroupId)
-                    && timeline.Tracks.Any(t => t.Type == Dalrenor.Core.Models.ClipType.Audio
+                    && timeline.Tracks.Any(t => t.Type == Dalrenor.Core.Models.ClipType.audio
                         && t.Clips.Any(c => c.LinkGroupId == clip.LinkGroupId)))
                     continue;
                 return true;
@@ -543,7 +543,7 @@ public sealed partial class PreviewHostControl
         }
 
         // A tab with no media type is handled as video.
-        var kind = tab.MediaType ?? Dalrenor.Core.Models.ClipType.Video;
+        var kind = tab.MediaType ?? Dalrenor.Core.Models.ClipType.video;
         var entry = _session?.Resolver.Entry(mediaRef);
         var state = Core.Ui.MediaGenerationPresentation.Classify(entry);
         if (state == Core.Ui.MediaGenerationState.Generating && entry is not null)
@@ -570,7 +570,7 @@ public sealed partial class PreviewHostControl
         var path = _session?.Resolver.ResolvePath(mediaRef);
         var rate = MonitorRate.FramesPerSecond;
 
-        if (kind == Dalrenor.Core.Models.ClipType.Audio)
+        if (kind == Dalrenor.Core.Models.ClipType.audio)
         {
             _lastPresentedSize = null;
             ShowPlaceholder("Audio source");
@@ -579,7 +579,7 @@ public sealed partial class PreviewHostControl
             _displayFrame = frame;
             return;
         }
-        if (kind == Dalrenor.Core.Models.ClipType.Caption)
+        if (kind == Dalrenor.Core.Models.ClipType.text)
         {
             _lastPresentedSize = null;
             ShowPlaceholder("Text source");
@@ -588,7 +588,7 @@ public sealed partial class PreviewHostControl
             _displayFrame = frame;
             return;
         }
-        if (kind == Dalrenor.Core.Models.ClipType.Sequence)
+        if (kind == Dalrenor.Core.Models.ClipType.sequence)
         {
             _lastPresentedSize = null;
             ShowPlaceholder("Sequence — nested timelines play on the Timeline tab");
@@ -609,7 +609,7 @@ public sealed partial class PreviewHostControl
             return;
         }
 
-        if (kind == Dalrenor.Core.Models.ClipType.Image)
+        if (kind == Dalrenor.Core.Models.ClipType.image)
         {
             _lastPresentedSize = null;
             HideGeneratingPreview();
@@ -622,7 +622,7 @@ public sealed partial class PreviewHostControl
             return;
         }
 
-        if (kind == Dalrenor.Core.Models.ClipType.Lottie)
+        if (kind == Dalrenor.Core.Models.ClipType.lottie)
         {
             var sourceSeconds = Core.Captions.CaptionImporter.SecondsFromFrame(
                 Core.Editing.TimelineGeometry.MonitorPictureFrame(frame, _sourceDurationFrames), rate);
@@ -647,7 +647,7 @@ public sealed partial class PreviewHostControl
             return;
         }
 
-        if (kind == Dalrenor.Core.Models.ClipType.Video && UsesNativeSourceVideo)
+        if (kind == Dalrenor.Core.Models.ClipType.video && UsesNativeSourceVideo)
         {
             await EnqueueUiAsync(() =>
             {
@@ -662,7 +662,7 @@ public sealed partial class PreviewHostControl
             return;
         }
 
-        if (kind == Dalrenor.Core.Models.ClipType.Video)
+        if (kind == Dalrenor.Core.Models.ClipType.video)
         {
             var seconds = Core.Captions.CaptionImporter.SecondsFromFrame(
                 Core.Editing.TimelineGeometry.MonitorPictureFrame(frame, _sourceDurationFrames), rate);
