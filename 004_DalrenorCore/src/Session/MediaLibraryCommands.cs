@@ -559,6 +559,53 @@ public static class MediaLibraryCommands
         return EditResult.Success();
     }
 
+    /// <summary>
+    /// Removes <paramref name="tagsToRemove"/> (ignoring case) from each entry and adds
+    /// <paramref name="tagsToAdd"/>, as one undo step; a tag in both lists stays.
+    /// </summary>
+    public static EditResult UpdateMediaTags(
+        ProjectSession session, IEnumerable<string> mediaRefs, IEnumerable<string>? tagsToAdd, IEnumerable<string>? tagsToRemove)
+    {
+        var entries = mediaRefs
+            .Where(id => !string.IsNullOrWhiteSpace(id))
+            .Distinct(StringComparer.Ordinal)
+            .Select(id => session.Manifest.Entries.FirstOrDefault(e => e.Id == id))
+            .ToList();
+        if (entries.Count == 0)
+        {
+            return EditResult.Fail("at least one mediaRef is required");
+        }
+        if (entries.Any(e => e is null))
+        {
+            return EditResult.Fail("one or more media entries were not found");
+        }
+
+        var removals = new HashSet<string>((tagsToRemove ?? []).Select(t => t.Trim()), StringComparer.OrdinalIgnoreCase);
+        var additions = NormalizeTags(tagsToAdd) ?? [];
+        var planned = new List<(MediaManifestEntry Entry, List<string> Next)>();
+        foreach (var entry in entries.Cast<MediaManifestEntry>())
+        {
+            var next = NormalizeTags((entry.Tags ?? []).Where(t => !removals.Contains(t.Trim())).Concat(additions)) ?? [];
+            if (!TagsEqual(entry.Tags, next))
+            {
+                planned.Add((entry, next));
+            }
+        }
+
+        if (planned.Count == 0)
+        {
+            return EditResult.Success();
+        }
+
+        session.RecordBeforeEdit();
+        foreach (var (entry, next) in planned)
+        {
+            entry.Tags = next;
+        }
+        session.MarkDirty();
+        return EditResult.Success();
+    }
+
     public static EditResult RemoveMediaEntries(
         ProjectSession session,
         IEnumerable<string> mediaRefs,

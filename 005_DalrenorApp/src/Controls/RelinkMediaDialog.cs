@@ -791,7 +791,7 @@ public static class RelinkMediaDialog
     // -------------------------------------------------------------------
     // Helpers
     // -------------------------------------------------------------------
-    private static IReadOnlyList<string> ExtensionsForClipType(ClipType type)
+    internal static IReadOnlyList<string> ExtensionsForClipType(ClipType type)
     {
         // Extensions are kept in the order of SupportedFileExtensions, filtered to those mapping
         // to this clip type. The list may be empty.

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using Microsoft.UI.Xaml.Media;
 using Dalrenor.App.Controls.Shared;
 using Dalrenor.Core.Models;
+using Dalrenor.Core.Session;
 using Dalrenor.Core.Ui;
 namespace Dalrenor.App.ViewModels;
 
@@ -47,6 +49,11 @@ public sealed class MediaEntryItem : INotifyPropertyChanged
         ColorLabel = entry.ColorLabel;
         Usages = row.Usages;
     }
+
+    /// <summary>Every media file of the project's library, by name, whatever its folder.</summary>
+    public static IReadOnlyList<MediaEntryItem> FromSession(ProjectSession session) =>
+        MediaLibraryQuery.Execute(session, null, MediaLibraryViewState.Default with { Mode = MediaLibraryViewMode.Flat })
+            .Items.Select(row => new MediaEntryItem(row)).ToList();
 
     public event PropertyChangedEventHandler? PropertyChanged;
 

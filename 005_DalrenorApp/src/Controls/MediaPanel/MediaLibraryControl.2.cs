@@ -268,7 +268,7 @@ public sealed partial class MediaLibraryControl
                 FontSize = 11,
             };
             AutomationProperties.SetName(relinkButton, $"Relink {item.Name}");
-            relinkButton.Click += (_, _) => RequestRelinkFile(item.Id);
+            relinkButton.Click += async (_, _) => await RelinkMediaAsync(item.Id, item.Name);
             Grid.SetColumn(relinkButton, 3);
             grid.Children.Add(relinkButton);
         }
@@ -296,7 +296,7 @@ public sealed partial class MediaLibraryControl
             CanDrag = !isRenaming,
             Opacity = _draggingMediaIds.Contains(item.Id) ? 0.45 : 1,
             Child = grid,
-            InvokeAction = () => SelectMedia(item),
+            InvokeAction = () => SelectMediaItemWithModifiers(item),
         };
         // The row is registered by id so selection and drag visuals can be restyled in place
         // without rebuilding the list. A later row for the same id replaces the earlier entry.

@@ -303,7 +303,7 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
     private async Task MoveMediaIdsInteractiveAsync(IReadOnlyList<string> mediaIds)
     {
         if (mediaIds.Count == 0) return;
-        MediaFolderDestination? dest = await ChooseMediaDestinationAsync(
+        MediaFolderDestination? dest = await PickMediaFolderDestinationAsync(
             mediaIds.Count == 1 ? "Move media" : $"Move {mediaIds.Count} items");
         if (dest is null) return;
 
@@ -321,7 +321,7 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
 
     private async Task MoveFolderInteractiveAsync(MediaFolderItem folder)
     {
-        MediaFolderDestination? dest = await ChooseMediaDestinationAsync("Move folder", excludeFolderId: folder.Id);
+        MediaFolderDestination? dest = await PickMediaFolderDestinationAsync("Move folder", excludeFolderId: folder.Id);
         if (dest is null) return;
 
         ProjectSession? session = AppSession.Current.Session;
@@ -335,50 +335,6 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
         SessionMutated?.Invoke(this, EventArgs.Empty);
         ReportStatus($"Moved folder · {folder.Name} → {dest.Label}");
     }
-
-    private async Task DeleteFolderInteractiveAsync(MediaFolderItem folder)
-    {
-        if (folder.ChildFolderCount > 0 || folder.ItemCount > 0)
-        {
-            ContentDialog confirm = new()
-            {
-                Title = $"Delete “{folder.Name}”?",
-                Content = folder.ChildFolderCount > 0
-                    ? "This folder contains subfolders and media. Deleting it will remove both folders from the library (media items are kept)."
-                    : "This folder contains media. Those items will remain in the library but lose this folder.",
-                PrimaryButtonText = "Delete folder",
-                CloseButtonText = "Cancel",
-                DefaultButton = ContentDialogButton.Close,
-                XamlRoot = XamlRoot,
-            };
-            if (await confirm.ShowAsync() != ContentDialogResult.Primary) return;
-        }
-
-        ProjectSession? session = AppSession.Current.Session;
-        if (session is null) return;
-        MediaFolder? found = session.Manifest.Folders.FirstOrDefault(f => f.Id == folder.Id);
-        if (found is null) return;
-
-        // A plain remove is tried first. If it fails, the whole folder tree is removed instead.
-        EditResult result = MediaLibraryCommands.RemoveFolder(session, found);
-        if (!result.Ok)
-            result = MediaLibraryCommands.RemoveFolderTree(session, folder.Id);
-        if (!result.Ok)
-        {
-            ReportStatus(result.Error ?? "Could not delete folder");
-            return;
-        }
-        // If the deleted folder was selected, the view moves to its parent. The parent id comes
-        // from the folder record read before removal.
-        if (_selectedFolderId == folder.Id)
-        {
-            _currentMediaFolderId = found.ParentFolderId;
-            _selectedFolderId = found.ParentFolderId;
-        }
-        SessionMutated?.Invoke(this, EventArgs.Empty);
-        ReportStatus("Deleted folder");
-    }
-
 
     private void SelectUnusedMediaAction()
     {
@@ -487,8 +443,8 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
         if (session is null) return;
 
         EditResult result = MediaLibraryCommands.CreateMatte(
-            session, matte.Name, matte.FolderId, matte.HexColor, matte.Kind);
-        if (!result.Ok || result.Value is null)
+            session, matte.HexColor, matte.Kind, matte.Name, matte.FolderId, out MediaManifestEntry? created);
+        if (!result.Ok || created is null)
         {
             ReportStatus(result.Error ?? "Could not create media");
             return;
@@ -497,62 +453,35 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
         ReportStatus("Created " + matte.Name);
     }
 
-    private async Task<MediaFolderDestination?> ChooseMediaDestinationAsync(string title, string? excludeFolderId = null)
-    {
-        ProjectSession? session = AppSession.Current.Session;
-        if (session is null) return null;
-        // When a folder is moved, it is passed as excluded here, so it is not offered as its own
-        // destination.
-        var nodes = MediaLibraryLogic.BuildFolderNodes(session.Manifest.Folders, session.Manifest.Entries, excludeFolderId: excludeFolderId);
-        var tree = new List<(string? Id, string Label)>();
-        foreach (MediaFolderNode node in nodes)
-            AddFolderNodeDestinations(tree, node, 0);
-
-        ContentDialog dialog = new()
-        {
-            Title = title,
-            PrimaryButtonText = "Move",
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = XamlRoot,
-        };
-        ComboBox combo = new() { MinWidth = 320, ItemsSource = tree.Select(o => o.Label).ToList() };
-        // The default choice is the library root entry (null id). If there is none, the first
-        // entry is chosen, and -1 when the list is empty.
-        int rootIndex = tree.FindIndex(o => o.Id is null);
-        combo.SelectedIndex = rootIndex >= 0 ? rootIndex : (tree.Count > 0 ? 0 : -1);
-        dialog.Content = combo;
-
-        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return null;
-        int i = combo.SelectedIndex;
-        // Nothing is returned if nothing is selected or the index is out of range.
-        return i >= 0 && i < tree.Count
-            ? new MediaFolderDestination(tree[i].Id, tree[i].Label)
-            : null;
-    }
-
     public async Task<bool> RelinkMediaAsync(string mediaRef, string? displayName)
     {
         ProjectSession? session = AppSession.Current.Session;
         var entry = session?.Manifest.Entries.FirstOrDefault(e => e.Id == mediaRef);
         if (entry is null) return false;
+        string? recordedPath = entry.Source switch
+        {
+            MediaSource.ProjectSource p => p.RelativePath,
+            MediaSource.ExternalSource x => x.AbsolutePath,
+            _ => null,
+        };
         // Internal and preview-model entries are never offered for relink.
-        if (MediaRelinkLogic.IsInternalOrPreviewModel(entry.RelativePath)) return false;
+        if (MediaRelinkLogic.IsInternalOrPreviewModel(recordedPath)) return false;
 
         string? start = null;
-        if (!string.IsNullOrWhiteSpace(entry.RelativePath) && !Path.IsPathRooted(entry.RelativePath))
-            start = session!.TryResolveMediaPath(entry.RelativePath);
+        if (!string.IsNullOrWhiteSpace(recordedPath) && !Path.IsPathRooted(recordedPath))
+            start = session!.Resolver.ResolvePath(entry);
 
-        FileOpenPicker picker = PickerInit.Create(typeof(FileOpenPicker), MainWindowHandle())!;
+        FileOpenPicker picker = new();
+        WinRT.Interop.InitializeWithWindow.Initialize(picker, MainWindowHandle());
         picker.SuggestedStartLocation = PickerLocationId.Desktop;
         picker.ViewMode = PickerViewMode.List;
-        foreach (string ext in MediaRelinkLogic.FileExtensionsFor(entry.Type)) picker.FileTypeFilter.Add(ext);
+        foreach (string ext in RelinkMediaDialog.ExtensionsForClipType(entry.Type)) picker.FileTypeFilter.Add(ext);
 
         StorageFile? file = await picker.PickSingleFileAsync();
         if (file is null) return false;
 
-        EditResult result = MediaLibraryCommands.RelinkMedia(session!, mediaRef, file.Path,
-            (e, p) => Dalrenor.Mcp.ToolExecutor.TryProbeRelinkedMediaMetadata(e, p));
+        EditResult result = EditCommands.RelinkMediaEntry(session!, mediaRef, file.Path,
+            probeEntry: (e, p) => Dalrenor.Mcp.ToolExecutor.TryProbeRelinkedMediaMetadata(e, p));
         if (!result.Ok)
         {
             ReportStatus(result.Error ?? "Relink failed");
@@ -560,7 +489,7 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
             return false;
         }
 
-        EvictMediaCaches(mediaRef);
+        InvalidateRelinkedCaches([mediaRef]);
         SessionMutated?.Invoke(this, EventArgs.Empty);
         ReportStatus("Relinked · " + (displayName ?? mediaRef));
         return true;

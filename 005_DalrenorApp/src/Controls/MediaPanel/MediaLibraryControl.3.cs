@@ -336,14 +336,10 @@ public sealed partial class MediaLibraryControl : UserControl, Views.Editor.IEdi
             using var ras = await file.OpenAsync(global::Windows.Storage.FileAccessMode.Read);
             // The decoder scales the JPEG to 32×18, so only 576 pixels are read whatever the
             // thumbnail size.
-            var decoder = await BitmapDecoder.CreateAsync(
-                BitmapDecoder.JpegDecoderId, ras,
-                new BitmapTransform { ScaledWidth = 32, ScaledHeight = 18 },
-                ExifOrientationMode.IgnoreExifOrientation,
-                ColorManagementMode.DoNotColorManage);
+            var decoder = await BitmapDecoder.CreateAsync(BitmapDecoder.JpegDecoderId, ras);
             var data = await decoder.GetPixelDataAsync(
                 BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore,
-                new BitmapTransform(), ExifOrientationMode.IgnoreExifOrientation,
+                new BitmapTransform { ScaledWidth = 32, ScaledHeight = 18 }, ExifOrientationMode.IgnoreExifOrientation,
                 ColorManagementMode.DoNotColorManage);
             var px = data.DetachPixelData();
             // Too little data reads as bright, so no fallback is triggered.

@@ -235,18 +235,18 @@ public sealed partial class MediaLibraryControl : IEditorPanelSurface
         stack.Children.Add(header);
 
         // ── Asset Type ──────────────────────────────────────────────
-        stack.Children.Add(SectionLabel("Assets"));
+        stack.Children.Add(BuildFlyoutSectionLabel("Assets"));
         var typePanel = new StackPanel { Spacing = AppTheme.Spacing.XxsNudge };
-        var typeChips = new[] { ClipType.video, ClipType.image, ClipType.audio, ClipType.Project, ClipType.Other };
+        var typeChips = new[] { ClipType.video, ClipType.image, ClipType.audio, ClipType.sequence, ClipType.subtitle };
         foreach (var t in typeChips)
         {
             var cb = new CheckBox
             {
-                Content = CameraNameMap.KindLabel(t),
+                Content = MediaKindGroup.DisplayName(t.ToString()),
                 IsChecked = _mediaFilter.Types != null && _mediaFilter.Types.Contains(t),
                 Tag = t
             };
-            AutomationProperties.SetName(cb, "Filter " + CameraNameMap.KindLabel(t));
+            AutomationProperties.SetName(cb, "Filter " + MediaKindGroup.DisplayName(t.ToString()));
             cb.Click += (s, _) =>
             {
                 var type = (ClipType)((CheckBox)s).Tag!;
@@ -257,7 +257,7 @@ public sealed partial class MediaLibraryControl : IEditorPanelSurface
         stack.Children.Add(typePanel);
 
         // ── Organize & State ─────────────────────────────────────────
-        stack.Children.Add(SectionLabel("Organize & State"));
+        stack.Children.Add(BuildFlyoutSectionLabel("Organize & State"));
         var statePanel = new StackPanel { Spacing = AppTheme.Spacing.XxsNudge };
         var aiCheck = new CheckBox { Content = "AI Generated", IsChecked = _mediaFilter.AiGeneratedOnly };
         aiCheck.Click += (s, _) => { _mediaFilter = _mediaFilter with { AiGeneratedOnly = ((CheckBox)s).IsChecked == true }; ApplyFilterChange(); };
@@ -271,7 +271,7 @@ public sealed partial class MediaLibraryControl : IEditorPanelSurface
         stack.Children.Add(statePanel);
 
         // ── Label ────────────────────────────────────────────────────
-        stack.Children.Add(SectionLabel("Label"));
+        stack.Children.Add(BuildFlyoutSectionLabel("Label"));
         var labelPanel = new WrapPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, HorizontalSpacing = AppTheme.Spacing.Xs, VerticalSpacing = AppTheme.Spacing.Xs };
         
         // No label option
@@ -292,12 +292,12 @@ public sealed partial class MediaLibraryControl : IEditorPanelSurface
         noneBtn.Click += (s, _) => ToggleColorLabelFilter("none");
         labelPanel.Children.Add(noneBtn);
 
-        foreach (var hex in Dalrenor.App.Controls.Timeline.TrackColorPalette.ClipHexes)
+        foreach (var hex in Dalrenor.Core.Ui.MediaLabelPalette.Swatches.Select(swatch => swatch.Hex))
         {
             // Falls back to the hex without '#' when the palette has no token, so every swatch
             // still has a filter value.
-            string token = Dalrenor.Core.Ui.MediaLabelPalette.TokenFor(hex) ?? hex.TrimStart('#');
-            var brush = Dalrenor.App.Controls.Timeline.TrackColorPalette.ClipBrush(hex) ?? Dalrenor.App.Theme.AppTheme.Accent.BrandBrush;
+            string token = Dalrenor.Core.Ui.MediaLabelPalette.Find(hex)?.Id ?? hex.TrimStart('#');
+            var brush = MediaLabelBrushHelper.BrushFor(hex) ?? Dalrenor.App.Theme.AppTheme.Accent.BrandBrush;
             bool isActive = string.Equals(_mediaFilter.ColorLabel, token, StringComparison.OrdinalIgnoreCase);
             
             var btn = new Button
@@ -467,7 +467,7 @@ public sealed partial class MediaLibraryControl : IEditorPanelSurface
         {
             Text = offlineCount > 0 ? $"Relink offline media ({offlineCount})…" : "Relink offline media…"
         };
-        relinkItem.Click += async (_, _) => await OpenRelinkOfflineMediaDialogAsync();
+        relinkItem.Click += async (_, _) => await OpenRelinkOfflineMediaDialogAsync(null);
         flyout.Items.Add(relinkItem);
 
         flyout.Items.Add(new MenuFlyoutSeparator());

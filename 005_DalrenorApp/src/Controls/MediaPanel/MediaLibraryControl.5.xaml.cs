@@ -307,6 +307,8 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
         private sealed partial class SelectableMediaBorderPeer : FrameworkElementAutomationPeer, IInvokeProvider
         {
             SelectableMediaBorder _owner;
+
+            public SelectableMediaBorderPeer(SelectableMediaBorder owner) : base(owner) => _owner = owner;
         }
     }
 }

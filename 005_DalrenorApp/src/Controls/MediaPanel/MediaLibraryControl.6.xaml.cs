@@ -45,7 +45,7 @@ public sealed partial class MediaLibraryControl : UserControl, Dalrenor.App.View
             /// <summary>
             /// When InvokeAction is null, Invoke does nothing and raises no error.
             /// </summary>
-            public void Invoke() => ekn.InvokeAction?.Invoke();
+            public void Invoke() => _owner.InvokeAction?.Invoke();
         }
     }
 }

@@ -310,13 +310,13 @@ public sealed partial class MediaLibraryControl
                 e.Handled = true;
                 committed = true;
                 onCommit(box.Text);
-                ((UIElement?)MediaWorkspacePanel ?? MediaWorkspaceScroll)?.Focus(FocusState.Programmatic);
+                ((UIElement?)MediaWorkspaceStack ?? MediaWorkspaceScroll)?.Focus(FocusState.Programmatic);
             }
             else if (e.Key == Windows.System.VirtualKey.Escape)
             {
                 e.Handled = true;
                 onCancel();
-                ((UIElement?)MediaWorkspacePanel ?? MediaWorkspaceScroll)?.Focus(FocusState.Programmatic);
+                ((UIElement?)MediaWorkspaceStack ?? MediaWorkspaceScroll)?.Focus(FocusState.Programmatic);
             }
         };
         // Losing focus commits unless Enter already did. After Escape, committed is still false,

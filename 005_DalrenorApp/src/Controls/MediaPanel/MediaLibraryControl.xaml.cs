@@ -285,7 +285,7 @@ public sealed partial class MediaLibraryControl : UserControl, Dalrenor.App.View
             Text = "Delete folder…",
             KeyboardAcceleratorTextOverride = "Delete"
         };
-        delete.Click += async (_, _) => await DeleteFolderInteractiveAsync(folder);
+        delete.Click += async (_, _) => await DeleteFolderAsync(folder);
         flyout.Items.Add(delete);
 
         return flyout;
@@ -368,7 +368,7 @@ public sealed partial class MediaLibraryControl : UserControl, Dalrenor.App.View
     /// Section F.7 — Delete-key dispatch for the control panel: removes the selected media that is
     /// currently visible, else deletes the currently selected folder, else returns false so the
     /// caller can show a "nothing selected" message. Thin wrapper over the <c>RemoveMediaIds</c> /
-    /// <c>DeleteFolderInteractiveAsync</c> helpers the right-click context menu already uses.
+    /// <c>DeleteFolderAsync</c> helpers the right-click context menu already uses.
     /// </summary>
     public bool TryDeleteSelected()
     {
@@ -394,7 +394,7 @@ public sealed partial class MediaLibraryControl : UserControl, Dalrenor.App.View
             {
                 // The delete runs without being awaited, so this method can return true
                 // synchronously; any confirmation is handled inside the async call.
-                _ = DeleteFolderInteractiveAsync(folder);
+                _ = DeleteFolderAsync(folder);
                 return true;
             }
         }

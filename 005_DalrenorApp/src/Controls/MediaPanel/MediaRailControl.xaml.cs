@@ -94,7 +94,7 @@ public sealed partial class MediaRailControl : UserControl, IEditorPanelSurface
         // Async void handler: an exception during import is not passed back to AudioTab.
         AudioTab.ImportMediaRequested += async (_, _) => await MediaLibrary.ImportMediaAsync();
         AudioTab.GenerateMusicRequested += (_, _) =>
-            OnGenerationPanelRequested(new GenerationPanelRequest(GenerationKind.Music));
+            OnGenerationPanelRequested(new GenerationPanelRequest(GenerationKind.Audio));
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)
@@ -284,8 +284,8 @@ public sealed partial class MediaRailControl : UserControl, IEditorPanelSurface
                 t.Id,
                 t.Name,
                 t.Id == session.ProjectFile.ActiveTimelineId,
-                IsClosedBrowseTab: false,
-                Details: $"{t.Width} × {t.Height} · {t.Rate.Label} fps · {t.Tracks.Count} tracks"))
+                showClose: false,
+                details: $"{t.Width} × {t.Height} · {t.Rate.Label} fps · {t.Tracks.Count} tracks"))
             .ToList();
     }
 

@@ -99,6 +99,13 @@ public sealed class GeneratingOverlayControl : Grid
         return Anchors.GetOrAdd(id, _ => DateTimeOffset.UtcNow);
     }
 
+    /// <summary>Forgets the start of every job not in <paramref name="liveIds"/>.</summary>
+    public static void PruneAnchors(IReadOnlySet<string> liveIds)
+    {
+        foreach (var id in Anchors.Keys)
+            if (!liveIds.Contains(id)) Anchors.TryRemove(id, out _);
+    }
+
     public static ImageSource? TryGetCachedBlurredBackdrop(string path)
         => Backdrops.TryGetValue(path, out var image) ? image : null;
 
