@@ -7,7 +7,7 @@ namespace Dalrenor.Tests.Media;
 public class AudioAnalysisTests
 {
     // One second of 440 Hz tone, 1.5 s of silence, one second of tone.
-    private static string ToneGapTone() => TestMedia.Make("tone-gap-tone.wav",
+    internal static string ToneGapTone() => TestMedia.Make("tone-gap-tone.wav",
         "-f lavfi -i sine=frequency=440:duration=1 -f lavfi -i anullsrc=r=44100:cl=mono -f lavfi -i sine=frequency=440:duration=1 " +
         "-filter_complex \"[1]atrim=duration=1.5[gap];[0][gap][2]concat=n=3:v=0:a=1\" -ar 44100 -ac 1");
 
