@@ -55,6 +55,26 @@ public class AppMediaPanelTests
     }
 
     [Fact]
+    public void ImportLinksAFileInPlaceAndMirrorsAFolderTree()
+    {
+        NewProjectWith();
+        var session = ProjectHub.ActiveSession!;
+        var shoot = Directory.CreateDirectory(Path.Combine(Root, "shoot-" + Guid.NewGuid().ToString("N")[..8]));
+        File.Copy(Clip("red.mp4", "color=c=red", 3), Path.Combine(shoot.FullName, "red.mp4"));
+        File.Copy(Clip("blue.mp4", "color=c=blue", 2), Path.Combine(shoot.CreateSubdirectory("day2").FullName, "blue.mp4"));
+
+        var linked = ToolExecutor.ImportMediaFile(session, Clip("red.mp4", "color=c=red", 3), referenceInPlace: true);
+        Assert.False(linked.IsError);
+        Assert.IsType<MediaSource.ExternalSource>(session.Manifest.Entries.Single().Source);
+
+        var outcome = ToolExecutor.ImportMediaDirectory(session, shoot.FullName);
+        Assert.Equal((2, 2), (outcome.AssetCount, outcome.FolderCount));
+        var blue = session.Manifest.Entries.Single(e => e.Name.StartsWith("blue"));
+        Assert.Equal(shoot.Name + "/day2", MediaLibraryCommands.FolderPathString(session.Manifest, blue.FolderId));
+        Assert.IsType<MediaSource.ProjectSource>(blue.Source);
+    }
+
+    [Fact]
     public void RelinkPointsAnOfflineEntryAtTheChosenFile()
     {
         var session = WithEntries(("clip", "clip.mp4", ClipType.video));
