@@ -25,7 +25,7 @@ public static class SnapEngine
     public const double PlayheadMultiplier = 1.5;
 
     public readonly record struct SnapTarget(int Frame, Kind Kind);
-    public enum Kind { Playhead, ClipEdge, Beat }
+    public enum Kind { Playhead, ClipEdge, Beat, Marker }
     /// <summary>
     /// Frame is the target and X its pixel position. The dragged position is Frame minus
     /// ProbeOffset.

@@ -249,4 +249,5 @@ public enum TimelineWheelAction
     Zoom,
     HorizontalPan,
     VerticalScroll,
+    None,
 }

@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
+using Dalrenor.App.Theme;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Windows.Foundation;
@@ -251,7 +252,7 @@ public sealed partial class KeyframeGraphPanel : UserControl
 
             // Show the key's outgoing interpolation. InterpBox_SelectionChanged returns early
             // while dragging, so this does not write it back.
-            SelectInterp(key?.InterpolationOut ?? Interpolation.Bezier);
+            SelectInterp(key?.InterpolationOut ?? Interpolation.smooth);
 
             // Capturing keeps move and release events arriving after the pointer leaves the
             // canvas.
@@ -424,11 +425,11 @@ public sealed partial class KeyframeGraphPanel : UserControl
         if (InterpBox.SelectedItem is ComboBoxItem item && item.Tag is string tag)
             return tag switch
             {
-                "linear" => Interpolation.Linear,
-                "hold" => Interpolation.Hold,
-                _ => Interpolation.Bezier,
+                "linear" => Interpolation.linear,
+                "hold" => Interpolation.hold,
+                _ => Interpolation.smooth,
             };
-        return Interpolation.Bezier;
+        return Interpolation.smooth;
     }
 
     private void SelectInterp(Interpolation interp)
@@ -444,4 +445,71 @@ public sealed partial class KeyframeGraphPanel : UserControl
         }
     }
 
+    /// <summary>Redraws the bound clip's curve on the chosen channel: the sampled value across the
+    /// clip, a dot per key (Tag = its offset, for hit testing), the dragged key where the pointer
+    /// holds it, and the playhead line.</summary>
+    public void Refresh()
+    {
+        if (GraphCanvas is null) return;
+        GraphCanvas.Children.Clear();
+        _playheadLine = null;
+        var clip = FindClip();
+        double w = GraphCanvas.ActualWidth;
+        double h = GraphCanvas.ActualHeight;
+        _renderedClipId = clip?.Id;
+        _renderedChannel = _channel;
+        _renderedDurationFrames = clip?.DurationFrames ?? 0;
+        _renderedWidth = w;
+        _renderedHeight = h;
+        DeleteKeyBtn.IsEnabled = clip is not null && _selectedOffset is not null;
+        AddAtPlayheadBtn.IsEnabled = clip is not null && clip.Contains(_playheadFrame);
+        if (clip is null)
+        {
+            StatusLabel.Text = "No clip";
+            return;
+        }
+
+        var keys = GetScalarKeys(clip, _channel);
+        StatusLabel.Text = keys.Count == 1 ? "1 key" : $"{keys.Count} keys";
+        if (w < 16 || h < 16) return;
+
+        int span = Math.Max(1, clip.DurationFrames - 1);
+        var (vmin, vmax) = _dragging ? (_dragVmin, _dragVmax) : DisplayRange(clip, _channel);
+        if (Math.Abs(vmax - vmin) < 1e-9) vmax = vmin + 1.0;
+
+        var curve = new Polyline { Stroke = AppTheme.Accent.ReadableBrush, StrokeThickness = 1.5, IsHitTestVisible = false };
+        int steps = Math.Max(1, Math.Min(span, (int)(w - 2 * Pad)));
+        for (int i = 0; i <= steps; i++)
+        {
+            int off = (int)Math.Round(i * (double)span / steps);
+            curve.Points.Add(Map(off, SampleScalarAtClip(clip, _channel, off), span, vmin, vmax, w, h, Pad));
+        }
+        GraphCanvas.Children.Add(curve);
+
+        foreach (var key in keys)
+        {
+            if (key.Offset < 0 || key.Offset > span) continue;
+            bool moving = _dragging && _dragMoved && key.Offset == _dragFromOffset;
+            var p = moving
+                ? Map(_dragToOffset, _dragValue, span, vmin, vmax, w, h, Pad)
+                : Map(key.Offset, key.Value, span, vmin, vmax, w, h, Pad);
+            bool selected = key.Offset == _selectedOffset;
+            var dot = new Ellipse
+            {
+                Width = 9,
+                Height = 9,
+                Tag = key.Offset,
+                Fill = selected ? AppTheme.Text.PrimaryBrush : AppTheme.Accent.BrandBrush,
+                Stroke = AppTheme.Accent.ReadableBrush,
+                StrokeThickness = selected ? 2 : 1,
+            };
+            Canvas.SetLeft(dot, p.X - 4.5);
+            Canvas.SetTop(dot, p.Y - 4.5);
+            GraphCanvas.Children.Add(dot);
+        }
+
+        _playheadLine = new Line { Stroke = AppTheme.Accent.SpotlightBrush, StrokeThickness = 1, IsHitTestVisible = false };
+        GraphCanvas.Children.Add(_playheadLine);
+        UpdatePlayheadVisual(clip, w, h);
+    }
 }

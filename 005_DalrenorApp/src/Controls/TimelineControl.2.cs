@@ -271,7 +271,7 @@ public sealed partial class TimelineControl : UserControl
         if (block.IsCut && block.Transition is { } tr)
         {
             foreach (TransitionType type in Enum.GetValues<TransitionType>()
-                         .Where(t => CanvasRenderer.TransitionPixel(t) != null))
+                         .Where(t => !TransitionBlocks.IsAudio(t)))
             {
                 var item = new ToggleMenuFlyoutItem
                 {
@@ -534,6 +534,22 @@ public sealed partial class TimelineControl : UserControl
             CommitTrimDrag();
         TimelineTrace.Mark("up1");
         await Task.Delay(spec.RestMs);
+    }
+
+    /// <summary>One synthesized pointer move of a probe glide, fed to the live trim the way
+    /// PointerMoved feeds it: the frame's distance from the grab frame. Off the UI thread it
+    /// posts itself to the dispatcher.</summary>
+    private void EmitDragKey(int downFrame, int frame, int wholePixelFrame = 0)
+    {
+        if (!DispatcherQueue.HasThreadAccess)
+        {
+            DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.High, () => EmitDragKey(downFrame, frame, wholePixelFrame));
+            return;
+        }
+        int cursor = frame - downFrame;
+        TimelineTrace.Mark("pm", frame, cursor);
+        if (_dragKind is DragKind.TrimLeft or DragKind.TrimRight) QueueTrimTarget(cursor);
+        TimelineTrace.Mark("pm1", _dragFrameDelta, wholePixelFrame);
     }
 
     // ---------- envelope cache ----------

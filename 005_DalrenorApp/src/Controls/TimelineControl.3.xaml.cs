@@ -583,7 +583,7 @@ public sealed partial class TimelineControl : UserControl
             e.Handled = true;
             return;
         }
-        bool grabbingMovingClip = tool is EditorToolMode.Select or EditorToolMode.Ripple;
+        bool grabbingMovingClip = tool is EditorToolMode.Select;
         // Pressing an unselected clip (or holding Alt) replaces the selection; an
         // already selected clip keeps the whole selection for the drag.
         if (AltIgnoresLinks() || !_selectedClipIds.Contains(tag.ClipId))

@@ -569,7 +569,7 @@ public sealed partial class TimelineControl
         {
             var transitionType = block.Transition?.Type;
             var handle = transitionType is TransitionType.FadeToBlack or TransitionType.FadeToWhite;
-            if (block.Transition?.Type == TransitionType.DissolveToBlack)
+            if (block.Transition?.Type == TransitionType.ConstantPower)
             {
                 // Two eased curves crossing: one side eases out as the other eases in.
                 var jump = new PointCollection();

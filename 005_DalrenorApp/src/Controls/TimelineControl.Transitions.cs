@@ -154,6 +154,23 @@ public sealed partial class TimelineControl
     }
 
     /// <summary>
+    /// The idle pointer over the lane: the clip under it shows its tabs, and a resizable
+    /// block edge shows the resize cursor. Off a clip, or on a locked track, the hover ends.
+    /// </summary>
+    private void UpdateTransitionHover(Point lanePoint)
+    {
+        if (!TransitionsInteractive || !TryClipAt(lanePoint, out var clip, out int trackIndex) || clip is null || IsTrackLocked(trackIndex))
+        {
+            ClearTransitionHover();
+            return;
+        }
+        SetResizeCursor(HitResizeEdge(lanePoint) is not null);
+        if (string.Equals(_hoverTabClipId, clip.Id, StringComparison.Ordinal)) return;
+        _hoverTabClipId = clip.Id;
+        RedrawTransitionTabs();
+    }
+
+    /// <summary>
     /// The resizable block edge nearest to a lane point, within a few pixels, on an
     /// unlocked track. A point inside a fade's own trim zone resizes nothing.
     /// </summary>
@@ -478,8 +495,8 @@ public sealed partial class TimelineControl
     }
 
     /// <summary>
-    /// Snap targets for a transition drag — clip edges, transitions, seams and beats
-    /// without the dragged clips, the playhead and each marker — minus the drag's own
+    /// Snap targets for a transition drag — clip edges (where cuts and their transitions
+    /// sit) and beats without the dragged clips, the playhead and each marker — minus the drag's own
     /// anchor frame. Computed once per gesture.
     /// </summary>
     private List<Dalrenor.Core.Editing.SnapEngine.SnapTarget> TransitionSnapTargets(Dalrenor.Core.Session.TransitionDrag drag)
@@ -488,8 +505,7 @@ public sealed partial class TimelineControl
         var timeline = _session.ActiveTimeline;
         double fps = timeline.Rate.FramesPerSecond;
         var targets = Dalrenor.Core.Editing.SnapEngine.CollectTargets(timeline.Tracks, _playheadFrame,
-            dragIds: drag.ClipIds.ToHashSet(StringComparer.Ordinal), includeTransitions: true, beatFramesOf: clip => BeatSnapFrames(clip, fps),
-            includeSeams: true);
+            excludeClipIds: drag.ClipIds.ToHashSet(StringComparer.Ordinal), includePlayhead: true, beatFrames: clip => BeatSnapFrames(clip, fps));
         foreach (var m in timeline.Markers) targets.Add(new Dalrenor.Core.Editing.SnapEngine.SnapTarget(m.Frame, Dalrenor.Core.Editing.SnapEngine.Kind.Marker));
         // A transition does not snap to its own anchor.
         targets.RemoveAll(target => target.Frame == drag.AnchorFrame);
