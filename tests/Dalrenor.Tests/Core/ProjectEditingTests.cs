@@ -8,19 +8,19 @@ namespace Dalrenor.Tests.Core;
 [Collection("ProjectHub")]
 public class ProjectEditingTests
 {
-    private static ProjectSession OpenNew()
+    internal static ProjectSession OpenNew()
     {
         ProjectHub.ActiveSession = ProjectSession.CreateNew();
         return ProjectHub.ActiveSession!;
     }
 
-    private static Clip Image(int start, int duration) => new()
+    internal static Clip Image(int start, int duration) => new()
     {
         MediaRef = "still", MediaType = ClipType.image, SourceClipType = ClipType.image,
         StartFrame = start, DurationFrames = duration,
     };
 
-    private static List<(int Start, int End)> Spans(ProjectSession session, int track = 0) =>
+    internal static List<(int Start, int End)> Spans(ProjectSession session, int track = 0) =>
         session.ActiveTimeline.Tracks[track].Clips.Select(c => (c.StartFrame, c.EndFrame)).ToList();
 
     [Fact]
