@@ -9,11 +9,13 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Shapes;
 using Dalrenor.App.Services;
 using Dalrenor.App.Theme;
 using Dalrenor.Core.Editing;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
+using Dalrenor.Core.Ui;
 
 namespace Dalrenor.App.Controls;
 
@@ -229,5 +231,141 @@ internal static class MarkerPalette
         var chosenName = nameBox.Text.Trim();
         if (chosenName.Length == 0) return null;
         return new MarkerEdit(chosenName, selectedHex, noteBox.Text);
+    }
+
+    // ---------- marker kinds: the shared filter, counts and card text ----------
+
+    /// <summary>The filter tabs in their order, All first.</summary>
+    public static readonly IReadOnlyList<MarkerKindFilter> AllFilters = Enum.GetValues<MarkerKindFilter>();
+
+    private static MarkerKindFilter _activeFilter = MarkerKindFilter.All;
+
+    /// <summary>Raised when <see cref="ActiveFilter"/> changes, so every marker list re-renders.</summary>
+    public static event EventHandler? FilterChanged;
+
+    /// <summary>The marker kind every marker list shows, shared across the app.</summary>
+    public static MarkerKindFilter ActiveFilter
+    {
+        get => _activeFilter;
+        set
+        {
+            if (_activeFilter == value) return;
+            _activeFilter = value;
+            FilterChanged?.Invoke(null, EventArgs.Empty);
+        }
+    }
+
+    /// <summary>The wire kind a detected-kind filter stands for; null for All and Manual.</summary>
+    private static string? WireKind(MarkerKindFilter filter) => filter switch
+    {
+        MarkerKindFilter.ShotCut => "shot_cut",
+        MarkerKindFilter.AudioMoment => "audio_moment",
+        MarkerKindFilter.VisualMatch => "visual_match",
+        _ => null,
+    };
+
+    /// <summary>True for the kinds a detection run writes.</summary>
+    public static bool IsDetectedKind(string? kind) => kind is "shot_cut" or "audio_moment" or "visual_match";
+
+    /// <summary>Manual markers are those without a kind, as list_markers counts them.</summary>
+    public static bool MatchesActiveFilter(Marker marker) => ActiveFilter switch
+    {
+        MarkerKindFilter.All => true,
+        MarkerKindFilter.Manual => marker.Kind is null,
+        var filter => marker.Kind == WireKind(filter),
+    };
+
+    public static MarkerKindCounts CountByKind(IReadOnlyCollection<Marker> markers) => new(
+        markers.Count,
+        markers.Count(m => m.Kind is null),
+        markers.Count(m => m.Kind == "shot_cut"),
+        markers.Count(m => m.Kind == "audio_moment"),
+        markers.Count(m => m.Kind == "visual_match"));
+
+    public static string FilterFullName(MarkerKindFilter filter) => filter switch
+    {
+        MarkerKindFilter.Manual => "Manual markers",
+        MarkerKindFilter.ShotCut => "Shot cuts",
+        MarkerKindFilter.AudioMoment => "Audio moments",
+        MarkerKindFilter.VisualMatch => "Visual matches",
+        _ => "All markers",
+    };
+
+    public static string FilterChipLabel(MarkerKindFilter filter) => filter switch
+    {
+        MarkerKindFilter.Manual => "Manual",
+        MarkerKindFilter.ShotCut => "Cuts",
+        MarkerKindFilter.AudioMoment => "Audio",
+        MarkerKindFilter.VisualMatch => "Visual",
+        _ => "All",
+    };
+
+    public static string KindDisplayName(string? kind) => kind switch
+    {
+        "shot_cut" => "Shot cut",
+        "audio_moment" => "Audio moment",
+        "visual_match" => "Visual match",
+        _ => "Marker",
+    };
+
+    /// <summary>A marker's own color; without one, its kind's detection color, else the default.</summary>
+    public static SolidColorBrush BrushFor(Marker marker)
+        => BrushFor(marker.Color ?? MarkerKinds.DefaultColorFor(marker.Kind) ?? DefaultHex);
+
+    /// <summary>The color a detection run gives markers of this kind; the default for manual ones.</summary>
+    public static SolidColorBrush SemanticBrushForKind(string? kind)
+        => BrushFor(MarkerKinds.DefaultColorFor(kind) ?? DefaultHex);
+
+    public static SolidColorBrush SemanticBrushForFilter(MarkerKindFilter filter)
+        => SemanticBrushForKind(WireKind(filter));
+
+    /// <summary>The ruler's diamond marker head, <paramref name="size"/> px square.</summary>
+    public static Polygon BuildGlyph(Brush fill, double size) => new()
+    {
+        Points = new PointCollection
+        {
+            new(size / 2, 0), new(size, size / 2), new(size / 2, size), new(0, size / 2),
+        },
+        Width = size,
+        Height = size,
+        Fill = fill,
+        VerticalAlignment = VerticalAlignment.Center,
+        IsHitTestVisible = false,
+    };
+
+    /// <summary>A 0–1 detection score as a whole percent; null when the marker has none.</summary>
+    public static string? FormatScore(double? score)
+        => score is double s && double.IsFinite(s)
+            ? Math.Round(Math.Clamp(s, 0, 1) * 100).ToString("0", System.Globalization.CultureInfo.CurrentCulture) + "%"
+            : null;
+
+    public static TextBlock? BuildScoreText(double? score) => FormatScore(score) is { } text
+        ? new TextBlock
+        {
+            Text = text,
+            FontSize = 11,
+            FontFamily = Dalrenor.App.Theme.AppTheme.FontFamily.Mono,
+            Foreground = Dalrenor.App.Theme.AppTheme.Text.TertiaryBrush,
+            VerticalAlignment = VerticalAlignment.Center,
+        }
+        : null;
+
+    /// <summary>The note less what the card already shows (name, kind, score).</summary>
+    public static string? DistinctNote(Marker marker) => MarkerCardText.DistinctNote(
+        marker.Note, marker.Name, IsDetectedKind(marker.Kind) ? KindDisplayName(marker.Kind) : null, FormatScore(marker.Score));
+
+    /// <summary>Name, time (a range when the marker spans frames), kind and score, then the note.</summary>
+    public static string FormatTooltip(Marker marker, int fps, bool dropFrame)
+    {
+        string name = string.IsNullOrWhiteSpace(marker.Name) ? "Marker" : marker.Name.Trim();
+        string start = TimelineGeometry.FormatTimecodeFull(marker.Frame, fps, dropFrame);
+        string? end = marker.EndFrame is int endFrame && endFrame > marker.Frame
+            ? TimelineGeometry.FormatTimecodeFull(endFrame, fps, dropFrame)
+            : null;
+        var parts = new List<string> { name, MarkerCardText.FormatRange(start, end) };
+        if (IsDetectedKind(marker.Kind)) parts.Add(KindDisplayName(marker.Kind));
+        if (FormatScore(marker.Score) is { } score) parts.Add(score);
+        string text = string.Join(MarkerCardText.Separator, parts);
+        return DistinctNote(marker) is { } note ? text + "\n" + note : text;
     }
 }
