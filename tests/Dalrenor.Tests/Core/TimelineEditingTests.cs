@@ -140,7 +140,7 @@ public class TimelineEditingTests
     }
 
     [Fact]
-    public void TimelineTabsAddDuplicateSwitchAndClose()
+    public void TimelineTabsDuplicateSwitchAndCloseOthers()
     {
         var session = OpenNew();
         var first = session.ActiveTimeline.Id;
