@@ -39,7 +39,7 @@ public sealed class SequentialFrameSource : IFrameSource, IDisposable
         MaxDimension = maxDimension;
     }
 
-    /// <summary>Raised when a request could not be served by an open decoder and replaced one of the same file.</summary>
+    /// <summary>Raised when a request that no open decoder could reach opened another decoder of the same file (a seek).</summary>
     public event Action? DecoderRestarted;
 
     /// <summary>Raised when a preroll opened a decoder and decoded its first frame.</summary>
@@ -57,10 +57,13 @@ public sealed class SequentialFrameSource : IFrameSource, IDisposable
         }
     }
 
-    public Task<VideoFrame> GetFrameAsync(string path, double sourceSeconds, CancellationToken cancellationToken = default)
-        => UseAsync(path, sourceSeconds, preroll: false, cancellationToken);
+    public async Task<VideoFrame> GetFrameAsync(string path, double sourceSeconds, CancellationToken cancellationToken = default)
+        => (await UseAsync(path, sourceSeconds, preroll: false, cancellationToken).ConfigureAwait(false))!;
 
-    /// <summary>Opens a decoder at <paramref name="sourceSeconds"/> ahead of need, unless an open one reaches it.</summary>
+    /// <summary>
+    /// Opens a decoder at <paramref name="sourceSeconds"/> ahead of need and decodes its first frame, unless an open
+    /// decoder reaches that time by reading forward (it is left where it is, for the frames before).
+    /// </summary>
     public async Task PrerollAsync(string path, double sourceSeconds, CancellationToken cancellationToken = default)
     {
         using var frame = await UseAsync(path, sourceSeconds, preroll: true, cancellationToken).ConfigureAwait(false);
@@ -88,7 +91,7 @@ public sealed class SequentialFrameSource : IFrameSource, IDisposable
         Reset();
     }
 
-    private async Task<VideoFrame> UseAsync(string path, double seconds, bool preroll, CancellationToken cancellationToken)
+    private async Task<VideoFrame?> UseAsync(string path, double seconds, bool preroll, CancellationToken cancellationToken)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
         if (string.IsNullOrEmpty(path)) throw new ArgumentException("Path cannot be null or empty.", nameof(path));
@@ -108,10 +111,11 @@ public sealed class SequentialFrameSource : IFrameSource, IDisposable
 
             var cursor = lane.Cursors.FirstOrDefault(c => c.DecodePath == decodePath && c.Rate == rate
                 && c.Width == outWidth && c.Height == outHeight && c.Reaches(seconds));
+            if (preroll && cursor is not null) return null;
             if (cursor is null)
             {
-                bool replaced = lane.Cursors.Count >= MaxDecodersPerFile;
-                if (replaced)
+                bool restarted = lane.Cursors.Count > 0;
+                if (lane.Cursors.Count >= MaxDecodersPerFile)
                 {
                     var oldest = lane.Cursors.MinBy(c => c.LastUse)!;
                     lane.Cursors.Remove(oldest);
@@ -124,7 +128,7 @@ public sealed class SequentialFrameSource : IFrameSource, IDisposable
                 cursor = new Cursor(decoder, decodePath, seconds, rate);
                 lane.Cursors.Add(cursor);
                 if (preroll) DecoderPrerolled?.Invoke();
-                else if (replaced) DecoderRestarted?.Invoke();
+                else if (restarted) DecoderRestarted?.Invoke();
             }
             cursor.LastUse = Interlocked.Increment(ref _uses);
             try
