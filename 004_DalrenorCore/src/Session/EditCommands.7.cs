@@ -154,11 +154,11 @@ public static partial class EditCommands
 
     public static EditResult SetProjectSettings(
         ProjectSession session,
-        int? fps,
-        int? width,
-        int? height,
-        string? aspectRatio,
-        string? quality,
+        int? fps = null,
+        int? width = null,
+        int? height = null,
+        string? aspectRatio = null,
+        string? quality = null,
         FrameRate? frameRate = null,
         bool? dropFrame = null) =>
         ExecuteWithUndo(session, () =>

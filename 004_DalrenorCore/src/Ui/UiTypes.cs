@@ -8,6 +8,8 @@ public enum InspectorClipTab
     Content,
     Animation,
     Multicam,
+    /// <summary>The media asset shown in the inspector, not a clip.</summary>
+    Media,
 }
 
 public enum MediaGenerationState

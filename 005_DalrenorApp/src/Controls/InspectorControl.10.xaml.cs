@@ -12,7 +12,6 @@ using System.Text.Json;
 using Dalrenor.App.Controls.Shared;
 using Dalrenor.Core.Audio;
 using Dalrenor.Core.IO;
-using Dalrenor.Core.Media;
 using Dalrenor.Core.Models;
 using Dalrenor.Media;
 using Dalrenor.Media.Effects;
@@ -293,7 +292,7 @@ public sealed partial class InspectorControl : UserControl
         VolumeKfStampBtn.Click += VolumeKfStamp_Click;
         VolumeKfNextBtn.Click += VolumeKfNext_Click;
         AddEffectButton.Click += AddEffect_Click;
-        GradeLutBrowseBtn.Click += GradeLutBrowse_Click;
+        GradeLutBrowseBtn.Click += BrowseGradeLut_Click;
         GradeLutClearBtn.Click += GradeLutClear_Click;
         GradeLutPathBox.LostFocus += GradeLutPath_LostFocus;
 

@@ -60,7 +60,7 @@ public sealed partial class InspectorControl
 
         // A linked selection is shown as its primary clip alone, with the audio partner
         // remembered, even when more than one id is selected.
-        if (semantics.Kind == SelectionSemantics.Kind.Linked)
+        if (semantics.Kind == SelectionSemantics.Kind.LinkedPair)
         {
             _pairAudioId = semantics.AudioPartnerId;
             ShowClip(semantics.PrimaryId);
@@ -393,7 +393,7 @@ public sealed partial class InspectorControl
         InspectorClipTab.Video => "Video",
         InspectorClipTab.Adjust => "Adjust",
         InspectorClipTab.Audio => "Audio",
-        InspectorClipTab.Text => "Style",
+        InspectorClipTab.Content => "Style",
         InspectorClipTab.Animation => "Animation",
         InspectorClipTab.Multicam => "Multicam",
         _ => tab.ToString()
@@ -414,7 +414,7 @@ public sealed partial class InspectorControl
         }
         // This is recorded after resolving, so the next clip's resolution sees whether the
         // previous clip was text.
-        _lastInspectedWasText = clip.MediaType == ClipType.Text || textContext;
+        _lastInspectedWasText = clip.MediaType == ClipType.text || textContext;
     }
 
     private void TabButton_Click(object sender, RoutedEventArgs e)
@@ -445,7 +445,7 @@ public sealed partial class InspectorControl
         VideoTabPane.Visibility = Show(InspectorClipTab.Video) ? Visibility.Visible : Visibility.Collapsed;
         AdjustTabPane.Visibility = Show(InspectorClipTab.Adjust) ? Visibility.Visible : Visibility.Collapsed;
         AudioTabPane.Visibility = Show(InspectorClipTab.Audio) ? Visibility.Visible : Visibility.Collapsed;
-        TextTabPane.Visibility = Show(InspectorClipTab.Text) ? Visibility.Visible : Visibility.Collapsed;
+        TextTabPane.Visibility = Show(InspectorClipTab.Content) ? Visibility.Visible : Visibility.Collapsed;
         TextAnimationTabPane.Visibility = Show(InspectorClipTab.Animation) ? Visibility.Visible : Visibility.Collapsed;
         MulticamTabPane.Visibility = Show(InspectorClipTab.Multicam) ? Visibility.Visible : Visibility.Collapsed;
         RefreshAiEditVisibility();

@@ -117,14 +117,14 @@ public sealed partial class InspectorControl : UserControl
         BindNumeric(FadeInBox, rate.SecondsForFrames(audioTarget.FadeInFrames), fadeTargets, c => rate.SecondsForFrames(c.FadeInFrames));
         BindNumeric(FadeOutBox, rate.SecondsForFrames(audioTarget.FadeOutFrames), fadeTargets, c => rate.SecondsForFrames(c.FadeOutFrames));
         // Video fades target the non-audio clips of the selection.
-        var videoClips = clips.Where(c => c.MediaType != ClipType.Audio).ToList();
+        var videoClips = clips.Where(c => c.MediaType != ClipType.audio).ToList();
         // A selection of only audio clips falls back to the focused clip so the video fade boxes
         // still have a value.
         if (videoClips.Count == 0) videoClips = [clip];
         BindNumeric(VideoFadeInBox, rate.SecondsForFrames(clip.FadeInFrames), videoClips, c => rate.SecondsForFrames(c.FadeInFrames));
         BindNumeric(VideoFadeOutBox, rate.SecondsForFrames(clip.FadeOutFrames), videoClips, c => rate.SecondsForFrames(c.FadeOutFrames));
         // Denoise reflects the audio target, so a linked video clip shows its companion's state.
-        DenoiseSwitch.IsOn = audioTarget.Effects?.Any(e => e is DenoiseEffect) == true;
+        DenoiseSwitch.IsOn = audioTarget.Effects?.Any(e => e.Type == "audio.denoise" && e.Enabled) == true;
         // --- text ---
         LoadTextFields(clip, clips);
         // --- Lottie ---

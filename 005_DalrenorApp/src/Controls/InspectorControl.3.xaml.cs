@@ -30,7 +30,7 @@ public sealed partial class InspectorControl : UserControl
         // Cleared before any branch so that the offline, unreadable and empty cases never show
         // slot rows left from the last clip.
         LottieSlotsList.Children.Clear();
-        if (multi || clip.MediaType != ClipType.Lottie || _session == null)
+        if (multi || clip.MediaType != ClipType.lottie || _session == null)
         {
             LottieSection.Visibility = Visibility.Collapsed;
             return;

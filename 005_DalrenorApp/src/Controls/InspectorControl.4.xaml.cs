@@ -65,7 +65,7 @@ public sealed partial class InspectorControl : UserControl
         {
             if (SettingsQualityBox.SelectedItem is not ComboBoxItem { Tag: string qualityTag }
                 || qualityTag == "custom") return;
-            result = EditCommands.SetProjectSettings(_session, qualityTag: qualityTag);
+            result = EditCommands.SetProjectSettings(_session, quality: qualityTag);
         }
         else if (sender == SettingsAspectBox)
         {
@@ -77,7 +77,7 @@ public sealed partial class InspectorControl : UserControl
             // The current canvas size is mapped back to a quality tag. The aspect switch then
             // resizes at the same tier instead of dropping to a default.
             string currentQuality = Dalrenor.Core.Project.CanvasSizePresets.MatchQualityTag(tl.Width, tl.Height);
-            result = EditCommands.SetProjectSettings(_session, qualityTag: currentQuality, aspectTag: aspectTag);
+            result = EditCommands.SetProjectSettings(_session, quality: currentQuality, aspectRatio: aspectTag);
         }
         else return;
         // The panel is refreshed and listeners are notified only on success. A rejected setting
@@ -109,7 +109,7 @@ public sealed partial class InspectorControl : UserControl
             return;
         }
 
-        bool visualClip = clip.MediaType == ClipType.Video || clip.MediaType == ClipType.Image;
+        bool visualClip = clip.MediaType == ClipType.video || clip.MediaType == ClipType.image;
         EffectCatalog.IsEnabled = visualClip;
         AddEffectButton.IsEnabled = visualClip;
         EffectCatalog.SelectedIndex = -1;

@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Input;
 using Dalrenor.App.Controls.Shared;
 using Dalrenor.App.Services;
 using Dalrenor.Core.Generation;
-using Dalrenor.Core.Media;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.Core.Ui;

@@ -314,7 +314,7 @@ public sealed partial class InspectorControl : UserControl
             // Suppressed while fields are repopulated so their change handlers do not treat the
             // refresh as user input and write it back.
             _suppress = true;
-            try { RefreshAnimatableFields(clip, [clip], blankEmptyFields: false); }
+            try { RefreshAnimatableFields(clip, [clip], multi: false); }
             finally { _suppress = false; }
 
             RefreshKeyframeStatus(clip);
@@ -444,7 +444,7 @@ public sealed partial class InspectorControl : UserControl
             var packagePath = _session.PackagePath ?? "";
             ProjectNameText.Text = string.IsNullOrEmpty(packagePath)
                 ? "Untitled Project"
-                : Path.GetFileNameWithoutExtension(packagePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                : System.IO.Path.GetFileNameWithoutExtension(packagePath.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar));
             ProjectPathText.Text = string.IsNullOrEmpty(packagePath) ? "—" : packagePath;
             ToolTipService.SetToolTip(ProjectPathTooltipHost, string.IsNullOrEmpty(packagePath) ? null : packagePath);
             ToolTipService.SetToolTip(ProjectPathText, string.IsNullOrEmpty(packagePath) ? null : packagePath);

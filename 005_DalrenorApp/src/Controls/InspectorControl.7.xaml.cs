@@ -328,7 +328,7 @@ public sealed partial class InspectorControl : UserControl
         if (_session is null || _clipIds.Count == 0) return;
         // Only text clips, or clips that already carry text content, receive the patch; other
         // selected clips are skipped, and nothing is committed if none qualify.
-        var ids = _clipIds.Select(FindClip).Where(c => c is not null && (c!.MediaType == ClipType.Text || !string.IsNullOrEmpty(c.TextContent))).Select(c => c!.Id).ToList();
+        var ids = _clipIds.Select(FindClip).Where(c => c is not null && (c!.MediaType == ClipType.text || !string.IsNullOrEmpty(c.TextContent))).Select(c => c!.Id).ToList();
         if (ids.Count == 0) return;
 
         // A missing selection or tag is treated as "off", which clears the animation when

@@ -120,7 +120,7 @@ public sealed partial class InspectorControl
                             _suppress = true;
                             try
                             {
-                                RefreshAnimatableFields(clip, new SingleSelection<Clip>(clip), false);
+                                RefreshAnimatableFields(clip, [clip], false);
                             }
                             finally
                             {
@@ -160,7 +160,7 @@ public sealed partial class InspectorControl
         TransitionTitle.Text = TransitionBlocks.Name(block);
         TransitionPlace.Text = block.ClipB is { } next
             ? $"Between {ClipPresentation.Title(block.Clip, manifest)} and {ClipPresentation.Title(next, manifest)}"
-            : $"{(block.Ref.Edge == TransitionEdge.Start ? "Start" : "End")} of {ClipPresentation.Title(block.Clip, manifest)}";
+            : $"{(block.Ref.Edge == FadeEdge.In ? "Start" : "End")} of {ClipPresentation.Title(block.Clip, manifest)}";
         TransitionRemoveText.Text = block.IsCut ? "Remove transition" : "Remove fade";
         AutomationProperties.SetName(TransitionRemoveButton, TransitionRemoveText.Text);
 
@@ -193,8 +193,8 @@ public sealed partial class InspectorControl
         }
         else
         {
-            SelectComboByTag(TransitionCurveBox, block.Curve == Interpolation.Smooth ? "smooth" : "linear");
-            TransitionCurveRow.CanReset = block.Curve == Interpolation.Smooth;
+            SelectComboByTag(TransitionCurveBox, block.Curve == Interpolation.smooth ? "smooth" : "linear");
+            TransitionCurveRow.CanReset = block.Curve == Interpolation.smooth;
         }
 
         // A cut needs at least 2 frames and a fade 1; at 25 fps that is 0.08 s and 0.04 s.
@@ -248,9 +248,9 @@ public sealed partial class InspectorControl
         };
 
         TransitionDurationBox.RegisterPropertyChangedCallback(UnitNumberField.ValueProperty,
-            new DependencyPropertyChangedCallback((_, _) => UpdateTransitionDurationResetState()));
+            new DependencyPropertyChangedCallback((_, _) => UpdateTransitionDurationReset()));
         TransitionDurationBox.RegisterPropertyChangedCallback(UnitNumberField.SpecProperty,
-            new DependencyPropertyChangedCallback((_, _) => UpdateTransitionDurationResetState()));
+            new DependencyPropertyChangedCallback((_, _) => UpdateTransitionDurationReset()));
 
         TransitionTypeRow.ResetRequested += (_, _) => SelectComboByTag(
             TransitionTypeBox, (TransitionTypeBox.Tag is TransitionType kind ? kind : default(TransitionType)).ToString());
@@ -277,7 +277,7 @@ public sealed partial class InspectorControl
         // The first change opens one resize edit; later changes reuse it, so a whole drag or
         // typing run becomes one undo step.
         _transitionEdit ??= TransitionDrag.BeginResize(
-            _session, reference, toStart: true, expandLinks: _transitionExpandLinks);
+            _session, reference, rightEdge: true, expandLinks: _transitionExpandLinks);
         // A null edit means the resize could not start; the value change is then ignored.
         if (_transitionEdit is null) return;
 
@@ -336,9 +336,9 @@ public sealed partial class InspectorControl
         // step.
         EndTransitionEdit(commit: true);
 
-        var interpolation = curve == "smooth" ? Interpolation.Smooth : Interpolation.Linear;
+        var interpolation = curve == "smooth" ? Interpolation.smooth : Interpolation.linear;
         // Linear is the default curve, so only Smooth can be reset.
-        TransitionCurveRow.CanReset = interpolation == Interpolation.Smooth;
+        TransitionCurveRow.CanReset = interpolation == Interpolation.smooth;
         if (TransitionCommands.SetCurve(_session, reference, interpolation, _transitionExpandLinks).Ok)
             ClipEdited?.Invoke(this, EventArgs.Empty);
     }

@@ -17,7 +17,7 @@ public sealed partial class InspectorControl : UserControl
     /// resolution. Fractional when animated over a different base.</summary>
     private double ScalePercentAt(Clip clip, int frame)
     {
-        if (clip.MediaType == ClipType.Text)
+        if (clip.MediaType == ClipType.text)
         {
             // Text magnitude is the font scale, times the animated size relative to the base
             // width when a scale track is active.
@@ -27,7 +27,7 @@ public sealed partial class InspectorControl : UserControl
             // Guarding against a zero base width avoids dividing by zero. For example, font scale
             // 1.5 with animated width 300 over base width 200 gives 1.5 × 1.5 × 100 = 225.
             if (clip.ScaleTrack is { IsActive: true } && clip.Transform.Width > 1e-6)
-                return fs * (clip.SizeAt(frame).width / clip.Transform.Width) * 100;
+                return fs * (clip.SizeAt(frame).Width / clip.Transform.Width) * 100;
             return fs * 100;
         }
         // Percent independent of the display fit: resolve the drawn size against the clip's
@@ -70,7 +70,7 @@ public sealed partial class InspectorControl : UserControl
         var src = ClipRefit.SourceSize(_session.Manifest, _session.ProjectFile.Timelines, clip);
         // With no known source size, the transform is returned unresolved.
         return src is { } s
-            ? ClipPlacement.FitInBox(t, s.width, s.height,
+            ? ClipPlacement.FitInBox(t, s.w, s.h,
                 _session.ActiveTimeline.Width, _session.ActiveTimeline.Height)
             : t;
     }

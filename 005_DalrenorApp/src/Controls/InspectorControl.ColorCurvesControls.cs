@@ -74,7 +74,7 @@ public sealed partial class InspectorControl
                 var clip = FindClip(cid);
                 // Only video and image clips carry the curve; other clips in the selection are
                 // skipped.
-                if (clip is null || (clip.MediaType != ClipType.Video && clip.MediaType != ClipType.Image)) continue;
+                if (clip is null || (clip.MediaType != ClipType.video && clip.MediaType != ClipType.image)) continue;
                 CommitMasterCurve(cid);
             }
         });
@@ -222,7 +222,7 @@ public sealed partial class InspectorControl
             foreach (var cid in _clipIds)
             {
                 var clip = FindClip(cid);
-                if (clip is null || (clip.MediaType != ClipType.Video && clip.MediaType != ClipType.Image)) continue;
+                if (clip is null || (clip.MediaType != ClipType.video && clip.MediaType != ClipType.image)) continue;
                 CommitHueCurves(cid);
             }
         });

@@ -233,7 +233,7 @@ public sealed partial class InspectorControl
         foreach (var id in _clipIds)
         {
             var clip = FindClip(id);
-            if (clip is null || clip.MediaType is not (ClipType.Video or ClipType.Image))
+            if (clip is null || clip.MediaType is not (ClipType.video or ClipType.image))
                 continue;
 
             // Unlike the loaders, this match ignores Enabled, so a disabled effect of this type
@@ -264,7 +264,7 @@ public sealed partial class InspectorControl
         foreach (var id in _clipIds)
         {
             var clip = FindClip(id);
-            if (clip is null || clip.MediaType is not (ClipType.Video or ClipType.Image))
+            if (clip is null || clip.MediaType is not (ClipType.video or ClipType.image))
                 continue;
 
             var existing = clip.Effects?.FirstOrDefault(fx => fx.Type == "color.lut");
@@ -449,7 +449,7 @@ public sealed partial class InspectorControl
         foreach (var id in _clipIds)
         {
             var clip = FindClip(id);
-            if (clip is null || clip.MediaType is not (ClipType.Video or ClipType.Image))
+            if (clip is null || clip.MediaType is not (ClipType.video or ClipType.image))
                 continue;
             if (CommitMasterCurve(id))
                 any = true;
@@ -476,7 +476,7 @@ public sealed partial class InspectorControl
         foreach (var id in _clipIds)
         {
             var clip = FindClip(id);
-            if (clip is null || clip.MediaType is not (ClipType.Video or ClipType.Image))
+            if (clip is null || clip.MediaType is not (ClipType.video or ClipType.image))
                 continue;
             if (CommitHueCurves(id))
                 any = true;
@@ -501,7 +501,7 @@ public sealed partial class InspectorControl
         foreach (var id in _clipIds)
         {
             var clip = FindClip(id);
-            if (clip is null || clip.MediaType is not (ClipType.Video or ClipType.Image))
+            if (clip is null || clip.MediaType is not (ClipType.video or ClipType.image))
                 continue;
             if (CommitLut(id))
                 any = true;
@@ -626,5 +626,5 @@ public sealed partial class InspectorControl
     // ------------------------------------------------------------------
     private void RefreshMasterCurveCanvas()
         => DrawPointCurveCanvas(MasterCurveCanvas, ActiveRgbPoints(),
-            showDiagonal: true, showHandles: false);
+            identityDiagonal: true, neutralLine: false);
 }

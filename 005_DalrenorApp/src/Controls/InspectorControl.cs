@@ -28,7 +28,7 @@ public sealed partial class InspectorControl : UserControl
         EndLiveEdit(commit: true); // keyboard entry also finalizes a live scrub edit
         // Refresh only the tick of an auto-stamp made at the current playhead frame.
         if (_recentAutoStamped is { } rs && rs.Frame == PlayheadFrame)
-            _recentAutoStamped = (rs.Id, rs.Frame, Environment.TickCount64);
+            _recentAutoStamped = (rs.Property, rs.Frame, Environment.TickCount64);
     }
     /// <summary>Finalize a live edit the moment the scrub gesture ends instead of
     /// waiting for focus to leave the widget.</summary>
@@ -52,12 +52,12 @@ public sealed partial class InspectorControl : UserControl
     {
         // Pending typed fields are flushed first, so their values are part of the live edit that
         // is committed next.
-        CommitPendingNumericFields(flush: true);
+        CommitPendingNumericFields(true);
         EndLiveEdit(commit: true);
         EndTransitionEdit(commit: true);
     }
 
-    private void EndLiveEdit(bool commit)
+    private void EndLiveEdit(bool commit = true)
     {
         // Returns early when no live edit is active, so repeated calls are harmless and raise no
         // edit event.
@@ -111,7 +111,7 @@ public sealed partial class InspectorControl : UserControl
                     // Percent entry becomes a factor held between 0.05 and 4: 250 gives 2.5 and
                     // 1000 gives 4.
                     double scale = Math.Clamp(ScaleBox.Value / 100, 0.05, 4.0);
-                    if (clip.MediaType == ClipType.Text)
+                    if (clip.MediaType == ClipType.text)
                     {
                         var style = ReadTextStyle(clip) ?? new Core.Models.TextStyle();
                         // With scale animated, the keyframed box size is scaled by the ratio of

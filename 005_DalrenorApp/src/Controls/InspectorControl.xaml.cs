@@ -28,9 +28,9 @@ public sealed partial class InspectorControl : UserControl
     private bool _lastInspectedWasText;
     private int _playheadFrame;
     /// <summary>
-    /// Tuple of string, int and long, null when unset.
+    /// The property, frame and tick of the last auto-stamped keyframe, null when unset.
     /// </summary>
-    private (string, int, long)? _recentAutoStamped;
+    private (string Property, int Frame, long TickMs)? _recentAutoStamped;
     private bool _kfDragging;
     private string _kfDragProperty;
     /// <summary>
