@@ -91,7 +91,7 @@ public sealed partial class MediaLibraryControl
         }
         else if (item.IsOffline)
         {
-            well = RelinkMediaDialog.BuildHatchedOfflineWell(double.NaN, thumbHeight);
+            well = RelinkMediaDialog.BuildHatchedOfflineWell(Math.Round(thumbHeight * 16 / 9), thumbHeight);
         }
         else
         {
