@@ -396,6 +396,13 @@ public sealed partial class TimelineControl : UserControl
     public void SetSelectedClips(IEnumerable<string> ids, string? focusedClipId = null)
         => ApplySelection(ids, focusedClipId, notify: true, rebuild: true);
 
+    /// <summary>Drops the whole selection, the clips and a selected transition alike.</summary>
+    public void ClearSelection()
+    {
+        TryClearTransitionSelection();
+        SetSelectedClips([]);
+    }
+
     /// <summary>Fires when the selection changes (native docking panes).</summary>
     public event EventHandler<string?>? SelectionChanged;
 
