@@ -537,7 +537,7 @@ public sealed partial class TimelineControl : UserControl
     /// <summary>
     /// Clip press: a press within 8px of the clip's left/right edge (or in
     /// either half with the Trim tool) starts a trim drag on that side; anywhere
-    /// else the Select and Ripple tools start a move drag.
+    /// else the Select tool starts a move drag.
     /// </summary>
     private void Clip_PointerPressed(object sender, PointerRoutedEventArgs e)
     {
