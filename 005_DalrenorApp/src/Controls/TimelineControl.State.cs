@@ -23,7 +23,7 @@ public sealed partial class TimelineControl
     private const double TabSize = 10;
 
     /// <summary>Data-package property that carries a media entry's ref onto the lanes.</summary>
-    internal const string MediaRefDragKey = "Dalrenor.MediaRef";
+    internal const string MediaRefDragKey = MediaPanel.MediaLibraryControl.MediaRefDragKey;
 
     /// <summary>
     /// Cap on the still tiles one pass lays over a clip; the waveform loads and the glide's spin
