@@ -16,7 +16,10 @@ internal static unsafe class CustomCursorFactory
     public static int PixelSizeForScale(double scale) =>
         Math.Clamp((int)Math.Round(BaseSize * (double.IsFinite(scale) && scale > 0 ? scale : 1.0)), 16, 128);
 
-    /// <summary>The rotate cursor for <paramref name="bucket"/> (0 = up, then clockwise in 45° steps), or null when none can be made.</summary>
+    /// <summary>
+    /// The rotate cursor for <paramref name="bucket"/>, a corner's outward direction in 45° steps (0 = right, then
+    /// clockwise on screen, as <c>PreviewTransformHandles.RotateCursorBucketForAngle</c> counts), or null when none can be made.
+    /// </summary>
     public static InputCursor? CreateRotateCursor(int bucket, int pixelSize)
     {
         if (!OperatingSystem.IsWindows()) return null;
@@ -61,7 +64,7 @@ internal static unsafe class CustomCursorFactory
         {
             double dx = x + 0.5 - center, dy = y + 0.5 - center;
             double off = Math.Abs(Math.Sqrt(dx * dx + dy * dy) - radius);
-            double angle = Math.Atan2(dx, -dy) * 180 / Math.PI - direction;
+            double angle = Math.Atan2(dy, dx) * 180 / Math.PI - direction;
             angle = Math.Abs(angle - 360 * Math.Round(angle / 360));
             // The stroke runs ±40°; from there to ±60° it widens then narrows to a point: the arrow heads.
             double reach = angle <= 40 ? half : angle <= 60 ? 2.6 * half * (60 - angle) / 20 : -1;
