@@ -130,8 +130,10 @@ public class PreviewPlaybackTests
         var program = decoded.Mix(timeline);
 
         Assert.Equal(50, program.DurationFrames);
-        float Peak(int fromSecond) => program.Samples.Skip(fromSecond * 48000 * 2).Take(48000 * 2).Max(Math.Abs);
-        Assert.True(Peak(0) < 0.001f);
-        Assert.True(Peak(1) > 0.05f);
+        // Playback seeks by frame: the samples before the clip's first frame are silent, the clip's own are the tone.
+        float Peak(int from, int to) => program.Samples[program.InterleavedSampleOffsetForFrame(from)..program.InterleavedSampleOffsetForFrame(to)].Max(Math.Abs);
+        Assert.Equal(48000 * 2, program.InterleavedSampleOffsetForFrame(25));
+        Assert.True(Peak(0, 25) < 0.001f);
+        Assert.True(Peak(25, 50) > 0.05f);
     }
 }
