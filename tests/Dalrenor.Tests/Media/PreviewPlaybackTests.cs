@@ -26,6 +26,28 @@ public class PreviewPlaybackTests
     }
 
     [Fact]
+    public async Task TheMonitorShowsTheTimelinesFrameUnderThePlayheadAtThePreviewSize()
+    {
+        var manifest = new MediaManifest();
+        manifest.Entries.Add(new MediaManifestEntry { Id = "c", Name = "c", Type = ClipType.video, Source = MediaSource.External(ColourSeconds()) });
+        var resolver = new MediaResolver(() => manifest, () => null, ExternalMediaAccess.Unrestricted(() => null));
+        var clip = new Clip { MediaRef = "c", MediaType = ClipType.video, SourceClipType = ClipType.video, DurationFrames = 30 };
+        var timeline = new Timeline { Fps = 10, Width = 320, Height = 240, Tracks = [new Track { Type = ClipType.video, Clips = [clip] }] };
+        using var frames = new SequentialFrameSource(maxDimension: 160) { OutputFps = timeline.Rate };
+        using var provider = new PreviewFrameProvider(frames, resolver, null, Dalrenor.Media.Hardware.HardwareAccelerationMode.Software, 160);
+
+        foreach (var (frame, colour) in new[] { (3, 'r'), (4, 'r'), (15, 'b'), (27, 'g') })
+        {
+            using var composited = await provider.GetCompositedFrameAsync(timeline, frame);
+            Assert.Equal((160, 120), (composited.Width, composited.Height));
+            // The monitor presents BGRA, converting what the compositor hands it.
+            using var shown = new VideoFrame(160, 120, new byte[160 * 120 * 4], "bgra");
+            PreviewPixels.CopyToBgra(composited, shown.Data);
+            Assert.Equal(colour, Colour(shown));
+        }
+    }
+
+    [Fact]
     public async Task PlaybackReadsForwardWithinTheCapAndASeekBackRestartsTheDecoder()
     {
         using var frames = new SequentialFrameSource(maxDimension: 160) { OutputFps = new FrameRate(10) };
