@@ -579,7 +579,7 @@ public sealed partial class PreviewHostControl
             _displayFrame = frame;
             return;
         }
-        if (kind == Dalrenor.Core.Models.ClipType.text)
+        if (kind == Dalrenor.Core.Models.ClipType.subtitle)
         {
             _lastPresentedSize = null;
             ShowPlaceholder("Text source");
