@@ -38,7 +38,7 @@ public sealed partial class InspectorControl : UserControl
     /// <summary>
     /// Keeps the row's reset button in step with whether its field differs from the default.
     /// </summary>
-    internal static void TrackResetState(UnitNumberField field, EditorRow row)
+    internal static void BindFieldRow(UnitNumberField field, EditorRow row)
     {
         void Sync() => row.CanReset = field.DiffersFromDefault;
 

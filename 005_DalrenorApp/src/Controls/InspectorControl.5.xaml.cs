@@ -90,6 +90,7 @@ public sealed partial class InspectorControl
         GradeGainMBox.ScrubCompleted += Grade_ScrubCompleted;
         GradeLutIntensityBox.ScrubCompleted += Grade_ScrubCompleted;
         TextAnimPerWordBox.ScrubCompleted += Numeric_ScrubCompleted;
+        TextAnimPerWordBox.ValueChanged += TextFields_ValueChanged;
         StartBox.LostFocus += Numeric_LostFocus;
         StartBox.CommitRequested += Numeric_CommitRequested;
         DurationBox.LostFocus += Numeric_LostFocus;

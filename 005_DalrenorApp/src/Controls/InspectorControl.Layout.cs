@@ -170,14 +170,6 @@ public sealed partial class InspectorControl
         HookLayoutEvents();
     }
 
-    /// <summary>A field row's reset button puts the field back to its spec's default, and shows
-    /// only while the field differs from it.</summary>
-    private static void BindFieldRow(UnitNumberField field, EditorRow row)
-    {
-        row.ResetRequested += (_, _) => field.ResetToDefault();
-        TrackResetState(field, row);
-    }
-
     /// <summary>
     /// One keyframe row: the count, whether the playhead stands on a key (the stamp's diamond),
     /// and whether a key lies before or after the playhead (the arrows). A status equal to the last

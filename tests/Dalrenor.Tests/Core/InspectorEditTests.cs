@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Dalrenor.Core.Editing;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
@@ -127,6 +128,30 @@ public class InspectorEditTests
         Assert.Equal(points.Select(p => (p.X, p.Y)), loaded!.Master.Select(p => (p.X, p.Y)));
         var hue = new HueCurves { HueVsSat = PointCurveEditor.Upsert(PointCurveEditor.NeutralHue, 0.25, 0.9) };
         Assert.Equal(0.9, HueCurves.Decode(hue.Encoded())!.HueVsSat[1].Y, 6);
+    }
+
+    [Fact]
+    public void TextTabWritesContentStyleAndAnimationToTextClipsOnly()
+    {
+        var (session, image) = OpenWithClip();
+        var text = new Clip { MediaType = ClipType.text, SourceClipType = ClipType.text, StartFrame = 60, DurationFrames = 60, TextContent = "Hi" };
+        Assert.True(EditCommands.AddClip(session, 0, text).Ok);
+        var patch = new TextPatch
+        {
+            HasContent = true, Content = "Hello",
+            Style = new TextStylePatch { FontSize = 72, Alignment = TextAlignment.Left },
+            SetAnimation = true, Animation = new TextAnimation { Preset = "popIn" },
+        };
+        Assert.True(TextClipCommands.UpdateText(session, [text.Id], null, patch, out var touched, out _).Ok);
+        Assert.Equal([text.Id], touched);
+
+        text = session.ActiveTimeline.Tracks[0].Clips.Single(c => c.Id == text.Id);
+        var style = JsonSerializer.Deserialize<TextStyle>(text.TextStyle!.Value.GetRawText(), JsonOptions.ForProject)!;
+        var animation = JsonSerializer.Deserialize<TextAnimation>(text.TextAnimation!.Value.GetRawText(), JsonOptions.ForProject)!;
+        Assert.Equal(("Hello", 72.0, TextAlignment.Left, "popIn"), (text.TextContent, style.FontSize, style.Alignment, animation.Preset));
+        patch.Content = "Bye";
+        Assert.False(TextClipCommands.UpdateText(session, [text.Id, image.Id], null, patch, out _, out _).Ok);
+        Assert.Equal("Hello", text.TextContent);
     }
 
     [Fact]
