@@ -21,10 +21,10 @@ public sealed partial class InspectorControl
     {
         InitializeIcons();
 
-        foreach (var (tag, title) in CanvasSizePresets.Qualities.Select(q => (q.Tag, q.Tag)).Append(("custom", "Custom")))
-            SettingsQualityBox.Items.Add(tag == "custom" ? Item(SettingsQualityCustomItem, title, tag) : Item(new ComboBoxItem(), title, tag));
-        foreach (var (tag, title) in CanvasSizePresets.Aspects.Append(("custom", "Custom")))
-            SettingsAspectBox.Items.Add(tag == "custom" ? Item(SettingsAspectCustomItem, title, tag) : Item(new ComboBoxItem(), title, tag));
+        AddItems(SettingsQualityBox, CanvasSizePresets.Qualities.Select(q => (q.Tag, q.Tag)).ToArray());
+        SettingsQualityBox.Items.Add(Item(SettingsQualityCustomItem, "Custom", "custom"));
+        AddItems(SettingsAspectBox, CanvasSizePresets.Aspects.ToArray());
+        SettingsAspectBox.Items.Add(Item(SettingsAspectCustomItem, "Custom", "custom"));
         AddItems(SettingsTimecodeBox, ("NDF", "Non-drop frame"), ("DF", "Drop frame"));
         AddItems(TransitionCurveBox, ("linear", "Linear"), ("smooth", "Smooth"));
         AddItems(BlendModeBox, EditCommands.BlendModes.Select(m => (m, char.ToUpperInvariant(m[0]) + m[1..])).ToArray());
@@ -93,7 +93,7 @@ public sealed partial class InspectorControl
         Add(MediaAssetPathActions, RelinkMediaAssetBtn, RevealMediaPathBtn, CopyMediaPathBtn);
         Add(MediaAssetUsageContent, MediaAssetUsageList, MediaAssetRevealInTimelineBtn);
 
-        Add(ProjectPanel, ProjectNameText, Across(mediaPathLinkIcon, ProjectPathTooltipHost), ProjectPathActions,
+        Add(ProjectPanel, ProjectNameText, ProjectPathTooltipHost, ProjectPathActions,
             ProjectDurationText, ProjectTimelineCountText, ProjectAttentionCard, SettingsResolutionText,
             Labeled("Quality", SettingsQualityBox), Labeled("Aspect", SettingsAspectBox), Labeled("Frame rate", SettingsFpsBox),
             SettingsTimecodeLabel, SettingsTimecodeBox, SettingsCustomFpsLabel, SettingsCustomFpsBox);
@@ -105,7 +105,7 @@ public sealed partial class InspectorControl
             MediaAssetSubtitle, MediaAssetSwatchHost, Across(MediaAssetTagsHost, MediaAssetAddTagBox, MediaAssetAddTagBtn),
             Labeled("Kind", MediaAssetKind), Across(MediaAssetDimLabel, MediaAssetDimensions), Labeled("Duration", MediaAssetDuration),
             Labeled("Added", MediaAssetDateAdded), Labeled("Folder", MediaAssetFolder), MediaAssetSourcePill, MediaAssetId,
-            Across(mediaAssetLinkIcon, MediaAssetPathTooltipHost), MediaAssetPathActions,
+            Across(mediaPathLinkIcon, MediaAssetPathTooltipHost), MediaAssetPathActions,
             Across(mediaAssetTimelineIcon, MediaAssetUsageSummary), MediaAssetUsageEmpty, MediaAssetUsageContent);
         MediaAssetDimLabel.Text = "Size";
 
