@@ -774,16 +774,16 @@ public static class EditorDialogs
     {
         switch (item.Concern)
         {
-            case Dalrenor.Core.IO.ExternalMediaConcern.Network:
+            case Dalrenor.Core.IO.ExternalMediaConcern.NetworkLocation:
                 return "On a network location. Allowing it lets Dalrenor connect there.";
-            case Dalrenor.Core.IO.ExternalMediaConcern.WrongType:
+            case Dalrenor.Core.IO.ExternalMediaConcern.TypeMismatch:
                 return $"Its file type does not match this {item.Type} media. " +
                        "If it belongs here, relink it from its media row.";
-            case Dalrenor.Core.IO.ExternalMediaConcern.Unsupported:
+            case Dalrenor.Core.IO.ExternalMediaConcern.NotAFullPath:
                 return "Not a full path on this PC (a Mac path, for example). Relink it from its media row.";
-            case Dalrenor.Core.IO.ExternalMediaConcern.NotAFile:
+            case Dalrenor.Core.IO.ExternalMediaConcern.DevicePath:
                 return "Not an ordinary file path. Dalrenor never allows these.";
-            case Dalrenor.Core.IO.ExternalMediaConcern.Redirected:
+            case Dalrenor.Core.IO.ExternalMediaConcern.TargetChanged:
                 // The message names the new target when NowLeadsTo has one, and a more general
                 // line when it doesn't.
                 return item.NowLeadsTo is { } to

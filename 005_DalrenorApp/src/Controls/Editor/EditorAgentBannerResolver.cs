@@ -50,7 +50,7 @@ public static class EditorAgentBannerResolver
             var classification = SelectionSemantics.Classify(
                 clips.Select(c => (c.Id, c.MediaType, c.LinkGroupId)).ToList(),
                 primaryClipId);
-            if (classification.Kind is SelectionSemantics.Kind.SingleClip or SelectionSemantics.Kind.LinkedGroup)
+            if (classification.Kind is SelectionSemantics.Kind.Single or SelectionSemantics.Kind.LinkedPair)
             {
                 // Falls back from the classified primary to the caller's primary to any selected
                 // id, so a target always exists; the clip itself may still be missing, which

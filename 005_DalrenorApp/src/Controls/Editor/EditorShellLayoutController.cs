@@ -699,7 +699,9 @@ public sealed class EditorShellLayoutController
             windowHeight,
             _h.GetPreviewActualWidth(),
             _h.GetTimelineLanesHeight(),
-            TimelineChromeHeight);
+            TimelineChromeHeight,
+            220,
+            _h.TimelineRow.MinHeight);
         // Changes under 1 pixel are skipped so repeated fits do not keep queueing saves.
         if (_h.TimelineRow.Height.IsAbsolute && Math.Abs(_h.TimelineRow.Height.Value - next) < 1)
         {

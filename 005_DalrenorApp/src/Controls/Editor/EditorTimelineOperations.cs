@@ -39,7 +39,7 @@ public static class EditorTimelineOperations
         new TextStylePatch { FontSize = 64, IsBold = true }.ApplyTo(style);
         var result = TextClipCommands.AddTexts(session,
         [
-            new TextClipSpec(null, playheadFrame, end, "Title", style)
+            new TextClipSpec(null, playheadFrame, end, "Title", style, Transform: null!, Animation: null!)
         ], out var ids);
         if (!result.Ok)
             return (false, null, result.Error ?? "Add Text failed");

@@ -12,6 +12,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.UI.Input;
 using Microsoft.UI.Dispatching;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
@@ -387,14 +388,14 @@ public sealed partial class EditorTitleBarControl : UserControl, IEditorPanelSur
         {
             // Prefers the job that is actually exporting; otherwise the first pending job stands
             // for the queue.
-            var active = pending.FirstOrDefault(j => j.State == ExportJobState.Exporting) ?? pending[0];
+            var active = pending.FirstOrDefault(j => j.State == ExportJobState.Rendering) ?? pending[0];
             // Progress is scaled from a fraction. Math.Round uses banker's rounding, so 12.5
             // becomes 12.
             var pct = (int)Math.Round(active.Progress * 100);
-            ExportQueueLabel.Text = active.State == ExportJobState.Exporting
+            ExportQueueLabel.Text = active.State == ExportJobState.Rendering
                 ? $"Export {pct}%"
                 : $"Queued {pending.Count}";
-            ExportQueueDot.Background = active.State == ExportJobState.Exporting
+            ExportQueueDot.Background = active.State == ExportJobState.Rendering
                 ? AppTheme.Status.WarningBrush
                 : AppTheme.Accent.TimecodeBrush;
             ToolTipService.SetToolTip(ExportQueueButton,
@@ -423,7 +424,7 @@ public sealed partial class EditorTitleBarControl : UserControl, IEditorPanelSur
             return;
         }
 
-        if (recent?.State == ExportJobState.Canceled)
+        if (recent?.State == ExportJobState.Cancelled)
         {
             ExportQueueLabel.Text = "Canceled";
             ExportQueueDot.Background = AppTheme.Text.MutedBrush;

@@ -242,7 +242,7 @@ public sealed partial class EditorPage
             Frame?.Navigate(typeof(HomePage));
             return;
         }
-        (App.MainAppWindow as MainWindow)?.ApplyWindowSizing(true, preserveViewport: false);
+        (App.MainAppWindow as MainWindow)?.ApplyWindowSizing(true, initial: true);
         AppSession.Current.SessionChanged += OnAppSessionChanged;
         BindSession();
         InstallEditorTitleBar();
@@ -333,7 +333,7 @@ public sealed partial class EditorPage
         SyncShellChromeMetadata(installTitleBar: true);
         foreach (var surface in _surfaces)
             surface.BindSession(session);
-        TimelineHeaderBar.SyncTimelineTabs(_vm.TimelineTabs, session.ProjectFile.Timelines.Count, scrollActiveTabIntoView: true);
+        TimelineHeaderBar.SyncTimelineTabs(_vm.TimelineTabs, session.ProjectFile.Timelines.Count);
         // Binding Timeline and Preview moves their playheads; the guard stops those changes from
         // ping-ponging between them and is cleared in finally even if a bind throws.
         _syncingPlayhead = true;
@@ -377,7 +377,7 @@ public sealed partial class EditorPage
         try
         {
             Timeline.Rebuild();
-            Preview.Bind(session, resetPreview: false);
+            Preview.Bind(session, resetMonitor: false);
             Preview.SyncMediaSourceTabs();
             Inspector.Bind(session);
             BroadcastPlayhead(Timeline.PlayheadFrame);
@@ -653,11 +653,11 @@ public sealed partial class EditorPage
                 FlushAllPendingEdits();
                 // Adding a track does not call RefreshAfterEdit here; it depends on the session
                 // Changed signal to refresh.
-                Timeline.TryAddTrack(ClipType.Video);
+                Timeline.TryAddTrack(ClipType.video);
                 break;
             case EditorCommand.AddAudioTrack:
                 FlushAllPendingEdits();
-                Timeline.TryAddTrack(ClipType.Audio);
+                Timeline.TryAddTrack(ClipType.audio);
                 break;
             case EditorCommand.AddTextAtPlayhead:
                 FlushAllPendingEdits();
@@ -690,9 +690,9 @@ public sealed partial class EditorPage
                 // Maximize hides the other panels, so it is undone before they are shown.
                 if (_layout.IsMaximized)
                     _layout.RestoreLayoutFromMaximize();
-                _layout.ShowPanel(EditorShellPanel.Media, focus: true);
-                _layout.ShowPanel(EditorShellPanel.Inspector, focus: true);
-                _layout.ShowPanel(EditorShellPanel.Agent, focus: true);
+                _layout.ShowPanel(EditorShellPanel.Media, forceVisible: true);
+                _layout.ShowPanel(EditorShellPanel.Inspector, forceVisible: true);
+                _layout.ShowPanel(EditorShellPanel.Agent, forceVisible: true);
                 StatusText.Text = "Media, Inspector, and Tools shown";
                 break;
             case EditorCommand.MaximizeFocusedPanel:
@@ -705,13 +705,13 @@ public sealed partial class EditorPage
                 _layout.ApplyLayoutPreset(EditorLayoutPreset.Default);
                 break;
             case EditorCommand.LayoutMedia:
-                _layout.ApplyLayoutPreset(EditorLayoutPreset.MediaFocus);
+                _layout.ApplyLayoutPreset(EditorLayoutPreset.Media);
                 break;
             case EditorCommand.LayoutVertical:
-                _layout.ApplyLayoutPreset(EditorLayoutPreset.VerticalVideo);
+                _layout.ApplyLayoutPreset(EditorLayoutPreset.Vertical);
                 break;
             case EditorCommand.LayoutPreview:
-                _layout.ApplyLayoutPreset(EditorLayoutPreset.PreviewOnly);
+                _layout.ApplyLayoutPreset(EditorLayoutPreset.Preview);
                 break;
             case EditorCommand.ZoomIn:
                 Timeline.ZoomIn();
@@ -752,7 +752,7 @@ public sealed partial class EditorPage
     {
         if (_layout.IsMaximized)
             _layout.RestoreLayoutFromMaximize();
-        _layout.ShowPanel(panel);
+        _layout.ShowPanel(panel, forceVisible: false);
     }
 
     /// <summary>
@@ -1365,12 +1365,12 @@ public sealed partial class EditorPage
             return;
 
         // Undo/redo fallback for keys that were not routed in the preview pass, routed as if from
-        // the shell surface with slider transform undo disabled.
+        // the shell surface with no drop-down open.
         if (e.Key is VirtualKey.Z or VirtualKey.Y && ctrl)
         {
             RunHistory(EditorUndoRouting.Route(
                 EditorKeySurface.Shell,
-                slidersAllowTransformUndo: false,
+                dropDownOpen: false,
                 (char)e.Key,
                 ctrl,
                 shift));
@@ -1679,7 +1679,7 @@ public sealed partial class EditorPage
         _layout.SetFocusedPanel(EditorShellPanel.Media);
 
     private void MediaRail_ShowMediaPanelRequested(object? sender, EventArgs e) =>
-        _layout.ShowPanel(EditorShellPanel.Media, focus: true);
+        _layout.ShowPanel(EditorShellPanel.Media, forceVisible: true);
 
     private async void Inspector_RelinkRequested(object? sender, string focusMediaId)
     {
@@ -1776,7 +1776,7 @@ public sealed partial class EditorPage
     // inspector
     private void Inspector_ShowOfflineInMediaRequested(object? sender, EventArgs e)
     {
-        _layout.ShowPanel(EditorShellPanel.Media, focus: true);
+        _layout.ShowPanel(EditorShellPanel.Media, forceVisible: true);
         MediaRail.ShowOfflineMedia();
         _layout.SetFocusedPanel(EditorShellPanel.Media);
     }
@@ -1792,7 +1792,7 @@ public sealed partial class EditorPage
 
     private void MediaRail_CaptionAgentRecipeRequested(object? sender, string prompt)
     {
-        _layout.ShowPanel(EditorShellPanel.Agent, focus: true);
+        _layout.ShowPanel(EditorShellPanel.Agent, forceVisible: true);
         Agent.ShowChatTab();
         if (!Agent.IsChatConfigured)
         {
@@ -1825,7 +1825,7 @@ public sealed partial class EditorPage
     {
         var kind = Enum.TryParse<ClipType>(item.Kind, ignoreCase: true, out var parsed)
             ? parsed
-            : item.IsVisual ? ClipType.Video : ClipType.Audio;
+            : item.IsVisual ? ClipType.video : ClipType.audio;
         Preview.OpenSourceTab(item.Id, item.Name, kind, item.DurationSeconds);
         _layout.SetFocusedPanel(EditorShellPanel.Preview);
         StatusText.Text = item.IsOffline
