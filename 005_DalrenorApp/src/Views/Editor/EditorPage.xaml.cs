@@ -575,6 +575,15 @@ public sealed partial class EditorPage
                 FlushAllPendingEdits();
                 AddMarkerAtPlayhead();
                 break;
+            case EditorCommand.DetectShotCuts:
+            case EditorCommand.DetectAudioMoments:
+            case EditorCommand.FindSimilarFrames:
+            case EditorCommand.ClearDetectedMarkers:
+                _ = Controls.MediaPanel.MomentDetectionUi.TryExecuteTimelineCommandAsync(
+                    command, XamlRoot, DispatcherQueue, AppSession.Current.Session, Timeline.PlayheadFrame,
+                    FlushAllPendingEdits, TitleBar.SetMomentDetectionProgress, status => StatusText.Text = status,
+                    RefreshAfterEdit, (title, body) => EditorDialogs.ShowSimpleAsync(XamlRoot, title, body));
+                break;
             case EditorCommand.MarkIn:
                 FlushAllPendingEdits();
                 ApplyMark(markInPoint: true);
