@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Dalrenor.Tests.App;
 
-/// <summary>The home page's jobs end in these library calls (through the App's AppSession, which the tests can't
+/// <summary>The home page's jobs, and the editor page's Save As and Close, end in these library calls (through the App's AppSession, which the tests can't
 /// load): each test makes the call the way AppSession makes it, on a registry and projects folder of its own. The
 /// registry path is process-wide, so these tests share the MCP tests' collection and never run beside them.</summary>
 [Collection("ProjectHub")]
@@ -136,5 +136,49 @@ public sealed class HomeProjectJobsTests : IDisposable
 
         Assert.Equal(1, ProjectRegistry.RemoveMissing());
         Assert.Equal("Here", Assert.Single(ProjectRegistry.Load()).Name);
+    }
+
+    [Fact]
+    public void SaveAsWritesANewPackageWithTheMediaAndListsIt()
+    {
+        var first = CreateProject("Cut");
+        var session = ProjectSession.Open(first);
+        File.WriteAllBytes(Path.Combine(first, "media", "still.png"), [1, 2, 3]);
+        Assert.True(EditCommands.AddMarker(session, 12, "beat").Ok);
+
+        var copy = ProjectConstants.AllocateUniquePackagePath(_root, "Cut");
+        session.Save(copy);
+        ProjectRegistry.Register(copy);
+
+        Assert.NotEqual(first, copy);
+        Assert.Equal(copy, session.PackagePath);
+        Assert.False(session.IsDirty);
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(Path.Combine(copy, "media", "still.png")));
+        Assert.Single(ProjectSession.Open(copy).ActiveTimeline.Markers);
+        Assert.Empty(ProjectSession.Open(first).ActiveTimeline.Markers);
+        Assert.Equal(2, ProjectRegistry.Load().Count);
+    }
+
+    [Fact]
+    public void CloseSavesTheProjectAndTellsTheEditorItIsGone()
+    {
+        var path = CreateProject("Open");
+        ProjectHub.ActiveSession = ProjectSession.Open(path);
+        Assert.True(EditCommands.AddMarker(ProjectHub.ActiveSession!, 5).Ok);
+        var changes = 0;
+        EventHandler counted = (_, _) => changes++;
+        ProjectHub.ActiveSessionChanged += counted;
+        try
+        {
+            ProjectHub.ActiveSession!.Save((string?)null);
+            ProjectHub.ActiveSession = null;
+        }
+        finally
+        {
+            ProjectHub.ActiveSessionChanged -= counted;
+        }
+
+        Assert.Equal(1, changes);
+        Assert.Single(ProjectSession.Open(path).ActiveTimeline.Markers);
     }
 }
