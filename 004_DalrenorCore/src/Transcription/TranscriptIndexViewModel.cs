@@ -100,6 +100,35 @@ public sealed class TranscriptIndexViewModel
     }
 
     /// <summary>
+    /// Deletes the cached transcripts of the timeline's speech media, leaving the clips as they are.
+    /// </summary>
+    public static void ClearCachedForTimeline(ProjectSession session)
+    {
+        ArgumentNullException.ThrowIfNull(session);
+        foreach (var path in SpeechMediaPaths(session))
+            File.Delete(TranscriptDiskCache.PathForKey(TranscriptDiskCache.KeyForPath(path)));
+    }
+
+    /// <summary>
+    /// The run of consecutive words on one track around the anchor word (from the first word when
+    /// there is no anchor), as word indexes, so that a whole selection stays cuttable by
+    /// <see cref="CreateCutPlan"/>; null for an unknown anchor or an empty transcript.
+    /// </summary>
+    public (int First, int Last)? SelectableRangeForTrack(int? anchorWordIndex)
+    {
+        var position = anchorWordIndex is { } index ? Words.ToList().FindIndex(w => w.Index == index) : 0;
+        if (position < 0 || position >= Words.Count)
+            return null;
+        var track = Words[position].TrackIndex;
+        int first = position, last = position;
+        while (first > 0 && Words[first - 1].TrackIndex == track)
+            first--;
+        while (last < Words.Count - 1 && Words[last + 1].TrackIndex == track)
+            last++;
+        return (Words[first].Index, Words[last].Index);
+    }
+
+    /// <summary>
     /// Matching is on the word's Index value, not its list position; an unknown index yields null.
     /// </summary>
     public int? SeekFrameForWord(int wordIndex) =>

@@ -93,7 +93,7 @@ public sealed partial class AiEditControl : UserControl
         GenerationPanelRequests.Open(new GenerationPanelRequest(kind, source, operation, PromptBox.Text));
     }
 
-    private void GenerateImage_Click(object sender, RoutedEventArgs e) => Open(GenerationKind.StillImage);
+    private void GenerateImage_Click(object sender, RoutedEventArgs e) => Open(GenerationKind.Image);
     private void GenerateVideo_Click(object sender, RoutedEventArgs e) => Open(GenerationKind.Video);
 
     /// <summary>
@@ -101,7 +101,7 @@ public sealed partial class AiEditControl : UserControl
     /// source.
     /// </summary>
     private void EditImage_Click(object sender, RoutedEventArgs e) =>
-        Open(GenerationKind.StillImage, "edit_image", _mediaRef);
+        Open(GenerationKind.Image, "edit_image", _mediaRef);
 
     /// <summary>
     /// The named argument skips the operation parameter, leaving it null.
