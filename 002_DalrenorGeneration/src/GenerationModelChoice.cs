@@ -7,7 +7,11 @@ public sealed record GenerationModelChoice(
     string Id,
     string Name,
     bool RequiresReferences,
-    string MarkKey = "");
+    string MarkKey = "")
+{
+    /// <summary>The row's tooltip and automation name.</summary>
+    public string Detail => RequiresReferences ? Name + " (requires references)" : Name;
+}
 
 /// <summary>Grouped model options for pickers.</summary>
 public sealed record GenerationModelSection(

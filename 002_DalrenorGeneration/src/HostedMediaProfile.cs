@@ -37,6 +37,8 @@ public sealed class HostedMediaInputSlot
     public List<string> Kinds { get; set; } = new();
     public int Min { get; set; }
     public int Max { get; set; }
+    /// <summary>Settings that the sources in this slot decide, such as a duration taken from a source video.</summary>
+    public List<string> Settings { get; set; } = new();
 }
 
 /// <summary>A setting a model takes; values travel as text and the default as the gateway writes it.</summary>
@@ -48,6 +50,9 @@ public sealed class HostedMediaSettingOption
     public List<string> AllowedValues { get; set; } = new();
     /// <summary>The operations the setting applies to; null or empty means all.</summary>
     public List<string>? Operations { get; set; }
+
+    /// <summary>The values a user picks from: the allowed values, without the "(omitted)" marker of no value.</summary>
+    public IEnumerable<string> ChoiceValues() => AllowedValues.Where(v => v != "(omitted)");
 }
 
 /// <summary>The largest upload the gateway takes per media kind.</summary>

@@ -8,6 +8,9 @@ public sealed record CreditBalance(long Total, long Reserved, long Available)
 
     /// <summary>The next batch of credits to expire, or null when none will.</summary>
     public CreditExpiry? NextExpiry { get; init; }
+
+    /// <summary>Whether the credits available now pay for a price.</summary>
+    public bool CanCover(long credits) => Available >= credits;
 }
 
 /// <summary>A number of credits that expire at a given time.</summary>

@@ -101,24 +101,24 @@ public sealed partial class GenerationComposer
                 rows.AddChild(tabs);
             }
             var query = searchBox.Text.Trim();
-            var models = ModelsForKind().Where(m => query.Length == 0 || m.SearchText.Contains(query, StringComparison.OrdinalIgnoreCase));
+            var models = ModelsForKind().Where(m => query.Length == 0 || m.Name.Contains(query, StringComparison.OrdinalIgnoreCase));
             // With no image tabs, or a concrete model tab selected, image rows are narrowed to the
             // default entry and the current image model.
             if (tabs is null || tabs.SelectedIndex > 0)
-                models = models.Where(m => m.Kind != GenerationKind.Image || m.Id == "dalrenor-default" || (ImageModel?.Id == m.Id));
+                models = models.Where(m => _kind != GenerationKind.Image || m.Id == "dalrenor-default" || (ImageModel?.Id == m.Id));
             if (_imageCatalog is not null && _kind == GenerationKind.Image && tabs is null)
                 models = models.Where(m => m.Id == "dalrenor-default" || m.Id == ImageModel?.Id);
             // Tab 0 ("Auto model") shows only the default image entry.
             var onlyDefaultImage = _kind == GenerationKind.Image && tabs?.SelectedIndex == 0;
             if (onlyDefaultImage) models = models.Where(m => m.Id == "dalrenor-default");
             var filtered = models.ToList();
-            if (filtered.Count == 0) rows.AddChild(DalrenorMenu.Empty("No models match."));
+            if (filtered.Count == 0) rows.AddChild(Label("No models match.", 12));
             // Rows are emitted only from grouped media models; in image mode, or without a media
             // catalog, the list only shows the segmented tabs or the empty note.
-            foreach (var group in _mediaCatalog is null || _kind == GenerationKind.Image ? Array.Empty<GenerationModelGroup>() : GenerationModelGrouping.Group(filtered))
+            foreach (var group in _mediaCatalog is null || _kind == GenerationKind.Image ? Array.Empty<GenerationModelSection>() : GenerationModelGrouping.Group(filtered))
             {
                 if (GenerationModelGrouping.ShouldShowHeader(group))
-                    rows.AddChild(DalrenorMenu.Section(group.Label));
+                    rows.AddChild(DalrenorMenu.Heading(group.Title));
                 foreach (var item in group.Models)
                 {
                     var row = DalrenorMenu.SelectRow(item.Name, item.Id == _modelId, item.Detail, false);

@@ -200,7 +200,7 @@ public sealed partial class GenerationComposer : UserControl
             box.Items.Add(new ComboBoxItem { Content = "Custom size…", Tag = "\0custom" });
         }
         box.SelectedItem = box.Items.OfType<ComboBoxItem>()
-            .FirstOrDefault(item => (string?)item.Tag == resolution.SelectedValue)
+            .FirstOrDefault(item => (string?)item.Tag == resolution.Selected)
             ?? box.Items[0];
         AutomationProperties.SetName(box, SettingLabel(name));
         ToolTipService.SetToolTip(box, resolution.Hint);
@@ -264,8 +264,8 @@ public sealed partial class GenerationComposer : UserControl
                         // 8192x8192 opens as 4096x4096; the reader's Validate call still applies
                         // the real limits.
                         const decimal minimum = 256, maximum = 4096;
-                        width.Value = Math.Clamp(selectedWidth, minimum, maximum);
-                        height.Value = Math.Clamp(selectedHeight, minimum, maximum);
+                        width.Value = (double)Math.Clamp(selectedWidth, minimum, maximum);
+                        height.Value = (double)Math.Clamp(selectedHeight, minimum, maximum);
                     }
                 }
                 custom.Visibility = Visibility.Visible;
@@ -301,7 +301,7 @@ public sealed partial class GenerationComposer : UserControl
             // Validate may throw, and ReadSettings callers get that exception.
             var selectedWidth = (int)width.Value;
             var selectedHeight = (int)height.Value;
-            resolution.Validate(selectedWidth, selectedHeight);
+            resolution.Read(ResolutionChoices.Custom, selectedWidth, selectedHeight);
             return JsonValue.Create($"{selectedWidth}x{selectedHeight}");
         };
         // Returns null when nothing is selected or the tag is not a string.

@@ -37,19 +37,19 @@ public sealed partial class GenerationComposer : UserControl
             // Changing the operation rebuilds model state before the limit and mask options below
             // are read, so they reflect editing.
             _operation = "edit_image";
-            RebuildModelState(focusPrompt: false);
+            RebuildModelState();
         }
         StackPanel body = new() { Spacing = 6 };
         var sources = _project.Manifest.Entries
             .Where(e => string.IsNullOrEmpty(e.GenerationStatus)
-                && (e.Type == ClipType.Image
-                    || (_kind is GenerationKind.Generation or GenerationKind.Upscale
-                        && e.Type is ClipType.GeneratedImage or ClipType.GeneratedStillFrame)))
+                && (e.Type == ClipType.image
+                    || (_kind is GenerationKind.Image or GenerationKind.Upscale
+                        && e.Type is ClipType.image)))
             .ToList();
         // An operation that does not declare MaxInputs, or a composer with no image model, falls
         // back to 9 for generation and upscale and 1 otherwise.
         int limit = ImageModel?.Operation(_operation!)?.MaxInputs
-            ?? (_kind is GenerationKind.Generation or GenerationKind.Upscale ? 9 : 1);
+            ?? (_kind is GenerationKind.Image or GenerationKind.Upscale ? 9 : 1);
         body.Children.Add(DalrenorMenu.Title(_kind == GenerationKind.Upscale ? "Source to upscale" : $"Source images · up to {limit}"));
         if (limit == 0)
             body.Children.Add(Label("This operation does not accept source images.", 12));
@@ -96,7 +96,7 @@ public sealed partial class GenerationComposer : UserControl
             ComboBox picker = new() { Header = "Mask (optional)", HorizontalAlignment = HorizontalAlignment.Stretch };
             picker.Items.Add(new ComboBoxItem { Content = "No mask", Tag = "" });
             // Only imported images can be masks; generated images listed as sources are excluded.
-            foreach (MediaManifestEntry asset in sources.Where(a => a.Type == ClipType.Image))
+            foreach (MediaManifestEntry asset in sources.Where(a => a.Type == ClipType.image))
                 picker.Items.Add(SourceItem(asset));
             picker.SelectedItem = picker.Items.OfType<ComboBoxItem>()
                     .FirstOrDefault(i => (string?)i.Tag == _mask)
@@ -111,7 +111,7 @@ public sealed partial class GenerationComposer : UserControl
             };
             body.Children.Add(picker);
         }
-        ShowPopover(_referencesButton, body, wide: false);
+        ShowPopover(_referencesButton, body, list: false);
     }
 
     void RefreshSources()

@@ -80,9 +80,9 @@ public sealed partial class GenerationComposer : UserControl
         // The operation is inferred from the kind and the asset type; for Audio every source is
         // treated as a voice-isolation input.
         var wanted = _kind == GenerationKind.Upscale
-            ? asset.Type == ClipType.Image ? "upscale_image" : "upscale_video"
+            ? asset.Type == ClipType.image ? "upscale_image" : "upscale_video"
             : _kind == GenerationKind.Video
-                ? asset.Type == ClipType.Image ? "image_to_video" : "video_edit"
+                ? asset.Type == ClipType.image ? "image_to_video" : "video_edit"
                 : "audio_isolation";
         var models = _mediaCatalog.Models.Where(m => m.Category == _kind.ToString().ToLowerInvariant()
             && m.Operation(wanted) is { } match

@@ -139,7 +139,7 @@ public sealed partial class GenerationComposer : UserControl
             ["settings"] = settings,
             ["inputs"] = new JsonArray(_mediaReferences.Select(r => (JsonNode)new JsonObject
             {
-                ["role"] = r.Role, ["mediaRef"] = r.MediaRef
+                ["role"] = r.Role, ["mediaRef"] = r.SourceId
             }).ToArray())
         };
         ClearStaleQuoteMessage();
@@ -239,8 +239,8 @@ public sealed partial class GenerationComposer : UserControl
             {
                 Icon = asset.Type switch
                 {
-                    ClipType.Audio => Icons.MusicNote2,
-                    ClipType.Image => Icons.Image,
+                    ClipType.audio => Icons.MusicNote2,
+                    ClipType.image => Icons.Image,
                     _ => Icons.Video
                 },
                 Width = 18,
@@ -258,7 +258,7 @@ public sealed partial class GenerationComposer : UserControl
             Stretch = Microsoft.UI.Xaml.Media.Stretch.UniformToFill
         };
         // Images also get a bounded hover preview.
-        if (asset.Type == ClipType.Image)
+        if (asset.Type == ClipType.image)
         {
             var preview = new Microsoft.UI.Xaml.Controls.Image
             {
@@ -278,14 +278,14 @@ public sealed partial class GenerationComposer : UserControl
         // The cache is keyed by asset id. A null result is not cached, so a missing file is looked
         // up again next time.
         if (_sourceImages.TryGetValue(asset.Id, out var cached)) return cached;
-        if (asset.Type is not (ClipType.Video or ClipType.Image)) return null;
+        if (asset.Type is not (ClipType.video or ClipType.image)) return null;
         try
         {
             var path = _project?.Resolver.ResolvePath(asset);
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
             // An image is its own frame, not a timeline position.
             BitmapImage image;
-            if (asset.Type == ClipType.Image)
+            if (asset.Type == ClipType.image)
                 image = new BitmapImage(new Uri(path))
                 {
                     DecodePixelType = DecodePixelType.Logical,

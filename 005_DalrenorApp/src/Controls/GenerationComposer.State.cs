@@ -68,7 +68,7 @@ public sealed partial class GenerationComposer
     private string? _mask;
     private string _lastTrimmedPrompt = "";
     private readonly List<string> _references = new();
-    private readonly List<(string Role, string Id)> _mediaReferences = new();
+    private readonly List<(string Role, string SourceId)> _mediaReferences = new();
     private readonly Dictionary<string, Func<JsonNode?>> _settingReaders = new();
     private readonly Dictionary<string, FrameworkElement> _mediaSettingGroups = new();
     private ProjectSession? _project;

@@ -34,8 +34,8 @@ public sealed partial class GenerationComposer : Microsoft.UI.Xaml.Controls.User
         {
             (GenerationKind.Image, Icons.Image),
             (GenerationKind.Video, Icons.Video),
-            (GenerationKind.Music, Icons.MusicNote2),
-            (GenerationKind.Voice, Icons.Sparkle)
+            (GenerationKind.Audio, Icons.MusicNote2),
+            (GenerationKind.Upscale, Icons.Sparkle)
         })
         {
             // The kind is copied into a local because the click handler and the tab lookup both

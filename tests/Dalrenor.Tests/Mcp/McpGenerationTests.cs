@@ -1,4 +1,7 @@
 using Xunit;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Dalrenor.Generation;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.Mcp;
@@ -30,6 +33,34 @@ public sealed class McpGenerationTests
             var entry = session.Manifest.Entries.First(e => e.Id.StartsWith(id, StringComparison.OrdinalIgnoreCase));
             Assert.Equal(ToolExecutor.DemoGenerationStatus, status);
             Assert.True(File.Exists(Path.Combine(session.PackagePath!, ((MediaSource.ProjectSource)entry.Source).RelativePath)));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DALRENOR_USE_FAKE_GENERATION", null);
+            ToolExecutor.ResetGenerationService();
+        }
+    }
+
+    [Fact]
+    public void The_generate_panel_submits_a_provider_model_for_its_own_project_only()
+    {
+        Environment.SetEnvironmentVariable("DALRENOR_USE_FAKE_GENERATION", "true");
+        try
+        {
+            NewProjectWith();
+            var session = ProjectHub.ActiveSession!;
+            var models = Run("list_models")["models"]!.Deserialize<List<CatalogEntry>>(new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+            var model = models.First(m => m.Kind == GenerationKind.Image);
+            var (method, body) = GenerationComposerSubmission.BuildLegacySubmit(GenerationKind.Image, model.Id, "  a red kite ",
+                new JsonObject { ["aspect_ratio"] = "16:9" }, [], null);
+
+            var result = ToolExecutor.ExecuteGenerationForProject(session, method, body, "");
+            Assert.False(result.IsError, result.Content[0].Text);
+            Assert.Contains(session.Manifest.Entries, e => e.GenerationInput?.Prompt == "a red kite");
+
+            NewProjectWith();
+            var refused = ToolExecutor.ExecuteGenerationForProject(session, method, body, "");
+            Assert.True(refused.IsError);
         }
         finally
         {

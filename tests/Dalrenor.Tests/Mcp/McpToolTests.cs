@@ -133,6 +133,29 @@ public sealed class McpToolTests
     }
 
     [Fact]
+    public void The_export_dialog_writes_fcpxml_xmeml_and_a_dalrenor_package()
+    {
+        var refs = NewProjectWith(Red);
+        Run("add_clips", new { entries = new object[] { new { mediaRef = refs[0], startFrame = 30 } } });
+        Run("add_marker", new { frame = 10, name = "cue" });
+        var session = ProjectHub.ActiveSession!;
+        string stem = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+
+        var fcp = Dalrenor.Media.Export.FcpXmlExporter.Export(session.ActiveTimeline, session.Resolver, stem + ".fcpxml");
+        var clip = System.Xml.Linq.XDocument.Load(stem + ".fcpxml").Descendants("asset-clip").First(c => c.Attribute("lane")!.Value != "-1");
+        Assert.Equal(("30/30s", "90/30s"), (clip.Attribute("offset")!.Value, clip.Attribute("duration")!.Value));
+        Assert.Equal("markers", fcp.Omissions.Single().Kind);
+        Dalrenor.Media.Export.XmemlExporter.Export(session.ActiveTimeline, session.Resolver, stem + ".xml");
+        var item = System.Xml.Linq.XDocument.Load(stem + ".xml").Descendants("clipitem").First();
+        Assert.Equal(("30", "120"), (item.Element("start")!.Value, item.Element("end")!.Value));
+
+        var package = Dalrenor.Core.Export.DalrenorProjectExporter.Export(session.ProjectFile, session.Manifest,
+            session.PackagePath, stem + ".dalrenor", resolver: session.Resolver);
+        Assert.Equal((1, 0, 0), (package.CopiedInternal, package.Missing.Count, package.NotAllowed.Count));
+        Assert.Single(Directory.EnumerateFiles(stem + ".dalrenor", "*.mp4", SearchOption.AllDirectories));
+    }
+
+    [Fact]
     public void Presets_are_saved_listed_and_removed()
     {
         var refs = NewProjectWith(Red);

@@ -178,6 +178,9 @@ public static class DalrenorMenu
         return row;
     }
 
+    /// <summary>A segmented choice, starting on <paramref name="selectedIndex"/>.</summary>
+    public static SegmentedControl Segmented(IEnumerable<string> labels, int selectedIndex) => new(labels, selectedIndex);
+
     public static TextBox SearchBox(string placeholder, string automationName)
     {
         var box = new TextBox
