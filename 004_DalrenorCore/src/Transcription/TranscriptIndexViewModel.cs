@@ -100,6 +100,37 @@ public sealed class TranscriptIndexViewModel
     }
 
     /// <summary>
+    /// Drops the cached transcript of every speech file on the active timeline; the clips stay as
+    /// they are.
+    /// </summary>
+    public static void ClearCachedForTimeline(ProjectSession session)
+    {
+        ArgumentNullException.ThrowIfNull(session);
+        foreach (var path in SpeechMediaPaths(session))
+            File.Delete(TranscriptDiskCache.PathForKey(TranscriptDiskCache.KeyForPath(path)));
+    }
+
+    /// <summary>
+    /// The widest run of consecutive words on the anchor word's track (the first word's track when
+    /// there is no anchor), since a cut must stay on one track; null when the index is empty or the
+    /// anchor is unknown.
+    /// </summary>
+    public (int First, int Last)? SelectableRangeForTrack(int? anchorWordIndex)
+    {
+        var at = anchorWordIndex is { } anchor ? Words.ToList().FindIndex(w => w.Index == anchor) : 0;
+        if (at < 0 || at >= Words.Count)
+            return null;
+        var track = Words[at].TrackIndex;
+        var first = at;
+        var last = at;
+        while (first > 0 && Words[first - 1].TrackIndex == track)
+            first--;
+        while (last < Words.Count - 1 && Words[last + 1].TrackIndex == track)
+            last++;
+        return (Words[first].Index, Words[last].Index);
+    }
+
+    /// <summary>
     /// Matching is on the word's Index value, not its list position; an unknown index yields null.
     /// </summary>
     public int? SeekFrameForWord(int wordIndex) =>

@@ -454,7 +454,7 @@ public sealed partial class TranscriptIndexControl : UserControl
     /// Swallows the one Click a chip raises at the end of a drag.
     /// </summary>
     private bool _suppressNextWordClick;
-    private DispatcherQueueTimer? _busyTimer;
+    private Microsoft.UI.Dispatching.DispatcherQueueTimer? _busyTimer;
 
     /// <summary>
     /// SeekRequested carries a timeline frame. TimelineEdited follows every successful change to
@@ -479,7 +479,7 @@ public sealed partial class TranscriptIndexControl : UserControl
             _markerClearMenu,
             MarkerClearBtn,
             PopoutSide.Bottom,
-            PopoutAlignment.End);
+            PopoutAlignment.Right);
 
         // handledEventsToo: the word chips are Buttons, which mark pointer presses handled.
         TranscriptHost.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler(TranscriptHost_PointerPressed), handledEventsToo: true);
@@ -639,7 +639,7 @@ public sealed partial class TranscriptIndexControl : UserControl
             // view model null, and ApplySurface then chooses the matching empty message.
             TranscriptIndexAvailability availability = TranscriptIndexViewModel.Classify(session);
             TranscriptIndexViewModel? vm = null;
-            if (availability == TranscriptIndexAvailability.Ready)
+            if (availability == TranscriptIndexAvailability.Cached)
             {
                 vm = await TranscriptIndexViewModel.LoadCachedAsync(session, CancellationToken.None).ConfigureAwait(true);
             }
@@ -1073,9 +1073,9 @@ public sealed partial class TranscriptIndexControl : UserControl
         {
             return;
         }
-        // Only a Ready timeline has a cached transcript to clear. ApplySurface disables the button
+        // Only a Cached timeline has a cached transcript to clear. ApplySurface disables the button
         // under the same test.
-        if (TranscriptIndexViewModel.Classify(session) != TranscriptIndexAvailability.Ready)
+        if (TranscriptIndexViewModel.Classify(session) != TranscriptIndexAvailability.Cached)
         {
             return;
         }
@@ -1266,7 +1266,7 @@ public sealed partial class TranscriptIndexControl : UserControl
             // Builds a cut plan for the anchor–extent range with Balanced aggressiveness and
             // applies it to the session in one step. Exceptions from planning or applying go to
             // the error bar.
-            EditResult result = _vm.CreateCutPlan(anchor, extent, CutAggressiveness.Balanced).ApplyTo(session);
+            EditResult result = _vm.CreateCutPlan(anchor, extent, CutAggressiveness.balanced).ApplyTo(session);
             if (!result.Ok)
             {
                 ErrorBar.Message = result.Error ?? "Cut failed.";
@@ -1745,18 +1745,15 @@ public sealed partial class TranscriptIndexControl : UserControl
             marker.Note,
             marker.Frame,
             session.ActiveTimeline.Fps,
-            session.ActiveTimeline.UsesDropFrame,
-            marker.Kind,
-            marker.Score,
-            marker.EndFrame);
+            session.ActiveTimeline.UsesDropFrame);
         // A null result means the dialog was cancelled, and nothing changes.
         if (edit is null)
         {
             return;
         }
 
-        // Passes the name, color and note from the dialog. The other arguments are fixed values.
-        EditResult result = EditCommands.UpdateMarker(session, markerId, null, edit.Name, edit.ColorHex, edit.Note, null, null, null, false, false, false);
+        // Passes the name, color and note from the dialog; a null frame keeps the marker where it is.
+        EditResult result = EditCommands.UpdateMarker(session, markerId, null, edit.Name, edit.ColorHex, edit.Note);
         if (!result.Ok)
         {
             ErrorBar.Message = result.Error ?? "Could not edit marker.";
@@ -1780,9 +1777,9 @@ public sealed partial class TranscriptIndexControl : UserControl
         // marker list has been rebuilt.
         bool hasVisibleMarkers = markers.Count(MarkerPalette.MatchesActiveFilter) > 0;
         TranscriptIndexAvailability availability = session is null
-            ? TranscriptIndexAvailability.NoMedia
+            ? TranscriptIndexAvailability.NoSpeechMedia
             : TranscriptIndexViewModel.Classify(session);
-        bool canClearTranscript = session is not null && availability == TranscriptIndexAvailability.Ready;
+        bool canClearTranscript = session is not null && availability == TranscriptIndexAvailability.Cached;
 
         SearchBox.Visibility = _transcriptMode ? Visibility.Visible : Visibility.Collapsed;
         TranscriptActions.Visibility = _transcriptMode ? Visibility.Visible : Visibility.Collapsed;
@@ -1820,7 +1817,7 @@ public sealed partial class TranscriptIndexControl : UserControl
                 return;
             }
 
-            if (availability == TranscriptIndexAvailability.NoMedia)
+            if (availability == TranscriptIndexAvailability.NoSpeechMedia)
             {
                 EmptyTitle.Text = "No speech on the timeline";
                 EmptyBody.Text = "Add video or audio with a soundtrack, then generate a transcript from Captions.";
@@ -1828,7 +1825,7 @@ public sealed partial class TranscriptIndexControl : UserControl
                 return;
             }
 
-            if (availability == TranscriptIndexAvailability.Ready)
+            if (availability == TranscriptIndexAvailability.Cached)
             {
                 EmptyTitle.Text = "No spoken words in the current cuts";
                 EmptyBody.Text = "A transcript is cached, but none of it maps onto the clips on the timeline.";

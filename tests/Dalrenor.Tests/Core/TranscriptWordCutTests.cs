@@ -41,6 +41,11 @@ public class TranscriptWordCutTests
             Assert.True(plan.ApplyTo(session).Ok);
             Assert.Equal(330 - 27, tracks[audioTrack].Clips.Max(c => c.EndFrame));
             Assert.Equal(1, provider.TranscribeCallCount);
+            // Select all takes every word of the one track; clearing the transcript empties the cache.
+            Assert.Equal((0, 8), index.SelectableRangeForTrack(3));
+            Assert.Equal(TranscriptIndexAvailability.Cached, TranscriptIndexViewModel.Classify(session));
+            TranscriptIndexViewModel.ClearCachedForTimeline(session);
+            Assert.Equal(TranscriptIndexAvailability.UncachedSpeech, TranscriptIndexViewModel.Classify(session));
         }
         finally
         {
