@@ -17,6 +17,8 @@ public sealed class ExportJob
     }
 
     public string Id { get; } = Guid.NewGuid().ToString("N");
+    /// <summary>When the job was queued.</summary>
+    public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
     public string Kind { get; }
     public string OutputPath { get; }
     public ExportJobState State { get; private set; } = ExportJobState.Waiting;

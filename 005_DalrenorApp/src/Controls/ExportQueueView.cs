@@ -93,7 +93,7 @@ public sealed class ExportQueueView : UserControl
         {
             _state.Text = job.State switch
             {
-                ExportJobState.Queued => "Queued",
+                ExportJobState.Waiting => "Queued",
                 ExportJobState.Rendering => $"Rendering · {Math.Round(job.Progress * 100):0}%",
                 ExportJobState.Completed => "Export complete",
                 ExportJobState.Cancelled => "Export cancelled",
@@ -118,7 +118,7 @@ public sealed class ExportQueueView : UserControl
             // Progress is taken as a value from 0 to 1. For example, 0.425 shows as 42.5 on the
             // bar and as 43% in the state text.
             _progress.Value = job.Progress * 100;
-            _progress.IsIndeterminate = job.State == ExportJobState.Queued;
+            _progress.IsIndeterminate = job.State == ExportJobState.Waiting;
             _progress.Visibility = job.State.IsPending() ? Visibility.Visible : Visibility.Collapsed;
             _error.Text = job.Error ?? "";
             _error.Visibility = string.IsNullOrWhiteSpace(job.Error) ? Visibility.Collapsed : Visibility.Visible;

@@ -152,7 +152,7 @@ public sealed class ExportCoordinator
                         }
                     }
 
-                    var hardwareMode = choice.PreferHardware ? HardwareAccelerationMode.Preferred : HardwareAccelerationMode.Off;
+                    var hardwareMode = choice.PreferHardware ? HardwareAccelerationMode.PreferHardware : HardwareAccelerationMode.Software;
                     var exporter = new TimelineExporter(
                         CompositorFactory.Create(),
                         new ExportFrameSource(),
@@ -164,9 +164,9 @@ public sealed class ExportCoordinator
                     // Partial pictures are allowed only when the user chose "Export anyway" in the
                     // preflight dialog.
                     exporter.AllowPartialPicture = ranged.Proceed;
-                    // replaceOutput is true because the user has either confirmed the replace
+                    // overwrite is true because the user has either confirmed the replace
                     // prompt or no file existed when it was checked.
-                    var job = ToolExecutor.ExportQueue.EnqueueVideo(exporter, timeline, choice.Preset, outputPath, replaceOutput: true, true, choice.Range);
+                    var job = ToolExecutor.ExportQueue.EnqueueVideo(exporter, timeline, choice.Preset, outputPath, true, overwrite: true, choice.Range);
                     // The exporter is kept per job so the completion message can list clips
                     // dropped from the picture. The entry is removed when the job finishes.
                     _exportersByJob[job.Id] = exporter;
@@ -237,7 +237,7 @@ public sealed class ExportCoordinator
         }
 
         ReportStatus($"Exporting frame {choice.StillFrame}…");
-        var hardwareMode = UserPreferences.Load().ResolvePreferHardwareEncode() ? HardwareAccelerationMode.Preferred : HardwareAccelerationMode.Off;
+        var hardwareMode = UserPreferences.Load().ResolvePreferHardwareEncode() ? HardwareAccelerationMode.PreferHardware : HardwareAccelerationMode.Software;
         var exporter = new TimelineExporter(
             CompositorFactory.Create(),
             new ExportFrameSource(),
@@ -287,7 +287,7 @@ public sealed class ExportCoordinator
                         + " → " + job.OutputPath
                         + DroppedPictureSuffix(job.Id),
                     ExportJobState.Failed => "Export failed: " + (job.Error ?? "unknown"),
-                    ExportJobState.Canceled => "Export canceled",
+                    ExportJobState.Cancelled => "Export canceled",
                     _ => null
                 };
                 if (message is not null)
@@ -297,7 +297,7 @@ public sealed class ExportCoordinator
                 _exportersByJob.Remove(job.Id);
                 return;
             }
-            if (job.State == ExportJobState.Running)
+            if (job.State == ExportJobState.Rendering)
             {
                 // Progress is a fraction, for example 0.456 gives 46%.
                 var percent = (int)Math.Round(job.Progress * 100d);
@@ -397,7 +397,7 @@ public sealed class ExportCoordinator
             // The allowable set is built per pass because reviewing external media can change what
             // is blocked.
             var hasAllowableProblem = report.Problems.Any(p =>
-                p.State == ExportMediaState.Blocked &&
+                p.State == ExportMediaState.NotAllowed &&
                 allowable.Contains(p.Reference));
 
             // An empty primary text hides the button, so with nothing to review or relink only

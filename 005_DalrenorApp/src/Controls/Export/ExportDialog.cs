@@ -157,11 +157,11 @@ public static class ExportDialog
             SelectedIndex = 0,
         };
         // Indexes 1–4 must follow the same order as ExportResolutionChoice. Index 5 is Custom.
-        resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.TimelineNative, timeline.Width, timeline.Height));
-        resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.K2, timeline.Width, timeline.Height));
-        resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.Hd1080, timeline.Width, timeline.Height));
-        resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.Hd720, timeline.Width, timeline.Height));
-        resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.Sd480, timeline.Width, timeline.Height));
+        resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.MatchTimeline, timeline.Width, timeline.Height));
+        resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.R4k, timeline.Width, timeline.Height));
+        resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.R1440p, timeline.Width, timeline.Height));
+        resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.R1080p, timeline.Width, timeline.Height));
+        resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.R720p, timeline.Width, timeline.Height));
         resBox.Items.Add("Custom");
         var customWidthField = new UnitNumberField
         {
@@ -803,7 +803,7 @@ public static class ExportDialog
             "Export",
             codecBox.SelectedIndex switch
             {
-                1 => VideoCodec.HEVC,
+                1 => VideoCodec.H265,
                 2 => VideoCodec.ProRes,
                 3 => VideoCodec.HevcHdr,
                 _ => VideoCodec.H264,
@@ -818,10 +818,10 @@ public static class ExportDialog
             proresProfileBox.SelectedIndex switch
             {
                 0 => ProResProfile.Proxy,
-                1 => ProResProfile.LT,
-                2 => ProResProfile.FourTwoTwo,
-                4 => ProResProfile.FourFourFourFour,
-                _ => ProResProfile.HighQuality,
+                1 => ProResProfile.Lt,
+                2 => ProResProfile.Standard,
+                4 => ProResProfile.Profile4444,
+                _ => ProResProfile.Hq,
             })
         {
             Audio = new ExportAudioSettings
@@ -930,7 +930,7 @@ public static class ExportDialog
 
                 // Only success matters here. The resolved size is recalculated later from the same
                 // inputs.
-                if (!StillFrameExport.TryResolveSize(timeline, stillWidth, stillHeight, out _, out var stillErr))
+                if (!StillFrameExport.TryResolveSize(timeline, stillWidth, stillHeight, out var _, out var stillErr))
                 {
                     validation.Message = stillErr ?? "Enter a valid still frame size.";
                     validation.IsOpen = true;
@@ -983,7 +983,7 @@ public static class ExportDialog
                          timeline.Width, timeline.Height,
                          new ExportPreset(
                              "Export", VideoCodec.H264, ExportResolutionChoice(resBox.SelectedIndex),
-                             null, false, false, null, ProResProfile.HighQuality),
+                             null, false, false, null, ProResProfile.Hq),
                          out var fitW, out var fitH, out var fitErr))
             {
                 // A preset size that cannot be fitted to this timeline is never accepted; the
@@ -1054,13 +1054,13 @@ public static class ExportDialog
             if (result == ContentDialogResult.Secondary)
             {
                 return new ExportDialogResult(
-                    ExportDialogAction.Cancel, null, null, true, null, StillImageFormat.Png, 0, null, null);
+                    ExportDialogAction.CancelPendingJobs, null, null, true, null, StillImageFormat.Png, 0, null, null);
             }
 
             if (result != ContentDialogResult.Primary)
             {
                 return new ExportDialogResult(
-                    ExportDialogAction.Closed, null, null, true, null, StillImageFormat.Png, 0, null, null);
+                    ExportDialogAction.Dismissed, null, null, true, null, StillImageFormat.Png, 0, null, null);
             }
 
             // The still size is read again because the dialog has closed. On accept these values
@@ -1081,26 +1081,26 @@ public static class ExportDialog
                 }
 
                 return new ExportDialogResult(
-                    ExportDialogAction.ExportStill, null, outputPath, true, null,
+                    ExportDialogAction.ExportStillFrame, null, outputPath, true, null,
                     CurrentStillFormat(), stillFrame, stillWidth, stillHeight);
             }
 
             if (formatBox.SelectedIndex == 2)
             {
                 return new ExportDialogResult(
-                    ExportDialogAction.FcpxmlExport, null, null, true, null, StillImageFormat.Png, 0, null, null);
+                    ExportDialogAction.ExportFcpXml, null, null, true, null, StillImageFormat.Png, 0, null, null);
             }
 
             if (formatBox.SelectedIndex == 3)
             {
                 return new ExportDialogResult(
-                    ExportDialogAction.PremiereXmlExport, null, null, true, null, StillImageFormat.Png, 0, null, null);
+                    ExportDialogAction.ExportXmeml, null, null, true, null, StillImageFormat.Png, 0, null, null);
             }
 
             if (formatBox.SelectedIndex == 4)
             {
                 return new ExportDialogResult(
-                    ExportDialogAction.ExportPackage, null, null, true, null, StillImageFormat.Png, 0, null, null);
+                    ExportDialogAction.ExportDalrenorPackage, null, null, true, null, StillImageFormat.Png, 0, null, null);
             }
 
             // The hardware preference is saved only for a video export, and only when it changed,
@@ -1113,7 +1113,7 @@ public static class ExportDialog
             }
 
             return new ExportDialogResult(
-                ExportDialogAction.ExportPreset,
+                ExportDialogAction.ExportVideo,
                 BuildAcceptedVideoPreset(),
                 outputPath,
                 preferHardware,
@@ -1169,15 +1169,15 @@ public static class ExportDialog
     }
 
     /// <summary>
-    /// Index 0 and the Custom index 5 both map to TimelineNative. A custom size travels separately
+    /// Index 0 and the Custom index 5 both map to MatchTimeline. A custom size travels separately
     /// in CustomWidth and CustomHeight.
     /// </summary>
     internal static ExportResolution ExportResolutionChoice(int index) => index switch
     {
-        1 => ExportResolution.K2,
-        2 => ExportResolution.Hd1080,
-        3 => ExportResolution.Hd720,
-        4 => ExportResolution.Sd480,
-        _ => ExportResolution.TimelineNative,
+        1 => ExportResolution.R4k,
+        2 => ExportResolution.R1440p,
+        3 => ExportResolution.R1080p,
+        4 => ExportResolution.R720p,
+        _ => ExportResolution.MatchTimeline,
     };
 }
