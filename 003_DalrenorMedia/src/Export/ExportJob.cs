@@ -17,10 +17,10 @@ public sealed class ExportJob
     }
 
     public string Id { get; } = Guid.NewGuid().ToString("N");
-    /// <summary>When the job was queued.</summary>
-    public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
     public string Kind { get; }
     public string OutputPath { get; }
+    /// <summary>When the job was queued.</summary>
+    public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
     public ExportJobState State { get; private set; } = ExportJobState.Waiting;
     public int CurrentFrame { get; private set; }
     public int TotalFrames { get; private set; }

@@ -100,8 +100,7 @@ public sealed class TranscriptIndexViewModel
     }
 
     /// <summary>
-    /// Drops the cached transcript of every speech file on the active timeline; the clips stay as
-    /// they are.
+    /// Deletes the cached transcripts of the timeline's speech media, leaving the clips as they are.
     /// </summary>
     public static void ClearCachedForTimeline(ProjectSession session)
     {
@@ -111,18 +110,17 @@ public sealed class TranscriptIndexViewModel
     }
 
     /// <summary>
-    /// The widest run of consecutive words on the anchor word's track (the first word's track when
-    /// there is no anchor), since a cut must stay on one track; null when the index is empty or the
-    /// anchor is unknown.
+    /// The run of consecutive words on one track around the anchor word (from the first word when
+    /// there is no anchor), as word indexes, so that a whole selection stays cuttable by
+    /// <see cref="CreateCutPlan"/>; null for an unknown anchor or an empty transcript.
     /// </summary>
     public (int First, int Last)? SelectableRangeForTrack(int? anchorWordIndex)
     {
-        var at = anchorWordIndex is { } anchor ? Words.ToList().FindIndex(w => w.Index == anchor) : 0;
-        if (at < 0 || at >= Words.Count)
+        var position = anchorWordIndex is { } index ? Words.ToList().FindIndex(w => w.Index == index) : 0;
+        if (position < 0 || position >= Words.Count)
             return null;
-        var track = Words[at].TrackIndex;
-        var first = at;
-        var last = at;
+        var track = Words[position].TrackIndex;
+        int first = position, last = position;
         while (first > 0 && Words[first - 1].TrackIndex == track)
             first--;
         while (last < Words.Count - 1 && Words[last + 1].TrackIndex == track)

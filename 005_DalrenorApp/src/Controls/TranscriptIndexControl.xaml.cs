@@ -1073,7 +1073,7 @@ public sealed partial class TranscriptIndexControl : UserControl
         {
             return;
         }
-        // Only a Cached timeline has a cached transcript to clear. ApplySurface disables the button
+        // Only a Ready timeline has a cached transcript to clear. ApplySurface disables the button
         // under the same test.
         if (TranscriptIndexViewModel.Classify(session) != TranscriptIndexAvailability.Cached)
         {
@@ -1752,7 +1752,7 @@ public sealed partial class TranscriptIndexControl : UserControl
             return;
         }
 
-        // Passes the name, color and note from the dialog; a null frame keeps the marker where it is.
+        // Passes the name, color and note from the dialog. The other arguments are fixed values.
         EditResult result = EditCommands.UpdateMarker(session, markerId, null, edit.Name, edit.ColorHex, edit.Note);
         if (!result.Ok)
         {

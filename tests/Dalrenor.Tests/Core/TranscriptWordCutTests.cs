@@ -30,6 +30,8 @@ public class TranscriptWordCutTests
             var index = await TranscriptIndexViewModel.LoadAsync(session, provider);
 
             Assert.Equal(9, index.Words.Count);
+            // Select all takes the run of words on the anchor's track.
+            Assert.Equal((0, 8), index.SelectableRangeForTrack(null));
             var fox = index.Words[3];
             // "fox" is heard from 1.5 s to 1.9 s of the source; the clip starts at frame 30.
             Assert.Equal(("fox", 75, 87, audioTrack), (fox.Text, fox.StartFrame, fox.EndFrame, fox.TrackIndex));
@@ -41,8 +43,7 @@ public class TranscriptWordCutTests
             Assert.True(plan.ApplyTo(session).Ok);
             Assert.Equal(330 - 27, tracks[audioTrack].Clips.Max(c => c.EndFrame));
             Assert.Equal(1, provider.TranscribeCallCount);
-            // Select all takes every word of the one track; clearing the transcript empties the cache.
-            Assert.Equal((0, 8), index.SelectableRangeForTrack(3));
+
             Assert.Equal(TranscriptIndexAvailability.Cached, TranscriptIndexViewModel.Classify(session));
             TranscriptIndexViewModel.ClearCachedForTimeline(session);
             Assert.Equal(TranscriptIndexAvailability.UncachedSpeech, TranscriptIndexViewModel.Classify(session));

@@ -164,7 +164,7 @@ public sealed class ExportCoordinator
                     // Partial pictures are allowed only when the user chose "Export anyway" in the
                     // preflight dialog.
                     exporter.AllowPartialPicture = ranged.Proceed;
-                    // overwrite is true because the user has either confirmed the replace
+                    // replaceOutput is true because the user has either confirmed the replace
                     // prompt or no file existed when it was checked.
                     var job = ToolExecutor.ExportQueue.EnqueueVideo(exporter, timeline, choice.Preset, outputPath, true, overwrite: true, choice.Range);
                     // The exporter is kept per job so the completion message can list clips

@@ -158,10 +158,10 @@ public static class ExportDialog
         };
         // Indexes 1–4 must follow the same order as ExportResolutionChoice. Index 5 is Custom.
         resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.MatchTimeline, timeline.Width, timeline.Height));
-        resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.R4k, timeline.Width, timeline.Height));
         resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.R1440p, timeline.Width, timeline.Height));
         resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.R1080p, timeline.Width, timeline.Height));
         resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.R720p, timeline.Width, timeline.Height));
+        resBox.Items.Add(ExportOutputSize.ChoiceLabel(ExportResolution.R4k, timeline.Width, timeline.Height));
         resBox.Items.Add("Custom");
         var customWidthField = new UnitNumberField
         {
@@ -1169,15 +1169,15 @@ public static class ExportDialog
     }
 
     /// <summary>
-    /// Index 0 and the Custom index 5 both map to MatchTimeline. A custom size travels separately
+    /// Index 0 and the Custom index 5 both map to TimelineNative. A custom size travels separately
     /// in CustomWidth and CustomHeight.
     /// </summary>
     internal static ExportResolution ExportResolutionChoice(int index) => index switch
     {
-        1 => ExportResolution.R4k,
-        2 => ExportResolution.R1440p,
-        3 => ExportResolution.R1080p,
-        4 => ExportResolution.R720p,
+        1 => ExportResolution.R1440p,
+        2 => ExportResolution.R1080p,
+        3 => ExportResolution.R720p,
+        4 => ExportResolution.R4k,
         _ => ExportResolution.MatchTimeline,
     };
 }
