@@ -54,4 +54,22 @@ public class ExportDialogJobsTests
             Directory.Delete(dir, recursive: true);
         }
     }
+    [Fact]
+    public void ResolutionChoicesPutTheNamedSideOnTheShortAxisAndCustomSizesFitWithPadding()
+    {
+        ExportPreset Preset(ExportResolution resolution, int? width = null, int? height = null) =>
+            new() { Resolution = resolution, CustomWidth = width, CustomHeight = height };
+
+        Assert.Equal((1278, 720), ExportOutputSize.Resolve(1000, 563, Preset(ExportResolution.R720p)));
+        Assert.Equal((1080, 1920), ExportOutputSize.Resolve(1080, 1920, Preset(ExportResolution.R1080p)));
+        Assert.Equal((1920, 1080), ExportOutputSize.Resolve(1921, 1081, Preset(ExportResolution.MatchTimeline)));
+        // A very wide timeline at 4K passes the pixel limit: the dialog labels the choice and refuses it.
+        Assert.EndsWith("over the limit", ExportOutputSize.ChoiceLabel(ExportResolution.R4k, 4000, 400));
+        Assert.False(ExportOutputSize.TryResolve(4000, 400, Preset(ExportResolution.R4k), out _, out _, out var error));
+        Assert.NotNull(error);
+        Assert.Equal(new ExportOutputSize.FittedExport(1000, 1000, 1000, 562, 0, 219),
+            ExportOutputSize.ResolveFrame(1920, 1080, Preset(ExportResolution.MatchTimeline, 1000, 1000)));
+        Assert.False(ExportOutputSize.TryValidateCustom(1001, 1000, 1920, 1080, allowUpscale: false, requireEven: true, out _));
+        Assert.False(ExportOutputSize.TryValidateCustom(2000, 1000, 1920, 1080, allowUpscale: false, requireEven: true, out _));
+    }
 }

@@ -66,4 +66,24 @@ public class TranscriptWordCutTests
         Assert.Equal([new FrameRange(2, 85), new FrameRange(105, 120)],
             WordCutPlanner.CutRanges([W(2, 10, true), W(30, 50, true), W(90, 100, false), W(110, 130, true)], 0, 120, 5));
     }
+    [Fact]
+    public void IndexRowsEndAtSentencesSearchWrapsAndSelectionsStayOnOneTrack()
+    {
+        TimelineWord W(int index, string clip, int track, string text, int start) =>
+            new(index, clip, track, 0, 300, text, start, start + 10, 0, 0, null);
+        var index = new TranscriptIndexViewModel(new TimelineTranscript(
+        [
+            W(0, "a", 1, "Hello", 0), W(1, "a", 1, "there.", 12), W(2, "a", 1, "Hello", 24),
+            W(3, "b", 2, "again", 36), W(4, "b", 2, "friend.", 48),
+        ], [], "test"), 30);
+
+        Assert.Equal(["Hello there.", "Hello", "again friend."], index.Rows.Select(r => r.Text));
+        index.SetSearchQuery(" hello ");
+        Assert.Equal(0, index.MoveToNextSearchResult()!.FirstWordIndex);
+        Assert.Equal(2, index.MoveToNextSearchResult()!.FirstWordIndex);
+        Assert.Equal(0, index.MoveToNextSearchResult()!.FirstWordIndex);
+        Assert.Equal((3, 4), index.SelectableRangeForTrack(4));
+        Assert.Null(index.SelectableRangeForTrack(9));
+        Assert.Throws<InvalidOperationException>(() => index.CreateCutPlan(1, 3));
+    }
 }
