@@ -48,6 +48,9 @@ public class ExportDialogJobsTests
             Assert.StartsWith(destination, copy.Resolver.ResolvePath("allowed"));
             Assert.Equal([1, 2], File.ReadAllBytes(copy.Resolver.ResolvePath("allowed")!));
             Assert.Equal([4, 5, 6], File.ReadAllBytes(copy.Resolver.ResolvePath("inside")!));
+            // A destination inside the open package is refused before anything is written.
+            Assert.Throws<InvalidOperationException>(() => DalrenorProjectExporter.Export(
+                session.ProjectFile, session.Manifest, session.PackagePath, Path.Combine(package, "nested.dalrenor")));
         }
         finally
         {
