@@ -1,6 +1,5 @@
 using Dalrenor.App.Services;
 using Dalrenor.Core.Session;
-using Dalrenor.Core.Ui;
 
 namespace Dalrenor.App.ViewModels;
 
@@ -55,10 +54,6 @@ public sealed class EditorShellViewModel
             .Select(t => new TimelineTabItem(t.Id, t.Name, t.Id == pf.ActiveTimelineId, showClose: open.Count > 1,
                 details: $"{t.Width} × {t.Height} · {t.Rate.Label} fps · {t.Tracks.Count} tracks"))
             .ToList();
-
-        // Flat mode ignores folders, so the query lists the whole library.
-        MediaItems = MediaLibraryQuery.Execute(session, null, new MediaLibraryViewState(MediaLibraryViewMode.Flat))
-            .Items.Select(row => new MediaEntryItem(row))
-            .ToList();
+        MediaItems = MediaEntryItem.FromSession(session);
     }
 }

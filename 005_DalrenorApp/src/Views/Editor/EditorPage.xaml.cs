@@ -639,7 +639,8 @@ public sealed partial class EditorPage
                 break;
             case EditorCommand.ToggleClipEnabled:
                 FlushAllPendingEdits();
-                StatusText.Text = Timeline.TryToggleSelectionEnabled(out var nowEnabled)
+                var nowEnabled = true;
+                StatusText.Text = Timeline.TryToggleSelectionEnabled(ref nowEnabled)
                     ? nowEnabled ? "Clip enabled" : "Clip disabled"
                     : "Enable / Disable Clip: select a clip first";
                 break;
