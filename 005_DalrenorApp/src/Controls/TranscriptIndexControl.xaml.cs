@@ -1745,10 +1745,7 @@ public sealed partial class TranscriptIndexControl : UserControl
             marker.Note,
             marker.Frame,
             session.ActiveTimeline.Fps,
-            session.ActiveTimeline.UsesDropFrame,
-            marker.Kind,
-            marker.Score,
-            marker.EndFrame);
+            session.ActiveTimeline.UsesDropFrame);
         // A null result means the dialog was cancelled, and nothing changes.
         if (edit is null)
         {
