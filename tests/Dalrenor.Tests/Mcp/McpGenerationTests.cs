@@ -42,7 +42,7 @@ public sealed class McpGenerationTests
     }
 
     [Fact]
-    public void The_generate_panel_submits_a_provider_model_for_its_own_project_only()
+    public void The_generate_panel_submits_for_its_own_project_and_the_ai_edit_panel_cancels_the_job()
     {
         Environment.SetEnvironmentVariable("DALRENOR_USE_FAKE_GENERATION", "true");
         try
@@ -57,6 +57,16 @@ public sealed class McpGenerationTests
             var result = ToolExecutor.ExecuteGenerationForProject(session, method, body, "");
             Assert.False(result.IsError, result.Content[0].Text);
             Assert.Contains(session.Manifest.Entries, e => e.GenerationInput?.Prompt == "a red kite");
+
+            // The AI edit panel's cancel stops a generation still in flight.
+            string shortId = JsonNode.Parse(result.Content[0].Text!)!["mediaRef"]!.GetValue<string>();
+            string placeholder = session.Manifest.Entries.First(e => e.Id.StartsWith(shortId, StringComparison.OrdinalIgnoreCase)).Id;
+            Assert.True(ToolExecutor.CancelInFlightGeneration(placeholder));
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            string? status = null;
+            while (DateTime.UtcNow < deadline && ToolExecutor.CancelInFlightGeneration(placeholder)) Thread.Sleep(100);
+            lock (session) status = session.Manifest.Entries.First(e => e.Id == placeholder).GenerationStatus;
+            Assert.NotEqual(ToolExecutor.DemoGenerationStatus, status);
 
             NewProjectWith();
             var refused = ToolExecutor.ExecuteGenerationForProject(session, method, body, "");
