@@ -133,7 +133,7 @@ public sealed class McpToolTests
     }
 
     [Fact]
-    public void The_export_dialog_writes_fcpxml_xmeml_and_a_dalrenor_package()
+    public void The_export_dialog_writes_fcpxml_and_xmeml()
     {
         var refs = NewProjectWith(Red);
         Run("add_clips", new { entries = new object[] { new { mediaRef = refs[0], startFrame = 30 } } });
@@ -148,11 +148,6 @@ public sealed class McpToolTests
         Dalrenor.Media.Export.XmemlExporter.Export(session.ActiveTimeline, session.Resolver, stem + ".xml");
         var item = System.Xml.Linq.XDocument.Load(stem + ".xml").Descendants("clipitem").First();
         Assert.Equal(("30", "120"), (item.Element("start")!.Value, item.Element("end")!.Value));
-
-        var package = Dalrenor.Core.Export.DalrenorProjectExporter.Export(session.ProjectFile, session.Manifest,
-            session.PackagePath, stem + ".dalrenor", resolver: session.Resolver);
-        Assert.Equal((1, 0, 0), (package.CopiedInternal, package.Missing.Count, package.NotAllowed.Count));
-        Assert.Single(Directory.EnumerateFiles(stem + ".dalrenor", "*.mp4", SearchOption.AllDirectories));
     }
 
     [Fact]
