@@ -1169,7 +1169,7 @@ public static class ExportDialog
     }
 
     /// <summary>
-    /// Index 0 and the Custom index 5 both map to TimelineNative. A custom size travels separately
+    /// Index 0 and the Custom index 5 both map to MatchTimeline. A custom size travels separately
     /// in CustomWidth and CustomHeight.
     /// </summary>
     internal static ExportResolution ExportResolutionChoice(int index) => index switch
