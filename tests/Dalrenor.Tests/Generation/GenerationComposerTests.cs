@@ -33,6 +33,21 @@ public sealed class GenerationComposerTests
     }
 
     [Fact]
+    public void TheSizePickerOffersCustomSizesOnlyWithinTheModelsLimits()
+    {
+        var open = ResolutionChoices.For("size", [], "1024x1024", "Sides 256..2048 px, area 0.25MP..4MP.")!;
+        Assert.True(open.AllowsCustom);
+        Assert.Equal("1024x1024", open.Selected);
+        Assert.Equal("1536x1024", open.Read(ResolutionChoices.Custom, 1536, 1024));
+        Assert.Equal("Each side must be 256 to 2048 px.", Assert.Throws<InvalidOperationException>(() => open.Read(ResolutionChoices.Custom, 4096, 1024)).Message);
+
+        var listed = ResolutionChoices.For("size", ["1024x1024", "1536x1024"], "auto", "")!;
+        Assert.Equal("", listed.Selected);
+        Assert.Null(listed.Read(listed.Selected));
+        Assert.Throws<InvalidOperationException>(() => listed.Read(ResolutionChoices.Custom, 1024, 1024));
+    }
+
+    [Fact]
     public void AQuotedPriceOverTheBalanceIsShownAsAnErrorAndTheSubmitCarriesTheQuote()
     {
         var balance = new CreditBalance(5, 0, 5);
