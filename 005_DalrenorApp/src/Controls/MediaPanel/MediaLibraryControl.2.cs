@@ -286,6 +286,17 @@ public sealed partial class MediaLibraryControl
             grid.Children.Add(durationText);
         }
 
+        var border = WrapMediaItem(item, grid, isSelected, isRenaming);
+        if (item.IsGenerationFailed)
+        {
+            ToolTipService.SetToolTip(border, BuildFailedTooltip(item));
+        }
+        return border;
+    }
+
+    /// <summary>The selectable border of a list row or grid card, registered and wired.</summary>
+    private SelectableMediaBorder WrapMediaItem(MediaEntryItem item, UIElement child, bool isSelected, bool isRenaming)
+    {
         var border = new SelectableMediaBorder
         {
             Padding = AppTheme.Padding.SmXs,
@@ -295,17 +306,13 @@ public sealed partial class MediaLibraryControl
             CornerRadius = AppTheme.CornerRadius.Sm,
             CanDrag = !isRenaming,
             Opacity = _draggingMediaIds.Contains(item.Id) ? 0.45 : 1,
-            Child = grid,
+            Child = child,
             InvokeAction = () => SelectMediaItemWithModifiers(item),
         };
-        // The row is registered by id so selection and drag visuals can be restyled in place
-        // without rebuilding the list. A later row for the same id replaces the earlier entry.
+        // The element is registered by id so selection and drag visuals can be restyled in place
+        // without rebuilding the list. A later element for the same id replaces the earlier entry.
         _liveMediaElements[item.Id] = border;
         AutomationProperties.SetName(border, BuildMediaAutomationName(item));
-        if (item.IsGenerationFailed)
-        {
-            ToolTipService.SetToolTip(border, BuildFailedTooltip(item));
-        }
         WireMediaItemInteractions(border, item, isRenaming);
         return border;
     }

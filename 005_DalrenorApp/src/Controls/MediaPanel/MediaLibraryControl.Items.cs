@@ -152,21 +152,6 @@ public sealed partial class MediaLibraryControl
             });
         }
 
-        var border = new SelectableMediaBorder
-        {
-            Padding = AppTheme.Padding.SmXs,
-            Background = isSelected ? AppTheme.Accent.SelectedBrush : AppTheme.Background.RaisedBrush,
-            BorderBrush = isSelected ? AppTheme.Accent.BrandBrush : AppTheme.Border.SubtleBrush,
-            BorderThickness = new Thickness(isSelected ? 1.5 : 1),
-            CornerRadius = AppTheme.CornerRadius.Sm,
-            CanDrag = !isRenaming,
-            Opacity = _draggingMediaIds.Contains(item.Id) ? 0.45 : 1,
-            Child = stack,
-            InvokeAction = () => SelectMediaItemWithModifiers(item),
-        };
-        _liveMediaElements[item.Id] = border;
-        AutomationProperties.SetName(border, BuildMediaAutomationName(item));
-        WireMediaItemInteractions(border, item, isRenaming);
-        return border;
+        return WrapMediaItem(item, stack, isSelected, isRenaming);
     }
 }
