@@ -36,46 +36,24 @@ public sealed class CpuCompositor : ICompositor
     private void DrawLayer(byte[] canvas, int canvasW, int canvasH, CompositorLayer layer)
     {
         var frame = layer.Frame;
-        if (frame.Width <= 0 || frame.Height <= 0 || frame.Data.Length < frame.Width * frame.Height * 4) return;
-
+        // The GPU path's own per-layer plan: bounds clipped to the canvas, centre, size, rotation,
+        // one-to-one test, opacity, blend and pixel order. Null skips a bad frame or an off-canvas layer.
+        if (GpuCompositor.PlanLayer(layer, canvasW, canvasH) is not { } plan) return;
+        // Flips are read from the placement itself, which the plan doesn't carry.
         var t = layer.PlacementIsFinal ? layer.Transform : ClipPlacement.FitInBox(layer.Transform, frame.Width, frame.Height, canvasW, canvasH);
-        double opacity = Math.Clamp(layer.Opacity, 0, 1);
-        double dstW = t.Width * canvasW, dstH = t.Height * canvasH;
-        double dstCx = t.CenterX * canvasW, dstCy = t.CenterY * canvasH;
-        bool hasRotation = Math.Abs(t.Rotation) > 0.001;
-        double angle = -t.Rotation * Math.PI / 180.0;
-        double cos = Math.Cos(angle), sin = Math.Sin(angle);
-        int minX, minY, maxX, maxY;
-        if (hasRotation)
-        {
-            double hw = dstW / 2.0, hh = dstH / 2.0;
-            double extentX = Math.Abs(hw * cos) + Math.Abs(hh * sin);
-            double extentY = Math.Abs(hw * sin) + Math.Abs(hh * cos);
-            minX = Math.Max(0, (int)(dstCx - extentX));
-            maxX = Math.Min(canvasW - 1, (int)(dstCx + extentX));
-            minY = Math.Max(0, (int)(dstCy - extentY));
-            maxY = Math.Min(canvasH - 1, (int)(dstCy + extentY));
-        }
-        else
-        {
-            minX = Math.Max(0, (int)(dstCx - dstW / 2.0));
-            maxX = Math.Min(canvasW - 1, (int)(dstCx + dstW / 2.0 - 0.001));
-            minY = Math.Max(0, (int)(dstCy - dstH / 2.0));
-            maxY = Math.Min(canvasH - 1, (int)(dstCy + dstH / 2.0 - 0.001));
-        }
-        if (minX > maxX || minY > maxY) return;
-
+        double opacity = plan.Opacity;
+        double dstW = plan.DstW, dstH = plan.DstH, dstCx = plan.DstCx, dstCy = plan.DstCy;
+        bool hasRotation = plan.HasRotation, oneToOne = plan.OneToOne;
+        double cos = plan.CosR, sin = plan.SinR;
+        int minX = plan.MinX, minY = plan.MinY, maxX = plan.MaxX, maxY = plan.MaxY;
         double offsetX = dstCx - dstW / 2.0, offsetY = dstCy - dstH / 2.0;
-        bool oneToOne = !hasRotation && !t.FlipHorizontal && !t.FlipVertical
-            && Math.Abs(dstW - frame.Width) < 1e-6 && Math.Abs(dstH - frame.Height) < 1e-6
-            && Math.Abs(offsetX - Math.Round(offsetX)) < 1e-6 && Math.Abs(offsetY - Math.Round(offsetY)) < 1e-6;
         bool area = !oneToOne
             && (Minification.NeedsArea(frame.Width, dstW, offsetX) || Minification.NeedsArea(frame.Height, dstH, offsetY));
         bool rotatedArea = hasRotation && Minification.NeedsRotatedArea(frame.Width, frame.Height, dstW, dstH);
         double footprintX = rotatedArea ? frame.Width / dstW * (Math.Abs(cos) + Math.Abs(sin)) : 0;
         double footprintY = rotatedArea ? frame.Height / dstH * (Math.Abs(cos) + Math.Abs(sin)) : 0;
-        var blend = CpuBlendModes.Parse(layer.BlendMode);
-        bool bgra = string.Equals(frame.PixelFormat, "bgra", StringComparison.OrdinalIgnoreCase);
+        var blend = plan.BlendMode;
+        bool bgra = plan.Bgra;
         bool opacityIsOne = opacity >= 1.0;
 
         for (int cy = minY; cy <= maxY; cy++)

@@ -65,7 +65,7 @@ public sealed unsafe class GpuCompositor : ICompositor, IDisposable
     /// Per-layer geometry in canvas pixels. The Min and Max values are inclusive bounds already
     /// clipped to the canvas.
     /// </summary>
-    private readonly struct LayerPlan
+    internal readonly struct LayerPlan
     {
         public required int MinX { get; init; }
         public required int MinY { get; init; }
@@ -129,7 +129,7 @@ public sealed unsafe class GpuCompositor : ICompositor, IDisposable
         return frame;
     }
 
-    private static LayerPlan? PlanLayer(CompositorLayer layer, int canvasW, int canvasH)
+    internal static LayerPlan? PlanLayer(CompositorLayer layer, int canvasW, int canvasH)
     {
         var frame = layer.Frame;
         // Frames whose data is shorter than width * height * 4 are skipped. This also guarantees
