@@ -11,6 +11,17 @@ public sealed class FfmpegMediaProbe : IMediaProbe
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         if (!File.Exists(path)) throw new FileNotFoundException("Media file not found.", path);
+        var (exitCode, json, errors) = await RunFfprobeAsync(
+            ["-v", "error", "-print_format", "json", "-show_format", "-show_streams", path], cancellationToken).ConfigureAwait(false);
+        if (exitCode != 0)
+            throw new InvalidOperationException($"ffprobe exited with code {exitCode}: {errors.Trim()}");
+        return Parse(json);
+    }
+
+    /// <summary>Runs ffprobe with these arguments: its exit code, its output (JSON) and its error text.</summary>
+    internal static async Task<(int ExitCode, string Json, string Errors)> RunFfprobeAsync(
+        IEnumerable<string> arguments, CancellationToken cancellationToken)
+    {
         var psi = new ProcessStartInfo(FFmpegResolver.GetFFprobePath())
         {
             RedirectStandardOutput = true,
@@ -18,18 +29,14 @@ public sealed class FfmpegMediaProbe : IMediaProbe
             UseShellExecute = false,
             CreateNoWindow = true,
         };
-        foreach (var arg in new[] { "-v", "error", "-print_format", "json", "-show_format", "-show_streams", path })
+        foreach (var arg in arguments)
             psi.ArgumentList.Add(arg);
         using var process = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start ffprobe.");
         using var kill = ProcessCancellation.KillOnCancellation(process, cancellationToken);
         var stdout = process.StandardOutput.ReadToEndAsync(cancellationToken);
         var stderr = process.StandardError.ReadToEndAsync(cancellationToken);
         await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
-        string json = await stdout.ConfigureAwait(false);
-        string errors = await stderr.ConfigureAwait(false);
-        if (process.ExitCode != 0)
-            throw new InvalidOperationException($"ffprobe exited with code {process.ExitCode}: {errors.Trim()}");
-        return Parse(json);
+        return (process.ExitCode, await stdout.ConfigureAwait(false), await stderr.ConfigureAwait(false));
     }
 
     internal static MediaProbeResult Parse(string json)

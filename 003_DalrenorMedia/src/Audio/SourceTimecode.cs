@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
 
@@ -13,24 +12,11 @@ public static class FfmpegSourceTimecodeReader
     /// <summary>The start timecode, or null when the file carries none or it cannot be read.</summary>
     public static async Task<SourceTimecode?> ReadAsync(string path, CancellationToken cancellationToken = default)
     {
-        var psi = new ProcessStartInfo(FFmpegResolver.GetFFprobePath())
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-        };
-        foreach (var arg in new[] { "-v", "error", "-print_format", "json", "-show_entries",
-                     "format_tags=timecode:stream_tags=timecode:stream=codec_type,avg_frame_rate,r_frame_rate", path })
-            psi.ArgumentList.Add(arg);
-        using var process = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start ffprobe.");
-        using var kill = ProcessCancellation.KillOnCancellation(process, cancellationToken);
-        var output = process.StandardOutput.ReadToEndAsync(cancellationToken);
-        var errors = process.StandardError.ReadToEndAsync(cancellationToken);
-        await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
-        string json = await output.ConfigureAwait(false);
-        await errors.ConfigureAwait(false);
-        return process.ExitCode == 0 ? Parse(json) : null;
+        var (exitCode, json, _) = await FfmpegMediaProbe.RunFfprobeAsync(
+            ["-v", "error", "-print_format", "json", "-show_entries",
+             "format_tags=timecode:stream_tags=timecode:stream=codec_type,avg_frame_rate,r_frame_rate", path],
+            cancellationToken).ConfigureAwait(false);
+        return exitCode == 0 ? Parse(json) : null;
     }
 
     internal static SourceTimecode? Parse(string json)

@@ -12,24 +12,12 @@ public sealed class FfmpegStreamProbe : IVideoStreamProbe
 {
     public async Task<VideoStreamInfo> ProbeAsync(string path, CancellationToken cancellationToken = default)
     {
-        var psi = new ProcessStartInfo(FFmpegResolver.GetFFprobePath())
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-        };
-        foreach (var arg in new[] { "-v", "error", "-select_streams", "v:0", "-print_format", "json", "-show_format",
-                     "-show_streams", "-show_entries", "packet=pts_time,flags", path })
-            psi.ArgumentList.Add(arg);
-        using var process = Process.Start(psi) ?? throw new InvalidOperationException("Failed to start ffprobe.");
-        using var kill = ProcessCancellation.KillOnCancellation(process, cancellationToken);
-        var output = process.StandardOutput.ReadToEndAsync(cancellationToken);
-        var errors = process.StandardError.ReadToEndAsync(cancellationToken);
-        await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
-        string json = await output.ConfigureAwait(false);
-        if (process.ExitCode != 0)
-            throw new InvalidOperationException($"ffprobe exited with code {process.ExitCode}: {(await errors.ConfigureAwait(false)).Trim()}");
+        var (exitCode, json, errors) = await FfmpegMediaProbe.RunFfprobeAsync(
+            ["-v", "error", "-select_streams", "v:0", "-print_format", "json", "-show_format",
+             "-show_streams", "-show_entries", "packet=pts_time,flags", path],
+            cancellationToken).ConfigureAwait(false);
+        if (exitCode != 0)
+            throw new InvalidOperationException($"ffprobe exited with code {exitCode}: {errors.Trim()}");
 
         using var doc = JsonDocument.Parse(json);
         var root = doc.RootElement;
