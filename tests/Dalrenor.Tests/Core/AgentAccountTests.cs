@@ -11,7 +11,7 @@ public class AgentAccountTests
     [Fact]
     public async Task EventsLineTicklesOnHelloAndEachNextEventThenResyncsOnAGap()
     {
-        var port = FreePort();
+        var port = Dalrenor.Tests.Mcp.McpTools.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -52,13 +52,6 @@ public class AgentAccountTests
         Assert.True(tickles[1].Credits && !tickles[1].Jobs);
         Assert.Equal(7, client.Seq);
         Assert.Equal([AccountEventsState.Live, AccountEventsState.Offline, AccountEventsState.Stopped], states);
-    }
-
-    private static int FreePort()
-    {
-        using var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
     }
 
     private sealed class BalanceRow(string body) : HttpMessageHandler

@@ -11,7 +11,7 @@ public class UpdateCheckerTests
     [Fact]
     public async Task FeedNamedInSettingsOffersANewerPackage()
     {
-        var port = FreePort();
+        var port = Dalrenor.Tests.Mcp.McpTools.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -55,12 +55,5 @@ public class UpdateCheckerTests
         Assert.True(UpdateChecker.TryParseNumericVersion("1.4", out var short1));
         Assert.Equal(UpdateChecker.Canonical(new Version(1, 4, 0, 0)), UpdateChecker.Canonical(short1));
         Assert.False(UpdateChecker.TryParseNumericVersion("1.4-beta", out _));
-    }
-
-    private static int FreePort()
-    {
-        using var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        return ((IPEndPoint)probe.LocalEndpoint).Port;
     }
 }
