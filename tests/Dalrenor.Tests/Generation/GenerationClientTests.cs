@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Dalrenor.Generation;
@@ -16,11 +15,7 @@ public sealed class GenerationClientTests : IDisposable
 
     public GenerationClientTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _server = new StandInServer(port, Path.Combine(_work, "server"));
+        _server = new StandInServer(Dalrenor.Tests.Mcp.McpTools.FreePort(), Path.Combine(_work, "server"));
         _server.Start();
         _client = new HttpGenerationClient(_server.BaseUrl, "");
     }
