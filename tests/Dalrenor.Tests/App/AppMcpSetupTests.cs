@@ -22,7 +22,12 @@ public class AppMcpSetupTests
         var after = McpPreferences.NewAuthToken();
         server.Stop();
         server = new McpServer("127.0.0.1", port, after);
-        server.Start();
+        // The freed port can be taken for a moment by another test's outgoing connection.
+        for (int attempt = 0; ; attempt++)
+        {
+            try { server.Start(); break; }
+            catch (HttpListenerException) when (attempt < 50) { Thread.Sleep(100); }
+        }
         try
         {
             Assert.Equal(HttpStatusCode.Unauthorized, McpTools.Post(port, before, "initialize").Status);
