@@ -31,6 +31,7 @@ using Windows.Graphics.Imaging;
 namespace Dalrenor.App.Controls;
 
 public sealed partial class TimelineControl : UserControl
+{
     private partial class TimelineControl_obj1_Bindings
     {
         private void Update_AddVideoTrackBtn(global::Microsoft.UI.Xaml.Controls.Button obj, int phase)
