@@ -328,7 +328,7 @@ public static partial class ToolExecutor
         {
             "fcpxml" => ".fcpxml",
             "xml" => ".xml",
-            "welnoren" => ".dalrenor",
+            "palmier" => ".dalrenor",
             _ => ".mp4"
         };
         return Path.Combine(dir, baseName + ext);
@@ -359,19 +359,19 @@ public static partial class ToolExecutor
 
     static string SettleExportDestination(string mode, string requested, bool overwrite, string? openPackage)
     {
-        // In welnoren mode the requested path is resolved to a package path before any of the
+        // In palmier mode the requested path is resolved to a package path before any of the
         // checks below.
-        var path = mode == "welnoren" && !ProjectConstants.HasPackageExtension(requested) ? requested + ProjectConstants.PackageExtension : requested;
+        var path = mode == "palmier" && !ProjectConstants.HasPackageExtension(requested) ? requested + ProjectConstants.PackageExtension : requested;
 
         var enclosing = ExportDestination.EnclosingPackageFolder(path);
         if (enclosing != null)
             throw new InvalidOperationException(
                 $"outputPath is inside a project package folder ({enclosing}): {path}. " +
-                "export_project never writes into a .dalrenor or .welnoren folder; export beside it.");
+                "export_project never writes into a .dalrenor or .palmier folder; export beside it.");
 
         // For file exports, only the parent folder is compared with the open package, so a file
         // placed directly inside the package is refused too.
-        if (mode != "welnoren" && !string.IsNullOrEmpty(openPackage))
+        if (mode != "palmier" && !string.IsNullOrEmpty(openPackage))
         {
             var containing = Path.GetDirectoryName(Path.GetFullPath(path));
             if (containing != null && ExportDestination.IsWithin(openPackage, containing))
@@ -385,7 +385,7 @@ public static partial class ToolExecutor
         if (existing != ExportDestinationKind.Absent && !overwrite)
             throw new InvalidOperationException("outputPath already exists and overwrite=false: " + path);
 
-        if (mode == "welnoren")
+        if (mode == "palmier")
         {
             var refusal = ExportDestination.PackageRefusal(path, existing, true);
             if (refusal != null) throw new InvalidOperationException(refusal);

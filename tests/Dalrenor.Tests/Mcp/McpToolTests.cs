@@ -133,6 +133,17 @@ public sealed class McpToolTests
     }
 
     [Fact]
+    public void A_package_export_takes_the_package_extension_and_replaces_its_own_package()
+    {
+        NewProjectWith(Red);
+        string stem = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+        string package = Run("export_project", new { mode = "palmier", outputPath = stem })["outputPath"]!.GetValue<string>();
+        Assert.Equal(stem + ".dalrenor", package);
+        Assert.True(File.Exists(Path.Combine(package, "project.json")));
+        Assert.Equal(package, Run("export_project", new { mode = "palmier", outputPath = stem, overwrite = true })["outputPath"]!.GetValue<string>());
+    }
+
+    [Fact]
     public void The_export_dialog_writes_fcpxml_and_xmeml()
     {
         var refs = NewProjectWith(Red);
