@@ -194,7 +194,12 @@ public static partial class ToolExecutor
         // instead of parsed.
         if (mode != "video" && args["audio"] != null)
             throw new ArgumentException("audio options apply only to video exports.");
-        var audio = ReadExportAudio(args);
+        // A saved preset (id or name, as save_export_preset stores it) gives the video settings the
+        // call leaves unset.
+        var presetName = args["preset"]?.GetValue<string>();
+        var saved = string.IsNullOrEmpty(presetName) ? null : PresetStore.Shared.GetExportPreset(presetName)
+            ?? throw new InvalidOperationException("export_project: export preset not found: " + presetName);
+        var audio = saved != null && mode == "video" && args["audio"] == null ? saved.Audio : ReadExportAudio(args);
 
         // A flattened XML/FCPXML carries no media bytes to withhold and a .dalrenor names no removable
         // source, so the argument is refused rather than accepted and ignored.
@@ -233,10 +238,17 @@ public static partial class ToolExecutor
 
         // Non-video modes never read the codec or quality values. They get fixed values only so
         // the tuple is complete.
-        var codec = mode == "video" ? ParseCodec(args["codec"]?.GetValue<string>()) : VideoCodec.H264;
+        var codec = mode != "video" ? VideoCodec.H264
+            : saved != null && args["codec"] == null ? saved.Codec : ParseCodec(args["codec"]?.GetValue<string>());
         var (quality, proresProfile, bitrateMbps, deprecationWarning) = mode == "video"
             ? ParseExportQualityOptions(args, codec, "export_project")
             : (ExportQuality.High, Dalrenor.Core.Models.ProResProfile.Hq, (double?)null, (string?)null);
+        if (saved != null && mode == "video")
+        {
+            if (args["quality"] == null && args["maxRenderQuality"] == null) quality = saved.Quality;
+            if (args["proresProfile"] == null) proresProfile = saved.ProResProfile;
+            if (args["bitrateMbps"] == null && codec != VideoCodec.ProRes) bitrateMbps = saved.BitrateMbps;
+        }
 
         var outputPath = args["outputPath"]?.GetValue<string>();
         var omittedPath = string.IsNullOrWhiteSpace(outputPath);
@@ -284,7 +296,7 @@ public static partial class ToolExecutor
         } // outputPathHeld
         try
         {
-            return ExportProjectTo(args, session, mode, allowOfflineMedia,
+            return ExportProjectTo(args, session, mode, saved, allowOfflineMedia,
                 outputPath, omittedPath, overwrite, audio, codec, quality, proresProfile, bitrateMbps,
                 deprecationWarning, rangeMode, explicitStartFrame, explicitEndFrame);
         }
@@ -336,7 +348,7 @@ public static partial class ToolExecutor
     /// looked up under the hub's lock.
     /// </summary>
     private static object ExportProjectTo(
-        JsonObject args, ProjectSession session, string mode, bool allowOfflineMedia,
+        JsonObject args, ProjectSession session, string mode, ExportPreset? saved, bool allowOfflineMedia,
         string outputPath, bool omittedPath, bool overwrite, ExportAudioSettings audio,
         VideoCodec codec, ExportQuality quality, ProResProfile proresProfile, double? bitrateMbps,
         string? deprecationWarning,
@@ -372,10 +384,12 @@ public static partial class ToolExecutor
                 {
                     exportRange = ExportRange.Validate(timeline, explicitStartFrame, explicitEndFrame);
                 }
-                var resolution = ParseResolution(args["resolution"]?.GetValue<string>());
+                // A saved preset gives the output size only when the call names none.
+                var presetSize = saved != null && args["resolution"] == null && args["customWidth"] == null && args["customHeight"] == null;
+                var resolution = presetSize ? saved!.Resolution : ParseResolution(args["resolution"]?.GetValue<string>());
                 // The dimensions are parsed again here from the same arguments. ExportProject has
                 // already validated them, so this cannot fail differently.
-                var (customWidth, customHeight) = ParseCustomExportDimensions(args, "export_project");
+                var (customWidth, customHeight) = presetSize ? (saved!.CustomWidth, saved.CustomHeight) : ParseCustomExportDimensions(args, "export_project");
 
                 // The audio settings are checked against the destination before anything is queued.
                 audio.Validate(outputPath);

@@ -133,6 +133,21 @@ public sealed class McpToolTests
     }
 
     [Fact]
+    public void A_saved_preset_gives_the_export_settings_the_call_leaves_unset()
+    {
+        var refs = NewProjectWith(Red);
+        Run("add_clips", new { entries = new[] { new { mediaRef = refs[0], startFrame = 0 } } });
+        string name = "tiny-" + Guid.NewGuid().ToString("N")[..8];
+        Run("save_export_preset", new { name, codec = "H.265", customWidth = 426, customHeight = 240 });
+        string movie = Path.Combine(Root, Guid.NewGuid().ToString("N") + ".mp4");
+
+        Assert.Equal("H265", Run("export_project", new { mode = "video", outputPath = movie, preset = name.ToUpperInvariant() })["codec"]!.GetValue<string>());
+        Assert.Contains("hevc,240", RunProcess("ffprobe", $"-v error -show_entries stream=codec_name,height -of csv=p=0 \"{movie}\"").Output);
+        Assert.Contains("preset not found", Fail("export_project", new { mode = "video", outputPath = movie, preset = name + "-missing" }));
+        Run("remove_export_preset", new { presetId = name });
+    }
+
+    [Fact]
     public void A_package_export_takes_the_package_extension_and_replaces_its_own_package()
     {
         NewProjectWith(Red);
