@@ -275,7 +275,8 @@ public static partial class ToolExecutor
         string? color = args["color"]?.GetValue<string>();
         string? comment = args["comment"]?.GetValue<string>();
 
-        var result = EditCommands.AddMarker(session, frame, name, color, comment);
+        var result = EditCommands.AddMarker(session, frame, name, color, comment,
+            args["kind"]?.GetValue<string>(), Num(args["score"]), args["endFrame"]?.GetValue<int>());
         if (!result.Ok)
         {
             throw new InvalidOperationException(result.Error ?? "Failed to add marker");
@@ -338,7 +339,8 @@ public static partial class ToolExecutor
         string? color = args["color"]?.GetValue<string>();
         string? comment = args["comment"]?.GetValue<string>();
 
-        var result = EditCommands.UpdateMarker(session, markerId, frame, name, color, comment);
+        var result = EditCommands.UpdateMarker(session, markerId, frame, name, color, comment,
+            args["kind"]?.GetValue<string>(), Num(args["score"]), args["endFrame"]?.GetValue<int>());
         if (!result.Ok)
         {
             throw new InvalidOperationException(result.Error ?? "Failed to update marker");
@@ -358,6 +360,9 @@ public static partial class ToolExecutor
         {
             updated["comment"] = marker.Note;
         }
+        if (marker.Kind is not null) updated["kind"] = marker.Kind;
+        if (marker.Score is not null) updated["score"] = marker.Score;
+        if (marker.EndFrame is not null) updated["endFrame"] = marker.EndFrame;
 
         return updated;
     }
@@ -365,6 +370,14 @@ public static partial class ToolExecutor
     private static object RemoveMarker(JsonObject args)
     {
         var session = GetSession();
+        // Without markerId, kind removes every marker of that kind ('manual': those without one).
+        if (args["markerId"] is null && args["kind"]?.GetValue<string>() is { } kind)
+        {
+            var cleared = EditCommands.ClearMarkersByKind(session, kind == "manual" ? null : kind, out var removedCount);
+            if (!cleared.Ok)
+                throw new InvalidOperationException(cleared.Error ?? "Failed to remove markers");
+            return new { status = "removed", kind, removedCount };
+        }
         string markerId = args["markerId"]?.GetValue<string>()
             ?? throw new InvalidOperationException("markerId is required");
 

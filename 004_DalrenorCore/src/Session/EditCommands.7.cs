@@ -266,7 +266,8 @@ public static partial class EditCommands
         return EditResult.Success();
     });
 
-    public static EditResult AddMarker(ProjectSession session, int frame, string? name = null, string? color = null, string? comment = null) =>
+    public static EditResult AddMarker(ProjectSession session, int frame, string? name = null, string? color = null, string? comment = null,
+        string? kind = null, double? score = null, int? endFrame = null) =>
         ExecuteWithUndo(session, () =>
         {
         session.ActiveTimeline.Markers.Add(new Marker
@@ -274,7 +275,10 @@ public static partial class EditCommands
             Frame = frame,
             Name = name ?? "Marker",
             Color = color ?? "blue",
-            Note = comment
+            Note = comment,
+            Kind = kind,
+            Score = score,
+            EndFrame = endFrame
         });
         session.MarkDirty();
         return EditResult.Success();
@@ -346,10 +350,10 @@ public static partial class EditCommands
         });
 
     /// <summary>
-    /// Removes the detected markers of <paramref name="kind"/> in one undo step; with none to
-    /// remove, nothing is recorded.
+    /// Removes the detected markers of <paramref name="kind"/> (the manual ones when null) in one
+    /// undo step; with none to remove, nothing is recorded.
     /// </summary>
-    public static EditResult ClearMarkersByKind(ProjectSession session, string kind, out int removed, string? timelineId = null)
+    public static EditResult ClearMarkersByKind(ProjectSession session, string? kind, out int removed, string? timelineId = null)
     {
         removed = 0;
         if (MarkerTimeline(session, timelineId) is not { } timeline)
@@ -367,7 +371,8 @@ public static partial class EditCommands
             ? session.ActiveTimeline
             : session.ProjectFile.Timelines.FirstOrDefault(t => string.Equals(t.Id, timelineId, StringComparison.Ordinal));
 
-    public static EditResult UpdateMarker(ProjectSession session, string markerId, int? frame, string? name, string? color, string? comment) =>
+    public static EditResult UpdateMarker(ProjectSession session, string markerId, int? frame, string? name, string? color, string? comment,
+        string? kind = null, double? score = null, int? endFrame = null) =>
         ExecuteWithUndo(session, () =>
         {
         var marker = session.ActiveTimeline.Markers.FirstOrDefault(m => m.Id == markerId);
@@ -384,6 +389,13 @@ public static partial class EditCommands
             marker.Color = color;
         if (comment is not null)
             marker.Note = comment;
+        // kind "manual" clears a detector kind back to a manual marker.
+        if (kind is not null)
+            marker.Kind = kind == "manual" ? null : kind;
+        if (score is not null)
+            marker.Score = score;
+        if (endFrame is not null)
+            marker.EndFrame = endFrame;
 
         session.MarkDirty();
         return EditResult.Success();

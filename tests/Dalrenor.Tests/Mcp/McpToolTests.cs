@@ -94,6 +94,21 @@ public sealed class McpToolTests
     }
 
     [Fact]
+    public void Detector_marker_fields_are_kept_edited_and_cleared_by_kind()
+    {
+        NewProjectWith();
+        string id = Run("add_marker", new { frame = 10, kind = "shot_cut", score = 0.8, endFrame = 20 })["markerId"]!.GetValue<string>();
+        var cut = Assert.Single(Run("list_markers", new { kind = "shot_cut" })["markers"]!.AsArray())!;
+        Assert.Equal((0.8, 20), (cut["score"]!.GetValue<double>(), cut["endFrame"]!.GetValue<int>()));
+
+        Run("update_marker", new { markerId = id, kind = "manual", endFrame = 25 });
+        Assert.Equal(25, Assert.Single(Run("list_markers", new { kind = "manual" })["markers"]!.AsArray())!["endFrame"]!.GetValue<int>());
+        Run("add_marker", new { frame = 40, kind = "audio_moment" });
+        Assert.Equal(1, Run("remove_marker", new { kind = "manual" })["removedCount"]!.GetValue<int>());
+        Assert.Equal("audio_moment", Assert.Single(Run("list_markers")["markers"]!.AsArray())!["kind"]!.GetValue<string>());
+    }
+
+    [Fact]
     public void Color_effects_and_keyframes_are_reported_by_get_timeline()
     {
         var refs = NewProjectWith(Red);
