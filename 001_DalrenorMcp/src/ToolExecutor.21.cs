@@ -399,6 +399,9 @@ public static partial class ToolExecutor
             return (MulticamCommands.FindGroupOfClip(session, clipId) ?? throw new InvalidOperationException("Clip '" + clipId + "' is not part of a multicam group.")).Id;
         }
 
+        // With neither, the project's only multicam group is meant.
+        if (session.ProjectFile.MulticamGroups is { Count: 1 } groups)
+            return groups[0].Id;
         throw new InvalidOperationException("Pass groupId or clipId.");
     }
 

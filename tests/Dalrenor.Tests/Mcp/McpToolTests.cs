@@ -109,6 +109,19 @@ public sealed class McpToolTests
     }
 
     [Fact]
+    public void The_only_multicam_group_is_the_default_and_two_need_naming()
+    {
+        var refs = NewProjectWith(Red, Blue);
+        object Create(string name) => new { create = new { name, members = refs.Select((r, i) => new { mediaRef = r, kind = i == 0 ? "both" : "angle", offsetSeconds = 0.0, angleLabel = i == 0 ? "A" : "B" }) } };
+        string group = Run("manage_multicam", Create("One"))["created"]!["groupId"]!.GetValue<string>();
+        Assert.Equal(group, Run("get_multicam")["groupId"]!.GetValue<string>());
+        Assert.Equal(group, Run("change_cam", new { entries = new[] { new { range = new[] { 30, 60 }, angle = "B" } } })["groupId"]!.GetValue<string>());
+
+        Run("manage_multicam", Create("Two"));
+        Assert.Contains("Pass groupId or clipId", Fail("get_multicam"));
+    }
+
+    [Fact]
     public void Color_effects_and_keyframes_are_reported_by_get_timeline()
     {
         var refs = NewProjectWith(Red);
