@@ -182,9 +182,9 @@ public static partial class ToolExecutor
         int voiceTrack = (args["voiceTrack"] ?? throw new InvalidOperationException("duck_audio: voiceTrack is required")).GetValue<int>();
         int bgTrack = (args["bgTrack"] ?? throw new InvalidOperationException("duck_audio: bgTrack is required")).GetValue<int>();
 
-        // reductionDb is required, but attack and release fall back to 0.12 s and 0.30 s. Checking
-        // their ranges is left to CreatePlan.
-        double reductionDb = Num(args["reductionDb"]) ?? throw new InvalidOperationException("duck_audio: reductionDb is required");
+        // reductionDb is required and read as a magnitude, so -12 and 12 both duck by 12 dB; attack
+        // and release fall back to 0.12 s and 0.30 s. Checking their ranges is left to CreatePlan.
+        double reductionDb = Math.Abs(Num(args["reductionDb"]) ?? throw new InvalidOperationException("duck_audio: reductionDb is required"));
         double attack = Num(args["attack"]) ?? 0.12;
         double release = Num(args["release"]) ?? 0.30;
         var source = args["source"]?.GetValue<string>() ?? "auto";

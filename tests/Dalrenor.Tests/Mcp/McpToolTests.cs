@@ -122,6 +122,19 @@ public sealed class McpToolTests
     }
 
     [Fact]
+    public void Ducking_takes_a_negative_reduction_as_its_magnitude()
+    {
+        var refs = NewProjectWith(Red, Blue);
+        Run("add_clips", new { entries = new[] { new { mediaRef = refs[0], startFrame = 0 } } });
+        Run("add_clips", new { entries = new[] { new { mediaRef = refs[1], startFrame = 30 } } });
+        var audioTracks = VideoClips().Select(c => c["audio"]!["track"]!.GetValue<int>()).ToList();
+
+        var ducked = Run("duck_audio", new { voiceTrack = audioTracks[1], bgTrack = audioTracks[0], reductionDb = -12 });
+        Assert.Equal(12, ducked["reductionDb"]!.GetValue<double>());
+        Assert.Equal(1, ducked["clipsDucked"]!.GetValue<int>());
+    }
+
+    [Fact]
     public void Color_effects_and_keyframes_are_reported_by_get_timeline()
     {
         var refs = NewProjectWith(Red);
