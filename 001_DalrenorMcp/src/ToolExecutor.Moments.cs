@@ -65,6 +65,17 @@ public static partial class ToolExecutor
             assets, exampleImage, examplePath, Num(args["exampleTimeSeconds"]) ?? 0, Num(args["minScore"]),
             Num(args["sampleFps"]) ?? VisualSimilarityOptions.DefaultSampleFps, args["maxResults"]?.GetValue<int>(), scope))
             .GetAwaiter().GetResult();
+        // On the timeline, each match is answered at the timeline seconds of every clip that places it.
+        if (onTimeline)
+            output = output with { Moments = ProjectHub.RunSerialized(() =>
+            {
+                var timeline = GetSession().ActiveTimeline;
+                double At(double seconds, Clip clip) => timeline.Rate.SecondsForFrames(ClipFrame(seconds, timeline, clip));
+                return output.Moments.SelectMany(m => ClipsHolding(timeline, m.MediaRef!, m.PeakSeconds).Select(c => m with
+                {
+                    StartSeconds = At(m.StartSeconds, c), EndSeconds = At(m.EndSeconds, c), PeakSeconds = At(m.PeakSeconds, c), MediaRef = null,
+                })).ToList();
+            }) };
         return MomentResult(args, "visual_match", mediaRef, output);
     }
 
@@ -109,11 +120,8 @@ public static partial class ToolExecutor
                     double at = kind == "audio_moment" ? moment.StartSeconds : moment.PeakSeconds;
                     var placements = moment.MediaRef is null
                         ? [(Frame: (int)Math.Round(timeline.Rate.FramesForSeconds(at)), End: (int)Math.Round(timeline.Rate.FramesForSeconds(moment.EndSeconds)))]
-                        : timeline.Tracks.SelectMany(t => t.Clips).Where(c => c.MediaRef == moment.MediaRef)
-                            .Select(c => (Clip: c, Frame: (int)Math.Round(ToTimelineFrame(at, "seconds", timeline, c)),
-                                End: (int)Math.Round(ToTimelineFrame(moment.EndSeconds, "seconds", timeline, c))))
-                            .Where(p => p.Frame >= p.Clip.StartFrame && p.Frame < p.Clip.StartFrame + p.Clip.DurationFrames)
-                            .Select(p => (p.Frame, p.End)).ToList();
+                        : ClipsHolding(timeline, moment.MediaRef, at)
+                            .Select(c => (Frame: ClipFrame(at, timeline, c), End: ClipFrame(moment.EndSeconds, timeline, c))).ToList();
                     foreach (var (frame, end) in placements)
                         inputs.Add(new MomentMarkerInput(frame, moment.Label ?? moment.SubKind, null, null, Math.Round(Math.Clamp(moment.Score, 0, 1), 3),
                             kind == "audio_moment" && end > frame ? end : null));
@@ -129,7 +137,7 @@ public static partial class ToolExecutor
         {
             status = "success",
             mediaRef,
-            target = mediaRef is null && kind != "visual_match" ? "timeline" : "media",
+            target = mediaRef is null && (kind != "visual_match" || (args["timeline"]?.GetValue<bool>() ?? false)) ? "timeline" : "media",
             count = output.Moments.Count,
             moments = output.Moments.Select(m => new
             {
@@ -149,4 +157,12 @@ public static partial class ToolExecutor
             notes = output.Notes,
         };
     }
+
+    /// <summary>The clips of <paramref name="mediaRef"/> whose timeline span holds its source second <paramref name="at"/>.</summary>
+    private static IEnumerable<Clip> ClipsHolding(Timeline timeline, string mediaRef, double at) =>
+        timeline.Tracks.SelectMany(t => t.Clips).Where(c => c.MediaRef == mediaRef
+            && ClipFrame(at, timeline, c) is var frame && frame >= c.StartFrame && frame < c.StartFrame + c.DurationFrames);
+
+    private static int ClipFrame(double seconds, Timeline timeline, Clip clip) =>
+        (int)Math.Round(ToTimelineFrame(seconds, "seconds", timeline, clip));
 }

@@ -61,4 +61,17 @@ public sealed class McpMomentTests
         Assert.Equal(2, peaks.Count);
         Assert.True(peaks[0] < 2 && peaks[1] >= 4, string.Join(", ", peaks));
     }
+
+    [Fact]
+    public void On_the_timeline_similar_frames_are_answered_at_their_clips_positions()
+    {
+        var refs = NewProjectWith(Joined("repeat.mp4", "smptebars", "rgbtestsrc", "smptebars"));
+        Run("add_clips", new { entries = new[] { new { mediaRef = refs[0], startFrame = 60 } } });
+        var result = Run("find_similar_frames", new { timeline = true, exampleMediaRef = refs[0], exampleTimeSeconds = 0.5, writeMarkers = true });
+        Assert.Equal("timeline", result["target"]!.GetValue<string>());
+        var peaks = result["moments"]!.AsArray().Select(m => m!["peakSeconds"]!.GetValue<double>()).Order().ToList();
+        Assert.True(peaks.Count == 2 && peaks[0] >= 2 && peaks[0] < 4 && peaks[1] >= 6, string.Join(", ", peaks));
+        var frames = Run("list_markers", new { kind = "visual_match" })["markers"]!.AsArray().Select(m => m!["frame"]!.GetValue<int>()).Order();
+        Assert.Equal(peaks.Select(p => (int)Math.Round(p * 30)), frames);
+    }
 }
