@@ -94,6 +94,12 @@ namespace Dalrenor.Media
                 throw new InvalidOperationException("The media file does not contain a valid video stream.");
             }
 
+            // An exact seek past the last frame's start finds nothing: the last picture answers there.
+            if (probe.Fps is > 0 && probe.DurationSeconds > 0)
+            {
+                sourceSeconds = Math.Min(sourceSeconds, probe.DurationSeconds - 1 / probe.Fps.Value);
+            }
+
             int sourceWidth = probe.Width.Value;
             int sourceHeight = probe.Height.Value;
 

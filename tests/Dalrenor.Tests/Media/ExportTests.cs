@@ -96,6 +96,20 @@ public class ExportTests
     }
 
     [Fact]
+    public async Task TheLastTimelineFrameOfAClipAtAnotherRateShowsItsLastPicture()
+    {
+        // The 30 fps timeline asks the 25 fps clip for 2.9667 s, past its last frame's start (2.96 s).
+        string clip = TestMedia.Make("rate-25.mp4", "-f lavfi -i color=white:s=160x90:r=25:d=3 -pix_fmt yuv420p");
+        var timeline = new Timeline { Fps = 30, Width = 160, Height = 90, Tracks = [new Track { Type = ClipType.video, Clips = [Video("w", 0, 90)] }] };
+
+        using var exporter = new TimelineExporter(new CpuCompositor(), new ExportFrameSource(), Resolver(("w", clip, ClipType.video)), ownsFrameSource: true);
+        await exporter.ExportFrameAsync(timeline, 89, TestMedia.TempPath("rate-25-last.png"));
+
+        using var frame = await new FfmpegFrameSource().GetFrameAsync(TestMedia.TempPath("rate-25-last.png"), 0);
+        Assert.True(frame.Data[(45 * 160 + 80) * 4] > 200);
+    }
+
+    [Fact]
     public async Task CaptionPreviewKeepsTheBackgroundTransparent()
     {
         var clip = CaptionPreview.BuildClip(CaptionPreview.GallerySample, new TextStyle(), CaptionPreview.GalleryTransform(), null);
