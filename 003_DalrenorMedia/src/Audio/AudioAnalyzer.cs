@@ -174,11 +174,11 @@ public static class AudioAnalyzer
                 ReadOnlySpan<char> reading = line.AsSpan(value + "] lavfi.r128.".Length);
                 if (reading.Length < 3 || !double.TryParse(reading[2..], CultureInfo.InvariantCulture, out double db)) return true;
                 // The first few momentary readings are skipped so the meter's warm-up does not set
-                // the maximum.
-                if (reading[0] == 'M' && ++meterTicks >= 4) maxMomentary = Math.Max(maxMomentary ?? double.NegativeInfinity, db);
+                // the maximum; silent windows read nan and are skipped too.
+                if (reading[0] == 'M' && ++meterTicks >= 4 && double.IsFinite(db)) maxMomentary = Math.Max(maxMomentary ?? double.NegativeInfinity, db);
                 // Short-term readings count only after 30 meter ticks, once the short window is
                 // filled.
-                if (reading[0] == 'S' && meterTicks >= 30)
+                if (reading[0] == 'S' && meterTicks >= 30 && double.IsFinite(db))
                 {
                     maxShort = Math.Max(maxShort ?? double.NegativeInfinity, db);
                     // Readings below -70 are left out of the loudness range as an absolute gate.

@@ -133,6 +133,19 @@ public sealed class McpToolTests
     }
 
     [Fact]
+    public void Inspect_audio_measures_a_source_that_holds_silence()
+    {
+        string toneThenSilence = Path.Combine(Root, "tone-then-silence.wav");
+        Ffmpeg($"-f lavfi -i sine=frequency=440:sample_rate=48000:duration=1,apad=pad_dur=2 \"{toneThenSilence}\"");
+        var refs = NewProjectWith(toneThenSilence);
+
+        // The meter reads nan over the silence; the maximum comes from the tone alone.
+        var report = Run("inspect_audio", new { mediaRef = refs[0] });
+        Assert.InRange(report["momentaryMaxLufs"]!.GetValue<double>(), -30, -15);
+        Assert.Single(report["silenceSpans"]!.AsArray());
+    }
+
+    [Fact]
     public void The_export_dialog_writes_fcpxml_and_xmeml()
     {
         var refs = NewProjectWith(Red);
