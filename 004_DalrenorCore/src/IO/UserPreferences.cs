@@ -82,9 +82,9 @@ public sealed class UserPreferences
 
     public string ResolveOpenAiModel() => Blank(Agent.OpenAiModel) ?? Agent.Model.Trim();
 
-    public string? ResolveGenerationApiKey() => Blank(Generation.ApiKey);
+    public string? ResolveGenerationApiKey() => Blank(Generation.ApiKey) ?? Blank(EnvCompat.Get("DALRENOR_API_KEY"));
 
-    public string? ResolveGenerationBaseUrl() => Blank(Generation.BaseUrl);
+    public string? ResolveGenerationBaseUrl() => Blank(Generation.BaseUrl) ?? Blank(EnvCompat.Get("DALRENOR_API_BASE_URL"));
 
     public string? ResolveUpdateFeedUrl() => Blank(Updates.FeedUrl);
 

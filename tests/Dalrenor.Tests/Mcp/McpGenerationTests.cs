@@ -78,4 +78,25 @@ public sealed class McpGenerationTests
             ToolExecutor.ResetGenerationService();
         }
     }
+
+    [Fact]
+    public void Generation_endpoint_and_key_come_from_the_environment_when_the_settings_leave_them_blank()
+    {
+        using var server = new GenerationServer.StandInServer(FreePort(), Path.Combine(Root, "generation-server"));
+        server.Start();
+        Environment.SetEnvironmentVariable("DALRENOR_API_BASE_URL", server.BaseUrl);
+        Environment.SetEnvironmentVariable("DALRENOR_API_KEY", "key");
+        try
+        {
+            Assert.Equal("key", new Dalrenor.Core.IO.UserPreferences().ResolveGenerationApiKey());
+            var models = Run("list_models")["models"]!.Deserialize<List<CatalogEntry>>(new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
+            Assert.Contains(models, m => m.Kind == GenerationKind.Image);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DALRENOR_API_BASE_URL", null);
+            Environment.SetEnvironmentVariable("DALRENOR_API_KEY", null);
+            ToolExecutor.ResetGenerationService();
+        }
+    }
 }
