@@ -4,7 +4,8 @@ using Dalrenor.Core.IO;
 namespace Dalrenor.Core.Updates;
 
 /// <summary>
-/// Reads the update feed the user's settings name and says whether it offers a newer version.
+/// Reads the update feed the user's settings name (else the one the build's hosted backend names)
+/// and says whether it offers a newer version.
 /// The feed is a JSON object with the announced "version" and the "appInstallerUrl" of its
 /// package; it is fetched over HTTP, or read from disk when the setting is a local path.
 /// </summary>
@@ -14,7 +15,7 @@ public static class UpdateChecker
         HttpClient? http = null, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(prefs);
-        var feedUrl = prefs.ResolveUpdateFeedUrl();
+        var feedUrl = prefs.ResolveUpdateFeedUrl() ?? Dalrenor.Core.Account.HostedEndpoints.ResolveUpdateFeedUrl();
         if (string.IsNullOrWhiteSpace(feedUrl))
             return new UpdateCheckResult { Kind = UpdateCheckKind.Unconfigured, Message = "No hosted update channel configured." };
 

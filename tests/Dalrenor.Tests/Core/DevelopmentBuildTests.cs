@@ -2,6 +2,7 @@ using System.Net;
 using System.Text;
 using Dalrenor.Core.Account;
 using Dalrenor.Core.IO;
+using Dalrenor.Core.Updates;
 using Xunit;
 
 namespace Dalrenor.Tests.Core;
@@ -22,6 +23,31 @@ public class DevelopmentBuildTests
         try { run(); }
         finally { DevelopmentBackendFile.SetPathForTests(null); }
     }
+
+    private sealed class Feed : HttpMessageHandler
+    {
+        public Uri? Seen { get; private set; }
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Seen = request.RequestUri;
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = new StringContent("{\"version\":\"2.1.0\",\"appInstallerUrl\":\"https://download.example/Dalrenor_2.1.0.msix\"}"),
+            });
+        }
+    }
+
+    [Fact]
+    public void UpdateFeedFallsBackToTheBackendFilesWhenTheSettingIsBlank() =>
+        WithBackendFile("""{"environment":"development","updateFeedUrl":"https://updates.example/windows/stable.json"}""", () =>
+        {
+            var feed = new Feed();
+            var result = UpdateChecker.CheckAsync(new UserPreferences(), new Version(2, 0, 3), new HttpClient(feed)).GetAwaiter().GetResult();
+
+            Assert.Equal(UpdateCheckKind.UpdateAvailable, result.Kind);
+            Assert.Equal("https://updates.example/windows/stable.json", feed.Seen!.ToString());
+        });
 
     [Fact]
     public void RestoredSessionGetsItsNameAndPictureBackFromTheAuthServer()
