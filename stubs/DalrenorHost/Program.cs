@@ -1,6 +1,7 @@
 // Stand-in for the WinUI App's launch, which can't open a window here: it does only the non-window part of
 // App.OnLaunched (section store, skill library, then ApplyMcpPreference/TryStartMcp) and runs the MCP
 // listener until stopped. MCP clients then call the tools over HTTP with the X-Dalrenor-Mcp-Token header.
+// The token is kept in mcp.json under the development build's local app-data root (~/.local/share/Dalrenor-Dev here).
 using Dalrenor.Core.Agent.Skills;
 using Dalrenor.Core.Ui;
 using Dalrenor.Mcp;

@@ -1,3 +1,6 @@
+using Dalrenor.Core.Account;
+using Dalrenor.Environments;
+
 namespace Dalrenor.Core.IO;
 
 /// <summary>Where Dalrenor keeps per-user data.</summary>
@@ -18,8 +21,13 @@ public static class UserDataRoots
     public static string DocumentsRoot =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create), AppFolder);
 
-    /// <summary>Machine-local per-user state: preferences, caches, logs.</summary>
+    /// <summary>Machine-local per-user state: preferences, caches, logs. A development build keeps its own,
+    /// <c>Dalrenor-Dev</c>, beside the release build's.</summary>
     public static string LocalAppDataRoot =>
+        HostedEndpoints.BuildEnvironment == DalrenorEnvironment.Development ? ReleaseLocalAppDataRoot + "-Dev" : ReleaseLocalAppDataRoot;
+
+    /// <summary>The release build's local root, which a development build's is seeded from.</summary>
+    public static string ReleaseLocalAppDataRoot =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), AppFolder);
 
     /// <summary>Local state shared by every user of the machine.</summary>

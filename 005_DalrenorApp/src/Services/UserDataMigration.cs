@@ -6,10 +6,25 @@ namespace Dalrenor.App.Services;
 /// done and nothing on a fresh install.</summary>
 internal static class UserDataMigration
 {
-    /// <summary>Development and release builds share the folders of <see cref="UserDataRoots"/>, so a development
-    /// build finds the user's data where a release build keeps it and has no separate root to seed.</summary>
+    /// <summary>A development build keeps its local data in its own root (<c>Dalrenor-Dev</c>), which starts as a copy
+    /// of the release root at its first launch where a release build has run. The single-instance claim has written
+    /// into that root by then, so a marker file, not the folder, says the seed is done; files already there stay.</summary>
     public static void EnsureDevelopmentRootSeeded()
     {
+        var root = UserDataRoots.LocalAppDataRoot;
+        var release = UserDataRoots.ReleaseLocalAppDataRoot;
+        var seeded = Path.Combine(root, ".seeded-from-release");
+        if (root == release || File.Exists(seeded) || !Directory.Exists(release)) return;
+        foreach (var file in Directory.EnumerateFiles(release, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(root, Path.GetRelativePath(release, file));
+            if (File.Exists(target)) continue;
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            // Copied under another name first, so an interrupted copy is tried again next launch.
+            File.Copy(file, target + ".seeding", overwrite: true);
+            File.Move(target + ".seeding", target);
+        }
+        File.WriteAllText(seeded, "");
     }
 
     /// <summary>Copies the documents and local app data folders of the editor's earlier name into the current ones,

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using Dalrenor.App.Services;
 using Dalrenor.Core.Account;
 using Dalrenor.Core.IO;
 using Dalrenor.Core.Updates;
@@ -7,11 +8,11 @@ using Xunit;
 
 namespace Dalrenor.Tests.Core;
 
-/// <summary>These tests point the process-wide development backend file elsewhere, so they run alone.</summary>
+/// <summary>These tests point the process-wide development backend file or data root elsewhere, so they run alone.</summary>
 [CollectionDefinition("DevelopmentBuild", DisableParallelization = true)]
 public sealed class DevelopmentBuildCollection;
 
-/// <summary>A development build and its backend file.</summary>
+/// <summary>A development build: its backend file and its own local data root.</summary>
 [Collection("DevelopmentBuild")]
 public class DevelopmentBuildTests
 {
@@ -74,5 +75,39 @@ public class DevelopmentBuildTests
             Assert.Equal(new AccountProfile("u1", "Ann", "https://lh3.googleusercontent.com/a/pic"), profile);
         });
         Assert.Equal(("/auth/v1/user", "Bearer at", "anon"), served.GetAwaiter().GetResult());
+    }
+
+    [Fact]
+    public void DevelopmentRootIsSeededOnceFromTheReleaseRootAndNotOnAFreshInstall()
+    {
+        var before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        var data = Directory.CreateTempSubdirectory("dalrenor-data-").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        try
+        {
+            var dev = UserDataRoots.LocalAppDataRoot;
+            Assert.Equal(Path.Combine(data, "Dalrenor-Dev"), dev);
+            UserDataMigration.EnsureDevelopmentRootSeeded();
+            Assert.False(Directory.Exists(dev));
+
+            Directory.CreateDirectory(Path.Combine(data, "Dalrenor", "transcripts"));
+            File.WriteAllText(Path.Combine(data, "Dalrenor", "mcp.json"), "release");
+            File.WriteAllText(Path.Combine(data, "Dalrenor", "transcripts", "a.json"), "words");
+            File.WriteAllText(Path.Combine(data, "Dalrenor", "instance.pid"), "1");
+            // The single-instance claim writes into the development root before the seed runs.
+            Directory.CreateDirectory(dev);
+            File.WriteAllText(Path.Combine(dev, "instance.pid"), "2");
+            UserDataMigration.EnsureDevelopmentRootSeeded();
+
+            Assert.Equal(("release", "words", "2"), (File.ReadAllText(Path.Combine(dev, "mcp.json")),
+                File.ReadAllText(Path.Combine(dev, "transcripts", "a.json")), File.ReadAllText(Path.Combine(dev, "instance.pid"))));
+            File.Delete(Path.Combine(dev, "mcp.json"));
+            UserDataMigration.EnsureDevelopmentRootSeeded();
+            Assert.False(File.Exists(Path.Combine(dev, "mcp.json")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", before);
+        }
     }
 }
