@@ -8,9 +8,9 @@ using Dalrenor.Core.Generation;
 namespace Dalrenor.Generation;
 
 /// <summary>
-/// The calls the hosted image and media clients share on the gateway: under one route prefix
-/// (<c>/v1/images</c>, <c>/v1/media</c>), the signed-in account's bearer token, an idempotency key on
-/// every spend, and job bodies read through <see cref="HostedStatusReads"/>.
+/// The calls the hosted image and media clients share on the gateway (uploads, quotes, jobs): under one
+/// route prefix (<c>/v1/images</c>, <c>/v1/media</c>), the signed-in account's bearer token, an idempotency
+/// key on every spend, and job bodies read through <see cref="HostedStatusReads"/>.
 /// </summary>
 public abstract class HostedGatewayClient
 {
@@ -35,6 +35,23 @@ public abstract class HostedGatewayClient
     }
 
     public string BaseUrl { get; }
+
+    /// <summary>Uploads a source file; a quote then names it by its asset id.</summary>
+    public async Task<HostedMediaUploadResult> UploadFileAsync(string path, string contentType, Guid idempotencyKey,
+        CancellationToken cancellationToken = default, string? sha256 = null)
+    {
+        await using var stream = File.OpenRead(path);
+        using var form = new MultipartFormDataContent();
+        var file = new StreamContent(stream);
+        file.Headers.ContentType = new MediaTypeHeaderValue(contentType);
+        form.Add(file, "file", Path.GetFileName(path));
+        if (sha256 is not null) form.Add(new StringContent(sha256), "sha256");
+        return await ReadAsync<HostedMediaUploadResult>(HttpMethod.Post, "/uploads", form, idempotencyKey, cancellationToken)
+            .ConfigureAwait(false);
+    }
+
+    public Task<HostedMediaQuote> QuoteAsync(HostedMediaQuoteRequest request, CancellationToken cancellationToken = default) =>
+        ReadAsync<HostedMediaQuote>(HttpMethod.Post, "/quotes", Body(request), null, cancellationToken);
 
     /// <summary>Submits the quoted job; the key makes a repeat of the same submit the same job.</summary>
     public Task<HostedJobObservation> SubmitObservedAsync(string quoteId, Guid submitKey, CancellationToken cancellationToken = default) =>
@@ -135,28 +152,12 @@ public sealed class HostedMediaClient(string baseUrl, Func<string?> accessToken,
     public Task<HostedMediaCatalog> GetCatalogAsync(CancellationToken cancellationToken = default) =>
         ReadAsync<HostedMediaCatalog>(HttpMethod.Get, "/catalog", null, null, cancellationToken);
 
-    public async Task<HostedMediaUploadResult> UploadFileAsync(string path, string contentType, Guid idempotencyKey,
-        CancellationToken cancellationToken = default, string? sha256 = null)
-    {
-        await using var stream = File.OpenRead(path);
-        using var form = new MultipartFormDataContent();
-        var file = new StreamContent(stream);
-        file.Headers.ContentType = new MediaTypeHeaderValue(contentType);
-        form.Add(file, "file", Path.GetFileName(path));
-        if (sha256 is not null) form.Add(new StringContent(sha256), "sha256");
-        return await ReadAsync<HostedMediaUploadResult>(HttpMethod.Post, "/uploads", form, idempotencyKey, cancellationToken)
-            .ConfigureAwait(false);
-    }
-
-    public Task<HostedMediaQuote> QuoteAsync(HostedMediaQuoteRequest request, CancellationToken cancellationToken = default) =>
-        ReadAsync<HostedMediaQuote>(HttpMethod.Post, "/quotes", Body(request), null, cancellationToken);
-
     /// <summary>The job as the gateway holds it.</summary>
     public Task<HostedMediaJob> GetJobAsync(string jobId, CancellationToken cancellationToken = default) =>
         ReadAsync<HostedMediaJob>(HttpMethod.Get, "/jobs/" + Uri.EscapeDataString(jobId), null, null, cancellationToken);
 }
 
-/// <summary>Hosted image jobs (generate_image, edit_image): catalog, submit and cancel.</summary>
+/// <summary>Hosted image jobs (generate_image, edit_image): catalog, uploads, quotes, submit and cancel.</summary>
 public sealed class HostedImageClient(string baseUrl, Func<string?> accessToken, HttpClient? httpClient = null)
     : HostedGatewayClient(baseUrl, accessToken, "/v1/images", httpClient)
 {
