@@ -148,13 +148,13 @@ public static partial class ToolExecutor
         return resolved;
     }
 
-    /// <summary>Uploads each resolved reference to the hosted media service and returns the
+    /// <summary>Uploads each resolved reference to the hosted gateway (media or images) and returns the
     /// canonical asset ids. Throws a model-readable error when a reference is missing/offline,
     /// empty or too large. The idempotency key is derived from the content hash, so repeated
     /// uploads of the same reference reuse a cached asset while it has not expired.</summary>
     private static async Task<List<MediaUpload>> UploadMediaAssetsAsync(
         ProjectSession session,
-        HostedMediaClient client,
+        HostedGatewayClient client,
         List<(string Role, string MediaRef, ClipType Type)> inputs,
         string requestIdentity,
         CancellationToken cancellationToken)

@@ -36,28 +36,12 @@ public static partial class ToolExecutor
         }
 
         var quote = entry.Quote;
-        // An unparseable ExpiresAt counts as expired, so a malformed quote can never be submitted.
-        if (!DateTimeOffset.TryParse(quote.ExpiresAt, out var expiresAt) || expiresAt <= DateTimeOffset.UtcNow)
-            throw new InvalidOperationException("That quote has expired. Get a new quote before submitting.");
-        var config = ReadGenerationConfig();
-        // Item4 of the generation config is compared against the fingerprint stored with the
-        // quote; any change of account or endpoint since quoting invalidates it.
-        if (!string.Equals(entry.Fingerprint, config.Item4, StringComparison.Ordinal))
-            throw new InvalidOperationException("That quote was accepted under a different account or endpoint. Call quote_media again.");
-        if (!PathEquals(entry.ProjectPath, session.PackagePath))
-            throw new InvalidOperationException("That quote was accepted for a different project. Call quote_media again.");
+        CheckQuoteStillHolds(args, session, quote, entry.Fingerprint, entry.ProjectPath, entry.Prompt, "quote_media");
         if (!string.Equals(entry.Category, expectedCategory, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException($"Quote {quoteId} is for {entry.Category} operation '{entry.Operation}', not {expectedCategory}. Call quote_media again.");
         var echoOperation = args["operation"]?.GetValue<string>();
         if (!string.IsNullOrWhiteSpace(echoOperation) && !string.Equals(echoOperation, entry.Operation, StringComparison.Ordinal))
             throw new InvalidOperationException($"Quote {quoteId} is for operation '{entry.Operation}', not '{echoOperation}'. Call quote_media again.");
-        var echoModel = args["model"]?.GetValue<string>();
-        if (!string.IsNullOrWhiteSpace(echoModel) && !string.Equals(echoModel, quote.Model, StringComparison.OrdinalIgnoreCase))
-            throw new InvalidOperationException($"Quote {quoteId} is for model '{quote.Model}', not '{echoModel}'. Call quote_media again.");
-        // The prompt is only checked when the caller echoes one; an echoed null counts as empty,
-        // so it must match an empty quoted prompt.
-        if (args["prompt"] is not null && (args["prompt"]?.GetValue<string>() ?? "") != entry.Prompt)
-            throw new InvalidOperationException("The prompt differs from the accepted quote. Call quote_media again.");
         if (args["settings"] is not null)
         {
             // Echoed settings go through the same parser as at quote time, so equivalent but
@@ -91,55 +75,7 @@ public static partial class ToolExecutor
                 else throw new InvalidOperationException($"'{legacy}' is not used with hosted quotes; it was bound at quote_media time. Omit it or call quote_media again.");
         }
 
-        if (args["maxCredits"] is not null)
-        {
-            // A cap of zero, a negative number or a non-integer is rejected; a cap equal to the
-            // quoted credits is accepted.
-            if (args["maxCredits"] is not JsonValue maxValue || !maxValue.TryGetValue<int>(out var maxCredits) || maxCredits < 1)
-                throw new InvalidOperationException("maxCredits must be a positive integer.");
-            if (quote.Credits > maxCredits)
-                throw new InvalidOperationException($"The quote is {quote.Credits} credits, above the accepted cap of {maxCredits}.");
-        }
-
-        // The lookup runs serialized so the manifest is read without racing writers; a missing
-        // entry or offline file fails before any money is spent.
-        var sources = ProjectHub.RunSerialized(() => entry.Inputs.Select(input =>
-        {
-            var media = session.Manifest.Entries.FirstOrDefault(e => e.Id == input.MediaRef)
-                ?? throw new InvalidOperationException($"Source {input.MediaRef} is no longer in the project. Call quote_media again.");
-            var input_path = UsablePath(session, media, input.MediaRef);
-            if (input_path is null || !File.Exists(input_path))
-                throw new InvalidOperationException($"Source {input.MediaRef} is offline. Call quote_media again.");
-            return (input.MediaRef, input.Sha256, media.Type, media.Duration, media.HasAudio, Path: input_path, Media: media);
-        }).ToList());
-        // Each source is hashed in full and compared with the SHA-256 taken at quote time, so a
-        // file edited or replaced after quoting is rejected rather than billed against a stale
-        // price.
-        foreach (var source in sources)
-        {
-            // The hash is taken only after this call, so the bytes checked are those at the path
-            // the job will use.
-            TransferPath(session, source.Media, source.MediaRef);
-            var hash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(source.Path))).ToLowerInvariant();
-            if (!string.Equals(hash, source.Sha256, StringComparison.Ordinal))
-                throw new InvalidOperationException($"Source {source.MediaRef} changed since the quote. Call quote_media again.");
-        }
-
-        var prompt = entry.Prompt;
-        var name = args["name"]?.GetValue<string>();
-        var folder = args["folder"]?.GetValue<string>();
-        // One GUID yields both the placeholder asset ID and, through SubmitMediaKeyFor, the submit
-        // key stored on the entry and later used to cancel or recover the job.
-        var submit_key = Guid.NewGuid();
-        var placeholderId = submit_key.ToString().ToUpperInvariant();
-        // A missing name falls back to the first 30 characters of the prompt, or else to
-        // "operation (model)".
-        name ??= !string.IsNullOrWhiteSpace(prompt)
-            ? (prompt!.Length > 30 ? prompt[..30] : prompt)
-            : entry.Operation + " (" + quote.Model + ")";
-        var outputDisplayName = name;
-        var resolvedFolderId = ResolveFolderId(session, folder);
-        var submitKey = SubmitMediaKeyFor(placeholderId);
+        var sources = QuotedSources(session, entry.Inputs, "quote_media");
         // Dubbing keeps its single source's type and fails when it has more than one source. For
         // upscale the first source decides, and an upscale with no sources gets the default type,
         // which the check below then rejects.
@@ -164,10 +100,108 @@ public static partial class ToolExecutor
         }
         if (outputType is not (ClipType.image or ClipType.audio or ClipType.video))
             throw new InvalidOperationException($"Quote {quoteId} has an unsupported output kind.");
+        return StartQuotedJob(session, args, quote, entry.Operation, entry.Prompt, "media", outputType,
+            new GenerationInput
+            {
+                SourceAssetIds = entry.Inputs.Select(i => i.MediaRef).ToList(),
+                InputRoles = entry.Inputs.Select(i => i.Role).ToList(),
+            },
+            entry.Category == "upscale" && sources.Count > 0 ? sources[0].Duration : 0,
+            // Audio outputs are intrinsically audible; otherwise the first source decides when known.
+            entry.Category == "audio" ? true : (sources.Count > 0 ? sources[0].HasAudio : null));
+    }
+
+    /// <summary>
+    /// What every quoted submit checks before it spends: the quote has not expired, was accepted under this
+    /// account and endpoint and for this project, matches the model and prompt the caller echoes, and fits
+    /// the caller's cap.
+    /// </summary>
+    private static void CheckQuoteStillHolds(JsonObject args, ProjectSession session, HostedMediaQuote quote,
+        string fingerprint, string projectPath, string prompt, string quoteTool)
+    {
+        // An unparseable ExpiresAt counts as expired, so a malformed quote can never be submitted.
+        if (!DateTimeOffset.TryParse(quote.ExpiresAt, out var expiresAt) || expiresAt <= DateTimeOffset.UtcNow)
+            throw new InvalidOperationException("That quote has expired. Get a new quote before submitting.");
+        var config = ReadGenerationConfig();
+        // Item4 of the generation config is compared against the fingerprint stored with the
+        // quote; any change of account or endpoint since quoting invalidates it.
+        if (!string.Equals(fingerprint, config.Item4, StringComparison.Ordinal))
+            throw new InvalidOperationException($"That quote was accepted under a different account or endpoint. Call {quoteTool} again.");
+        if (!PathEquals(projectPath, session.PackagePath))
+            throw new InvalidOperationException($"That quote was accepted for a different project. Call {quoteTool} again.");
+        var echoModel = args["model"]?.GetValue<string>();
+        if (!string.IsNullOrWhiteSpace(echoModel) && !string.Equals(echoModel, quote.Model, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidOperationException($"Quote {quote.QuoteId} is for model '{quote.Model}', not '{echoModel}'. Call {quoteTool} again.");
+        // The prompt is only checked when the caller echoes one; an echoed null counts as empty,
+        // so it must match an empty quoted prompt.
+        if (args["prompt"] is not null && (args["prompt"]?.GetValue<string>() ?? "") != prompt)
+            throw new InvalidOperationException($"The prompt differs from the accepted quote. Call {quoteTool} again.");
+        if (args["maxCredits"] is not null)
+        {
+            // A cap of zero, a negative number or a non-integer is rejected; a cap equal to the
+            // quoted credits is accepted.
+            if (args["maxCredits"] is not JsonValue maxValue || !maxValue.TryGetValue<int>(out var maxCredits) || maxCredits < 1)
+                throw new InvalidOperationException("maxCredits must be a positive integer.");
+            if (quote.Credits > maxCredits)
+                throw new InvalidOperationException($"The quote is {quote.Credits} credits, above the accepted cap of {maxCredits}.");
+        }
+    }
+
+    /// <summary>The quoted sources as they stand now; one that is gone, offline or changed since the quote fails.</summary>
+    private static List<(string MediaRef, string Sha256, ClipType Type, double Duration, bool? HasAudio, string Path, MediaManifestEntry Media)>
+        QuotedSources(ProjectSession session, List<MediaQuotedInput> inputs, string quoteTool)
+    {
+        // The lookup runs serialized so the manifest is read without racing writers; a missing
+        // entry or offline file fails before any money is spent.
+        var sources = ProjectHub.RunSerialized(() => inputs.Select(input =>
+        {
+            var media = session.Manifest.Entries.FirstOrDefault(e => e.Id == input.MediaRef)
+                ?? throw new InvalidOperationException($"Source {input.MediaRef} is no longer in the project. Call {quoteTool} again.");
+            var input_path = UsablePath(session, media, input.MediaRef);
+            if (input_path is null || !File.Exists(input_path))
+                throw new InvalidOperationException($"Source {input.MediaRef} is offline. Call {quoteTool} again.");
+            return (input.MediaRef, input.Sha256, media.Type, media.Duration, media.HasAudio, Path: input_path, Media: media);
+        }).ToList());
+        // Each source is hashed in full and compared with the SHA-256 taken at quote time, so a
+        // file edited or replaced after quoting is rejected rather than billed against a stale
+        // price.
+        foreach (var source in sources)
+        {
+            // The hash is taken only after this call, so the bytes checked are those at the path
+            // the job will use.
+            TransferPath(session, source.Media, source.MediaRef);
+            var hash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(source.Path))).ToLowerInvariant();
+            if (!string.Equals(hash, source.Sha256, StringComparison.Ordinal))
+                throw new InvalidOperationException($"Source {source.MediaRef} changed since the quote. Call {quoteTool} again.");
+        }
+        return sources;
+    }
+
+    /// <summary>
+    /// Saves a quoted submit's placeholder and starts its job in the background; the quote names the model,
+    /// settings and credits, the caller the output type and its kind's inputs.
+    /// </summary>
+    private static object StartQuotedJob(ProjectSession session, JsonObject args, HostedMediaQuote quote, string operation,
+        string prompt, string kind, ClipType outputType, GenerationInput input, double duration = 0, bool? hasAudio = null)
+    {
+        var name = args["name"]?.GetValue<string>();
+        var folder = args["folder"]?.GetValue<string>();
+        // One GUID yields both the placeholder asset ID and, through SubmitMediaKeyFor, the submit
+        // key stored on the entry and later used to cancel or recover the job.
+        var submit_key = Guid.NewGuid();
+        var placeholderId = submit_key.ToString().ToUpperInvariant();
+        // A missing name falls back to the first 30 characters of the prompt, or else to
+        // "operation (model)".
+        name ??= !string.IsNullOrWhiteSpace(prompt)
+            ? (prompt!.Length > 30 ? prompt[..30] : prompt)
+            : operation + " (" + quote.Model + ")";
+        var outputDisplayName = name;
+        var resolvedFolderId = ResolveFolderId(session, folder);
+        var submitKey = SubmitMediaKeyFor(placeholderId);
         {
             // A quote that already has an open submission returns that result instead of starting
             // a second paid job.
-            if (AlreadyOpenQuote(quoteId) is { } existing)
+            if (AlreadyOpenQuote(quote.QuoteId) is { } existing)
                 return existing;
             var outputExtension = outputType switch
             {
@@ -175,33 +209,28 @@ public static partial class ToolExecutor
                 ClipType.image => "png",
                 _ => "mp4",
             };
+            input.Prompt = prompt;
+            input.Model = quote.Model;
+            input.Operation = operation;
+            input.Settings = quote.Settings?.ToDictionary(kv => kv.Key, kv => kv.Value?.ToString() ?? "") ?? null;
+            input.QuoteId = quote.QuoteId;
+            input.QuotedCredits = quote.Credits;
+            input.SubmitKey = submitKey.ToString("D");
+            input.CreatedAt = DateTimeOffset.UtcNow;
             var mediaEntry = new MediaManifestEntry
             {
                 Id = placeholderId,
                 Name = outputDisplayName,
                 Type = outputType,
                 Source = MediaSource.Project("media/gen-" + placeholderId[..8] + "." + outputExtension),
-                Duration = entry.Category == "upscale" && sources.Count > 0 ? sources[0].Duration : 0,
-                // Audio outputs are intrinsically audible; otherwise the first source decides when known.
-                HasAudio = entry.Category == "audio" ? true : (sources.Count > 0 ? sources[0].HasAudio : null),
+                Duration = duration,
+                HasAudio = hasAudio,
                 FolderId = resolvedFolderId,
                 GenerationStatus = "preparing",
-                GenerationInput = new GenerationInput
-                {
-                    Prompt = prompt,
-                    Model = quote.Model,
-                    Operation = entry.Operation,
-                    Settings = quote.Settings?.ToDictionary(kv => kv.Key, kv => kv.Value?.ToString() ?? "") ?? null,
-                    SourceAssetIds = entry.Inputs.Select(i => i.MediaRef).ToList(),
-                    InputRoles = entry.Inputs.Select(i => i.Role).ToList(),
-                    QuoteId = quote.QuoteId,
-                    QuotedCredits = quote.Credits,
-                    SubmitKey = submitKey.ToString("D"),
-                    CreatedAt = DateTimeOffset.UtcNow
-                }
+                GenerationInput = input
             };
             // The placeholder is saved before the background job starts, so a crash or restart
-            // still leaves a manifest entry that TryRecoverMediaJob can pick up.
+            // still leaves a manifest entry that TryRecoverMediaJob or TryRecoverImagesJob can pick up.
             lock (_sessionLock)
             {
                 session.Manifest.Entries.Add(mediaEntry);
@@ -211,8 +240,8 @@ public static partial class ToolExecutor
             if (string.IsNullOrEmpty(session.PackagePath))
                 throw new InvalidOperationException("Open project has no package path.");
             RunGenerationBackground(session, placeholderId, token =>
-                EnqueueAndWaitAsync(session, placeholderId, "media", outputType.ToString(), token));
-            return GenerationAccepted(placeholderId, $"Generation started. Placeholder asset ID: {placeholderId}. Model: {quote.Model}, {entry.Operation}, {quote.Credits} credits quoted.");
+                EnqueueAndWaitAsync(session, placeholderId, kind, outputType.ToString(), token));
+            return GenerationAccepted(placeholderId, $"Generation started. Placeholder asset ID: {placeholderId}. Model: {quote.Model}, {operation}, {quote.Credits} credits quoted.");
         }
     }
 

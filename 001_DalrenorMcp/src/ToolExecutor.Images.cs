@@ -12,10 +12,13 @@ namespace Dalrenor.Mcp;
 // watcher hands finished jobs to, and the stable ids hosted jobs and their extra outputs carry.
 public static partial class ToolExecutor
 {
-    /// <summary>An accepted image quote and what it was accepted against.</summary>
+    /// <summary>An accepted image quote and what it was accepted against: the settings sent, and each source's hash.</summary>
     private sealed record ImageQuoteEntry(
-        string QuoteId, string Model, string Operation, string Prompt, string Fingerprint, string? ProjectPath,
-        long Credits, DateTimeOffset AcceptedAt);
+        HostedMediaQuote Quote, string Operation, string Prompt, JsonObject Settings, string Fingerprint, string ProjectPath,
+        List<MediaQuotedInput> Inputs, DateTimeOffset AcceptedAt);
+
+    /// <summary>The role a mask image is uploaded under, beside the source and reference images.</summary>
+    private const string MaskRole = "mask";
 
     public static bool IsImagesOperation(string? operation) =>
         operation is HostedImageOperations.Generate or HostedImageOperations.Edit;
@@ -69,15 +72,17 @@ public static partial class ToolExecutor
     }
 
     /// <summary>
-    /// quote_image: checks the model and operation against the hosted image catalog. The image gateway client
-    /// offers no quote call, so a price can't be had and the call says so rather than inventing one.
+    /// quote_image: checks the model and operation against the hosted image catalog, uploads the source, reference
+    /// and mask images, and asks the gateway for a price. The quote is kept for generate_image or edit_image.
     /// </summary>
     private static object QuoteImage(JsonObject args)
     {
-        GetSession();
-        GetImageClient();
+        var session = GetSession();
+        var client = GetImageClient();
+        var config = ReadGenerationConfig();
         string model = args["model"]?.GetValue<string>() ?? throw new InvalidOperationException("model is required. Pick one from list_models.");
         string operation = args["operation"]?.GetValue<string>() ?? HostedImageOperations.Generate;
+        string prompt = args["prompt"]?.GetValue<string>() ?? "";
         if (!IsImagesOperation(operation))
             throw new InvalidOperationException($"Unknown image operation '{operation}'. Use generate_image or edit_image.");
         var catalog = GetImageCatalogAsync().GetAwaiter().GetResult();
@@ -85,22 +90,63 @@ public static partial class ToolExecutor
         if (!catalog.IsAvailable(profile, operation))
             throw new InvalidOperationException(profile.Operation(operation)?.UnavailableReason ?? profile.UnavailableReason
                 ?? $"{profile.DisplayName} can't take {operation} for this account now.");
-        throw new InvalidOperationException("The hosted image gateway in this build gives no prices, so no image quote can be made.");
+        var settings = (args["settings"] as JsonObject)?.DeepClone().AsObject() ?? new JsonObject();
+        // The legacy names stand for their settings when the settings don't name them.
+        foreach (var (legacy, setting) in new[] { ("aspectRatio", "aspect_ratio"), ("resolution", "resolution"), ("quality", "quality") })
+            if (args[legacy] is { } value) settings.TryAdd(setting, value.DeepClone());
+        var inputs = ParseStringArray(args["referenceMediaRefs"]).Select(r => (HostedMediaRoles.ReferenceImage, r, ClipType.image)).ToList();
+        if (args["maskMediaRef"]?.GetValue<string>() is { Length: > 0 } mask) inputs.Add((MaskRole, mask, ClipType.image));
+        var uploads = UploadMediaAssetsAsync(session, client, inputs, config.fingerprint, default).GetAwaiter().GetResult();
+        var quote = client.QuoteAsync(new HostedMediaQuoteRequest
+        {
+            Model = profile.Id,
+            Operation = operation,
+            Prompt = prompt,
+            Settings = settings,
+            Inputs = uploads.Select(u => new HostedMediaInputRef { Role = u.Role, AssetId = u.AssetId }).ToList(),
+        }).GetAwaiter().GetResult();
+        // As with media quotes, a quote made while the account or connection changed is not kept.
+        if (ReadGenerationConfig().fingerprint != config.fingerprint)
+            throw new InvalidOperationException("The account or connection changed while checking the price. Please try again.");
+        lock (_imageQuoteLock)
+        {
+            foreach (var stale in _imageQuotes.Where(kv => DateTimeOffset.UtcNow - kv.Value.AcceptedAt > TimeSpan.FromHours(24)).Select(kv => kv.Key).ToList())
+                _imageQuotes.Remove(stale);
+            _imageQuotes[quote.QuoteId] = new ImageQuoteEntry(quote, operation, prompt, settings, config.fingerprint,
+                session.PackagePath, uploads.Select(u => new MediaQuotedInput(u.Role, u.MediaRef, u.Sha256)).ToList(),
+                DateTimeOffset.UtcNow);
+        }
+        return new Dictionary<string, object?> { ["quoteId"] = quote.QuoteId, ["credits"] = quote.Credits, ["expiresAt"] = quote.ExpiresAt };
     }
 
-    /// <summary>generate_image (quoted) and edit_image: spends an accepted quote_image quote.</summary>
+    /// <summary>
+    /// generate_image (quoted) and edit_image: spends an accepted quote_image quote. Its placeholder lands the
+    /// job's images when the hosted watcher sees it finish.
+    /// </summary>
     private static object SubmitImageJob(JsonObject args, string toolName)
     {
-        GetSession();
+        var session = GetSession();
         GetImageClient();
         var quoteId = args["quoteId"]?.GetValue<string>();
         if (string.IsNullOrWhiteSpace(quoteId)) throw new InvalidOperationException(QuoteRequired("quote_image", toolName));
+        ImageQuoteEntry entry;
         lock (_imageQuoteLock)
         {
-            if (!_imageQuotes.ContainsKey(quoteId))
+            if (!_imageQuotes.TryGetValue(quoteId, out entry!))
                 throw new InvalidOperationException("Unknown or expired quote. Call quote_image first; quotes cannot be reused across restarts.");
         }
-        throw new InvalidOperationException("The hosted image gateway in this build takes no image jobs.");
+        if (entry.Operation != toolName)
+            throw new InvalidOperationException($"Quote {quoteId} is for {entry.Operation}, not {toolName}. Call {entry.Operation} with it.");
+        CheckQuoteStillHolds(args, session, entry.Quote, entry.Fingerprint, entry.ProjectPath, entry.Prompt, "quote_image");
+        var sources = entry.Inputs.Where(i => i.Role != MaskRole).Select(i => i.MediaRef).ToList();
+        var mask = entry.Inputs.FirstOrDefault(i => i.Role == MaskRole)?.MediaRef;
+        if ((args["settings"] is { } settings && !JsonNode.DeepEquals(settings, entry.Settings))
+            || (args["referenceMediaRefs"] is { } refs && !ParseStringArray(refs).SequenceEqual(sources))
+            || (args["maskMediaRef"] is { } echoedMask && echoedMask.GetValue<string>() != mask))
+            throw new InvalidOperationException("The settings or images differ from the accepted quote. Call quote_image again.");
+        QuotedSources(session, entry.Inputs, "quote_image");
+        return StartQuotedJob(session, args, entry.Quote, entry.Operation, entry.Prompt, "image", ClipType.image,
+            new GenerationInput { SourceAssetIds = sources, MaskAssetId = mask });
     }
 
     /// <summary>
