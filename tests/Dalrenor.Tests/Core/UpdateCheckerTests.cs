@@ -11,10 +11,7 @@ public class UpdateCheckerTests
     [Fact]
     public async Task FeedNamedInSettingsOffersANewerPackage()
     {
-        var port = Dalrenor.Tests.Mcp.McpTools.FreePort();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
+        using var listener = Dalrenor.Tests.Mcp.McpTools.Listen(out var port);
         var served = Task.Run(async () =>
         {
             var context = await listener.GetContextAsync();

@@ -178,10 +178,7 @@ public sealed class McpGenerationTests
     private static void WithImageGateway(Action<ProjectSession, string, List<string>> test)
     {
         ToolExecutor.ResetGenerationService();
-        int port = FreePort();
-        using var gateway = new HttpListener();
-        gateway.Prefixes.Add($"http://127.0.0.1:{port}/");
-        gateway.Start();
+        using var gateway = Listen(out int port);
         var seen = new List<string>();
         _ = Task.Run(async () =>
         {

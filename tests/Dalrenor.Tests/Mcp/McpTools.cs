@@ -72,6 +72,16 @@ internal static class McpTools
         return (process.ExitCode, output);
     }
 
+    /// <summary>An HttpListener started on a free loopback port, for tests that play a server.</summary>
+    public static HttpListener Listen(out int port)
+    {
+        port = FreePort();
+        var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        return listener;
+    }
+
     public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
