@@ -380,28 +380,12 @@ public static partial class ToolExecutor
             Operation = operation,
             Prompt = prompt,
             Settings = settings,
-            Inputs = uploads.Select(u => new HostedMediaInputRef { Role = u.Role, AssetId = u.AssetId }).ToList(),
         };
-        var quote = client.QuoteAsync(hostedRequest, cancellationToken).GetAwaiter().GetResult();
-        // The quote is bound to the gateway hash seen before upload; if the account changed during
-        // upload or quoting, the quote is rejected instead of being stored for the wrong account.
-        var boundGateway = ReadGenerationConfig().fingerprint;
-        if (boundGateway != config.fingerprint)
-            throw new InvalidOperationException("The account or connection changed while checking the price. Please try again.");
-        // Stale quotes are evicted only here, when a new quote is stored, so the cache shrinks
-        // only as quoting continues.
-        lock (_mediaQuoteLock)
-        {
-            // Evict quotes older than a day so the cache doesn't grow without bound.
-            foreach (var stale in _mediaQuotes.Where(kv => DateTimeOffset.UtcNow - kv.Value.AcceptedAt > TimeSpan.FromHours(24)).Select(kv => kv.Key).ToList())
-                _mediaQuotes.Remove(stale);
-            // Each entry records the prompt, project package and input hashes, so the quote is
-            // tied to exactly these inputs for the account that obtained it.
-            _mediaQuotes[quote.QuoteId] = new MediaQuoteEntry(quote, profile, profile.Category, operation, prompt,
-                boundGateway, currentSession.PackagePath,
-                uploads.Select(u => new MediaQuotedInput(u.Role, u.MediaRef, u.Sha256)).ToList(),
-                DateTimeOffset.UtcNow);
-        }
+        // Each entry records the prompt, project package and input hashes, so the quote is
+        // tied to exactly these inputs for the account that obtained it.
+        var quote = QuoteAndKeep(client, hostedRequest, uploads, config.fingerprint, _mediaQuoteLock, _mediaQuotes, e => e.AcceptedAt,
+            (q, quotedInputs) => new MediaQuoteEntry(q, profile, profile.Category, operation, prompt,
+                config.fingerprint, currentSession.PackagePath, quotedInputs, DateTimeOffset.UtcNow), cancellationToken);
 
         var response = new Dictionary<string, object?>
         {
@@ -423,6 +407,32 @@ public static partial class ToolExecutor
         if (catalog.DevelopmentPrices)
             response["note"] = "Development pricing: the quoted credits are reserved on submission and deducted on delivery.";
         return response;
+    }
+
+    /// <summary>
+    /// Asks the gateway for the price of <paramref name="request"/> with the uploaded inputs and keeps the quote under
+    /// its id, with each input's hash. The quote is bound to the gateway hash seen before upload; if the account
+    /// changed during upload or quoting, the quote is rejected instead of being stored for the wrong account.
+    /// </summary>
+    private static HostedMediaQuote QuoteAndKeep<TEntry>(HostedGatewayClient client, HostedMediaQuoteRequest request,
+        List<MediaUpload> uploads, string fingerprint, object quoteLock, Dictionary<string, TEntry> quotes,
+        Func<TEntry, DateTimeOffset> acceptedAt, Func<HostedMediaQuote, List<MediaQuotedInput>, TEntry> entry,
+        CancellationToken cancellationToken = default)
+    {
+        request.Inputs = uploads.Select(u => new HostedMediaInputRef { Role = u.Role, AssetId = u.AssetId }).ToList();
+        var quote = client.QuoteAsync(request, cancellationToken).GetAwaiter().GetResult();
+        if (ReadGenerationConfig().fingerprint != fingerprint)
+            throw new InvalidOperationException("The account or connection changed while checking the price. Please try again.");
+        // Stale quotes are evicted only here, when a new quote is stored, so the cache shrinks
+        // only as quoting continues.
+        lock (quoteLock)
+        {
+            // Evict quotes older than a day so the cache doesn't grow without bound.
+            foreach (var stale in quotes.Where(kv => DateTimeOffset.UtcNow - acceptedAt(kv.Value) > TimeSpan.FromHours(24)).Select(kv => kv.Key).ToList())
+                quotes.Remove(stale);
+            quotes[quote.QuoteId] = entry(quote, uploads.Select(u => new MediaQuotedInput(u.Role, u.MediaRef, u.Sha256)).ToList());
+        }
+        return quote;
     }
 
     /// <summary>

@@ -97,25 +97,16 @@ public static partial class ToolExecutor
         var inputs = ParseStringArray(args["referenceMediaRefs"]).Select(r => (HostedMediaRoles.ReferenceImage, r, ClipType.image)).ToList();
         if (args["maskMediaRef"]?.GetValue<string>() is { Length: > 0 } mask) inputs.Add((MaskRole, mask, ClipType.image));
         var uploads = UploadMediaAssetsAsync(session, client, inputs, config.fingerprint, default).GetAwaiter().GetResult();
-        var quote = client.QuoteAsync(new HostedMediaQuoteRequest
+        var request = new HostedMediaQuoteRequest
         {
             Model = profile.Id,
             Operation = operation,
             Prompt = prompt,
             Settings = settings,
-            Inputs = uploads.Select(u => new HostedMediaInputRef { Role = u.Role, AssetId = u.AssetId }).ToList(),
-        }).GetAwaiter().GetResult();
-        // As with media quotes, a quote made while the account or connection changed is not kept.
-        if (ReadGenerationConfig().fingerprint != config.fingerprint)
-            throw new InvalidOperationException("The account or connection changed while checking the price. Please try again.");
-        lock (_imageQuoteLock)
-        {
-            foreach (var stale in _imageQuotes.Where(kv => DateTimeOffset.UtcNow - kv.Value.AcceptedAt > TimeSpan.FromHours(24)).Select(kv => kv.Key).ToList())
-                _imageQuotes.Remove(stale);
-            _imageQuotes[quote.QuoteId] = new ImageQuoteEntry(quote, operation, prompt, settings, config.fingerprint,
-                session.PackagePath, uploads.Select(u => new MediaQuotedInput(u.Role, u.MediaRef, u.Sha256)).ToList(),
-                DateTimeOffset.UtcNow);
-        }
+        };
+        var quote = QuoteAndKeep(client, request, uploads, config.fingerprint, _imageQuoteLock, _imageQuotes, e => e.AcceptedAt,
+            (q, quotedInputs) => new ImageQuoteEntry(q, operation, prompt, settings, config.fingerprint, session.PackagePath,
+                quotedInputs, DateTimeOffset.UtcNow));
         return new Dictionary<string, object?> { ["quoteId"] = quote.QuoteId, ["credits"] = quote.Credits, ["expiresAt"] = quote.ExpiresAt };
     }
 
