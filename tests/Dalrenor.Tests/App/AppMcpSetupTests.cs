@@ -12,7 +12,7 @@ public class AppMcpSetupTests
     [Fact]
     public void RotatingTheTokenCutsOffClientsThatStillSendTheOldOne()
     {
-        var port = McpTools.FreePort();
+        var port = Loopback.FreePort();
         var before = McpPreferences.NewAuthToken();
         var server = new McpServer("127.0.0.1", port, before);
         server.Start();

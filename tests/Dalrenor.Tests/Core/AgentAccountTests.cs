@@ -11,7 +11,7 @@ public class AgentAccountTests
     [Fact]
     public async Task EventsLineTicklesOnHelloAndEachNextEventThenResyncsOnAGap()
     {
-        using var listener = Dalrenor.Tests.Mcp.McpTools.Listen(out var port);
+        using var listener = Loopback.Listen(out var port);
         var served = Task.Run(async () =>
         {
             var context = await listener.GetContextAsync();

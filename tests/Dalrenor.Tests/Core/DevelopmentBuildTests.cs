@@ -53,7 +53,7 @@ public class DevelopmentBuildTests
     [Fact]
     public void RestoredSessionGetsItsNameAndPictureBackFromTheAuthServer()
     {
-        using var listener = Dalrenor.Tests.Mcp.McpTools.Listen(out var port);
+        using var listener = Loopback.Listen(out var port);
         var served = Task.Run(async () =>
         {
             var context = await listener.GetContextAsync();

@@ -11,7 +11,7 @@ public class UpdateCheckerTests
     [Fact]
     public async Task FeedNamedInSettingsOffersANewerPackage()
     {
-        using var listener = Dalrenor.Tests.Mcp.McpTools.Listen(out var port);
+        using var listener = Loopback.Listen(out var port);
         var served = Task.Run(async () =>
         {
             var context = await listener.GetContextAsync();

@@ -15,7 +15,7 @@ public sealed class GenerationClientTests : IDisposable
 
     public GenerationClientTests()
     {
-        _server = new StandInServer(Dalrenor.Tests.Mcp.McpTools.FreePort(), Path.Combine(_work, "server"));
+        _server = new StandInServer(Loopback.FreePort(), Path.Combine(_work, "server"));
         _server.Start();
         _client = new HttpGenerationClient(_server.BaseUrl, "");
     }

@@ -85,7 +85,7 @@ public sealed class McpGenerationTests
     [Fact]
     public void Generation_endpoint_and_key_come_from_the_environment_when_the_settings_leave_them_blank()
     {
-        using var server = new GenerationServer.StandInServer(FreePort(), Path.Combine(Root, "generation-server"));
+        using var server = new GenerationServer.StandInServer(Loopback.FreePort(), Path.Combine(Root, "generation-server"));
         server.Start();
         Environment.SetEnvironmentVariable("DALRENOR_API_BASE_URL", server.BaseUrl);
         Environment.SetEnvironmentVariable("DALRENOR_API_KEY", "key");
@@ -178,7 +178,7 @@ public sealed class McpGenerationTests
     private static void WithImageGateway(Action<ProjectSession, string, List<string>> test)
     {
         ToolExecutor.ResetGenerationService();
-        using var gateway = Listen(out int port);
+        using var gateway = Loopback.Listen(out int port);
         var seen = new List<string>();
         _ = Task.Run(async () =>
         {

@@ -13,7 +13,7 @@ namespace Dalrenor.Tests.Mcp;
 public sealed class McpServerTests : IDisposable
 {
     private const string Token = "test-token-0123456789";
-    private readonly int _port = FreePort();
+    private readonly int _port = Loopback.FreePort();
     private readonly McpServer _server;
     private McpExternalAccess _mode = McpExternalAccess.Trusted;
 

@@ -1,7 +1,6 @@
 using Xunit;
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using Dalrenor.Core.Session;
@@ -70,25 +69,6 @@ internal static class McpTools
         string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
         process.WaitForExit();
         return (process.ExitCode, output);
-    }
-
-    /// <summary>An HttpListener started on a free loopback port, for tests that play a server.</summary>
-    public static HttpListener Listen(out int port)
-    {
-        port = FreePort();
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        return listener;
-    }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     /// <summary>POSTs a JSON-RPC request to the listener; returns the status and the parsed body.</summary>
