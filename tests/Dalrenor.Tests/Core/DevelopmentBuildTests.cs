@@ -74,13 +74,18 @@ public class DevelopmentBuildTests
         Assert.Equal(("/auth/v1/user", "Bearer at", "anon"), served.GetAwaiter().GetResult());
     }
 
-    [Fact]
-    public void DevelopmentRootIsSeededOnceFromTheReleaseRootAndNotOnAFreshInstall()
+    private static void WithDataRoot(Action<string> run)
     {
         var before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         var data = Directory.CreateTempSubdirectory("dalrenor-data-").FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        try
+        try { run(data); }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", before); }
+    }
+
+    [Fact]
+    public void DevelopmentRootIsSeededOnceFromTheReleaseRootAndNotOnAFreshInstall() =>
+        WithDataRoot(data =>
         {
             var dev = UserDataRoots.LocalAppDataRoot;
             Assert.Equal(Path.Combine(data, "Dalrenor-Dev"), dev);
@@ -101,10 +106,25 @@ public class DevelopmentBuildTests
             File.Delete(Path.Combine(dev, "mcp.json"));
             UserDataMigration.EnsureDevelopmentRootSeeded();
             Assert.False(File.Exists(Path.Combine(dev, "mcp.json")));
-        }
-        finally
+        });
+
+    [Fact]
+    public void EarlierNamesLocalDataIsBroughtOnceIntoTheRootTheSingleInstanceClaimMade() =>
+        WithDataRoot(data =>
         {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", before);
-        }
-    }
+            var root = UserDataRoots.LocalAppDataRoot;
+            Directory.CreateDirectory(Path.Combine(data, "Palmier"));
+            File.WriteAllText(Path.Combine(data, "Palmier", "preferences.json"), "old");
+            File.WriteAllText(Path.Combine(data, "Palmier", "instance.pid"), "1");
+            Directory.CreateDirectory(root);
+            File.WriteAllText(Path.Combine(root, "instance.pid"), "2");
+            File.WriteAllText(Path.Combine(root, "instance.json"), "{}");
+            UserDataMigration.EnsureMigrated();
+
+            Assert.Equal(("old", "2"),
+                (File.ReadAllText(Path.Combine(root, "preferences.json")), File.ReadAllText(Path.Combine(root, "instance.pid"))));
+            File.Delete(Path.Combine(root, "preferences.json"));
+            UserDataMigration.EnsureMigrated();
+            Assert.False(File.Exists(Path.Combine(root, "preferences.json")));
+        });
 }
