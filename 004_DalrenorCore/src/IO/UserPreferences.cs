@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Dalrenor.Core.Account;
 using Dalrenor.Core.Preview;
 
 namespace Dalrenor.Core.IO;
@@ -86,7 +87,7 @@ public sealed class UserPreferences
 
     public string? ResolveGenerationBaseUrl() => Blank(Generation.BaseUrl) ?? Blank(EnvCompat.Get("DALRENOR_API_BASE_URL"));
 
-    public string? ResolveUpdateFeedUrl() => Blank(Updates.FeedUrl);
+    public string? ResolveUpdateFeedUrl() => Blank(Updates.FeedUrl) ?? Blank(HostedEndpoints.ResolveUpdateFeedUrl());
 
     public bool ResolvePreferHardwareEncode() => Export.PreferHardwareEncode;
 

@@ -15,7 +15,7 @@ public static class UpdateChecker
         HttpClient? http = null, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(prefs);
-        var feedUrl = prefs.ResolveUpdateFeedUrl() ?? Dalrenor.Core.Account.HostedEndpoints.ResolveUpdateFeedUrl();
+        var feedUrl = prefs.ResolveUpdateFeedUrl();
         if (string.IsNullOrWhiteSpace(feedUrl))
             return new UpdateCheckResult { Kind = UpdateCheckKind.Unconfigured, Message = "No hosted update channel configured." };
 

@@ -44,8 +44,10 @@ public class DevelopmentBuildTests
         WithBackendFile("""{"environment":"development","updateFeedUrl":"https://updates.example/windows/stable.json"}""", () =>
         {
             var feed = new Feed();
-            var result = UpdateChecker.CheckAsync(new UserPreferences(), new Version(2, 0, 3), new HttpClient(feed)).GetAwaiter().GetResult();
+            var prefs = new UserPreferences();
+            var result = UpdateChecker.CheckAsync(prefs, new Version(2, 0, 3), new HttpClient(feed)).GetAwaiter().GetResult();
 
+            Assert.Equal("https://updates.example/windows/stable.json", prefs.ResolveUpdateFeedUrl());
             Assert.Equal(UpdateCheckKind.UpdateAvailable, result.Kind);
             Assert.Equal("https://updates.example/windows/stable.json", feed.Seen!.ToString());
         });
