@@ -436,7 +436,7 @@ namespace Dalrenor.Mcp
         {
             // Reading Token after Stop has disposed the source throws. An already-cancelled token
             // is returned instead, so a late consent wait ends at once.
-            try { return _cts?.Token ?? CancellationToken.None; }
+            try { return _cts?.Token ?? new CancellationToken(true); }
             catch (ObjectDisposedException) { return new CancellationToken(true); }
         }
 
