@@ -531,7 +531,16 @@ public static partial class ToolExecutor
         {
             try { await work(token).ConfigureAwait(false); }
             catch { }
-            finally { UnregisterGenerationCancel(placeholderId); }
+            finally
+            {
+                lock (_genLock)
+                {
+                    if (_generationCancellations.TryGetValue(placeholderId, out var current) && current.Token == token)
+                    {
+                        UnregisterGenerationCancel(placeholderId);
+                    }
+                }
+            }
         });
     }
 
