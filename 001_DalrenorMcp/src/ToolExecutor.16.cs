@@ -397,7 +397,9 @@ public static partial class ToolExecutor
                 {
                     current.CancelRequested = false;
                     // Existing URLs are kept if the cancel response carries none.
-                    current.ResultUrls = result.Observation.ResultUrls?.ToList() ?? current.ResultUrls;
+                    current.ResultUrls = result.Observation.ResultUrls is { Count: > 0 } cancelUrls
+                        ? cancelUrls.ToList()
+                        : current.ResultUrls;
                     current.Phase = "recovering";
                     if (!string.IsNullOrEmpty(result.Observation.JobId))
                     {
