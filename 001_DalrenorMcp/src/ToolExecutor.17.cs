@@ -551,30 +551,28 @@ public static partial class ToolExecutor
         string partialPath = ToolExecutor.ImportPartialPath(stagingDirectory);
         _ = Task.Run(async () =>
         {
-            string? staging = null;
             try
             {
                 Directory.CreateDirectory(stagingDirectory);
                 await fetch(partialPath, token).ConfigureAwait(false);
-                // The staging directory is moved to a new name relative to the process working
-                // directory; from here on, cleanup targets that name rather than the original
-                // staging directory.
-                Directory.Move(stagingDirectory, staging = Guid.NewGuid().ToString("N"));
                 token.ThrowIfCancellationRequested();
 
                 // Fetched downloads are probed only after they complete; copy imports reuse the
                 // metadata probed at queue time.
                 MediaManifestEntry supplied = knownMetadata ?? ProbeCompleteFile(type, partialPath, relativePath);
-                // Only type, size, fps and audio are taken from the probe, so the probe entry's
-                // Duration does not carry over and stays zero in the ready outcome.
+                // Type, duration, size, fps and audio are taken from the probe for the ready
+                // outcome.
                 MediaManifestEntry metadata = new()
                 {
                     Type = type,
+                    Duration = supplied.Duration,
                     SourceWidth = supplied.SourceWidth,
                     SourceHeight = supplied.SourceHeight,
                     SourceFps = supplied.SourceFps,
                     HasAudio = supplied.HasAudio,
                 };
+                // The fetched file is moved from staging to the placeholder's media path in the package.
+                File.Move(partialPath, Path.Combine(captured.PackagePath!, relativePath));
 
                 // Commit only while this exact project package remains active/open.
                 // A disconnect, app restart, or package switch must not orphan a
@@ -585,15 +583,11 @@ public static partial class ToolExecutor
                 var result = CommitImport(captured, id, null, apply);
                 if (result == ImportCommit.Applied)
                     RecordSettled(id, true, apply);
-                else if (result == ImportCommit.Moved && staging is not null)
-                    TryDeleteDirectory(staging);
+                TryDeleteDirectory(stagingDirectory);
             }
             catch (Exception ex)
             {
-                // Cleanup targets whichever directory currently holds the data: the moved one, or
-                // the original staging directory if the move never happened.
-                if (staging is not null) TryDeleteDirectory(staging);
-                else TryDeleteDirectory(stagingDirectory);
+                TryDeleteDirectory(stagingDirectory);
                 FailImport(captured, id, token, ex);
             }
             finally
