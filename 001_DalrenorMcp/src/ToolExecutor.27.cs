@@ -330,14 +330,13 @@ public static partial class ToolExecutor
                 {
                     input.CancelRequested = true;
                 }
-                // The dirty mark and save apply to the active session, which may differ from the
-                // session the entry was found in.
-                ProjectHub.ActiveSession?.MarkDirty();
-                if (!string.IsNullOrEmpty(ProjectHub.ActiveSession?.PackagePath))
+                // The dirty mark and save apply to the session the entry was found in.
+                session.MarkDirty();
+                if (!string.IsNullOrEmpty(session.PackagePath))
                 {
                     // Saving right away lets the cancel request persist even if the process stops
                     // before the next save.
-                    ProjectHub.ActiveSession.Save(null);
+                    session.Save(null);
                 }
             }
         });
