@@ -47,8 +47,15 @@ public static partial class ToolExecutor
             .GetAwaiter().GetResult();
 
         var clips = new List<Dictionary<string, object>>();
-        int returned = 0, budget = TranscriptWordLimit;
-        int? resumeAt = null;
+        int returned = 0;
+        // A page ends at a frame: words come grouped by clip, so a later group's words can start
+        // before the last word of an overlapping clip. The page holds the words that start before
+        // the first word past TranscriptWordLimit in start order, and resumeAt is that word's start.
+        var starts = transcript.Words
+            .Where(w => (clipFilter is null || w.ClipId == clipFilter) && (trackFilter is not { } t || w.TrackIndex == t))
+            .Where(w => (startFrame is not { } s || w.EndFrame > s) && (endFrame is not { } e || w.StartFrame < e))
+            .Select(w => w.StartFrame).Order().ToList();
+        int? resumeAt = starts.Count > TranscriptWordLimit ? starts[TranscriptWordLimit] : null;
         var speakers = new List<object[]>();
         string? lastSpeaker = null;
         bool hasLastSpeaker = false;
@@ -64,15 +71,12 @@ public static partial class ToolExecutor
                 // ending exactly at startFrame or starting exactly at endFrame is excluded.
                 if (startFrame is { } s && word.EndFrame <= s) continue;
                 if (endFrame is { } e && word.StartFrame >= e) continue;
-                // Every word in the window is counted, even past the budget, so totalWords reports
+                // Every word in the window is counted, even past resumeAt, so totalWords reports
                 // the full match count rather than the page size.
                 returned++;
-                // Once the budget is spent, later words are only counted; none are added, and
-                // resumeAt stops at the last returned word's end frame.
-                if (budget <= 0) continue;
+                // Words from resumeAt on are only counted; none are added.
+                if (word.StartFrame >= resumeAt) continue;
                 (words ??= new()).Add(word);
-                budget--;
-                resumeAt = word.EndFrame;
                 // A speaker entry is added only when the speaker differs from the previous
                 // returned word, across clip boundaries too. A null speaker is a real value here,
                 // recorded as "unknown", which is why hasLastSpeaker is tracked apart from
@@ -85,7 +89,7 @@ public static partial class ToolExecutor
                     speakers.Add(new object[] { word.Index, word.Speaker ?? "unknown" });
                 }
             }
-            // A group whose words all fall outside the filters or past the budget emits no clip
+            // A group whose words all fall outside the filters or past resumeAt emits no clip
             // entry at all.
             if (words is null) continue;
             var clipObj = new Dictionary<string, object>
