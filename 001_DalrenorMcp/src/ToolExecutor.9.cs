@@ -26,6 +26,7 @@ public static partial class ToolExecutor
         Timeline timeline = session.ActiveTimeline;
 
         Clip? clip = null;
+        int frame = 0;
         MediaManifestEntry media;
         if (clipId is not null)
         {
@@ -43,7 +44,7 @@ public static partial class ToolExecutor
                 ?? throw new InvalidOperationException("Media not found for clip " + clipId + ".");
             // Default to the clip's middle: a clip's first frame is often a
             // transition or an empty lead-in, which measured nothing useful.
-            int frame = Math.Clamp(
+            frame = Math.Clamp(
                 atFrame ?? (clip.StartFrame + (clip.DurationFrames / 2)),
                 clip.StartFrame,
                 Math.Max(clip.StartFrame, clip.EndFrame - 1));
@@ -80,9 +81,9 @@ public static partial class ToolExecutor
         // A copy of the effect list is handed out, and null stands for "no effects", so
         // MeasureScopes skips the renderer for empty lists as well as for missing clips.
         effects = clip?.Effects is { Count: > 0 } ? clip.Effects.ToList() : null;
-        // Effects receive the clip-relative frame. It is taken from the raw atFrame, not the
-        // clamped frame, and with no atFrame it is 0, not the middle frame that was measured.
-        clipRelativeFrame = clip is null ? 0 : Math.Max(0, (atFrame ?? clip.StartFrame) - clip.StartFrame);
+        // Effects receive the clip-relative frame. It is taken from the same clamped frame that
+        // was measured, including the middle-frame default when no atFrame is given.
+        clipRelativeFrame = clip is null ? 0 : frame - clip.StartFrame;
         return label;
     }
 
