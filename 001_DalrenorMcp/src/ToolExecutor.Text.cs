@@ -419,7 +419,7 @@ public static partial class ToolExecutor
             captionGroupId: groupId);
         if (!result.Ok) throw new InvalidOperationException("add_captions: " + result.Error);
 
-        // The created ids are every clip now on track 0, not just the clips added by this import.
+        // The import puts its clips on a new track inserted at index 0, so every clip there is new.
         var createdIds = timeline.Tracks[0].Clips.Select(c => c.Id).ToList();
         var extraFields = new Dictionary<string, object?>
         {
