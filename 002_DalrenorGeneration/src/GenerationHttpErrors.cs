@@ -221,7 +221,7 @@ public static class GenerationHttpErrors
 
     private static string? ReadString(JsonElement obj, string name)
     {
-        if (!obj.TryGetProperty(name, out var el))
+        if (!obj.TryGetProperty(name, out var el) || el.ValueKind == JsonValueKind.Null)
             return null;
         return el.ValueKind != JsonValueKind.String ? el.ToString() : el.GetString();
     }
