@@ -225,9 +225,9 @@ public static class HostedStatusReads
     public static bool IsStillWorking(Exception exception)
     {
         // This is checked first. TaskCanceledException derives from OperationCanceledException, so
-        // a cancellation that arrives as that type is not read as still working, even if an inner
-        // exception would qualify.
-        if (exception is OperationCanceledException) return false;
+        // a cancellation that arrives as that type is not read as still working, unless its inner
+        // exception is a timeout.
+        if (exception is OperationCanceledException && exception.InnerException is not TimeoutException) return false;
         if (exception is TimeoutException || exception is System.Net.Http.HttpRequestException) return true;
         if (exception is GenerationException g)
         {
@@ -345,9 +345,12 @@ public static class HostedStatusReads
             return new HostedCancelResult(HostedCancelResult.Succeeded, body2);
         if (body2 is { Kind: Core.Generation.HostedWatchKind.Failed })
         {
-            // Only a failure whose reason is "canceled" (any case) counts as a successful cancel.
+            // Only a failure whose reason or body status is "canceled" (any case) counts as a successful cancel.
             // Other terminal failures are reported as Failed with their own reason.
+            var bodyStatus = BodyStatus(body);
             var outcome = string.Equals(body2.Reason, "canceled", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(bodyStatus, "canceled", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(bodyStatus, "cancelled", StringComparison.OrdinalIgnoreCase)
                 ? HostedCancelResult.Canceled
                 : HostedCancelResult.Failed;
             var declared = outcome == HostedCancelResult.Canceled ? "Cancellation requested" : body2.Reason;
@@ -439,7 +442,9 @@ public static class HostedStatusReads
             long? cost = null;
             // A non-integer or out-of-range costCredits value is ignored and leaves the cost
             // unknown.
-            if (root.TryGetProperty("costCredits", out var costEl) && costEl.TryGetInt64(out var c))
+            if (root.TryGetProperty("costCredits", out var costEl)
+                && costEl.ValueKind == System.Text.Json.JsonValueKind.Number
+                && costEl.TryGetInt64(out var c))
                 cost = c;
             List<string>? urls = null;
             if (root.TryGetProperty("resultUrls", out var urlsEl) && urlsEl.ValueKind == System.Text.Json.JsonValueKind.Array)
