@@ -3,14 +3,15 @@ using System.Text.Json.Serialization;
 namespace Dalrenor.Generation;
 
 /// <summary>
-/// The JsonPropertyName attributes hold the lowercase wire names for these kinds.
+/// The JsonStringEnumMemberName attributes hold the lowercase wire names for these kinds.
 /// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<GenerationKind>))]
 public enum GenerationKind
 {
-    [JsonPropertyName("video")] Video,
-    [JsonPropertyName("image")] Image,
-    [JsonPropertyName("audio")] Audio,
-    [JsonPropertyName("upscale")] Upscale
+    [JsonStringEnumMemberName("video")] Video,
+    [JsonStringEnumMemberName("image")] Image,
+    [JsonStringEnumMemberName("audio")] Audio,
+    [JsonStringEnumMemberName("upscale")] Upscale
 }
 public enum BackendGenerationStatus { Queued, Running, Succeeded, Failed }
 public enum GenerationCreditEstimatePhase { Loading, Unavailable, ProviderBilling, Idle, Estimating, Quoted, Submitting }
