@@ -407,9 +407,10 @@ public sealed class ShotCutDetector
                 MinScore = 0.0,
                 MaxResults = null,
             };
+            var currentClipIndex = clipIndex;
             var clipProgress = progress is null
                 ? null
-                : new Progress<double>(p => progress.Report((clipIndex + p) / Math.Max(1, clipsToAnalyze.Count)));
+                : new Progress<double>(p => progress.Report((currentClipIndex + p) / Math.Max(1, clipsToAnalyze.Count)));
             // Each clip goes through the single-file path, so its result is also cached per file
             // and window. A change to one clip leaves the others' cached analyses usable.
             var clipResult = await DetectCoreAsync(path, clip.MediaRef, clipOptions, clipProgress, cancellationToken).ConfigureAwait(false);
