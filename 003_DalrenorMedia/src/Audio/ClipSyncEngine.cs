@@ -163,7 +163,7 @@ public sealed class ClipSyncEngine
 
         AudioEnvelope refEnv;
         try { refEnv = await EnvelopeForClipAsync(refClip, fps, cancellationToken).ConfigureAwait(false); }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             foreach (var id in targetClipIds.Where(t => t != referenceClipId).Distinct())
                 report.Failures.Add(new SyncFailure { ClipId = id, Reason = "Reference clip has no audio: " + ex.Message });
@@ -212,7 +212,7 @@ public sealed class ClipSyncEngine
             }
             AudioEnvelope tEnv;
             try { tEnv = await EnvelopeForClipAsync(bearer, fps, cancellationToken).ConfigureAwait(false); }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
             {
                 report.Failures.Add(new SyncFailure { ClipId = bearer.Id, Reason = "Clip has no audio: " + ex.Message });
                 continue;
