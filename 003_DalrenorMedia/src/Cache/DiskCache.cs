@@ -51,6 +51,8 @@ public sealed class DiskCache
     // applied; later opens fast-path past the file I/O. Keyed by full path on the
     // directory's own comparison semantics.
     private static readonly object FormatGate = new();
+    // Serializes taking a pin for a hand-out with eviction's pin check and delete.
+    private static readonly object EvictGate = new();
     /// <summary>
     /// Shared across instances, so every DiskCache on the same directory in this process skips the
     /// marker I/O once any one of them has settled it.
@@ -109,12 +111,15 @@ public sealed class DiskCache
         EnsureFormat();
         path = PathForKey(key, extension);
         // A miss pins nothing. Only an existing file is touched and given grace.
-        if (!File.Exists(path))
+        lock (EvictGate)
         {
-            return false;
+            if (!File.Exists(path))
+            {
+                return false;
+            }
+            CachePins.Grace(path, _handoutGraceMs);
         }
         Touch(path);
-        CachePins.Grace(path, _handoutGraceMs);
         return true;
     }
 
@@ -130,7 +135,11 @@ public sealed class DiskCache
         // The lease is taken before the existence check. A file that exists at the check is
         // therefore already pinned, and eviction cannot delete it between the check and the
         // return.
-        var lease = new CacheLease(path);
+        CacheLease lease;
+        lock (EvictGate)
+        {
+            lease = new CacheLease(path);
+        }
         if (!File.Exists(path))
         {
             lease.Dispose();
@@ -163,11 +172,17 @@ public sealed class DiskCache
 
         var finalPath = PathForKey(key, extension);
         // A hit never runs the generator. Eviction also runs only after a publish, never on a hit.
+        CacheLease hit;
+        lock (EvictGate)
+        {
+            hit = Hold(finalPath, grace);
+        }
         if (File.Exists(finalPath))
         {
             Touch(finalPath);
-            return Hold(finalPath, grace);
+            return hit;
         }
+        hit.Dispose();
 
         Directory.CreateDirectory(DirectoryPath);
         // The GUID makes every attempt's temp name unique, so concurrent generators for one key
@@ -307,11 +322,14 @@ public sealed class DiskCache
             // Comparing canonical paths lets a spelling difference such as a trailing separator
             // still match the protected file.
             if (protectedFull != null && PathComparer.Equals(CanonicalPinPath(file.FullName), protectedFull)) continue;
-            if (CachePins.IsPinned(file.FullName)) continue;
             try
             {
                 var length = file.Length;
-                file.Delete();
+                lock (EvictGate)
+                {
+                    if (CachePins.IsPinned(file.FullName)) continue;
+                    file.Delete();
+                }
                 total -= length;
                 evicted++;
             }
