@@ -38,6 +38,7 @@ public sealed unsafe class GpuCompositor : ICompositor, IDisposable
     private int _tableCapacity;
 
     private bool _initAttempted;
+    private volatile bool _initDone;
     private bool _gpuReady;
     private string? _lastGpuError;
     private string? _adapterDescription;
@@ -536,10 +537,10 @@ public sealed unsafe class GpuCompositor : ICompositor, IDisposable
     {
         // Initialisation is attempted once per instance, whatever the outcome. _initAttempted is
         // never reset, so a failed or disabled device keeps every later frame on the processor.
-        if (_initAttempted) return;
+        if (_initDone) return;
         lock (_gate)
         {
-            if (_initAttempted) return;
+            if (_initAttempted) { _initDone = true; return; }
             _initAttempted = true;
             if (_disposed)
             {
