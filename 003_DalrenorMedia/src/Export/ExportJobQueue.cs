@@ -132,6 +132,8 @@ public sealed class ExportJobQueue
         var job = new ExportJob("video", outputPath);
         // The job is created before its work, so the lambda can capture it and write the
         // exporter's results onto it.
+        try
+        {
         Enqueue(job, async (progress, cancellationToken) =>
         {
             void OnProgress(int current, int total) => progress.Report((current, total));
@@ -157,6 +159,13 @@ public sealed class ExportJobQueue
                 if (disposeExporter) exporter.Dispose();
             }
         });
+        }
+        catch
+        {
+            // The work was never queued, so it will not dispose the exporter itself.
+            if (disposeExporter) exporter.Dispose();
+            throw;
+        }
         return job;
     }
 
