@@ -33,6 +33,7 @@ public static class ExportTransportDiagnostics
     static string DescribeBuffer() => $"{ExportPipeTransport.BufferBytes / (1024 * 1024)} MiB buffer";
 
     static readonly object Gate = new();
+    static readonly object LogGate = new();
     const long MaxLogBytes = 256 * 1024;
 
     static long _namedPipeDecoders, _anonymousPipeDecoders;
@@ -113,9 +114,9 @@ public static class ExportTransportDiagnostics
             transition = Describe(transport, detail);
         }
 
-        // Written and raised outside the lock, so slow disk I/O or a handler does not block other
-        // decoder starts.
-        Write(transition);
+        // Written and raised outside Gate, so slow disk I/O or a handler does not block the counting
+        // in other decoder starts. Log writes take their own lock so appends and rotation never overlap.
+        lock (LogGate) Write(transition);
         Transition?.Invoke(transition);
     }
 
