@@ -148,11 +148,13 @@ public static class FfmpegEncoderCapabilities
             }
 
             _ffmpegPath = path;
-            _encoders = ProbeEncoders(path);
+            var encoders = ProbeEncoders(path);
             // Filters were probed against the previous path, so they are dropped to keep both
             // caches tied to the same executable.
             _filters = null;
-            return _encoders;
+            // An empty result is not kept, so a missing executable or failed probe is retried.
+            _encoders = encoders.Count > 0 ? encoders : null;
+            return encoders;
         }
     }
 
@@ -172,8 +174,9 @@ public static class FfmpegEncoderCapabilities
             _ffmpegPath = path;
             // Matches filter rows of two or three flag characters followed by the name and an
             // input->output pad spec. The name is captured.
-            _filters = ProbeNames(path, "-hide_banner -filters", @"^\s*[TSC\.]{2,3}\s+(\S+)\s+\S*->\S*");
-            return _filters;
+            var filters = ProbeNames(path, "-hide_banner -filters", @"^\s*[TSC\.]{2,3}\s+(\S+)\s+\S*->\S*");
+            _filters = filters.Count > 0 ? filters : null;
+            return filters;
         }
     }
 
