@@ -95,8 +95,8 @@ public static class FFmpegResolver
             return binaryName;
         }
 
-        // 7. Final Windows fallback: return the bundled path.
-        return bundledFolder;
+        // 7. Final Windows fallback: return the bare name for PATH lookup.
+        return binaryName;
     }
 
     static readonly string[] DevelopmentRelativeParts = { "tools", "ffmpeg", "win-x64" };
