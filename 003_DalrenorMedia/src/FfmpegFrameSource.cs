@@ -107,9 +107,9 @@ namespace Dalrenor.Media
             int height = outputHeight ?? sourceHeight;
             if (width <= 0 || height <= 0)
             {
-                // When no width was passed, the bad value must have come from outputHeight, or
-                // from the probe itself.
-                throw new ArgumentOutOfRangeException(outputWidth is null ? nameof(outputHeight) : nameof(outputWidth));
+                // The parameter named is the dimension holding the bad value, which may also have
+                // come from the probe itself.
+                throw new ArgumentOutOfRangeException(width <= 0 ? nameof(outputWidth) : nameof(outputHeight));
             }
             // A checked multiply makes an oversized request throw an OverflowException instead of
             // wrapping to a wrong buffer size. Example: 1920 x 1080 x 4 gives 8,294,400 bytes.
