@@ -198,6 +198,7 @@ public sealed class FfmpegPlaybackDecoder : IDisposable
                     // instant, so the connected task is rechecked before the early exit is treated
                     // as a failure.
                     if (await Task.WhenAny(connected, exited).ConfigureAwait(false) == exited
+                        && exited.IsCompletedSuccessfully
                         && !connected.IsCompletedSuccessfully)
                     {
                         // A zero exit before connecting means ffmpeg ran cleanly but wrote
@@ -491,7 +492,15 @@ public sealed class FfmpegPlaybackDecoder : IDisposable
         var frame = pool.Rent(Width, Height, PixelFormat);
         // The rented frame's Data must hold at least FrameSize bytes; only the first FrameSize
         // bytes are filled.
-        await ReadExactAsync(frame.Data, FrameSize, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await ReadExactAsync(frame.Data, FrameSize, cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            frame.Dispose();
+            throw;
+        }
         return frame;
     }
 
