@@ -152,7 +152,7 @@ public sealed partial class SystemFontIndex
 
                 // The typographic subfamily is preferred over the legacy subfamily; an empty style
                 // becomes "Regular", so keys never end in a bare "|".
-                var style = NormalizeStyle(names.TypographicSubfamily ?? names.Subfamily);
+                var style = NormalizeStyle(string.IsNullOrWhiteSpace(names.TypographicSubfamily) ? names.Subfamily : names.TypographicSubfamily);
                 foreach (var rawFamily in new[] { names.TypographicFamily, names.Family })
                 {
                     if (string.IsNullOrWhiteSpace(rawFamily)) continue;
