@@ -105,7 +105,7 @@ public sealed class PlaybackClock
         }
         else if (_rate < 0 && _anchorFrame <= EffectiveStart())
         {
-            _anchorFrame = EffectiveEnd();
+            _anchorFrame = _loopRange is { Length: > 0 } range ? range.End - 1 : EffectiveEnd();
         }
 
         _anchorElapsed = _timeSource.ElapsedSeconds;
