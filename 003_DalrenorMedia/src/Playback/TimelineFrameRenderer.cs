@@ -331,7 +331,16 @@ public sealed class TimelineFrameRenderer : IDisposable
             cancellationToken.ThrowIfCancellationRequested();
             double progress = TransitionProgress(activeTransition, frame);
             CompositorLayer? outgoing = await DecodeClipAsLayerAsync(timeline, activeTransition.ClipA, frame, activeTransition.TrackIndex, outputWidth, outputHeight, depth, cancellationToken).ConfigureAwait(false);
-            CompositorLayer? incoming = await DecodeClipAsLayerAsync(timeline, activeTransition.ClipB, frame, activeTransition.TrackIndex, outputWidth, outputHeight, depth, cancellationToken).ConfigureAwait(false);
+            CompositorLayer? incoming;
+            try
+            {
+                incoming = await DecodeClipAsLayerAsync(timeline, activeTransition.ClipB, frame, activeTransition.TrackIndex, outputWidth, outputHeight, depth, cancellationToken).ConfigureAwait(false);
+            }
+            catch
+            {
+                outgoing?.Frame.Dispose();
+                throw;
+            }
             // The outgoing side is decoded before the incoming side. Either side can be null, for
             // example when it is disabled, fully transparent or offline.
             if (outgoing is null && incoming is null)
