@@ -84,8 +84,8 @@ public static partial class PerceptualHash
         // raised to that minimum.
         double x = Math.Clamp(xFrac, 0d, 1d);
         double y = Math.Clamp(yFrac, 0d, 1d);
-        double w = Math.Clamp(wFrac, 1d / 10000d, 1d - x);
-        double h = Math.Clamp(hFrac, 1d / 10000d, 1d - y);
+        double w = Math.Clamp(wFrac, 1d / 10000d, Math.Max(1d / 10000d, 1d - x));
+        double h = Math.Clamp(hFrac, 1d / 10000d, Math.Max(1d / 10000d, 1d - y));
         return ComputeRegionDHashCore(frame, redIndex, blueIndex, x, y, w, h);
     }
 
