@@ -143,7 +143,7 @@ internal sealed class QuantizedSpatialGrid
     public byte[] ToBytes()
     {
         int scalesBytes = CellCount * sizeof(float);
-        int quantBytes = Quantized.Length;
+        int quantBytes = CellCount * Dim;
         // A 6×6 grid with Dim 768 takes 8 + 36×4 + 36×768 = 27800 bytes.
         byte[] bytes = new byte[8 + scalesBytes + quantBytes];
         BitConverter.TryWriteBytes(bytes.AsSpan(0, 4), Side);
