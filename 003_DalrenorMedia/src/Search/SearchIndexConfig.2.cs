@@ -93,6 +93,7 @@ public static class SearchIndexConfig
         var detail = string.IsNullOrWhiteSpace(onnx.Message)
             ? $"SigLIP ONNX at '{path}' cannot encode pixels yet. Using concept-space-v1."
             : onnx.Message;
+        (onnx as IDisposable)?.Dispose();
         return new SemanticConceptEmbedder(detail);
     }
 }
