@@ -181,7 +181,7 @@ public static class CaptionPreview
             // The content's long edge is converted to real pixels; for example, 800x200 at scale 2
             // gives 1600.
             var contentLong = Math.Max(contentWidth, contentHeight) * scale;
-            var low = Math.Min(largest, MinOverlayEffectiveLongEdge);
+            var low = Math.Min(limit, Math.Min(largest, MinOverlayEffectiveLongEdge));
             var high = Math.Min(limit, Math.Max(largest, contentLong));
             // Example: canvas 1920x1080 with content 1600 real pixels gives low 1280 and high
             // 1920, so the effective edge is 1600.
