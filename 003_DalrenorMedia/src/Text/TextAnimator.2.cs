@@ -322,7 +322,14 @@ public static class TextAnimator
             if (tokenNorm.Length > 0
                 && string.Equals(tokenNorm.ToString(), wordNorm.ToString(),
                     StringComparison.Ordinal))
+            {
+                // Once timings are used up, trailing punctuation-only tokens join this last group.
+                if (wordIndex >= words.Count)
+                    while (tokenIndex < tokens.Count
+                        && NormalizedTimingText(Token(text, tokens[tokenIndex])).Length == 0)
+                        tokenIndex++;
                 return new AlignGroup(tokenStart, tokenIndex, wordStart, wordIndex);
+            }
         }
         // Both lists are exhausted without the runs ever matching, so the caller drops alignment
         // for the whole cue.
