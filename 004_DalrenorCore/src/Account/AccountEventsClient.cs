@@ -104,6 +104,8 @@ public sealed class AccountEventsClient : IAsyncDisposable
         // Stopped is set after the loop ends so no late state change from the loop overrides it; a
         // suspended client stays suspended.
         SetState(AccountEventsState.Stopped);
+        // Clearing the run source lets a later Start run the client again.
+        lock (_gate) _run = null;
     }
 
     public ValueTask DisposeAsync() => new(StopAsync());
@@ -164,7 +166,6 @@ public sealed class AccountEventsClient : IAsyncDisposable
             // The bearer token travels as a subprotocol because browsers' socket APIs cannot set
             // headers.
             var socket = await _transport.ConnectAsync(Url(), ["auth.bearer." + token], ct).ConfigureAwait(false);
-            _attempt = 0;
             var closed = await RunSocketAsync(socket, token, ct).ConfigureAwait(false);
 
             // Clean close — reconnect straight away.
@@ -201,6 +202,9 @@ public sealed class AccountEventsClient : IAsyncDisposable
         }
         catch (Exception)
         {
+            // A failed socket hands over to polling for a while, when the transport can poll.
+            if (_transport is IAccountEventsPollTransport)
+                _pollUntil = _clock() + SocketRetryWhilePolling;
             await SleepAsync(Backoff(++_attempt), ct).ConfigureAwait(false);
         }
 
@@ -227,10 +231,13 @@ public sealed class AccountEventsClient : IAsyncDisposable
         // loop off the CPU — returning true without waiting would spin for the whole outage.
         if (response is null) return false;
 
-        // A refused token wakes any sleeper so the next step re-reads the token at once rather
-        // than after the poll wait.
+        // A refused token that has since been replaced wakes any sleeper so the next step uses the
+        // new token at once rather than after the poll wait.
         if (response.Status is 401 or 403)
-            TokenChanged();
+        {
+            if (_token() != token)
+                TokenChanged();
+        }
         else if (response.Status == 200)
             try { Apply(ParseSnapshot(response.Body)); }
             catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException or FormatException) { }
@@ -337,8 +344,7 @@ public sealed class AccountEventsClient : IAsyncDisposable
             {
                 case "hello":
                     Apply(ParseSnapshot(root));
-                    // A hello proves the server accepted the session, so backoff resets only here
-                    // and on connect.
+                    // A hello proves the server accepted the session, so backoff resets only here.
                     _attempt = 0;
                     SetState(AccountEventsState.Live);
                     break;
