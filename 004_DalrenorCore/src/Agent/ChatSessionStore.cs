@@ -161,17 +161,27 @@ public static class ChatSessionStore
         ArgumentException.ThrowIfNullOrWhiteSpace(packageDirectory);
         ArgumentNullException.ThrowIfNull(sessions);
         string directory = DirectoryPath(packageDirectory);
-        if (Directory.Exists(directory))
-        {
-            // Every existing file, including ones for chats not in the given set, is removed
-            // before writing.
-            Directory.Delete(directory, true);
-        }
-
         Directory.CreateDirectory(directory);
+        HashSet<string> kept = new(StringComparer.OrdinalIgnoreCase);
         foreach (ChatSession session in sessions)
         {
             Save(packageDirectory, session);
+            kept.Add(FileName(session));
+        }
+
+        // Every other existing entry, including files for chats not in the given set, is removed
+        // only after all given chats are written.
+        foreach (string file in Directory.EnumerateFiles(directory).ToList())
+        {
+            if (!kept.Contains(Path.GetFileName(file)))
+            {
+                File.Delete(file);
+            }
+        }
+
+        foreach (string sub in Directory.EnumerateDirectories(directory).ToList())
+        {
+            Directory.Delete(sub, true);
         }
     }
 }
