@@ -148,9 +148,9 @@ public static class HostedEstimate
         {
             foreach (var image in images)
             {
-                // The image's token estimate is added straight into the byte total, together with
-                // a fixed per-entry size.
-                baseBytes += HostedImages.Tokens(
+                // The image's token estimate is converted to bytes at three bytes per token and
+                // added to the byte total, together with a fixed per-entry size.
+                baseBytes += 3L * HostedImages.Tokens(
                     profile.UserImagePolicy, image.Width, image.Height) + ImageEntryBytes;
             }
         }
