@@ -64,19 +64,20 @@ internal static class Frontmatter
 
             var rest = after.Trim([' ', '\t']);
             var end = index + 1;
-            // Lines that are blank or indented, and unindented "- " items when the first line was
+            // Lines that are blank, indented or comments, and unindented "- " items when the first line was
             // empty, all belong to this field; for "tags:" followed by "- a" and "- b" both items
             // are taken.
-            while (end < lines.Length && (IsBlank(lines[end]) || IsIndented(lines[end]) || (rest.Length == 0 && IsListItem(lines[end]))))
+            while (end < lines.Length && (IsBlank(lines[end]) || IsIndented(lines[end]) || lines[end].StartsWith('#') || (rest.Length == 0 && IsListItem(lines[end]))))
             {
                 end++;
             }
 
-            // The blank lines between two fields belong to neither of them.
+            // The blank lines between two fields belong to neither of them, unless a '+' block scalar keeps them.
+            var keep = rest.Length > 0 && rest[0] is '|' or '>' && StripComment(rest).Contains('+');
             var stop = end;
             // Trailing blanks are dropped from the nested slice but still skipped by index = end,
             // so they never reach the next field.
-            while (stop > index + 1 && IsBlank(lines[stop - 1]))
+            while (stop > index + 1 && (lines[stop - 1].StartsWith('#') || (!keep && IsBlank(lines[stop - 1]))))
             {
                 stop--;
             }
@@ -192,19 +193,19 @@ internal static class Frontmatter
         // The first line has its comment stripped before the loop, and each continuation line has
         // its own stripped inside it.
         var value = new StringBuilder(StripComment(first));
-        var gap = false;
+        var gap = 0;
         foreach (var raw in continuation)
         {
             var line = StripComment(raw.Trim([' ', '\t']));
             if (line.Length == 0)
             {
-                gap = true;
+                gap++;
                 continue;
             }
-            // A blank line between two text lines turns into one line break: "a", "", "b" reads as
+            // Each blank line between two text lines turns into one line break: "a", "", "b" reads as
             // "a\nb".
-            value.Append(gap ? '\n' : ' ').Append(line);
-            gap = false;
+            value.Append(gap > 0 ? '\n' : ' ', Math.Max(gap, 1)).Append(line);
+            gap = 0;
         }
         return value.ToString().Trim([' ', '\t']);
     }
@@ -323,23 +324,23 @@ internal static class Frontmatter
     /// A quoted scalar, which may open on the header and run into the lines after it.
     /// </summary>
     /// <remarks>
-    /// The lines after the first are joined to it with a space, or with a line break across a blank line, before
-    /// the quotes are read.
+    /// The lines after the first are joined to it with a space, or with a line break for each blank line between
+    /// them, before the quotes are read.
     /// </remarks>
     private static string Quoted(string first, string[] continuation, int line, char quote)
     {
         var joined = new StringBuilder(first);
-        var gap = false;
+        var gap = 0;
         foreach (var raw in continuation)
         {
             var text = raw.Trim([' ', '\t']);
             if (text.Length == 0)
             {
-                gap = true;
+                gap++;
                 continue;
             }
-            joined.Append(gap ? '\n' : ' ').Append(text);
-            gap = false;
+            joined.Append(gap > 0 ? '\n' : ' ', Math.Max(gap, 1)).Append(text);
+            gap = 0;
         }
         var scalar = joined.ToString();
 
