@@ -42,6 +42,11 @@ public sealed class SkillStore
     private int _version;
     private readonly object _gate = new();
     /// <summary>
+    /// True when the last LoadState could not read an existing state file, so SaveState does not
+    /// write an empty state over it.
+    /// </summary>
+    private bool _stateUnread;
+    /// <summary>
     /// Starts at -1 so the first Current always scans, even though _version starts at 0.
     /// </summary>
     private int _snapshotVersion = -1;
@@ -747,6 +752,7 @@ public sealed class SkillStore
     {
         try
         {
+            _stateUnread = false;
             if (!File.Exists(StatePath)) return new State();
             // A state file this large is not one this app wrote, so it is ignored like every other
             // damaged state rather than loaded into memory
@@ -765,11 +771,14 @@ public sealed class SkillStore
             return state;
         }
         // A damaged state file is not something the user can be asked to repair
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { return new State(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { _stateUnread = true; return new State(); }
+        catch (JsonException) { return new State(); }
     }
 
     private void SaveState(State state)
     {
+        if (_stateUnread)
+            throw new InvalidOperationException("Skill settings could not be read just now. Try again.");
         var file = new StateFile
         {
             Approved = state.Approved.OrderBy(p => p.Key, StringComparer.Ordinal).ToDictionary(p => p.Key, p => p.Value),
