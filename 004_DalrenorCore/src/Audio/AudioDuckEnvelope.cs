@@ -122,14 +122,21 @@ public static class AudioDuckEnvelope
             // added in dB and floored at -60.
             double current = KeyframeMath.Sample(baseTrack, local, 0.0);
             double duck = plan.DuckDbAt(clipStart + local);
+            int next = points.FirstOrDefault(p => p > local, local);
+            bool steadyDuck = duck == plan.DuckDbAt(clipStart + next);
+            Interpolation? baseInterpolation = baseTrack is { IsActive: true }
+                ? baseTrack.Keyframes.Where(k => k.Frame <= local).OrderBy(k => k.Frame)
+                    .Select(k => (Interpolation?)k.InterpolationOut).LastOrDefault()
+                : null;
             envelope.Upsert(new Keyframe<double>
             {
                 Frame = local,
                 Value = Math.Max(-60.0, current + duck),
-                InterpolationOut = Interpolation.linear,
+                InterpolationOut = steadyDuck && baseInterpolation is { } kept ? kept : Interpolation.linear,
             });
         }
-        // Replaces the clip's volume track with a new, fully linear one.
+        // Replaces the clip's volume track with a new one; ramps are linear, other segments keep
+        // the original interpolation.
         backgroundClip.VolumeTrack = envelope;
         return true;
     }
