@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
+using System.Linq;
 using System.Text.Json;
 using Dalrenor.Core.Models;
 
@@ -241,7 +242,7 @@ public sealed class BeatStore
             if (!force && _tasks.TryGetValue(mediaRef, out Task<BeatAnalysis>? inFlight)
                 && !inFlight.IsCompleted)
             {
-                return inFlight;
+                return inFlight.WaitAsync(cancellationToken);
             }
 
             IBeatDetector detector = _detector;
@@ -250,12 +251,11 @@ public sealed class BeatStore
                 {
                     try
                     {
+                        // The shared detection is not tied to any single caller's token; each
+                        // caller's token only ends that caller's wait.
                         BeatAnalysis result = await detector
-                            .DetectAsync(mediaPath, cancellationToken)
+                            .DetectAsync(mediaPath, CancellationToken.None)
                             .ConfigureAwait(false);
-                        // A detector that ignores the token and finishes late still has its result
-                        // discarded instead of stored.
-                        cancellationToken.ThrowIfCancellationRequested();
                         Store(mediaPath, mediaRef, result);
                         return result;
                     }
@@ -266,12 +266,12 @@ public sealed class BeatStore
                         _tasks.TryRemove(mediaRef, out _);
                     }
                 },
-                cancellationToken);
+                CancellationToken.None);
 
             // Task.Run may already be running the body; if it finishes before this assignment, the
             // entry points at a completed task, which the IsCompleted check above skips.
             _tasks[mediaRef] = task;
-            return task;
+            return task.WaitAsync(cancellationToken);
         }
     }
 
@@ -339,8 +339,8 @@ public sealed class BeatStore
             return;
         }
 
-        // Prefix matching also catches refs that merely begin with this ref plus an underscore,
-        // e.g. "a" matches files of "a_b".
+        // A file belongs to this ref only when the text between the prefix and the suffix is
+        // exactly a size_mtime tag, so files of "a_b" are not matched for "a".
         string prefix = mediaRef + "_";
         string[] candidates;
         try
@@ -358,7 +358,9 @@ public sealed class BeatStore
         {
             string name = Path.GetFileName(candidate);
             if (!name.StartsWith(prefix, StringComparison.Ordinal)
-                || !name.EndsWith(FileSuffix, StringComparison.Ordinal))
+                || !name.EndsWith(FileSuffix, StringComparison.Ordinal)
+                || name.Length < prefix.Length + FileSuffix.Length
+                || !IsTag(name.Substring(prefix.Length, name.Length - prefix.Length - FileSuffix.Length)))
             {
                 continue;
             }
@@ -381,5 +383,11 @@ public sealed class BeatStore
                 // Same rationale as IOException above.
             }
         }
+    }
+
+    private static bool IsTag(string text)
+    {
+        string[] parts = text.Split('_');
+        return parts.Length == 2 && parts.All(p => p.Length > 0 && p.All(char.IsDigit));
     }
 }
