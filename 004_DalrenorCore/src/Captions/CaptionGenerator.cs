@@ -54,10 +54,10 @@ public static class CaptionGenerator
 
         // Transcribe each source media once. A cached transcript skips transcription entirely; a fresh
         // one is cached for next time.
-        var transcripts = new Dictionary<string, TranscriptionResult>(StringComparer.OrdinalIgnoreCase);
-        // Paths are resolved with Path.GetFullPath and compared without case, so two clips that
-        // point at the same file share one transcription.
-        foreach (string path in targets.Select(t => t.Path).Distinct(StringComparer.OrdinalIgnoreCase))
+        var transcripts = new Dictionary<string, TranscriptionResult>(ExternalMediaGrants.PathComparer);
+        // Paths are resolved with Path.GetFullPath and compared as the file system compares them, so
+        // two clips that point at the same file share one transcription.
+        foreach (string path in targets.Select(t => t.Path).Distinct(ExternalMediaGrants.PathComparer))
         {
             cancellationToken.ThrowIfCancellationRequested();
             try
@@ -88,7 +88,7 @@ public static class CaptionGenerator
             catch (Exception ex)
             {
                 // One bad source must not fail the whole job; the clips sharing it are skipped.
-                foreach (CaptionTarget t in targets.Where(t => string.Equals(t.Path, path, StringComparison.OrdinalIgnoreCase)))
+                foreach (CaptionTarget t in targets.Where(t => ExternalMediaGrants.PathComparer.Equals(t.Path, path)))
                 {
                     // A cancellation is rethrown above, so only real failures reach this point and
                     // each clip that uses the path gets its own skip entry.
@@ -215,7 +215,7 @@ public static class CaptionGenerator
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
         var linkedGroupIds = timeline.Tracks
             .SelectMany(t => t.Clips)
-            .Where(c => c.MediaType == ClipType.audio && !string.IsNullOrEmpty(c.LinkGroupId))
+            .Where(c => c.MediaType == ClipType.video && !string.IsNullOrEmpty(c.LinkGroupId))
             .Select(c => c.LinkGroupId!)
             .ToHashSet(StringComparer.Ordinal);
         List<ClipType> trackTypes = timeline.Tracks.Select(t => t.Type).ToList();
@@ -231,8 +231,8 @@ public static class CaptionGenerator
                     continue;
                 }
 
-                // Any audio clip with a link group is skipped here, since the set is built from
-                // audio clips alone; this check must match the one in ResolveTargets.
+                // An audio clip is skipped here only when a video clip shares its link group,
+                // since the set is built from video clips alone; this check must match the one in ResolveTargets.
                 if (clip.MediaType == ClipType.audio && !string.IsNullOrEmpty(clip.LinkGroupId) && linkedGroupIds.Contains(clip.LinkGroupId))
                 {
                     continue; // linked audio carries the same speech as its video partner
@@ -271,7 +271,7 @@ public static class CaptionGenerator
         // does: transcribing it too would produce a second caption stream from the same words.
         var linkedGroupIds = timeline.Tracks
             .SelectMany(t => t.Clips)
-            .Where(c => c.MediaType == ClipType.audio && !string.IsNullOrEmpty(c.LinkGroupId))
+            .Where(c => c.MediaType == ClipType.video && !string.IsNullOrEmpty(c.LinkGroupId))
             .Select(c => c.LinkGroupId!)
             .ToHashSet(StringComparer.Ordinal);
         var results = new List<CaptionTarget>();
