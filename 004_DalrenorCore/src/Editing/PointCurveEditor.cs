@@ -42,7 +42,7 @@ public static class PointCurveEditor
         // Neighbours closer than twice MinPointSpacing make the spaced bounds cross, and
         // Math.Clamp throws when min exceeds max, so the neighbours' own X values become the
         // bounds.
-        if (minX > maxX) { minX = Math.Max(0, list[index - 1].X); maxX = Math.Min(1, list[index + 1].X); }
+        if (minX > maxX) { minX = index == 0 ? 0 : Math.Max(0, list[index - 1].X); maxX = index == list.Count - 1 ? 1 : Math.Min(1, list[index + 1].X); }
         list[index] = new CurvePoint(Math.Clamp(x, minX, maxX), Math.Clamp(y, 0, 1));
         return list;
     }
