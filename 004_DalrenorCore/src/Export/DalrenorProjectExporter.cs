@@ -103,7 +103,7 @@ namespace Dalrenor.Core.Export
             {
                 var collected = new Report();
                 var newEntries = new List<MediaManifestEntry>();
-                var copiedBySource = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                var copiedBySource = new Dictionary<string, string>(ExternalMediaGrants.PathComparer);
 
                 // Clamped to at least 1 so an empty manifest does not divide by zero; with 4
                 // entries progress reports 0.25, 0.5, 0.75, 1.0.
@@ -141,8 +141,8 @@ namespace Dalrenor.Core.Export
 
                     var fullSource = Path.GetFullPath(sourcePath);
                     string relativePath;
-                    // Entries that resolve to the same file, compared case-insensitively on the
-                    // full path, share one copy and one relative path; only the first copy adds to
+                    // Entries that resolve to the same file, compared on the full path as the file
+                    // system compares paths, share one copy and one relative path; only the first copy adds to
                     // TotalBytes.
                     if (copiedBySource.TryGetValue(fullSource, out var existingRel))
                     {
