@@ -429,6 +429,11 @@ public static class ExportOutputSize
         if (preset.Resolution == ExportResolution.MatchTimeline)
         {
             (width, height) = EvenSize(timelineWidth, timelineHeight);
+            if (width > MaxDimension || height > MaxDimension)
+            {
+                error = $"{width}×{height} is past the {MaxDimension} pixel limit, so this size is not available.";
+                return false;
+            }
             return true;
         }
 
