@@ -129,6 +129,10 @@ public static class PackageDirectorySwap
                     }
                     catch
                     {
+                        // If the old target already went to the backup path, the entry is recorded
+                        // so rollback moves it back.
+                        if (!File.Exists(target) && File.Exists(backup))
+                            published.Add(new PublishedEntry(target, backup, true, restoredAttributes));
                         TryRestoreAttributes(target, restoredAttributes);
                         throw;
                     }
@@ -139,8 +143,8 @@ public static class PackageDirectorySwap
                     File.Move(source, target);
                 }
 
-                // Only entries that fully landed are recorded, so rollback never touches the entry
-                // that threw.
+                // Entries that fully landed are recorded here; an entry that threw is recorded only
+                // when its old file had already been moved to the backup.
                 published.Add(new PublishedEntry(target, backup, hadDestination, restoredAttributes));
             }
         }
