@@ -161,8 +161,8 @@ public static class LottieMetadataParser
                 if (layer.ValueKind != JsonValueKind.Object)
                     continue;
                 string nm = TryGetString(layer, "nm") ?? "Layer";
-                int ind = layer.TryGetProperty("ind", out var indElem) && indElem.TryGetInt32(out var indVal) ? indVal : 0;
-                int ty = layer.TryGetProperty("ty", out var tyElem) && tyElem.TryGetInt32(out var tyVal) ? tyVal : -1;
+                int ind = layer.TryGetProperty("ind", out var indElem) && indElem.ValueKind == JsonValueKind.Number && indElem.TryGetInt32(out var indVal) ? indVal : 0;
+                int ty = layer.TryGetProperty("ty", out var tyElem) && tyElem.ValueKind == JsonValueKind.Number && tyElem.TryGetInt32(out var tyVal) ? tyVal : -1;
 
                 // Scans every layer, including nested asset layers, so an expression or sid
                 // anywhere is found. Layer type only limits text and color extraction.
@@ -369,7 +369,7 @@ public static class LottieMetadataParser
 
             string t = TryGetString(sObj, "t") ?? "";
             string f = TryGetString(sObj, "f") ?? "";
-            double s = sObj.TryGetProperty("s", out var szProp) && szProp.TryGetDouble(out var szVal)
+            double s = sObj.TryGetProperty("s", out var szProp) && szProp.ValueKind == JsonValueKind.Number && szProp.TryGetDouble(out var szVal)
                 ? szVal
                 : 0.0;
 
@@ -611,7 +611,7 @@ public static class LottieMetadataParser
     {
         // A fractional or out-of-range value such as 512.5 fails TryGetInt32 and is reported as
         // not a positive integer.
-        if (!root.TryGetProperty(name, out var val) || !val.TryGetInt32(out var i) || i <= 0)
+        if (!root.TryGetProperty(name, out var val) || val.ValueKind != JsonValueKind.Number || !val.TryGetInt32(out var i) || i <= 0)
             throw new InvalidDataException($"media validation failed: Lottie '{name}' must be a positive integer");
         return i;
     }
@@ -628,7 +628,7 @@ public static class LottieMetadataParser
 
     private static double RequiredDouble(JsonElement root, string name)
     {
-        if (!root.TryGetProperty(name, out var val) || !val.TryGetDouble(out var d))
+        if (!root.TryGetProperty(name, out var val) || val.ValueKind != JsonValueKind.Number || !val.TryGetDouble(out var d))
             throw new InvalidDataException($"media validation failed: Lottie '{name}' is required");
         return d;
     }
