@@ -89,8 +89,14 @@ public readonly record struct FrameRate
 
     /// <summary>Floor-convert a frame count to the cadence it would land on.</summary>
     public int ConvertFramesFloor(int frames, FrameRate target) =>
-        checked((int)((long)frames * Denominator * target.Numerator
-            / ((long)Numerator * target.Denominator)));
+        checked((int)FloorDiv((long)frames * Denominator * target.Numerator,
+            (long)Numerator * target.Denominator));
+
+    private static long FloorDiv(long dividend, long divisor)
+    {
+        var quotient = dividend / divisor;
+        return dividend % divisor != 0 && (dividend < 0) != (divisor < 0) ? quotient - 1 : quotient;
+    }
 
     /// <summary>
     /// The source sample at which a frame starts, rounded half-up. The rounding
