@@ -61,9 +61,9 @@ public sealed class Transform
         double height = el.TryGetProperty("height", out var h) && h.TryGetDouble(out var hVal) ? hVal : 1.0;
         double centerX = 0.5, centerY = 0.5;
         if (el.TryGetProperty("centerX", out var cy) && cy.TryGetDouble(out var cyVal)) centerX = cyVal;
-        else if (el.TryGetProperty("x", out var fx) && fx.TryGetDouble(out var fxVal)) centerX = fxVal + width - 0.5;
+        else if (el.TryGetProperty("x", out var fx) && fx.TryGetDouble(out var fxVal)) centerX = fxVal + width / 2.0;
         if (el.TryGetProperty("centerY", out var cyy) && cyy.TryGetDouble(out var cyyVal)) centerY = cyyVal;
-        else if (el.TryGetProperty("y", out var fy) && fy.TryGetDouble(out var fyVal)) centerY = fyVal + height - 0.5;
+        else if (el.TryGetProperty("y", out var fy) && fy.TryGetDouble(out var fyVal)) centerY = fyVal + height / 2.0;
         // A flip is set only by a JSON true literal. Absent, false, or the string "true" all read
         // as unflipped.
         return new()
