@@ -182,7 +182,9 @@ public sealed class PreviewTabController
         _tabs.RemoveAll(t => t.Id == id);
         // Every history entry for the closed tab is removed, so Back and Forward never land on a
         // tab that no longer exists.
+        var removedBefore = _history.Take(_historyIndex).Count(h => h == id);
         _history.RemoveAll(h => h == id);
+        _historyIndex -= removedBefore;
 
         // History must never be empty, because _historyIndex and ActiveId are read from it;
         // Timeline is put back as the only entry.
