@@ -11,6 +11,8 @@ public static partial class PathContainment
         var rootFull = Path.GetFullPath(root);
         var candidateFull = Path.GetFullPath(candidate);
         var rootWithSep = WithSeparator(rootFull);
+        if (string.Equals(TrimSeparator(rootFull), TrimSeparator(candidateFull), StringComparison.OrdinalIgnoreCase))
+            return false;
         // The separator is appended, so "C:\proj2" is not treated as inside "C:\proj", and the
         // root itself does not match. Links are not followed here.
         return candidateFull.StartsWith(rootWithSep, StringComparison.OrdinalIgnoreCase);
