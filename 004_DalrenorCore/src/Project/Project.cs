@@ -33,11 +33,11 @@ public sealed class ProjectEntry
         {
             try
             {
-                // The trailing separator is trimmed, otherwise the file name would be empty. A
-                // dotted folder loses its last segment: "My.Project" gives "My".
+                // The trailing separator is trimmed, otherwise the file name would be empty. Only a
+                // package extension is dropped: "My.Project" stays "My.Project".
                 var path = (Url.StartsWith("file:") ? new Uri(Url).LocalPath : Url)
                     .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-                return Path.GetFileNameWithoutExtension(path);
+                return ProjectConstants.HasPackageExtension(path) ? Path.GetFileNameWithoutExtension(path) : Path.GetFileName(path);
             }
             catch
             {
