@@ -187,9 +187,9 @@ public static class ProjectPackageOperations
 
         var successes = new List<DeleteProjectResult>();
         var failures = new List<DeleteProjectFailure>();
-        // Deduplicates by normalized path, case-insensitively on every platform, so the same
+        // Deduplicates by normalized path, using the platform's path comparison, so the same
         // package listed twice or with a trailing separator is recycled once.
-        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seen = new HashSet<string>(PathComparer);
 
         try
         {
