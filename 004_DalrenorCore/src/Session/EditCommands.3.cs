@@ -63,6 +63,7 @@ public static partial class EditCommands
             int totalDuration = clipsToInsert.Sum(c => c.DurationFrames);
 
             // Shift existing clips at atFrame and after
+            if (totalDuration > 0) SplitClipAtFrame(track, atFrame);
             foreach (var clip in track.Clips)
                 if (clip.StartFrame >= atFrame) clip.StartFrame += totalDuration;
 
