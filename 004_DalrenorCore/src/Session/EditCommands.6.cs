@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Dalrenor.Core.Models;
 
@@ -375,14 +376,14 @@ public static partial class EditCommands
         if (raw is float f) return f;
         if (raw is int i) return i;
         if (raw is long l) return l;
-        // double.TryParse uses the current culture, so a string like "0,5" may parse differently
-        // depending on the machine's locale.
-        if (raw is string s && double.TryParse(s, out var parsed)) return parsed;
+        // Strings are parsed with the invariant culture, so a dot is the decimal separator
+        // whatever the machine's locale.
+        if (raw is string s && double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed)) return parsed;
         if (raw is JsonElement json)
         {
             if (json.ValueKind == JsonValueKind.Number)
                 return json.GetDouble();
-            if (json.ValueKind == JsonValueKind.String && double.TryParse(json.GetString(), out parsed))
+            if (json.ValueKind == JsonValueKind.String && double.TryParse(json.GetString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out parsed))
                 return parsed;
         }
         return Convert.ToDouble(raw);
