@@ -57,7 +57,7 @@ public static partial class EditCommands
 
             validated.Add((
                 request.MediaRef,
-                projectRelative is not null ? fullPath : request.TargetPath,
+                fullPath,
                 projectRelative,
                 request.UpdateDisplayName));
         }
@@ -732,6 +732,8 @@ public static partial class EditCommands
             // left length so they stay at the same timeline positions.
             ClipSplitPreservation.ShiftRelativeTimings(right, -leftDur);
 
+            // The left half leaves the right half's source frames unused after its end.
+            clip.TrimEndFrame += clip.SourceFramesConsumed - speedOffset;
             clip.DurationFrames = leftDur;
             clip.ClampFadesToDuration();
             right.ClampFadesToDuration();
