@@ -388,19 +388,24 @@ public static partial class EditCommands
 				return EditResult.Success();
 			}
 
+			int maxVisual = TransitionBlocks.MaxCut(new TransitionIndex(timeline), a, b);
+			int clampedVisual = TransitionBlocks.Clamp(durationFrames, 2, maxVisual);
+			if (clampedVisual < 2)
+				return EditResult.Fail("add_transition: there is no room for a transition at that cut.");
+
 			// Replace any prior transition at this pair so calling add_transition twice
 			// behaves as an "update" rather than stacking two transitions.
 			timeline.Transitions.RemoveAll(t => t.ClipIdA == clipIdA && t.ClipIdB == clipIdB);
 
-			// The duration is stored as requested, with no clamp against media handles, unlike the
-			// audio path and UpdateTransition.
+			// The duration is clamped against media handles, like the audio path and
+			// UpdateTransition.
 			var transition = new Transition
 			{
 				Id = Timeline.NewId(),
 				ClipIdA = clipIdA,
 				ClipIdB = clipIdB,
 				Type = parsed.Value,
-				DurationFrames = durationFrames
+				DurationFrames = clampedVisual
 			};
 			timeline.Transitions.Add(transition);
 			session.MarkDirty();
