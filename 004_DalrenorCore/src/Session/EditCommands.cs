@@ -284,6 +284,7 @@ public static partial class EditCommands
                     rightPart.TrimStartFrame = clip.TrimStartFrame + leftSourceUsed;
                     ClipSplitPreservation.ShiftRelativeTimings(rightPart, -leftDuration);
 
+                    clip.TrimEndFrame += (int)Math.Round(clip.DurationFrames * clip.Speed) - leftSourceUsed;
                     clip.DurationFrames = leftDuration;
                     // The fade-out stays with the right part and the fade-in stays with the left
                     // part. The cut edges get no fade.
