@@ -550,12 +550,16 @@ public static class MulticamCommands
         // in sync.
         int anchorFrame = AnchorFrame(anchor, anchorMember, fps);
         int clipStart = rangeStart - anchorFrame;
+        int trimStart = clipStart - member.OffsetFrames(fps);
+        // Frames before this angle started recording are left uncovered by the overlay.
+        if (trimStart < 0) { rangeStart -= trimStart; trimStart = 0; }
+        if (rangeEnd <= rangeStart) return null;
         var clip = new Clip
         {
             MediaRef = member.MediaRef, MediaType = ClipType.video, SourceClipType = ClipType.video,
             StartFrame = rangeStart, DurationFrames = rangeEnd - rangeStart,
             MulticamGroupId = group.Id,
-            TrimStartFrame = clipStart - member.OffsetFrames(fps),
+            TrimStartFrame = trimStart,
         };
         if (sourceDurations.TryGetValue(member.MediaRef, out var dur) && dur > 0)
         {
