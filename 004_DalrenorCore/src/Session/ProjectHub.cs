@@ -171,9 +171,9 @@ public static class ProjectHub
                 var known = string.Join(", ", registry.OrderByDescending(e => e.LastOpenedDate).Take(15).Select(e => $"'{e.Name}'"));
                 throw new InvalidOperationException($"No project named '{name}'. Known projects: {known}. Call get_projects for the full list.");
             }
-            // Several matches are listed by url, since their names are identical and cannot tell
+            // Several matches are listed by path, since their names are identical and cannot tell
             // them apart.
-            var choices = string.Join(", ", matches.Select(e => e.Url));
+            var choices = string.Join(", ", matches.Select(e => e.Url.StartsWith("file:") ? new Uri(e.Url).LocalPath : e.Url));
             throw new InvalidOperationException($"{matches.Count} projects are named '{name}'. Pick one by path: {choices}");
         }
         throw new InvalidOperationException("Need a name, an id (from get_projects), or a path.");
