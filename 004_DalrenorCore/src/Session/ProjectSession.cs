@@ -424,8 +424,9 @@ public sealed class ProjectSession
         // unchanged.
         PackagePath = dir;
         IsDirty = false;
-        // No Changed is raised here, though the doc on Revision speaks of a bump after a save.
+        // Changed is raised once the new baseline is taken, so listeners see the saved state.
         CaptureCleanSnapshot();
+        RaiseChanged();
     }
 
     /// <summary>
