@@ -137,6 +137,7 @@ public static class TextClipCommands
         // This check follows id resolution, so an unknown caption group reports that failure
         // first.
         if (!patch.HasAny) return EditResult.Fail("update_text needs at least one text property to apply");
+        if (ValidatePatchNumbers(patch, "patch") is { } numberBad) return EditResult.Fail(numberBad);
 
         var targets = new List<Clip>(ids.Count);
         foreach (var id in ids)
