@@ -28,8 +28,8 @@ public static class ClipPresentation
         // GUID names are skipped so an opaque identifier never stands in for a title.
         if (!string.IsNullOrWhiteSpace(entry?.Name) && !Guid.TryParse(entry.Name, out _))
             return entry!.Name;
-        if (!string.IsNullOrWhiteSpace(clip.MediaRef) && !Guid.TryParse(clip.MediaRef, out _))
-            return clip.MediaRef.Replace('\\', '/').Split('/').Last();
+        if (!string.IsNullOrWhiteSpace(clip.MediaRef) && clip.MediaRef.Replace('\\', '/').Split('/').Last() is var last && !Guid.TryParse(last, out _))
+            return last;
         return clip.MediaType switch
         {
             ClipType.video => "Video clip",
