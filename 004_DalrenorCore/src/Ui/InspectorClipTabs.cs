@@ -70,9 +70,9 @@ public static class InspectorClipTabs
         bool wasTextClip = false)
     {
         var isTextClip = type == ClipType.text || (hasTextContent && !IsPictureClip(type));
-        // Content is chosen only when moving into a text clip from a non-text clip, and only if
-        // the current tab is not Video or Animation. Staying on a text clip keeps the user's tab.
-        if (isTextClip && !wasTextClip && current is not (InspectorClipTab.Video or InspectorClipTab.Animation))
+        // Content is chosen only when moving into a text clip from a non-text clip. Staying on a
+        // text clip keeps the user's tab.
+        if (isTextClip && !wasTextClip)
         {
             if (available.Contains(InspectorClipTab.Content))
             {
