@@ -364,6 +364,6 @@ public static class MediaLibraryQuery
 			return a.DateAdded.HasValue ? 1 : -1;
 		}
 
-		return a.ManifestOrder.CompareTo(b.ManifestOrder);
+		return 0;
 	}
 }
