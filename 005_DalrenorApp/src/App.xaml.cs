@@ -238,6 +238,7 @@ public partial class App : Application
         McpAuthToken = prefs.AuthToken;
         // Always stop first; only an enabled preference restarts the listener.
         StopMcpListener();
+        McpStartError = null;
         if (!prefs.Enabled)
             return;
         TryStartMcp(prefs.AuthToken);
