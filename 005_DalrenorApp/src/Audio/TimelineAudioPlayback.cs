@@ -127,6 +127,7 @@ internal sealed class TimelineAudioPlayback : IDisposable
     private sealed class TimelinePcmWaveProvider : IWaveProvider
     {
         private readonly TimelineAudioProgram _program;
+        private readonly object _sync = new();
         private int _position;
         /// <summary>
         /// Exclusive end index into Samples; null means read to the end of the program.
@@ -143,8 +144,11 @@ internal sealed class TimelineAudioPlayback : IDisposable
 
         public void SeekToFrame(int frame)
         {
-            _position = _program.InterleavedSampleOffsetForFrame(frame);
-            _limit = null;
+            lock (_sync)
+            {
+                _position = _program.InterleavedSampleOffsetForFrame(frame);
+                _limit = null;
+            }
         }
 
         public void LimitToSampleFrames(int sampleFrames)
@@ -163,13 +167,16 @@ internal sealed class TimelineAudioPlayback : IDisposable
             // Reads up to the nearer of the limit and the array end. For example, a 4096-byte
             // request asks for 1024 floats and is cut down to the samples left. Returning 0 tells
             // NAudio there is no more data.
-            var end = Math.Min(_program.Samples.Length, _limit ?? _program.Samples.Length);
-            var available = Math.Max(0, end - _position);
-            var sampleCount = Math.Min(count / sizeof(float), available);
-            if (sampleCount == 0) return 0;
-            Buffer.BlockCopy(_program.Samples, _position * sizeof(float), buffer, offset, sampleCount * sizeof(float));
-            _position += sampleCount;
-            return sampleCount * sizeof(float);
+            lock (_sync)
+            {
+                var end = Math.Min(_program.Samples.Length, _limit ?? _program.Samples.Length);
+                var available = Math.Max(0, end - _position);
+                var sampleCount = Math.Min(count / sizeof(float), available);
+                if (sampleCount == 0) return 0;
+                Buffer.BlockCopy(_program.Samples, _position * sizeof(float), buffer, offset, sampleCount * sizeof(float));
+                _position += sampleCount;
+                return sampleCount * sizeof(float);
+            }
         }
     }
 }
