@@ -612,9 +612,9 @@ public sealed partial class AgentPanelControl : UserControl
             await source.SetSourceAsync(stream.AsRandomAccessStream());
             // Fit the image into the tool-image cap, keeping its own aspect.
             var maxWidth = ToolImageMaxWidth;
-            // The width comes from the PNG header bytes; non-PNG data gives 0, which
-            // FitSentImageBox turns into a square box.
-            var (width, height) = FitSentImageBox((int)(PngWidth(stream.ToArray()) ?? 0), source.PixelHeight,
+            // The width comes from the PNG header bytes; non-PNG data falls back to the decoded
+            // pixel width.
+            var (width, height) = FitSentImageBox((int)(PngWidth(stream.ToArray()) ?? source.PixelWidth), source.PixelHeight,
                 maxWidth);
             image.Source = source;
             image.Width = width;
