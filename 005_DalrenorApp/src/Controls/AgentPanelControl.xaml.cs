@@ -375,6 +375,8 @@ public sealed partial class AgentPanelControl : UserControl
 
     private async Task AddAsync(Windows.Storage.Streams.IRandomAccessStream stream, string name)
     {
+        // The stream is released when the method returns, whichever way it leaves.
+        using var owned = stream;
         // The ceiling is checked again because other intakes may have filled the slots during
         // earlier awaits.
         if (_attachments.Count + _pendingIntakes >= 4)
