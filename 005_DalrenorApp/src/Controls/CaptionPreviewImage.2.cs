@@ -57,6 +57,7 @@ public sealed class CaptionPreviewImage : UserControl
 	private byte[]? _scratch;
 	private int _frame;
 	private bool _rendering;
+	private bool _pending;
 	private bool _joined;
 	private XamlRoot? _hookedRoot;
 
@@ -68,6 +69,7 @@ public sealed class CaptionPreviewImage : UserControl
 
 		Loaded += OnLoaded;
 		Unloaded += OnUnloaded;
+		RegisterPropertyChangedCallback(VisibilityProperty, (_, _) => Sync());
 	}
 
 	/// <summary>XAML pixels multiplied by the current monitor scale factor.</summary>
@@ -236,10 +238,11 @@ public sealed class CaptionPreviewImage : UserControl
 
 	private async void Invalidate()
 	{
-		// A render already in flight drops this request rather than queueing it, so at most one
-		// RenderAsync runs per control; a tick arriving mid-render is skipped, not replayed.
+		// A render already in flight marks this request pending rather than starting another, so at
+		// most one RenderAsync runs per control; requests arriving mid-render coalesce into one redraw.
 		if (_rendering || !IsLoaded)
 		{
+			_pending = _rendering;
 			return;
 		}
 
@@ -273,6 +276,11 @@ public sealed class CaptionPreviewImage : UserControl
 		finally
 		{
 			_rendering = false;
+			if (_pending)
+			{
+				_pending = false;
+				Invalidate();
+			}
 		}
 	}
 
