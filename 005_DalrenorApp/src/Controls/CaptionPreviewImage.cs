@@ -96,6 +96,7 @@ public sealed class CaptionPreviewImage : UserControl
         IsHitTestVisible = false;
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
+        RegisterPropertyChangedCallback(VisibilityProperty, (_, _) => Sync());
     }
 
     /// <summary>The pixel width of the backing bitmap.</summary>
