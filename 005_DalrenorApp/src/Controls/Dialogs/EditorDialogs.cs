@@ -672,7 +672,9 @@ public static class EditorDialogs
                 // from "select all" itself leaves it alone.
                 if (!syncingAll)
                 {
+                    syncingAll = true;
                     selectAll.IsChecked = false;
+                    syncingAll = false;
                 }
                 refreshButton();
             };
@@ -688,6 +690,10 @@ public static class EditorDialogs
         };
         selectAll.Unchecked += (_, _) =>
         {
+            if (syncingAll)
+            {
+                return;
+            }
             syncingAll = true;
             foreach ((CheckBox box, _) in allowable)
             {
