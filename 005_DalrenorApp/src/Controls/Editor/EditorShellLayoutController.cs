@@ -375,6 +375,9 @@ public sealed class EditorShellLayoutController
                 _h.UpperRow.Height = new GridLength(0);
                 _h.TimelineSplitterRow.Height = new GridLength(0);
                 _h.TimelineSplitter.Visibility = Visibility.Collapsed;
+                _h.SidePreviewCol.Width = new GridLength(0);
+                _h.SidePreviewSplitterCol.Width = new GridLength(0);
+                _h.SidePreviewSplitter.Visibility = Visibility.Collapsed;
                 _h.TimelinePanel.Visibility = Visibility.Visible;
                 _h.TimelineRow.MinHeight = 0;
                 _h.TimelineRow.MaxHeight = double.PositiveInfinity;
@@ -467,6 +470,8 @@ public sealed class EditorShellLayoutController
         _h.Vm.AgentVisible = prefs.AgentVisible;
         _h.Vm.MediaVisible = prefs.MediaVisible;
         _h.Vm.InspectorVisible = prefs.InspectorVisible;
+        // InspectorCol holds the inspector width until ApplyRightDock assigns the dock owner.
+        _rightDockShowsAgent = false;
         ApplyVerticalTopology(preset == EditorLayoutPreset.Vertical);
         _h.MediaCol.Width = prefs.MediaVisible ? new GridLength(prefs.MediaWidth) : new GridLength(0);
         _h.InspectorCol.Width = prefs.InspectorVisible ? new GridLength(prefs.InspectorWidth) : new GridLength(0);
