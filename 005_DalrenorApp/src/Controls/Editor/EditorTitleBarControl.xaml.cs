@@ -175,7 +175,7 @@ public sealed partial class EditorTitleBarControl : UserControl, IEditorPanelSur
         // The tooltip mentions cancelling only when a callback was supplied.
         ToolTipService.SetToolTip(TitleBarMomentButton, cancel is null ? raw : raw + " — click to cancel");
 
-        if (TitleBarMomentButton.Visibility == Visibility.Visible)
+        if (TitleBarMomentButton.Visibility == Visibility.Visible || _momentDelayTimer?.IsRunning == true)
             return;
 
         // Reused across calls within one run; after a reset it is null and gets recreated here.
