@@ -965,6 +965,9 @@ public static class ExportDialog
 
             if (resBox.SelectedIndex == 5)
             {
+                // Commit any value still being typed in the custom fields.
+                customWidthField.CommitPendingEdit();
+                customHeightField.CommitPendingEdit();
                 var width = (int)Math.Round(customWidthField.Value);
                 var height = (int)Math.Round(customHeightField.Value);
                 // Export requires even dimensions; never queue an odd size to fail later.
@@ -994,6 +997,9 @@ public static class ExportDialog
                 return;
             }
 
+            // Commit any value still being typed in the custom rate and bitrate fields.
+            customFpsField.CommitPendingEdit();
+            targetBitrateField.CommitPendingEdit();
             string? fpsErr = null;
             // Only Custom needs checking. Presets and Match Timeline are known rates.
             if (fpsBox.SelectedIndex == customFpsIndex
