@@ -30,22 +30,24 @@ public sealed class ExportQueueView : UserControl
     {
         // Only the ten newest jobs by CreatedAt get rows.
         var current = jobs.OrderByDescending(job => job.CreatedAt).Take(10).ToArray();
-        // With no jobs, only the placeholder is added. Existing rows and _jobs entries stay in
-        // place, and the Contains check keeps the placeholder from being added twice.
+        // With no jobs, existing rows and _jobs entries are removed and only the placeholder is
+        // shown, and the Contains check keeps the placeholder from being added twice.
         if (current.Length == 0)
         {
+            _rows.Children.Clear();
+            _jobs.Clear();
             if (!_rows.Children.Contains(_empty)) _rows.Children.Add(_empty);
             return;
         }
         _rows.Children.Remove(_empty);
-        foreach (var job in current)
+        foreach (var job in Enumerable.Reverse(current))
         {
             if (!_jobs.TryGetValue(job.Id, out var row))
             {
                 row = new JobRow(job.OutputPath);
                 _jobs.Add(job.Id, row);
-                // Insert at index 0 puts each new job above the existing rows. Jobs arrive newest
-                // first, so in one call a batch of new jobs ends up oldest on top.
+                // Insert at index 0 puts each new job above the existing rows. Jobs are walked
+                // oldest first, so in one call a batch of new jobs ends up newest on top.
                 _rows.Children.Insert(0, row.Panel);
             }
             row.Update(job);
