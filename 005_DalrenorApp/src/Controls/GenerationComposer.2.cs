@@ -133,10 +133,15 @@ public sealed partial class GenerationComposer
                 }
             }
             // The tabs are rebuilt on every render, so the handler is attached to the fresh
-            // control each time and re-renders the list for the new segment.
+            // control each time; it chooses the new segment's model and re-renders the list.
             if (tabs is not null)
                 tabs.SelectedIndexChanged += (_, _) =>
                 {
+                    var selected = tabs?.SelectedIndex ?? 0;
+                    var picked = selected <= 0 ? null : _imageCatalog?.Models.ElementAtOrDefault(selected - 1)?.Id;
+                    // A model with no operation available now is left unchosen, as in the model list.
+                    if (picked is null || ModelsForKind().Any(m => m.Id == picked))
+                        ChooseImageProfile(picked);
                     Render();
                 };
         }
