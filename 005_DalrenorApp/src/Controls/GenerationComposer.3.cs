@@ -246,7 +246,7 @@ public sealed partial class GenerationComposer : UserControl
             var selected = GetSelect();
             if (selected == "\0custom")
             {
-                if ((width.Value, height.Value) == resolution.DefaultSize
+                if ((width.Value, height.Value) == defaults
                     && previous is not null
                     && previous != "\0custom")
                 {
