@@ -245,8 +245,8 @@ public sealed partial class GenerationComposer : UserControl
                     var check = new CheckBox { Content = SourceRow(asset, false), IsChecked = _mediaReferences.Contains((slot.Role, asset.Id)) };
                     AutomationProperties.SetName(check, MediaRoleLabel(slot.Role) + " " + asset.Name);
                     // Checked re-checks the count against Max; beyond the limit the reference is
-                    // removed instead of added, so the list never exceeds Max.
-                    check.Checked += (_, _) => { if (check.IsChecked == true && _mediaReferences.Count(r => r.Role == slot.Role) < slot.Max) _mediaReferences.Add((slot.Role, asset.Id)); else _mediaReferences.Remove((slot.Role, asset.Id)); RefreshMediaSources(); InvalidateQuote(true); };
+                    // removed and the box unticked instead, so the list never exceeds Max.
+                    check.Checked += (_, _) => { if (check.IsChecked == true && _mediaReferences.Count(r => r.Role == slot.Role) < slot.Max) _mediaReferences.Add((slot.Role, asset.Id)); else { _mediaReferences.Remove((slot.Role, asset.Id)); check.IsChecked = false; } RefreshMediaSources(); InvalidateQuote(true); };
                     check.Unchecked += (_, _) => { _mediaReferences.Remove((slot.Role, asset.Id)); RefreshMediaSources(); InvalidateQuote(true); };
                     panel.Children.Add(check);
                 }
