@@ -579,6 +579,7 @@ public sealed partial class GenerationComposer : UserControl
         if (_settingsPanel is null) return;
         // The panel is placed inside the flyout, so it leaves the host until
         // RelocateSharedSettings moves it back.
+        (_settingsPanel.Parent as Panel)?.Children.Remove(_settingsPanel);
         Flyout flyout = new() { Content = ShowSettingsFlyout(_settingsPanel) };
         _settingsPanel.Visibility = Visibility.Visible;
         flyout.ShowAt(_settingsButton, new()
