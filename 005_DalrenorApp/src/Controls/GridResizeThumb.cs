@@ -127,7 +127,7 @@ public sealed class GridResizeThumb : Control
     {
         _dragging = true;
         CapturePointer(e.Pointer);
-        var pos = e.GetCurrentPoint(this).Position;
+        var pos = e.GetCurrentPoint(null).Position;
         _startPointer = Orientation == Orientation.Vertical ? pos.X : pos.Y;
         if (Orientation == Orientation.Vertical)
         {
@@ -154,7 +154,7 @@ public sealed class GridResizeThumb : Control
     private void OnPointerMoved(object sender, PointerRoutedEventArgs e)
     {
         if (!_dragging) return;
-        var pos = e.GetCurrentPoint(this).Position;
+        var pos = e.GetCurrentPoint(null).Position;
         // The delta is measured from the press point. A start size of 200 with a move of +30 gives
         // 230, or 170 with Invert, then clamped to MinSize..MaxSize.
         double delta = (Orientation == Orientation.Vertical ? pos.X : pos.Y) - _startPointer;
