@@ -171,8 +171,8 @@ public sealed partial class InspectorControl : UserControl
         var volumeTarget = _pairAudioId is null ? clip : (FindClip(_pairAudioId) ?? clip);
         var volumeTargets = multi ? clips : [volumeTarget];
         // A live volume keyframe value in dB takes precedence; otherwise the clip's base Volume is
-        // shown.
-        BindNumeric(VolumeDbBox, KeyframeCommands.LiveVolumeKfDb(volumeTarget, frame) ?? volumeTarget.Volume, volumeTargets, c => KeyframeCommands.LiveVolumeKfDb(c, frame) ?? c.Volume);
+        // shown converted to dB.
+        BindNumeric(VolumeDbBox, KeyframeCommands.LiveVolumeKfDb(volumeTarget, frame) ?? VolumeScale.DbFromLinear(volumeTarget.Volume), volumeTargets, c => KeyframeCommands.LiveVolumeKfDb(c, frame) ?? VolumeScale.DbFromLinear(c.Volume));
         // The linear label reads the mixed state set just above by the volume binding, so this
         // call must follow it.
         UpdateVolumeLinearLabel(volumeTarget, VolumeDbBox.IsMixed, frame);
