@@ -51,8 +51,9 @@ public sealed partial class InspectorControl
         var afterMove = ActiveRgbPoints();
         // The drag index is looked up again at the pointer after the move, so the drag keeps
         // following the moved point even if its place in the list changed. If no point lies within
-        // 0.08, the index becomes -1 and later moves are ignored until the next press.
-        _curveDragIndex = PointCurveEditor.HitTest(afterMove, nx, ny, 0.08);
+        // 0.08, the previous index is kept so the drag still ends normally on release.
+        var found = PointCurveEditor.HitTest(afterMove, nx, ny, 0.08);
+        if (found >= 0) _curveDragIndex = found;
         RefreshMasterCurveCanvas();
         ApplyLiveMasterCurve();
         ClipPreviewing?.Invoke(this, EventArgs.Empty);
@@ -204,7 +205,8 @@ public sealed partial class InspectorControl
         var pts = ActiveHuePoints();
         var (nx, ny) = CanvasToNorm(HueCurveCanvas, e.GetCurrentPoint(HueCurveCanvas).Position);
         SetActiveHuePoints(PointCurveEditor.Move(pts, _hueDragIndex, nx, ny));
-        _hueDragIndex = PointCurveEditor.HitTest(ActiveHuePoints(), nx, ny, 0.08);
+        var found = PointCurveEditor.HitTest(ActiveHuePoints(), nx, ny, 0.08);
+        if (found >= 0) _hueDragIndex = found;
         RefreshHueCurveCanvas();
         ApplyLiveHueCurves();
         ClipPreviewing?.Invoke(this, EventArgs.Empty);
@@ -385,8 +387,8 @@ public sealed partial class InspectorControl
         var ruleWidth = Math.Max(8, width - ruleLeft - 4);
         var laneHeight = height / LaneProperties.Length;
         // The playhead is given as a fraction of the clip and clamped, so it stays at an edge when
-        // outside the clip. For example, start 100, duration 200 and playhead 150 give 0.25.
-        var playhead = Math.Clamp((double)(PlayheadFrame - clip.StartFrame) / clip.DurationFrames, 0, 1);
+        // outside the clip. For example, start 100, duration 201 and playhead 150 give 0.25.
+        var playhead = Math.Clamp((double)(PlayheadFrame - clip.StartFrame) / Math.Max(1, clip.DurationFrames - 1), 0, 1);
 
         for (var i = 0; i < LaneProperties.Length; i++)
         {
