@@ -249,9 +249,9 @@ namespace Dalrenor.App.Controls.MediaPanel
                 var summary = await Task
                     .Run(() => ScanSilenceSummary(session, options, scanCts.Token))
                     .ConfigureAwait(true);
-                // This check must come before ReplaceMarkersNamed. Without it, a cancelled or
-                // superseded scan could still write markers.
-                if (generation != this._audioBusyGeneration) return;
+                // This check must come before ReplaceMarkersNamed. Without it, a cancelled,
+                // superseded or switched-off scan could still write markers.
+                if (generation != this._audioBusyGeneration || !this.MarkSilenceSwitch.IsOn) return;
 
                 EditCommands.ReplaceMarkersNamed(
                     session,
