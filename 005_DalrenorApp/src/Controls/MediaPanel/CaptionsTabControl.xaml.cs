@@ -353,6 +353,7 @@ namespace Dalrenor.App.Controls.MediaPanel {
                 Items = { new ComboBoxItem { Content = "English", Tag = "en" },
                           new ComboBoxItem { Content = "Spanish", Tag = "es" } },
                 SelectedIndex = 0,
+                IsEnabled = _captionsModeBox?.SelectedIndex == 1,
                 HorizontalAlignment = HorizontalAlignment.Stretch
             };
             AutomationProperties.SetName(_captionsLanguageBox, "Language");
