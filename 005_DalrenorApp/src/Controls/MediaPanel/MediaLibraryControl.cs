@@ -394,7 +394,7 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
                 {
                     var emptyDrop = new Border
                     {
-                        Margin = new Thickness(NearBlackLuminance, 0, 0, 4),
+                        Margin = new Thickness(12, 0, 0, 4),
                         Padding = AppTheme.Padding.SmMdXs,
                         Background = new SolidColorBrush(Colors.Transparent),
                         BorderBrush = AppTheme.Border.SubtleBrush,
