@@ -675,7 +675,7 @@ public sealed partial class PreviewHostControl : UserControl
         if (e.Handled || e.Key != VirtualKey.Space) return;
         // Auto-repeat from a held Space key is swallowed, so holding the key toggles play only
         // once.
-        if (e.KeyStatus.WasKeyDown && e.KeyStatus.RepeatCount > 1)
+        if (e.KeyStatus.WasKeyDown)
         {
             e.Handled = true;
             return;
