@@ -286,6 +286,8 @@ public sealed partial class PreviewHostControl
         PlaybackTimerResolution.Release();
     }
 
+    private bool _forceNextRefresh;
+
     private void RequestFrame(int frame, bool force = false)
     {
         if (_resourcesDisposed)
@@ -298,6 +300,7 @@ public sealed partial class PreviewHostControl
         }
         if (!force && frame == _displayFrame)
             return;
+        _forceNextRefresh |= force;
         // While a decode runs, only the latest request is kept; earlier pending frames are
         // overwritten and the last one is drained when the decode completes.
         if (_decodeBusy)
@@ -379,6 +382,8 @@ public sealed partial class PreviewHostControl
 
     private async Task RefreshFrameAsync(int frame)
     {
+        var forced = _forceNextRefresh;
+        _forceNextRefresh = false;
         if (UsesNativeVideo)
         {
             _pendingFrame = null;
@@ -390,8 +395,9 @@ public sealed partial class PreviewHostControl
             return;
         }
         // The frame is already displayed when an image, placeholder or generating overlay is
-        // showing for it; the pending frame is still drained so a coalesced request is not lost.
-        if (frame == _displayFrame && (PreviewImage.Source is not null
+        // showing for it, unless the request was forced; the pending frame is still drained so a
+        // coalesced request is not lost.
+        if (!forced && frame == _displayFrame && (PreviewImage.Source is not null
             || Placeholder.Visibility == Microsoft.UI.Xaml.Visibility.Visible
             || PreviewGeneratingOverlay.Visibility == Microsoft.UI.Xaml.Visibility.Visible))
         {
@@ -692,8 +698,9 @@ public sealed partial class PreviewHostControl
         }
         if (_pendingFrame is not { } frame)
             return;
-        // A pending frame equal to the displayed one is dropped rather than decoded again.
-        if (frame == _displayFrame)
+        // A pending frame equal to the displayed one is dropped rather than decoded again, unless
+        // a forced refresh is pending.
+        if (frame == _displayFrame && !_forceNextRefresh)
         {
             _pendingFrame = null;
             return;
