@@ -189,13 +189,17 @@ public static class Motion
         StoryBox box = StoryTable.GetOrCreateValue(el);
 
         // A completed storyboard clears the box only if it is still the current one; a newer
-        // storyboard started meanwhile must stay stoppable. The generation check then drops the
-        // callback when the visibility changed or the element unloaded after this fade began.
+        // storyboard started meanwhile must stay stoppable. The current one then stops, leaving its
+        // end value as the local value, so later writes to Opacity take effect. The generation
+        // check then drops the callback when the visibility changed or the element unloaded after
+        // this fade began.
         sb.Completed += (_, _) =>
         {
             if (ReferenceEquals(box.Storyboard, sb))
             {
                 box.Storyboard = null;
+                el.Opacity = to;
+                sb.Stop();
             }
 
             if (state.Generation != gen)
@@ -235,6 +239,7 @@ public static class Motion
         control.Background = brush;
 
         bool over = false;
+        bool pressed = false;
 
         void Update()
         {
@@ -246,10 +251,10 @@ public static class Motion
 
         control.PointerEntered += (_, _) => { over = true; if (control.FocusState == FocusState.Unfocused) Tint(brush, White(0.08), Hover); };
         control.PointerExited += (_, _) => { over = false; if (control.FocusState == FocusState.Unfocused) Tint(brush, White(0), Hover); };
-        control.PointerPressed += (_, _) => Tint(brush, White(0.15), Hover);
-        control.PointerReleased += (_, _) => Update();
-        control.PointerCaptureLost += (_, _) => Update();
-        control.GotFocus += (_, _) => Tint(brush, White(0.08), Hover);
+        control.PointerPressed += (_, _) => { pressed = true; Tint(brush, White(0.15), Hover); };
+        control.PointerReleased += (_, _) => { pressed = false; Update(); };
+        control.PointerCaptureLost += (_, _) => { pressed = false; Update(); };
+        control.GotFocus += (_, _) => { if (!pressed) Tint(brush, White(0.08), Hover); };
         control.LostFocus += (_, _) => Update();
     }
 
@@ -366,6 +371,8 @@ public static class Motion
             if (ReferenceEquals(box.Storyboard, sb))
             {
                 box.Storyboard = null;
+                element.Opacity = 1;
+                sb.Stop();
             }
         };
 
@@ -562,6 +569,9 @@ public static class Motion
             if (ReferenceEquals(box.Storyboard, sb))
             {
                 box.Storyboard = null;
+                host.Height = toHeight;
+                host.Opacity = toOpacity;
+                sb.Stop();
             }
 
             done();
