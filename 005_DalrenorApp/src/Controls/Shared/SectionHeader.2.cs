@@ -165,8 +165,8 @@ public sealed class SectionHeader : UserControl
         // parameter — last-set-wins). Skip the write-back when there is no change.
         var remembered = SectionExpandState.IsExpanded(SectionId, IsExpanded);
         // Write back only on a real change. Setting IsExpanded fires the property callback, which
-        // applies the visual state and saves it. With no change the callback would not fire, so
-        // the visual state is applied here directly, without saving it again.
+        // applies the visual state; values are saved only after load. With no change the callback
+        // would not fire, so the visual state is applied here directly, without saving it.
         if (remembered != IsExpanded)
             IsExpanded = remembered;
         else
@@ -204,7 +204,7 @@ public sealed class SectionHeader : UserControl
         // refreshed on every apply.
         AutomationProperties.SetName(_headerButton, $"{Title}, {(expanded ? "expanded" : "collapsed")}");
 
-        if (remember)
+        if (remember && _motionReady)
             SectionExpandState.SetExpanded(SectionId, expanded);
     }
 
@@ -244,14 +244,15 @@ public sealed class SectionHeader : UserControl
     // Arrow keys move between expanded/collapsed (tree-like pattern).
     protected override void OnKeyDown(KeyRoutedEventArgs e)
     {
-        // Left only collapses and Right only expands. Keys that cause no change go to the base
-        // handler, so the event is not swallowed.
-        if (e.Key == VirtualKey.Left && IsExpanded)
+        // Left only collapses and Right only expands, and only for keys from the header. Keys that
+        // cause no change go to the base handler, so the event is not swallowed.
+        var fromHeader = e.OriginalSource == _headerButton || e.OriginalSource == _toggle;
+        if (fromHeader && e.Key == VirtualKey.Left && IsExpanded)
         {
             IsExpanded = false;
             e.Handled = true;
         }
-        else if (e.Key == VirtualKey.Right && !IsExpanded)
+        else if (fromHeader && e.Key == VirtualKey.Right && !IsExpanded)
         {
             IsExpanded = true;
             e.Handled = true;
