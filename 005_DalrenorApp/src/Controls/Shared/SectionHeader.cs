@@ -49,12 +49,16 @@ public sealed class SectionHeader : UserControl
         new PropertyMetadata(null, static (d, e) => ((SectionHeader)d)._body.Content = e.NewValue));
 
     /// <summary>
-    /// Default true. Any change, whether from a click, a key, a binding or OnLoaded's restore, runs
+    /// Default true. Any change after load, whether from a click, a key or a binding, runs
     /// ApplyExpanded with remember true, so the new value is written for SectionId.
     /// </summary>
     public static readonly DependencyProperty IsExpandedProperty = DependencyProperty.Register(
         nameof(IsExpanded), typeof(bool), typeof(SectionHeader),
-        new PropertyMetadata(true, static (d, _) => ((SectionHeader)d).ApplyExpanded(remember: true)));
+        new PropertyMetadata(true, static (d, _) =>
+        {
+            var header = (SectionHeader)d;
+            header.ApplyExpanded(remember: header._motionReady);
+        }));
 
     public static readonly DependencyProperty HasToggleProperty = DependencyProperty.Register(
         nameof(HasToggle), typeof(bool), typeof(SectionHeader),
@@ -238,8 +242,8 @@ public sealed class SectionHeader : UserControl
     {
         // Asks for the stored value, passing the current IsExpanded as the fallback.
         var remembered = SectionExpandState.IsExpanded(SectionId, IsExpanded);
-        // If the stored value differs, assigning IsExpanded runs the callback, which applies and
-        // stores it. Otherwise ApplyExpanded applies without writing. Both happen with
+        // If the stored value differs, assigning IsExpanded runs the callback, which applies it.
+        // Otherwise ApplyExpanded applies without writing. Both happen with
         // _motionReady false, so the body snaps into place without sliding.
         if (remembered != IsExpanded)
         {
@@ -336,14 +340,16 @@ public sealed class SectionHeader : UserControl
     protected override void OnKeyDown(KeyRoutedEventArgs e)
     {
         // Left collapses and Right expands, each only when the state would change. Any other key,
-        // or one that would change nothing, goes to the base handling.
-        if (e.Key == VirtualKey.Left && IsExpanded)
+        // or one that would change nothing, goes to the base handling. Keys from the body are not
+        // used.
+        var fromHeader = e.OriginalSource == _headerButton || e.OriginalSource == _toggle;
+        if (fromHeader && e.Key == VirtualKey.Left && IsExpanded)
         {
             IsExpanded = false;
             e.Handled = true;
             return;
         }
-        if (e.Key == VirtualKey.Right && !IsExpanded)
+        if (fromHeader && e.Key == VirtualKey.Right && !IsExpanded)
         {
             IsExpanded = true;
             e.Handled = true;
