@@ -579,6 +579,7 @@ public sealed class TextStyleRows : UserControl
                 return;
             }
         }
+        _fontBox.SelectedIndex = -1;
         _fontBox.Text = value;
     }
 
