@@ -816,8 +816,9 @@ namespace Dalrenor.App.Controls.Shared
                     return;
                 }
             }
-            // A name not in the list stays as free text. ReadFontName then returns it only if no
-            // item is still selected.
+            // A name not in the list stays as free text. The old selection is cleared first, so
+            // ReadFontName returns the text.
+            _fontBox.SelectedIndex = -1;
             _fontBox.Text = wanted;
         }
 
