@@ -317,7 +317,7 @@ public sealed class UnitNumberField : UserControl
         // A focused field shows the bare editable number; an unfocused one
         // the formatted text.
         _text.Text = _text.FocusState != FocusState.Unfocused
-            ? spec.FormatEditable(Value)
+            ? (IsMixed ? "" : spec.FormatEditable(Value))
             : spec.Format(Value);
         _lastSyncedText = _text.Text;
 
@@ -444,12 +444,13 @@ public sealed class UnitNumberField : UserControl
     private void OnPointerReleased(object sender, PointerRoutedEventArgs e)
     {
         var wasDragging = _dragging;
+        var wasDown = _pointerDown;
         // Releasing capture can raise PointerCaptureLost, which calls EndDrag; EndDrag is
         // idempotent and ScrubCompleted fires only while dragging.
         _scrubSurface.ReleasePointerCapture(e.Pointer);
         EndDrag();
 
-        if (!wasDragging)
+        if (!wasDragging && wasDown)
         {
             // A plain click hides the overlay so later clicks reach the text box for caret
             // placement and selection.
