@@ -451,7 +451,7 @@ public sealed class UnitNumberField : UserControl
             // Unfocused shows the display format; focused shows the form meant for editing.
             _text.Text = _text.FocusState == FocusState.Unfocused
                 ? spec.Format(Value)
-                : spec.FormatEditable(Value);
+                : IsMixed ? "" : spec.FormatEditable(Value);
             _lastSyncedText = _text.Text;
             // Unfocused shows the formatted value; focused shows the editable
             // raw value plus the unit label.
@@ -652,13 +652,14 @@ public sealed class UnitNumberField : UserControl
 
     private void OnPointerReleased(object sender, PointerRoutedEventArgs e)
     {
-        // Read before EndDrag, which clears the flag.
+        // Read before EndDrag, which clears the flags.
         var wasDrag = _dragging;
+        var wasDown = _pointerDown;
         // If releasing capture also raises PointerCaptureLost, EndDrag runs twice, but the cleared
         // _dragging flag keeps ScrubCompleted to a single call.
         _scrubSurface?.ReleasePointerCapture(e.Pointer);
         EndDrag();
-        if (!wasDrag)
+        if (!wasDrag && wasDown)
         {
             // A click (no meaningful drag) releases the native text input behind the surface.
             _scrubSurface.Visibility = Visibility.Collapsed;
