@@ -141,7 +141,13 @@ public sealed partial class TimelineControl : UserControl
         // nothing selected.
         _selectedTransition = null;
         _selectedTransitionExpandLinks = true;
-        if (!r.Ok) return false;
+        if (!r.Ok)
+        {
+            RestyleTransitionBlocks();
+            RedrawTransitionTabs();
+            SelectionChanged?.Invoke(this, null);
+            return false;
+        }
         NotifyEdited();
         SelectionChanged?.Invoke(this, null);
         return true;
@@ -514,7 +520,7 @@ public sealed partial class TimelineControl : UserControl
                 double rawX = startX + (endX - startX) * t2;
                 // Moves are only emitted when the frame changes, with one final emit at the end of
                 // the glide.
-                if (t2 >= 1.0 || (int)Math.Floor(rawX / _pixelsPerFrame) != _dragFrameDelta)
+                if (t2 >= 1.0 || (int)Math.Floor(rawX / _pixelsPerFrame) - downFrame != _dragFrameDelta)
                     EmitDragKey(downFrame, (int)Math.Floor(rawX / _pixelsPerFrame), paceFrac.Emit(rawX - spec.GrabPx, _pixelsPerFrame));
                 if (t2 >= 1.0)
                 {
