@@ -145,6 +145,7 @@ public sealed partial class TranscriptIndexControl : UserControl
                 return;
             }
             _vm = loaded;
+            _vm?.SetSearchQuery(SearchBox.Text);
             _dirty = false;
 
             // A selection's word indexes are only meaningful within one transcript;
@@ -254,6 +255,7 @@ public sealed partial class TranscriptIndexControl : UserControl
         _vm.SetSearchQuery(SearchBox.Text);
         RenderTranscript();
         ApplySurface();
+        ApplyWordChrome();
     }
 
     private void SearchBox_KeyDown(object sender, KeyRoutedEventArgs e)
