@@ -1132,7 +1132,8 @@ public sealed partial class TranscriptIndexControl : UserControl
             return;
         }
 
-        if (MarkerPalette.ActiveFilter != MarkerKindFilter.All)
+        if (MarkerPalette.ActiveFilter != MarkerKindFilter.All
+            && (AppSession.Current.Session?.ActiveTimeline.Markers.Count ?? 0) > 0)
         {
             MarkerPalette.ActiveFilter = MarkerKindFilter.All;
             return;
