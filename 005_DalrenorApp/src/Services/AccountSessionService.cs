@@ -542,7 +542,7 @@ public sealed class AccountSessionService : IAccountSessionSource
         {
             // Discard it if the account or the backend changed mid-flight — otherwise the
             // balance of a signed-out (or another) account paints over this one.
-            if (_bundle is not null && string.Equals(_bundleOrigin, origin, StringComparison.Ordinal))
+            if (SameAccount(_bundle, signedIn) && string.Equals(_bundleOrigin, origin, StringComparison.Ordinal))
             {
                 _balance = balance;
                 _balanceError = error;
