@@ -503,12 +503,21 @@ public sealed partial class HomePage : Page
     {
         if (_busy) return;
         IReadOnlyList<DiscoveredProject> discovered = Array.Empty<DiscoveredProject>();
+        Exception? scanError = null;
         await RunBusyAsync("Scanning Projects folder…", async () =>
         {
-            // Unlike the background discovery, this scan takes no cancellation token and runs
-            // under the busy overlay.
-            discovered = await Task.Run(() => AppSession.Current.DiscoverUnmanagedProjects());
+            try
+            {
+                // Unlike the background discovery, this scan takes no cancellation token and runs
+                // under the busy overlay.
+                discovered = await Task.Run(() => AppSession.Current.DiscoverUnmanagedProjects());
+            }
+            catch (Exception ex)
+            {
+                scanError = ex;
+            }
         });
+        if (scanError is not null) { ShowError("Could not scan Projects folder", scanError.Message); return; }
 
         // The scan result replaces what the background pass found and clears a dismissal, so the
         // banner matches what the dialog lists.
