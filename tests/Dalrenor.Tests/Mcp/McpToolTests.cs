@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using Dalrenor.Core.Agent.Skills;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
+using Dalrenor.Core.Transcription;
 using Dalrenor.Mcp;
 using static Dalrenor.Tests.Mcp.McpTools;
 
@@ -197,6 +198,35 @@ public sealed class McpToolTests
         Assert.Equal(stem + ".dalrenor", package);
         Assert.True(File.Exists(Path.Combine(package, "project.json")));
         Assert.Equal(package, Run("export_project", new { mode = "palmier", outputPath = stem, overwrite = true })["outputPath"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public void A_long_transcript_pages_by_frame_across_overlapping_clips()
+    {
+        NewProjectWith();
+        var session = ProjectHub.ActiveSession!;
+        var tracks = session.ActiveTimeline.Tracks;
+        tracks.Add(new Track { Type = ClipType.audio });
+        tracks.Add(new Track { Type = ClipType.audio });
+        // A long clip of 10,001 words (one every 3 frames) and, on the next track, a short clip heard inside it.
+        foreach (var (track, name, start, duration) in new[] { (tracks.Count - 2, "long.wav", 0, 30_100), (tracks.Count - 1, "short.wav", 30, 30) })
+        {
+            File.WriteAllText(Path.Combine(session.PackagePath!, "media", name), name);
+            var entry = new MediaManifestEntry { Name = name, Type = ClipType.audio, HasAudio = true, Source = MediaSource.Project("media/" + name) };
+            session.Manifest.Entries.Add(entry);
+            tracks[track].Clips.Add(new Clip { MediaRef = entry.Id, MediaType = ClipType.audio, StartFrame = start, DurationFrames = duration });
+        }
+        ToolExecutor.TranscriptionProviderOverride = new FakeTranscriptionProvider(
+            FakeTranscriptionProvider.MakeTranscript(Enumerable.Repeat("word", 10_001).ToList(), 0, 0.1, 0));
+        try
+        {
+            var first = Run("get_transcript");
+            var next = Run("get_transcript", new { startFrame = first["nextStartFrame"]!.GetValue<int>() });
+            int Words(JsonNode page) => page["clips"]!.AsArray().Sum(c => c!["words"]!.AsArray().Count);
+            Assert.Equal(first["totalWords"]!.GetValue<int>(), Words(first) + Words(next));
+            Assert.Null(next["nextStartFrame"]);
+        }
+        finally { ToolExecutor.TranscriptionProviderOverride = null; }
     }
 
     [Fact]
