@@ -155,7 +155,7 @@ public static partial class ToolExecutor
         if (observation.Kind != HostedWatchKind.Succeeded) return false;
         var session = OpenHostedSession(job.ProjectPath);
         if (session?.PackagePath is not { } packagePath) return false;
-        var urls = observation.ResultUrls?.ToList() ?? job.ResultUrls ?? [];
+        var urls = observation.ResultUrls is { Count: > 0 } seen ? seen.ToList() : job.ResultUrls ?? [];
         string jobId = observation.JobId ?? job.JobId ?? "";
         try
         {
