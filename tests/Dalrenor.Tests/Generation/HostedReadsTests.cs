@@ -18,6 +18,7 @@ public class HostedReadsTests
         Assert.Equal((HostedWatchKind.StillWorking, TimeSpan.Zero), (busy.Kind, busy.RetryAfter));
         Assert.Equal(HostedWatchKind.Suspended, HostedStatusReads.FromStatusResponse(503, "{\"error\":\"account_suspended\"}", null).Kind);
         Assert.Equal("rendering", HostedStatusReads.FromStatusResponse(200, "{\"id\":\"j1\",\"status\":\"processing\"}", null).Phase);
+        Assert.Equal(HostedWatchKind.StillWorking, HostedStatusReads.FromStatusResponse(200, "{\"id\":\"j1\",\"status\":\"queued\",\"costCredits\":null}", null).Kind);
     }
 
     [Fact]
@@ -49,6 +50,7 @@ public class HostedReadsTests
         Assert.True(HostedStatusReads.IsStillWorking(new HttpRequestException("reset")));
         Assert.True(HostedStatusReads.IsStillWorking(new GenerationException("busy", 503)));
         Assert.True(HostedStatusReads.IsStillWorking(new InvalidOperationException("wrapped", new TimeoutException())));
+        Assert.True(HostedStatusReads.IsStillWorking(new TaskCanceledException("timed out", new TimeoutException())));
         Assert.False(HostedStatusReads.IsStillWorking(new GenerationException("bad", 400, "invalid_params")));
         Assert.False(HostedStatusReads.IsStillWorking(new GenerationException("off", 503, "account_suspended")));
         Assert.False(HostedStatusReads.IsStillWorking(new TaskCanceledException()));
