@@ -12,6 +12,7 @@ public class GenerationHttpErrorsTests
     [InlineData("{\"error\":{\"code\":\"invalid_params\",\"message\":\"Bad size\"}}", "invalid_params", "Bad size")]
     [InlineData("{\"value\":{\"error\":{\"code\":\"account_suspended\",\"message\":\"Off\"}}}", "account_suspended", "Off")]
     [InlineData("{\"code\":\"a\",\"error\":{\"code\":\"b\"}}", "a", null)]
+    [InlineData("{\"code\":null,\"message\":null,\"error\":{\"code\":\"rate_limited\",\"message\":\"Slow down\"}}", "rate_limited", "Slow down")]
     public void PayloadShapesYieldCodeAndMessage(string body, string code, string? message)
     {
         Assert.True(GenerationHttpErrors.TryParsePayload(body, out var readCode, out var readMessage));
