@@ -534,7 +534,12 @@ public static class TextAnimator
             // to nothing, is merged into the next token's group rather than closing a group of its
             // own.
             if (tokenText.Length > 0 && string.Equals(tokenText.ToString(), wordText.ToString(), StringComparison.Ordinal))
+            {
+                // Once timings are used up, trailing punctuation-only tokens join this last group.
+                while (wi >= words.Count && ti < tokens.Count && NormalizedTimingText(Token(text, tokens[ti])).Length == 0)
+                    ti++;
                 return new AlignGroup(tokenStart, ti, wordStart, wi);
+            }
         }
         // Using up both sequences without the strings ever agreeing means no group exists here.
         return null;
