@@ -123,6 +123,18 @@ public class ExportTests
     }
 
     [Fact]
+    public void CaptionWordsKeepTheirSpokenTimingsWhenTheCueEndsInAPunctuationToken()
+    {
+        const string text = "Hello world !";
+        WordTiming[] spoken = [new() { Text = "Hello", StartFrame = 0, EndFrame = 4 }, new() { Text = "world", StartFrame = 4, EndFrame = 20 }];
+
+        var timings = TextAnimator.TokenTimings(text, TextAnimator.WordSpans(text), spoken, 30);
+
+        // "!" shares the last spoken word's window instead of every word falling back to an even split.
+        Assert.Equal([(0, 4), (4, 12), (12, 20)], timings.Select(t => (t.StartFrame, t.EndFrame)));
+    }
+
+    [Fact]
     public async Task ExportQueueRunsJobsInTurnAndCancelsAWaitingOne()
     {
         string clip = TestMedia.Make("queue-clip.mp4", "-f lavfi -i testsrc=size=160x90:rate=25:duration=1 -pix_fmt yuv420p");
