@@ -383,6 +383,7 @@ void CSMain(uint3 id : SV_DispatchThreadID)
     private CubeLut[] _cachedLuts = System.Array.Empty<CubeLut>();
 
     private bool _initAttempted;
+    private volatile bool _initDone;
     private bool _gpuReady;
     private bool _disposed;
     private string? _lastGpuError;
@@ -840,13 +841,13 @@ void CSMain(uint3 id : SV_DispatchThreadID)
 
     private void EnsureDevice()
     {
-        // Initialisation runs at most once, using double-checked locking on _initAttempted. After
+        // Initialisation runs at most once; callers wait on the lock until it has finished. After
         // any failure it is never retried, and the renderer stays on the CPU path for its
         // lifetime.
-        if (_initAttempted) return;
+        if (_initDone) return;
         lock (_gate)
         {
-            if (_initAttempted) return;
+            if (_initAttempted) { _initDone = true; return; }
             _initAttempted = true;
             // A renderer disposed before its first frame never creates a device.
             if (_disposed) { _lastGpuError = "effects renderer disposed before its first frame"; return; }
