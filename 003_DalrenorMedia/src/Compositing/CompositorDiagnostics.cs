@@ -26,6 +26,8 @@ public enum CompositorPath
 public static class CompositorDiagnostics
 {
     private static readonly object Gate = new();
+    // Log writes take their own lock so appends and rotation never overlap.
+    private static readonly object LogGate = new();
     /// <summary>
     /// Counters are read and written only under Gate, so a frame counted from one thread is never
     /// lost to another.
@@ -125,7 +127,7 @@ public static class CompositorDiagnostics
         if (transitionMessage is null) return;
         // Log write and event run after the lock is released; two threads can therefore log their
         // transitions in either order.
-        Write(transitionMessage);
+        lock (LogGate) Write(transitionMessage);
         Transition?.Invoke(transitionMessage);
     }
 
