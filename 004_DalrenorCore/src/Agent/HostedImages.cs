@@ -440,7 +440,7 @@ public static class HostedImages
 
    /// <summary>
    /// The bytes a request's messages measure at, with each accepted attached image counted at
-   /// its estimated tokens plus its part framing instead of its base64.
+   /// three bytes per estimated token plus its part framing instead of its base64.
    /// </summary>
    public static long MeasuredBytes(Nodes.JsonArray messages, HostedImagePolicy? policy)
    {
@@ -465,8 +465,9 @@ public static class HostedImages
                if (Accepted(policy, image["mediaType"]?.GetValue<string>(), image["data"]?.GetValue<string>()) is var size && size != null)
                {
                   // With BaseTokens 85 and PixelsPerToken 750, a 1000 x 1000 image costs 85 +
-                  // ceil(1,000,000 / 750) = 85 + 1,334, plus 64 for framing, for 1,483 in all.
-                  tokens += Tokens(policy, size.Value.Width, size.Value.Height) + PartOverheadBytes;
+                  // ceil(1,000,000 / 750) = 1,419 tokens at three bytes each, plus 64 for framing,
+                  // for 4,321 in all.
+                  tokens += 3L * Tokens(policy, size.Value.Width, size.Value.Height) + PartOverheadBytes;
                }
             }
 
