@@ -174,13 +174,13 @@ public static class TimelineTranscriptBuilder
             }
         }
 
-        // Case-insensitive keys match the Distinct comparer below; a path differing only in case
-        // shares one transcript and one failure.
-        var transcripts = new Dictionary<string, TranscriptionResult>(StringComparer.OrdinalIgnoreCase);
-        var failures = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        // The keys compare paths as the file system does, matching the Distinct comparer below;
+        // two spellings of one file share one transcript and one failure.
+        var transcripts = new Dictionary<string, TranscriptionResult>(ExternalMediaGrants.PathComparer);
+        var failures = new Dictionary<string, string>(ExternalMediaGrants.PathComparer);
         // Each distinct file is transcribed in turn, never in parallel, so at most one provider
         // call runs at a time.
-        foreach (string path in fragments.Select(f => f.Path).Distinct(StringComparer.OrdinalIgnoreCase))
+        foreach (string path in fragments.Select(f => f.Path).Distinct(ExternalMediaGrants.PathComparer))
         {
             cancellationToken.ThrowIfCancellationRequested();
             try
