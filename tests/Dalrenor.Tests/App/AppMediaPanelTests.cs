@@ -111,6 +111,11 @@ public class AppMediaPanelTests
         Assert.Equal("the quick brown fox jumps over the lazy dog", string.Join(" ", captions.Select(c => c.TextContent)).ToLowerInvariant());
         Assert.All(captions, c => Assert.InRange(c.TextContent!.Split(' ').Length, 1, 3));
         Assert.True(captions.Zip(captions.Skip(1)).All(p => p.First.EndFrame <= p.Second.StartFrame));
+
+        // An audio clip whose link group has no video partner carries speech of its own.
+        session.ActiveTimeline.Tracks[audioTrack + 1].Clips.Single().LinkGroupId = "unpaired";
+        Assert.Contains(CaptionGenerator.ListSourceTracks(session), t => t.TrackIndex == audioTrack + 1);
+        Assert.NotEmpty((await CaptionGenerator.GenerateAsync(session, new FakeTranscriptionProvider(), new CaptionRequest { MaxWords = 3 })).CreatedClipIds);
     }
 
     [Fact]
