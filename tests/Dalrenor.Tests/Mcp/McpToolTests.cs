@@ -129,10 +129,14 @@ public sealed class McpToolTests
         Run("add_clips", new { entries = new[] { new { mediaRef = refs[0], startFrame = 0 } } });
         Run("add_clips", new { entries = new[] { new { mediaRef = refs[1], startFrame = 30 } } });
         var audioTracks = VideoClips().Select(c => c["audio"]!["track"]!.GetValue<int>()).ToList();
+        Clip Background() => ProjectHub.ActiveSession!.ActiveTimeline.Tracks[audioTracks[0]].Clips.Single();
+        // A held volume step before the voice keeps its shape under the duck.
+        Run("set_keyframes", new { clipId = Background().Id, property = "volume", keyframes = new object[] { new object[] { 0, -6, "hold" }, new object[] { 20, 0 } } });
 
         var ducked = Run("duck_audio", new { voiceTrack = audioTracks[1], bgTrack = audioTracks[0], reductionDb = -12 });
         Assert.Equal(12, ducked["reductionDb"]!.GetValue<double>());
         Assert.Equal(1, ducked["clipsDucked"]!.GetValue<int>());
+        Assert.Equal(Interpolation.hold, Background().VolumeTrack!.Keyframes[0].InterpolationOut);
     }
 
     [Fact]
