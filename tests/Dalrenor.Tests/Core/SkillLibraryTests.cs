@@ -35,4 +35,16 @@ public class SkillLibraryTests
             Directory.Delete(root, true);
         }
     }
+
+    [Fact]
+    public void FrontmatterReadsACommentInsideAMapAndKeepsEveryBlankLine()
+    {
+        var parsed = SkillDocument.Parse(
+            "---\nname: trim-silence\ndescription: Cuts pauses.\n\n\n  Keeps breaths.\nmetadata:\n  author: editor\n# the release\n  version: \"1.0\"\n---\n",
+            "trim-silence");
+
+        Assert.True(parsed.Ok, parsed.Error);
+        Assert.Equal("Cuts pauses.\n\nKeeps breaths.", parsed.Document!.Description);
+        Assert.Equal("1.0", parsed.Document.Metadata["version"]);
+    }
 }
