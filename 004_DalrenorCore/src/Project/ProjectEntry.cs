@@ -30,7 +30,7 @@ public sealed class ProjectEntry
     public DateTimeOffset LastOpenedDate { get; set; }
 
     /// <summary>
-    /// Project name derived from <see cref="Url"/> (file name without extension).
+    /// Project name derived from <see cref="Url"/> (file name without its package extension).
     /// This is display metadata only; it is not serialized.
     /// </summary>
     [JsonIgnore]
@@ -41,9 +41,11 @@ public sealed class ProjectEntry
             try
             {
                 // URLs starting with "file:" are parsed as URIs to get a local path; anything else
-                // is used as a plain path, and any failure gives an empty name.
+                // is used as a plain path, and any failure gives an empty name. Only a package
+                // extension is dropped, so a folder named "My.Project" keeps its whole name.
                 var path = Url.StartsWith("file:") ? new Uri(Url).LocalPath : Url;
-                return Path.GetFileNameWithoutExtension(path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                path = path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                return ProjectConstants.HasPackageExtension(path) ? Path.GetFileNameWithoutExtension(path) : Path.GetFileName(path);
             }
             catch
             {
