@@ -123,6 +123,8 @@ public static class ClipSplitPreservation
         right.FadeOutFrames = fadeOut;
 
         // Mutate the original in place into the LEFT half.
+        // The right half's source frames are left unused after the left half's end.
+        clip.TrimEndFrame += clip.SourceFramesConsumed - (int)Math.Round(leftDuration * clip.Speed);
         clip.DurationFrames = leftDuration;
         clip.FadeOutFrames = 0;
 
