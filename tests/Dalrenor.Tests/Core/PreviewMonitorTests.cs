@@ -25,6 +25,17 @@ public class PreviewMonitorTests
         Assert.True(tabs.Close(PreviewMonitorTab.MediaTabId("m1")));
         Assert.True(tabs.IsTimeline);
         Assert.Equal("Edit", tabs.Active.Title);
+
+        // Closing a tab that lies earlier in history keeps Back and Forward on the active tab.
+        tabs.OpenMedia("m1", "Interview", ClipType.video);
+        tabs.OpenMedia("m2", "B-roll", ClipType.video);
+        tabs.OpenMedia("m3", "Drone", ClipType.video);
+        Assert.True(tabs.Back());
+        Assert.False(tabs.Close(PreviewMonitorTab.MediaTabId("m1")));
+        Assert.True(tabs.Back());
+        Assert.True(tabs.IsTimeline);
+        Assert.True(tabs.Forward());
+        Assert.Equal("m2", tabs.Active.MediaRef);
     }
 
     [Fact]
