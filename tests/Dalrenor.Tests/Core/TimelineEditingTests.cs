@@ -40,6 +40,8 @@ public class TimelineEditingTests
 
         Assert.True(EditCommands.SplitClipsAtFrame(session, [picture.Id], 40, expandLinks: true).Ok);
         Assert.Equal([(0, 40), (40, 100)], Spans(session, 0));
+        // The left half leaves the right half's 60 source frames after its end.
+        Assert.Equal(60, picture.TrimEndFrame);
         Assert.Equal([(0, 40), (40, 100)], Spans(session, 2));
 
         Assert.True(EditCommands.SplitClipsAtFrame(session, [session.ActiveTimeline.Tracks[0].Clips[1].Id], 70, expandLinks: false).Ok);
