@@ -1,3 +1,4 @@
+using Dalrenor.Core.Editing;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
 using Xunit;
@@ -39,8 +40,10 @@ public class ProjectEditingTests
         var dir = Path.Combine(Path.GetTempPath(), "dalrenor-test-" + Guid.NewGuid().ToString("N") + ".dalrenor");
         try
         {
+            var revision = session.Revision;
             session.Save(dir);
             Assert.False(session.IsDirty);
+            Assert.True(session.Revision > revision);
 
             var reopened = ProjectSession.Open(dir);
             Assert.Equal(session.ProjectFile.Encode(), reopened.ProjectFile.Encode());
@@ -75,6 +78,10 @@ public class ProjectEditingTests
         var middle = session.ActiveTimeline.Tracks[0].Clips[1].Id;
         Assert.True(EditCommands.RemoveClips(session, [middle], ripple: true).Ok);
         Assert.Equal([(0, 30), (150, 200)], Spans(session));
+
+        // An insert inside a clip cuts it there and pushes its tail past the inserted clip.
+        Assert.True(EditCommands.InsertClips(session, 0, 160, [Image(0, 20)]).Ok);
+        Assert.Equal([(0, 30), (150, 160), (160, 180), (180, 220)], Spans(session));
     }
 
     [Fact]
@@ -132,6 +139,8 @@ public class ProjectEditingTests
         var c = Image(200, 60);
         foreach (var clip in new[] { a, b, c }) Assert.True(EditCommands.AddClip(session, 0, clip).Ok);
 
+        Assert.True(EditCommands.AddTransition(session, a.Id, b.Id, null, 500).Ok);
+        Assert.Equal(60, Assert.Single(session.ActiveTimeline.Transitions).DurationFrames);
         Assert.True(EditCommands.AddTransition(session, a.Id, b.Id, null, 20).Ok);
         var resolved = Assert.Single(session.ActiveTimeline.ResolvedTransitions);
         Assert.Equal((a.Id, b.Id), (resolved.ClipA.Id, resolved.ClipB.Id));
@@ -301,6 +310,12 @@ public class ProjectEditingTests
         var group = Assert.Single(session.ProjectFile.MulticamGroups!);
         Assert.Equal(created.GroupId, group.Id);
         Assert.Equal("camB", Assert.Single(group.Mics).MediaRef);
+
+        // Side by side over camA's stretch, camB shows only from when it starts recording.
+        Assert.True(MulticamCommands.ChangeCam(session, group.Id, 0, 120, group.Members[0].AngleLabel,
+            [group.Members[1].AngleLabel], LayoutKind.SideBySide, durations, null, out var layout).Ok);
+        var overlay = session.ActiveTimeline.Tracks.SelectMany(t => t.Clips).Single(c => c.Id == Assert.Single(layout.OverlayClipIds));
+        Assert.Equal((60, 120, 0), (overlay.StartFrame, overlay.EndFrame, overlay.TrimStartFrame));
     }
 
     [Fact]
