@@ -121,6 +121,7 @@ internal sealed class TimelineAudioPlayback : IDisposable
     private sealed class TimelinePcmWaveProvider : IWaveProvider
     {
         private readonly TimelineAudioProgram _program;
+        private readonly object _sync = new();
         private int _position;
         private int? _limit;
 
@@ -134,8 +135,11 @@ internal sealed class TimelineAudioPlayback : IDisposable
 
         public void SeekToFrame(int frame)
         {
-            _position = _program.InterleavedSampleOffsetForFrame(frame);
-            _limit = null;
+            lock (_sync)
+            {
+                _position = _program.InterleavedSampleOffsetForFrame(frame);
+                _limit = null;
+            }
         }
 
         public void LimitToSampleFrames(int sampleFrames)
@@ -150,17 +154,20 @@ internal sealed class TimelineAudioPlayback : IDisposable
 
         public int Read(byte[] buffer, int offset, int count)
         {
-            var end = Math.Min(_program.Samples.Length, _limit ?? _program.Samples.Length);
-            var available = Math.Max(0, end - _position);
-            // Reads whole floats only, so a count of 4098 reads 1024 samples. Returning 0 ends the
-            // stream for the output.
-            var readableSamples = Math.Min(count / sizeof(float), available);
-            if (readableSamples == 0)
-                return 0;
+            lock (_sync)
+            {
+                var end = Math.Min(_program.Samples.Length, _limit ?? _program.Samples.Length);
+                var available = Math.Max(0, end - _position);
+                // Reads whole floats only, so a count of 4098 reads 1024 samples. Returning 0 ends the
+                // stream for the output.
+                var readableSamples = Math.Min(count / sizeof(float), available);
+                if (readableSamples == 0)
+                    return 0;
 
-            Buffer.BlockCopy(_program.Samples, _position * sizeof(float), buffer, offset, readableSamples * sizeof(float));
-            _position += readableSamples;
-            return readableSamples * sizeof(float);
+                Buffer.BlockCopy(_program.Samples, _position * sizeof(float), buffer, offset, readableSamples * sizeof(float));
+                _position += readableSamples;
+                return readableSamples * sizeof(float);
+            }
         }
     }
 }
