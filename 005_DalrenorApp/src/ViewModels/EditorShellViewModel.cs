@@ -1,4 +1,5 @@
 using Dalrenor.App.Services;
+using Dalrenor.Core.Project;
 using Dalrenor.Core.Session;
 
 namespace Dalrenor.App.ViewModels;
@@ -40,7 +41,7 @@ public sealed class EditorShellViewModel
         }
 
         ProjectPath = session.PackagePath;
-        ProjectName = ProjectPath is null ? "" : Path.GetFileNameWithoutExtension(ProjectPath.TrimEnd('/', '\\'));
+        ProjectName = ProjectPath is null ? "" : ProjectConstants.HasPackageExtension(ProjectPath) ? Path.GetFileNameWithoutExtension(ProjectPath.TrimEnd('/', '\\')) : Path.GetFileName(ProjectPath.TrimEnd('/', '\\'));
         IsDirty = session.IsDirty;
         var active = session.ActiveTimeline;
         StatusText = $"{active.Name} · {active.Width} × {active.Height} · {active.Rate.Label} fps · {active.Tracks.Count} tracks";
