@@ -242,7 +242,8 @@ public static partial class ToolExecutor
         object? openFile = session == null ? null : new
         {
             name = string.IsNullOrEmpty(session.PackagePath) ? "Untitled Project"
-                : Path.GetFileNameWithoutExtension(session.PackagePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)),
+                : ProjectConstants.HasPackageExtension(session.PackagePath) ? Path.GetFileNameWithoutExtension(session.PackagePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
+                : Path.GetFileName(session.PackagePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)),
             url = session.PackagePath ?? ""
         };
         // At most one session is ever active, so the count is only 0 or 1.
@@ -468,7 +469,9 @@ public static partial class ToolExecutor
             session = ProjectHub.ActiveSession ?? throw new InvalidOperationException("No project is open.");
         }
         // An unsaved session has a null path, which gives the "Untitled Project" name.
-        var closedName = Path.GetFileNameWithoutExtension(session.PackagePath?.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)) ?? "Untitled Project";
+        var closedName = session.PackagePath is null ? "Untitled Project"
+            : ProjectConstants.HasPackageExtension(session.PackagePath) ? Path.GetFileNameWithoutExtension(session.PackagePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
+            : Path.GetFileName(session.PackagePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
         // The session is saved before it is cleared. If Save throws, the project stays active and
         // no changes are lost.
         session.Save();
