@@ -12,6 +12,7 @@ using Dalrenor.Media.Audio;
 using Dalrenor.Media.Hardware;
 using Dalrenor.Media.Playback;
 using Dalrenor.Core.Export;
+using Dalrenor.Core.Project;
 using Dalrenor.Core.Generation;
 using Dalrenor.Core.IO;
 using Dalrenor.Core.Account;
@@ -79,7 +80,8 @@ public static partial class ToolExecutor
         // "C:/Films/Trip.evl/" would otherwise give an empty name.
         string projectName = string.IsNullOrEmpty(packagePath)
             ? "Untitled Project"
-            : Path.GetFileNameWithoutExtension(packagePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+            : ProjectConstants.HasPackageExtension(packagePath) ? Path.GetFileNameWithoutExtension(packagePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
+            : Path.GetFileName(packagePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
         var active = session.ActiveTimeline;
         var timelines = session.ProjectFile.Timelines.Select(t => new
         {
@@ -361,7 +363,8 @@ public static partial class ToolExecutor
                 string package = s.PackagePath ?? "";
                 string name = string.IsNullOrEmpty(package)
                     ? "Untitled Project"
-                    : Path.GetFileNameWithoutExtension(package.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                    : ProjectConstants.HasPackageExtension(package) ? Path.GetFileNameWithoutExtension(package.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
+                    : Path.GetFileName(package.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
                 return (s, tl, target, name, s.PackagePath);
             });
 
