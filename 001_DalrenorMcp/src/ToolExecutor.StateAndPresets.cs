@@ -176,7 +176,7 @@ public static partial class ToolExecutor
     /// <summary>
     /// The default is 64 MiB, which is 67,108,864 bytes.
     /// </summary>
-    public static long QueuedCopyThresholdBytes { get; set; } = 64L * 1024 * 1024;
+    public static long QueuedCopyThresholdBytes { get; set; } = DefaultQueuedCopyThresholdBytes;
 
     private static readonly HashSet<string> _runningImports = new(StringComparer.Ordinal);
     private static readonly Dictionary<string, SettledImport> _settledImports = new(StringComparer.Ordinal);

@@ -76,7 +76,7 @@ public sealed class McpToolTests
             Assert.Null(entry.GenerationStatus);
             Assert.True(File.Exists(Path.Combine(session.PackagePath!, ((MediaSource.ProjectSource)entry.Source).RelativePath)));
         }
-        finally { ToolExecutor.QueuedCopyThresholdBytes = 64L * 1024 * 1024; }
+        finally { ToolExecutor.QueuedCopyThresholdBytes = ToolExecutor.DefaultQueuedCopyThresholdBytes; }
     }
 
     [Fact]
