@@ -276,8 +276,7 @@ public static partial class ToolExecutor
         // The video path still has a residual window: Enqueue inside ExportProjectTo runs
         // outside this lock, so an identical concurrent video job's check can pass before
         // this one appears in the queue.
-        var outputPathHeld = InFlightDestinations;
-        lock (outputPathHeld)
+        lock (InFlightDestinations)
         {
         // Making the path unique has to happen inside the lock. Otherwise two calls could pick the
         // same free name before either claims it.
@@ -293,7 +292,7 @@ public static partial class ToolExecutor
         if (!InFlightDestinations.Add(outputPath))
             throw new InvalidOperationException(
                 $"An export to \"{Path.GetFileName(outputPath)}\" is already in progress.");
-        } // outputPathHeld
+        }
         try
         {
             return ExportProjectTo(args, session, mode, saved, allowOfflineMedia,
@@ -304,10 +303,9 @@ public static partial class ToolExecutor
         {
             // The lock is taken on the set itself, because a claim made under the lock must also
             // be released under it.
-            outputPathHeld = InFlightDestinations;
             // This removes only this call's own claim. It runs even when the export throws, so a
             // failed export never leaves its destination blocked.
-            lock (outputPathHeld) InFlightDestinations.Remove(outputPath); // the callsite's own claim
+            lock (InFlightDestinations) InFlightDestinations.Remove(outputPath); // the callsite's own claim
         }
     }
 

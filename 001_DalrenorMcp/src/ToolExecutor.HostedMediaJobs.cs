@@ -188,14 +188,12 @@ public static partial class ToolExecutor
         var folder = args["folder"]?.GetValue<string>();
         // One GUID yields both the placeholder asset ID and, through SubmitMediaKeyFor, the submit
         // key stored on the entry and later used to cancel or recover the job.
-        var submit_key = Guid.NewGuid();
-        var placeholderId = submit_key.ToString().ToUpperInvariant();
+        var placeholderId = Guid.NewGuid().ToString().ToUpperInvariant();
         // A missing name falls back to the first 30 characters of the prompt, or else to
         // "operation (model)".
         name ??= !string.IsNullOrWhiteSpace(prompt)
             ? (prompt!.Length > 30 ? prompt[..30] : prompt)
             : operation + " (" + quote.Model + ")";
-        var outputDisplayName = name;
         var resolvedFolderId = ResolveFolderId(session, folder);
         var submitKey = SubmitMediaKeyFor(placeholderId);
         {
@@ -220,7 +218,7 @@ public static partial class ToolExecutor
             var mediaEntry = new MediaManifestEntry
             {
                 Id = placeholderId,
-                Name = outputDisplayName,
+                Name = name,
                 Type = outputType,
                 Source = MediaSource.Project("media/gen-" + placeholderId[..8] + "." + outputExtension),
                 Duration = duration,

@@ -400,7 +400,6 @@ public static partial class ToolExecutor
         if (!online)
             return;
 
-        string transcriptSource2;
         if (type == ClipType.subtitle)
         {
             try
@@ -445,7 +444,6 @@ public static partial class ToolExecutor
         }
         if (transcript is null)
             return;
-        transcriptSource2 = transcriptSource;
 
         double speed = clip is null ? 1 : Math.Max(clip.Speed, 0.0001);
         (double windowStart, double windowEnd) =
@@ -474,7 +472,7 @@ public static partial class ToolExecutor
         var transcription = new Dictionary<string, object?>
         {
             ["timing"] = clip is not null ? "project frames" : "source seconds",
-            ["source"] = transcriptSource2,
+            ["source"] = transcriptSource,
             ["segments"] = segmentArrays
         };
         // nextStartSeconds stays in source seconds even when the segments are in project time, so

@@ -56,7 +56,6 @@ public static partial class ToolExecutor
             return (fps, clips, nested);
         });
 
-        double fps2 = snap.fps;
         var detector = new SilenceDetector(null);
 
         var rangesByTrack = new Dictionary<int, List<FrameRange>>();
@@ -85,8 +84,8 @@ public static partial class ToolExecutor
                 // Detector ranges are in seconds; multiplying by the timeline rate gives source
                 // frames, then clipping to the visible window drops audio trimmed off either end.
                 // At 25 fps, a range of 2.0–3.2 s becomes source frames 50–80.
-                double sStart = Math.Max(sr.Start * fps2, visibleStart);
-                double sEnd = Math.Min(sr.End * fps2, visibleEnd);
+                double sStart = Math.Max(sr.Start * snap.fps, visibleStart);
+                double sEnd = Math.Min(sr.End * snap.fps, visibleEnd);
                 if (sEnd <= sStart) continue;
                 // Rounding can push an edge one frame past the clip, so both ends are clamped to
                 // the clip's own timeline span.
