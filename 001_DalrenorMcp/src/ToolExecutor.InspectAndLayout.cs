@@ -93,7 +93,7 @@ public static partial class ToolExecutor
             content.Add(TextContent.FromText(JsonSerializer.Serialize(new
             {
                 frame,
-                timeSeconds = Math.Round(frame / (double)timeline.Rate.FramesPerSecond, 3),
+                timeSeconds = Math.Round(frame / timeline.Rate.FramesPerSecond, 3),
                 layers
             })));
             // Each rendered frame is disposed at the end of its iteration. A null result means

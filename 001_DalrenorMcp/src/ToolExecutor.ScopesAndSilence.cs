@@ -66,7 +66,7 @@ public static partial class ToolExecutor
             // atFrame at the timeline rate and never go below zero.
             sourceSeconds = media.Type == ClipType.image
                 ? 0
-                : Math.Max(0, (atFrame ?? 0) / (double)timeline.Rate.FramesPerSecond);
+                : Math.Max(0, (atFrame ?? 0) / timeline.Rate.FramesPerSecond);
             label = $"media {mediaRef} (ungraded) at {sourceSeconds:F2}s";
         }
 

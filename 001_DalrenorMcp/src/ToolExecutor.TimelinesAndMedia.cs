@@ -122,8 +122,8 @@ public static partial class ToolExecutor
                     ?? (clip["frames"] as Array is { Length: >= 2 } sa
                         ? new[] { (int)sa.GetValue(0)!, (int)sa.GetValue(1)! }
                         : null);
-                var s = frames != null ? (int)frames[0] : 0;
-                var e = frames != null ? (int)frames[1] : 0;
+                var s = frames != null ? frames[0] : 0;
+                var e = frames != null ? frames[1] : 0;
                 groupMinFrame = Math.Min(groupMinFrame, s);
                 groupMaxFrame = Math.Max(groupMaxFrame, e);
 
