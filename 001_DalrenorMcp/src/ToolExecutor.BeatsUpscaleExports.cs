@@ -522,11 +522,11 @@ public static partial class ToolExecutor
                 {
                     var p = $"remove[{i}]";
                     if (rem[i] is JsonObject ro) { removes.Add(ResolveTrackId(ro, p)); continue; }
-                    if (rem[i] is JsonValue rv && rv.TryGetValue<int>(out var idx2))
+                    if (rem[i] is JsonValue rv && rv.TryGetValue<int>(out var index))
                     {
-                        if (idx2 < 0 || idx2 >= tracks.Count)
-                            throw new InvalidOperationException($"{p}: track index {idx2} out of range (timeline has {tracks.Count} tracks)");
-                        removes.Add(tracks[idx2].Id);
+                        if (index < 0 || index >= tracks.Count)
+                            throw new InvalidOperationException($"{p}: track index {index} out of range (timeline has {tracks.Count} tracks)");
+                        removes.Add(tracks[index].Id);
                         continue;
                     }
                     throw new InvalidOperationException(p + " must be an integer index or track selector object");

@@ -330,8 +330,8 @@ public static partial class ToolExecutor
                 // Clips are refit while each timeline still has its old size, because the refit
                 // compares the old canvas with the new one. Timelines that already match are
                 // skipped.
-                foreach (Timeline tl0 in timelines) if (tl0.Width != w || tl0.Height != h)
-                    ClipRefit.ForCanvasChange(tl0, w, h,
+                foreach (Timeline tl in timelines) if (tl.Width != w || tl.Height != h)
+                    ClipRefit.ForCanvasChange(tl, w, h,
                         clip => ClipRefit.SourceSize(session.Manifest, timelines, clip));
                 // Every timeline gets the same canvas, even if the template's timelines differed
                 // in size.

@@ -542,7 +542,7 @@ public static partial class ToolExecutor
         name ??= prompt.Length > 30 ? prompt[..30] : prompt;
         // The file name comes from the first 8 characters of the uppercased GUID, e.g.
         // "gen-1A2B3C4D.mp4".
-        string placeh = "gen-" + placeholderId[..Math.Min(8, placeholderId.Length)] + ".mp4";
+        string fname = "gen-" + placeholderId[..Math.Min(8, placeholderId.Length)] + ".mp4";
         string? folderId = ResolveFolderId(session, folderRef);
 
         var placeholder = new MediaManifestEntry
@@ -550,7 +550,7 @@ public static partial class ToolExecutor
             Id = placeholderId,
             Name = name,
             Type = ClipType.video,
-            Source = MediaSource.Project($"media/{placeh}"),
+            Source = MediaSource.Project($"media/{fname}"),
             Duration = duration,
             GenerationStatus = "preparing",
             FolderId = folderId,

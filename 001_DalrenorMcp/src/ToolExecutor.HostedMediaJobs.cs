@@ -157,10 +157,10 @@ public static partial class ToolExecutor
         {
             var media = session.Manifest.Entries.FirstOrDefault(e => e.Id == input.MediaRef)
                 ?? throw new InvalidOperationException($"Source {input.MediaRef} is no longer in the project. Call {quoteTool} again.");
-            var input_path = UsablePath(session, media, input.MediaRef);
-            if (input_path is null || !File.Exists(input_path))
+            var inputPath = UsablePath(session, media, input.MediaRef);
+            if (inputPath is null || !File.Exists(inputPath))
                 throw new InvalidOperationException($"Source {input.MediaRef} is offline. Call {quoteTool} again.");
-            return (input.MediaRef, input.Sha256, media.Type, media.Duration, media.HasAudio, Path: input_path, Media: media);
+            return (input.MediaRef, input.Sha256, media.Type, media.Duration, media.HasAudio, Path: inputPath, Media: media);
         }).ToList());
         // Each source is hashed in full and compared with the SHA-256 taken at quote time, so a
         // file edited or replaced after quoting is rejected rather than billed against a stale
@@ -282,7 +282,7 @@ public static partial class ToolExecutor
                     gi.BackendJobId = jobId;
             }
 
-            var i0 = entry.GenerationInput;
+            var input = entry.GenerationInput;
             // Sibling IDs come from the backend job ID when there is one, so landing the same job
             // again finds and updates the same siblings instead of adding duplicates.
             var muteKey = !string.IsNullOrEmpty(jobId) ? "job:" + jobId : "placeholder:" + placeholderId;
@@ -304,19 +304,19 @@ public static partial class ToolExecutor
                         FolderId = entry.FolderId,
                         GenerationInput = new GenerationInput
                         {
-                            Prompt = i0?.Prompt ?? "",
-                            Model = i0?.Model ?? "",
-                            Operation = i0?.Operation,
-                            Settings = i0?.Settings is null ? null : new Dictionary<string, string>(i0.Settings),
-                            SourceAssetIds = i0?.SourceAssetIds is null ? null : new List<string>(i0.SourceAssetIds),
-                            InputRoles = i0?.InputRoles is null ? null : new List<string>(i0.InputRoles),
-                            QuoteId = i0?.QuoteId,
-                            QuotedCredits = i0?.QuotedCredits,
-                            ChargedCredits = i0?.ChargedCredits,
+                            Prompt = input?.Prompt ?? "",
+                            Model = input?.Model ?? "",
+                            Operation = input?.Operation,
+                            Settings = input?.Settings is null ? null : new Dictionary<string, string>(input.Settings),
+                            SourceAssetIds = input?.SourceAssetIds is null ? null : new List<string>(input.SourceAssetIds),
+                            InputRoles = input?.InputRoles is null ? null : new List<string>(input.InputRoles),
+                            QuoteId = input?.QuoteId,
+                            QuotedCredits = input?.QuotedCredits,
+                            ChargedCredits = input?.ChargedCredits,
                             BackendJobId = jobId,
                             OutputIndex = i,
                             ResultUrls = resultUrls.ToList(),
-                            CreatedAt = i0?.CreatedAt
+                            CreatedAt = input?.CreatedAt
                         }
                     };
                     session.Manifest.Entries.Add(sibling);

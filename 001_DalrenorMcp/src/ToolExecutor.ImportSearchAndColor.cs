@@ -243,7 +243,7 @@ public static partial class ToolExecutor
             Dalrenor.Core.Session.ProjectHub.RunSerialized(() =>
             {
             ProjectSession session = GetSession();
-            List<VisualSearchAsset> sa = session.Manifest.Entries
+            List<VisualSearchAsset> assets = session.Manifest.Entries
                 .Select(entry => new VisualSearchAsset(
                     entry.Id,
                     string.IsNullOrWhiteSpace(entry.Name) ? entry.Id : entry.Name,
@@ -251,14 +251,14 @@ public static partial class ToolExecutor
                     session.Resolver.ResolvePath(entry),
                     entry.Duration))
                 .ToList();
-            string cs = GetVisualSearchCacheScope(session);
-            List<(string MediaRef, string Name, string? Path)> c = session.Manifest.Entries
+            string searchCacheScope = GetVisualSearchCacheScope(session);
+            List<(string MediaRef, string Name, string? Path)> transcribable = session.Manifest.Entries
                 .Where(e => e.Type is ClipType.video or ClipType.audio)
                 .Where(e => mediaRef == null || e.Id == mediaRef)
                 .Select(e => (e.Id, string.IsNullOrWhiteSpace(e.Name) ? e.Id : e.Name, session.Resolver.ResolvePath(e)))
                 .ToList();
-            List<MediaManifestEntry> ee = session.Manifest.Entries.Where(e => e.Source is MediaSource.ExternalSource).ToList();
-            return (sa, cs, c, ee, session.Resolver);
+            List<MediaManifestEntry> external = session.Manifest.Entries.Where(e => e.Source is MediaSource.ExternalSource).ToList();
+            return (assets, searchCacheScope, transcribable, external, session.Resolver);
         });
 
         MediaResolver transferResolver = activeResolver.ForTransfer();

@@ -19,7 +19,7 @@ public static partial class ToolExecutor
         // The timeline is re-snapshotted here, after the edit; the caller's snapshot is the
         // pre-edit state and every diff below compares the two.
         var after = TakeTimelineSnapshot(session.ActiveTimeline);
-        var notes2 = notes ?? new List<string>();
+        var resultNotes = notes ?? new List<string>();
 
         // Caller-touched ids are kept only if they existed before the edit; ids created by the
         // edit are added next from the after-snapshot.
@@ -217,9 +217,9 @@ public static partial class ToolExecutor
 
                     // Map each compact entry (and its folded audio) back to
                     // its clip id so the read-back below can find it by id.
-                    if (afterGroup.TryGetValue("id", out var gid) && gid is string gidStr)
+                    if (afterGroup.TryGetValue("id", out var idObj) && idObj is string itemId)
                     {
-                        clipById[gidStr] = afterGroup;
+                        clipById[itemId] = afterGroup;
                     }
                     if (afterGroup.TryGetValue("audio", out var aud) &&
                         aud is Dictionary<string, object?> audMap &&
@@ -352,7 +352,7 @@ public static partial class ToolExecutor
         if (snapshot.TrackIds.Any(id => !after.TrackIds.Contains(id)) ||
             after.TrackIds.Select((id, i) => (id, i)).Any(x => x.i < snapshot.TrackIds.Count && x.id != snapshot.TrackIds[x.i]))
         {
-            notes2.Add("Track indices shifted — re-read get_timeline before the next index-based call.");
+            resultNotes.Add("Track indices shifted — re-read get_timeline before the next index-based call.");
         }
 
         // Caller-supplied extra fields come first, so "status" and the change keys written below
@@ -391,9 +391,9 @@ public static partial class ToolExecutor
         {
             result["createdTracks"] = createdTracks;
         }
-        if (notes2.Count > 0)
+        if (resultNotes.Count > 0)
         {
-            result["notes"] = notes2;
+            result["notes"] = resultNotes;
         }
 
         return result;
