@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using Dalrenor.Core.Editing;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
-using DalrenorClip = Dalrenor.Core.Models.ClipType;
 
 namespace Dalrenor.Mcp;
 
@@ -17,7 +16,7 @@ public static partial class ToolExecutor
     /// single placement path, so add_clips and insert_clips nest a timeline
     /// identically.
     /// </summary>
-    private static (MediaManifestEntry Entry, DalrenorClip Type) ResolvePlacementSource(
+    private static (MediaManifestEntry Entry, ClipType Type) ResolvePlacementSource(
         ProjectSession session, string mediaRef, string path)
     {
         // Asset ids are checked before timeline ids, so if one id names both, it resolves to the
@@ -52,13 +51,13 @@ public static partial class ToolExecutor
         {
             Id = child.Id,
             Name = child.Name,
-            Type = DalrenorClip.sequence,
+            Type = ClipType.sequence,
             Duration = child.Rate.SecondsForFrames(child.TotalFrames),
             SourceWidth = child.Width,
             SourceHeight = child.Height,
             HasAudio = EditCommands.TimelineHasAudio(child),
         };
-        return (entry, DalrenorClip.sequence);
+        return (entry, ClipType.sequence);
     }
 
     // A nested timeline whose graph re-enters `hostId` would contain itself.
@@ -79,7 +78,7 @@ public static partial class ToolExecutor
             {
                 // Either type field marks a nested timeline. References whose id matches no
                 // project timeline are ignored.
-                if (clip.MediaType != DalrenorClip.sequence && clip.SourceClipType != DalrenorClip.sequence)
+                if (clip.MediaType != ClipType.sequence && clip.SourceClipType != ClipType.sequence)
                     continue;
                 var next = session.ProjectFile.Timelines.FirstOrDefault(t => t.Id == clip.MediaRef);
                 if (next is not null) queue.Enqueue(next);
@@ -199,7 +198,7 @@ public static partial class ToolExecutor
             if (entry is null) continue;
             var path = $"entries[{i}]";
             var mediaRef = entry["mediaRef"]?.GetValue<string>() ?? throw new InvalidOperationException($"{path}: mediaRef is required");
-            var durationNode = entry["durationFrames"]?.GetValue<int>();
+            var durationFrames = entry["durationFrames"]?.GetValue<int>();
             var sourceNode = entry["source"];
 
             var placement = ResolvePlacementSource(session, mediaRef, path);
@@ -207,7 +206,7 @@ public static partial class ToolExecutor
             var (trimStart, duration) = ToolExecutor.ResolveSourceSpan(
                 placement.Entry, mediaType,
                 session.ActiveTimeline.Rate.FramesPerSecond, sourceNode,
-                durationNode, path, "durationFrames");
+                durationFrames, path, "durationFrames");
 
             // Fresh placements always fit-to-canvas, same as add_clips.
             clips.Add(new Clip

@@ -28,11 +28,11 @@ public static partial class ToolExecutor
             throw new InvalidOperationException("suggest_crop: targetAspect must be > 0");
 
         // The crop is normalized (0-1); the source aspect sizes the crop window.
-        var manifest = session.Manifest.Entries.FirstOrDefault(e => e.Id == clip.MediaRef);
+        var entry = session.Manifest.Entries.FirstOrDefault(e => e.Id == clip.MediaRef);
         // This 16:9 default applies when the clip has no manifest entry or its source size is
         // missing or non-positive, so the suggestion is only as good as that guess.
         double source = 16.0 / 9.0;
-        if (manifest?.SourceWidth is int w && manifest.SourceHeight is int h && w > 0 && h > 0)
+        if (entry?.SourceWidth is int w && entry.SourceHeight is int h && w > 0 && h > 0)
             source = (double)w / h;
 
         // Largest centered window of exactly targetAspect that fits in the

@@ -33,9 +33,9 @@ public static partial class ToolExecutor
             // another operation changes it.
             MediaManifestEntry? placeholder = ProjectHub.RunSerialized(() => session.Manifest.Entries.FirstOrDefault(entry => entry.Id == placeholderId));
             string mediaKind = placeholder is not null && IsImagesJob(placeholder) ? "image" : "media";
-            // With no manifest entry the engine id falls back to "video" and the kind to "media".
-            string engineId = placeholder?.Type.ToString() ?? "video";
-            RememberHostedJob(session, placeholderId, mediaKind, engineId, submitInFlight: false);
+            // With no manifest entry the output type falls back to "video" and the kind to "media".
+            string outputType = placeholder?.Type.ToString() ?? "video";
+            RememberHostedJob(session, placeholderId, mediaKind, outputType, submitInFlight: false);
             job = PendingGenerations.FindByPlaceholder(placeholderId);
         }
         if (job is null) return;

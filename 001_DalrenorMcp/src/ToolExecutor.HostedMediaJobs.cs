@@ -285,12 +285,12 @@ public static partial class ToolExecutor
             var input = entry.GenerationInput;
             // Sibling IDs come from the backend job ID when there is one, so landing the same job
             // again finds and updates the same siblings instead of adding duplicates.
-            var muteKey = !string.IsNullOrEmpty(jobId) ? "job:" + jobId : "placeholder:" + placeholderId;
+            var siblingGroupId = !string.IsNullOrEmpty(jobId) ? "job:" + jobId : "placeholder:" + placeholderId;
             // Index 0 replaces the placeholder itself; only outputs from index 1 onward become
             // siblings, named with a 1-based suffix, for example "Clip 2".
             for (var i = 1; i < landed.Count; i++)
             {
-                var siblingId = SiblingMediaOutputId(muteKey, i);
+                var siblingId = SiblingMediaOutputId(siblingGroupId, i);
                 var sibling = session.Manifest.Entries.FirstOrDefault(e => e.Id == siblingId);
                 if (sibling is null)
                 {

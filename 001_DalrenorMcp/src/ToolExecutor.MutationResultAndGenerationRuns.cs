@@ -32,7 +32,7 @@ public static partial class ToolExecutor
             }
         }
 
-        var pureShifts = new Dictionary<string, (int NewStart, int Delta)>();
+        var pureShifts = new Dictionary<string, (int OldStart, int Delta)>();
         foreach (var (id, a) in after.Placements)
         {
             // A clip already touched, unchanged, or absent before the edit is not a shift
@@ -46,8 +46,8 @@ public static partial class ToolExecutor
             // change reports the clip individually.
             if (p.TrackId == a.TrackId && p.Duration == a.Duration)
             {
-                // The tuple holds the old start, not the new one, despite the field name; the
-                // delta is new minus old, e.g. 120 to 150 gives 30.
+                // The tuple holds the old start and the delta, new minus old, e.g. 120 to 150
+                // gives 30.
                 pureShifts[id] = (p.Start, a.Start - p.Start);
             }
             else
@@ -66,7 +66,7 @@ public static partial class ToolExecutor
             {
                 // The run's delta is taken from its first clip only, so clips on one track shifted
                 // by different amounts still report one "by" value.
-                var (runNewStart, runDelta) = pureShifts[ids[0]];
+                var (runOldStart, runDelta) = pureShifts[ids[0]];
                 var trackIndex = after.Placements[ids[0]].Index;
                 // fromFrame is the earliest post-edit start among the run's clips.
                 var fromFrame = ids.Min(id => after.Placements[id].Start);

@@ -127,8 +127,8 @@ public static partial class ToolExecutor
 
         return ProjectHub.RunSerialized(() =>
         {
-            var app = GetSession();
-            var timeline = app.ActiveTimeline;
+            var session = GetSession();
+            var timeline = session.ActiveTimeline;
 
             var bed = rangesByTrack.ToDictionary(kv => kv.Key,
                 kv => RippleEngine.MergeRanges(kv.Value));
@@ -162,7 +162,7 @@ public static partial class ToolExecutor
                     g.Select(h => h.Range).ToList()), StringComparer.Ordinal);
             // Audible parts of enabled, unmuted, scanned clips on tracks the cut would reach. A
             // clip never scanned is not treated as sounding, since its audio is unknown.
-            var sounds = LinkedCutTracks(app, [primaryTrack], merged)
+            var sounds = LinkedCutTracks(session, [primaryTrack], merged)
                 .Where(ti => !timeline.Tracks[ti].Muted)
                 .SelectMany(ti => timeline.Tracks[ti].Clips)
                 .Where(c => c.Enabled && sounding.Contains(c.Id) && ClipOverlapsRanges(c, merged))
@@ -195,10 +195,10 @@ public static partial class ToolExecutor
                     ["ranges"] = merged.Select(r => new[] { r.Start, r.End }).ToList(),
                 };
 
-            var linkedTracks = LinkedCutTracks(app, [primaryTrack], merged);
+            var linkedTracks = LinkedCutTracks(session, [primaryTrack], merged);
             // Taken before the cut so the mutation result can diff against the prior state.
             var snapshot = TakeTimelineSnapshot(timeline);
-            var result = ApplyRippleCutsOnTracks(app, linkedTracks, merged);
+            var result = ApplyRippleCutsOnTracks(session, linkedTracks, merged);
             if (!result.Ok)
                 throw new InvalidOperationException(result.Error ?? "Ripple delete refused.");
 
@@ -215,7 +215,7 @@ public static partial class ToolExecutor
             if (skipped.Count > 0)
                 leftAlone.Add($"Removed dead air from track {string.Join(", ", linkedTracks.OrderBy(i => i))}; " +
                               $"skipped unlinked track(s) {string.Join(", ", skipped)}.");
-            return GetMutationResult(app, snapshot, null, extra, leftAlone);
+            return GetMutationResult(session, snapshot, null, extra, leftAlone);
         });
     }
     private static object SyncClips(JsonObject args)

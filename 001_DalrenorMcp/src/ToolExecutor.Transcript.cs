@@ -263,7 +263,7 @@ public static partial class ToolExecutor
 
         int keepGap = WordCutPlanner.KeepGapFrames(aggressiveness, timeline.Rate.FramesPerSecond);
         var removedTokens = new List<string>();
-        var issuesByTrack = new Dictionary<int, List<FrameRange>>();
+        var rangesByTrack = new Dictionary<int, List<FrameRange>>();
         var affectedClipIds = new List<string>();
         foreach (var group in transcript.Groups())
         {
@@ -279,19 +279,19 @@ public static partial class ToolExecutor
                     .ToList(),
                 group.ClipStartFrame, group.ClipEndFrame, keepGap);
             if (ranges.Count == 0) continue;
-            if (!issuesByTrack.TryGetValue(group.TrackIndex, out var trackQueue))
-                issuesByTrack[group.TrackIndex] = trackQueue = new();
-            trackQueue.AddRange(ranges);
+            if (!rangesByTrack.TryGetValue(group.TrackIndex, out var trackRanges))
+                rangesByTrack[group.TrackIndex] = trackRanges = new();
+            trackRanges.AddRange(ranges);
             affectedClipIds.Add(group.ClipId);
         }
-        if (issuesByTrack.Count == 0)
+        if (rangesByTrack.Count == 0)
             throw new InvalidOperationException(
                 "The selected words resolved to no removable frames. Re-read get_transcript.");
 
         // Ranges from all tracks are merged into one set, and the same frames are cut from every
         // cut track so the tracks stay in sync.
-        var affectedTracks = issuesByTrack.Keys.ToHashSet();
-        var mergedRanges = RippleEngine.MergeRanges(issuesByTrack.SelectMany(kv => kv.Value).ToList());
+        var affectedTracks = rangesByTrack.Keys.ToHashSet();
+        var mergedRanges = RippleEngine.MergeRanges(rangesByTrack.SelectMany(kv => kv.Value).ToList());
         // Words on several tracks may only be cut together when all their clips share one link
         // family; otherwise one track's cut would shift the other track's speech.
         if (affectedTracks.Count > 1 && !SpeechClipsAreLinkedTogether(timeline, affectedClipIds))
