@@ -185,8 +185,8 @@ public static partial class ToolExecutor
         // reductionDb is required and read as a magnitude, so -12 and 12 both duck by 12 dB; attack
         // and release fall back to 0.12 s and 0.30 s. Checking their ranges is left to CreatePlan.
         double reductionDb = Math.Abs(Num(args["reductionDb"]) ?? throw new InvalidOperationException("duck_audio: reductionDb is required"));
-        double attack = Num(args["attack"]) ?? 0.12;
-        double release = Num(args["release"]) ?? 0.30;
+        double attack = Num(args["attack"]) ?? AudioDuckEnvelope.DefaultAttackSeconds;
+        double release = Num(args["release"]) ?? AudioDuckEnvelope.DefaultReleaseSeconds;
         var source = args["source"]?.GetValue<string>() ?? "auto";
         if (voiceTrack < 0 || voiceTrack >= timeline.Tracks.Count)
             throw new InvalidOperationException($"duck_audio: voiceTrack {voiceTrack} out of range");

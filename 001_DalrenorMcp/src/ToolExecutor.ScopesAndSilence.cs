@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Session;
+using Dalrenor.Media.Audio;
 
 namespace Dalrenor.Mcp;
 
@@ -170,9 +171,9 @@ public static partial class ToolExecutor
         // threshold; milliseconds from the caller are converted to seconds.
         var options = new Dalrenor.Media.Audio.SilenceDetectionOptions
         {
-            MinimumPauseSeconds = minPauseMs is { } p ? p / 1000 : 0.5,
-            SpeechPaddingSeconds = paddingMs is { } d ? d / 1000 : 0.15,
-            ThresholdDb = thresholdDb ?? -28,
+            MinimumPauseSeconds = minPauseMs is { } p ? p / 1000 : SilenceDetectionOptions.DefaultMinimumPauseSeconds,
+            SpeechPaddingSeconds = paddingMs is { } d ? d / 1000 : SilenceDetectionOptions.DefaultSpeechPaddingSeconds,
+            ThresholdDb = thresholdDb ?? SilenceDetector.DefaultThresholdDb,
         };
         try
         {

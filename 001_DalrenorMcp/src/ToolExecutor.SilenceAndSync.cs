@@ -244,11 +244,11 @@ public static partial class ToolExecutor
             throw new InvalidOperationException("sync_clips: mode must be auto, audio, or timecode.");
 
         double windowSeconds = args["searchWindowSeconds"]?.GetValue<double>()
-                                ?? 30.0;
+                                ?? ClipSyncEngine.DefaultSearchWindowSeconds;
         if (windowSeconds <= 0) throw new InvalidOperationException("sync_clips: searchWindowSeconds must be > 0.");
         // The confidence floor is not range-checked here.
         double minConfidence = args["minConfidence"]?.GetValue<double>()
-                                ?? 0.5;
+                                ?? ClipSyncEngine.DefaultMinConfidence;
 
         var engine = new ClipSyncEngine(
             mediaRef => session.Manifest.Entries.FirstOrDefault(e => e.Id == mediaRef) is { } entry
