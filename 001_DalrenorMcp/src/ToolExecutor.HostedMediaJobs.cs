@@ -79,10 +79,9 @@ public static partial class ToolExecutor
         // Dubbing keeps its single source's type and fails when it has more than one source. For
         // upscale the first source decides, and an upscale with no sources gets the default type,
         // which the check below then rejects.
-        var inputType = entry.Operation == "dubbing"
+        var outputType = entry.Operation == "dubbing"
             ? sources.Single().Type
             : (entry.Category == "audio" ? ClipType.audio : entry.Category == "video" ? ClipType.video : sources.FirstOrDefault().Type);
-        var outputType = inputType;
         var resultKind = quote.ResultKind;
         if (!string.IsNullOrEmpty(resultKind))
         {
@@ -256,13 +255,11 @@ public static partial class ToolExecutor
         if (resultUrls.Count == 0)
             throw new InvalidOperationException("Generation succeeded but returned no result URLs.");
         UpdatePlaceholderStatus(session, placeholderId, ImportDownloadingStatus, jobId, resultUrls.ToList());
-        var landedPaths = await service.DownloadAndLandAssetsAsync(resultUrls, packagePath!, placeholderId, token)
+        var landed = await service.DownloadAndLandAssetsAsync(resultUrls, packagePath!, placeholderId, token)
                                        .ConfigureAwait(false);
-        var landed = landedPaths;
 
         // Only the first landed file is probed; every sibling output reuses those probed values.
-        var probeTask = ProbeLandedMediaAsync(landed[0], outputType, token);
-        var probed = await probeTask.ConfigureAwait(false);
+        var probed = await ProbeLandedMediaAsync(landed[0], outputType, token).ConfigureAwait(false);
 
         ProjectHub.RunSerialized(() => { lock (_sessionLock)
         {

@@ -646,10 +646,9 @@ public static partial class ToolExecutor
         UpdatePlaceholderStatus(
             session, placeholderId, ImportDownloadingStatus, jobId, resultUrls?.ToList());
 
-        var landed = await service.DownloadAndLandAssetAsync(
+        var landedPath = await service.DownloadAndLandAssetAsync(
             remoteUrl, packagePath, placeholderId, token).ConfigureAwait(false);
 
-        var landedPath = landed;
         var landedFilename = Path.GetFileName(landedPath);
 
         // The picture size is read from the landed file outside the
