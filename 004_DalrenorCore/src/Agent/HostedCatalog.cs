@@ -9,8 +9,7 @@ using System.Text.Json.Nodes;
 
 namespace Dalrenor.Core.Agent;
 
-/// <summary>Image limits advertised by one hosted route.
-/// ADR 0002 §Images.</summary>
+/// <summary>Image limits advertised by one hosted route.</summary>
 public sealed class HostedImagePolicy
 {
     public int MaxPerResult { get; set; }
@@ -32,7 +31,7 @@ public sealed class HostedToolImage
 }
 
 /// <summary>Platform-neutral limits for pixels a person brings into
-/// chat. ADR 0002 §Images: two allowed media types and 393,216 encoded bytes
+/// chat: two allowed media types and 393,216 encoded bytes
 /// per image. The encoding target is applied by the UI.</summary>
 public static class ChatImageLimits
 {

@@ -4,7 +4,7 @@ using Dalrenor.Core.Session;
 namespace Dalrenor.Core.Ui;
 
 /// <summary>
-/// Folder scope rules for <see cref="MediaLibraryViewMode"/> (Phase 3b).
+/// Folder scope rules for <see cref="MediaLibraryViewMode"/>.
 /// <see cref="MediaLibraryViewMode.Folders"/> = folder tiles + direct items only (one level);
 /// <see cref="MediaLibraryViewMode.List"/> = all descendants, no tile strip.
 /// </summary>

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace Dalrenor.Core.Ui;
 
-/// <summary>Per-window media library view state (Phase 3b).</summary>
+/// <summary>Per-window media library view state.</summary>
 public sealed record MediaLibraryViewState(
 	MediaLibraryViewMode Mode = MediaLibraryViewMode.Folders,
 	MediaThumbnailSize ThumbnailSize = MediaThumbnailSize.Medium,
