@@ -81,8 +81,7 @@ public static class GenerationHttpErrors
         // Every code in KnownCodes has a case in Describe, so with no message the text comes from
         // the code and never from the generic fallback.
         var text = Describe(null, code, message);
-        string? normalized = code;
-        throw new GenerationException(text, null, normalized);
+        throw new GenerationException(text, null, code);
     }
 
     public static GenerationException FromHttp(int status, string? body)

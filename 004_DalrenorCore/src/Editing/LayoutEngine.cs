@@ -204,7 +204,7 @@ public static class LayoutEngine
             if (y is < 0 or > 1)
                 throw new ArgumentException($"anchorY must be between 0 and 1 (got {y})");
         }
-        return ((double)(anchorX ?? a.X), (double)(anchorY ?? a.Y));
+        return (anchorX ?? a.X, anchorY ?? a.Y);
     }
 
     /// <summary>

@@ -302,8 +302,6 @@ public static class MulticamCommands
                 // because the target camera was not recording for all of it.
                 if (appS > actS || appE < actE) outcome.Clamped.Add((actS, actE, appS, appE, primary.AngleLabel));
 
-                var recording = fragment;
-                var current_m = current;
                 // Overlays above the program track inside the applied range are removed first, so
                 // a new layout or a switch to full frame never shows stale secondary angles.
                 bool primaryHadOverlay = ClearOverlays(timeline, progIdx, groupId, appS, appE) > 0;
@@ -316,7 +314,7 @@ public static class MulticamCommands
                         progIdx = IndexOfTrack(timeline, progTrackId);
                         if (progIdx < 0) break;
                         var id = PlaceOverlay(timeline, progIdx, chosen[secondaryIdx], appS, appE,
-                            recording, current_m, group, sourceDurations, sourceSizes, fps, canvasW, canvasH,
+                            fragment, current, group, sourceDurations, sourceSizes, fps, canvasW, canvasH,
                             layout, slots[secondaryIdx].Name);
                         if (id != null) overlayIds.Add(id);
                     }
