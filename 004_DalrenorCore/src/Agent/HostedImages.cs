@@ -267,7 +267,7 @@ public static class HostedImages
       // order and count.
       var composed = drafts.Select(d => d.Render()).ToList();
       // While the composed results pass the request's byte cap, the most recent attachment is dropped.
-      while (HostedAgentClient.ToolResultsBytes(composed) > 3670016)
+      while (HostedAgentClient.ToolResultsBytes(composed) > RequestBytes)
       {
          // Trimming takes the last attachment of the last result that still holds one, so the
          // earliest results keep theirs longest. The loop ends once the results are under the cap

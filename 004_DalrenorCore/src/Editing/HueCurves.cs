@@ -69,7 +69,7 @@ public sealed class HueCurves
         {
             // Curve Y 0..1 maps to a hue shift of -1..+1 turns. Y = 0.75 adds half a turn.
             var hueShift = GradeCurve.Sample(HueVsHue, h); // 0..1, 0.5 identity
-            h += (hueShift - 0.5) * 2.0;
+            h += (hueShift - NeutralY) * 2.0;
             // Wrapping keeps h in 0..1. The saturation and luminance curves below are sampled at
             // this shifted hue.
             h -= Math.Floor(h);
@@ -84,7 +84,7 @@ public sealed class HueCurves
         {
             var lumShift = GradeCurve.Sample(HueVsLum, h); // 0..1, 0.5 identity
             // Luminance is shifted by up to ±0.5 and clamped.
-            l = Math.Clamp(l + (lumShift - 0.5), 0.0, 1.0);
+            l = Math.Clamp(l + (lumShift - NeutralY), 0.0, 1.0);
         }
 
         HslToRgb(h, s, l, out red, out green, out blue);
