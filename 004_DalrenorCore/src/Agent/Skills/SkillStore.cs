@@ -499,7 +499,7 @@ public sealed class SkillStore
         var length = new FileInfo(path).Length;
         // 64 KiB is the ceiling on a SKILL.md everywhere in this file, here and in ReadCapped and
         // FromZip.
-        if (length > 64 * 1024)
+        if (length > SkillDocument.MaxFileBytes)
             return new FileRead(length, null, SkillParseResult.Fail(SkillDocument.TooLarge(length)));
         var bytes = ReadCapped(path);
         return new FileRead(bytes.LongLength, Sha256(bytes), SkillDocument.Parse(bytes, folderName));
@@ -545,8 +545,8 @@ public sealed class SkillStore
         using var read = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
         // Open the same handle the length is read from, so the file cannot change between the size
         // check and the read; read one past the ceiling to tell exactly-the-ceiling from over it
-        if (read.Length > 64 * 1024) throw new InvalidOperationException(SkillDocument.TooLarge(read.Length));
-        var buffer = new byte[64 * 1024 + 1];
+        if (read.Length > SkillDocument.MaxFileBytes) throw new InvalidOperationException(SkillDocument.TooLarge(read.Length));
+        var buffer = new byte[SkillDocument.MaxFileBytes + 1];
         var count = 0;
         // Read may return fewer bytes than asked for, so it loops until the buffer is full or the
         // stream ends.
@@ -556,7 +556,7 @@ public sealed class SkillStore
             if (n == 0) break;
             count += n;
         }
-        if (count > 64 * 1024) throw new InvalidOperationException(SkillDocument.TooLarge(count));
+        if (count > SkillDocument.MaxFileBytes) throw new InvalidOperationException(SkillDocument.TooLarge(count));
         // Copies only the bytes read, so a 1,000-byte file gives a 1,000-byte array, not a
         // 65,537-byte one.
         return buffer[..count];
@@ -598,9 +598,9 @@ public sealed class SkillStore
                 throw new InvalidOperationException($"This .zip holds {skills.Length} skills ({string.Join(", ", skills.Take(5).Select(f => SkillDocument.Shown(f.Parts[0])))}). Import them one at a time.");
             var (entry, parts) = skills[0];
             // Capped as it is read: a zip cannot be trusted to know its length
-            if (entry.Length > 64 * 1024) throw new InvalidOperationException(SkillDocument.TooLarge(entry.Length));
+            if (entry.Length > SkillDocument.MaxFileBytes) throw new InvalidOperationException(SkillDocument.TooLarge(entry.Length));
             using var stream = entry.Open();
-            var buffer = new byte[64 * 1024 + 1];
+            var buffer = new byte[SkillDocument.MaxFileBytes + 1];
             var count = 0;
             while (count < buffer.Length)
             {
@@ -608,7 +608,7 @@ public sealed class SkillStore
                 if (n == 0) break;
                 count += n;
             }
-            if (count > 64 * 1024) throw new InvalidOperationException(SkillDocument.TooLarge(count));
+            if (count > SkillDocument.MaxFileBytes) throw new InvalidOperationException(SkillDocument.TooLarge(count));
             // Entries with an empty Name are directories, so this counts files other than the
             // SKILL.md taken.
             var ignored = archive.Entries.Count(e => e.Name.Length > 0) - 1;
