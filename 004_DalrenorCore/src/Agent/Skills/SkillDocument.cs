@@ -125,7 +125,7 @@ public sealed class SkillDocument
 
     // The message for a file over the cap, shared so every reader says it the same way.
     public static string TooLarge(long bytes) =>
-        $"SKILL.md is {(bytes + 1023) / 1024:N0} KB; the limit is {MaxNameLength} KB.";
+        $"SKILL.md is {(bytes + 1023) / 1024:N0} KB; the limit is {MaxFileBytes / 1024} KB.";
 
     // A value made safe to show in a message: control characters become '?', and anything past MaxNameLength
     // characters is cut off with an ellipsis.
