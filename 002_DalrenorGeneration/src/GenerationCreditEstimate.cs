@@ -61,9 +61,9 @@ namespace Dalrenor.Generation
                     GenerationCreditEstimatePhase.ProviderBilling, false, "Provider billing", false, true, false,
                     "Provider billing", "Uses your configured provider billing");
 
-            if (quotedCredits is { } credits2)
+            if (quotedCredits is { } quoted)
             {
-                var label = FormatCredits(credits2);
+                var label = FormatCredits(quoted);
                 // Insufficient balance is shown only for a quoted price; the tip names the
                 // available balance only when it is known, e.g. "Needs 12 credits; 5 available".
                 var error = !canCover;

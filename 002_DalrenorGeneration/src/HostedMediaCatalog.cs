@@ -296,9 +296,9 @@ public static class HostedStatusReads
 
         // This runs only after the retryable classes. A refusal status whose body still describes
         // a live or finished job keeps that job rather than failing it.
-        var bodyEarly = FromJobBody(body);
-        if (bodyEarly is { Kind: Core.Generation.HostedWatchKind.StillWorking or Core.Generation.HostedWatchKind.Succeeded })
-            return bodyEarly;
+        var bodyJob = FromJobBody(body);
+        if (bodyJob is { Kind: Core.Generation.HostedWatchKind.StillWorking or Core.Generation.HostedWatchKind.Succeeded })
+            return bodyJob;
 
         if (statusCode is 400 or 409 or 410 or 422 or 402 or 403 or 404)
         {
@@ -340,31 +340,31 @@ public static class HostedStatusReads
             return new HostedCancelResult(HostedCancelResult.Transport, Core.Generation.HostedJobObservation.Working(retryAfter: NonNegative(retryAfter)));
 
         // Body identity wins, including a 4xx carrying a valid terminal job.
-        var body2 = FromJobBody(body);
-        if (body2 is { Kind: Core.Generation.HostedWatchKind.Succeeded })
-            return new HostedCancelResult(HostedCancelResult.Succeeded, body2);
-        if (body2 is { Kind: Core.Generation.HostedWatchKind.Failed })
+        var bodyJob = FromJobBody(body);
+        if (bodyJob is { Kind: Core.Generation.HostedWatchKind.Succeeded })
+            return new HostedCancelResult(HostedCancelResult.Succeeded, bodyJob);
+        if (bodyJob is { Kind: Core.Generation.HostedWatchKind.Failed })
         {
             // Only a failure whose reason or body status is "canceled" (any case) counts as a successful cancel.
             // Other terminal failures are reported as Failed with their own reason.
             var bodyStatus = BodyStatus(body);
-            var outcome = string.Equals(body2.Reason, "canceled", StringComparison.OrdinalIgnoreCase)
+            var outcome = string.Equals(bodyJob.Reason, "canceled", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(bodyStatus, "canceled", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(bodyStatus, "cancelled", StringComparison.OrdinalIgnoreCase)
                 ? HostedCancelResult.Canceled
                 : HostedCancelResult.Failed;
-            var declared = outcome == HostedCancelResult.Canceled ? "Cancellation requested" : body2.Reason;
+            var declared = outcome == HostedCancelResult.Canceled ? "Cancellation requested" : bodyJob.Reason;
             // For a Failed outcome with no reason, the text falls back to "canceled".
-            return new HostedCancelResult(outcome, Core.Generation.HostedJobObservation.Failed(declared ?? "canceled", body2.JobId));
+            return new HostedCancelResult(outcome, Core.Generation.HostedJobObservation.Failed(declared ?? "canceled", bodyJob.JobId));
         }
 
         // A job whose render has started cannot be canceled: that is a
         // fact-read, not a failure.
-        if (body2 is { Phase: "rendering" })
+        if (bodyJob is { Phase: "rendering" })
         {
             // The cancel flags are set on a copy of the observation, so the parsed job id and
             // phase are kept.
-            var keep = body2 with { CantCancel = true, ClearCancel = true };
+            var keep = bodyJob with { CantCancel = true, ClearCancel = true };
             return new HostedCancelResult(HostedCancelResult.AlreadyRendering, keep);
         }
 
@@ -376,8 +376,8 @@ public static class HostedStatusReads
             if (status is "canceled" or "cancelled")
                 return new HostedCancelResult(HostedCancelResult.Canceled,
                     Core.Generation.HostedJobObservation.Failed("Cancellation requested"));
-            if (statusCode is >= 200 and < 300 && body2 is { Kind: Core.Generation.HostedWatchKind.StillWorking })
-                return new HostedCancelResult(HostedCancelResult.Transport, body2);
+            if (statusCode is >= 200 and < 300 && bodyJob is { Kind: Core.Generation.HostedWatchKind.StillWorking })
+                return new HostedCancelResult(HostedCancelResult.Transport, bodyJob);
         }
 
         // Everything else, including a 2xx with an unreadable body, is Transport. The job is left

@@ -522,7 +522,7 @@ public sealed class OpenAiCompatibleAgentClient : IAgentChatClient
 
             // Plain text of the same user turn. If it is empty and no attachment is kept, no user
             // message is added for this part of the turn.
-            var text2 = string.Join(
+            var userText = string.Join(
                 "\n",
                 message.Blocks.Where(b => b.Kind == "text" && !string.IsNullOrEmpty(b.Text))
                     .Select(b => b.Text));
@@ -548,7 +548,7 @@ public sealed class OpenAiCompatibleAgentClient : IAgentChatClient
                 var omitted = images.Omitted(omittedPositions, attachments.Count, "the user attached to this message");
                 if (omitted != null)
                 {
-                    text2 = text2 + (text2.Length > 0 ? "\n" : "") + omitted;
+                    userText = userText + (userText.Length > 0 ? "\n" : "") + omitted;
                 }
             }
 
@@ -556,18 +556,18 @@ public sealed class OpenAiCompatibleAgentClient : IAgentChatClient
             // only images, and a turn with neither adds nothing.
             if (parts.Count > 0)
             {
-                if (text2.Length > 0)
+                if (userText.Length > 0)
                 {
-                    parts.Add(new JsonObject { ["type"] = "text", ["text"] = text2 });
+                    parts.Add(new JsonObject { ["type"] = "text", ["text"] = userText });
                 }
 
                 messages.Add(new JsonObject { ["role"] = "user", ["content"] = parts });
             }
-            else if (text2.Length > 0)
+            else if (userText.Length > 0)
             {
                 // Without image parts, the content is sent as a plain string rather than as a
                 // parts array.
-                messages.Add(new JsonObject { ["role"] = "user", ["content"] = text2 });
+                messages.Add(new JsonObject { ["role"] = "user", ["content"] = userText });
             }
         }
 

@@ -12,12 +12,12 @@ public static partial class EditCommands
     /// changes.</summary>
     public static EditResult SetClipEdgeFrames(ProjectSession session, IReadOnlyList<ClipEdgeTrim> trims)
     {
-        var c = session.ActiveTimeline;
+        var timeline = session.ActiveTimeline;
         var resolved = new List<(ClipEdgeTrim Trim, Clip Clip, Track Owner)>();
         // Nothing is changed until every clip resolves.
         foreach (var trim in trims)
         {
-            var owner = c.Tracks.FirstOrDefault(candidate => candidate.Clips.Any(clip => clip.Id == trim.ClipId));
+            var owner = timeline.Tracks.FirstOrDefault(candidate => candidate.Clips.Any(clip => clip.Id == trim.ClipId));
             var clip = owner?.Clips.FirstOrDefault(candidate => candidate.Id == trim.ClipId);
             if (owner == null || clip == null) return EditResult.Fail($"clip not found: {trim.ClipId}");
             if (owner.Locked) return EditResult.Fail(TrackLockedError);

@@ -424,8 +424,8 @@ public static partial class EditCommands
         if (timeline is null)
             return EditResult.Fail($"Timeline not found: {timelineId}");
         // An existing out point at or before the new in point is dropped instead of failing.
-        var out2 = timeline.OutFrame is { } outFrame && outFrame > frame ? (int?)outFrame : null;
-        return SetMarks(session, frame, out2, timelineId);
+        var keptOut = timeline.OutFrame is { } outFrame && outFrame > frame ? (int?)outFrame : null;
+        return SetMarks(session, frame, keptOut, timelineId);
     }
 
     /// <summary>The work-area out point. Must be &gt; 0; drops an in point that is not before it.</summary>
@@ -437,8 +437,8 @@ public static partial class EditCommands
         var timeline = ResolveMarkTimeline(session, timelineId);
         if (timeline is null)
             return EditResult.Fail($"Timeline not found: {timelineId}");
-        var in2 = timeline.InFrame is { } inFrame && inFrame < frame ? (int?)inFrame : null;
-        return SetMarks(session, in2, frame, timelineId);
+        var keptIn = timeline.InFrame is { } inFrame && inFrame < frame ? (int?)inFrame : null;
+        return SetMarks(session, keptIn, frame, timelineId);
     }
 
     public static EditResult ClearInMark(ProjectSession session, string? timelineId = null)

@@ -230,13 +230,13 @@ public static class MediaLibraryCommands
         session.RecordBeforeEdit();
 
         // Release timelines in scope to the library root regardless of mode.
-        int timelUnfiled = 0;
+        int timelinesUnfiled = 0;
         foreach (var timeline in session.ProjectFile.Timelines)
         {
             if (timeline.FolderId is not null && allFolderIds.Contains(timeline.FolderId))
             {
                 timeline.FolderId = null;
-                timelUnfiled++;
+                timelinesUnfiled++;
             }
         }
 
@@ -274,7 +274,7 @@ public static class MediaLibraryCommands
         // before removal.
         int foldersDeleted = session.Manifest.Folders.RemoveAll(f => allFolderIds.Contains(f.Id));
         session.MarkDirty();
-        outcome = new DeleteFoldersOutcome(foldersDeleted, assetsDeleted, unfiled, clipsRemoved, timelUnfiled);
+        outcome = new DeleteFoldersOutcome(foldersDeleted, assetsDeleted, unfiled, clipsRemoved, timelinesUnfiled);
         return EditResult.Success();
     }
 

@@ -428,14 +428,14 @@ public static class MulticamCommands
         // moves forward by the same amount, so the source trim still lines up. For example, an
         // origin of -40 with groupStart 10 gives an import start of -30, so the clip starts at 0
         // and groupStart becomes 40.
-        int imports = groupOrigin + groupStart;
-        int importe = groupOrigin + groupEnd;
-        if (imports < 0) { groupStart += -imports; imports = 0; }
-        if (importe <= imports) return null;
+        int importStart = groupOrigin + groupStart;
+        int importEnd = groupOrigin + groupEnd;
+        if (importStart < 0) { groupStart += -importStart; importStart = 0; }
+        if (importEnd <= importStart) return null;
         var clip = new Clip
         {
             MediaRef = member.MediaRef, MediaType = mediaType, SourceClipType = sourceClipType,
-            StartFrame = imports, DurationFrames = importe - imports,
+            StartFrame = importStart, DurationFrames = importEnd - importStart,
             MulticamGroupId = groupId,
             TrimStartFrame = Math.Max(0, member.TrimFrameAtGroupFrame(groupStart, fps)),
         };
