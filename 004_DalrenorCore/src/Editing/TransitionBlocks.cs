@@ -490,7 +490,7 @@ public static class TransitionBlocks
     {
         bool Pair(Clip outgoing, Clip incoming) => SupportsCut(track.Type, outgoing.MediaType, incoming.MediaType)
                 && (track.Type != ClipType.audio
-                    || AudioHandleLimit(outgoing, incoming, TailHandle(session, outgoing)) >= 2);
+                    || AudioHandleLimit(outgoing, incoming, TailHandle(session, outgoing)) >= MinCutFrames);
 
         var clip = ordered[index];
         if (before)

@@ -377,20 +377,20 @@ public static partial class EditCommands
 				int maxAudio = TransitionCommands.MaxCut(session, new TransitionIndex(timeline), a, b);
 				// A crossfade needs at least two frames of handle room. Below that, the cut can't
 				// hold one.
-				if (maxAudio < 2)
+				if (maxAudio < TransitionBlocks.MinCutFrames)
 				{
 					return EditResult.Fail(
 						"add_transition: the cut needs outgoing and incoming media handles for an audio crossfade.");
 				}
 				TransitionCommands.PlaceCut(session, a, b, parsed.Value,
-					Math.Clamp(durationFrames, 2, maxAudio));
+					Math.Clamp(durationFrames, TransitionBlocks.MinCutFrames, maxAudio));
 				session.MarkDirty();
 				return EditResult.Success();
 			}
 
 			int maxVisual = TransitionBlocks.MaxCut(new TransitionIndex(timeline), a, b);
-			int clampedVisual = TransitionBlocks.Clamp(durationFrames, 2, maxVisual);
-			if (clampedVisual < 2)
+			int clampedVisual = TransitionBlocks.Clamp(durationFrames, TransitionBlocks.MinCutFrames, maxVisual);
+			if (clampedVisual < TransitionBlocks.MinCutFrames)
 				return EditResult.Fail("add_transition: there is no room for a transition at that cut.");
 
 			// Replace any prior transition at this pair so calling add_transition twice
@@ -473,9 +473,9 @@ public static partial class EditCommands
 				return EditResult.Fail("update_transition: transition clips are no longer adjacent on the timeline.");
 			}
 			int maxCut = TransitionBlocks.MaxCut(index, block.Clip, clipB);
-			int clamped = TransitionBlocks.Clamp(duration, 2, maxCut);
+			int clamped = TransitionBlocks.Clamp(duration, TransitionBlocks.MinCutFrames, maxCut);
 			// A result below 2 means the cut has no room even for the minimum transition.
-			if (clamped < 2)
+			if (clamped < TransitionBlocks.MinCutFrames)
 				return EditResult.Fail("update_transition: there is no room for a transition at that cut.");
 			clampedDuration = clamped;
 		}

@@ -113,8 +113,8 @@ public static class TransitionCommands
             {
                 // Cuts need at least two frames; when the room is under two the clamp falls short
                 // and the lambda reports no change.
-                var applied = TransitionBlocks.Clamp(frames, 2, MaxCut(session, index, clipA, clipB));
-                if (applied < 2) return false;
+                var applied = TransitionBlocks.Clamp(frames, TransitionBlocks.MinCutFrames, MaxCut(session, index, clipA, clipB));
+                if (applied < TransitionBlocks.MinCutFrames) return false;
                 var cut = PlaceCut(session, clipA, clipB,
                     TransitionBlocks.DefaultTypeFor(clipA.MediaType), applied);
                 made = TransitionBlockRef.Cut(cut.Id);
@@ -123,7 +123,7 @@ public static class TransitionCommands
             var changed = false;
             foreach (var target in FadeTargets(timeline, corner.Clip, corner.Edge, expandLinks))
             {
-                var applied = TransitionBlocks.Clamp(frames, 1,
+                var applied = TransitionBlocks.Clamp(frames, TransitionBlocks.MinFadeFrames,
                     TransitionBlocks.MaxFade(index, target, corner.Edge));
                 // A linked clip with no room is skipped while the others still get the fade.
                 if (applied <= 0) continue;
@@ -193,11 +193,11 @@ public static class TransitionCommands
         {
             if (block.Transition is { } transition && block.ClipB is { } clipB)
             {
-                var applied = TransitionBlocks.Clamp(frames, 2,
+                var applied = TransitionBlocks.Clamp(frames, TransitionBlocks.MinCutFrames,
                     TransitionBlocks.MaxCut(index, block.Clip, clipB));
                 // No change when the clamp leaves the duration as it was, so Commit withdraws the
                 // record.
-                if (applied < 2 || applied == transition.DurationFrames) return false;
+                if (applied < TransitionBlocks.MinCutFrames || applied == transition.DurationFrames) return false;
                 transition.DurationFrames = applied;
                 return true;
             }
@@ -206,7 +206,7 @@ public static class TransitionCommands
             foreach (var target in FadeTargets(timeline, block.Clip, edge, expandLinks))
             {
                 var maxFrames = TransitionBlocks.MaxFade(index, target, edge);
-                var applied = TransitionBlocks.Clamp(frames, 1, maxFrames);
+                var applied = TransitionBlocks.Clamp(frames, TransitionBlocks.MinFadeFrames, maxFrames);
                 if (applied <= 0 || applied == FadeOf(target, edge)) continue;
                 SetFade(target, edge, applied);
                 changed = true;

@@ -79,7 +79,7 @@ public sealed class TransitionDrag
     /// Only a block being created may shrink to nothing. An existing cut stays at 2 frames or more
     /// and a fade at 1 or more, so resizing never deletes an existing block.
     /// </summary>
-    public int MinFrames => _creating ? 0 : IsCut ? 2 : 1;
+    public int MinFrames => _creating ? 0 : IsCut ? TransitionBlocks.MinCutFrames : TransitionBlocks.MinFadeFrames;
     public int MaxFrames => _max;
 
     /// <summary>Where a released fade block lands; null when it has nothing to select (a
@@ -220,7 +220,7 @@ public sealed class TransitionDrag
         if (!_open) return Frames;
         var n = TransitionBlocks.Clamp(frames, MinFrames, _max);
         // The clamp allows 1 when creating. One frame is turned into 0 so no block is placed.
-        if (IsCut && _creating && n < 2) n = 0; // a sub-2-frame cut is no block at all
+        if (IsCut && _creating && n < TransitionBlocks.MinCutFrames) n = 0; // a sub-2-frame cut is no block at all
         // A size that is unchanged does no live mutation at all.
         if (n == Frames) return Frames;
         _live.Mutate(() => { if (IsCut) ApplyCut(n); else ApplyFades(n); });
@@ -261,7 +261,7 @@ public sealed class TransitionDrag
         {
             // Zero clears every fade. Otherwise each clip is clamped to its own room (at least 1),
             // so a mate with less room stops short of the others.
-            var n = frames <= 0 ? 0 : TransitionBlocks.Clamp(frames, 1, max);
+            var n = frames <= 0 ? 0 : TransitionBlocks.Clamp(frames, TransitionBlocks.MinFadeFrames, max);
             TransitionCommands.SetFade(clip, _edge, n);
         }
     }
@@ -271,7 +271,7 @@ public sealed class TransitionDrag
     private void ApplyCut(int frames)
     {
         var timeline = _session.ActiveTimeline;
-        if (frames < 2)
+        if (frames < TransitionBlocks.MinCutFrames)
         {
             // Evaporated: the creation described nothing yet, so it leaves no trace.
             if (_placed != null && _existing == null)
