@@ -25,11 +25,11 @@ public sealed class CaptionRequest
     /// <summary>
     /// Mirrors the form defaults: font size 48, centre at 0.5 and 0.9.
     /// </summary>
-    public TextStyle Style { get; set; } = new TextStyle { FontSize = 48.0 };
+    public TextStyle Style { get; set; } = new TextStyle { FontSize = CaptionFormLogic.DefaultFontSize };
 
-    public double CenterX { get; set; } = 0.5;
+    public double CenterX { get; set; } = CaptionFormLogic.DefaultCenterX;
 
-    public double CenterY { get; set; } = 0.9;
+    public double CenterY { get; set; } = CaptionFormLogic.DefaultCenterY;
 
     public double MaximumGapSeconds { get; set; } = 0.5;
 }

@@ -33,7 +33,7 @@ public sealed class Track
 	/// <summary>
 	/// UI preference: this track's vertical extent, persisted per track.
 	/// </summary>
-	private double _displayHeight = 50.0;
+	private double _displayHeight = TimelineGeometry.DefaultTrackHeight;
 
 	[JsonPropertyName("displayHeight")]
 	public double DisplayHeight

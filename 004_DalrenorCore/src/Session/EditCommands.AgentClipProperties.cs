@@ -44,12 +44,12 @@ public static partial class EditCommands
         }
 
         // double.IsFinite is checked first because NaN fails both comparisons and would otherwise
-        // pass; 8 is interpolated only so the message and the check share one literal.
+        // pass.
         if (edit.Speed is { } speed
-            && (!double.IsFinite(speed) || speed < MinAgentSpeed || speed > 8))
+            && (!double.IsFinite(speed) || speed < MinAgentSpeed || speed > MaxAgentSpeed))
         {
             return ClipPropertyEditResult.Fail(string.Create(CultureInfo.InvariantCulture,
-                $"speed must be between {MinAgentSpeed} and {8} (got {speed})"));
+                $"speed must be between {MinAgentSpeed} and {MaxAgentSpeed} (got {speed})"));
         }
 
         // Written as !(in range) rather than < 0 || > 1 so NaN, which fails every comparison, is

@@ -217,12 +217,12 @@ public static partial class EditCommands
                     if (track.Locked) { onLockedTrack = true; continue; }
                     found = true;
                     // Incoming values are clamped instead of rejected: duration is at least 1,
-                    // trims are at least 0, speed is held between MinAgentSpeed and 8.0, and
+                    // trims are at least 0, speed is held between MinAgentSpeed and MaxAgentSpeed, and
                     // opacity between 0 and 1.
                     if (durationFrames.HasValue) clip.DurationFrames = Math.Max(1, durationFrames.Value);
                     if (trimStartFrame.HasValue) clip.TrimStartFrame = Math.Max(0, trimStartFrame.Value);
                     if (trimEndFrame.HasValue) clip.TrimEndFrame = Math.Max(0, trimEndFrame.Value);
-                    if (speed.HasValue) clip.Speed = Math.Clamp(speed.Value, MinAgentSpeed, 8.0);
+                    if (speed.HasValue) clip.Speed = Math.Clamp(speed.Value, MinAgentSpeed, MaxAgentSpeed);
                     if (volume.HasValue) clip.Volume = Math.Max(0, volume.Value);
                     if (opacity.HasValue) clip.Opacity = Math.Clamp(opacity.Value, 0.0, 1.0);
                     // Transform and crop are cloned so the clip never shares the caller's object.
