@@ -1,5 +1,6 @@
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Editing;
+using Dalrenor.Core.Project;
 using Dalrenor.Core.Ui;
 
 namespace Dalrenor.Core.Session;
@@ -165,8 +166,8 @@ public static partial class EditCommands
         {
         var tl = session.ActiveTimeline;
         // A null fps skips this check; an explicit FrameRate is not range-checked here.
-        if (fps is < 1 or > 120)
-            return EditResult.Fail("Frame rate must be between 1 and 120 fps.");
+        if (fps is < CanvasSizePresets.MinProjectFps or > CanvasSizePresets.MaxProjectFps)
+            return EditResult.Fail($"Frame rate must be between {CanvasSizePresets.MinProjectFps} and {CanvasSizePresets.MaxProjectFps} fps.");
         var requestedRate = frameRate ?? (fps.HasValue ? new FrameRate(fps.Value, 1) : null);
         // Drop-frame is refused if any timeline, judged by the new rate or its own current rate,
         // cannot support it.

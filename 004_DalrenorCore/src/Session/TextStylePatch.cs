@@ -81,7 +81,7 @@ public sealed class TextStylePatch
         // A width within 1e-9 of 0.04 is stored as null; any other width is clamped to 0..0.25, so
         // 0.3 becomes 0.25 and -0.1 becomes 0.
         if (OutlineWidth is not null)
-            style.OutlineWidth = Math.Abs(OutlineWidth.Value - 0.04) < 1e-9 ? null : Math.Clamp(OutlineWidth.Value, 0, 0.25);
+            style.OutlineWidth = Math.Abs(OutlineWidth.Value - TextStyle.DefaultOutlineWidth) < 1e-9 ? null : Math.Clamp(OutlineWidth.Value, 0, TextStyle.MaxOutlineWidth);
     }
 }
 
