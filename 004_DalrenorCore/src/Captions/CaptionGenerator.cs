@@ -516,12 +516,12 @@ public static class CaptionGenerator
             return Math.Clamp((int)Math.Round(timelineFrame, MidpointRounding.AwayFromZero), sourceClip.StartFrame, sourceClip.EndFrame);
         }
 
-        double sourceEndFrame2 = visibleStartSource + sourceClip.DurationFrames * speed;
+        double sourceEndFrame = visibleStartSource + sourceClip.DurationFrames * speed;
         double phraseStartFrame = phrase.Start * fps;
         // The test uses the source span [TrimStart, TrimStart + Duration·Speed) in frames; a
         // phrase that only touches an edge of it is dropped rather than pinned to a one-frame clip
         // at the clip boundary.
-        if (phrase.End * fps <= visibleStartSource || phraseStartFrame >= sourceEndFrame2)
+        if (phrase.End * fps <= visibleStartSource || phraseStartFrame >= sourceEndFrame)
         {
             return null;
         }
@@ -535,7 +535,7 @@ public static class CaptionGenerator
         foreach (CaptionPhraseBuilder.WordSpan span in phrase.Words)
         {
             double wordStartFrame = span.Start * fps;
-            if (span.End * fps <= visibleStartSource || wordStartFrame >= sourceEndFrame2)
+            if (span.End * fps <= visibleStartSource || wordStartFrame >= sourceEndFrame)
             {
                 continue;
             }

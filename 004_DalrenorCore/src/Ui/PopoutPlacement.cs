@@ -68,10 +68,10 @@ public static class PopoutPlacement
         double space = preferPreferred ? preferredSpace : otherSpace;
 
         // Never below the minimum height the window allows, never above the cap.
-        double margin2 = side == PopoutSide.Top ? tm : m;
+        double sideMargin = side == PopoutSide.Top ? tm : m;
         // Height is the side's space, raised to 64 when the window minus the side's margin allows
         // it; e.g. window 500, margin 10, space 40 gives 64.
-        double height = Math.Max(Math.Min(MinPresenterHeight, Math.Max(0, windowHeight - margin2)), space);
+        double height = Math.Max(Math.Min(MinPresenterHeight, Math.Max(0, windowHeight - sideMargin)), space);
         // The cap applies last, so a positive cap can still push the height below the 64 floor.
         if (maxCap is > 0)
             {
