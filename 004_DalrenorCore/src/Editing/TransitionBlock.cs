@@ -1,32 +1,46 @@
+using Dalrenor.Core.Models;
+
 namespace Dalrenor.Core.Editing;
 
-/// <summary>
-/// Which edit a rendered fade/cut block represents.
-/// </summary>
-public enum TransitionBlockKind
+// The dragable thing a transition is. Ref says which piece; Clip, Transition
+// and AnchorFrame are what a drag needs, in whichever form the piece has.
+public sealed record TransitionBlock(
+    TransitionBlockRef Ref, int TrackIndex, int StartFrame, int EndFrame,
+    Clip Clip, Clip? ClipB, Transition? Transition)
 {
-    FadeOut,
-    FadeIn,
-    Cut,
-}
-
-/// <summary>
-/// Identifies one transition block across re-renders: the adjacent clip's id for a fade
-/// (<see cref="TransitionBlockKind.FadeOut"/>/<see cref="TransitionBlockKind.FadeIn"/>), or the
-/// transition's id for a cut.
-/// </summary>
-public readonly record struct TransitionBlockRef(TransitionBlockKind Kind, string Id)
-{
-    public static TransitionBlockRef Fade(FadeEdge edge, string clipId) =>
-        new(edge == FadeEdge.In ? TransitionBlockKind.FadeIn : TransitionBlockKind.FadeOut, clipId);
-
-    public static TransitionBlockRef Cut(string transitionId) =>
-        new(TransitionBlockKind.Cut, transitionId);
-
-    public bool IsFade => Kind is TransitionBlockKind.FadeOut or TransitionBlockKind.FadeIn;
+    public TransitionBlockKind Kind => Ref.Kind;
+    public int Frames => EndFrame - StartFrame;
+    public bool IsCut => Kind == TransitionBlockKind.Cut;
 
     /// <summary>
-    /// Cut reports In here, so read Edge only when IsFade is true.
+    /// For a cut the anchor is the incoming clip's start, falling back to Clip's end when there is
+    /// no ClipB.
     /// </summary>
-    public FadeEdge Edge => Kind == TransitionBlockKind.FadeOut ? FadeEdge.Out : FadeEdge.In;
+    public int AnchorFrame => Kind switch
+    {
+        TransitionBlockKind.FadeIn => Clip.StartFrame,
+        TransitionBlockKind.FadeOut => Clip.EndFrame,
+        _ => ClipB?.StartFrame ?? Clip.EndFrame,
+    };
+
+    /// <summary>
+    /// Only fades carry a clip-chosen curve; cuts and any other kind always report linear.
+    /// </summary>
+    public Interpolation Curve => Kind switch
+    {
+        TransitionBlockKind.FadeIn => Clip.FadeInInterpolation,
+        TransitionBlockKind.FadeOut => Clip.FadeOutInterpolation,
+        _ => Interpolation.linear,
+    };
+
+    public string Name => TransitionBlocks.Name(this);
+
+    // A cut has two sides to grab; a fade has one edge and it is not free —
+    // which edge it is is the kind. The far edge is a corner and is not this.
+    public bool Resizes(bool rightEdge) => Kind switch
+    {
+        TransitionBlockKind.FadeIn => rightEdge,
+        TransitionBlockKind.FadeOut => !rightEdge,
+        _ => true,
+    };
 }

@@ -302,8 +302,6 @@ public static class MulticamCommands
                 // because the target camera was not recording for all of it.
                 if (appS > actS || appE < actE) outcome.Clamped.Add((actS, actE, appS, appE, primary.AngleLabel));
 
-                var recording = fragment;
-                var current_m = current;
                 // Overlays above the program track inside the applied range are removed first, so
                 // a new layout or a switch to full frame never shows stale secondary angles.
                 bool primaryHadOverlay = ClearOverlays(timeline, progIdx, groupId, appS, appE) > 0;
@@ -316,7 +314,7 @@ public static class MulticamCommands
                         progIdx = IndexOfTrack(timeline, progTrackId);
                         if (progIdx < 0) break;
                         var id = PlaceOverlay(timeline, progIdx, chosen[secondaryIdx], appS, appE,
-                            recording, current_m, group, sourceDurations, sourceSizes, fps, canvasW, canvasH,
+                            fragment, current, group, sourceDurations, sourceSizes, fps, canvasW, canvasH,
                             layout, slots[secondaryIdx].Name);
                         if (id != null) overlayIds.Add(id);
                     }
@@ -430,14 +428,14 @@ public static class MulticamCommands
         // moves forward by the same amount, so the source trim still lines up. For example, an
         // origin of -40 with groupStart 10 gives an import start of -30, so the clip starts at 0
         // and groupStart becomes 40.
-        int imports = groupOrigin + groupStart;
-        int importe = groupOrigin + groupEnd;
-        if (imports < 0) { groupStart += -imports; imports = 0; }
-        if (importe <= imports) return null;
+        int importStart = groupOrigin + groupStart;
+        int importEnd = groupOrigin + groupEnd;
+        if (importStart < 0) { groupStart += -importStart; importStart = 0; }
+        if (importEnd <= importStart) return null;
         var clip = new Clip
         {
             MediaRef = member.MediaRef, MediaType = mediaType, SourceClipType = sourceClipType,
-            StartFrame = imports, DurationFrames = importe - imports,
+            StartFrame = importStart, DurationFrames = importEnd - importStart,
             MulticamGroupId = groupId,
             TrimStartFrame = Math.Max(0, member.TrimFrameAtGroupFrame(groupStart, fps)),
         };

@@ -1,5 +1,6 @@
 using Dalrenor.Core.Models;
 using Dalrenor.Core.Editing;
+using Dalrenor.Core.Project;
 using Dalrenor.Core.Ui;
 
 namespace Dalrenor.Core.Session;
@@ -165,8 +166,8 @@ public static partial class EditCommands
         {
         var tl = session.ActiveTimeline;
         // A null fps skips this check; an explicit FrameRate is not range-checked here.
-        if (fps is < 1 or > 120)
-            return EditResult.Fail("Frame rate must be between 1 and 120 fps.");
+        if (fps is < CanvasSizePresets.MinProjectFps or > CanvasSizePresets.MaxProjectFps)
+            return EditResult.Fail($"Frame rate must be between {CanvasSizePresets.MinProjectFps} and {CanvasSizePresets.MaxProjectFps} fps.");
         var requestedRate = frameRate ?? (fps.HasValue ? new FrameRate(fps.Value, 1) : null);
         // Drop-frame is refused if any timeline, judged by the new rate or its own current rate,
         // cannot support it.
@@ -424,8 +425,8 @@ public static partial class EditCommands
         if (timeline is null)
             return EditResult.Fail($"Timeline not found: {timelineId}");
         // An existing out point at or before the new in point is dropped instead of failing.
-        var out2 = timeline.OutFrame is { } outFrame && outFrame > frame ? (int?)outFrame : null;
-        return SetMarks(session, frame, out2, timelineId);
+        var keptOut = timeline.OutFrame is { } outFrame && outFrame > frame ? (int?)outFrame : null;
+        return SetMarks(session, frame, keptOut, timelineId);
     }
 
     /// <summary>The work-area out point. Must be &gt; 0; drops an in point that is not before it.</summary>
@@ -437,8 +438,8 @@ public static partial class EditCommands
         var timeline = ResolveMarkTimeline(session, timelineId);
         if (timeline is null)
             return EditResult.Fail($"Timeline not found: {timelineId}");
-        var in2 = timeline.InFrame is { } inFrame && inFrame < frame ? (int?)inFrame : null;
-        return SetMarks(session, in2, frame, timelineId);
+        var keptIn = timeline.InFrame is { } inFrame && inFrame < frame ? (int?)inFrame : null;
+        return SetMarks(session, keptIn, frame, timelineId);
     }
 
     public static EditResult ClearInMark(ProjectSession session, string? timelineId = null)
