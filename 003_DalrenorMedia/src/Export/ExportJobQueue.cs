@@ -134,31 +134,31 @@ public sealed class ExportJobQueue
         // exporter's results onto it.
         try
         {
-        Enqueue(job, async (progress, cancellationToken) =>
-        {
-            void OnProgress(int current, int total) => progress.Report((current, total));
-            exporter.Progress += OnProgress;
-            try
+            Enqueue(job, async (progress, cancellationToken) =>
             {
-                // The task is started but not yet awaited, so the encoder name and note chosen at
-                // start are copied onto the job while it renders. They are copied again after
-                // completion because they may change during the export.
-                var export = exporter.ExportAsync(timeline, preset, outputPath, overwrite, range, cancellationToken);
-                job.SetEncoderName(exporter.LastEncoderName);
-                job.SetEncoderNote(exporter.LastSoftwareEncodeReason);
-                await export.ConfigureAwait(false);
-                job.SetAudioMeasurement(exporter.LastAudioMeasurement);
-                job.SetEncoderName(exporter.LastEncoderName);
-                job.SetEncoderNote(exporter.LastSoftwareEncodeReason);
-            }
-            finally
-            {
-                // Runs even on failure or cancellation. Without it, the exporter would keep a
-                // handler that reports into a job that has already finished.
-                exporter.Progress -= OnProgress;
-                if (disposeExporter) exporter.Dispose();
-            }
-        });
+                void OnProgress(int current, int total) => progress.Report((current, total));
+                exporter.Progress += OnProgress;
+                try
+                {
+                    // The task is started but not yet awaited, so the encoder name and note chosen at
+                    // start are copied onto the job while it renders. They are copied again after
+                    // completion because they may change during the export.
+                    var export = exporter.ExportAsync(timeline, preset, outputPath, overwrite, range, cancellationToken);
+                    job.SetEncoderName(exporter.LastEncoderName);
+                    job.SetEncoderNote(exporter.LastSoftwareEncodeReason);
+                    await export.ConfigureAwait(false);
+                    job.SetAudioMeasurement(exporter.LastAudioMeasurement);
+                    job.SetEncoderName(exporter.LastEncoderName);
+                    job.SetEncoderNote(exporter.LastSoftwareEncodeReason);
+                }
+                finally
+                {
+                    // Runs even on failure or cancellation. Without it, the exporter would keep a
+                    // handler that reports into a job that has already finished.
+                    exporter.Progress -= OnProgress;
+                    if (disposeExporter) exporter.Dispose();
+                }
+            });
         }
         catch
         {
