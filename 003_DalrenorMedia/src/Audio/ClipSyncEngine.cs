@@ -244,7 +244,7 @@ public sealed class ClipSyncEngine
                 continue;
             }
 
-            // lag > 0: reference content occurs later in the target envelope
+            // lag > 0: reference content occurs earlier in the target envelope
             // than in the reference envelope — shift the target clip right.
             var result = correlation.Value;
             var lagSeconds = result.LagHops * hop;

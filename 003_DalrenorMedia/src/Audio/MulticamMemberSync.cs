@@ -169,7 +169,7 @@ public static class MulticamMemberSync
                     masterEnv.Samples, env.Samples, null, maxLag, maxLag, minOverlap, minConfidence);
                 if (audioResult.HasValue)
                 {
-                    // Envelope lag convention: master hop + lag = target hop.
+                    // Envelope lag convention: target hop + lag = master hop, so the target starts lag hops later.
                     double offsetSeconds = masterOffset + audioResult.Value.LagHops * hop;
                     outcome.Maps[refId] = new MulticamSyncMap
                     {

@@ -1,6 +1,6 @@
 namespace Dalrenor.Media.Effects;
 
-/// <summary>Spatial + creative full-frame effects that operate on premultiplied BGRA8 buffers.</summary>
+/// <summary>Spatial + creative full-frame effects that operate on straight-alpha 8-bit BGRA or RGBA buffers.</summary>
 public static class CpuSpatialEffects
 {
     private const double RedLuma = 0.2126;
