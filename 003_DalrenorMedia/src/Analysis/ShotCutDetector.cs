@@ -846,7 +846,7 @@ public sealed class ShotCutDetector
             scanEnergy = ei;
         }
 
-        var nonDecFrac = (double)nonDecCount / (double)length;
+        var nonDecFrac = (double)nonDecCount / length;
         if (scanMaxEnergy > startToAnchorEnergy * 0.70 || nonDecFrac < 0.65)
         {
             return;
@@ -966,7 +966,7 @@ public sealed class ShotCutDetector
             scanEnergy = ei;
         }
 
-        var nonDecFrac = (double)nonDecCount / (double)length;
+        var nonDecFrac = (double)nonDecCount / length;
         if (scanMaxEnergy > endToAnchorEnergy * 0.70 || nonDecFrac < 0.65)
         {
             return;

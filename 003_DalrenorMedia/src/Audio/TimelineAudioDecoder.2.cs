@@ -114,7 +114,7 @@ public sealed class TimelineAudioProgram
         // The program is never shorter than one second of frames, so an empty or very short
         // timeline still yields a playable buffer; e.g. at 30 fps a 10-frame timeline mixes 30
         // frames.
-        var duration = Math.Max(timeline.TotalFrames, (int)timeline.Fps);
+        var duration = Math.Max(timeline.TotalFrames, timeline.Fps);
         var samples = AudioMixer.Mix(segments, 0, duration, timeline.Rate, sampleRate, channelCount, clampOutput);
         return new TimelineAudioProgram(samples, sampleRate, channelCount, timeline.Rate, duration);
     }

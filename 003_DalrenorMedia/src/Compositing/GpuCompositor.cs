@@ -410,7 +410,7 @@ public sealed unsafe class GpuCompositor : ICompositor, IDisposable
         // bound for writing when it is copied.
         device.CSSetShaderResource(0, null);
         device.CSSetShaderResource(1, null);
-        device.CSSetUnorderedAccessView(0, (ID3D11UnorderedAccessView?)null);
+        device.CSSetUnorderedAccessView(0, null);
         device.CSSetShader(null);
 
         // A rented frame must hold at least pixels * 4 bytes. If the copy or map fails, it is

@@ -139,7 +139,7 @@ public sealed class HardwareCapabilities
                     {
                         // The adapter name is read through the DXGI interface of the created
                         // device, so it names the GPU actually used.
-                        using (IDXGIDevice dxgiDevice = ((SharpGen.Runtime.ComObject)device).QueryInterface<IDXGIDevice>())
+                        using (IDXGIDevice dxgiDevice = device.QueryInterface<IDXGIDevice>())
                         {
                             using (IDXGIAdapter adapterObj = dxgiDevice.GetAdapter())
                             {

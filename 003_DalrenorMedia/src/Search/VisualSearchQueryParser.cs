@@ -54,7 +54,7 @@ public static class VisualSearchQueryParser
             var namedColor = words.FirstOrDefault(word => NamedColors.ContainsKey(word));
             // An explicit hex colour wins over a named colour; among names, the first one in the
             // text is used.
-            color ??= namedColor is null ? null : (VisualColor?)NamedColors[namedColor];
+            color ??= namedColor is null ? null : NamedColors[namedColor];
             var dark = words.Any(word => word is "dark" or "dim");
             var bright = words.Any(word => word is "bright" or "light");
             if (dark && bright) { error = "Choose either a dark/dim or bright/light cue, not both."; return false; }
@@ -63,8 +63,8 @@ public static class VisualSearchQueryParser
             var highContrast = HasPhrase(words, "high", "contrast");
             var lowContrast = HasPhrase(words, "low", "contrast");
             if (highContrast && lowContrast) { error = "Choose either high contrast or low contrast, not both."; return false; }
-            double? luminance = dark ? 0.18 : bright ? (double?)0.82 : null;
-            double? contrast = highContrast ? 0.45 : lowContrast ? (double?)0.05 : null;
+            double? luminance = dark ? 0.18 : bright ? 0.82 : null;
+            double? contrast = highContrast ? 0.45 : lowContrast ? 0.05 : null;
             // Allowed words that carry no cue, such as "and" or "color", still fall back to free
             // text using the original casing.
             if (color is null && luminance is null && contrast is null) { query = new VisualSearchQuery { Kind = VisualQueryKind.Semantic, TextQuery = trimmed }; return true; }

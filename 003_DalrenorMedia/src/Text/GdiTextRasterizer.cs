@@ -145,7 +145,7 @@ internal static class GdiTextRasterizer
     {
         // Each channel is clamped to 0..1 and rounded to 0..255; 0.5 becomes 128.
         static byte B(double v) => (byte)Math.Clamp((int)Math.Round(Math.Clamp(v, 0, 1) * 255), 0, 255);
-        return Color.FromArgb((int)B(c.A), (int)B(c.R), (int)B(c.G), (int)B(c.B));
+        return Color.FromArgb(B(c.A), B(c.R), B(c.G), B(c.B));
     }
     [SupportedOSPlatform("windows")]
     private static byte[] CopyBgra(Bitmap bmp)
