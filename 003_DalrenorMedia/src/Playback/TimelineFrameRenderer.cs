@@ -545,7 +545,7 @@ public sealed class TimelineFrameRenderer : IDisposable
                 // The byte array is the cached raster's own buffer, not a copy. The finally block
                 // in RenderAsync disposes this frame, so disposing must leave the array usable for
                 // later cache hits.
-                var frl = new VideoFrame(raster.Width, raster.Height, raster.Bgra, "bgra");
+                var textFrame = new VideoFrame(raster.Width, raster.Height, raster.Bgra, "bgra");
                 var placed = new Transform
                 {
                     CenterX = transform.CenterX,
@@ -556,7 +556,7 @@ public sealed class TimelineFrameRenderer : IDisposable
                     FlipHorizontal = transform.FlipHorizontal,
                     FlipVertical = transform.FlipVertical,
                 };
-                layers.Add(new CompositorLayer(frl, trackIndex, opacity, placed, clip.BlendMode, true));
+                layers.Add(new CompositorLayer(textFrame, trackIndex, opacity, placed, clip.BlendMode, true));
             }
         }
     }
