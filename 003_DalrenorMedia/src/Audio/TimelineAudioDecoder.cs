@@ -251,8 +251,7 @@ public sealed class TimelineAudioDecoder(IAudioSource? source = null)
             if (copyCount > 0)
                 Array.Copy(program.Samples, checked(inputStart * channelCount), output, 0, checked(copyCount * channelCount));
         }
-        var fitted = layout.FitAndResample(new AudioBuffer(output, sampleRate, channelCount), channelCount);
-        return fitted;
+        return layout.FitAndResample(new AudioBuffer(output, sampleRate, channelCount), channelCount);
     }
 
     private static float[] ApplyDenoise(Clip clip, float[] samples, int sampleRate, int channelCount, ICollection<TimelineAudioEffectStatus> statuses)
