@@ -1,6 +1,6 @@
 namespace Dalrenor.Media.Audio;
 
-/// <summary>Interleaved float PCM paired with its source sample rate and channel count (invariants 4 and 10).</summary>
+/// <summary>Interleaved float PCM paired with its source sample rate and channel count.</summary>
 public sealed class AudioBuffer
 {
     /// <summary>

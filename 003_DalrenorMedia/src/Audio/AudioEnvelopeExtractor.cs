@@ -1,6 +1,6 @@
 namespace Dalrenor.Media.Audio;
 
-/// <summary>Extracts lightweight RMS amplitude for synchronization (invariants 3, 4, and 10).</summary>
+/// <summary>Extracts lightweight RMS amplitude for synchronization.</summary>
 public static class AudioEnvelopeExtractor
 {
     public const double SampleRate = 16000.0;

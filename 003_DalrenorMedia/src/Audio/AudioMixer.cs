@@ -2,10 +2,10 @@ using Dalrenor.Core.Models;
 
 namespace Dalrenor.Media.Audio;
 
-/// <summary>Mixes decoded clip audio over timeline frame ranges at PCM sample offsets (invariants 4 and 12).</summary>
+/// <summary>Mixes decoded clip audio over timeline frame ranges at PCM sample offsets.</summary>
 public static class AudioMixer
 {
-    /// <summary>Sample offset for a frame begins at that frame's start (inclusive boundary, invariant 3).</summary>
+    /// <summary>Sample offset for a frame begins at that frame's start (inclusive boundary).</summary>
     public static long SampleOffsetForFrame(int frame, FrameRate fps, int sampleRate) => fps.SampleOffset(frame, sampleRate);
 
     /// <summary>Mix segments over [startFrame, startFrame+frameCount) frame range into interleaved float PCM.</summary>
