@@ -156,7 +156,7 @@ public sealed class ClipSyncEngine
 
         // The envelope hop length in seconds. Lags and the overlap floor are counted in these
         // hops, so this value has to match the hop of the extracted envelopes.
-        const double hop = 0.01;
+        const double hop = AudioEnvelopeExtractor.HopSeconds;
         // Converts the search window to envelope hops. The default 30 s gives 3000 hops, and at
         // least one lag is always searched.
         var maxLag = Math.Max(1, (int)Math.Round(searchWindowSeconds / hop));
@@ -226,9 +226,9 @@ public sealed class ClipSyncEngine
             // At least 3 s of overlap, and never under 16 hops. It is then capped at a third of
             // the shorter envelope, so short clips can still match; a 900-hop clip allows at most
             // 300 hops.
-            var overlapHops = Math.Max(16, (int)Math.Round(MinOverlapSeconds / hop));
+            var overlapHops = Math.Max(AudioSyncCorrelator.MinOverlapHops, (int)Math.Round(MinOverlapSeconds / hop));
             var minOverlap = Math.Min(refEnv.Samples.Length, tEnv.Samples.Length);
-            overlapHops = Math.Min(overlapHops, Math.Max(16, minOverlap / 3));
+            overlapHops = Math.Min(overlapHops, Math.Max(AudioSyncCorrelator.MinOverlapHops, minOverlap / 3));
 
             var correlation = AudioSyncCorrelator.SeededCorrelate(
                 refEnv.Samples, tEnv.Samples,

@@ -110,7 +110,7 @@ public static class MulticamMemberSync
             return Rebase(outcome);
         }
 
-        const double hop = 0.01;
+        const double hop = AudioEnvelopeExtractor.HopSeconds;
         // If the master is locked, every computed offset is relative to its pinned value rather
         // than 0.
         double masterOffset = outcome.Maps.TryGetValue(masterMediaRef, out MulticamSyncMap? masterMap)
@@ -160,11 +160,11 @@ public static class MulticamMemberSync
                 // so a 10000-hop envelope searches ±5000 hops.
                 int maxLag = MulticamMaxLagHops(searchWindowSeconds, hop, masterEnv.Samples.Length, env.Samples.Length);
                 // At least 300 hops (3 s) must overlap for a match to count.
-                int minOverlap = Math.Max(16, (int)Math.Round(3.0 / hop)); // floor at ~3 s
+                int minOverlap = Math.Max(AudioSyncCorrelator.MinOverlapHops, (int)Math.Round(ClipSyncEngine.MinOverlapSeconds / hop)); // floor at ~3 s
                 // For short clips the 3 s floor drops to a third of the shorter envelope, but
                 // never below 16 hops. For example, envelopes of 600 and 900 hops need 200 hops of
                 // overlap.
-                minOverlap = Math.Min(minOverlap, Math.Max(16, Math.Min(masterEnv.Samples.Length, env.Samples.Length) / 3));
+                minOverlap = Math.Min(minOverlap, Math.Max(AudioSyncCorrelator.MinOverlapHops, Math.Min(masterEnv.Samples.Length, env.Samples.Length) / 3));
                 AudioSyncCorrelator.Result? audioResult = AudioSyncCorrelator.SeededCorrelate(
                     masterEnv.Samples, env.Samples, null, maxLag, maxLag, minOverlap, minConfidence);
                 if (audioResult.HasValue)

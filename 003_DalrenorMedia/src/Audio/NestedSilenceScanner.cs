@@ -166,7 +166,7 @@ public sealed class NestedSilenceScanner
             var decoded = await decoder.DecodeAsync(
                 timeline,
                 id => program.Paths.GetValueOrDefault(id),
-                16000,
+                SilenceDetector.SampleRate,
                 2,
                 cancellationToken,
                 id => program.Timelines.GetValueOrDefault(id)).ConfigureAwait(false);
@@ -178,7 +178,7 @@ public sealed class NestedSilenceScanner
             }
 
             var mixed = AudioMixer.Mix(decoded.Segments, carrier.StartFrame, carrier.DurationFrames,
-                timeline.Rate, 16000, 2, true);
+                timeline.Rate, SilenceDetector.SampleRate, 2, true);
             var mono = new float[mixed.Length / 2];
             for (int frame = 0; frame < mono.Length; frame++)
             {
@@ -194,7 +194,7 @@ public sealed class NestedSilenceScanner
                     MidpointRounding.AwayFromZero),
                 carrier.StartFrame, carrier.EndFrame);
 
-            foreach (var silence in SilenceDetector.AnalyzeSamples(mono, 16000, options))
+            foreach (var silence in SilenceDetector.AnalyzeSamples(mono, SilenceDetector.SampleRate, options))
             {
                 int start = ToFrames(silence.Start);
                 int end = ToFrames(silence.End);
