@@ -24,9 +24,8 @@ public static class FFmpegResolver
     /// <summary>Resolve a binary by its bare name (no extension): ffmpeg, ffprobe.</summary>
     public static string Resolve(string binaryName)
     {
-        var bundledName = binaryName;
         return Resolve(
-            bundledName,
+            binaryName,
             AppContext.BaseDirectory,
             EnvCompat.Get,
             RuntimeInformation.IsOSPlatform(OSPlatform.Windows),

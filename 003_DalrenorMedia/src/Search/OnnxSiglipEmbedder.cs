@@ -531,7 +531,6 @@ public sealed class OnnxSiglipEmbedder : ISemanticVisualEmbedder, IDisposable
         const float normalizedScale = (float)(2.0 / scale);
         const float normalizedBias = -1f;
 
-        var sourcePixels = source;
         var sourceWidth = frame.Width;
         var sourceHeight = frame.Height;
         var redPlane = destination.Slice(0, pixelCount);
@@ -544,9 +543,9 @@ public sealed class OnnxSiglipEmbedder : ISemanticVisualEmbedder, IDisposable
             for (var index = 0; index < pixelCount; index++)
             {
                 var sourceOffset = index * 4;
-                redPlane[index] = sourcePixels[sourceOffset + redSourceOffset] * normalizedScale + normalizedBias;
-                greenPlane[index] = sourcePixels[sourceOffset + 1] * normalizedScale + normalizedBias;
-                bluePlane[index] = sourcePixels[sourceOffset + blueSourceOffset] * normalizedScale + normalizedBias;
+                redPlane[index] = source[sourceOffset + redSourceOffset] * normalizedScale + normalizedBias;
+                greenPlane[index] = source[sourceOffset + 1] * normalizedScale + normalizedBias;
+                bluePlane[index] = source[sourceOffset + blueSourceOffset] * normalizedScale + normalizedBias;
             }
 
             return;
