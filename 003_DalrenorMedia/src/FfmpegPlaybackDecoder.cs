@@ -280,11 +280,11 @@ public sealed class FfmpegPlaybackDecoder : IDisposable
         // Every failed named-pipe attempt, and non-Windows requests, reach this point and start a
         // fresh ffmpeg writing to stdout.
         cancellationToken.ThrowIfCancellationRequested();
-        var process2 = StartProcess(
+        var stdoutProcess = StartProcess(
             path, startSeconds, outputRate, width, height,
             sourceWidth, sourceHeight, pixelFormat, useHardware, "-");
         return new FfmpegPlaybackDecoder(
-            process2, process2.StandardOutput.BaseStream, width, height, pixelFormat,
+            stdoutProcess, stdoutProcess.StandardOutput.BaseStream, width, height, pixelFormat,
             FrameTransport.AnonymousPipe, fellBackBecause, transportFellBack: fellBack)
         { FramePool = framePool };
     }

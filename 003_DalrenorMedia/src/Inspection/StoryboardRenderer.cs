@@ -259,12 +259,12 @@ public static partial class StoryboardRenderer
                 : Downscale(tiles[index].Rgb, contentWidth, contentHeight, innerWidth, innerHeight);
             // Content is centred in its tile, leaving black letterbox or pillarbox bars from the
             // zeroed sheet buffer.
-            var left2 = left + (tileWidth - innerWidth) / 2;
-            var top2 = top + (tileHeight - innerHeight) / 2;
+            var contentLeft = left + (tileWidth - innerWidth) / 2;
+            var contentTop = top + (tileHeight - innerHeight) / 2;
             for (var y = 0; y < innerHeight; y++)
                 Buffer.BlockCopy(
                     raw, y * innerWidth * 3,
-                    rgb, ((top2 + y) * sheetWidth + left2) * 3,
+                    rgb, ((contentTop + y) * sheetWidth + contentLeft) * 3,
                     innerWidth * 3);
             TimestampLabel.Draw(
                 rgb, sheetWidth, sheetHeight, left, top, tileWidth, TimestampLabel.Format(tiles[index].Seconds));
