@@ -549,7 +549,7 @@ public sealed unsafe class GpuCompositor : ICompositor, IDisposable
             }
             // Setting DALRENOR_COMPOSITOR to cpu, in any case, forces the processor path before any
             // device is created.
-            if (string.Equals(Environment.GetEnvironmentVariable("DALRENOR_COMPOSITOR"), "cpu", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(Environment.GetEnvironmentVariable(CompositorFactory.OverrideVariable), "cpu", StringComparison.OrdinalIgnoreCase))
             {
                 _lastGpuError = "disabled by DALRENOR_COMPOSITOR=cpu";
                 return;
