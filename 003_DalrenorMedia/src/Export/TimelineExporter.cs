@@ -704,7 +704,7 @@ public sealed class TimelineExporter : IDisposable
                 int count = Math.Min(timeline.Fps, range.EndFrame - start);
                 // The mix is 48 kHz stereo float. These numbers must match the rate and channel
                 // count passed to the mux and decode calls, or the raw PCM stream will be misread.
-                float[] samples = MixAudioChunk(segments, start, count, timeline.Rate, 48000, 2);
+                float[] samples = MixAudioChunk(segments, start, count, timeline.Rate, ExportAudioMaster.MixSampleRate, ExportAudioMaster.MixChannels);
                 // The float samples are copied to bytes in the machine's native byte order for the
                 // raw pipe.
                 var bytes = new byte[samples.Length * sizeof(float)];
@@ -733,7 +733,7 @@ public sealed class TimelineExporter : IDisposable
             // above -1.
             bool limit = audio.Limiter && input.TruePeakDbtp + gain > peakCeiling;
             var filter = ExportAudioMaster.MasterFilter(audio, gain, limit, outputTrim);
-            var muxArgs = ExportEncodeArguments.BuildAudioMuxArguments(videoPath, outputPath, 48000, 2, hdr, audio, filter);
+            var muxArgs = ExportEncodeArguments.BuildAudioMuxArguments(videoPath, outputPath, ExportAudioMaster.MixSampleRate, ExportAudioMaster.MixChannels, hdr, audio, filter);
             await ExportAudioMaster.RunAsync(ffmpeg, muxArgs, WriteMix, ct, null).ConfigureAwait(false);
             var measured = await ExportAudioMaster.MeasureAsync(ffmpeg, audio, outputPath, null, ct).ConfigureAwait(false);
 
@@ -775,7 +775,7 @@ public sealed class TimelineExporter : IDisposable
         if (!hasDirectAudioClip && !hasNestedSequence)
             return null;
 
-        var decoded = await _audioDecoder.DecodeAsync(timeline, ResolveAudioPath, 48000, 2, cancellationToken, _timelineLookup, 0, range.StartFrame, range.EndFrame, null).ConfigureAwait(false);
+        var decoded = await _audioDecoder.DecodeAsync(timeline, ResolveAudioPath, ExportAudioMaster.MixSampleRate, ExportAudioMaster.MixChannels, cancellationToken, _timelineLookup, 0, range.StartFrame, range.EndFrame, null).ConfigureAwait(false);
         LastAudioDiagnostics = decoded.Diagnostics;
         LastAudioEffects = decoded.Effects;
         if (decoded.Segments.Count > 0)
