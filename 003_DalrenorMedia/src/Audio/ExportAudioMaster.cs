@@ -58,7 +58,7 @@ public static class ExportAudioMaster
             if (value == "-inf" || !double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed)) return null;
             return parsed <= floor ? null : parsed;
         }
-        return new ExportAudioMeasurement(Last(Integrated, log, -70.0), Last(Peak, log, double.NegativeInfinity));
+        return new ExportAudioMeasurement(Last(Integrated, log, EbuR128LoudnessMeter.SilenceFloorLufs), Last(Peak, log, double.NegativeInfinity));
     }
 
     /// <summary>Gain to the loudness target, an optional -1 dBTP limiter, then the trim that corrects measured overshoot.</summary>

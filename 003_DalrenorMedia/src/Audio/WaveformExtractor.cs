@@ -86,7 +86,7 @@ public sealed class WaveformExtractor
     }
 
     /// <summary>Whole-file peaks from bounded decode windows — never one giant float32 PCM buffer.</summary>
-    public async Task<WaveformEnvelope> ExtractEnvelopeAsync(string path, int peaksPerSecond = 200, CancellationToken cancellationToken = default)
+    public async Task<WaveformEnvelope> ExtractEnvelopeAsync(string path, int peaksPerSecond = WaveformEnvelope.DefaultPeaksPerSecond, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrEmpty(path)) throw new ArgumentException("Path is required.", nameof(path));
         if (!File.Exists(path)) throw new FileNotFoundException("Media file not found.", path);
