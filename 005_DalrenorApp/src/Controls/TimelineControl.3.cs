@@ -70,7 +70,7 @@ public sealed partial class TimelineControl : UserControl
     // ---- source-visual caching ----
 
     /// <summary>
-    /// Event-driven visual load (audit #10). Called from drawing:
+    /// Event-driven visual load. Called from drawing:
     /// a decode is STARTED only for a key with no ready entry and no
     /// in-flight request - never per frame. Offline entries are
     /// re-checked after a short interval; other failures only when
@@ -80,7 +80,7 @@ public sealed partial class TimelineControl : UserControl
     {
         if (_session == null || string.IsNullOrEmpty(clip.MediaRef)) return;
         // Only audio clips have peaks; stills keep the
-        // Phase 6F cover-art placeholder.
+        // cover-art placeholder.
         if (clip.MediaType != ClipType.audio) return;
         // A ready entry is final; offline entries are retried after WaveformRevalidateInterval;
         // other failures are retried only when the source file identity changed.
@@ -208,7 +208,7 @@ public sealed partial class TimelineControl : UserControl
     }
 
     /// <summary>
-    /// Phase 6D strip cell: fetch the cached thumbnail file via the shared
+    /// Strip cell: fetch the cached thumbnail file via the shared
     /// ThumbnailCache and decode it on a worker thread, then make the
     /// WriteableBitmap on the UI thread. Bounded concurrency so a wide
     /// viewport can't flood the shared ffmpeg tool. Failed cells keep their
@@ -524,8 +524,8 @@ public sealed partial class TimelineControl : UserControl
         // A failure to create the beat store leaves it null, so beat metadata is simply not drawn.
         try
         {
-            // Same analysis cache the native side writes (parallel
-            // Phase 5H port) — waveform/beat metadata already cached
+            // Same analysis cache the native side writes —
+            // waveform/beat metadata already cached
             // there renders without detection here. NO detector: a
             // missing file is a graceful, session-cached miss, never
             // a detection attempt from the scrubber.

@@ -20,12 +20,12 @@ namespace Dalrenor.App.Controls;
 
 public sealed partial class TimelineControl
 {
-    // RT8-C11-01: right-click context menu on a clip body.
+    // Right-click context menu on a clip body.
     private void ShowClipContextMenu(FrameworkElement anchor, Windows.Foundation.Point at, string clipId)
     {
         // Two or more selected clips switch the link entry to "Unlink Selection".
         var showSelectionActions = _selectedClipIds.Count > 1;
-        // Selection-wide on any selection (RT8-C11-06): the toggle label follows the selected
+        // Selection-wide on any selection: the toggle label follows the selected
         // clips (any enabled one offers "Disable"); without resolvable selected clips it
         // follows the clicked clip, and a missing clip counts as enabled.
         var selectedClips = _selectedClipIds.Select(FindClip).OfType<Clip>().ToList();
@@ -48,7 +48,7 @@ public sealed partial class TimelineControl
         flyout.Items.Add(new MenuFlyoutSeparator());
         Add(enabled ? "Disable Clip" : "Enable Clip", "toggle-enabled", "Shift+E");
         flyout.Items.Add(new MenuFlyoutSeparator());
-        // Transition entries for the clicked clip (RT9-C13-01).
+        // Transition entries for the clicked clip.
         AddTransitionItems(flyout, clipId);
         flyout.Items.Add(new MenuFlyoutSeparator());
         Add(showSelectionActions ? "Unlink Selection" : "Link Selection",
@@ -75,7 +75,7 @@ public sealed partial class TimelineControl
         // false.
         enabled = true;
         if (_session == null || _selectedClipIds.Count == 0) return false;
-        // RT9-C9-06: the selection expands to its link groups only when the selection rules allow it.
+        // The selection expands to its link groups only when the selection rules allow it.
         var ids = ShouldExpandCurrentSelection() ? ExpandLinked(_selectedClipIds) : _selectedClipIds;
         // Expansion drops clips on locked tracks, so the id set can become empty even with a
         // non-empty selection.
@@ -106,14 +106,14 @@ public sealed partial class TimelineControl
         _dragPointerStartFrame = pointerFrame;
         _dragFrameDelta = 0;
         _dragTrackOffset = 0;
-        // RT16-C8-01: drag-start has no new-track drop target yet.
+        // Drag-start has no new-track drop target yet.
         _dragNewTrackInsertIndex = null;
         _trimVisualApplied = false;
         // Every drag starts without a held snap target.
         _snapState.CurrentlySnappedTo = null;
         if (kind is DragKind.TrimLeft or DragKind.TrimRight)
         {
-            // Trims prefer already cached strips while dragging (RT9-C8-06).
+            // Trims prefer already cached strips while dragging.
             _preferCachedStrip = true;
         }
     }
@@ -136,7 +136,7 @@ public sealed partial class TimelineControl
         // Without a session there are no link groups, so the ids pass through unchanged.
         if (_session == null) return clipIds.ToHashSet(StringComparer.Ordinal);
         var timeline = _session.ActiveTimeline;
-        // RT9-C12-05: link groups never drag clips off a locked track — drop those
+        // Link groups never drag clips off a locked track — drop those
         // ids from the expansion.
         var linked = LinkGroup.Expand(timeline, clipIds);
         // Locked-track ids are removed after expansion, so an explicitly passed id on a locked
@@ -159,7 +159,7 @@ public sealed partial class TimelineControl
             : !AltIgnoresLinks();
 
     /// <summary>
-    /// Shift-click group toggle (RT9-C9-05): when the clicked members are all
+    /// Shift-click group toggle: when the clicked members are all
     /// selected, subtract them; otherwise add them wholesale. The primary clip
     /// re-anchors onto a surviving clip when it leaves the selection.
     /// </summary>
@@ -172,7 +172,7 @@ public sealed partial class TimelineControl
         if (allSelected)
         {
             selection.ExceptWith(group);
-            // RT8-C10-01/RT9-C9-05: re-anchor on a surviving clip when the old
+            // Re-anchor on a surviving clip when the old
             // primary left the set.
             if (primary != null && !selection.Contains(primary))
                 primary = selection.OrderBy(id => id, StringComparer.Ordinal).FirstOrDefault();

@@ -83,7 +83,7 @@ public static class AppTheme
         public static SolidColorBrush SelectedBrush { get; } = Brush(Selected);
         public static SolidColorBrush ReadableBrush { get; } = Brush(Readable);
 
-        // Project A11 color-token continuum: dedicated accents beside the
+        // Color-token continuum: dedicated accents beside the
         // Readable/Brand pair, mirroring theme.tsx timecode / colors.primary /
         // amber (Spotlight = record-arm red).
         public static Color Timecode { get; } = Color.FromArgb(0xFF, 0x63, 0x66, 0xF1);
@@ -99,7 +99,7 @@ public static class AppTheme
         public static SolidColorBrush SpotlightBrush { get; } = Brush(Spotlight);
     }
 
-    /// <summary>Project F5 update-badge constants (S-17): brand chip.</summary>
+    /// <summary>Update-badge constants (S-17): brand chip.</summary>
     public static class Update
     {
         /// <summary>
@@ -156,7 +156,7 @@ public static class AppTheme
         };
     }
 
-    /// <summary>Project I6: indeterminate "in-progress" treatment shared by the
+    /// <summary>Indeterminate "in-progress" treatment shared by the
     /// grid card, the filmstrip clip and the preview resolve (generating-states
     /// handoff). Combined composite = an establishing wash, a one-way shimmer
     /// sweeping at 18 degrees and a 3 px indeterminate hairline of the R3
@@ -495,7 +495,7 @@ public static class AppTheme
 
     /// <summary>Agent-panel chrome: the model drop-down (conversation-scoped)
     /// anchors just under the panel header, so its floor keeps the cogwheel's
-    /// provider page (IA-U2) and the embedded media drawer clear of the
+    /// provider page and the embedded media drawer clear of the
     /// clipped list tail, and the composer column's minimum width.</summary>
     public static class AgentPanel
     {

@@ -22,7 +22,7 @@ using Timeline = Dalrenor.Core.Models.Timeline;
 
 namespace Dalrenor.App.Controls.MediaPanel {
     /// <summary>
-    /// Captions tab — the caption authoring form (WP-190). The expanded form
+    /// Captions tab — the caption authoring form. The expanded form
     /// the TranscriptIndex stub deferred. Generate plus an agent recipe menu
     /// with translate.
     /// </summary>
@@ -160,13 +160,13 @@ namespace Dalrenor.App.Controls.MediaPanel {
 
         public void FlushPendingEdits() { }
 
-        /// <summary>Tab shown (WQ-15); lazy-build the form.</summary>
+        /// <summary>Tab shown; lazy-build the form.</summary>
         public void ActivateTab() {
             EnsureCaptionForm();
             RefreshCaptionsSourceLabel();
         }
 
-        /// <summary>Editor restore of caption pin (WQ-15); updates fields.</summary>
+        /// <summary>Editor restore of caption pin; updates fields.</summary>
         public void SetOverlayPosition(double centerX, double centerY) {
             // The normalized center is always stored, even before the fields exist, so the form
             // built later starts from this pin.
@@ -225,7 +225,7 @@ namespace Dalrenor.App.Controls.MediaPanel {
             SyncCaptionFormInset();
         }
 
-        /// <summary>Opens the gear as a scrollable ContentDialog (WQ-F1).
+        /// <summary>Opens the gear as a scrollable ContentDialog.
         /// The full Style form can exceed window height, so it cannot live
         /// in the window-corner floating card.</summary>
         async void CaptionDefaults_Click(object sender, RoutedEventArgs e) {
@@ -264,7 +264,7 @@ namespace Dalrenor.App.Controls.MediaPanel {
         void EnsureCaptionAgentMenu() {
             // A non-null Flyout marks the menu as already built, so this runs once.
             if (CaptionAgentModeBtn == null || CaptionAgentModeBtn.Flyout != null) return;
-            // D-123: agent entry rides gradient foreground.
+            // Agent entry rides gradient foreground.
             CaptionAgentModeBtn.Foreground = AppTheme.Ai.GradientBrush;
             CaptionAgentModeBtn.BorderThickness = new Thickness(1);
             var flyout = new MenuFlyout();
@@ -385,7 +385,7 @@ namespace Dalrenor.App.Controls.MediaPanel {
 
         SectionHeader BuildStyleSection() {
             var stack = new StackPanel { Spacing = 2 };
-            // D-140 / CTR-018: show only what createCaptions doesn't bind.
+            // Show only what createCaptions doesn't bind.
             _captionsStyleRows = new TextStyleRows {
                 ShownRows = TextStyleRowKind.Font | TextStyleRowKind.Traits
                     | TextStyleRowKind.Size | TextStyleRowKind.Alignment
@@ -465,7 +465,7 @@ namespace Dalrenor.App.Controls.MediaPanel {
                 Purpose = "Outline color",
                 ColorValue = CloneRgba(DefaultOutlineColor)
             };
-            // TextStyle.border.width unmodelled (WP-126); color only.
+            // TextStyle.border.width unmodelled; color only.
             stack.Children.Add(BindColorRow("Color", "Outline color. Width is not modelled on Windows yet (WP-126).", _captionsOutlineColorWell, DefaultOutlineColor));
             _captionsOutlineSection = new SectionHeader {
                 SectionId = "captions.outline",
@@ -549,7 +549,7 @@ namespace Dalrenor.App.Controls.MediaPanel {
                 Purpose = "Background color",
                 ColorValue = CloneRgba(DefaultBackgroundColor)
             };
-            // TextStyle.background.size/cornerRadius unmodelled (WP-126).
+            // TextStyle.background.size/cornerRadius unmodelled.
             stack.Children.Add(BindColorRow("Color", "Caption pill color. Padding and corner radius wait on WP-126.", _captionsBackgroundColorWell, DefaultBackgroundColor));
             _captionsBackgroundColorWell.ColorChanged += (_, __) => SyncBackgroundOpacityFromColor();
             _captionsBackgroundOpacityField = new UnitNumberField { Spec = OpacitySpec(60), Value = 60 };

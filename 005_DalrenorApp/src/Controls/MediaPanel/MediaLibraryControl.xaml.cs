@@ -77,7 +77,7 @@ public sealed partial class MediaLibraryControl : UserControl, Dalrenor.App.View
     /// </summary>
     private bool _deferMediaWorkspaceRebuild;
 
-    // --- Generation guards (Section F.4.6) ---
+    // --- Generation guards ---
     private int _thumbnailGeneration;
     private int _mediaSearchGeneration;
 
@@ -94,16 +94,16 @@ public sealed partial class MediaLibraryControl : UserControl, Dalrenor.App.View
     /// <summary>Per-job cancel delegate wired by whoever started the background work; null when nothing is running.</summary>
     private Action? _mediaBusyCancel;
 
-    // --- Section F: root workspace scroll ---
+    // --- Root workspace scroll ---
     private bool _scrollSizeWired;
 
-    // --- Section R: external media bar ---
+    // --- External media bar ---
     private Dalrenor.Core.Session.ProjectSession? _externalMediaDismissedSession;
     private string? _externalMediaDismissedSignature;
     private bool _externalMediaReviewOpen;
 
     // -------------------------------------------------------------------------
-    // Context menus (Section F.4.5)
+    // Context menus
     // -------------------------------------------------------------------------
 
     private Microsoft.UI.Xaml.Controls.MenuFlyout BuildMediaContextMenu(MediaEntryItem item)
@@ -292,11 +292,11 @@ public sealed partial class MediaLibraryControl : UserControl, Dalrenor.App.View
     }
 
     // -------------------------------------------------------------------------
-    // Inline rename (Section F.4.7)
+    // Inline rename
     // -------------------------------------------------------------------------
 
     /// <summary>
-    /// Section F.7 — toolbar Rename button / "F2" keyboard shortcut. Renames whichever object is
+    /// Toolbar Rename button / "F2" keyboard shortcut. Renames whichever object is
     /// currently "selected": exactly one media entry, or if none, the selected folder. Multi-select
     /// is excluded since renaming N items at once has no sensible name to apply.
     /// Returns false when neither is selected, so the caller can tell the user.
@@ -322,7 +322,7 @@ public sealed partial class MediaLibraryControl : UserControl, Dalrenor.App.View
     }
 
     /// <summary>
-    /// Section F.7 — "Select All" over whatever is currently visible (Explorer's Ctrl+A). Selects
+    /// "Select All" over whatever is currently visible (Explorer's Ctrl+A). Selects
     /// every media entry listed in <c>_visibleOrderedMedia</c> and clears the folder selection.
     /// </summary>
     public void SelectAllVisible()
@@ -345,7 +345,7 @@ public sealed partial class MediaLibraryControl : UserControl, Dalrenor.App.View
     }
 
     /// <summary>
-    /// Section F.7 — Alt+Up (Explorer's shortcut): step up one level in the library tree, stopping
+    /// Alt+Up (Explorer's shortcut): step up one level in the library tree, stopping
     /// at root. Returns false when already at root so the caller can let Alt+Up fall through to
     /// whatever else would normally happen with that combination.
     /// </summary>
@@ -365,7 +365,7 @@ public sealed partial class MediaLibraryControl : UserControl, Dalrenor.App.View
     }
 
     /// <summary>
-    /// Section F.7 — Delete-key dispatch for the control panel: removes the selected media that is
+    /// Delete-key dispatch for the control panel: removes the selected media that is
     /// currently visible, else deletes the currently selected folder, else returns false so the
     /// caller can show a "nothing selected" message. Thin wrapper over the <c>RemoveMediaIds</c> /
     /// <c>DeleteFolderAsync</c> helpers the right-click context menu already uses.
@@ -403,7 +403,7 @@ public sealed partial class MediaLibraryControl : UserControl, Dalrenor.App.View
     }
 
     // -------------------------------------------------------------------------
-    // Selection bar handlers (Section F.6.4)
+    // Selection bar handlers
     // -------------------------------------------------------------------------
 
     private void SelectionNewFolder_Click(object sender, RoutedEventArgs e)
