@@ -335,10 +335,10 @@ public sealed partial class SkillsControl : UserControl
 
         var (state, stateBrush) = _mode switch
         {
-            Mode.New => ("New", (Brush)AppTheme.Text.TertiaryBrush),
-            Mode.Import => ("Not added yet", (Brush)AppTheme.Text.TertiaryBrush),
-            _ when dirty => ("Unsaved changes", (Brush)AppTheme.Status.WarningBrush),
-            _ => entry is null ? ("", (Brush)AppTheme.Text.TertiaryBrush) : StateText(entry),
+            Mode.New => ("New", AppTheme.Text.TertiaryBrush),
+            Mode.Import => ("Not added yet", AppTheme.Text.TertiaryBrush),
+            _ when dirty => ("Unsaved changes", AppTheme.Status.WarningBrush),
+            _ => entry is null ? ("", AppTheme.Text.TertiaryBrush) : StateText(entry),
         };
         DetailState.Text = state;
         DetailState.Foreground = stateBrush;

@@ -559,7 +559,7 @@ public sealed partial class TimelineControl : UserControl
         e.Handled = true;
         // Fall back to the header scroller when the sender is not an element, so the menu always
         // has an anchor.
-        var anchor = sender as FrameworkElement ?? (FrameworkElement)HeaderScroll;
+        var anchor = sender as FrameworkElement ?? HeaderScroll;
         ShowTrackHeaderContextMenu(anchor, e.GetPosition(anchor), trackId: null);
     }
 }

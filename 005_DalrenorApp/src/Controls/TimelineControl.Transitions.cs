@@ -274,7 +274,7 @@ public sealed partial class TimelineControl
             bool inHead = block.Kind == Dalrenor.Core.Editing.TransitionBlockKind.FadeIn;
             BeginDrag(inHead ? DragKind.TrimLeft : DragKind.TrimRight, new ClipTag(block.Clip.Id, tag.TrackIndex), FrameAt(laneCanvas.X));
             // Capture only when BeginDrag actually started a drag; it can decline.
-            if (_dragKind != DragKind.None) ((UIElement)LaneCanvas).CapturePointer(e.Pointer);
+            if (_dragKind != DragKind.None) LaneCanvas.CapturePointer(e.Pointer);
             return;
         }
 
@@ -343,7 +343,7 @@ public sealed partial class TimelineControl
         SetResizeCursor(true);
         // Keys are hooked for the length of the drag and unhooked in the shared teardown.
         HookTransitionKeys(true);
-        ((UIElement)LaneCanvas).CapturePointer(e.Pointer);
+        LaneCanvas.CapturePointer(e.Pointer);
     }
 
     private void UpdateTransitionDrag(Point lanePoint)

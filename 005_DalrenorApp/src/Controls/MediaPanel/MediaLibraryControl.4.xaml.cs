@@ -80,9 +80,9 @@ public sealed partial class MediaLibraryControl : IEditorPanelSurface
             {
                 MediaThumbSliderPanel.Visibility = isGrid ? Visibility.Visible : Visibility.Collapsed;
             }
-            MediaLayoutGridBtn.Background = isGrid ? (Brush)AppTheme.Accent.SelectedBrush : new SolidColorBrush(Colors.Transparent);
+            MediaLayoutGridBtn.Background = isGrid ? AppTheme.Accent.SelectedBrush : new SolidColorBrush(Colors.Transparent);
             MediaLayoutGridIcon.Fill = isGrid ? AppTheme.Accent.ReadableBrush : AppTheme.Text.TertiaryBrush;
-            MediaLayoutListBtn.Background = !isGrid ? (Brush)AppTheme.Accent.SelectedBrush : new SolidColorBrush(Colors.Transparent);
+            MediaLayoutListBtn.Background = !isGrid ? AppTheme.Accent.SelectedBrush : new SolidColorBrush(Colors.Transparent);
             MediaLayoutListIcon.Fill = !isGrid ? AppTheme.Accent.ReadableBrush : AppTheme.Text.TertiaryBrush;
         }
 
@@ -90,8 +90,8 @@ public sealed partial class MediaLibraryControl : IEditorPanelSurface
         {
             int activeFacets = CountActiveFilterFacets();
             bool hasActive = activeFacets > 0;
-            MediaFilterBtn.Background = hasActive ? (Brush)AppTheme.Accent.SelectedBrush : new SolidColorBrush(Colors.Transparent);
-            MediaFilterBtn.BorderBrush = hasActive ? (Brush)AppTheme.Accent.BrandBrush : new SolidColorBrush(Colors.Transparent);
+            MediaFilterBtn.Background = hasActive ? AppTheme.Accent.SelectedBrush : new SolidColorBrush(Colors.Transparent);
+            MediaFilterBtn.BorderBrush = hasActive ? AppTheme.Accent.BrandBrush : new SolidColorBrush(Colors.Transparent);
             MediaFilterIcon.Fill = hasActive ? AppTheme.Accent.ReadableBrush : AppTheme.Text.SecondaryBrush;
             MediaFilterBadgeText.Text = hasActive ? activeFacets.ToString() : "";
             MediaFilterBadgeText.Visibility = hasActive ? Visibility.Visible : Visibility.Collapsed;
