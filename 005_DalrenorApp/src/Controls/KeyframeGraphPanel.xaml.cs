@@ -134,13 +134,12 @@ public sealed partial class KeyframeGraphPanel : UserControl
             // one-frame clip from dividing by zero.
             int span00 = Math.Max(1, clip.DurationFrames - 1);
             int off = Math.Clamp(_playheadFrame - clip.StartFrame, 0, span00);
-            const double pad0 = 8;
             // With w=216 and span 99, offset 50 gives x = 8 + 50/99*200 ≈ 109.
-            double x = pad0 + (off / (double)span00) * (w - 2 * pad0);
+            double x = Pad + (off / (double)span00) * (w - 2 * Pad);
             _playheadLine.X1 = x;
             _playheadLine.X2 = x;
-            _playheadLine.Y1 = pad0;
-            _playheadLine.Y2 = h - pad0;
+            _playheadLine.Y1 = Pad;
+            _playheadLine.Y2 = h - Pad;
             _playheadLine.Visibility = Visibility.Visible;
         }
         else

@@ -365,7 +365,6 @@ public sealed partial class TimelineControl : UserControl
         // Flag bottom sits just above the major ticks at the bottom of the ruler.
         double flagBottom = rulerH - 8 - 1;
         double flagTop = flagBottom - 11;
-        const double flagHalfW = 5.5;
         // Markers are drawn in frame order, so where hit targets overlap, the later marker on the
         // timeline gets the press.
         foreach (Marker m in timeline.Markers.OrderBy(m => m.Frame))
@@ -381,9 +380,9 @@ public sealed partial class TimelineControl : UserControl
             flag.Points = new PointCollection
             {
                 new Point(sx, flagTop),
-                new Point(sx + flagHalfW, flagTop + 5.5),
+                new Point(sx + MarkerPalette.HeadHalfPx, flagTop + MarkerPalette.HeadHalfPx),
                 new Point(sx, flagBottom),
-                new Point(sx - flagHalfW, flagTop + 5.5),
+                new Point(sx - MarkerPalette.HeadHalfPx, flagTop + MarkerPalette.HeadHalfPx),
             };
             flag.Fill = fill;
             flag.IsHitTestVisible = false;
@@ -391,7 +390,7 @@ public sealed partial class TimelineControl : UserControl
             double stemHeight = Math.Max(0, rulerH - stemTop - 1);
             Rectangle stem = new()
             {
-                Width = 2,
+                Width = MarkerPalette.StemPx,
                 Height = stemHeight,
                 Fill = fill,
                 Opacity = 0.85,
@@ -404,7 +403,7 @@ public sealed partial class TimelineControl : UserControl
             string timecode = TimelineGeometry.FormatTimecode(m.Frame, fps, timeline.UsesDropFrame);
             Rectangle hit = new()
             {
-                Width = 16,
+                Width = MarkerPalette.HitPx,
                 Height = rulerH,
                 Fill = new SolidColorBrush(Microsoft.UI.Colors.Transparent),
                 Tag = m.Id,

@@ -162,7 +162,7 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
         if (MediaBusyStopBtn is not null)
             MediaBusyStopBtn.Visibility = cancel is null ? Visibility.Collapsed : Visibility.Visible;
         _mediaBusyDelay ??= DispatcherQueue.CreateTimer();
-        _mediaBusyDelay.Interval = TimeSpan.FromMilliseconds(200);
+        _mediaBusyDelay.Interval = TimeSpan.FromMilliseconds(PanelBusyDelayMs);
         _mediaBusyDelay.IsRepeating = false;
         // Removing before adding keeps exactly one handler on the reused timer across repeated
         // calls.
