@@ -132,10 +132,10 @@ public sealed partial class KeyframeGraphPanel : UserControl
         {
             // The last key sits at DurationFrames-1, so that is the span; Max(1, …) stops a
             // one-frame clip from dividing by zero.
-            int span00 = Math.Max(1, clip.DurationFrames - 1);
-            int off = Math.Clamp(_playheadFrame - clip.StartFrame, 0, span00);
+            int span = Math.Max(1, clip.DurationFrames - 1);
+            int off = Math.Clamp(_playheadFrame - clip.StartFrame, 0, span);
             // With w=216 and span 99, offset 50 gives x = 8 + 50/99*200 ≈ 109.
-            double x = Pad + (off / (double)span00) * (w - 2 * Pad);
+            double x = Pad + (off / (double)span) * (w - 2 * Pad);
             _playheadLine.X1 = x;
             _playheadLine.X2 = x;
             _playheadLine.Y1 = Pad;

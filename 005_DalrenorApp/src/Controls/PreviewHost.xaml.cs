@@ -16,7 +16,7 @@ namespace Dalrenor.App.Controls;
 
 public sealed partial class PreviewHostControl : UserControl
 {
-    public async Task EncodeFullSize480pProxyToFileAsync(string outputPath)
+    public async Task SavePreviewScreenshotAsync(string outputPath)
     {
         // A zero-sized or missing canvas cannot be rendered, so this throws before any folder or
         // file is created.

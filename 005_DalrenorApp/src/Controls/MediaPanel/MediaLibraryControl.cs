@@ -198,13 +198,13 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
                 if (node is not JsonObject obj) continue;
                 // Each hit is keyed by ratUnitId, falling back to mediaRef; entries with neither
                 // are skipped.
-                string ratUnit = obj["ratUnitId"]?.GetValue<string>()
+                string mediaRef = obj["ratUnitId"]?.GetValue<string>()
                     ?? obj["mediaRef"]?.GetValue<string>()
                     ?? "";
                 // Duplicates are dropped, keeping first occurrence, so a media item found by
                 // several sources keeps its earliest rank.
-                if (!string.IsNullOrEmpty(ratUnit) && !ordered.Contains(ratUnit))
-                    ordered.Add(ratUnit);
+                if (!string.IsNullOrEmpty(mediaRef) && !ordered.Contains(mediaRef))
+                    ordered.Add(mediaRef);
             }
         }
 
