@@ -1,6 +1,6 @@
-// An older edition of the folder delete and move dialogs, moved here from MediaLibraryControl.2.xaml.cs and kept out
+// An older edition of the folder delete and move dialogs, moved here from MediaLibraryControl.Actions.cs and kept out
 // of the build (group `repeats`): its callers use DeleteFolderAsync and PickMediaFolderDestinationAsync
-// (MediaLibraryControl.5.cs); this copy needs RemoveFolder/RemoveFolderTree and a MediaLibraryLogic folder tree that
+// (MediaLibraryControl.Dialogs.cs); this copy needs RemoveFolder/RemoveFolderTree and a MediaLibraryLogic folder tree that
 // neither Core nor the App has.
 namespace Dalrenor.App.Controls.MediaPanel;
 
