@@ -12,7 +12,7 @@ namespace Dalrenor.App.Controls;
 
 /// <summary>
 /// The inspector's visual tree. The control has no .xaml: its elements are the fields of
-/// InspectorControl.10.xaml.cs, placed here in panes and rows, with the fixed choices of its
+/// InspectorControl.Elements.cs, placed here in panes and rows, with the fixed choices of its
 /// drop-downs.
 /// </summary>
 public sealed partial class InspectorControl
