@@ -468,9 +468,9 @@ public sealed partial class AgentPanelControl : UserControl
             };
             // Unnamed attachments are labeled by their 1-based position for the screen-reader name
             // and the tooltip.
-            var image2 = string.IsNullOrWhiteSpace(attachment.Name) ? $"Image {i + 1}" : attachment.Name;
-            AutomationProperties.SetName(image, $"Attached {image2}, {attachment.Width} by {attachment.Height}");
-            ToolTipService.SetToolTip(image, $"{image2} · {attachment.Width}×{attachment.Height}");
+            var label = string.IsNullOrWhiteSpace(attachment.Name) ? $"Image {i + 1}" : attachment.Name;
+            AutomationProperties.SetName(image, $"Attached {label}, {attachment.Width} by {attachment.Height}");
+            ToolTipService.SetToolTip(image, $"{label} · {attachment.Width}×{attachment.Height}");
             // The decode width is the rounded box width, so the thumbnail is decoded at display
             // size; the load is not awaited and fills in later.
             _ = LoadSentThumbnailAsync(image, attachment.Base64, (int)Math.Round(width));

@@ -328,9 +328,9 @@ public sealed partial class GenerationComposer : UserControl
         return null;
     }
 
-    private void OnClearMaskClick(object a, RoutedEventArgs b) { _mask = null; RefreshSources(); InvalidateQuote(true); }
-    private async void OnDebounceTick(DispatcherQueueTimer a, object b) => await RequestQuoteAsync();
-    private void OnStatusTick(DispatcherQueueTimer a, object b)
+    private void OnClearMaskClick(object sender, RoutedEventArgs e) { _mask = null; RefreshSources(); InvalidateQuote(true); }
+    private async void OnDebounceTick(DispatcherQueueTimer sender, object args) => await RequestQuoteAsync();
+    private void OnStatusTick(DispatcherQueueTimer sender, object args)
     {
         // An expired quote is cleared on the status tick, so a stale price cannot stay displayed.
         if (_quote.QuoteId != null && !_quote.IsValid(DateTimeOffset.UtcNow))
@@ -345,8 +345,8 @@ public sealed partial class GenerationComposer : UserControl
     /// The account handler is added on load and removed on unload, which keeps the pairing balanced
     /// if the control is loaded again.
     /// </summary>
-    private void OnLoaded(object a, RoutedEventArgs b) => Services.AccountSessionService.Current.Changed += AccountChanged;
-    private void OnUnloaded(object a, RoutedEventArgs b)
+    private void OnLoaded(object sender, RoutedEventArgs e) => Services.AccountSessionService.Current.Changed += AccountChanged;
+    private void OnUnloaded(object sender, RoutedEventArgs e)
     {
         Services.AccountSessionService.Current.Changed -= AccountChanged;
         _debounce.Stop();
@@ -357,5 +357,5 @@ public sealed partial class GenerationComposer : UserControl
         // Bumping the version makes any quote still completing skip its UI updates.
         _loadVersion++;
     }
-    private void OnSizeChanged(object a, SizeChangedEventArgs b) => ArrangeHeader();
+    private void OnSizeChanged(object sender, SizeChangedEventArgs e) => ArrangeHeader();
 }
