@@ -126,8 +126,8 @@ public sealed class AppSession
         // A session without a package path is dropped unsaved, even when save is true.
         if (save && Session.PackagePath is not null)
         {
-            // The cast to string? selects the string overload and passes no target path.
-            Session.Save((string?)null);
+            // A null target path saves in place.
+            Session.Save(null);
         }
 
         // Reached only if Save did not throw; a failing save leaves the session current.

@@ -267,7 +267,7 @@ public sealed class EditorShellLayoutController
             EditorShellPanel.Media => _h.Vm.MediaVisible ? "Media panel shown" : "Media panel hidden",
             EditorShellPanel.Inspector => _h.Vm.InspectorVisible ? "Inspector shown" : "Inspector hidden",
             EditorShellPanel.Agent => _h.Vm.AgentVisible ? "Agent panel shown" : "Agent panel hidden",
-            _ => (string?)null,
+            _ => null,
         };
         if (label is not null)
         {

@@ -288,15 +288,15 @@ public static class WindowPopout
         // than one LayoutUpdated subscription.
         box.DropDownOpened += (_, _) =>
         {
-            ((FrameworkElement)box).LayoutUpdated -= onLayoutUpdated;
-            ((FrameworkElement)box).LayoutUpdated += onLayoutUpdated;
+            box.LayoutUpdated -= onLayoutUpdated;
+            box.LayoutUpdated += onLayoutUpdated;
             KeepOpenComboBoxInWindow(box);
             RoundDropDown(box);
         };
         // LayoutUpdated fires for any layout pass in the tree, so the follow-up is detached as
         // soon as the list closes or the box unloads.
-        box.DropDownClosed += (_, _) => ((FrameworkElement)box).LayoutUpdated -= onLayoutUpdated;
-        box.Unloaded += (_, _) => ((FrameworkElement)box).LayoutUpdated -= onLayoutUpdated;
+        box.DropDownClosed += (_, _) => box.LayoutUpdated -= onLayoutUpdated;
+        box.Unloaded += (_, _) => box.LayoutUpdated -= onLayoutUpdated;
 
         if (box.IsLoaded)
             ConstrainComboBox(box, state);
@@ -456,11 +456,11 @@ public static class WindowPopout
 
         box.DropDownOpened += (_, _) =>
         {
-            ((FrameworkElement)box).LayoutUpdated -= onLayoutUpdated;
-            ((FrameworkElement)box).LayoutUpdated += onLayoutUpdated;
+            box.LayoutUpdated -= onLayoutUpdated;
+            box.LayoutUpdated += onLayoutUpdated;
         };
-        box.DropDownClosed += (_, _) => ((FrameworkElement)box).LayoutUpdated -= onLayoutUpdated;
-        box.Unloaded += (_, _) => ((FrameworkElement)box).LayoutUpdated -= onLayoutUpdated;
+        box.DropDownClosed += (_, _) => box.LayoutUpdated -= onLayoutUpdated;
+        box.Unloaded += (_, _) => box.LayoutUpdated -= onLayoutUpdated;
 
         Apply();
     }
