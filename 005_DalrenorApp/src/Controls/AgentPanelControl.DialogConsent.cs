@@ -50,7 +50,7 @@ namespace Dalrenor.App.Controls
         /// Computed once when the type initializes, so later changes to the MdSmMd padding do not
         /// affect it.
         /// </summary>
-        private static readonly double ToolImageMaxWidth = 320d - AppTheme.Padding.MdSmMd.Left
+        private static readonly double ToolImageMaxWidth = BubbleMaxWidth - AppTheme.Padding.MdSmMd.Left
                                                       - AppTheme.Padding.MdSmMd.Right;
 
         private sealed class DialogConsent(AgentPanelControl panel) : IAgentToolConsent

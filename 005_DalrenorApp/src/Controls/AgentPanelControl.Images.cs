@@ -91,7 +91,7 @@ public sealed partial class AgentPanelControl : UserControl
     private static async Task<AgentImageAttachment> PrepareAttachmentAsync(IRandomAccessStream source, string name)
     {
         // 384 × 1024 = 393,216 bytes.
-        const int maxBytes = 384 * 1024;
+        const int maxBytes = ChatImageLimits.MaxEncodedBytes;
 
         BitmapDecoder decoder = await BitmapDecoder.CreateAsync(source);
         (int width, int height) = ChatImageLimits.Fit((int)decoder.OrientedPixelWidth, (int)decoder.OrientedPixelHeight);

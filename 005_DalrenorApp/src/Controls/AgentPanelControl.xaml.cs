@@ -87,10 +87,10 @@ public sealed partial class AgentPanelControl : UserControl
 
         // The restored images go first, and queued images that are also in the restored list are
         // not repeated. For example, restoring A, B and C while D and E are queued gives A, B, C,
-        // D, and E is dropped by Take(4).
+        // D, and E is dropped by the four-image ceiling.
         var restored = images
             .Concat(_attachments.Where(a => !images.Contains(a)))
-            .Take(4)
+            .Take(ChatImageLimits.MaxPerMessage)
             .ToList();
         _attachments.Clear();
         _attachments.AddRange(restored);
@@ -115,7 +115,7 @@ public sealed partial class AgentPanelControl : UserControl
         AttachButton.Visibility = _chatTab ? Visibility.Visible : Visibility.Collapsed;
         // Reads in flight count toward the ceiling. With 3 queued and 1 being read, 3 + 1 = 4,
         // which is not below 4, so the button is disabled.
-        SetActionEnabled(AttachButton, _chatTab && !Busy && _chat.IsConfigured && _attachments.Count + _pendingIntakes < 4);
+        SetActionEnabled(AttachButton, _chatTab && !Busy && _chat.IsConfigured && _attachments.Count + _pendingIntakes < ChatImageLimits.MaxPerMessage);
         UpdateHostedEstimate();
     }
 
@@ -315,7 +315,7 @@ public sealed partial class AgentPanelControl : UserControl
         }
 
         // Both counts: images still being read hold their place too.
-        if (_attachments.Count + _pendingIntakes >= 4)
+        if (_attachments.Count + _pendingIntakes >= ChatImageLimits.MaxPerMessage)
         {
             ShowAttachmentError("A message can carry up to 4 images. Remove one to add another.");
             return false;
@@ -354,7 +354,7 @@ public sealed partial class AgentPanelControl : UserControl
         {
             // The ceiling is checked before every file, and files past it are skipped quietly.
             // With 2 queued and 5 files dropped, the first 2 are read and the other 3 are left.
-            if (_attachments.Count + _pendingIntakes >= 4)
+            if (_attachments.Count + _pendingIntakes >= ChatImageLimits.MaxPerMessage)
             {
                 break;
             }
@@ -379,7 +379,7 @@ public sealed partial class AgentPanelControl : UserControl
         using var owned = stream;
         // The ceiling is checked again because other intakes may have filled the slots during
         // earlier awaits.
-        if (_attachments.Count + _pendingIntakes >= 4)
+        if (_attachments.Count + _pendingIntakes >= ChatImageLimits.MaxPerMessage)
         {
             return;
         }
