@@ -90,7 +90,7 @@ public sealed partial class InspectorControl : UserControl
     }
 
 
-    // ── Effects tab (Milestone B6) ──
+    // ── Effects tab ──
 
     private void PopulateEffects(Clip clip, bool multi = false)
     {
@@ -473,7 +473,7 @@ public sealed partial class InspectorControl : UserControl
     }
 
 
-    // ── In-Clip AI (Milestone B2) ──
+    // ── In-Clip AI ──
 
     private void BindAiEdit(string? mediaRef, string kind)
     {
@@ -511,7 +511,7 @@ public sealed partial class InspectorControl : UserControl
         // clip cannot be edited.
         AiEdit.Bind(null, null, "", false, false);
     }
-    // Start/duration/transform specs on the shared unit-fields widget (F3).
+    // Start/duration/transform specs on the shared unit-fields widget.
     private static Ui.UnitFieldSpec StartSpec => new()
     {
         Unit = " fr", Minimum = 0, Maximum = 1_000_000,

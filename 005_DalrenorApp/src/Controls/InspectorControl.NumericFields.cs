@@ -15,7 +15,7 @@ namespace Dalrenor.App.Controls;
 /// <summary>
 /// <c>Inspector</c> — sibling of <c>ExpressionRuleEditor</c> and <c>PublishDefaultsPanel</c>:
 /// form state in arg → intents out. Layout lives in <c>InspectorControl.xaml</c>;
-/// this file wires fields to transforms. UI-spec §2, D13.
+/// this file wires fields to transforms.
 ///
 /// Manual numeric edits are kept isolated from <see cref="CommandHistory"/> while a drag/scrub or
 /// keyboard edit is in flight via <see cref="InspectorLiveEdit"/>; committed clip property transforms
@@ -292,7 +292,7 @@ public sealed partial class InspectorControl
         ToolTipService.SetToolTip(field, field.IsMixed ? "Values differ across the selection. Type a value to apply it to all." : null);
     }
 
-    /// <summary>Keyframe animation lane for this inspector field, if it has one. UI-spec §2 keyframe overlay.</summary>
+    /// <summary>Keyframe animation lane for this inspector field, if it has one.</summary>
     private string? KeyframePropertyForField(UnitNumberField field)
     {
         if (field == OpacityBox) return "opacity";

@@ -105,7 +105,7 @@ public sealed class AgentChatController : IDisposable
     /// </summary>
     private IReadOnlyList<AgentImageAttachment>? _withdrawnImages;
 
-    // ── Live reply text for the UI (ModelHoldDesign.md §11) ──
+    // ── Live reply text for the UI ──
     // The conversation under way: never swapped, so its <c>Run</c> and its
     // <c>ViewModifications</c> keep the session they started with — the same
     // fixed-session rule <see cref="HostedAgentConversation"/> makes for itself.
@@ -479,8 +479,8 @@ public sealed class AgentChatController : IDisposable
     }
 
     /// <summary>The draft a hosted send withdrew from the session, once — so the UI
-    /// can put the user's words back in the composer instead of losing them
-    /// (ModelHoldDesign.md §5). Null when there is nothing to give back.</summary>
+    /// can put the user's words back in the composer instead of losing them.
+    /// Null when there is nothing to give back.</summary>
     public string? TakeWithdrawnDraft() =>
         Interlocked.Exchange(ref _withdrawnDraft, null);
 
@@ -653,7 +653,7 @@ public sealed class AgentChatController : IDisposable
     /// <summary>Run the turn that was pending when this program came back up,
     /// without discarding it first — the whole point of keeping it on the way
     /// down. May place up to <paramref name="explicitHold"/>, the user's
-    /// confirmed (or changed) amount for an estimated hold (ModelHoldDesign.md §8);
+    /// confirmed (or changed) amount for an estimated hold;
     /// 0 for a complete record or an ordinary turn.</summary>
     public async Task RunPendingAsync(long explicitHold = 0)
     {
@@ -1064,8 +1064,8 @@ public sealed class AgentChatController : IDisposable
                 HostedStatus = p.Status;
             // Only a chunk that carried visible text counts: a queued/running
             // status, a tool round, a retry, or another computer's note are all
-            // still working, not speaking (ModelHoldDesign.md §11 — "All other
-            // non-streaming model work keeps the ordinary Send control").
+            // still working, not speaking: all other non-streaming model work
+            // keeps the ordinary Send control.
             if (!string.IsNullOrEmpty(p.VisibleText))
                 _replyStreaming = true;
             SessionUpdated?.Invoke(this, EventArgs.Empty);
@@ -1104,8 +1104,8 @@ public sealed class AgentChatController : IDisposable
                     // The automatic resume never re-sends a failed send. But the
                     // exception says what this device withdrew for its own unfinished
                     // next message, and discarding it here would discard those words
-                    // with no way back (ModelHoldDesign.md §5 — "keeps the text in
-                    // the composer"). Queue it for the composer like any other
+                    // with no way back, when the text is meant to stay in the
+                    // composer. Queue it for the composer like any other
                     // withdrawal.
                     _withdrawnDraft = w;
                     // Both fields are set for TakeWithdrawnDraft and TakeWithdrawnImages to hand
