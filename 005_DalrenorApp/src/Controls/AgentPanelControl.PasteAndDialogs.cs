@@ -71,7 +71,7 @@ public sealed partial class AgentPanelControl : UserControl
         dialog.Title = request.Title;
         dialog.Content = Services.AgentConsentContent.Build(
             request,
-            "The agent asked to do this. It runs only if you allow it, and only this once.");
+            Services.AgentConsentContent.InAppIntro);
         dialog.PrimaryButtonText = request.Action;
         dialog.CloseButtonText = "Don't allow";
         // With Close as the default, pressing Enter refuses the action.

@@ -167,7 +167,7 @@ public sealed partial class AgentPanelControl : UserControl
     {
         // The timer is created once on first use and reused afterwards.
         _busyDelay ??= DispatcherQueue.CreateTimer();
-        _busyDelay.Interval = TimeSpan.FromMilliseconds(200);
+        _busyDelay.Interval = TimeSpan.FromMilliseconds(BusyOverlayDelayMs);
         _busyDelay.IsRepeating = false;
         // Removing before adding keeps exactly one handler however often the overlay is armed.
         _busyDelay.Tick -= OnBusyDelayTick;
