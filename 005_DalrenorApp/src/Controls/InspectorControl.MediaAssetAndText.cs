@@ -135,12 +135,11 @@ public sealed partial class InspectorControl : UserControl
             AutomationProperties.SetName(remove, $"Remove tag {tag}");
             // The handler reads the tag and the current asset id at click time; if the asset has
             // changed since the build, the removal targets the new asset.
-            string capturedTag = tag;
             remove.Click += (_, _) =>
             {
                 if (_session is null || string.IsNullOrEmpty(_mediaAssetId)) return;
                 var result = MediaLibraryCommands.RemoveMediaTag(
-                    _session, new[] { _mediaAssetId }, capturedTag);
+                    _session, new[] { _mediaAssetId }, tag);
                 if (result.Ok)
                     MediaLibraryChanged?.Invoke(this, EventArgs.Empty);
             };
@@ -235,9 +234,7 @@ public sealed partial class InspectorControl : UserControl
                 CornerRadius = AppTheme.CornerRadius.XsSm,
                 Content = row
             };
-            var captured = u;
-            // Captures the loop variable per row so each button reveals its own usage.
-            button.Click += (_, _) => RevealClipInTimelineRequested?.Invoke(this, captured);
+            button.Click += (_, _) => RevealClipInTimelineRequested?.Invoke(this, u);
             MediaAssetUsageList.Children.Add(button);
         }
         // Rows past the first 8 are summarized as a count, e.g. 11 usages show 8 rows and "+ 3
