@@ -242,8 +242,7 @@ public static partial class ToolExecutor
         object? openFile = session == null ? null : new
         {
             name = string.IsNullOrEmpty(session.PackagePath) ? "Untitled Project"
-                : ProjectConstants.HasPackageExtension(session.PackagePath) ? Path.GetFileNameWithoutExtension(session.PackagePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
-                : Path.GetFileName(session.PackagePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)),
+                : ProjectConstants.ProjectName(session.PackagePath),
             url = session.PackagePath ?? ""
         };
         // At most one session is ever active, so the count is only 0 or 1.
@@ -470,8 +469,7 @@ public static partial class ToolExecutor
         }
         // An unsaved session has a null path, which gives the "Untitled Project" name.
         var closedName = session.PackagePath is null ? "Untitled Project"
-            : ProjectConstants.HasPackageExtension(session.PackagePath) ? Path.GetFileNameWithoutExtension(session.PackagePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
-            : Path.GetFileName(session.PackagePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+            : ProjectConstants.ProjectName(session.PackagePath);
         // The session is saved before it is cleared. If Save throws, the project stays active and
         // no changes are lost.
         session.Save();

@@ -80,8 +80,7 @@ public static partial class ToolExecutor
         // "C:/Films/Trip.evl/" would otherwise give an empty name.
         string projectName = string.IsNullOrEmpty(packagePath)
             ? "Untitled Project"
-            : ProjectConstants.HasPackageExtension(packagePath) ? Path.GetFileNameWithoutExtension(packagePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
-            : Path.GetFileName(packagePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+            : ProjectConstants.ProjectName(packagePath);
         var active = session.ActiveTimeline;
         var timelines = session.ProjectFile.Timelines.Select(t => new
         {
@@ -363,8 +362,7 @@ public static partial class ToolExecutor
                 string package = s.PackagePath ?? "";
                 string name = string.IsNullOrEmpty(package)
                     ? "Untitled Project"
-                    : ProjectConstants.HasPackageExtension(package) ? Path.GetFileNameWithoutExtension(package.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
-                    : Path.GetFileName(package.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                    : ProjectConstants.ProjectName(package);
                 return (s, tl, target, name, s.PackagePath);
             });
 

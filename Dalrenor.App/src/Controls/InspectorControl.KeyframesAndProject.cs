@@ -444,8 +444,7 @@ public sealed partial class InspectorControl : UserControl
             var packagePath = _session.PackagePath ?? "";
             ProjectNameText.Text = string.IsNullOrEmpty(packagePath)
                 ? "Untitled Project"
-                : ProjectConstants.HasPackageExtension(packagePath) ? System.IO.Path.GetFileNameWithoutExtension(packagePath.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar))
-                : System.IO.Path.GetFileName(packagePath.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar));
+                : ProjectConstants.ProjectName(packagePath);
             ProjectPathText.Text = string.IsNullOrEmpty(packagePath) ? "—" : packagePath;
             ToolTipService.SetToolTip(ProjectPathTooltipHost, string.IsNullOrEmpty(packagePath) ? null : packagePath);
             ToolTipService.SetToolTip(ProjectPathText, string.IsNullOrEmpty(packagePath) ? null : packagePath);

@@ -41,7 +41,7 @@ public sealed class EditorShellViewModel
         }
 
         ProjectPath = session.PackagePath;
-        ProjectName = ProjectPath is null ? "" : ProjectConstants.HasPackageExtension(ProjectPath) ? Path.GetFileNameWithoutExtension(ProjectPath.TrimEnd('/', '\\')) : Path.GetFileName(ProjectPath.TrimEnd('/', '\\'));
+        ProjectName = ProjectPath is null ? "" : ProjectConstants.ProjectName(ProjectPath);
         IsDirty = session.IsDirty;
         var active = session.ActiveTimeline;
         StatusText = $"{active.Name} · {active.Width} × {active.Height} · {active.Rate.Label} fps · {active.Tracks.Count} tracks";

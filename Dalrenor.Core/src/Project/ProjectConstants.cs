@@ -18,6 +18,14 @@ public static class ProjectConstants
     public static bool HasPackageExtension(string path) =>
         IsPackageExtension(Path.GetExtension(Path.TrimEndingDirectorySeparator(path)));
 
+    /// <summary>A project's name from its path: the folder name less a package extension only, so a folder
+    /// named "My.Project" keeps its whole name. Trailing separators are trimmed first.</summary>
+    public static string ProjectName(string path)
+    {
+        path = path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        return HasPackageExtension(path) ? Path.GetFileNameWithoutExtension(path) : Path.GetFileName(path);
+    }
+
     /// <summary>"Name.dalrenor" in the folder, or "Name 2.dalrenor", "Name 3.dalrenor"… when taken.</summary>
     public static string AllocateUniquePackagePath(string parentDirectory, string baseName)
     {

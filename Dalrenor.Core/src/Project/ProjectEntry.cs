@@ -43,9 +43,7 @@ public sealed class ProjectEntry
                 // URLs starting with "file:" are parsed as URIs to get a local path; anything else
                 // is used as a plain path, and any failure gives an empty name. Only a package
                 // extension is dropped, so a folder named "My.Project" keeps its whole name.
-                var path = Url.StartsWith("file:") ? new Uri(Url).LocalPath : Url;
-                path = path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-                return ProjectConstants.HasPackageExtension(path) ? Path.GetFileNameWithoutExtension(path) : Path.GetFileName(path);
+                return ProjectConstants.ProjectName(Url.StartsWith("file:") ? new Uri(Url).LocalPath : Url);
             }
             catch
             {
