@@ -84,9 +84,9 @@ public static class RemoteMediaDownloader
                 // limit is discarded and not resumed.
                 var identity = SourceIdentity(sourceUri) + ":" + maxBytes;
                 var match = checkpoint is null || checkpoint.Identity == identity;
-                // A partial file whose size differs from the recorded total cannot be resumed
+                // A partial file that already reaches the recorded total cannot be resumed
                 // safely, so the download restarts from zero.
-                if (match && ranges && fileLength > 0 && checkpoint is not null && checkpoint.Length.HasValue && checkpoint.Length != fileLength) match = false;
+                if (match && ranges && fileLength > 0 && checkpoint is not null && checkpoint.Length.HasValue && checkpoint.Length <= fileLength) match = false;
                 // Resuming needs both an ETag for If-Range and a recorded content type; if either
                 // is missing the download starts again from zero.
                 if (match && ranges && fileLength > 0 && (string.IsNullOrEmpty(checkpoint?.ETag) || string.IsNullOrEmpty(checkpoint.ContentType))) match = false;

@@ -120,13 +120,13 @@ public class PresetStore
         var existing = ExportPresets.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
         if (existing != null)
         {
-            var replacement = new ExportPreset { Id = existing.Id, Name = existing.Name, Codec = codec, Resolution = resolution, Quality = effectiveQuality, ProResProfile = proresProfile, BitrateMbps = effectiveBitrate, Audio = audio ?? new ExportAudioSettings(), CustomWidth = customWidth, CustomHeight = customHeight };
+            var replacement = new ExportPreset { Id = existing.Id, Name = existing.Name, Codec = codec, Resolution = resolution, Quality = effectiveQuality, ProResProfile = proresProfile, BitrateMbps = effectiveBitrate, MaxBitDepth = maxBitDepth, Audio = audio ?? new ExportAudioSettings(), CustomWidth = customWidth, CustomHeight = customHeight };
             var updatedPresets = ExportPresets.Select(item => ReferenceEquals(item, existing) ? replacement : item).ToList();
             Save(updatedPresets, _exportPresetsPath);
             ExportPresets = updatedPresets;
             return replacement;
         }
-        var preset = new ExportPreset(name, codec, resolution, effectiveBitrate, false, false, effectiveQuality, proresProfile) { Audio = audio ?? new ExportAudioSettings(), CustomWidth = customWidth, CustomHeight = customHeight };
+        var preset = new ExportPreset(name, codec, resolution, effectiveBitrate, false, maxBitDepth, effectiveQuality, proresProfile) { Audio = audio ?? new ExportAudioSettings(), CustomWidth = customWidth, CustomHeight = customHeight };
         var updated = ExportPresets.Append(preset).ToList();
         Save(updated, _exportPresetsPath);
         ExportPresets = updated;

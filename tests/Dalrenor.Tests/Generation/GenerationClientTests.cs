@@ -142,15 +142,32 @@ public sealed class GenerationClientTests : IDisposable
         Assert.Equal(5, result.BytesWritten);
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             RemoteMediaDownloader.DownloadAsync(http, new Uri("https://127.0.0.1/a.mp4"), target, 1 << 20));
+
+        // An interrupted download (2 of 5 bytes and its checkpoint) resumes from byte 2.
+        var handler = new BytesHandler();
+        File.WriteAllBytes(target, [1, 2]);
+        File.WriteAllText(target + ".download-state", $$"""{"Identity":"{{RemoteMediaDownloader.SourceIdentity(new Uri("https://cdn.example/a.mp4"))}}:{{1 << 20}}","ETag":"\"e\"","Length":5,"ContentType":"video/mp4"}""");
+        await RemoteMediaDownloader.DownloadAsync(new HttpClient(handler), new Uri("https://cdn.example/a.mp4"), target, 1 << 20,
+            hostResolver: (_, _) => Task.FromResult(new[] { IPAddress.Parse("93.184.216.34") }), resume: true);
+        Assert.Equal("bytes=2-", handler.Range);
+        Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, File.ReadAllBytes(target));
     }
 
     private sealed class BytesHandler : HttpMessageHandler
     {
+        public string? Range;
+
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            var content = new ByteArrayContent([1, 2, 3, 4, 5]);
+            // A range request is answered with 206 and the rest of the same five bytes.
+            Range = request.Headers.Range?.ToString();
+            var from = (int)(request.Headers.Range?.Ranges.First().From ?? 0);
+            var content = new ByteArrayContent(new byte[] { 1, 2, 3, 4, 5 }[from..]);
             content.Headers.ContentType = new("video/mp4");
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = content, RequestMessage = request });
+            if (from > 0) content.Headers.ContentRange = new(from, 4, 5);
+            var response = new HttpResponseMessage(from > 0 ? HttpStatusCode.PartialContent : HttpStatusCode.OK) { Content = content, RequestMessage = request };
+            response.Headers.ETag = new("\"e\"");
+            return Task.FromResult(response);
         }
     }
 }

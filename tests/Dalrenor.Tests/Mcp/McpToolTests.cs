@@ -273,6 +273,11 @@ public sealed class McpToolTests
         Assert.Contains(Run("list_export_presets")["exportPresets"]!.AsArray(), p => p!["name"]!.GetValue<string>() == name);
         Run("remove_export_preset", new { presetId = id });
         Assert.Contains("not found", Fail("remove_export_preset", new { presetId = id }));
+        // The store keeps maxBitDepth on a new preset and on a resave.
+        var store = new Dalrenor.Core.IO.PresetStore(Path.Combine(Root, name));
+        store.SaveExportPreset(name, VideoCodec.H264, ExportResolution.MatchTimeline, null, maxBitDepth: true);
+        Assert.True(store.SaveExportPreset(name, VideoCodec.H264, ExportResolution.MatchTimeline, null, maxBitDepth: true).MaxBitDepth);
+        Assert.True(new Dalrenor.Core.IO.PresetStore(Path.Combine(Root, name)).ExportPresets.Single().MaxBitDepth);
 
         Run("add_texts", new { entries = new[] { new { startFrame = 0, endFrame = 30, content = "Styled" } } });
         string text = Tracks().SelectMany(t => t!["clips"]?.AsArray() ?? new JsonArray()).First(c => c!["textContent"] is not null)!["id"]!.GetValue<string>();
