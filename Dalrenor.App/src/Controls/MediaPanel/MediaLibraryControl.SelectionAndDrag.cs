@@ -315,12 +315,13 @@ public sealed partial class MediaLibraryControl
             else if (e.Key == Windows.System.VirtualKey.Escape)
             {
                 e.Handled = true;
+                committed = true;
                 onCancel();
                 ((UIElement?)MediaWorkspaceStack ?? MediaWorkspaceScroll)?.Focus(FocusState.Programmatic);
             }
         };
-        // Losing focus commits unless Enter already did. After Escape, committed is still false,
-        // so a LostFocus that follows will still call onCommit.
+        // Losing focus commits unless Enter or Escape already ended the edit, so the LostFocus
+        // that follows Escape does not apply the cancelled name.
         box.LostFocus += (_, _) =>
         {
             if (!committed)
