@@ -122,7 +122,8 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
         {
             ["query"] = query,
             ["scope"] = "both",
-            ["limit"] = PanelBusyDelayMs,
+            // The most hits search_media returns.
+            ["limit"] = 100,
         };
         MediaSearchResult searchResult;
         try
@@ -210,9 +211,9 @@ public sealed partial class MediaLibraryControl : UserControl, IEditorPanelSurfa
 
         // Order of sources sets result priority: ranked results first, then moments, then spoken
         // matches.
-        AddFrom(root["results"] as JsonArray);
+        AddFrom(root["ranking"] as JsonArray);
         AddFrom(root["moments"] as JsonArray);
-        AddFrom(root["spoken"] as JsonArray);
+        AddFrom(root["spokenResults"] as JsonArray);
 
         // An empty list is still Success, so a search with no hits shows the search-miss empty
         // state rather than an error.
