@@ -198,6 +198,7 @@ public sealed partial class SkillsControl : UserControl
         _entry = entry;
         _import = null;
         string text;
+        string? readError = null;
         try
         {
             (text, _shownSha) = Store.ReadText(entry);
@@ -205,16 +206,18 @@ public sealed partial class SkillsControl : UserControl
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
             // If the file cannot be read, the detail still opens with empty text and no digest,
-            // and TurnOn_Click then refuses approval.
+            // shows why above the editor, and TurnOn_Click then refuses approval.
             text = "";
             _shownSha = null;
-            ShowListError(error.Message);
+            readError = error.Message;
         }
         // Only skills in the user root can be edited; built-in and other sources open read-only.
         ShowDetail(entry.Name, text, editable: entry.Source == SkillSource.User);
         DetailSource.Text = SourceText(entry);
         ToolTipService.SetToolTip(DetailSource, entry.Origin?.From ?? entry.FilePath);
         ShowNotice(entry);
+        if (readError is not null)
+            ShowError("Can't be read", readError);
         if (entry.Error is { } error2)
             ShowError("Can't be used", error2);
         UpdateButtons();
