@@ -1196,22 +1196,32 @@ public sealed class TimelineFrameRenderer : IDisposable
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            // The render size is derived from the Lottie's own size, the clip's placement and the
-            // output, capped at 4096.
-            LottieMetadata metadata = ThorVgLottieEngine.Shared.Inspect(layer.MediaPath);
-            (int renderWidth, int renderHeight) = LottieTiming.RenderSizeForPlacement(
-                metadata.Width,
-                metadata.Height,
-                layer.Transform,
-                width,
-                height,
-                4096);
+            try
+            {
+                // The render size is derived from the Lottie's own size, the clip's placement and the
+                // output, capped at 4096.
+                LottieMetadata metadata = ThorVgLottieEngine.Shared.Inspect(layer.MediaPath);
+                (int renderWidth, int renderHeight) = LottieTiming.RenderSizeForPlacement(
+                    metadata.Width,
+                    metadata.Height,
+                    layer.Transform,
+                    width,
+                    height,
+                    4096);
 
-            return ThorVgLottieEngine.Shared.RenderFrame(
-                layer.MediaPath,
-                layer.SourceSeconds,
-                renderWidth,
-                renderHeight);
+                return ThorVgLottieEngine.Shared.RenderFrame(
+                    layer.MediaPath,
+                    layer.SourceSeconds,
+                    renderWidth,
+                    renderHeight);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                // An unresolved path or a file that fails to load draws a checkered placeholder
+                // instead of failing the whole frame, and is reported as not drawn.
+                ReportSkipped(layer.ClipId, layer.MediaRef, "Lottie could not be drawn: " + ex.Message);
+                return MakePlaceholderFrame(width, height, 40, 40, 40, 255);
+            }
         }, cancellationToken).ConfigureAwait(false);
     }
 

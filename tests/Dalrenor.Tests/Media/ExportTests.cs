@@ -78,7 +78,7 @@ public class ExportTests
             Height = 180,
             Tracks =
             [
-                new Track { Type = ClipType.video, Clips = [Video("black", 0, 25)] },
+                new Track { Type = ClipType.video, Clips = [Video("black", 0, 25), new Clip { MediaRef = "gone", MediaType = ClipType.lottie, StartFrame = 25, DurationFrames = 25 }] },
                 new Track { Type = ClipType.video, Clips = [Title("HELLO", 0, 25)] },
             ],
         };
@@ -93,6 +93,11 @@ public class ExportTests
         // The white title sits on the black picture's centre line, and nowhere near its corners.
         Assert.Contains(Enumerable.Range(80, 160), x => Luma(x, 90) > 200);
         Assert.True(Luma(5, 5) < 30 && Luma(314, 174) < 30);
+
+        // A Lottie that can't be drawn (here: no file) stands as a placeholder and is reported, instead of failing the frame.
+        exporter.AllowPartialPicture = true;
+        await exporter.ExportFrameAsync(timeline, 30, TestMedia.TempPath("lottie-placeholder.png"));
+        Assert.Equal("gone", Assert.Single(exporter.LastVideoDiagnostics).MediaRef);
     }
 
     [Fact]
