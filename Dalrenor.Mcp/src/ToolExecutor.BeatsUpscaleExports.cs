@@ -110,6 +110,10 @@ public static partial class ToolExecutor
             }
         };
 
+        // The package path is read on the calling thread so that a missing path fails the tool
+        // call itself, before a placeholder is added, not the background job.
+        var sessionPackagePath = session.PackagePath ?? throw new InvalidOperationException("Open project has no package path.");
+
         // The placeholder is saved before the background job starts, so a poll with get_media
         // pending=true can find it straight away.
         lock (_sessionLock)
@@ -118,10 +122,6 @@ public static partial class ToolExecutor
             session.MarkDirty();
             session.Save();
         }
-
-        // The package path is read on the calling thread so that a missing path fails the tool
-        // call itself, not the background job.
-        var sessionPackagePath = session.PackagePath ?? throw new InvalidOperationException("Open project has no package path.");
 
         RunGenerationBackground(session, placeholderId,
             ct => RunUpscaleJobAsync(session, mediaRef, placeholderId, sourceDuration, modelId, sessionPackagePath, ct));

@@ -462,10 +462,10 @@ public static partial class ToolExecutor
             .Select(seg => new object?[]
             {
                 seg.Text,
-                Round3((CaptionImporter.FrameFromSeconds(seg.Start, fps) - clip?.TrimStartFrame ?? 0) /
-                       speed + (clip?.StartFrame ?? 0) / fps),
-                Round3((CaptionImporter.FrameFromSeconds(seg.End, fps) - clip?.TrimStartFrame ?? 0) /
-                       speed + (clip?.StartFrame ?? 0) / fps)
+                Round3(clip is null ? seg.Start
+                    : (CaptionImporter.FrameFromSeconds(seg.Start, fps) - clip.TrimStartFrame) / speed + clip.StartFrame),
+                Round3(clip is null ? seg.End
+                    : (CaptionImporter.FrameFromSeconds(seg.End, fps) - clip.TrimStartFrame) / speed + clip.StartFrame)
             })
             .ToList();
         // The timing label tells the caller which of the two time bases the numbers use.
@@ -486,10 +486,11 @@ public static partial class ToolExecutor
             AudioSpan span = transcribedSpan;
             transcription["transcribedSpan"] = new object?[]
             {
-                Round3((CaptionImporter.FrameFromSeconds(span.StartSeconds, fps) - clip?.TrimStartFrame ?? 0) / speed +
-                       (clip?.StartFrame ?? 0) / fps),
-                Round3((CaptionImporter.FrameFromSeconds(span.StartSeconds + span.DurationSeconds, fps) -
-                        clip?.TrimStartFrame ?? 0) / speed + (clip?.StartFrame ?? 0) / fps)
+                Round3(clip is null ? span.StartSeconds
+                    : (CaptionImporter.FrameFromSeconds(span.StartSeconds, fps) - clip.TrimStartFrame) / speed + clip.StartFrame),
+                Round3(clip is null ? span.StartSeconds + span.DurationSeconds
+                    : (CaptionImporter.FrameFromSeconds(span.StartSeconds + span.DurationSeconds, fps) -
+                        clip.TrimStartFrame) / speed + clip.StartFrame)
             };
         }
         if (wantWords)
@@ -503,10 +504,10 @@ public static partial class ToolExecutor
                 .Select(w => new object?[]
                 {
                     w.Text,
-                    Round3((CaptionImporter.FrameFromSeconds(w.Start!.Value, fps) - clip?.TrimStartFrame ?? 0) / speed +
-                           (clip?.StartFrame ?? 0) / fps),
-                    Round3((CaptionImporter.FrameFromSeconds(w.End!.Value, fps) - clip?.TrimStartFrame ?? 0) / speed +
-                           (clip?.StartFrame ?? 0) / fps)
+                    Round3(clip is null ? w.Start!.Value
+                        : (CaptionImporter.FrameFromSeconds(w.Start!.Value, fps) - clip.TrimStartFrame) / speed + clip.StartFrame),
+                    Round3(clip is null ? w.End!.Value
+                        : (CaptionImporter.FrameFromSeconds(w.End!.Value, fps) - clip.TrimStartFrame) / speed + clip.StartFrame)
                 })
                 .ToList();
             transcription["words"] = words;

@@ -57,15 +57,15 @@ public static partial class ToolExecutor
         }
 
         var shiftRuns = new List<Dictionary<string, object?>>();
-        foreach (var runGroup in pureShifts.Keys.GroupBy(id => after.Placements[id].TrackId).ToList())
+        foreach (var runGroup in pureShifts.Keys.GroupBy(id => ShiftGroupKey(id, after, pureShifts)).ToList())
         {
             var ids = runGroup.ToList();
-            // Only three or more shifted clips on one track collapse into a run entry; one or two
-            // are reported as individual clips instead.
+            // Only three or more clips shifted by the same amount on one track collapse into a run
+            // entry; one or two are reported as individual clips instead.
             if (ids.Count >= 3)
             {
-                // The run's delta is taken from its first clip only, so clips on one track shifted
-                // by different amounts still report one "by" value.
+                // Every clip of the run shifted by the same delta, so the first clip's delta is the
+                // run's "by" value.
                 var (runOldStart, runDelta) = pureShifts[ids[0]];
                 var trackIndex = after.Placements[ids[0]].Index;
                 // fromFrame is the earliest post-edit start among the run's clips.

@@ -36,6 +36,12 @@ public sealed class McpGenerationTests
             var entry = session.Manifest.Entries.First(e => e.Id.StartsWith(id, StringComparison.OrdinalIgnoreCase));
             Assert.Equal(ToolExecutor.DemoGenerationStatus, status);
             Assert.True(File.Exists(Path.Combine(session.PackagePath!, ((MediaSource.ProjectSource)entry.Source).RelativePath)));
+
+            // A project with no package folder refuses an upscale before it adds a placeholder.
+            var unsaved = ProjectHub.ActiveSession = ProjectSession.CreateNew();
+            unsaved.Manifest.Entries.Add(new MediaManifestEntry { Id = "SRC", Type = ClipType.video, Source = MediaSource.External(Clip("red.mp4", "color=c=red", 3)) });
+            Fail("upscale_media", new { mediaRef = "SRC" });
+            Assert.Single(unsaved.Manifest.Entries);
         }
         finally
         {

@@ -80,6 +80,15 @@ public sealed class McpToolTests
     }
 
     [Fact]
+    public void A_ripple_reports_each_shift_amount_as_its_own_run()
+    {
+        NewProjectWith();
+        Run("add_texts", new { entries = new[] { 10, 20, 30, 50, 60, 70 }.Select(s => new { startFrame = s, endFrame = s + 10, content = "t" }) });
+        var shifted = Run("ripple_delete_ranges", new { trackIndex = 0, ranges = new[] { new[] { 0, 10 }, new[] { 40, 50 } } })["shifted"]!;
+        Assert.Equal(new[] { -10, -20 }, shifted.AsArray().Select(run => run!["by"]!.GetValue<int>()));
+    }
+
+    [Fact]
     public void Texts_markers_and_transitions_land_on_the_timeline()
     {
         var refs = NewProjectWith(Red, Blue);
@@ -229,6 +238,24 @@ public sealed class McpToolTests
             int Words(JsonNode page) => page["clips"]!.AsArray().Sum(c => c!["words"]!.AsArray().Count);
             Assert.Equal(first["totalWords"]!.GetValue<int>(), Words(first) + Words(next));
             Assert.Null(next["nextStartFrame"]);
+        }
+        finally { ToolExecutor.TranscriptionProviderOverride = null; }
+    }
+
+    [Fact]
+    public void Inspect_media_times_a_transcript_in_source_seconds_or_in_its_clips_project_frames()
+    {
+        var refs = NewProjectWith(Red);
+        Run("add_clips", new { entries = new[] { new { mediaRef = refs[0], startFrame = 90 } } });
+        string clip = VideoClips()[0]["id"]!.GetValue<string>();
+        ToolExecutor.TranscriptionProviderOverride = new FakeTranscriptionProvider();
+        try
+        {
+            // Only the window from 1 s to 2 s is transcribed; the transcript starts at its start.
+            JsonNode Inspect(string? clipId) => Run("inspect_media", new { mediaRef = refs[0], clipId, startSeconds = 1, endSeconds = 2, maxFrames = 1 })["transcription"]!;
+            var plain = Inspect(null);
+            Assert.Equal((1.0, 1.0), (plain["transcribedSpan"]![0]!.GetValue<double>(), plain["segments"]![0]![1]!.GetValue<double>()));
+            Assert.Equal(120, Inspect(clip)["transcribedSpan"]![0]!.GetValue<double>());
         }
         finally { ToolExecutor.TranscriptionProviderOverride = null; }
     }
