@@ -565,6 +565,11 @@ public static partial class ToolExecutor
             },
         };
 
+        // This check runs before the placeholder is added, so a missing package path leaves no
+        // "preparing" entry behind.
+        string packagePath = session.PackagePath
+            ?? throw new InvalidOperationException("Open project has no package path.");
+
         // The placeholder is added and saved under the session lock so background workers and
         // other tools see a consistent manifest.
         lock (_sessionLock)
@@ -573,11 +578,6 @@ public static partial class ToolExecutor
             session.MarkDirty();
             session.Save();
         }
-
-        // This check runs after the placeholder has been saved, so a missing package path leaves a
-        // "preparing" entry behind.
-        string packagePath = session.PackagePath
-            ?? throw new InvalidOperationException("Open project has no package path.");
 
         RunGenerationBackground(session, placeholderId, async token =>
         {
@@ -691,15 +691,15 @@ public static partial class ToolExecutor
             },
         };
 
+        string packagePath = session.PackagePath
+            ?? throw new InvalidOperationException("Open project has no package path.");
+
         lock (_sessionLock)
         {
             session.Manifest.Entries.Add(placeholder);
             session.MarkDirty();
             session.Save();
         }
-
-        string packagePath = session.PackagePath
-            ?? throw new InvalidOperationException("Open project has no package path.");
 
         RunGenerationBackground(session, placeholderId, async token =>
         {
@@ -795,15 +795,15 @@ public static partial class ToolExecutor
             },
         };
 
+        string packagePath = session.PackagePath
+            ?? throw new InvalidOperationException("Open project has no package path.");
+
         lock (_sessionLock)
         {
             session.Manifest.Entries.Add(placeholder);
             session.MarkDirty();
             session.Save();
         }
-
-        string packagePath = session.PackagePath
-            ?? throw new InvalidOperationException("Open project has no package path.");
 
         RunGenerationBackground(session, placeholderId, async token =>
         {

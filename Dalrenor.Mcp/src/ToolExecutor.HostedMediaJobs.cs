@@ -226,6 +226,8 @@ public static partial class ToolExecutor
                 GenerationStatus = "preparing",
                 GenerationInput = input
             };
+            if (string.IsNullOrEmpty(session.PackagePath))
+                throw new InvalidOperationException("Open project has no package path.");
             // The placeholder is saved before the background job starts, so a crash or restart
             // still leaves a manifest entry that TryRecoverMediaJob or TryRecoverImagesJob can pick up.
             lock (_sessionLock)
@@ -234,8 +236,6 @@ public static partial class ToolExecutor
                 session.MarkDirty();
                 session.Save();
             }
-            if (string.IsNullOrEmpty(session.PackagePath))
-                throw new InvalidOperationException("Open project has no package path.");
             RunGenerationBackground(session, placeholderId, token =>
                 EnqueueAndWaitAsync(session, placeholderId, kind, outputType.ToString(), token));
             return GenerationAccepted(placeholderId, $"Generation started. Placeholder asset ID: {placeholderId}. Model: {quote.Model}, {operation}, {quote.Credits} credits quoted.");

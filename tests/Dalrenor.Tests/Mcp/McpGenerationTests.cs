@@ -37,10 +37,11 @@ public sealed class McpGenerationTests
             Assert.Equal(ToolExecutor.DemoGenerationStatus, status);
             Assert.True(File.Exists(Path.Combine(session.PackagePath!, ((MediaSource.ProjectSource)entry.Source).RelativePath)));
 
-            // A project with no package folder refuses an upscale before it adds a placeholder.
+            // A project with no package folder refuses an upscale or a generation before it adds a placeholder.
             var unsaved = ProjectHub.ActiveSession = ProjectSession.CreateNew();
             unsaved.Manifest.Entries.Add(new MediaManifestEntry { Id = "SRC", Type = ClipType.video, Source = MediaSource.External(Clip("red.mp4", "color=c=red", 3)) });
             Fail("upscale_media", new { mediaRef = "SRC" });
+            Fail("generate_audio", new { prompt = "a short chime" });
             Assert.Single(unsaved.Manifest.Entries);
         }
         finally
